@@ -1,0 +1,882 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using NLog;
+
+namespace BriroTix;
+
+/// <summary>
+///     Interaction logic for AnchorItem.xaml
+/// </summary>
+public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPreviewItem
+{
+    private readonly Stopwatch TwoClicksStopwatch = new();
+
+
+    private bool allowAnchoredMovement;
+
+
+    #region Init
+
+    private bool AnchorDragging;
+
+    private double AnchorOpacity = 1.0;
+
+    private bool AnchorVisible;
+
+    private readonly WindowInfo? _assocWindowItem;
+    private bool dragging;
+    private bool movedByDrag;
+    private bool ActualPreviewVisible;
+    private bool NextLoadDone;
+
+    private readonly nint mainAnchorWindowHandle;
+
+    private static readonly NLog.Logger MLog = LogManager.GetLogger("970CT");
+
+    private NativeMethods.RECT CachedPosition;
+
+
+    private Window? OptionMenu;
+
+    private bool ProgrammaticMove;
+
+    private readonly WindowInfo? ti;
+
+    private bool WasFullscreen;
+    private int virtualX;
+
+    private int virtualXSize;
+
+    private int virtualY;
+
+    private int virtualYSize;
+
+    public AnchorItem()
+    {
+        InitializeComponent();
+
+        // EnsureHandle creates the HWND before the window is shown, so the message hook, the blur
+        // and WpfHandle work from construction on.
+        mainAnchorWindowHandle = new WindowInteropHelper(this).EnsureHandle();
+        HwndSource.FromHwnd(WpfHandle)?.AddHook(ProcessWindowMessage);
+        RegistryHelper.EnableBlur(WpfHandle);
+        MainControl.SetBackgroundColor(RefreshAfterContainerChange);
+        MainControl.SetTimeUpdateAction(UpdateVirtualContainer);
+    }
+
+
+    /// <summary>
+    /// With an OriginalWindowInfo, the original becomes WindowItem and wi is kept as the associated
+    /// item, which enables crop preview and the mode icon. Otherwise wi is used directly.
+    /// </summary>
+    public AnchorItem(WindowInfo wi)
+        : this()
+    {
+        if (wi.OriginalWindowInfo != null)
+        {
+            ti = wi.OriginalWindowInfo;
+            _assocWindowItem = wi;
+            SetModeIcon();
+        }
+        else
+        {
+            ti = wi;
+        }
+
+        MainControl.SetIcon(WindowItem!.WindowIcon);
+        MainControl.SetMouseUpAction(MainControl_MouseUp);
+        RefreshPositionUI();
+    }
+    #endregion
+
+    public Action? IsVisibleCallback { get; set; }
+
+    public AnchorPreviewUpdater? PreviewableUpdate { get; set; }
+
+    public IntPtr PreviewItemHwnd => WpfHandle;
+
+    public Window? PreviewItemWpfWindow => this;
+
+    public WindowInfo? WindowItem => ti;
+
+
+    /// <summary>
+    /// The crop and DWM offset properties are valid only while ShowCropPreview is true; otherwise
+    /// they throw.
+    /// </summary>
+    public int CropLeft
+    {
+        get
+        {
+            if (!ShowCropPreview)
+            {
+                throw new NotImplementedException("This property (CropLeft) should not be used here");
+            }
+
+            return ShowCropPreview ? WindowItem!.Snapshot.overlapOffsetX : 0;
+        }
+    }
+
+    public int CropTop
+    {
+        get
+        {
+            if (!ShowCropPreview)
+            {
+                throw new NotImplementedException("This property (CropTop) should not be used here");
+            }
+
+            return ShowCropPreview ? WindowItem!.Snapshot.overlapOffsetY : 0;
+        }
+    }
+
+    public int CropRight
+    {
+        get
+        {
+            if (!ShowCropPreview)
+            {
+                throw new NotImplementedException("This property (CropRight) should not be used here");
+            }
+
+            // Example: windowWidth 800 and overlapWidth 600 give 200.
+            return ShowCropPreview ? WindowItem!.Snapshot.windowWidth - WindowItem.Snapshot.overlapWidth : 0;
+        }
+    }
+
+    public int CropBottom
+    {
+        get
+        {
+            if (!ShowCropPreview)
+            {
+                throw new NotImplementedException("This property (CropBottom) should not be used here");
+            }
+
+            return ShowCropPreview ? WindowItem!.Snapshot.windowHeight - WindowItem.Snapshot.overlapHeight : 0;
+        }
+    }
+
+    public int DwmCropLeftOffsetFix
+    {
+        get
+        {
+            if (!ShowCropPreview)
+            {
+                throw new NotImplementedException("This property (DwmCropLeftOffsetFix) should not be used here");
+            }
+
+            return ShowCropPreview ? WindowItem!.Snapshot.dwmOffsetX : 0;
+        }
+    }
+
+    public int DwmCropTopOffsetFix
+    {
+        get
+        {
+            if (!ShowCropPreview)
+            {
+                throw new NotImplementedException("This property (DwmCropTopOffsetFix) should not be used here");
+            }
+
+            return ShowCropPreview ? WindowItem!.Snapshot.dwmOffsetY : 0;
+        }
+    }
+
+    /// <summary>
+    /// Needs an associated item and a snapshot marked cropped. A null snapshot counts as not
+    /// cropped.
+    /// </summary>
+    public bool ShowCropPreview => _assocWindowItem != null && (WindowItem!.Snapshot?.IsCropped ?? false);
+
+    public int VirtualX {
+        get => virtualX;
+        private set => virtualX = value;
+    }
+
+    public int VirtualY {
+        get => virtualY;
+        private set => virtualY = value;
+    }
+
+    public int VirtualXSize {
+        get => virtualXSize;
+        private set => virtualXSize = value;
+    }
+
+    public int VirtualYSize {
+        get => virtualYSize;
+        private set => virtualYSize = value;
+    }
+
+    public int OriginalWindowXSize => WindowItem!.windowPosition.Size.Width;
+
+    public int OriginalWindowYSize => WindowItem!.windowPosition.Size.Height;
+
+    public IntPtr WpfHandle => mainAnchorWindowHandle;
+
+    public bool PreviewWithBigOffset => MainControl.PreviewWithBigOffset;
+
+    public bool ShowMousePreview => false;
+
+    public bool TrackWithMouse => true;
+
+    public IntPtr TargetMonitorHandle => WindowItem!.TargetMonitorHandle;
+
+    /// <summary>
+    /// Prefers CharacteristicMonitor and falls back to DisplayMonitor.
+    /// </summary>
+    public MonitorInfo TargetMonitorInfoEx => WindowItem!.CharacteristicMonitor != null ? WindowItem.CharacteristicMonitor!.Info : WindowItem.DisplayMonitor!.Info;
+
+    public IntPtr CurrentMonitorHandle { get; set; }
+
+    public MonitorInfo CurrentMonitorInfoEx { get; set; } = new();
+
+
+    public double WpfHandleOpacity => AnchorOpacity;
+
+    public bool IsVisibleExact => AnchorVisible && NextLoadDone;
+
+    public Anchor PreferredLocation => BriroTix.Settings.GetCurrent().Features.Anchor.PreferredLocation;
+
+    public List<Direction>? DirectionPriorities { get; set; }
+
+    public bool MinMoveMode { get; private set; }
+
+
+    public int Priority => 0;
+
+    /// <summary>
+    /// Runs once until UnInitAutoMove is called. A later change to PreferredLocation is not picked
+    /// up before then.
+    /// </summary>
+    public void EnsureInitMoveMode()
+    {
+        if (allowAnchoredMovement)
+        {
+            return;
+        }
+
+        switch (BriroTix.Settings.GetCurrent().Features.Anchor.PreferredLocation)
+        {
+            case Anchor.Right:
+                DirectionPriorities = new List<Direction> { Direction.Right, Direction.Bottom, Direction.Top, Direction.Left };
+                break;
+            case Anchor.Left:
+                DirectionPriorities = new List<Direction> { Direction.Left, Direction.Bottom, Direction.Top, Direction.Right };
+                break;
+            default:
+            // Anchor.None and any other value fall back to Right, Left, Bottom, Top.
+            case Anchor.None:
+                DirectionPriorities = new List<Direction> { Direction.Right, Direction.Left, Direction.Bottom, Direction.Top };
+                break;
+        }
+
+        MinMoveMode = true;
+        allowAnchoredMovement = true;
+    }
+
+    public void UnInitAutoMove()
+    {
+        allowAnchoredMovement = false;
+    }
+
+
+    private IntPtr ProcessWindowMessage(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam, ref bool handled)
+    {
+        switch (msg)
+        {
+            case 513: // WM_LBUTTONDOWN
+            {
+                dragging = true;
+
+                PreviewableUpdate?.SetAllTheTimeVisibility(false);
+
+                if (PreviewWindow.GetInstance().IsVisible)
+                {
+                    PreviewWindow.GetInstance().HidePreview();
+                }
+
+                UpdateVirtualContainer();
+
+                UpdateCurrentMonitorInfo();
+
+                TwoClicksStopwatch.Restart();
+                break;
+            }
+            case 514: // WM_LBUTTONUP
+            {
+                handled = true;
+
+                dragging = false;
+
+                // A release counts as a click only when no drag moved the window and it comes
+                // within 500 ms of the press. Longer presses do nothing.
+                if (!movedByDrag)
+                {
+                    if (TwoClicksStopwatch.Elapsed.TotalMilliseconds <= 500)
+                    {
+                        // Acts on the associated item when there is one, otherwise on the original
+                        // window.
+                        Task(() =>
+                        {
+                            if (_assocWindowItem != null)
+                            {
+                                _assocWindowItem.AutoHandle();
+                            }
+                            else
+                            {
+                                ti!.AutoHandle();
+                            }
+                        });
+                    }
+                }
+                else
+                {
+                    UpdateVirtualContainer();
+                    UpdateCurrentMonitorInfo();
+                    if (PreviewableUpdate != null)
+                    {
+                        PreviewableUpdate.SetVirtualX(VirtualX);
+                        PreviewableUpdate.SetVirtualY(VirtualY);
+                        PreviewableUpdate.SetDropVirtualX(VirtualX);
+                        PreviewableUpdate.SetDropVirtualY(VirtualY);
+                    }
+                }
+
+                // AnchorDragging is set on mouse enter and cleared on leave, so the always-on
+                // preview comes back here only once the pointer is off the anchor.
+                if (PreviewableUpdate != null && !AnchorDragging)
+                {
+                    PreviewableUpdate.SetAllTheTimeVisibility(true);
+                }
+
+                TwoClicksStopwatch.Stop();
+                // Reset here so the next press starts as a click until a drag proves otherwise.
+                movedByDrag = false;
+                break;
+            }
+            case 512:
+
+            {
+                // WM_MOUSEMOVE with wParam exactly 1 (MK_LBUTTON alone) starts DragMove only after
+                // a left press on the anchor, so holding Shift or Ctrl as well blocks the drag.
+                // DragMove throws InvalidOperationException if the button is already up, and that
+                // is ignored.
+                if (wparam.ToInt64() == 1 && dragging)
+                {
+                    try
+                    {
+                        // ProgrammaticMove is true only while DragMove runs.
+                        // Window_LocationChanged raised during it therefore sets movedByDrag, and
+                        // the button-up is not taken as a click.
+                        ProgrammaticMove = true;
+                        DragMove();
+                        handled = true;
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
+
+                    ProgrammaticMove = false;
+                }
+
+                break;
+            }
+            case 517: {
+                MLog.Info("WM_RBUTTONUP");
+                switch (BriroTix.Settings.GetCurrent().Features.Anchor.RightClickOperation)
+                {
+                    case Defines.ClickOperationType.OpenMenu:
+                        CallMenu();
+                        break;
+                    case Defines.ClickOperationType.MinimizeWindow:
+                        Minimize();
+                        break;
+                    case Defines.ClickOperationType.CloseWindow:
+                        CloseWindow();
+                        break;
+                }
+
+                break;
+            }
+            case 520: {
+                MLog.Info("WM_MBUTTONUP");
+                switch (BriroTix.Settings.GetCurrent().Features.Anchor.MiddleClickOperation)
+                {
+                    case Defines.ClickOperationType.MinimizeWindow:
+                        Minimize();
+                        break;
+                    case Defines.ClickOperationType.CloseWindow:
+                        CloseWindow();
+                        break;
+                }
+
+                break;
+            }
+        }
+
+        return IntPtr.Zero;
+    }
+
+    public void SetModeIcon()
+    {
+        MainControl.ModificationIconWrapper.Visibility = Visibility.Visible;
+        var CropHighlight = (WindowItem!.HasLinkedWindow || _assocWindowItem != null) && (WindowItem!.Snapshot?.HasCrop ?? false);
+        MainControl.ModificationIcon.Source = CropHighlight
+            ? new BitmapImage(new Uri("pack://application:,,,/Resources/toolbar_ui/default/crop.png"))
+            : new BitmapImage(new Uri("pack://application:,,,/Resources/toolbar_ui/default/pip.png"));
+    }
+
+
+    public void ShowAnchor()
+    {
+        if (_assocWindowItem != null)
+        {
+            SetModeIcon();
+        }
+
+        Show();
+    }
+
+    /// <summary>
+    /// Only sets AnchorVisible, never clears it; HideAnchor does that. The callback waits for
+    /// NextLoadDone, and NextWindowInitialized invokes it then.
+    /// </summary>
+    private void OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+    {
+        if (IsVisible)
+        {
+            AnchorVisible = true;
+        }
+
+        if (!NextLoadDone)
+        {
+            return;
+        }
+
+        IsVisibleCallback?.Invoke();
+    }
+
+    public void HideAnchor()
+    {
+        AnchorVisible = false;
+        MainControl.CloseToolTip();
+
+        if (MainControl.PreviewWithBigOffset && MainControl.PreviewIsAFloatingWindow)
+        {
+            MainControl.HidePreviewMethod(Visibility.Collapsed);
+            ActualPreviewVisible = false;
+        }
+
+        Hide();
+    }
+
+    /// <summary>
+    /// Hides Window.Close, so only calls made through an AnchorItem reference close the option menu
+    /// first.
+    /// </summary>
+    public new void Close()
+    {
+        OptionMenu?.Close();
+        base.Close();
+    }
+
+    /// <summary>
+    /// The menu is built once and reused. Its Closed handler clears the field, so the next call
+    /// builds a new one. ShowMenu is queued at ApplicationIdle.
+    /// </summary>
+    private void CallMenu()
+    {
+        if (OptionMenu == null)
+        {
+            OptionMenu = new AnchorOptionMenu(this)
+            {
+                Owner = this
+            };
+
+            OptionMenu.Closed += AnchorMenu_Closed;
+        }
+
+        Dispatcher.InvokeAsync(((AnchorOptionMenu)OptionMenu).ShowMenu, DispatcherPriority.ApplicationIdle);
+    }
+
+    public void Minimize()
+    {
+        Task(() =>
+        {
+            if (WindowItem!.OriginalWindowInfo != null)
+            {
+                WindowItem.OriginalWindowInfo.SendWindowToTaskbar(true);
+            }
+            else
+            {
+                WindowItem.SendWindowToTaskbar(true);
+            }
+        });
+    }
+
+    public void CloseWindow()
+    {
+        Task(() =>
+        {
+            if (WindowItem!.OriginalWindowInfo != null)
+            {
+                WindowItem.OriginalWindowInfo.CloseLinkedOrOriginalWindow(true);
+            }
+            else
+            {
+                WindowItem.CloseLinkedOrOriginalWindow(true);
+            }
+        });
+    }
+
+    private void AnchorMenu_Closed(object? sender, EventArgs e)
+    {
+        OptionMenu = null;
+    }
+
+    private void RefreshContainerCachedXY()
+    {
+        // The container goes on the left only if it fits before the monitor's right edge. Only the
+        // width part is DPI-scaled. Example: Left 1800, margin 10, width 40 + 20 at factor 1.5
+        // gives 1800 + 10 + 90 = 1900, which fits on a monitor ending at 1920.
+        MainControl.SetShowContainerInLeft(
+            CachedPosition.Left + MainControl.GetMarginLeftForContainerLeft() + (MainControl.IconContainer.ActualWidth + MainControl.GetContainerCalcAdd())
+            * DpiHelper.ConversionFactor() <= CurrentMonitorInfoEx.Monitor.Right);
+    }
+
+    public void IndicateMovement()
+    {
+        if (ActualPreviewVisible)
+        {
+            return;
+        }
+
+        RefreshContainerCachedXY();
+        MainControl.UpdateVisual();
+        ActualPreviewVisible = true;
+    }
+
+    /// <summary>
+    /// IndicateMovement and UpdateUI alternate on ActualPreviewVisible. Each is a no-op until the
+    /// other has run.
+    /// </summary>
+    public void UpdateUI(bool forceHideOptionMenu = false)
+    {
+        if (!ActualPreviewVisible)
+        {
+            return;
+        }
+
+        UpdateVirtualContainer();
+        RefreshContainerCachedXY();
+        MainControl.RefreshAnchorVisibility(false);
+        ActualPreviewVisible = false;
+    }
+
+    public void RefreshPositionUI()
+    {
+        MainControl.RefreshTitle();
+    }
+
+    public void UpdateVirtualContainer()
+    {
+        if (MainControl.TempForceShowDragging || MainControl.SuspendPositionUpdating())
+        {
+            return;
+        }
+
+        // Before the first load completes, sizes are measured once; later calls return until
+        // NextLoadDone is set.
+        if (!NextLoadDone && VirtualXSize != 0 && VirtualYSize != 0)
+        {
+            return;
+        }
+
+        NativeMethods.GetWindowLocRect(WpfHandle, ref CachedPosition);
+        if (NextLoadDone)
+        {
+            // Virtual coordinates start at the container, past the left margin. Example: a window
+            // rect with Left 100 and Right 300 and a margin of 20 gives VirtualX 120 and
+            // VirtualXSize 180. The pre-load branch yields the same 180.
+            VirtualX = CachedPosition.Left + MainControl.GetMarginLeftForContainerLeft();
+            VirtualY = CachedPosition.Top;
+            VirtualXSize = CachedPosition.Right - VirtualX;
+            VirtualYSize = CachedPosition.Bottom - VirtualY;
+            // The monitor is looked up here only when none is cached. Presses and drags refresh it
+            // separately.
+            if (CurrentMonitorHandle == IntPtr.Zero)
+            {
+                UpdateCurrentMonitorInfo();
+            }
+        }
+        else
+        {
+            VirtualXSize = CachedPosition.Right - CachedPosition.Left - MainControl.GetMarginLeftForContainerLeft();
+            VirtualYSize = CachedPosition.Bottom - CachedPosition.Top;
+        }
+    }
+
+
+    private void UpdateCurrentMonitorInfo()
+    {
+        var finalRect = new NativeMethods.RECT(VirtualX, VirtualY, VirtualX + VirtualXSize, VirtualY + VirtualYSize);
+        // MONITOR_DEFAULTTONEAREST returns a monitor even when the rect lies off every screen.
+        CurrentMonitorHandle = NativeMethods.MonitorFromRect(ref finalRect, NativeMethods.MonitorOptions.MONITOR_DEFAULTTONEAREST);
+        NativeMethods.GetMonitorInfo(CurrentMonitorHandle, CurrentMonitorInfoEx);
+    }
+
+    public void ReloadIcon()
+    {
+        var originalProcess = WindowItem!.OriginalWindowInfo != null ? WindowItem.OriginalWindowInfo.ProcessName : WindowItem.ProcessName;
+        MainControl.SetDefaultIconForProcess(originalProcess);
+    }
+
+    /// <summary>
+    /// Restores the stored opacity before the work is queued. The work runs through ThreadTasks
+    /// inside WindowItem.ExecuteAction.
+    /// </summary>
+    private void Task(Action work)
+    {
+        Opacity = AnchorOpacity;
+
+        ThreadTasks.Task(() => WindowItem!.ExecuteAction(work), "0ELY4", true);
+    }
+
+    public void MoveAnchorTo(int x, int y)
+    {
+        // Compares against the last measured window rect, so the move is skipped only when
+        // CachedPosition already holds this spot.
+        if (x == CachedPosition.Left && y == CachedPosition.Top)
+        {
+            return;
+        }
+
+        NativeMethods.SetWindowLocation(WpfHandle, x, y);
+        UpdateVirtualContainer();
+        UpdateCurrentMonitorInfo();
+    }
+
+    public void VirtualEnsurePositionThreadSafe(int x, int y)
+    {
+        if (VirtualX != x || VirtualY != y)
+        {
+            // Callers pass container coordinates, so the window goes the margin further left.
+            // Example: x 500 with margin 20 places the window at 480. VirtualX and VirtualY are
+            // taken from the arguments, not remeasured.
+            NativeMethods.SetWindowLocation(WpfHandle, x - MainControl.GetMarginLeftForContainerLeft(), y);
+            VirtualX = x;
+            VirtualY = y;
+        }
+
+        if (!NextLoadDone)
+        {
+            ThreadTasks.RunOnUiThread(NextWindowInitialized, "B1O24", false, DispatcherPriority.ApplicationIdle);
+        }
+    }
+
+    public void ResolveVirtualPositionThreadSafe()
+    {
+        UpdateVirtualContainer();
+    }
+
+    private void NextWindowInitialized()
+    {
+        // Must be set before DebounceAnchorToManual, which returns early until IsVisibleExact
+        // (visible and loaded) holds.
+        NextLoadDone = true;
+
+        DebounceAnchorToManual(true);
+
+        if (AnchorVisible)
+        {
+            IsVisibleCallback?.Invoke();
+        }
+    }
+
+    /// <summary>
+    /// Ignores anchors that are hidden or not yet loaded, values of zero or below, and changes
+    /// under 0.1 (0.95 to 1.0 is skipped). The field is updated at once, and the window opacity
+    /// follows at ApplicationIdle.
+    /// </summary>
+    public void QuicklyChangeOpacityInMiddle(double value)
+    {
+        if (!IsVisibleExact)
+        {
+            return;
+        }
+
+        if (value <= 0)
+        {
+            return;
+        }
+
+        if (Math.Abs(value - AnchorOpacity) < 0.1)
+        {
+            return;
+        }
+
+        Application.Current.Dispatcher.BeginInvoke(() =>
+            {
+                Opacity = value;
+            },
+            DispatcherPriority.ApplicationIdle);
+
+        AnchorOpacity = value;
+    }
+
+    private void MainControl_MouseUp(AnchorItemControl control)
+    {
+        RefreshContainerCachedXY();
+    }
+
+    private void RefreshAfterContainerChange()
+    {
+        UpdateVirtualContainer();
+        PreviewableUpdate?.SetAllTheTimeVisibility(true);
+    }
+
+    #region Mouse Events
+
+    private void AnchorItem_MouseEnter(object sender, MouseEventArgs e)
+    {
+        AnchorDragging = true;
+
+        PreviewableUpdate?.SetAllTheTimeVisibility(false);
+        NativeMethods.SetForegroundWindow(WpfHandle);
+
+        Opacity = 1;
+
+        // No preview while the left button is held, so entering during a drag does not open it.
+        if (BriroTix.Settings.GetCurrent().Features.Anchor.ShowPreviewOnMouseHover && Mouse.LeftButton != MouseButtonState.Pressed)
+        {
+            if (WindowItem!.HasMousePreview)
+            {
+                MousePreview.Destroy();
+            }
+
+            PreviewWindow.GetInstance().ShowPreview(this, 520);
+        }
+    }
+
+    private void AnchorItem_MouseLeave(object sender, MouseEventArgs e)
+    {
+        AnchorDragging = false;
+        if (PreviewableUpdate != null && !MainControl.TempForceShowDragging)
+        {
+            PreviewableUpdate.SetAllTheTimeVisibility(true);
+        }
+
+        Opacity = AnchorOpacity;
+        PreviewWindow.GetInstance().RestoreVisibility();
+    }
+
+    private void AnchorItem_OnDragEnter(object sender, DragEventArgs e)
+    {
+        MLog.Info("AnchorItem_OnDragEnter - Drag event detected");
+        ActivateTargetWindow();
+    }
+
+    /// <summary>
+    /// Does nothing when the target is already in the foreground. Otherwise the anchor hides before
+    /// the target is focused.
+    /// </summary>
+    public void ActivateTargetWindow()
+    {
+        if (NativeMethods.GetForegroundWindow() == WindowItem!.Hwnd)
+        {
+            return;
+        }
+
+        HideAnchor();
+        NativeMethods.SetForegroundWindow(WindowItem.Hwnd);
+    }
+
+    public void DebounceAnchorToAutoHandle(int position)
+    {
+        MainControl.DebounceAnchorBack(position, false);
+    }
+
+    public void Debounce()
+    {
+        if (!IsVisibleExact)
+        {
+            return;
+        }
+
+        // Raises the anchor to the top of the Z order without moving, sizing or activating it.
+        NativeMethods.SetWindowPos(WpfHandle, NativeMethods.HWNDInsertAfter.HWND_TOP,
+            0, 0, 0, 0,
+            NativeMethods.SetWindowPosFlags.SWP_NOMOVE | NativeMethods.SetWindowPosFlags.SWP_NOSIZE | NativeMethods.SetWindowPosFlags.SWP_NOACTIVATE);
+    }
+
+    #endregion
+
+
+    #region Program logic
+
+    private void AnchorContainer_SizeChanged(object sender, SizeChangedEventArgs e)
+    {
+        MainControl.SizeChanged(sender, e);
+    }
+
+    /// <summary>
+    /// WasFullscreen stays true after the minimize icon is removed, so every later location change
+    /// runs this again.
+    /// </summary>
+    private void SetNewVisibilityAndCachePosition()
+    {
+        RefreshContainerCachedXY();
+        if (MainControl.InvertMinimizeIconState())
+        {
+            MainControl.ShowMinimizeIcon();
+            WasFullscreen = false;
+        }
+        else
+        {
+            MainControl.RemoveMinimizeIcon();
+            WasFullscreen = true;
+        }
+    }
+
+    private void Window_LocationChanged(object sender, EventArgs e)
+    {
+        DebounceAnchorToManual();
+    }
+
+    private void DebounceAnchorToManual(bool forceHideOptionMenu = false)
+    {
+        if (!IsVisibleExact)
+        {
+            return;
+        }
+
+        if (ProgrammaticMove)
+        {
+            movedByDrag = true;
+        }
+
+        UpdateVirtualContainer();
+
+        // Runs after a drag, while WasFullscreen holds, or when forced on the first load.
+        if ((ProgrammaticMove || WasFullscreen) | forceHideOptionMenu)
+        {
+            SetNewVisibilityAndCachePosition();
+        }
+
+        if (PreviewableUpdate != null)
+        {
+            PreviewableUpdate.SetVirtualX(VirtualX);
+            PreviewableUpdate.SetVirtualY(VirtualY);
+        }
+    }
+
+    #endregion
+}

@@ -1,0 +1,85 @@
+using System;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Interop;
+
+namespace BriroTix
+{
+    /// <summary>
+    /// Interaction logic for AnchorItemContextMenu.xaml.
+    /// </summary>
+    public partial class AnchorItemContextMenu : Window
+    {
+        /// <summary>
+        /// Static, so every instance shares one field lookup.
+        /// </summary>
+        static FieldInfo _menuDropAlignmentField;
+        private readonly AnchorItem _menu;
+
+        public AnchorItemContextMenu(AnchorItem menu)
+        {
+            Settings.Default.CheckIfResetSettingsAndReset(false);
+            this.InitializeComponent();
+
+            // Private framework field read by reflection; the result is null if it is absent,
+            // which EnsureStandardPopupAlignment checks.
+            _menuDropAlignmentField = typeof(SystemParameters).GetField("_menuDropAlignment", BindingFlags.NonPublic | BindingFlags.Static);
+
+            EnsureStandardPopupAlignment();
+
+            // Watch for SystemParameters property changes
+            SystemParameters.StaticPropertyChanged += SystemParameters_StaticPropertyChanged;
+            // The handler is static, so each new instance adds another subscription.
+            _menu = menu;
+        }
+
+        private static void SystemParameters_StaticPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            EnsureStandardPopupAlignment();
+        }
+
+        /// <summary>
+        /// When MenuDropAlignment is true, menus open to the left. Forcing it false keeps the
+        /// submenu opening to the right of the cursor.
+        /// </summary>
+        private static void EnsureStandardPopupAlignment()
+        {
+            if (SystemParameters.MenuDropAlignment && _menuDropAlignmentField != null)
+            {
+                _menuDropAlignmentField.SetValue(null, false);
+            }
+        }
+
+        private IntPtr hwnd = IntPtr.Zero;
+
+        public void DisplayContextMenu()
+        {
+            SharpDxHelperMethods.GetCursorPos(out SharpDxHelperMethods.POINT MainMouseLoc);
+
+            // Account for DPI scaling
+            Left = PInvokeUtils.DevicePixelsToLogicalX(MainMouseLoc.x + 15);
+            Top = PInvokeUtils.DevicePixelsToLogicalY(MainMouseLoc.y);
+
+            Show();
+            if (hwnd == IntPtr.Zero)
+            {
+                // The handle exists only after Show, which is why this comes after it.
+                hwnd = new WindowInteropHelper(this).Handle;
+                WindowHelper.SetBriroTixMost(hwnd);
+            }
+
+            // The submenu is opened right away so the menu appears without an extra click.
+            ShrinkContextMenu.IsSubmenuOpen = true;
+        }
+
+        private void MinimizeWindowCheckboxClicked(object sender, RoutedEventArgs e)
+        {
+            _menu.Anchor_Minimize();
+        }
+
+        private void CloseWindowCheckboxClicked(object sender, RoutedEventArgs e)
+        {
+            _menu.Anchor_Close();
+        }
+    }
+}

@@ -1,0 +1,144 @@
+using d4oB;
+using System;
+using System.Threading.Tasks;
+using BriroTix.Licensing.Requests;
+using BriroTix.Licensing.Responses;
+using x4Aw;
+
+namespace BriroTix.Licensing
+{
+    /// <summary>
+    /// Each call awaits the same request helper, logs any failure under its own code, and rethrows
+    /// with throw;, which keeps the original stack trace. Callers still see the exception.
+    /// </summary>
+    public class LicenseServerClient
+    {
+        private static readonly R4AV Log = new R4AV("FXSMB");
+
+        /// <summary>
+        /// The computer id goes in the URL path. license_key, version_time and login_email go in
+        /// the JSON body.
+        /// </summary>
+        public static async Task<ComputerRegisterResponse> RegisterComputer(string computerId, string licenseKey, long versionTime, string loginEmail)
+        {
+            try
+            {
+                var urlLicenseComputerRegister = $"https://licensing.example/wp-json/app/v1/license/computer/{computerId}/register";
+
+                var request = new RegisterComputerRequest
+                {
+                    LicenseKey = licenseKey,
+                    VersionTime = versionTime,
+                    LoginEmail = loginEmail
+                };
+
+                return await l4b3.S4bA.V4bN<ComputerRegisterResponse>(urlLicenseComputerRegister, "POST", request);
+            }
+            catch (Exception e)
+            {
+                LicenseServerClient.Log.y43a("50N8B", e);
+                throw;
+            }
+        }
+
+        public static async Task<ComputerStateResponse> GetComputerState(string computerId, long versionTime)
+        {
+            try
+            {
+                // Unlike the other computer calls, this is a GET, and the version time travels as
+                // the ver_time query parameter rather than in a body.
+                return await l4b3.S4bA.V4bN<ComputerStateResponse>(string.Format("{0}/license/computer/{1}/state?ver_time={2}", "https://licensing.example/wp-json/app/v1", computerId, versionTime), "GET");
+            }
+            catch (Exception e)
+            {
+                LicenseServerClient.Log.y43a("MKP5N", e);
+                throw;
+            }
+        }
+
+        public static async Task<f4ov> UnregisterComputer(string computerId, string licenseKey)
+        {
+            try
+            {
+                var urlLicenseComputerUnregister = $"https://licensing.example/wp-json/app/v1/license/computer/{computerId}/unregister";
+
+                var request = new LicenseKeyRequest { LicenseKey = licenseKey };
+
+                return await l4b3.S4bA.V4bN<f4ov>(urlLicenseComputerUnregister, "POST", request);
+            }
+            catch (Exception e)
+            {
+                LicenseServerClient.Log.y43a("RAA2R", e);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Sends the same body as UnregisterComputer. Only the last path segment differs:
+        /// reset-computers instead of unregister.
+        /// </summary>
+        public static async Task<f4ov> ResetComputers(string computerId, string licenseKey)
+        {
+            try
+            {
+                var urlLicenseComputerUnregister = $"https://licensing.example/wp-json/app/v1/license/computer/{computerId}/reset-computers";
+
+                var request = new LicenseKeyRequest { LicenseKey = licenseKey };
+
+                return await l4b3.S4bA.V4bN<f4ov>(urlLicenseComputerUnregister, "POST", request);
+            }
+            catch (Exception e)
+            {
+                LicenseServerClient.Log.y43a("RAA2R", e);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Sends a POST with no body. GetLoginSession and DeleteLoginSession put a state value in
+        /// this same path.
+        /// </summary>
+        public static async Task<LoginSessionStartResponse> StartLoginSession()
+        {
+            try
+            {
+                var url = "https://licensing.example/wp-json/app/v1/license/user/login/session";
+                return await l4b3.S4bA.V4bN<LoginSessionStartResponse>(url, "POST");
+            }
+            catch (Exception e)
+            {
+                LicenseServerClient.Log.y43a("H1QPI", e);
+                throw;
+            }
+        }
+
+        public static async Task<LoginSessionResponse> GetLoginSession(string state)
+        {
+            try
+            {
+                var url = $"https://licensing.example/wp-json/app/v1/license/user/login/session/{state}";
+                return await l4b3.S4bA.V4bN<LoginSessionResponse>(url, "GET");
+            }
+            catch (Exception e)
+            {
+                LicenseServerClient.Log.y43a("9JYN7", e);
+                throw;
+            }
+        }
+
+        public static async Task<f4ov> DeleteLoginSession(string state)
+        {
+            try
+            {
+                var url = $"https://licensing.example/wp-json/app/v1/license/user/login/session/{state}";
+                return await l4b3.S4bA.V4bN<f4ov>(url, "DELETE");
+            }
+            catch (Exception)
+            {
+                // Only the code is logged here, not the exception object.
+                LicenseServerClient.Log.d43N("FPQI7");
+                throw;
+            }
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace BriroTix.UI.Controls.Wizards.AnchorsTipsWizard.Views {
+  /// <summary>
+  /// Interaction logic for AnchorsCloseShortcutTipView.xaml
+  /// </summary>
+  public partial class AnchorsCloseShortcutTipView:Page {
+    public AnchorsCloseShortcutTipView() {
+      this.InitializeComponent();
+
+    }
+
+    bool isInitialized;
+
+    // We need some flags to prevent the event handlers from reacting on programmatic changes of the input
+    // control values at initialization of the form. The Loaded event occurs before any other events, so we
+    // will set the flags in the Loaded event and reset them in the Unloaded event...
+
+    void OnLoaded(object sender,RoutedEventArgs args) {
+      // If neither button closes windows, no item is preselected.
+      if (Settings.mqb().Features.Anchor.RightClickOperation==Settings.plA.Qlz.ClickOperationType.CloseWindow) {
+        RightClickOption.IsSelected = true;
+      } else if (Settings.mqb().Features.Anchor.MiddleClickOperation==Settings.plA.Qlz.ClickOperationType.CloseWindow) {
+        MiddleClickOption.IsSelected = true;
+      }
+
+      // This is set only after the preselection, so that programmatic change does not write the
+      // settings back.
+      isInitialized = true;
+    }
+
+    void OnUnloaded(object sender,RoutedEventArgs args) {
+      isInitialized = false;
+    }
+
+    void OnSelectionChanged(object sender,SelectionChangedEventArgs args) {
+      if (! isInitialized) {
+        return;
+      }
+
+      // Close stays on exactly one button. The chosen button gets close, and if the other button
+      // had close, it takes minimize instead.
+      if (RightClickOption.IsSelected) {
+        // Swap middle => right
+        Settings.mqb().Features.Anchor.RightClickOperation = Settings.plA.Qlz.ClickOperationType.CloseWindow;
+        if (Settings.mqb().Features.Anchor.MiddleClickOperation == Settings.plA.Qlz.ClickOperationType.CloseWindow) {
+          Settings.mqb().Features.Anchor.MiddleClickOperation = Settings.plA.Qlz.ClickOperationType.MinimizeWindow;
+        }
+      } else if (MiddleClickOption.IsSelected) {
+        // Swap right => middle
+        Settings.mqb().Features.Anchor.MiddleClickOperation = Settings.plA.Qlz.ClickOperationType.CloseWindow;
+        if (Settings.mqb().Features.Anchor.RightClickOperation == Settings.plA.Qlz.ClickOperationType.CloseWindow) {
+          Settings.mqb().Features.Anchor.RightClickOperation = Settings.plA.Qlz.ClickOperationType.MinimizeWindow;
+        }
+      }
+    }
+  }
+}

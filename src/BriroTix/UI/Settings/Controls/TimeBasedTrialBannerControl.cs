@@ -1,0 +1,72 @@
+/*
+ * Shows the remaining time-limited trial time in a banner, or collapses the control when there is
+ * nothing to show. OnLoaded passes OnLicenseChanged to the activation manager's FcPl and draws the
+ * banner once. OnUnloaded passes the same handler method to TcPy. OnLicenseChanged queues
+ * UpdateBanner on the dispatcher, so every redraw runs on the control's UI thread.
+ */
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using AppShell;
+using Unclassified.TxLib;
+
+namespace BriroTix.UI.Settings.Controls
+{
+    public partial class TimeBasedTrialBannerControl : UserControl
+    {
+        public TimeBasedTrialBannerControl()
+        {
+            InitializeComponent();
+        }
+
+        #region Event processing
+
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            ShellApplication.GetActivationManager().FcPl(new Action(OnLicenseChanged));
+            UpdateBanner();
+        }
+
+        private void OnUnloaded(object sender, RoutedEventArgs e)
+        {
+            ShellApplication.GetActivationManager().TcPy(new Action(OnLicenseChanged));
+        }
+
+        // Handle license changes
+        private void OnLicenseChanged()
+        {
+            // Queued instead of called directly, so the control's properties are set on its own
+            // dispatcher thread even when the callback comes from another thread.
+            Dispatcher.BeginInvoke(new Action(UpdateBanner));
+        }
+        #endregion
+
+        #region Methods
+        private void UpdateBanner()
+        {
+            if (!ShellApplication.GetActivationManager().EcPj())
+            {
+                Visibility = Visibility.Collapsed;
+                return;
+            }
+
+            // ccPb yields a nullable TimeSpan; a missing value, zero or a negative span all
+            // collapse the banner.
+            if (!ShellApplication.GetActivationManager().ccPb().HasValue || ShellApplication.GetActivationManager().ccPb().Value <= TimeSpan.Zero)
+            {
+                Visibility = Visibility.Collapsed;
+                return;
+            }
+
+            Visibility = Visibility.Visible;
+
+            // Example: 1 h 5 min 9 s gives "01:05:09"; hh is the hours component, so any whole
+            // days in the span are not shown.
+            var remainingTime = ShellApplication.GetActivationManager().ccPb().Value.ToString(@"hh\:mm\:ss");
+            // The literal "{0}" in the translated text is replaced by plain string replacement,
+            // not by string.Format.
+            BannerText.Text = Translator.T("_TIME_BASED_TRIAL_SETTINGS_BANNER_").Replace("{0}", remainingTime);
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,245 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using BriroTix;
+using static BriroTix.Settings;
+using System.Linq;
+namespace BriroTix.UI.Settings.Views
+{
+    /// <summary>
+    /// Interaction logic for ExclusionsView.xaml
+    /// </summary>
+    public partial class ExclusionsView : Page
+    {
+        private AddProcessesWindow? _addProcessesWindow;
+        private bool _isClosing;
+        private bool _isLoaded;
+        private SettingsWindow _settingsWindow;
+        /// <summary>
+        /// Hidden rather than Collapsed, so the marker keeps its space in the layout.
+        /// </summary>
+        public Visibility ProVersionMarkerVisibility => !Mode.Current.HasFeature(ModeFeature.Exclusions) ? Visibility.Visible : Visibility.Hidden;
+        public ExclusionsView()
+        {
+            InitializeComponent();
+            if (!Mode.Current.HasFeature(ModeFeature.Exclusions))
+            {
+                AddProcessButton.IsEnabled = false;
+            }
+        }
+
+        private void Page_Loaded(object sender, RoutedEventArgs e)
+        {
+            _settingsWindow = SettingsWindow.Get(this);
+            _settingsWindow.Activated += SettingsWindow_Activated;
+            foreach (string item in BriroTix.Settings.Current.Exclusions.Items)
+            {
+                AddManagedProgram(item);
+            }
+
+            if (BriroTix.Settings.Current.Exclusions.ExclusionMode == ExclusionsSettings.ExclusionModeType.BlackList)
+            {
+                BlackListCheckbox.IsChecked = true;
+            }
+            else
+            {
+                WhiteListCheckbox.IsChecked = true;
+            }
+
+            DisableInGameModeToggleSwitch.IsOn = BriroTix.Settings.Current.Exclusions.DisableOnGameMode;
+            UpdateControls();
+
+            // Set last because setting IsChecked and IsOn above raises the Checked and Toggled
+            // handlers. Until this flag is set they return early, so loading never writes settings
+            // or re-runs the dim checks.
+            _isLoaded = true;
+        }
+
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            // Unloaded can arrive before Loaded has set the window. Then there is no handler to
+            // detach.
+            if (_settingsWindow == null)
+            {
+                return;
+            }
+
+            _settingsWindow.Activated -= SettingsWindow_Activated;
+        }
+
+        private void SettingsWindow_Activated(object? sender, EventArgs e)
+        {
+            // Activating the settings window closes the add window, except while that window is
+            // already closing, which avoids a second Close call from inside its own Closing, or
+            // while it asks to stay open.
+            if (_isClosing || (_addProcessesWindow?.IsKeptOpen() ?? false))
+            {
+                return;
+            }
+
+            _addProcessesWindow?.Close();
+            _addProcessesWindow = null;
+        }
+
+        private void AddProcessButton_Click(object sender, RoutedEventArgs e)
+        {
+            // Only one add window at a time. The field is reset to null when that window closes,
+            // which allows a new one.
+            if (_addProcessesWindow != null)
+            {
+                return;
+            }
+
+            // The window receives a new set built from the current items, not the settings list
+            // itself.
+            _addProcessesWindow = new AddProcessesWindow(
+                BriroTix.Settings.Current.Exclusions.Items?.ToHashSet())
+            {
+                Owner = Window.GetWindow(this)
+            };
+
+            _addProcessesWindow.Closing += AddProcessesWindow_Closing;
+            _addProcessesWindow.Closed += AddProcessesWindow_Closed;
+
+            _addProcessesWindow.SubscribeProcessesAdded(AddProcessesWindow_ProcessesAdded);
+            _addProcessesWindow.Show();
+        }
+
+        private void UpdateControls()
+        {
+            // Choosing a mode needs at least one program. With an empty list the mode choice is
+            // disabled and the hint is shown.
+            if (BriroTix.Settings.Current.Exclusions.Items.Any())
+            {
+                RequestAddProcessesNote.Visibility = Visibility.Collapsed;
+                ExclusionModes.IsEnabled = true;
+            }
+            else
+            {
+                RequestAddProcessesNote.Visibility = Visibility.Visible;
+                ExclusionModes.IsEnabled = false;
+            }
+        }
+
+        public bool ContainsInExclusionManagedPrograms(string programName)
+        {
+            return BriroTix.Settings.Current.Exclusions.Items.Any(exclusionsItem => programName == exclusionsItem);
+        }
+
+        private void AddManagedProgram(string programName)
+        {
+            ExclusionContainer exclusionSetting = new ExclusionContainer(programName)
+            {
+                MinWidth = 460
+            };
+
+            exclusionSetting.SubscribeDeleted(ExclusionSetting_Deleted);
+
+            ProgramsListView.Items.Add(new ListViewItem
+            {
+                Content = exclusionSetting
+            });
+        }
+
+        private void
+            ExclusionSetting_Deleted(object? sender, EventArgs e)
+        {
+            if (sender is not ExclusionContainer row)
+            {
+                return;
+            }
+
+            // The row's parent is the ListViewItem wrapper created in AddManagedProgram, so
+            // removing it takes the whole entry out of the list.
+            ProgramsListView.Items.Remove(row.Parent);
+            BriroTix.Settings.Current.Exclusions.Items.Remove(row.GetProgramName());
+
+            UpdateControls();
+            BriroTix.Settings.Save();
+            IPCSystem.Get()?.Send(new DimBehaviorConfigChangedMessage());
+        }
+
+        private void AddProcessesWindow_ProcessesAdded(object? sender, EventArgs e)
+        {
+            AddProcessesWindow? allProcessesWindow = sender as AddProcessesWindow;
+            if (allProcessesWindow == null)
+            {
+                return;
+            }
+
+            // A program already in the list is ignored, so no duplicate row or settings entry is
+            // added.
+            if (ContainsInExclusionManagedPrograms(allProcessesWindow.GetSelectedProgram()))
+            {
+                return;
+            }
+
+            AddManagedProgram(allProcessesWindow.GetSelectedProgram());
+            BriroTix.Settings.Current.Exclusions.Items.Add(allProcessesWindow.GetSelectedProgram());
+            UpdateControls();
+            DimBehaviorController.Get().CheckDimConditions();
+            BriroTix.Settings.Save();
+        }
+
+        private void BlackListCheckbox_Checked(object sender, RoutedEventArgs e)
+        {
+            if (!_isLoaded)
+            {
+                return;
+            }
+
+            BriroTix.Settings.Current.Exclusions.ExclusionMode = ExclusionsSettings.ExclusionModeType.BlackList;
+            DimBehaviorController.Get().CheckDimConditions();
+        }
+
+        private void WhiteListCheckbox_Checked(object sender, RoutedEventArgs e)
+        {
+            if (!_isLoaded)
+            {
+                return;
+            }
+
+            BriroTix.Settings.Current.Exclusions.ExclusionMode = ExclusionsSettings.ExclusionModeType.WhiteList;
+            DimBehaviorController.Get().CheckDimConditions();
+        }
+
+        private void DisableOnGameModeToggleSwitch_Toggled(object sender, RoutedEventArgs e)
+        {
+            if (!_isLoaded)
+            {
+                return;
+            }
+
+            BriroTix.Settings.Current.Exclusions.DisableOnGameMode = DisableInGameModeToggleSwitch.IsOn;
+            if (BriroTix.Settings.Current.Exclusions.DisableOnGameMode)
+            {
+                DimBehaviorController.Get().StartOrStopGameModeMonitor();
+            }
+            else
+            {
+                DimBehaviorController.Get().TurnOffGameMode();
+            }
+        }
+
+        private void GoPro_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            _settingsWindow.SelectTab(ETab.Upgrade);
+        }
+
+        private void AddProcessesWindow_Closing(object? sender, CancelEventArgs e)
+        {
+            // Cleared again in AddProcessesWindow_Closed. Between the two events,
+            // SettingsWindow_Activated leaves the window alone.
+            _isClosing = true;
+        }
+
+        private void AddProcessesWindow_Closed(object? sender, EventArgs e)
+        {
+            _addProcessesWindow = null;
+            _isClosing = false;
+        }
+    }
+}

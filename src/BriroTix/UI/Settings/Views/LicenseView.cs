@@ -1,0 +1,92 @@
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media;
+using S3;
+using Unclassified.TxLib;
+
+namespace BriroTix.UI.Settings.Views;
+
+public partial class LicenseView
+{
+    private BriroTix.UI.Settings.SettingsWindow settingsWindow;
+    private Brush defaultLabelBrush;
+
+    public LicenseView()
+    {
+        this.InitializeComponent();
+    }
+
+    private void OnLoaded(object a, RoutedEventArgs b)
+    {
+        settingsWindow = BriroTix.UI.Settings.SettingsWindow.laY(this);
+        
+        // Captured before the first update, because the warning state replaces the label's
+        // Foreground and every other state restores this brush.
+        defaultLabelBrush = LicenseTypeLabel.Foreground;
+        
+        UpdateLicenseLabel();
+
+        // The lookup can return null; then the buttons get no window and activation does not
+        // refresh the label.
+        if (settingsWindow != null)
+        {
+            LicenseButtonsControl.uGv(settingsWindow);
+            // Refreshing on activation picks up license changes made while the window was in the
+            // background.
+            settingsWindow.Activated += OnSettingsWindowActivated;
+        }
+        LicenseButtonsControl.UpdateLicenseControlsEvent += OnUpdateLicenseControls;
+    }
+
+    private void OnUnloaded(object a, RoutedEventArgs b)
+    {
+        if (settingsWindow != null)
+        {
+            LicenseButtonsControl.oGB();
+            settingsWindow.Activated -= OnSettingsWindowActivated;
+        }
+    }
+
+    private void OnSettingsWindowActivated(object a, System.EventArgs b)
+    {
+        UpdateLicenseLabel();
+    }
+
+    private void OnUpdateLicenseControls(object a, System.EventArgs b)
+    {
+        UpdateLicenseLabel();
+    }
+
+    private void UpdateLicenseLabel()
+    {
+        if (YA.v4G().h49K())
+        {
+            if (YA.v4G().s49T())
+            {
+                LicenseTypeLabel.Text = string.Format(Tx.T("Pro _X days left_"), YA.v4G().U49Y());
+                LicenseTypeLabel.Foreground = defaultLabelBrush;
+            }
+            else
+            {
+                LicenseTypeLabel.Text = Tx.T("Pro");
+                LicenseTypeLabel.Foreground = defaultLabelBrush;
+            }
+        }
+        else if (YA.v4G().A49q() && YA.v4G().C41k().HasValue)
+        {
+            LicenseTypeLabel.Text = Tx.T("Not activated _license key issue_");
+            LicenseTypeLabel.Foreground = new SolidColorBrush(Colors.OrangeRed);
+        }
+        else
+        {
+            LicenseTypeLabel.Text = Tx.T("Free _For non commercial usage_");
+            LicenseTypeLabel.Foreground = defaultLabelBrush;
+        }
+    }
+
+    private void OnPurchaseLinkClick(object a, MouseButtonEventArgs b)
+    {
+        Process.Start(@"https://product.example/purchase/");
+    }
+}

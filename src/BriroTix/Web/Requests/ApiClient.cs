@@ -1,0 +1,119 @@
+using System;
+using System.Net;
+using System.Text;
+using BriroTix.Web.Responses;
+using OdU;
+using R8e;
+
+namespace BriroTix.Web.Requests {
+    public static class ApiClient {
+        private static readonly x4Aw.R4AV Logger = new x4Aw.R4AV("MPY9C");
+        private static readonly Random NoCacheRandom = new Random();
+
+        /// <summary>
+        /// Returns a TResponse for every HTTP status and for the listed connection failures. Any
+        /// other WebException status is rethrown.
+        /// </summary>
+        public static async System.Threading.Tasks.Task<TResponse> SendRequestAsync<TResponse>(string url, string method = "GET", object body = null)
+            where TResponse : BaseResponse {
+            var request = (HttpWebRequest) CreateRequest(url);
+            request.Method = method;
+            request.UserAgent = UserAgentProvider.GetUserAgent();
+
+            if (body != null) {
+                // The body is written on a thread-pool thread, and the call waits before sending.
+                await System.Threading.Tasks.Task.Run(() => F8K.d8l(request, body));
+            }
+
+            try {
+                using var response = await F8K.H8q(request);
+
+                // A blank or unparsable body still yields an instance that carries StatusCode.
+                var data = Activator.CreateInstance<TResponse>();
+
+                var responseString = await F8K.n8A(response);
+                Logger.q43R("FFZ41", responseString);
+
+                var parseFailed = false;
+                BaseResponse.ErrorData errorData = null;
+                // On this branch the body is parsed as ErrorData and then parsed again below as
+                // TResponse.
+                if (!F8K.k8Z(response)) {
+                    Logger.Q43A("WWGYU",
+                        $"Failed for:  {F8K.T8T(request)}, Status code: {response.StatusCode}");
+                    if (!string.IsNullOrEmpty(responseString)) {
+                        try {
+                            errorData = VdM.rdL<BaseResponse.ErrorData>(responseString);
+                        }
+                        catch (Exception ex) {
+                            Logger.m43W("Y4QU4", $"Ex: {ex}. Text: {responseString}");
+                            parseFailed = true;
+                        }
+                    }
+                }
+
+                if (!string.IsNullOrEmpty(responseString)) {
+                    try {
+                        data = VdM.rdL<TResponse>(responseString);
+                    }
+                    catch (Exception ex) {
+                        Logger.m43W("FX4D4", $"Ex: {ex}. Text: {responseString}");
+                        parseFailed = true;
+                    }
+                }
+
+                if (parseFailed) {
+                    // When k8Z is true but parsing failed, the result is reported as 500 so it
+                    // does not pass as success. For example, a 200 with bad JSON becomes 500, and
+                    // a 404 with bad JSON stays 404.
+                    data.StatusCode = F8K.k8Z(response) ? HttpStatusCode.InternalServerError : response.StatusCode;
+                }
+                else {
+                    data.StatusCode = response.StatusCode;
+                }
+
+                data.Error = errorData;
+
+                return data;
+            }
+            catch (WebException ex) {
+                // Success and ProtocolError also land here. The result has IsConnectivityError
+                // true, a StatusCode of 0 and a null Error.
+                switch (ex.Status) {
+                    case WebExceptionStatus.Success:
+                    case WebExceptionStatus.NameResolutionFailure:
+                    case WebExceptionStatus.ConnectFailure:
+                    case WebExceptionStatus.ReceiveFailure:
+                    case WebExceptionStatus.SendFailure:
+                    case WebExceptionStatus.PipelineFailure:
+                    case WebExceptionStatus.RequestCanceled:
+                    case WebExceptionStatus.ProtocolError:
+                    case WebExceptionStatus.Timeout:
+                    case WebExceptionStatus.ProxyNameResolutionFailure:
+                    case WebExceptionStatus.UnknownError:
+                        Logger.Q43A("SWKBH",
+                            $"Request {F8K.T8T(request)} failed, connectivity error status: {ex.Status}, exception: {ex}");
+                        var errorData = Activator.CreateInstance<TResponse>();
+                        errorData.IsConnectivityError = true;
+
+                        return errorData;
+                    default:
+                        Logger.m43W("VTWSK", $"Request {F8K.T8T(request)} failed. ex: {ex}");
+                        throw;
+                }
+            }
+        }
+
+        private static System.Net.WebRequest CreateRequest(string url) {
+            // Next returns a value from 1 to 99999. For example, "/a" becomes "/a?nocache=4821"
+            // and "/a?x=1" becomes "/a?x=1&nocache=4821".
+            var noCacheValue = NoCacheRandom.Next(1, 100000);
+
+            var sb = new StringBuilder(url);
+            sb.Append(!url.Contains("?") ? "?" : "&");
+            sb.Append($"nocache={noCacheValue}");
+
+            return System.Net.WebRequest.Create(sb.ToString());
+        }
+    }
+}

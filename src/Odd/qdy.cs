@@ -1,0 +1,27 @@
+using System.Diagnostics;
+
+namespace Odd
+{
+    public static class qdy
+    {
+        /// <summary>
+        /// Any exception from the lookup, such as no process with that id, counts as not running.
+        /// </summary>
+        public static bool Td8(this Process process)
+        {
+            if (process == null)
+            {
+                return false;
+            }
+            try
+            {
+                Process.GetProcessById(process.Id);
+                return true;
+            }
+            catch
+            {
+            }
+            return false;
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Windows;
+using hyv;
+using BriroTix;
+using sP3p.aP3x;
+
+namespace Preview
+{
+    /// <summary>
+    /// Read-only view of a preview: its WPF window and handle, the source window's original size,
+    /// and crop edges with offset corrections.
+    /// </summary>
+    public interface IPreviewItem
+    {
+        Window PreviewItemWpfWindow { get; }
+        IntPtr PreviewItemHwnd { get; }
+        Iy0 WindowItem { get; }
+        int OriginalWindowXSize { get; }
+        int OriginalWindowYSize { get; }
+        bool PreviewWithBigOffset { get; }
+        bool ShowMousePreview { get; }
+        bool ShowCropPreview { get; }
+        int DwmCropLeftOffsetFix { get; }
+        int DwmCropTopOffsetFix { get; }
+        int CropLeft { get; }
+        int CropTop { get; }
+        int CropRight { get; }
+        int CropBottom { get; }
+        bool TrackWithMouse { get; }
+        IntPtr CurrentMonitorHandle { get; }
+        HPLe CurrentMonitorInfoEx { get; }
+    }
+}

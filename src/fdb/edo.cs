@@ -1,0 +1,146 @@
+using A4OQ;
+using q4Or;
+using R8e;
+using System;
+using Unclassified.TxLib;
+
+namespace fdb
+{
+    public static class edo
+    {
+        /// <summary>
+        /// An issue code, when present, wins over the other checks. Its values go to ld9 by
+        /// position, so their order must match its parameters.
+        /// </summary>
+        public static string bdt(this d4Ou status)
+        {
+            if (status.C41k().HasValue)
+            {
+                return status.C41k().ld9(status.V49X(), status.G49l(), status.k49O(), status.B49c());
+            }
+            // Reached only when there is no issue code. Any other state gets a fixed code so the
+            // message can still be traced.
+            if (status.A49q() && !status.M494())
+            {
+                return Tx.T("_COULD_NOT_VALIDATE_KEY_TEXT_");
+            }
+            return string.Format(Tx.T("Unknown license issue code _"), "PERP5");
+        }
+
+        /// <summary>
+        /// Checks run from the most basic failure outward: connection first, then HTTP status, then
+        /// issue code, then key validity.
+        /// </summary>
+        public static string GdE(this F4cR.G4cg.R4g7 result)
+        {
+            if (result.m4gd())
+            {
+                return Tx.T("_FAILURE_TEXT_LICENSE_INTERNET_CONNECTION_");
+            }
+            // Any status outside 200–299 is reported, and the status value goes into the message.
+            if (!result.i4gv().B8Y())
+            {
+                return string.Format(Tx.T("_FAILURE_TEXT_LICENSE_SERVER_ERROR_"), result.i4gv());
+            }
+            if (result.Y4gb().HasValue)
+            {
+                return result.Y4gb().ld9(result.w4gs(), result.H4gI(), result.R4gL(), result.i4gF());
+            }
+            if (!result.p4g6())
+            {
+                return Tx.T("_COULD_NOT_VALIDATE_KEY_TEXT_");
+            }
+            return string.Format(Tx.T("Unknown license issue code _"), "DQJ0S");
+        }
+
+        /// <summary>
+        /// Undefined maps to null, and wd1 maps null back to Undefined, so the two switches must
+        /// stay in step. Values not listed, including Unknown, become D4OB.Unknown.
+        /// </summary>
+        public static D4OB? Hds(this BriroTix.Cache.rYy.LicenseKeyIssueType issueType)
+        {
+            switch (issueType)
+            {
+                case BriroTix.Cache.rYy.LicenseKeyIssueType.Undefined:
+                    return null;
+                case BriroTix.Cache.rYy.LicenseKeyIssueType.LicenseNotFound:
+                    return D4OB.LicenseNotFound;
+                case BriroTix.Cache.rYy.LicenseKeyIssueType.DeActivated:
+                    return D4OB.DeActivated;
+                case BriroTix.Cache.rYy.LicenseKeyIssueType.VersionTimeExpired:
+                    return D4OB.VersionTimeExpired;
+                case BriroTix.Cache.rYy.LicenseKeyIssueType.ComputerLimitReached:
+                    return D4OB.ComputerLimitReached;
+                case BriroTix.Cache.rYy.LicenseKeyIssueType.UserLimitReached:
+                    return D4OB.UserLimitReached;
+                case BriroTix.Cache.rYy.LicenseKeyIssueType.LoginRequired:
+                    return D4OB.LoginRequired;
+            }
+            return D4OB.Unknown;
+        }
+
+        public static BriroTix.Cache.rYy.LicenseKeyIssueType wd1(this D4OB? issue)
+        {
+            if (!issue.HasValue)
+            {
+                return BriroTix.Cache.rYy.LicenseKeyIssueType.Undefined;
+            }
+            switch (issue.Value)
+            {
+                // Falls through to the Unknown result below, the same as any unlisted value.
+                case D4OB.Unknown:
+                    break;
+                case D4OB.LicenseNotFound:
+                    return BriroTix.Cache.rYy.LicenseKeyIssueType.LicenseNotFound;
+                case D4OB.DeActivated:
+                    return BriroTix.Cache.rYy.LicenseKeyIssueType.DeActivated;
+                case D4OB.VersionTimeExpired:
+                    return BriroTix.Cache.rYy.LicenseKeyIssueType.VersionTimeExpired;
+                case D4OB.ComputerLimitReached:
+                    return BriroTix.Cache.rYy.LicenseKeyIssueType.ComputerLimitReached;
+                case D4OB.UserLimitReached:
+                    return BriroTix.Cache.rYy.LicenseKeyIssueType.UserLimitReached;
+                case D4OB.LoginRequired:
+                    return BriroTix.Cache.rYy.LicenseKeyIssueType.LoginRequired;
+            }
+            return BriroTix.Cache.rYy.LicenseKeyIssueType.Unknown;
+        }
+
+        /// <summary>
+        /// Null gives the generic unknown text. A null versionExpiry is formatted as an empty
+        /// string.
+        /// </summary>
+        public static string ld9(this D4OB? issue, string unexpectedCode, DateTime? versionExpiry, int deviceLimit, int userLimit)
+        {
+            if(issue == null)
+            {
+                return Tx.T("_ACTIVATION_ISSUE_UNEXPECTED_UKNOWN_");
+            }
+            switch(issue.Value)
+            {
+                case D4OB.LicenseNotFound:
+                    return Tx.T("_ACTIVATION_ISSUE_LICENSE_NOT_FOUND_OR_PIRATED_");
+                case D4OB.DeActivated:
+                    return Tx.T("_ACTIVATION_ISSUE_DEACTIVATED_");
+                case D4OB.VersionTimeExpired:
+                    return string.Format(Tx.T("_ACTIVATION_ISSUE_VERSION_TIME_EXPIRED_"), versionExpiry);
+                case D4OB.ComputerLimitReached:
+                    return string.Format(Tx.T("_ACTIVATION_ISSUE_MAX_DEVICES_LIMIT_"), deviceLimit);
+                case D4OB.UserLimitReached:
+                    return string.Format(Tx.T("_ACTIVATION_ISSUE_USER_LIMIT_REACHED_"), userLimit);
+                case D4OB.LoginRequired:
+                    return Tx.T("_ACTIVATION_ISSUE_LOGIN_NEEDED_");
+                case D4OB.Unknown:
+                    // A fixed code stands in when no unexpected code was supplied.
+                    return string.Format(Tx.T("_ACTIVATION_ISSUE_UNEXPECTED_"), unexpectedCode ?? "D9IN4");
+            }
+            
+            // Reached only for values outside the named members, such as an integer cast to the
+            // enum.
+            Log.d43N("BS27B");
+            return string.Format(Tx.T("_ACTIVATION_ISSUE_UNEXPECTED_"), "BS27B");
+        }
+
+        private static readonly x4Aw.R4AV Log = new x4Aw.R4AV("IB6TH");
+    }
+}
