@@ -1,5 +1,5 @@
 using AppEnvironment;
-using AppShell;
+using AppCore;
 using ConfirmDialogs;
 using Helpers;
 using Logging;

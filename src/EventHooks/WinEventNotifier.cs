@@ -13,7 +13,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using AppShell;
+using AppCore;
 using Logging;
 using Platform;
 using Usy;

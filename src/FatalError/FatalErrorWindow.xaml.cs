@@ -52,7 +52,7 @@ namespace FatalError
         {
             // A failure to apply the language setting is logged and swallowed, so the error window
             // still opens.
-            try { AppShell.ShellApplication.GetAppInstance()?.SetDefinedLanguage(false); } catch (Exception ex) { logger.FatalException(ex); }
+            try { AppCore.ShellApplication.GetAppInstance()?.SetDefinedLanguage(false); } catch (Exception ex) { logger.FatalException(ex); }
             InitializeComponent();
         }
 
@@ -67,16 +67,16 @@ namespace FatalError
                 catch { currentVerStr = "UNABLE_TO_DETERMINATE"; }
 
                 string type;
-                try { type = AppShell.ShellApplication.GetAppManager().GetAppType(); } catch { type = "UNABLE_TO_DETERMINATE"; }
+                try { type = AppCore.ShellApplication.GetAppManager().GetAppType(); } catch { type = "UNABLE_TO_DETERMINATE"; }
 
                 string isInstalled;
-                try { isInstalled = AppShell.ShellApplication.GetAppManager().IsInstalled() ? "Yes" : "No"; } catch { isInstalled = "UNABLE_TO_DETERMINATE"; }
+                try { isInstalled = AppCore.ShellApplication.GetAppManager().IsInstalled() ? "Yes" : "No"; } catch { isInstalled = "UNABLE_TO_DETERMINATE"; }
 
                 string isAdminHelper;
-                try { isAdminHelper = AppShell.ShellApplication.HasIpcClient() ? "Yes" : "No"; } catch { isAdminHelper = "UNABLE_TO_DETERMINATE"; }
+                try { isAdminHelper = AppCore.ShellApplication.HasIpcClient() ? "Yes" : "No"; } catch { isAdminHelper = "UNABLE_TO_DETERMINATE"; }
 
                 string isAdmin;
-                try { isAdmin = AppShell.ShellApplication.GetAppManager().IsRunningAsAdmin() ? "Yes" : "No"; } catch { isAdmin = "UNABLE_TO_DETERMINATE"; }
+                try { isAdmin = AppCore.ShellApplication.GetAppManager().IsRunningAsAdmin() ? "Yes" : "No"; } catch { isAdmin = "UNABLE_TO_DETERMINATE"; }
 
                 string osName;
                 try { osName = GetCurrentWindowsVersion(); } catch { osName = "UNABLE_TO_DETERMINATE"; }
@@ -171,7 +171,7 @@ namespace FatalError
         private void CopyErrorMsgButton_Click(object sender, RoutedEventArgs e)
         {
             Clipboard.SetText(FatalErrorText.Text);
-            AppShell.ShellApplication.GetNotifier().ShowNotification("Error copied, please report it!", "BriroTix");
+            AppCore.ShellApplication.GetNotifier().ShowNotification("Error copied, please report it!", "BriroTix");
         }
 
         /// <summary>

@@ -354,14 +354,14 @@ namespace Hcit
             isToolbarEnabled = BriroTix.Settings.nnm().ToolBar.Enabled;
             // A process with an IPC client hosts the toolbar pipe server. The other side connects
             // to it as a client in AddAdminHelperToolbar.
-            if (isToolbarEnabled && AppShell.ShellApplication.HasIpcClient())
+            if (isToolbarEnabled && AppCore.ShellApplication.HasIpcClient())
             {
                 AddAdminHelperToolbarNonElevated();
             }
 
             // Anchoring is loaded from settings only when ycPq() is true, no IPC client exists and
             // anchoring is not already on. An already-enabled flag is never overwritten here.
-            if (AppShell.ShellApplication.GetActivationManager().ycPq() && !AppShell.ShellApplication.HasIpcClient() && !IsAnchorEnabled())
+            if (AppCore.ShellApplication.GetActivationManager().ycPq() && !AppCore.ShellApplication.HasIpcClient() && !IsAnchorEnabled())
             {
                 SetAnchorEnabled(BriroTix.Settings.nnm().Features.Anchor.Enabled);
                 if (IsAnchorEnabled())
@@ -572,7 +572,7 @@ namespace Hcit
         {
             if (msg.tcRz)
             {
-                Usy.Ssl.EnsureRunInUiThread(() => AppShell.ShellApplication.GetAppInstance().ShowSettings(Views.WindowView.ToolBarView), "OH3UK", false, DispatcherPriority.ApplicationIdle);
+                Usy.Ssl.EnsureRunInUiThread(() => AppCore.ShellApplication.GetAppInstance().ShowSettings(Views.WindowView.ToolBarView), "OH3UK", false, DispatcherPriority.ApplicationIdle);
                 return;
             }
 
@@ -588,7 +588,7 @@ namespace Hcit
             {
                 BriroTix.Settings.nnm().onl(item.AppKey());
 
-                AppShell.ShellApplication.GetNotifier().oHJ(string.Format(Tx.T("Configuration deleted for window X"), item.QuotedTitleAndKey()));
+                AppCore.ShellApplication.GetNotifier().oHJ(string.Format(Tx.T("Configuration deleted for window X"), item.QuotedTitleAndKey()));
             }
             else
             {
@@ -623,7 +623,7 @@ namespace Hcit
                 window.FeaturesSettings.Opacity.EnableClickThrough = msg.XcBY;
                 window.FeaturesSettings.Opacity.DisableWhenMouseAbove = msg.AcBK;
 
-                AppShell.ShellApplication.GetNotifier().oHJ(string.Format(Tx.T("Configuration saved for window X"), item.QuotedTitleAndKey()));
+                AppCore.ShellApplication.GetNotifier().oHJ(string.Format(Tx.T("Configuration saved for window X"), item.QuotedTitleAndKey()));
             }
         }
         /// <summary>
@@ -659,7 +659,7 @@ namespace Hcit
         {
             foreach (var wd in windows)
             {
-                AppShell.ShellApplication.GetIpcServer().SendCommand(new OcB3.CommandMessage()
+                AppCore.ShellApplication.GetIpcServer().SendCommand(new OcB3.CommandMessage()
                 {
                     kcBt = (int)CcRv.CommandType.AddOnPiP,
                     vcBX = wd.Handle(),
@@ -674,7 +674,7 @@ namespace Hcit
         /// </summary>
         private static void HandleElementCreated(WindowManagement.ManagedWindow window)
         {
-            AppShell.ShellApplication.GetIpcServer().SendCommand(new OcB3.CommandMessage()
+            AppCore.ShellApplication.GetIpcServer().SendCommand(new OcB3.CommandMessage()
             {
                 vcBX = window.Handle(),
                 kcBt = (int)CcRv.CommandType.AddOnPiP,
@@ -688,7 +688,7 @@ namespace Hcit
         /// </summary>
         private static void UpdatePinnedStateCheckState()
         {
-            CursorTracker.SetActive(AppShell.ShellApplication.GetAppManager().KcPa() && !IsSuspended() && HasAnchoredWindows());
+            CursorTracker.SetActive(AppCore.ShellApplication.GetAppManager().KcPa() && !IsSuspended() && HasAnchoredWindows());
         }
 
         private static BriroTix.Settings.Behaviors.Clicks.AutoMoveAlgorithmType GetDefaultStoredTopMode()
@@ -715,7 +715,7 @@ namespace Hcit
         /// </summary>
         public static void InitializeAnchorEngine()
         {
-            if (AppShell.ShellApplication.HasIpcClient())
+            if (AppCore.ShellApplication.HasIpcClient())
             {
                 return;
             }
@@ -756,7 +756,7 @@ namespace Hcit
             Logger.Info("OnGameModeCheckEnabled()");
             gameModeTimer = Stopwatch.StartNew();
             UpdateGameModeCheck();
-            AppShell.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.GameModeStatus_AreHooksEnabled));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.GameModeStatus_AreHooksEnabled));
         }
 
         /// <summary>
@@ -768,9 +768,9 @@ namespace Hcit
             Logger.Info("OnGameModeCheckDisabled()");
             gameModeTimer.Stop();
             SetGameMode(false);
-            AppShell.ShellApplication.ResumeTimers();
-            AppShell.ShellApplication.EnableInputHooks(true);
-            AppShell.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.GameModeStatus_AreHooksDisabled));
+            AppCore.ShellApplication.ResumeTimers();
+            AppCore.ShellApplication.EnableInputHooks(true);
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.GameModeStatus_AreHooksDisabled));
         }
         /// <summary>
         /// Queued variant of clearing: items are disposed with a false second flag, and
@@ -893,7 +893,7 @@ namespace Hcit
 
                     // Only items without elevated access need the peer told, and only in a process
                     // with an IPC server.
-                    if (AppShell.ShellApplication.HasIpcServer())
+                    if (AppCore.ShellApplication.HasIpcServer())
                     {
                         if (!window.HasElevatedAccess())
                         {
@@ -910,7 +910,7 @@ namespace Hcit
                         unlistedWindows.Remove(window.Handle());
                     }
 
-                    if (AppShell.ShellApplication.HasIpcServer())
+                    if (AppCore.ShellApplication.HasIpcServer())
                     {
                         if (!window.HasElevatedAccess())
                         {
@@ -928,7 +928,7 @@ namespace Hcit
 
             if (needsTempWindowsRemoved)
             {
-                AppShell.ShellApplication.GetIpcServer().SendCommand(new OcB3.CommandMessage((int)CcRv.CommandType.RemoveAddOnPiP), false);
+                AppCore.ShellApplication.GetIpcServer().SendCommand(new OcB3.CommandMessage((int)CcRv.CommandType.RemoveAddOnPiP), false);
             }
         }
 
@@ -1155,7 +1155,7 @@ namespace Hcit
         {
             window.ApplyVisibility(true);
 
-            if (AppShell.ShellApplication.GetActivationManager().ycPq() && window.IsAnchored())
+            if (AppCore.ShellApplication.GetActivationManager().ycPq() && window.IsAnchored())
             {
                 RegisterAnchorHandle(window);
             }
@@ -1244,7 +1244,7 @@ namespace Hcit
 
             // With excludeOwnWindows set, windows of this process are skipped, shrink boxes
             // included.
-            if (excludeOwnWindows && AppShell.ShellApplication.GetProcessId() == processItem.GetProcessId())
+            if (excludeOwnWindows && AppCore.ShellApplication.GetProcessId() == processItem.GetProcessId())
             {
                 return;
             }
@@ -1517,16 +1517,16 @@ namespace Hcit
             }
             if (showNotification)
             {
-                AppShell.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Information, Tx.T("Toolbar disabled"),
+                AppCore.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Information, Tx.T("Toolbar disabled"),
                     Tx.T("The toolbar will no longer show when moving the mouse to the title bar of windows"));
             }
-            AppShell.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.DisableToolbar));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.DisableToolbar));
 
-            if (AppShell.ShellApplication.HasIpcServer())
+            if (AppCore.ShellApplication.HasIpcServer())
             {
                 RemoveAdminHelperToolbar();
             }
-            else if (AppShell.ShellApplication.HasIpcClient())
+            else if (AppCore.ShellApplication.HasIpcClient())
             {
                 RemoveAdminHelperToolbarNonElevated();
             }
@@ -1544,16 +1544,16 @@ namespace Hcit
             }
             if (showNotification)
             {
-                AppShell.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Information, Tx.T("Toolbar enabled"),
+                AppCore.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Information, Tx.T("Toolbar enabled"),
                     Tx.T("The toolbar will now show when moving the mouse to the title bar of windows"));
             }
-            AppShell.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.EnableToolbar));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.EnableToolbar));
 
-            if (AppShell.ShellApplication.HasIpcServer())
+            if (AppCore.ShellApplication.HasIpcServer())
             {
                 AddAdminHelperToolbar();
             }
-            else if (AppShell.ShellApplication.HasIpcClient())
+            else if (AppCore.ShellApplication.HasIpcClient())
             {
                 AddAdminHelperToolbarNonElevated();
             }
@@ -1631,7 +1631,7 @@ namespace Hcit
             {
                 return true;
             }
-            if (GetOwnerProcessId() == AppShell.ShellApplication.GetProcessId())
+            if (GetOwnerProcessId() == AppCore.ShellApplication.GetProcessId())
             {
                 return true;
             }
@@ -1682,7 +1682,7 @@ namespace Hcit
                     }
                 }, "FN7JZ", false);
             }
-            AppShell.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.ExclusionModeUpdated));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.ExclusionModeUpdated));
         }
 
         /// <summary>
@@ -1708,7 +1708,7 @@ namespace Hcit
                     window.CloseOverlay();
                 }
             }
-            AppShell.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.HighlightOptionUpdated));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.HighlightOptionUpdated));
         }
 
         public static void ApplyDisableWhenMaximized()
@@ -1719,7 +1719,7 @@ namespace Hcit
             {
                 window.SetDisabledWhenMaximized(BriroTix.Settings.nnm().Features.SetTop.DisableWhenMaximized);
             }
-            AppShell.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.DisableWhenMaximizedUpdated));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.DisableWhenMaximizedUpdated));
         }
 
         /// <summary>
@@ -1735,7 +1735,7 @@ namespace Hcit
                     GetOpacityStates()[pair.Key].SetLevel(BriroTix.Settings.nnm().Features.OpacityMode.OpacityLevel);
                 }
             }
-            AppShell.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.OpacityLevelUpdated));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.OpacityLevelUpdated));
         }
 
         /// <summary>
@@ -1806,7 +1806,7 @@ namespace Hcit
                 {
                     // In the per-second block only items with elevated access are refreshed, or
                     // all items when this process has an IPC client.
-                    if (item.HasElevatedAccess() || AppShell.ShellApplication.HasIpcClient())
+                    if (item.HasElevatedAccess() || AppCore.ShellApplication.HasIpcClient())
                     {
                         item.ReapplyOpacity();
                         item.RefreshOverlay();
@@ -1823,7 +1823,7 @@ namespace Hcit
             // A process with an IPC client refreshes the list only while the handle map is
             // non-empty; RefreshWindowsAndAnchors applies the same guard and restarts the
             // stopwatch.
-            if (!AppShell.ShellApplication.HasIpcClient() || GetHandleMap().Any())
+            if (!AppCore.ShellApplication.HasIpcClient() || GetHandleMap().Any())
             {
                 if (windowListRefreshTimer.Elapsed.TotalSeconds >= 2)
                 {
@@ -1846,7 +1846,7 @@ namespace Hcit
 
             HandlePiPs();
 
-            if (AppShell.ShellApplication.GetAppManager().KcPa() && HasAnchoredWindows())
+            if (AppCore.ShellApplication.GetAppManager().KcPa() && HasAnchoredWindows())
             {
                 ManuallyProcessAnchorsDragEvents();
             }
@@ -1858,7 +1858,7 @@ namespace Hcit
         /// </summary>
         private static void RefreshWindowsAndAnchors()
         {
-            if (AppShell.ShellApplication.HasIpcClient() && !GetHandleMap().Any())
+            if (AppCore.ShellApplication.HasIpcClient() && !GetHandleMap().Any())
             {
                 return;
             }
@@ -1895,13 +1895,13 @@ namespace Hcit
             SetGameMode(enabled);
             if (IsGameMode())
             {
-                AppShell.ShellApplication.SuspendTimers();
-                AppShell.ShellApplication.DisableInputHooks();
+                AppCore.ShellApplication.SuspendTimers();
+                AppCore.ShellApplication.DisableInputHooks();
             }
             else
             {
-                AppShell.ShellApplication.ResumeTimers();
-                AppShell.ShellApplication.EnableInputHooks(false);
+                AppCore.ShellApplication.ResumeTimers();
+                AppCore.ShellApplication.EnableInputHooks(false);
             }
         }
         /// <summary>
@@ -1955,7 +1955,7 @@ namespace Hcit
                 }
             }
 
-            AppShell.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.RecoverPiPsPosition));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.RecoverPiPsPosition));
         }
         /// <summary>
         /// Runs disable, then enable without tips, on the queue. Both calls queue their own work
@@ -2202,7 +2202,7 @@ namespace Hcit
             {
                 window.SetDisableOpacityWhenMouseAbove(BriroTix.Settings.nnm().Features.OpacityMode.DisableWhenMouseAbove);
             }
-            AppShell.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.MouseAboveOpacityUpdated));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.MouseAboveOpacityUpdated));
         }
 
         /// <summary>
@@ -2215,7 +2215,7 @@ namespace Hcit
             {
                 window.SyncSizeIfNotMinimized();
             }
-            AppShell.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.TopMostStateUpdated));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.TopMostStateUpdated));
         }
 
         /// <summary>
@@ -2225,8 +2225,8 @@ namespace Hcit
         /// </summary>
         public static void ToggleAnchorMode()
         {
-            AppShell.ShellApplication.GetActivationManager().zcPm();
-            if (!AppShell.ShellApplication.GetActivationManager().ycPq())
+            AppCore.ShellApplication.GetActivationManager().zcPm();
+            if (!AppCore.ShellApplication.GetActivationManager().ycPq())
             {
                 ConfirmDialogs.ConfirmDialog.bZW();
                 return;
@@ -2242,7 +2242,7 @@ namespace Hcit
                 }, "4KDST", false);
                 return;
             }
-            if (AppShell.ShellApplication.GetActivationManager().ycPq())
+            if (AppCore.ShellApplication.GetActivationManager().ycPq())
             {
                 Usy.Ssl.RunActionInThreadQueue2(() =>
                 {
@@ -2306,7 +2306,7 @@ namespace Hcit
                     counter++;
                 }
             }
-            AppShell.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Click Through mode enabled for X windows"), counter));
+            AppCore.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Click Through mode enabled for X windows"), counter));
         }
 
         /// <summary>
@@ -2323,7 +2323,7 @@ namespace Hcit
                     counter++;
                 }
             }
-            AppShell.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Click Through mode disabled for X windows"), counter));
+            AppCore.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Click Through mode disabled for X windows"), counter));
         }
 
         /// <summary>
@@ -2341,7 +2341,7 @@ namespace Hcit
                     counter++;
                 }
             }
-            AppShell.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Enabled Shrink for X windows"), counter));
+            AppCore.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Enabled Shrink for X windows"), counter));
         }
 
         public static void ToggleActiveBriroTix()
@@ -2355,8 +2355,8 @@ namespace Hcit
         /// </summary>
         public static void ToggleActiveWindowAnchor()
         {
-            AppShell.ShellApplication.GetActivationManager().zcPm();
-            if (!AppShell.ShellApplication.GetActivationManager().ycPq())
+            AppCore.ShellApplication.GetActivationManager().zcPm();
+            if (!AppCore.ShellApplication.GetActivationManager().ycPq())
             {
                 ConfirmDialogs.ConfirmDialog.bZW();
                 return;
@@ -2485,21 +2485,21 @@ namespace Hcit
                     kcBt = (int)message,
                     qcBu = intParamValue,
                 };
-                if (!AppShell.ShellApplication.GetAppManager().KcPa() && !AppShell.ShellApplication.HasIpcServer())
+                if (!AppCore.ShellApplication.GetAppManager().KcPa() && !AppCore.ShellApplication.HasIpcServer())
                 {
                     HandleAllPiPEvents(windows);
-                    return new Results.ElevatedResult<IpcMessages.IpcMessage>(AppShell.ShellApplication.GetIpcServer().SendCommand(msg, waitOnBusyPipe));
+                    return new Results.ElevatedResult<IpcMessages.IpcMessage>(AppCore.ShellApplication.GetIpcServer().SendCommand(msg, waitOnBusyPipe));
                 }
                 else
                 {
-                    return new Results.ElevatedResult<IpcMessages.IpcMessage>(AppShell.ShellApplication.GetIpcServer().SendCommand(msg, waitOnBusyPipe));
+                    return new Results.ElevatedResult<IpcMessages.IpcMessage>(AppCore.ShellApplication.GetIpcServer().SendCommand(msg, waitOnBusyPipe));
                 }
             }
             catch (Exception ex)
             {
                 Logger.ErrorAndNotify("Failed to elevate privilege to " + traceMessage + ". Error: " + ex, false);
                 var sd = "Failed to elevate privilege to " + traceMessage + ". Error: " + ex.Message;
-                AppShell.ShellApplication.GetNotifier().nHM(sd);
+                AppCore.ShellApplication.GetNotifier().nHM(sd);
                 return new Results.ElevatedResult<IpcMessages.IpcMessage>(sd, (IpcMessages.IpcMessage)null);
             }
         }
@@ -2531,11 +2531,11 @@ namespace Hcit
             }
             if (actions == 0)
             {
-                AppShell.ShellApplication.GetNotifier().Show(Notifications.Wpf.NotificationType.Information, Tx.T("Nothing to minimize"));
+                AppCore.ShellApplication.GetNotifier().Show(Notifications.Wpf.NotificationType.Information, Tx.T("Nothing to minimize"));
             }
             else
             {
-                AppShell.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Success, "",
+                AppCore.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Success, "",
                     $"{Tx.T("Minimized")} {actions} {Tx.T("windows")}");
             }
         }
@@ -2555,7 +2555,7 @@ namespace Hcit
                 var elevatedWindowsList = new List<WindowManagement.ManagedWindow>();
                 foreach (var w in windows)
                 {
-                    if (AppShell.ShellApplication.HasIpcServer() && !w.HasElevatedAccess())
+                    if (AppCore.ShellApplication.HasIpcServer() && !w.HasElevatedAccess())
                     {
                         elevatedWindowsList.Add(w);
                         continue;
@@ -2577,15 +2577,15 @@ namespace Hcit
                     }
                 }
 
-                if (!AppShell.ShellApplication.HasIpcClient())
+                if (!AppCore.ShellApplication.HasIpcClient())
                 {
                     if (counter > 0)
                     {
-                        AppShell.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Successfully disabled SET-TOP mode for X windows"), counter));
+                        AppCore.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Successfully disabled SET-TOP mode for X windows"), counter));
                     }
                     else
                     {
-                        AppShell.ShellApplication.GetNotifier().oHJ(Tx.T("Nothing to change_ no window was set on top before"));
+                        AppCore.ShellApplication.GetNotifier().oHJ(Tx.T("Nothing to change_ no window was set on top before"));
                     }
                 }
             };
@@ -2610,7 +2610,7 @@ namespace Hcit
 
             foreach (var window in Windows.IcR6())
             {
-                if (AppShell.ShellApplication.HasIpcServer() && !window.HasElevatedAccess())
+                if (AppCore.ShellApplication.HasIpcServer() && !window.HasElevatedAccess())
                 {
                     continue;
                 }
@@ -2625,24 +2625,24 @@ namespace Hcit
                 counter++;
             }
 
-            if (AppShell.ShellApplication.HasIpcServer())
+            if (AppCore.ShellApplication.HasIpcServer())
             {
-                var item = AppShell.ShellApplication.GetIpcServer().SendCommand(new OcB3.CommandMessage((int)CcRv.CommandType.AdminUnshrinkAllShrunkWindows), true);
+                var item = AppCore.ShellApplication.GetIpcServer().SendCommand(new OcB3.CommandMessage((int)CcRv.CommandType.AdminUnshrinkAllShrunkWindows), true);
                 if (item != null)
                 {
                     counter += item.Status;
                 }
             }
 
-            if (!AppShell.ShellApplication.HasIpcClient())
+            if (!AppCore.ShellApplication.HasIpcClient())
             {
                 if (counter > 0)
                 {
-                    AppShell.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Successfully disabled Shrink mode for X windows"), counter));
+                    AppCore.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Successfully disabled Shrink mode for X windows"), counter));
                 }
                 else
                 {
-                    AppShell.ShellApplication.GetNotifier().oHJ(Tx.T("Nothing to change_ no window was shrank before"));
+                    AppCore.ShellApplication.GetNotifier().oHJ(Tx.T("Nothing to change_ no window was shrank before"));
                 }
             }
 
@@ -2661,7 +2661,7 @@ namespace Hcit
             var elevatedWindowsList = new List<WindowManagement.ManagedWindow>();
             foreach (var window in windows)
             {
-                if (AppShell.ShellApplication.HasIpcServer() && !window.HasElevatedAccess())
+                if (AppCore.ShellApplication.HasIpcServer() && !window.HasElevatedAccess())
                 {
                     elevatedWindowsList.Add(window);
                     continue;
@@ -2682,15 +2682,15 @@ namespace Hcit
                     counter += actionResult.Value.Status;
                 }
             }
-            if (!AppShell.ShellApplication.HasIpcClient())
+            if (!AppCore.ShellApplication.HasIpcClient())
             {
                 if (counter > 0)
                 {
-                    AppShell.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("windows minimized"), counter));
+                    AppCore.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("windows minimized"), counter));
                 }
                 else
                 {
-                    AppShell.ShellApplication.GetNotifier().oHJ(Tx.T("Nothing to change_ all windows are already minimized"));
+                    AppCore.ShellApplication.GetNotifier().oHJ(Tx.T("Nothing to change_ all windows are already minimized"));
                 }
             }
             return counter;
@@ -2709,7 +2709,7 @@ namespace Hcit
                 var elevatedWindowsList = new List<WindowManagement.ManagedWindow>();
                 foreach (var window in windows)
                 {
-                    if (AppShell.ShellApplication.HasIpcServer() && !window.HasElevatedAccess())
+                    if (AppCore.ShellApplication.HasIpcServer() && !window.HasElevatedAccess())
                     {
                         elevatedWindowsList.Add(window);
                         continue;
@@ -2732,17 +2732,17 @@ namespace Hcit
                     }
                 }
 
-                if (!AppShell.ShellApplication.HasIpcClient())
+                if (!AppCore.ShellApplication.HasIpcClient())
                 {
                     if (counter > 0)
                     {
-                        AppShell.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Success,
+                        AppCore.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Success,
                             String.Format(Tx.T("windows minimized"), counter),
                             Tx.T("Minimized only windows that had shrink mode enabled"));
                     }
                     else
                     {
-                        AppShell.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Information,
+                        AppCore.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Information,
                             Tx.T("Nothing was changed"),
                             Tx.T("Nothing to change_ none of the windows have shrink mode enabled"));
                     }
@@ -2761,9 +2761,9 @@ namespace Hcit
         {
             int counter = 0;
 
-            AppShell.ShellApplication.GetActivationManager().zcPm();
+            AppCore.ShellApplication.GetActivationManager().zcPm();
 
-            if (!AppShell.ShellApplication.HasIpcClient() && !AppShell.ShellApplication.GetActivationManager().ycPq())
+            if (!AppCore.ShellApplication.HasIpcClient() && !AppCore.ShellApplication.GetActivationManager().ycPq())
             {
                 ConfirmDialogs.ConfirmDialog.bZW();
                 return 0;
@@ -2777,7 +2777,7 @@ namespace Hcit
                 var elevatedWindowsList = new List<WindowManagement.ManagedWindow>();
                 foreach (var window in windows)
                 {
-                    if (AppShell.ShellApplication.HasIpcServer() && !window.HasElevatedAccess())
+                    if (AppCore.ShellApplication.HasIpcServer() && !window.HasElevatedAccess())
                     {
                         elevatedWindowsList.Add(window);
                         continue;
@@ -2804,17 +2804,17 @@ namespace Hcit
                     }
                 }
 
-                if (!AppShell.ShellApplication.HasIpcClient())
+                if (!AppCore.ShellApplication.HasIpcClient())
                 {
                     if (counter > 0)
                     {
-                        AppShell.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Success,
+                        AppCore.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Success,
                             String.Format(Tx.T("windows minimized"), counter),
                             Tx.T("Minimized PiP windows to taskbar while keeping PiP views"));
                     }
                     else
                     {
-                        AppShell.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Information,
+                        AppCore.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Information,
                             Tx.T("Nothing was changed"),
                             Tx.T("Nothing to change_ none of the windows have shrink mode enabled"));
                     }
@@ -2832,7 +2832,7 @@ namespace Hcit
         /// </summary>
         public static void ReleaseAllState()
         {
-            if (AppShell.ShellApplication.GetActivationManager().ycPq())
+            if (AppCore.ShellApplication.GetActivationManager().ycPq())
             {
                 if (BriroTix.Settings.nnm().Features.Anchor.Enabled)
                 {
@@ -2863,7 +2863,7 @@ namespace Hcit
             {
                 window.SetMouseInteract(forceSave);
             }
-            AppShell.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage()
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage()
             {
                 kcBt = (int)CcRv.CommandType.SetCurrentSettingsCacheForWindows,
                 qcBu = forceSave ? 1 : 0,

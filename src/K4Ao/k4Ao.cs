@@ -20,7 +20,7 @@ using Sum;
 using B4WF;
 using W4n8;
 using Odd;
-using x4Aw;
+using Logging;
 
 namespace K4Ao
 {
@@ -30,7 +30,7 @@ namespace K4Ao
     /// </summary>
     public class h4AD : A4nd, P4A0
     {
-        private static readonly R4AV log = new R4AV("1HYXF");
+        private static readonly AppLogger log = new AppLogger("1HYXF");
         private string latestVersion;
         public string X496()
         {
@@ -113,7 +113,7 @@ namespace K4Ao
             cachedStartupTask = Windows.ApplicationModel.StartupTask.GetAsync("BriroTixStartupTask").GetAwaiter().GetResult();
             if (cachedStartupTask == null)
             {
-                log.r43X("Failed to get StartupTask object");
+                log.ErrorAndNotify("Failed to get StartupTask object");
             }
             return cachedStartupTask;
         }
@@ -168,7 +168,7 @@ namespace K4Ao
             Windows.ApplicationModel.StartupTask startupTask = GetStartupTask();
             if (startupTask == null)
             {
-                log.r43X("Failed to ConfigureStartWithWindows() because the StartupTask object is null");
+                log.ErrorAndNotify("Failed to ConfigureStartWithWindows() because the StartupTask object is null");
                 return false;
             }
             if (enable)
@@ -196,10 +196,10 @@ namespace K4Ao
                 StoreContext storeContext = Sum.vuF.fuI(ownerWindow);
                 if (storeContext == null)
                 {
-                    log.r43X("Failed to check for updates. store context returned as null");
+                    log.ErrorAndNotify("Failed to check for updates. store context returned as null");
                     if (showError)
                     {
-                        YA.K45().vW0(log.V43S());
+                        YA.K45().vW0(log.GetLastMessage());
                     }
                     // null means the check itself failed; true and false say whether updates are
                     // pending.
@@ -212,7 +212,7 @@ namespace K4Ao
                 }
                 catch (Exception ex)
                 {
-                    log.r43X($"Failed to check for updates. exception: {ex}");
+                    log.ErrorAndNotify($"Failed to check for updates. exception: {ex}");
                     if (showError)
                     {
                         YA.K45().LWb(ex, Tx.T("Check for updates"));
@@ -235,10 +235,10 @@ namespace K4Ao
             }
             catch (Exception ex2)
             {
-                log.r43X($"There was unexpected error while checking for updates. exception: {ex2}");
+                log.ErrorAndNotify($"There was unexpected error while checking for updates. exception: {ex2}");
                 if (showError)
                 {
-                    YA.K45().vW0(log.V43S());
+                    YA.K45().vW0(log.GetLastMessage());
                 }
                 return null;
             }
@@ -258,7 +258,7 @@ namespace K4Ao
             StoreContext storeContext = Sum.vuF.fuI(ownerWindow);
             if (storeContext == null)
             {
-                log.r43X("Install updates failed, store context is null");
+                log.ErrorAndNotify("Install updates failed, store context is null");
                 return false;
             }
             // Shown for 15 s before the install begins.
@@ -355,10 +355,10 @@ namespace K4Ao
             StopRestartAfterUpdateProcess(true);
             if (updateResult == null)
             {
-                log.r43X(Tx.T("Failed to update the app") + $" Exception: {ex}");
+                log.ErrorAndNotify(Tx.T("Failed to update the app") + $" Exception: {ex}");
                 if (showError)
                 {
-                    YA.K45().vW0(log.V43S());
+                    YA.K45().vW0(log.GetLastMessage());
                 }
                 return null;
             }
@@ -388,10 +388,10 @@ namespace K4Ao
             }
             if (text != null)
             {
-                log.r43X(Tx.T("Failed to update BriroTix_ Reason_") + " " + text);
+                log.ErrorAndNotify(Tx.T("Failed to update BriroTix_ Reason_") + " " + text);
                 if (showError)
                 {
-                    YA.K45().vW0(log.V43S());
+                    YA.K45().vW0(log.GetLastMessage());
                 }
                 return null;
             }
@@ -440,7 +440,7 @@ namespace K4Ao
             }
             catch (Exception ex)
             {
-                log.f43Y(string.Format("There was an error in UnRegisterRestartApp, error: {0}", ex));
+                log.WarnMessage(string.Format("There was an error in UnRegisterRestartApp, error: {0}", ex));
                 log.L432(ex);
             }
 
@@ -469,7 +469,7 @@ namespace K4Ao
             }
             catch (Exception ex)
             {
-                log.f43Y("There was an exception while starting the powershall process, error: " + ex.Message);
+                log.WarnMessage("There was an exception while starting the powershall process, error: " + ex.Message);
                 log.L432(ex);
             }
         }
@@ -534,7 +534,7 @@ namespace K4Ao
                 }
                 catch (Exception ex)
                 {
-                    log.r43X("Failed to delete " + text3 + ". Exception: " + ex.Message);
+                    log.ErrorAndNotify("Failed to delete " + text3 + ". Exception: " + ex.Message);
                 }
                 // File.Copy does not overwrite, so if the delete above failed, this throws because
                 // the old file is still there.
@@ -552,7 +552,7 @@ namespace K4Ao
             StoreContext storeContext = Sum.vuF.fuI(ownerWindow);
             if (storeContext == null)
             {
-                log.r43X("RequestRateAppAsync failed. store context is null");
+                log.ErrorAndNotify("RequestRateAppAsync failed. store context is null");
                 return false;
             }
             // Only Succeeded counts; a dismissed or failed prompt returns false.

@@ -15,7 +15,7 @@ namespace LicenseLoading
     {
         public LoadingLicenseWindow()
         {
-            AppShell.ShellApplication.GetAppInstance()?.SetDefinedLanguage(false);
+            AppCore.ShellApplication.GetAppInstance()?.SetDefinedLanguage(false);
             InitializeComponent();
         }
     }

@@ -11,7 +11,7 @@ using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Linq;
 using System.Text;
-using AppShell;
+using AppCore;
 using NLog;
 
 namespace Logging

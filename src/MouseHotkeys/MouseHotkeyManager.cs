@@ -13,7 +13,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Windows.Input;
 using Logging;
-using AppShell;
+using AppCore;
 
 namespace MouseHotkeys
 {

@@ -212,7 +212,7 @@ namespace Renderer
                 catch (Exception e)
                 {
                     log.FatalException(e);
-                    AppShell.ShellApplication.GetNotifier().tHr(e, null);
+                    AppCore.ShellApplication.GetNotifier().tHr(e, null);
                     return false;
                 }
 

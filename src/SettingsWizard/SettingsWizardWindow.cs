@@ -10,7 +10,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using AppShell;
+using AppCore;
 using TipsWindows;
 using BriroTix;
 using BriroTix.UI.Settings.Views;

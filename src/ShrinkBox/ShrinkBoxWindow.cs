@@ -8,7 +8,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using AppShell;
+using AppCore;
 using AutoMove;
 using Capture;
 using ElementMapping;

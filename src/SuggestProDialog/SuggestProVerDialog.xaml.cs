@@ -23,7 +23,7 @@ namespace SuggestProDialog
 
         public SuggestProWindow()
         {
-            AppShell.ShellApplication.GetAppInstance().SetDefinedLanguage(false);
+            AppCore.ShellApplication.GetAppInstance().SetDefinedLanguage(false);
 
             InitializeComponent();
 
@@ -56,14 +56,14 @@ namespace SuggestProDialog
         /// </summary>
         private void LicenseButtonsControl_UpdateLicenseControlsEvent(object sender, EventArgs e)
         {
-            if (AppShell.ShellApplication.GetActivationManager().IsStoreVersion())
+            if (AppCore.ShellApplication.GetActivationManager().IsStoreVersion())
             {
-                if (AppShell.ShellApplication.GetActivationManager().IsLicenseLoaded() && AppShell.ShellApplication.GetActivationManager().HasProLicense() && (!AppShell.ShellApplication.GetActivationManager().IsSubscription() || AppShell.ShellApplication.GetActivationManager().IsSubscriptionActive()))
+                if (AppCore.ShellApplication.GetActivationManager().IsLicenseLoaded() && AppCore.ShellApplication.GetActivationManager().HasProLicense() && (!AppCore.ShellApplication.GetActivationManager().IsSubscription() || AppCore.ShellApplication.GetActivationManager().IsSubscriptionActive()))
                 {
                     this.Close();
                 }
             }
-            else if (AppShell.ShellApplication.GetActivationManager().IsProActivated())
+            else if (AppCore.ShellApplication.GetActivationManager().IsProActivated())
             {
                 this.Close();
             }

@@ -280,7 +280,7 @@ namespace TipsPages
             // When CanLeaveUnsavedConfig(true) returns false, the new selection stays visible but
             // the count is not stored, so the combo box and the setting differ until the page
             // loads again.
-            if (!AppShell.ShellApplication.GetAppInstance().CanLeaveUnsavedConfig(true)) return;
+            if (!AppCore.ShellApplication.GetAppInstance().CanLeaveUnsavedConfig(true)) return;
 
             if (UnlimitedAnchors.IsSelected)
             {
@@ -337,7 +337,7 @@ namespace TipsPages
             // the new state even when the setting is not saved.
             UpdateAutoMoveIndicator();
 
-            if (!AppShell.ShellApplication.GetAppInstance().CanLeaveUnsavedConfig(true)) return;
+            if (!AppCore.ShellApplication.GetAppInstance().CanLeaveUnsavedConfig(true)) return;
 
             BriroTix.Settings.nnm().Features.Anchor.EnableAutoMove = AnchorAutoMove.IsOn;
 
@@ -382,7 +382,7 @@ namespace TipsPages
             // unsaved-config check then blocks saving.
             UpdateLocationPreview();
 
-            if (!AppShell.ShellApplication.GetAppInstance().CanLeaveUnsavedConfig(true)) return;
+            if (!AppCore.ShellApplication.GetAppInstance().CanLeaveUnsavedConfig(true)) return;
 
             if (AnchorNoneScreenItem.IsSelected)
             {

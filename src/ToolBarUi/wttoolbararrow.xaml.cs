@@ -12,7 +12,7 @@ using System;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
-using AppShell;
+using AppCore;
 using OcB3;
 using Platform;
 using BriroTix;

@@ -12,7 +12,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
-using AppShell;
+using AppCore;
 using Views;
 using BriroTix;
 using Platform;

@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 using System.Web;
 using ActivationNotifications;
 using App.Dialogs;
-using AppShell;
+using AppCore;
 using HttpWebExtensions;
 using Licensing.MachineIdentity;
 using Logging;

@@ -8,7 +8,7 @@
  */
 using System;
 using System.Windows.Threading;
-using AppShell;
+using AppCore;
 using Logging;
 using NotificationService;
 using Unclassified.TxLib;

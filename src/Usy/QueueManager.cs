@@ -7,7 +7,7 @@
  */
 using System;
 using System.Threading;
-using AppShell;
+using AppCore;
 using Logging;
 using Wpf.Helpers;
 

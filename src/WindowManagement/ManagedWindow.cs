@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
-using AppShell;
+using AppCore;
 using Platform;
 using Unclassified.TxLib;
 using NativeMethods = Interop2.NativeMethods;

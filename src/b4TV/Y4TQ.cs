@@ -21,7 +21,7 @@ namespace b4TV
         #endregion
 
         #region Private variables (Work)
-        private readonly x4Aw.R4AV _logger = new x4Aw.R4AV("Z7NDY");
+        private readonly Logging.AppLogger _logger = new Logging.AppLogger("Z7NDY");
         private Thread _autoMoveThread;
         private int _captureCheckCounter;
         #endregion
@@ -189,7 +189,7 @@ namespace b4TV
             var allWindows = y4eq.d4ee.Windows.P4E7();
             if (allWindows == null)
             {
-                _logger.f43Y("ManageCaptures: windows is null");
+                _logger.WarnMessage("ManageCaptures: windows is null");
                 return;
             }
 
@@ -455,7 +455,7 @@ namespace b4TV
                     {
                         if (!m.Value.u42H()) /* BeginBuildScreenshot() */
                         {
-                            _logger.f43Y($"BeginBuildScreenshot() failed for monitor {m.Value.h42y()}");
+                            _logger.WarnMessage($"BeginBuildScreenshot() failed for monitor {m.Value.h42y()}");
                             m.Value.Dispose();
                             if (mappersToRemove == null) mappersToRemove = new List<q42J.S42L>();
                             mappersToRemove.Add(m.Value);
@@ -554,7 +554,7 @@ namespace b4TV
                 } catch (Exception e) {
                     // The thread survives any error and pauses 10 seconds so a repeating failure
                     // does not spin.
-                    _logger.r43X("Unexpected error:", false);
+                    _logger.ErrorAndNotify("Unexpected error:", false);
                     _logger.R434(e);
                     _logger.Info("Waiting 10 seconds before continue the thread");
                     Thread.Sleep(10000);

@@ -137,10 +137,10 @@ namespace fdb
             
             // Reached only for values outside the named members, such as an integer cast to the
             // enum.
-            Log.d43N("BS27B");
+            Log.ErrorCode("BS27B");
             return string.Format(Tx.T("_ACTIVATION_ISSUE_UNEXPECTED_"), "BS27B");
         }
 
-        private static readonly x4Aw.R4AV Log = new x4Aw.R4AV("IB6TH");
+        private static readonly Logging.AppLogger Log = new Logging.AppLogger("IB6TH");
     }
 }

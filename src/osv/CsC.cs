@@ -22,7 +22,7 @@ using System.Windows.Threading;
 using TCU;
 using tuC;
 using Unclassified.TxLib;
-using x4Aw;
+using Logging;
 using y4eq;
 
 namespace osv
@@ -35,7 +35,7 @@ namespace osv
         private const uint WS_MAXIMIZE = 0x01000000;
         private const uint WS_MINIMIZE = 0x20000000;
 
-        private static readonly R4AV log = new R4AV("YAJIE");
+        private static readonly AppLogger log = new AppLogger("YAJIE");
         /// <summary>
         /// Every active PiP view. Used for staggering in CenterOnOriginalWindow and for the lookup
         /// in h1f.
@@ -945,7 +945,7 @@ namespace osv
             }
             catch (Exception ex)
             {
-                log.r43X(string.Format("Got error while trying to enable shrink mode. Reverting. Exception: {0}", ex), false);
+                log.ErrorAndNotify(string.Format("Got error while trying to enable shrink mode. Reverting. Exception: {0}", ex), false);
                 // The original is shown before the teardown so it is not left hidden or
                 // transparent.
                 w1G();
@@ -1280,7 +1280,7 @@ namespace osv
                     // in place.
                     if (xSize <= 0 || ySize <= 0)
                     {
-                        log.f43Y(string.Format("Invalid xSize and/or ySize: {0},{1}. cropRight,cropLeft,cropBottom,cropTop: {2},{3},{4},{5}", xSize, ySize, cropRight, cropLeft, cropBottom, cropTop));
+                        log.WarnMessage(string.Format("Invalid xSize and/or ySize: {0},{1}. cropRight,cropLeft,cropBottom,cropTop: {2},{3},{4},{5}", xSize, ySize, cropRight, cropLeft, cropBottom, cropTop));
                         return;
                     }
                     if (xSize >= ySize)
@@ -1309,7 +1309,7 @@ namespace osv
         {
             if (referenceXSize <= 0d || referenceYSize <= 0d)
             {
-                log.f43Y(string.Format("Invalid referenceXSize and/or referenceYSize: {0},{1}", referenceXSize, referenceYSize));
+                log.WarnMessage(string.Format("Invalid referenceXSize and/or referenceYSize: {0},{1}", referenceXSize, referenceYSize));
                 return;
             }
             if (O9b())
@@ -1343,7 +1343,7 @@ namespace osv
         {
             if (newMinimumXSize <= 0d || newMinimumYSize <= 0d)
             {
-                log.f43Y(string.Format("Invalid newMinimumXSize and/or newMinimumYSize: {0},{1}", newMinimumXSize, newMinimumYSize));
+                log.WarnMessage(string.Format("Invalid newMinimumXSize and/or newMinimumYSize: {0},{1}", newMinimumXSize, newMinimumYSize));
                 return;
             }
             if (newMinimumXSize < minimumSize || newMinimumYSize < minimumSize)
@@ -1671,11 +1671,11 @@ namespace osv
             // A failure to remove the taskbar button is only logged. The hide still goes ahead.
             if (!K47g.e47r(R9R().XVV(), false))
             {
-                log.f43Y("Failed to remove taskbar button from the window");
+                log.WarnMessage("Failed to remove taskbar button from the window");
             }
             if (!K47g.f47x(R9R().XVV(), 0))
             {
-                log.r43X("Win32Wrapper.SetWindowOpacity failed", false);
+                log.ErrorAndNotify("Win32Wrapper.SetWindowOpacity failed", false);
                 return false;
             }
             SetOriginalTransparent(true);
@@ -1913,7 +1913,7 @@ namespace osv
                     SetHookInstalled(Nbn.Mb3(windowThreadId));
                     if (!z6F())
                     {
-                        log.f43Y(string.Format("Failed InstallHookIfNeeded(windowThreadId). for window thread id {0}", windowThreadId));
+                        log.WarnMessage(string.Format("Failed InstallHookIfNeeded(windowThreadId). for window thread id {0}", windowThreadId));
                     }
                 }
                 onDone?.Invoke();
@@ -2052,7 +2052,7 @@ namespace osv
                 int errorCode = 0;
                 if (K9W()?.OUG(out errorCode, true, false) != true)
                 {
-                    log.r43X(string.Format("DisableCropZoom: ShrinkBoxItem.DwmResizeThumbnail failed ({0}, {1}). Aborting", K9W() == null, errorCode), false);
+                    log.ErrorAndNotify(string.Format("DisableCropZoom: ShrinkBoxItem.DwmResizeThumbnail failed ({0}, {1}). Aborting", K9W() == null, errorCode), false);
                     YA.K45().TWG(string.Format("There was un unexpected error while updating the PiP thumbnail view ({0}, {1}). PiP was disabled", K9W() == null, errorCode), null, null, null);
                     R9R().gQ8(null, true, true);
                 }
@@ -2100,7 +2100,7 @@ namespace osv
             }
             if (K9W()?.fU0(false, false) == false)
             {
-                log.r43X("SetCropState: ShrinkBoxItem?.DwmResizeThumbnail() failed", false);
+                log.ErrorAndNotify("SetCropState: ShrinkBoxItem?.DwmResizeThumbnail() failed", false);
             }
             SaveCropProps();
         }
@@ -2174,7 +2174,7 @@ namespace osv
             }
             if (R9R().vwy() <= 0 || R9R().VwC() <= 0)
             {
-                log.f43Y(string.Format("Invalid WindowItem.DwmXSize and/or WindowItem.DwmYSiz: {0},{1}", R9R().vwy(), R9R().VwC()));
+                log.WarnMessage(string.Format("Invalid WindowItem.DwmXSize and/or WindowItem.DwmYSiz: {0},{1}", R9R().vwy(), R9R().VwC()));
                 return;
             }
             UpdateMinimumSizeFromReference(R9R().vwy(), R9R().VwC());

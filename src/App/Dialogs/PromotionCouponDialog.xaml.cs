@@ -18,7 +18,7 @@ namespace App.Dialogs
 	{
 		public PromotionCouponDialog()
 		{
-			AppShell.ShellApplication.GetAppInstance().SetDefinedLanguage(false);
+			AppCore.ShellApplication.GetAppInstance().SetDefinedLanguage(false);
 			InitializeComponent();
 		}
 

@@ -70,7 +70,7 @@ namespace App.TrialDialogs
 
 		private void LicenseButtonsControl_OnUpdateLicenseControlsEvent(object sender, EventArgs e)
 		{
-			if (AppShell.ShellApplication.GetActivationManager().ycPq())
+			if (AppCore.ShellApplication.GetActivationManager().ycPq())
 			{
 				Close();
 			}

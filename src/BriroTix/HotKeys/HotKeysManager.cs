@@ -11,7 +11,7 @@ using System.Windows.Threading;
 using Unclassified.TxLib;
 using BriroTix.DataUnits;
 using BriroTix.UI.Settings.Controls.HotKeyControl;
-using x4Aw;
+using Logging;
 namespace BriroTix.HotKeys
 {
     public class HotKeysManager
@@ -26,7 +26,7 @@ namespace BriroTix.HotKeys
         /// </summary>
         private static Window hiddenWindow;
         private static IntPtr hiddenWindowHandle;
-        private static readonly R4AV Log = new R4AV("G4TFO");
+        private static readonly AppLogger Log = new AppLogger("G4TFO");
 
         [DllImport("user32.dll")]
         private static extern bool RegisterHotKey(IntPtr hWnd, int id, uint fsModifiers, uint vk);

@@ -16,7 +16,7 @@ namespace BriroTix.Ipc {
         private readonly DispatcherTimer _batchTimer;
         private readonly Func<TCommand, string> _getRequestCommandUniqueId;
 
-        private readonly x4Aw.R4AV _logger = new x4Aw.R4AV("0H2Z6");
+        private readonly Logging.AppLogger _logger = new Logging.AppLogger("0H2Z6");
 
         private readonly string _pipeName;
         private nint _requestPtr;

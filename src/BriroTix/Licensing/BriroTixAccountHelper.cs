@@ -11,13 +11,13 @@ using Notifications.Wpf;
 using q4Or;
 using syp;
 using Unclassified.TxLib;
-using x4Aw;
+using Logging;
 
 namespace BriroTix.Licensing
 {
 	public class BriroTixAccountHelper
 	{
-		private static readonly R4AV Log = new R4AV("ETJ8F");
+		private static readonly AppLogger Log = new AppLogger("ETJ8F");
 
 		private static bool isActivated;
 
@@ -167,7 +167,7 @@ namespace BriroTix.Licensing
 
 			// Check if the license key is correct
 			bool licenseKeyValid = IsProductKeyFormatValid(BriroTix.Settings.mqb().Activation.LicenseKey);
-			Log.q43R("IHLZJ", string.Format("{0}", licenseKeyValid));
+			Log.InfoCodeString("IHLZJ", string.Format("{0}", licenseKeyValid));
 
 			if (!licenseKeyValid)
 				return result;
@@ -181,7 +181,7 @@ namespace BriroTix.Licensing
 				DateTime? licenseVersionTime = MaxVersionTime;
 				if (licenseVersionTime.HasValue && now <= licenseVersionTime.GetValueOrDefault())
 				{
-					Log.M43O("RTG9G");
+					Log.InfoCode("RTG9G");
 					BriroTix.Cache.Values.Activation.LicenseKeyIssue = BriroTix.Cache.rYy.LicenseKeyIssueType.Undefined;
 					BriroTix.Cache.Values.Activation.Validated = true;
 				}
@@ -189,31 +189,31 @@ namespace BriroTix.Licensing
 
 			if (BriroTix.Cache.Values.Activation.LicenseKeyIssue != BriroTix.Cache.rYy.LicenseKeyIssueType.Undefined)
 			{
-				Log.q43R("GBEOJ", string.Format("{0}", BriroTix.Cache.Values.Activation.LicenseKeyIssue));
+				Log.InfoCodeString("GBEOJ", string.Format("{0}", BriroTix.Cache.Values.Activation.LicenseKeyIssue));
 				ActivationIssue = fdb.edo.Hds(BriroTix.Cache.Values.Activation.LicenseKeyIssue);
 				UnknownIssueCode = BriroTix.Cache.Values.Activation.LicenseKeyUnknownIssueCode;
 				return result;
 			}
 
 			string computerId = f4nl.i4nq.E4n2();
-			Log.q43R("P1QS2", computerId);
+			Log.InfoCodeString("P1QS2", computerId);
 
 			// No stored computer id: first run, activate the license now
 			if (BriroTix.Settings.mqb().Activation.ComputerIdV2 == null)
 			{
-				Log.M43O("1HXPM");
+				Log.InfoCode("1HXPM");
 
 				await VerifyLicenseKeyAsync(computerId, BriroTix.Settings.mqb().Activation.LicenseKey, true, true);
 
 				if (!S3.YA.v4G().h49e())
 				{
-					Log.M43O("DXXRS");
+					Log.InfoCode("DXXRS");
 					result.ActivationRequired = true;
 				}
 			}
 			else if (BriroTix.Settings.mqb().Activation.ComputerIdV2 == computerId)
 			{
-				Log.M43O("HG41B");
+				Log.InfoCode("HG41B");
 
 				// Make sure the license version time did not expire during offline usage
 				DateTime? licenseKeyMaxVersionTime = S3.YA.v4G().G49l();
@@ -223,7 +223,7 @@ namespace BriroTix.Licensing
 					licenseKeyMaxVersionTime = S3.YA.v4G().G49l();
 					if (licenseKeyMaxVersionTime.HasValue && now > licenseKeyMaxVersionTime.GetValueOrDefault())
 					{
-						Log.q43R("8CPO2", string.Format("{0},{1}", S3.YA.i4P().Y491(), S3.YA.v4G().G49l()));
+						Log.InfoCodeString("8CPO2", string.Format("{0},{1}", S3.YA.i4P().Y491(), S3.YA.v4G().G49l()));
 						ActivationIssue = D4OB.VersionTimeExpired;
 						BriroTix.Cache.Values.Activation.LicenseKeyIssue = fdb.edo.wd1(ActivationIssue);
 						result.ActivationRequired = true;
@@ -233,15 +233,15 @@ namespace BriroTix.Licensing
 
 				if (IsRegistrationCheckDue())
 				{
-					Log.M43O("BA086");
+					Log.InfoCode("BA086");
 
 					var responseStruct = await CheckComputerRegistrationAsync(computerId, async (licenseKeyIssue, unknownIssueCode) =>
 					{
-						Log.q43R("NPPZX", string.Format("{0},{1}", licenseKeyIssue, unknownIssueCode));
+						Log.InfoCodeString("NPPZX", string.Format("{0},{1}", licenseKeyIssue, unknownIssueCode));
 						await VerifyLicenseKeyAsync(computerId, BriroTix.Settings.mqb().Activation.LicenseKey, true, false);
 					});
 
-					Log.q43R("3WYFM", string.Format("{0}", responseStruct));
+					Log.InfoCodeString("3WYFM", string.Format("{0}", responseStruct));
 					if (responseStruct.ConnectionError)
 					{
 						S3.YA.K45().TWG(Tx.T("Could not validate the activation key with the server"), null, null, default(TimeSpan?));
@@ -253,7 +253,7 @@ namespace BriroTix.Licensing
 				}
 				else
 				{
-					Log.M43O("0V95L");
+					Log.InfoCode("0V95L");
 					IsActivated = true;
 					IsValidated = BriroTix.Cache.Values.Activation.Validated;
 				}
@@ -261,7 +261,7 @@ namespace BriroTix.Licensing
 			else
 			{
 				// The stored computer id belongs to another computer
-				Log.M43O("MRO1X");
+				Log.InfoCode("MRO1X");
 
 				IsValidated = BriroTix.Cache.Values.Activation.Validated;
 				result.ComputerChanged = true;
@@ -274,11 +274,11 @@ namespace BriroTix.Licensing
 
 		public static async Task CheckRegistrationAsync()
 		{
-			Log.M43O("GRW6A");
+			Log.InfoCode("GRW6A");
 
 			await CheckComputerRegistrationAsync(BriroTix.Settings.mqb().Activation.ComputerIdV2, (licenseKeyIssue, unknownIssueCode) =>
 			{
-				Log.q43R("1OGOL", string.Format("{0},{1}", licenseKeyIssue, unknownIssueCode));
+				Log.InfoCodeString("1OGOL", string.Format("{0},{1}", licenseKeyIssue, unknownIssueCode));
 				IsActivated = false;
 				ActivationIssue = licenseKeyIssue;
 				BriroTix.Cache.Values.Activation.LicenseKeyIssue = fdb.edo.wd1(licenseKeyIssue);
@@ -290,7 +290,7 @@ namespace BriroTix.Licensing
 
 		public static async Task<bool> RefreshActivationAsync()
 		{
-			Log.q43R("UDDRE", string.Format("{0}", S3.YA.v4G().h49e()));
+			Log.InfoCodeString("UDDRE", string.Format("{0}", S3.YA.v4G().h49e()));
 
 			bool isActivated = S3.YA.v4G().h49e();
 			D4OB? activationIssue = ActivationIssue;
@@ -311,7 +311,7 @@ namespace BriroTix.Licensing
 				dataChanged = true;
 			}
 
-			Log.q43R("OBGBU", string.Format("{0},{1}", isActivated, S3.YA.v4G().h49e()));
+			Log.InfoCodeString("OBGBU", string.Format("{0},{1}", isActivated, S3.YA.v4G().h49e()));
 
 			if (isActivated != S3.YA.v4G().h49e())
 			{
@@ -328,7 +328,7 @@ namespace BriroTix.Licensing
 		{
 			// Validate the license key format
 			bool validProductKey = IsProductKeyFormatValid(productKey);
-			Log.q43R("2HX39", string.Format("{0}", validProductKey));
+			Log.InfoCodeString("2HX39", string.Format("{0}", validProductKey));
 			if (!validProductKey)
 			{
 				S3.YA.K45().vW0(Tx.T("Invalid product key provided"), null, null, default(TimeSpan?), false);
@@ -343,7 +343,7 @@ namespace BriroTix.Licensing
 			awaiter.OnCompleted(() =>
 			{
 				LicenseVerificationResult verificationResult = awaiter.GetResult();
-				Log.q43R("YY18P", string.Format("{0}", verificationResult));
+				Log.InfoCodeString("YY18P", string.Format("{0}", verificationResult));
 
 				if (verificationResult.Activated)
 				{
@@ -367,21 +367,21 @@ namespace BriroTix.Licensing
 		{
 			if (emailActivationWindow != null)
 			{
-				Log.M43O("YG6LM");
+				Log.InfoCode("YG6LM");
 				emailActivationWindow.Activate();
 				return;
 			}
 
-			Log.q43R("SXACV", string.Format("{0},{1},{2}",
+			Log.InfoCodeString("SXACV", string.Format("{0},{1},{2}",
 				ownerWindow != null, onBrowserLoginOpen != null, notifyActivationState));
 
 			// Load short-lived email session
 			T4bu.Y4br sessionResponse = await d4bP.C4b7.H4bo();
-			Log.q43R("NU5RJ", string.Format("{0}", sessionResponse));
+			Log.InfoCodeString("NU5RJ", string.Format("{0}", sessionResponse));
 			onBrowserLoginOpen?.Invoke();
 			if (!R8e.F8K.m8O(sessionResponse) || Odz.Kdk.D84(sessionResponse.x4bw))
 			{
-				Log.m43W("VC325", string.Format("{0},{1},{2}", sessionResponse.c4oQ,
+				Log.ErrorCodeData("VC325", string.Format("{0},{1},{2}", sessionResponse.c4oQ,
 					sessionResponse.C4oz, sessionResponse.x4bw));
 
 				S3.YA.K45().vW0("Failed to initialize email verification request", null, null, default(TimeSpan?), false);
@@ -430,14 +430,14 @@ namespace BriroTix.Licensing
 
 						if (!R8e.F8K.m8O(licenseResponse))
 						{
-							Log.Q43A("QJ36W", string.Format("{0}", licenseResponse));
+							Log.WarnCodeData("QJ36W", string.Format("{0}", licenseResponse));
 							break;
 						}
 
 						loginWaitCount = 0;
 						if (licenseResponse.E4t4 != null)
 						{
-							Log.M43O("LO05N");
+							Log.InfoCode("LO05N");
 							emailActivationWindow.Dispatcher.Invoke(delegate ()
 							{
 								emailActivationWindow.Close();
@@ -447,7 +447,7 @@ namespace BriroTix.Licensing
 					}
 					catch (ThreadInterruptedException)
 					{
-						Log.M43O("MROUY");
+						Log.InfoCode("MROUY");
 						break;
 					}
 				}
@@ -469,31 +469,31 @@ namespace BriroTix.Licensing
 			{
 				await Task.Delay(25);
 			}
-			Log.q43R("0XCW0", string.Format("{0}", licenseResponse));
+			Log.InfoCodeString("0XCW0", string.Format("{0}", licenseResponse));
 
 			if (emailActivationWindow.a4nm())
 			{
-				Log.M43O("SK29A");
+				Log.InfoCode("SK29A");
 				S3.YA.K45().jWD(Tx.T("Activation by email canceled"), "BriroTix", null, null, default(TimeSpan?));
 			}
 			else if (licenseResponse?.c4oQ == HttpStatusCode.NotFound)
 			{
-				Log.M43O("3U8RY");
+				Log.InfoCode("3U8RY");
 				S3.YA.K45().TWG(Tx.T("The email verification session was expired"), null, null, default(TimeSpan?));
 			}
 			else if (licenseResponse?.E4t4 == null || !R8e.F8K.m8O(licenseResponse))
 			{
-				Log.Q43A("BLWXH", string.Format("{0}", licenseResponse));
+				Log.WarnCodeData("BLWXH", string.Format("{0}", licenseResponse));
 				S3.YA.K45().vW0(Tx.T("There was an unknown error while verifying your email for the license"), null, null, default(TimeSpan?), false);
 			}
 			else if (licenseResponse.C4oz)
 			{
-				Log.d43n("SLDNZ");
+				Log.WarnCode("SLDNZ");
 				S3.YA.K45().vW0(Tx.T("_NOTIFICATION_LOGIN_FAILED_CONNECTIVITY_ERROR_"), null, null, default(TimeSpan?), false);
 			}
 			else
 			{
-				Log.M43O("QDGTT");
+				Log.InfoCode("QDGTT");
 
 				long? maxVersionTime = licenseResponse.C4ta;
 				if (maxVersionTime.GetValueOrDefault() > 0L & maxVersionTime != null)
@@ -524,19 +524,19 @@ namespace BriroTix.Licensing
 				switch (emailActivationResult)
 				{
 					case "LOGIN_FAILED":
-						Log.Q43A("RMQYI", licenseResponse.c4tY ?? "");
+						Log.WarnCodeData("RMQYI", licenseResponse.c4tY ?? "");
 						S3.YA.K45().vW0(string.Format(
 							Tx.T("The email verification was unsuccessful _"),
 							licenseResponse.c4tY), null, null, default(TimeSpan?), false);
 						break;
 
 					case "NO_LOGIN_SUPPORT":
-						Log.M43O("UP5VR");
+						Log.InfoCode("UP5VR");
 						S3.YA.K45().vW0(Tx.T("_NOTIFICATION_LICENSE_NO_LOGIN_SUPPORT_"), null, null, default(TimeSpan?), false);
 						break;
 
 					case "USER_LIMIT_REACHED":
-						Log.q43R("2GX1G", string.Format("{0}", MaxUsers));
+						Log.InfoCodeString("2GX1G", string.Format("{0}", MaxUsers));
 						S3.YA.K45().vW0(string.Format(Tx.T("_NOTIFICATION_LICENSE_USER_LIMIT_REACHED_"), MaxUsers), null, null, default(TimeSpan?), false);
 						IsActivated = false;
 						ActivationIssue = D4OB.UserLimitReached;
@@ -546,7 +546,7 @@ namespace BriroTix.Licensing
 						break;
 
 					case "VERSION_EXPIRED":
-						Log.q43R("Q35GQ", string.Format("{0}", MaxVersionTime));
+						Log.InfoCodeString("Q35GQ", string.Format("{0}", MaxVersionTime));
 						S3.YA.K45().vW0(string.Format(Tx.T("_NOTIFICATION_LICENSE_VERSION_NOT_SUPPORTED_"), MaxVersionTime), null, null, default(TimeSpan?), false);
 						LoginEmail = licenseResponse.p4tR;
 						IsActivated = false;
@@ -557,22 +557,22 @@ namespace BriroTix.Licensing
 						break;
 
 					case "LICENSE_NOT_FOUND":
-						Log.M43O("9JKTF");
+						Log.InfoCode("9JKTF");
 						S3.YA.K45().vW0(Tx.T("_NOTIFICATION_INVALID_LICENSE_KEY_PIRATED_"), null, null, default(TimeSpan?), false);
 						break;
 
 					case "USER_NOT_FOUND":
-						Log.M43O("L6Z8N");
+						Log.InfoCode("L6Z8N");
 						S3.YA.K45().vW0(string.Format(Tx.T("_NOTIFICATION_LICENSE_USER_NOT_FOUND_"), licenseResponse.p4tR), null, null, default(TimeSpan?), false);
 						break;
 
 					case "LOGIN_CANCELLED":
-						Log.q43R("0OCH5", licenseResponse.c4tY ?? "");
+						Log.InfoCodeString("0OCH5", licenseResponse.c4tY ?? "");
 						S3.YA.K45().jWD("The login was cancelled on the browser", "BriroTix", null, null, default(TimeSpan?));
 						break;
 
 					case "FATAL_ERROR":
-						Log.d43N("7377Z");
+						Log.ErrorCode("7377Z");
 						S3.YA.K45().vW0(Tx.T("_NOTIFICATION_LOGIN_FAILED_UNEXPECTED_ERROR_"), null, null, default(TimeSpan?), false);
 						break;
 
@@ -602,7 +602,7 @@ namespace BriroTix.Licensing
 						break;
 
 					default:
-						Log.d43n("99PW5");
+						Log.WarnCode("99PW5");
 						string reason = licenseResponse.p4tx ?? "Unknown";
 						if (licenseResponse.c4tY != null)
 						{
@@ -624,7 +624,7 @@ namespace BriroTix.Licensing
 
 		public static void ResetActivation()
 		{
-			Log.M43O("M9NUV");
+			Log.InfoCode("M9NUV");
 			BriroTix.Settings.mqb().Activation.LicenseKey = null;
 			BriroTix.Settings.mqb().Activation.ComputerIdV2 = null;
 			BriroTix.Cache.Values.Activation.LicenseKeyIssue = BriroTix.Cache.rYy.LicenseKeyIssueType.Undefined;
@@ -661,18 +661,18 @@ namespace BriroTix.Licensing
 		public static async Task DeactivateAsync()
 		{
 			// Deactivate license key
-			Log.M43O("UL7XE");
+			Log.InfoCode("UL7XE");
 			d4oB.f4ov response = await d4bP.C4b7.K4bG(BriroTix.Settings.mqb().Activation.ComputerIdV2,
 				BriroTix.Settings.mqb().Activation.LicenseKey);
 
 			if (response.C4oz)
 			{
-				Log.d43n("5ZDGT");
+				Log.WarnCode("5ZDGT");
 				S3.YA.K45().TWG(Tx.T("_DEACTIVATED_LOCALLY_INTERNET_ISSUE_"), null, null, default(TimeSpan?));
 			}
 			else if (!R8e.F8K.B8Y(response.c4oQ))
 			{
-				Log.d43n("08GKE");
+				Log.WarnCode("08GKE");
 				S3.YA.K45().TWG(string.Format(Tx.T("_DEACTIVATION_LOCALLY_SERVER_ERROR_"), response.h4oh?.Message), null, null, default(TimeSpan?));
 			}
 
@@ -684,7 +684,7 @@ namespace BriroTix.Licensing
 		public static async Task ApplyProductKeyAsync(string productKey, Action onSuccess, Action<string> onFailure)
 		{
 			string computerId = f4nl.i4nq.E4n2();
-			Log.q43R("JZUD2", computerId);
+			Log.InfoCodeString("JZUD2", computerId);
 
 			void ApplyValidatedProductKey()
 			{
@@ -705,29 +705,29 @@ namespace BriroTix.Licensing
 				d4oB.f4ov response = await d4bP.C4b7.W4bD(computerId, productKey);
 				if (response.C4oz)
 				{
-					Log.M43O("LC6V5");
+					Log.InfoCode("LC6V5");
 					S3.YA.K45().NWx(NotificationType.Warning, Tx.T("Issue"), Tx.T("_COULD_NOT_VALIDATE_KEY_TEXT_"), default(TimeSpan?), "", null, null, false);
 					ApplyValidatedProductKey();
 				}
 				else if (R8e.F8K.l8R(response))
 				{
-					Log.M43O("DRHPY");
+					Log.InfoCode("DRHPY");
 					ApplyValidatedProductKey();
 				}
 				else if (R8e.F8K.S8n(response))
 				{
-					Log.m43W("FIKVK", string.Format("{0}", response));
+					Log.ErrorCodeData("FIKVK", string.Format("{0}", response));
 					ApplyValidatedProductKey();
 				}
 				else
 				{
-					Log.M43O("PKTKJ");
+					Log.InfoCode("PKTKJ");
 					onFailure?.Invoke(response.h4oh?.X4b2());
 				}
 			}
 			catch (Exception ex)
 			{
-				Log.y43a("44COI", ex);
+				Log.ErrorCodeException("44COI", ex);
 				onFailure?.Invoke(ex.Message);
 			}
 		}
@@ -817,7 +817,7 @@ namespace BriroTix.Licensing
 
 			if (licenseKeyVerification.C4oz)
 			{
-				Log.Q43A("5UMXN", string.Format("{0}, {1}, {2}", licenseKeyVerification.C4oz, S3.YA.v4G().w49a(), forceAllowOfflineActivation));
+				Log.WarnCodeData("5UMXN", string.Format("{0}, {1}, {2}", licenseKeyVerification.C4oz, S3.YA.v4G().w49a(), forceAllowOfflineActivation));
 
 				if (S3.YA.v4G().w49a() | forceAllowOfflineActivation)
 				{
@@ -826,7 +826,7 @@ namespace BriroTix.Licensing
 			}
 			else if (!R8e.F8K.B8Y(licenseKeyVerification.c4oQ))
 			{
-				Log.m43W("LM2KC", string.Format("{0}", licenseKeyVerification.c4oQ));
+				Log.ErrorCodeData("LM2KC", string.Format("{0}", licenseKeyVerification.c4oQ));
 				result.Validated = true;
 				result.Activated = true;
 			}
@@ -858,13 +858,13 @@ namespace BriroTix.Licensing
 
 				if (licenseKeyVerification.v4tj)
 				{
-					Log.M43O("4W8MK");
+					Log.InfoCode("4W8MK");
 					result.Activated = true;
 					result.Validated = true;
 				}
 				else
 				{
-					Log.q43R("THN6Q", string.Format("{0},{1},{2},{3}", new object[]
+					Log.InfoCodeString("THN6Q", string.Format("{0},{1},{2},{3}", new object[]
 					{
 						licenseKeyVerification.O4Eg,
 						licenseKeyVerification.C4ET,
@@ -879,7 +879,7 @@ namespace BriroTix.Licensing
 							break;
 
 						case "license_login_required":
-							Log.q43R("49IA4", string.Format("{0}", IsLoggedIn));
+							Log.InfoCodeString("49IA4", string.Format("{0}", IsLoggedIn));
 							result.Issue = D4OB.LoginRequired;
 							break;
 
@@ -900,7 +900,7 @@ namespace BriroTix.Licensing
 				}
 			}
 
-			Log.q43R("H8ECL", string.Format("{0}", result));
+			Log.InfoCodeString("H8ECL", string.Format("{0}", result));
 
 			if (result.Activated | saveOnFailure)
 			{
@@ -957,11 +957,11 @@ namespace BriroTix.Licensing
 
 			await G8W.G8N.B8P(Ry5.VyE(async (Ry5 dialog) =>
 			{
-				Log.M43O("ZEPWC");
+				Log.InfoCode("ZEPWC");
 
 				LicenseVerificationResult responseStruct = await VerifyLicenseKeyAsync(computerId, BriroTix.Settings.mqb().Activation.LicenseKey, true, false);
 
-				Log.q43R("8EY0A", string.Format("{0}", responseStruct));
+				Log.InfoCodeString("8EY0A", string.Format("{0}", responseStruct));
 
 				bool reactivated = responseStruct.Activated;
 				if (!reactivated && responseStruct.Issue == D4OB.LoginRequired)
@@ -1000,7 +1000,7 @@ namespace BriroTix.Licensing
 					dialog.Show();
 			}, (Ry5 dialog) =>
 			{
-				Log.M43O("CXFME");
+				Log.InfoCode("CXFME");
 				S3.YA.K45().NWx(NotificationType.Warning, Tx.T("BriroTix is not activated"),
 					Tx.T("_CHOOSED_NOT_TO_REGISTER__AS_RESULT_NOT_ACTIVATED_"), TimeSpan.FromSeconds(10), "", null, null, false);
 				BriroTix.Settings.mqb().Activation.ComputerIdV2 = null;
@@ -1012,7 +1012,7 @@ namespace BriroTix.Licensing
 			}));
 
 			IsActivated = activated;
-			Log.o43c("PS0IW", activated);
+			Log.InfoCodeBool("PS0IW", activated);
 		}
 
 
@@ -1022,23 +1022,23 @@ namespace BriroTix.Licensing
 			D4t6.O4t9 registrationResponse = await d4bP.C4b7.J4b0(
 				computerId,
 				Mdx.NdP.kdG(S3.YA.i4P().Y491()));
-			Log.q43R("KG87R", string.Format("{0},{1}", computerId, registrationResponse));
+			Log.InfoCodeString("KG87R", string.Format("{0},{1}", computerId, registrationResponse));
 
 			bool validated = false;
 
 			if (registrationResponse.C4oz)
 			{
-				Log.d43n("N71EV");
+				Log.WarnCode("N71EV");
 			}
 			else if (!R8e.F8K.B8Y(registrationResponse.c4oQ))
 			{
 				string errorText = registrationResponse.h4oh == null ? null : OdU.VdM.zdH(registrationResponse.h4oh);
-				Log.m43W("3Q6VX", string.Format("{0}, {1}", registrationResponse.c4oQ, errorText));
+				Log.ErrorCodeData("3Q6VX", string.Format("{0}, {1}", registrationResponse.c4oQ, errorText));
 				validated = true;
 			}
 			else
 			{
-				Log.M43O("50430");
+				Log.InfoCode("50430");
 
 				long? maxVersionTime = registrationResponse.E4tI;
 				if (maxVersionTime != null)
@@ -1058,7 +1058,7 @@ namespace BriroTix.Licensing
 				}
 				else
 				{
-					Log.q43R("ZR6X8", registrationResponse.r4td);
+					Log.InfoCodeString("ZR6X8", registrationResponse.r4td);
 
 					D4OB activationIssue;
 					string issueName = null;
@@ -1093,7 +1093,7 @@ namespace BriroTix.Licensing
 				}
 			}
 
-			Log.q43R("FT13B", string.Format("{0}", validated));
+			Log.InfoCodeString("FT13B", string.Format("{0}", validated));
 			IsValidated = validated;
 			BriroTix.Cache.Values.Activation.Validated = validated;
 
@@ -1106,7 +1106,7 @@ namespace BriroTix.Licensing
 
 		private static bool IsRegistrationCheckDue()
 		{
-			Log.q43R("RBVAN", BriroTix.Cache.Values.Activation.ActivationLastCheckTime ?? "");
+			Log.InfoCodeString("RBVAN", BriroTix.Cache.Values.Activation.ActivationLastCheckTime ?? "");
 			if (BriroTix.Cache.Values.Activation.ActivationLastCheckTime == null)
 			{
 				BriroTix.Cache.Values.Activation.ActivationLastCheckTime = DateTime.Now.ToString(CultureInfo.InvariantCulture);
@@ -1116,16 +1116,16 @@ namespace BriroTix.Licensing
 			DateTime lastCheckTime;
 			if (!DateTime.TryParse(BriroTix.Cache.Values.Activation.ActivationLastCheckTime, CultureInfo.InvariantCulture, DateTimeStyles.None, out lastCheckTime))
 			{
-				Log.d43N("NY21O");
+				Log.ErrorCode("NY21O");
 				BriroTix.Cache.Values.Activation.ActivationLastCheckTime = DateTime.Now.ToString(CultureInfo.InvariantCulture);
 				return true;
 			}
 
 			int daysSinceLastCheck = (int)(DateTime.Now - lastCheckTime).TotalDays;
-			Log.U43g("AGD2O", daysSinceLastCheck);
+			Log.InfoCodeInt("AGD2O", daysSinceLastCheck);
 			if (daysSinceLastCheck >= 3)
 			{
-				Log.U43g("ENL4R", daysSinceLastCheck);
+				Log.InfoCodeInt("ENL4R", daysSinceLastCheck);
 				BriroTix.Cache.Values.Activation.ActivationLastCheckTime = DateTime.Now.ToString(CultureInfo.InvariantCulture);
 				return true;
 			}

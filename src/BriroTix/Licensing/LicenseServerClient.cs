@@ -3,7 +3,7 @@ using System;
 using System.Threading.Tasks;
 using BriroTix.Licensing.Requests;
 using BriroTix.Licensing.Responses;
-using x4Aw;
+using Logging;
 
 namespace BriroTix.Licensing
 {
@@ -13,7 +13,7 @@ namespace BriroTix.Licensing
     /// </summary>
     public class LicenseServerClient
     {
-        private static readonly R4AV Log = new R4AV("FXSMB");
+        private static readonly AppLogger Log = new AppLogger("FXSMB");
 
         /// <summary>
         /// The computer id goes in the URL path. license_key, version_time and login_email go in
@@ -36,7 +36,7 @@ namespace BriroTix.Licensing
             }
             catch (Exception e)
             {
-                LicenseServerClient.Log.y43a("50N8B", e);
+                LicenseServerClient.Log.ErrorCodeException("50N8B", e);
                 throw;
             }
         }
@@ -51,7 +51,7 @@ namespace BriroTix.Licensing
             }
             catch (Exception e)
             {
-                LicenseServerClient.Log.y43a("MKP5N", e);
+                LicenseServerClient.Log.ErrorCodeException("MKP5N", e);
                 throw;
             }
         }
@@ -68,7 +68,7 @@ namespace BriroTix.Licensing
             }
             catch (Exception e)
             {
-                LicenseServerClient.Log.y43a("RAA2R", e);
+                LicenseServerClient.Log.ErrorCodeException("RAA2R", e);
                 throw;
             }
         }
@@ -89,7 +89,7 @@ namespace BriroTix.Licensing
             }
             catch (Exception e)
             {
-                LicenseServerClient.Log.y43a("RAA2R", e);
+                LicenseServerClient.Log.ErrorCodeException("RAA2R", e);
                 throw;
             }
         }
@@ -107,7 +107,7 @@ namespace BriroTix.Licensing
             }
             catch (Exception e)
             {
-                LicenseServerClient.Log.y43a("H1QPI", e);
+                LicenseServerClient.Log.ErrorCodeException("H1QPI", e);
                 throw;
             }
         }
@@ -121,7 +121,7 @@ namespace BriroTix.Licensing
             }
             catch (Exception e)
             {
-                LicenseServerClient.Log.y43a("9JYN7", e);
+                LicenseServerClient.Log.ErrorCodeException("9JYN7", e);
                 throw;
             }
         }
@@ -136,7 +136,7 @@ namespace BriroTix.Licensing
             catch (Exception)
             {
                 // Only the code is logged here, not the exception object.
-                LicenseServerClient.Log.d43N("FPQI7");
+                LicenseServerClient.Log.ErrorCode("FPQI7");
                 throw;
             }
         }

@@ -12,7 +12,7 @@ using Interop2;
 using ToolBarUi;
 using Logging;
 using Hcit;
-using AppShell;
+using AppCore;
 using SSv;
 using System;
 using System.Diagnostics;

@@ -6,7 +6,7 @@ using BriroTix.Web.Models;
 
 namespace BriroTix.Trial {
     public static class TrialApi {
-        private static readonly x4Aw.R4AV Logger = new x4Aw.R4AV("KMO41");
+        private static readonly Logging.AppLogger Logger = new Logging.AppLogger("KMO41");
 
         /// <summary>
         /// An HTTP error status makes GetResponseAsync throw a WebException. A body with success
@@ -23,10 +23,10 @@ namespace BriroTix.Trial {
             using var stream = response.GetResponseStream();
             using var sr = new System.IO.StreamReader(stream);
             var responseString = await sr.ReadToEndAsync();
-            Logger.q43R("SAHGS", responseString);
+            Logger.InfoCodeString("SAHGS", responseString);
 
             var result = ApiResult<string>.Parse(responseString);
-            Logger.q43R("6A396", $"{result.Success},{result.Data}");
+            Logger.InfoCodeString("6A396", $"{result.Success},{result.Data}");
             if (!result.Success) {
                 throw new RequestException(responseString);
             }

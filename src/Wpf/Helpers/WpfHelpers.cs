@@ -6,7 +6,7 @@
  * failure together with a description of the closing window. ShowPopupAsync, ExecuteWithLock and
  * the tooltip setter are standalone utilities.
  */
-using AppShell;
+using AppCore;
 using FatalError;
 using Logging;
 using System;

@@ -25,7 +25,7 @@ using BriroTix;
 using Logging;
 using F3y;
 using Interop2;
-using AppShell;
+using AppCore;
 using LyG;
 using UPb;
 using Hcit;

@@ -15,7 +15,7 @@ using System.Windows.Interop;
 using Unclassified.TxLib;
 using Windows.Services.Store;
 using BriroTix.Managers.ActivationManagers.UwpActivationManager.Models.SkuExtendedJsonData;
-using x4Aw;
+using Logging;
 using CacheActivation = BriroTix.Cache.Values.Activation;
 
 namespace BriroTix.Managers.ActivationManagers
@@ -24,7 +24,7 @@ namespace BriroTix.Managers.ActivationManagers
 	{
 		// Logger
 
-		private static readonly R4AV Log = new R4AV("1WTDI");
+		private static readonly AppLogger Log = new AppLogger("1WTDI");
 
 
 		// Public fields, properties, and methods
@@ -100,7 +100,7 @@ namespace BriroTix.Managers.ActivationManagers
 			var dd = await CheckLicenseAsync();
 			if ( ! dd.q4OE() )
 			{
-				Log.m43W( "USOGZ", dd.o4O9() );
+				Log.ErrorCodeData( "USOGZ", dd.o4O9() );
 			}
 		}
 
@@ -113,7 +113,7 @@ namespace BriroTix.Managers.ActivationManagers
 				storeContext = vuF.xuf( IntPtr.Zero );
 				if ( storeContext == null )
 				{
-					Log.d43N( "UO5VA" );
+					Log.ErrorCode( "UO5VA" );
 					return null;
 				}
 			}
@@ -121,12 +121,12 @@ namespace BriroTix.Managers.ActivationManagers
 			var qr = await storeContext.GetAssociatedStoreProductsAsync( new string[] { "Durable" } );
 			if ( qr.ExtendedError != null )
 			{
-				Log.m43W( "E4O04", qr.ExtendedError.Message );
+				Log.ErrorCodeData( "E4O04", qr.ExtendedError.Message );
 				return null;
 			}
 			if ( qr.Products == null )
 			{
-				Log.d43N( "T876Q" );
+				Log.ErrorCode( "T876Q" );
 				return null;
 			}
 			return qr.Products.Values.ToList();
@@ -149,18 +149,18 @@ namespace BriroTix.Managers.ActivationManagers
 			var c = await storeContext.GetStoreProductForCurrentAppAsync();
 			if ( c.ExtendedError != null )
 			{
-				Log.m43W( "J3LGT", c.ExtendedError.Message );
+				Log.ErrorCodeData( "J3LGT", c.ExtendedError.Message );
 				return false;
 			}
 			var product = c.Product;
 			if ( product == null )
 			{
-				Log.d43N( "1RHHJ" );
+				Log.ErrorCode( "1RHHJ" );
 				return false;
 			}
 			if ( product.Skus == null )
 			{
-				Log.d43N( "U06BH" );
+				Log.ErrorCode( "U06BH" );
 				return false;
 			}
 			foreach ( var sk in product.Skus )
@@ -172,7 +172,7 @@ namespace BriroTix.Managers.ActivationManagers
 				}
 				catch ( Exception err )
 				{
-					Log.y43a( "7NLFN", err );
+					Log.ErrorCodeException( "7NLFN", err );
 					continue;
 				}
 				if ( sku.Sku != null && sku.Sku.CollectionData != null )
@@ -203,7 +203,7 @@ namespace BriroTix.Managers.ActivationManagers
 
 			if ( Settings.mqb().Activation.LicenseKey != null )
 			{
-				Log.M43O( "7AZLH" );
+				Log.InfoCode( "7AZLH" );
 				try
 				{
 					var licenseResult = await G4cg.k4cn();
@@ -212,7 +212,7 @@ namespace BriroTix.Managers.ActivationManagers
 					if ( licenseResult.z4gN() )
 					{
 						_.b4OI( true );
-						Log.M43O( "GJGAP" );
+						Log.InfoCode( "GJGAP" );
 
 						return _;
 					} else if ( licenseResult.W4gc() )
@@ -221,10 +221,10 @@ namespace BriroTix.Managers.ActivationManagers
 						updated = true;
 						_.D4O6( licenseResult.t4gn() );
 					}
-					Log.q43R( "PVF4X", $"{IsLicenseKeyActivated},{updated}" );
+					Log.InfoCodeString( "PVF4X", $"{IsLicenseKeyActivated},{updated}" );
 				} catch ( Exception err )
 				{
-					Log.y43a( "CD22M", err );
+					Log.ErrorCodeException( "CD22M", err );
 				}
 			}
 
@@ -242,10 +242,10 @@ namespace BriroTix.Managers.ActivationManagers
 							G4cg.O4co( false );
 						}
 
-						Log.o43c( "Y8Q9L", IsFullVersion );
+						Log.InfoCodeBool( "Y8Q9L", IsFullVersion );
 					} catch ( Exception err )
 					{
-						Log.d43N( "KXYMI" );
+						Log.ErrorCode( "KXYMI" );
 						_.D4O6( err.Message );
 					}
 				}
@@ -254,7 +254,7 @@ namespace BriroTix.Managers.ActivationManagers
 				// full version.
 				if ( ! IsFullVersion )
 				{
-					Log.M43O( "3R5SL" );
+					Log.InfoCode( "3R5SL" );
 					K4nO.M4ng();
 
 					var fullyCachedData = await K4nO.h4nR();
@@ -265,12 +265,12 @@ namespace BriroTix.Managers.ActivationManagers
 				}
 			}
 
-			Log.M43O( "58LFF" );
+			Log.InfoCode( "58LFF" );
 			_.r4Os( true );
 
 			// Updated cached license info for next run
 			SaveLicenseCache();
-			Log.q43R( "P7743", $"{HasPremiumFeatures},{IsLicenseKeyActivated},{IsTrialActive},{_.N4OU()},{_.U4OH()}" );
+			Log.InfoCodeString( "P7743", $"{HasPremiumFeatures},{IsLicenseKeyActivated},{IsTrialActive},{_.N4OU()},{_.U4OH()}" );
 
 			return _;
 		}
@@ -314,8 +314,8 @@ namespace BriroTix.Managers.ActivationManagers
 			var storeContext = vuF.xuf( windowHandle );
 			if ( storeContext == null )
 			{
-				Log.d43N( "Z7GZP" );
-				return new b4s2<StorePurchaseResult>( Log.V43S(), null );
+				Log.ErrorCode( "Z7GZP" );
+				return new b4s2<StorePurchaseResult>( Log.GetLastMessage(), null );
 			}
 			return new b4s2<StorePurchaseResult>( await storeContext.RequestPurchaseAsync( productId ) );
 		}
@@ -326,15 +326,15 @@ namespace BriroTix.Managers.ActivationManagers
 			var r = await RequestPurchaseAsync( "YOUR_STORE_ADDON_ID", ownerWindow );
 			if ( r.Y4st() )
 			{
-				Log.m43W( "8WXZG", r.H4sx() );
-				return new b4s2<bool>( Log.V43S(), false );
+				Log.ErrorCodeData( "8WXZG", r.H4sx() );
+				return new b4s2<bool>( Log.GetLastMessage(), false );
 			}
 
 			StorePurchaseResult spr = r.Value;
 			if ( spr.ExtendedError != null )
 			{
-				Log.y43a( "FM1VL", spr.ExtendedError );
-				return new b4s2<bool>( Log.V43S(), false );
+				Log.ErrorCodeException( "FM1VL", spr.ExtendedError );
+				return new b4s2<bool>( Log.GetLastMessage(), false );
 			}
 
 			// Snapshot before the change, so LicenseChanged reports true only if the full-version
@@ -342,7 +342,7 @@ namespace BriroTix.Managers.ActivationManagers
 			bool wasFullVersion = IsFullVersion;
 			bool wasTrialActive = IsTrialActive;
 
-			Log.q43R( "151KW", $"{spr.Status}" );
+			Log.InfoCodeString( "151KW", $"{spr.Status}" );
 			switch ( spr.Status )
 			{
 				// Already owning the add-on is treated like a new purchase: the full version is
@@ -447,11 +447,11 @@ namespace BriroTix.Managers.ActivationManagers
 				CacheActivation.DaysLeft = DaysLeft;
 				CacheActivation.IsLicenseCached = true;
 				IsLicenseCached = true;
-				Log.M43O("VZ63E");
+				Log.InfoCode("VZ63E");
 			}
 			catch (Exception err)
 			{
-				Log.y43a("A61F1", err);
+				Log.ErrorCodeException("A61F1", err);
 			}
 		}
 
@@ -462,7 +462,7 @@ namespace BriroTix.Managers.ActivationManagers
 			CacheActivation.DaysLeft = 0;
 			CacheActivation.IsLicenseCached = false;
 			IsLicenseCached = false;
-			Log.M43O("EFWAC");
+			Log.InfoCode("EFWAC");
 		}
 	}
 }

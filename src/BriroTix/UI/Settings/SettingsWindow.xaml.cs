@@ -10,7 +10,7 @@ using System;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
-using AppShell;
+using AppCore;
 using Logging;
 using ModernWpf.Controls;
 using ModernWpf.Controls.Primitives;

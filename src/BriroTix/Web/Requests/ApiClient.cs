@@ -7,7 +7,7 @@ using R8e;
 
 namespace BriroTix.Web.Requests {
     public static class ApiClient {
-        private static readonly x4Aw.R4AV Logger = new x4Aw.R4AV("MPY9C");
+        private static readonly Logging.AppLogger Logger = new Logging.AppLogger("MPY9C");
         private static readonly Random NoCacheRandom = new Random();
 
         /// <summary>
@@ -32,21 +32,21 @@ namespace BriroTix.Web.Requests {
                 var data = Activator.CreateInstance<TResponse>();
 
                 var responseString = await F8K.n8A(response);
-                Logger.q43R("FFZ41", responseString);
+                Logger.InfoCodeString("FFZ41", responseString);
 
                 var parseFailed = false;
                 BaseResponse.ErrorData errorData = null;
                 // On this branch the body is parsed as ErrorData and then parsed again below as
                 // TResponse.
                 if (!F8K.k8Z(response)) {
-                    Logger.Q43A("WWGYU",
+                    Logger.WarnCodeData("WWGYU",
                         $"Failed for:  {F8K.T8T(request)}, Status code: {response.StatusCode}");
                     if (!string.IsNullOrEmpty(responseString)) {
                         try {
                             errorData = VdM.rdL<BaseResponse.ErrorData>(responseString);
                         }
                         catch (Exception ex) {
-                            Logger.m43W("Y4QU4", $"Ex: {ex}. Text: {responseString}");
+                            Logger.ErrorCodeData("Y4QU4", $"Ex: {ex}. Text: {responseString}");
                             parseFailed = true;
                         }
                     }
@@ -57,7 +57,7 @@ namespace BriroTix.Web.Requests {
                         data = VdM.rdL<TResponse>(responseString);
                     }
                     catch (Exception ex) {
-                        Logger.m43W("FX4D4", $"Ex: {ex}. Text: {responseString}");
+                        Logger.ErrorCodeData("FX4D4", $"Ex: {ex}. Text: {responseString}");
                         parseFailed = true;
                     }
                 }
@@ -91,14 +91,14 @@ namespace BriroTix.Web.Requests {
                     case WebExceptionStatus.Timeout:
                     case WebExceptionStatus.ProxyNameResolutionFailure:
                     case WebExceptionStatus.UnknownError:
-                        Logger.Q43A("SWKBH",
+                        Logger.WarnCodeData("SWKBH",
                             $"Request {F8K.T8T(request)} failed, connectivity error status: {ex.Status}, exception: {ex}");
                         var errorData = Activator.CreateInstance<TResponse>();
                         errorData.IsConnectivityError = true;
 
                         return errorData;
                     default:
-                        Logger.m43W("VTWSK", $"Request {F8K.T8T(request)} failed. ex: {ex}");
+                        Logger.ErrorCodeData("VTWSK", $"Request {F8K.T8T(request)} failed. ex: {ex}");
                         throw;
                 }
             }

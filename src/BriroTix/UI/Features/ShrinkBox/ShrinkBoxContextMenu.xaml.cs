@@ -14,7 +14,7 @@ namespace BriroTix.UI.Features.ShrinkBox
         /// <summary>
         /// This logger is shared by every context menu instance.
         /// </summary>
-        private static readonly x4Aw.R4AV Logger = new x4Aw.R4AV("WH5SM");
+        private static readonly Logging.AppLogger Logger = new Logging.AppLogger("WH5SM");
 
         private readonly osv.CsC shrinkBoxWindow;
 

@@ -12,7 +12,7 @@ using WpfExtensions;
 using LicenseDialogs;
 using FontAwesome.WPF;
 using Formatting;
-using AppShell;
+using AppCore;
 using ModernWpf;
 using NLog;
 using Notification.Wpf;

@@ -7,7 +7,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using AppShell;
+using AppCore;
 using Unclassified.TxLib;
 
 namespace BriroTix.UI.Settings.Controls

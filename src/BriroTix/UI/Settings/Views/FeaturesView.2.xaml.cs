@@ -12,7 +12,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using AppShell;
+using AppCore;
 using ConfirmDialogs;
 using Hcit;
 using l0S;

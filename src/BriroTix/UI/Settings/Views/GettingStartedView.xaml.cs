@@ -8,7 +8,7 @@ namespace BriroTix.UI.Settings.Views
 {
     public partial class GettingStartedView : System.Windows.Controls.Page
     {
-        private static readonly x4Aw.R4AV Log = new x4Aw.R4AV("7T5A6");
+        private static readonly Logging.AppLogger Log = new Logging.AppLogger("7T5A6");
         private BriroTix.UI.Settings.SettingsWindow settingsWindow;
 
         public GettingStartedView()
@@ -23,7 +23,7 @@ namespace BriroTix.UI.Settings.Views
             // A failed lookup is only logged, and the field stays null.
             if (this.settingsWindow == null)
             {
-                Log.r43X("settingsWindow is null", false);
+                Log.ErrorAndNotify("settingsWindow is null", false);
                 return;
             }
         }

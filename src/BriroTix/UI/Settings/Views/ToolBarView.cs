@@ -18,7 +18,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using AppShell;
+using AppCore;
 using Hcit;
 using Logging;
 using ModernWpf.Controls;
