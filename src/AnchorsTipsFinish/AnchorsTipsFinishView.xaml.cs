@@ -24,20 +24,20 @@ namespace AnchorsTipsFinish
         /// </summary>
         private void View_OnLoaded(object sender, RoutedEventArgs e)
         {
-            if (Settings.GetInstance().Features.Anchor.ShowAnchorsTips)
+            if (Settings.Instance.Features.Anchor.ShowAnchorsTips)
             {
-                Settings.GetInstance().Features.Anchor.ShowAnchorsTips = false;
+                Settings.Instance.Features.Anchor.ShowAnchorsTips = false;
             }
         }
 
         private void CheckBox_OnChecked(object sender, RoutedEventArgs e)
         {
-            Settings.GetInstance().Features.Anchor.ShowAnchorsTips = false;
+            Settings.Instance.Features.Anchor.ShowAnchorsTips = false;
         }
 
         private void CheckBox_OnUnchecked(object sender, RoutedEventArgs e)
         {
-            Settings.GetInstance().Features.Anchor.ShowAnchorsTips = true;
+            Settings.Instance.Features.Anchor.ShowAnchorsTips = true;
         }
     }
 }

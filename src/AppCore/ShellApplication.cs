@@ -3,7 +3,7 @@
  * normal instance loads activation, hotkeys, the tray, startup dialogs, and the update and rating
  * timers. The elevated helper connects to the WINTOP_ADMINHELPER pipe and runs window commands
  * sent by the normal instance. Both roles share static state (app manager, activation manager,
- * notifier, pipe ends, exit flag) and an STA background thread that drains ActionQueue every 10
+ * notifier, pipe ends, exit flag) and an STA background thread that drains QueueManager every 10
  * ms. The normal instance starts the helper on demand through StartAdminHelper and
  * ExecuteCommands. Every exit goes through ExitProgram2, and EnsureExit kills the process if
  * threads linger.
@@ -25,7 +25,6 @@ using AppLifecycle;
 using CloseDialog;
 using ConfirmDialogs;
 using FatalError;
-using Formatting;
 using IpcMessages;
 using LicenseLoading;
 using Logging;
@@ -34,8 +33,10 @@ using MouseHotkeys;
 using Notifications.Wpf;
 using NotificationService;
 using PackageInterop;
-using PipeClients;
-using PipeServers;
+using BriroTix.Ipc;
+using K4Ao;
+using Hcit;
+using ECL;
 using SettingsWizard;
 using SuggestProDialog;
 using TrayApp;
@@ -44,10 +45,12 @@ using Usy;
 using Views;
 using BriroTix;
 using BriroTix.ToolBar;
+using BriroTix.Managers.ActivationManagers;
+using BriroTix.Managers.ActivationManagers.UwpActivationManager;
 using BriroTix.UI.Settings;
 using Wpf.Helpers;
 using WpfExtensions;
-using LanguageType = BriroTix.Settings.GeneralSettings.LanguageType;
+using LanguageType = BriroTix.Settings.GeneralType.LanguageType;
 
 namespace AppCore
 {
@@ -92,8 +95,8 @@ namespace AppCore
         /// clears it.
         /// </summary>
         public bool HasLicenseWindow() => promotionCouponDialog != null;
-        public static PipeServer<CommandMessage> GetIpcServer() => ipcServer;
-        private static void SetIpcServer(PipeServer<CommandMessage> value) => ipcServer = value;
+        public static PipeCommandServer<CommandMessage> GetIpcServer() => ipcServer;
+        private static void SetIpcServer(PipeCommandServer<CommandMessage> value) => ipcServer = value;
         public static PipeClient<CommandMessage> GetIpcClient() => ipcClient;
         private static void SetIpcClient(PipeClient<CommandMessage> value) => ipcClient = value;
         private static readonly AppLogger Logger = new AppLogger("5ZH8X");
@@ -172,8 +175,8 @@ namespace AppCore
 
             Logger.Info("Load settings");
 
-            Settings.SetSyncMode(imAdminHelper);
-            Settings.Reload();
+            Settings.ReadOnlyMode = imAdminHelper;
+            Settings.Load();
 
             if (!imAdminHelper)
             {
@@ -192,7 +195,7 @@ namespace AppCore
             // An elevated scheduled launch whose settings no longer want elevation removes the
             // elevated startup registration and shuts down. Application.Shutdown does not end this
             // method, so the return is what stops the rest of startup.
-            if (GetAppManager().SupportsAutoUpdate() && GetAppManager().IsAdministrator() && GetAppManager().IsScheduledLaunch() && !Settings.Current().General.IsRunAsAdmin)
+            if (GetAppManager().SupportsAutoUpdate() && GetAppManager().IsAdministrator() && GetAppManager().IsScheduledLaunch() && !Settings.Instance.General.IsRunAsAdmin)
             {
                 GetAppManager().SetRunAsAdminOnStartup(false);
                 GetAppInstance().Shutdown();
@@ -224,11 +227,11 @@ namespace AppCore
                 // be asked, so the app relaunches itself elevated. On success RestartAsAdmin kills
                 // this process. On failure the callback clears IsRunAsAdmin, so the next launch
                 // does not try again.
-                if (GetAppManager().SupportsAutoUpdate() && Settings.Current().General.IsRunAsAdmin && !GetAppManager().IsAdministrator())
+                if (GetAppManager().SupportsAutoUpdate() && Settings.Instance.General.IsRunAsAdmin && !GetAppManager().IsAdministrator())
                 {
-                    if (!Settings.Current().General.AskForRunAsAdmin)
+                    if (!Settings.Instance.General.AskForRunAsAdmin)
                     {
-                        if (RestartAsAdmin(null, () => Settings.Current().General.IsRunAsAdmin = false))
+                        if (RestartAsAdmin(null, () => Settings.Instance.General.IsRunAsAdmin = false))
                         {
                             return;
                         }
@@ -360,7 +363,7 @@ namespace AppCore
             if (!HasIpcClient())
             {
                 Logger.Info("Loading hotkeys");
-                HotkeyManager.Initialize();
+                BriroTix.HotKeys.HotKeysManager.Init();
 
                 Logger.Info("Loading mouse hotkeys");
                 MouseHotkeyManager.Start();
@@ -424,11 +427,11 @@ namespace AppCore
 
                 // ImportSettingsAsync sets this before restarting. Setting it back to null after
                 // the success notice limits the message to the first run after an import.
-                if (Settings.Current().IsSettingsImportFile == true)
+                if (Settings.Instance.IsSettingsImportFile == true)
                 {
                     // Remove the flag
                     GetNotifier().ShowSuccess(Tx.T("BriroTix started successfully with the newly imported settings"), "BriroTix", null, null, null);
-                    Settings.Current().IsSettingsImportFile = null;
+                    Settings.Instance.IsSettingsImportFile = null;
                 }
             }
             else
@@ -453,7 +456,7 @@ namespace AppCore
         /// <summary>
         /// Helper-side dispatcher for pipe messages. CommandId is cast to CommandType and Handle
         /// names the target window. For on/off commands, Parameter 1 means on and any other value
-        /// means off. Unknown ids match no case and are ignored. Work is handed to ActionQueue or
+        /// means off. Unknown ids match no case and are ignored. Work is handed to QueueManager or
         /// the UI-thread helper rather than done inline. Per-window commands look the window up and
         /// do nothing when the helper does not track it.
         /// </summary>
@@ -467,7 +470,7 @@ namespace AppCore
                     // Parameter 1 marks it as previously unregistered. A null result from
                     // CreateWindowItem adds nothing. Initialize runs before the add and
                     // InitializeWindowItem after it.
-                    ActionQueue.RunActionInThreadQueue2(() =>
+                    Usy.QueueManager.RunActionInThreadQueue2(() =>
                     {
                         var windows = WindowManager.Windows;
                         if (windows.Contains(command.Handle))
@@ -495,18 +498,18 @@ namespace AppCore
                     }, "VJ29R", true);
                     break;
                 case CommandType.UnlistUnmanagedWindows:
-                    ActionQueue.RunActionInThreadQueue2(WindowManager.UnlistUnmanagedWindows, "W1GCJ", true);
+                    Usy.QueueManager.RunActionInThreadQueue2(WindowManager.UnlistUnmanagedWindows, "W1GCJ", true);
                     break;
                 case CommandType.SetOnTop:
                     // Parameter 1 sets the window on top and any other value clears it. The ?.
                     // skips handles the helper does not track.
-                    ActionQueue.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.SetOnTop(command.Parameter == 1, true, true), "DL05L", true, null);
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.SetOnTop(command.Parameter == 1, true, true), "DL05L", true, null);
                     break;
                 case CommandType.ToggleOnTop:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleOnTop(), "IOORW", true, null);
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleOnTop(), "IOORW", true, null);
                     break;
                 case CommandType.Shrink:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() =>
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         var f = WindowManager.FindWindowItem(command.Handle);
                         if (f == null)
@@ -520,10 +523,10 @@ namespace AppCore
                     }, "EP6K6", true, null);
                     break;
                 case CommandType.ShrinkMinimizeToTaskbar:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ShrinkMinimizeToTaskbar(true), "MP7K1", true, null);
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ShrinkMinimizeToTaskbar(true), "MP7K1", true, null);
                     break;
                 case CommandType.ShowCropSelector:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() =>
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         var f = WindowManager.FindWindowItem(command.Handle);
                         if (f == null)
@@ -533,16 +536,16 @@ namespace AppCore
                     }, "NXZLI", true, null);
                     break;
                 case CommandType.ToggleShrink:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleShrink(), "4CMY0", true, null);
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleShrink(), "4CMY0", true, null);
                     break;
                 case CommandType.ToggleShrinkMouseInteract:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleShrinkMouseInteract(), "74R9T", true, null);
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleShrinkMouseInteract(), "74R9T", true, null);
                     break;
                 case CommandType.ToggleShrinkCropEditor:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleShrinkCropEditor(), "IFF65", true, null);
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleShrinkCropEditor(), "IFF65", true, null);
                     break;
                 case CommandType.DarkMode:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() =>
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         var f = WindowManager.FindWindowItem(command.Handle);
                         if (f == null)
@@ -556,10 +559,10 @@ namespace AppCore
                     }, "OPFVV", true, null);
                     break;
                 case CommandType.ToggleDarkMode:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleDarkMode(), "6T8SK", true, null);
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleDarkMode(), "6T8SK", true, null);
                     break;
                 case CommandType.Opacity:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() =>
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         var f = WindowManager.FindWindowItem(command.Handle);
                         if (f == null)
@@ -574,26 +577,26 @@ namespace AppCore
                     }, "6G12F", true, null);
                     break;
                 case CommandType.ToggleOpacity:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleOpacity(), "8AOJS", true, null);
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleOpacity(), "8AOJS", true, null);
                     break;
                 case CommandType.ToggleClickThrough:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleClickThrough(), "0VHQP", true, null);
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleClickThrough(), "0VHQP", true, null);
                     break;
                 case CommandType.RequestOpacityLevel:
                     // The byte cast keeps only the low 8 bits of Parameter. Example: 300 becomes
                     // 44, and 255 passes through unchanged.
-                    ActionQueue.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.RequestOpacityLevel((byte)command.Parameter, null, null), "MEBJV", true, null);
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.RequestOpacityLevel((byte)command.Parameter, null, null), "MEBJV", true, null);
                     break;
                 case CommandType.AdjustOpacity:
                     // Unlike RequestOpacityLevel, the int Parameter is passed through without
                     // truncation.
-                    ActionQueue.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.AdjustOpacity(command.Parameter), "YLQYH", true, null);
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.AdjustOpacity(command.Parameter), "YLQYH", true, null);
                     break;
                 case CommandType.ClickThroughOpacity:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.SetClickThroughOpacity(command.Parameter == 1, null, null), "39GEU", true, null);
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.SetClickThroughOpacity(command.Parameter == 1, null, null), "39GEU", true, null);
                     break;
                 case CommandType.GlassMode:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() =>
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         var f = WindowManager.FindWindowItem(command.Handle);
                         if (f == null)
@@ -607,21 +610,21 @@ namespace AppCore
                     }, "BAXF8", true, null);
                     break;
                 case CommandType.ToggleGlassMode:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleGlassMode(), "YZ0TV", true, null);
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleGlassMode(), "YZ0TV", true, null);
                     break;
                 case CommandType.MinimizeWindow:
                     // Minimize and close go to the UI-thread helper at ApplicationIdle priority
                     // instead of the action queue, with the wait flag false.
-                    ActionQueue.EnsureRunInUiThread(() => WindowManager.FindWindowItem(command.Handle)?.MinimizeWindow(true), "LCW6V", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => WindowManager.FindWindowItem(command.Handle)?.MinimizeWindow(true), "LCW6V", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.CloseWindow:
-                    ActionQueue.EnsureRunInUiThread(() => WindowManager.FindWindowItem(command.Handle)?.CloseWindow(true), "O6QAX", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => WindowManager.FindWindowItem(command.Handle)?.CloseWindow(true), "O6QAX", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.MinimizeAllShrunkWindows:
                     // The bulk commands are request and response. Every path sends exactly one
                     // reply: Status carries the handle returned by WindowManager, and a null reply
                     // is sent when the call throws.
-                    ActionQueue.RunQueuedActionWithOptionalWait(() =>
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         try
                         {
@@ -639,7 +642,7 @@ namespace AppCore
                     }, "DCGE0", true, null);
                     break;
                 case CommandType.MinimizePipWindows:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() =>
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         try
                         {
@@ -657,7 +660,7 @@ namespace AppCore
                     }, "KP3M3", true, null);
                     break;
                 case CommandType.MinimizeAllWindows:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() =>
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         try
                         {
@@ -675,7 +678,7 @@ namespace AppCore
                     }, "CF9XE", true, null);
                     break;
                 case CommandType.UntopAllWindows:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() =>
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         try
                         {
@@ -693,7 +696,7 @@ namespace AppCore
                     }, "55R2L", true, null);
                     break;
                 case CommandType.UnshrinkAllWindows:
-                    ActionQueue.RunQueuedActionWithOptionalWait(() =>
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         try
                         {
@@ -713,57 +716,57 @@ namespace AppCore
                 case CommandType.ReloadSettings:
                     // Reloads settings from storage so the helper picks up values the normal
                     // instance has saved.
-                    ActionQueue.RunQueuedActionWithOptionalWait(ResetSettings, "WDOTF", true, null);
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(ResetSettings, "WDOTF", true, null);
                     break;
                 case CommandType.ApplyHighlightOption:
                     // Each apply, enable or refresh command reloads settings first. The message
                     // carries only an id, a handle and one number, so the helper must read the
                     // actual values from the saved settings.
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyHighlightOption(); }, "D615X", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyHighlightOption(); }, "D615X", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.ApplyDisableWhenMaximized:
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyDisableWhenMaximized(); }, "VSCGO", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyDisableWhenMaximized(); }, "VSCGO", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.RefreshHighlights:
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.RefreshHighlights(); }, "I5IFY", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.RefreshHighlights(); }, "I5IFY", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.SetCompactMode:
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.SetCompactMode(command.Parameter == 1); }, "HV4B8", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.SetCompactMode(command.Parameter == 1); }, "HV4B8", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.ApplyOpacityLevel:
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyOpacityLevel(); }, "K4U0P", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyOpacityLevel(); }, "K4U0P", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.ApplyMouseAboveOpacity:
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyMouseAboveOpacity(); }, "E775O", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyMouseAboveOpacity(); }, "E775O", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.EnableToolbar:
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.EnableToolbar(false, false); }, "7DP33", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.EnableToolbar(false, false); }, "7DP33", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.DisableToolbar:
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.DisableToolbar(false, false); }, "JLW9R", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.DisableToolbar(false, false); }, "JLW9R", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.RefreshToolbarPopup:
                     // The toolbar popup may not exist in the helper; ?. makes the refresh a no-op
                     // then.
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); ToolBarHoverController.ToolBarPopup()?.Refresh(); }, "FCCYS", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); ToolBarHoverController.ToolBarPopup()?.ApplyToolbarTheme(); }, "FCCYS", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.ApplyTopMostState:
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyTopMostState(); }, "6E2HJ", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyTopMostState(); }, "6E2HJ", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.ClearToolbarState:
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); ToolBarHoverController.ToolBar()?.ClearState(); }, "XQKAO", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); ToolBarHoverController.ToolBar()?.ApplyDefaultColor(); }, "XQKAO", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.ResetToolbarPosition:
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); ToolBarHoverController.ToolBar()?.ResetPosition(); }, "IEOWV", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); ToolBarHoverController.ToolBar()?.ApplyArrowThickness(); }, "IEOWV", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.ApplyExclusionMode:
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyExclusionMode(); }, "R8XTL", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyExclusionMode(); }, "R8XTL", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.EnableGameModeCheck:
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.EnableGameModeCheck(); }, "N9G7F", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.EnableGameModeCheck(); }, "N9G7F", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.DisableGameModeCheck:
-                    ActionQueue.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.DisableGameModeCheck(); }, "SCJBQ", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.DisableGameModeCheck(); }, "SCJBQ", false, DispatcherPriority.ApplicationIdle);
                     break;
             }
         }
@@ -822,17 +825,17 @@ namespace AppCore
         private void AskStartWithWindows()
         {
             // Start with windows, ask question
-            if (!GetAppManager().IsInstalled() || GetAppManager().StartsWithWindows() || !Settings.Current().General.AskForStartWithWindows)
+            if (!GetAppManager().IsInstalled() || GetAppManager().StartsWithWindows() || !Settings.Instance.General.AskForStartWithWindows)
                 return;
 
             {
                 var f = ConfirmDialog.CreateStartWithWindowsDialog();
-                f.AddConfirmedHandler((s, e) =>
+                f.YesButtonClicked += (s, e) =>
                 {
-                    Settings.Current().General.AskForStartWithWindows = !f.DontShowCheckBox.IsChecked.GetValueOrDefault();
-                    GetAppManager().SetStartWithWindows(true, Settings.Current().General.IsRunAsAdmin);
-                });
-                f.AddDeclinedHandler((s, e) => Settings.Current().General.AskForStartWithWindows = !f.DontShowCheckBox.IsChecked.GetValueOrDefault());
+                    Settings.Instance.General.AskForStartWithWindows = !f.DontShowCheckBox.IsChecked.GetValueOrDefault();
+                    GetAppManager().SetStartWithWindows(true, Settings.Instance.General.IsRunAsAdmin);
+                };
+                f.NoButtonClicked += (s, e) => Settings.Instance.General.AskForStartWithWindows = !f.DontShowCheckBox.IsChecked.GetValueOrDefault();
                 EnqueueStartupWindow(f);
             }
         }
@@ -844,7 +847,7 @@ namespace AppCore
         private void ShowSettingsWizardIfNeeded()
         {
             // Settings wizard
-            if (!Settings.Current().General.ShowSettingsWizard)
+            if (!Settings.Instance.General.ShowSettingsWizard)
                 return;
 
             settingsWizardWindow = new SettingsWizardWindow();
@@ -915,7 +918,7 @@ namespace AppCore
             if (HasLicenseWindow())
                 return;
 
-            if (Settings.Current().Activation.ShowTrialExpiredDialog)
+            if (Settings.Instance.Activation.ShowTrialExpiredDialog)
                 return;
 
             if (PromotionCouponDialog.ShouldSuggestPromotion())
@@ -926,7 +929,7 @@ namespace AppCore
                 return;
             }
 
-            if (Settings.Current().Activation.ShowSuggestProVerDialog)
+            if (Settings.Instance.Activation.ShowSuggestProVerDialog)
             {
                 ShowProUpgrade(false);
                 EnqueueStartupWindow(suggestProWindow);
@@ -946,20 +949,20 @@ namespace AppCore
         private void AskRunAsAdmin()
         {
             // Run as admin, ask question
-            if (!GetAppManager().SupportsAutoUpdate() || !Settings.Current().General.IsRunAsAdmin || GetAppManager().IsAdministrator() || !Settings.Current().General.AskForRunAsAdmin)
+            if (!GetAppManager().SupportsAutoUpdate() || !Settings.Instance.General.IsRunAsAdmin || GetAppManager().IsAdministrator() || !Settings.Instance.General.AskForRunAsAdmin)
                 return;
 
             {
                 var f = ConfirmDialog.CreateRunAsAdminDialog((confirmed, askAgain) =>
                 {
-                    Settings.Current().General.AskForRunAsAdmin = askAgain;
+                    Settings.Instance.General.AskForRunAsAdmin = askAgain;
                     if (confirmed)
                     {
-                        RestartAsAdmin(() => Settings.Current().General.IsRunAsAdmin = true, null);
+                        RestartAsAdmin(() => Settings.Instance.General.IsRunAsAdmin = true, null);
                     }
                     else
                     {
-                        Settings.Current().General.IsRunAsAdmin = false;
+                        Settings.Instance.General.IsRunAsAdmin = false;
                     }
                 });
                 EnqueueStartupWindow(f);
@@ -982,12 +985,12 @@ namespace AppCore
         /// </summary>
         public void BackgroundLoop()
         {
-            ActionQueue.SetQueueEnabled(true);
+            Usy.QueueManager.SetQueueEnabled(true);
             SetIsQueueRunning(true);
             while (!IsExiting())
             {
                 Thread.Sleep(10);
-                ActionQueue.RunNextQueuedAction();
+                Usy.QueueManager.RunNextQueuedAction();
                 try
                 {
                     // The hourly trial check runs only in the normal instance and only while
@@ -1021,7 +1024,7 @@ namespace AppCore
 
             // The queue is switched off before window items are cleared, so no further queued
             // actions are run by this loop.
-            ActionQueue.SetQueueEnabled(false);
+            Usy.QueueManager.SetQueueEnabled(false);
             WindowManager.ClearWindowItems();
 
             // Shutdown even for the background process
@@ -1033,7 +1036,7 @@ namespace AppCore
         /// <summary>
         /// Starts a worker only if none is alive, so repeated calls are harmless. It is an STA
         /// background thread, so it does not keep the process alive by itself. Its id is registered
-        /// with ActionQueue before Start, so the id is in place before the first queued action
+        /// with QueueManager before Start, so the id is in place before the first queued action
         /// runs.
         /// </summary>
         private void StartBackgroundThread()
@@ -1047,7 +1050,7 @@ namespace AppCore
                 };
                 backgroundThread.SetApartmentState(ApartmentState.STA);
 
-                ActionQueue.SetUiThreadId(backgroundThread.ManagedThreadId);
+                Usy.QueueManager.SetUiThreadId(backgroundThread.ManagedThreadId);
                 backgroundThread.Start();
             }
         }
@@ -1099,13 +1102,13 @@ namespace AppCore
         /// </summary>
         private static void RunWithAdminAccess(Action action, Action declined = null)
         {
-            if (!Settings.Current().General.AskForAdminAccess || HasIpcServer())
+            if (!Settings.Instance.General.AskForAdminAccess || HasIpcServer())
             {
                 action();
                 return;
             }
 
-            ActionQueue.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (adminAccessDialog != null)
                 {
@@ -1119,16 +1122,16 @@ namespace AppCore
                         DontShowCheckBox = { Visibility = Visibility.Visible, IsChecked = true }
                     };
                     adminAccessDialog = f;
-                    adminAccessDialog.AddConfirmedHandler((s, e) =>
+                    adminAccessDialog.YesButtonClicked += (s, e) =>
                     {
-                        Settings.Current().General.AskForAdminAccess = !adminAccessDialog.IsDontShowChecked();
+                        Settings.Instance.General.AskForAdminAccess = !adminAccessDialog.IsDontShowChecked();
                         action();
-                    });
-                    adminAccessDialog.AddDeclinedHandler((s, e) =>
+                    };
+                    adminAccessDialog.NoButtonClicked += (s, e) =>
                     {
-                        Settings.Current().General.AskForAdminAccess = !adminAccessDialog.IsDontShowChecked();
+                        Settings.Instance.General.AskForAdminAccess = !adminAccessDialog.IsDontShowChecked();
                         declined?.Invoke();
-                    });
+                    };
                     // Clearing the field on close lets the next request open a fresh dialog.
                     adminAccessDialog.Closed += (s, e) => adminAccessDialog = null;
                     adminAccessDialog.Show();
@@ -1145,7 +1148,7 @@ namespace AppCore
         /// Normal instance's end of the pipe. It stays null until StartAdminHelper succeeds and
         /// becomes null again when the helper exits or startup fails.
         /// </summary>
-        private static PipeServer<CommandMessage> ipcServer;
+        private static PipeCommandServer<CommandMessage> ipcServer;
         private static PipeClient<CommandMessage> ipcClient;
         /// <summary>
         /// Reentrancy guard: a call made while the helper is still starting returns immediately.
@@ -1184,8 +1187,8 @@ namespace AppCore
                 adminHelperProcess.Exited += (s, e) => SetIpcServer(null);
 
                 WindowManager.RefreshToolbar();
-                SetIpcServer(new PipeServer<CommandMessage>("WINTOP_ADMINHELPER", command => string.Format("{0}{1}{2}", command.CommandId, command.Handle, command.Parameter)));
-                GetIpcServer().Start();
+                SetIpcServer(new PipeCommandServer<CommandMessage>("WINTOP_ADMINHELPER", command => string.Format("{0}{1}{2}", command.CommandId, command.Handle, command.Parameter)));
+                GetIpcServer().StartAndInitConnection();
                 // Window states are pushed to all windows only after the server has started.
                 WindowManager.ApplyWindowStatesToAll();
                 Logger.Info("Adming helper process successfully started");
@@ -1458,11 +1461,11 @@ namespace AppCore
             {
                 Message = { Text = string.Format(Tx.T("A new version has been released _X_ would you like to download it now_"), GetAppManager().GetLatestVersion()) }
             };
-            f.AddConfirmedHandler((s, e) => GetAppManager().OpenReleasesPage());
+            f.YesButtonClicked += (s, e) => GetAppManager().OpenReleasesPage();
             // The timer is switched off before awaiting the dialog, so an hourly tick cannot open
             // a second prompt while this one is open.
             SetUpdateCheckEnabled(false);
-            await f.ShowPopupAsync();
+            await WpfHelpers.ShowPopupAsync(f);
 
             return true;
         }
@@ -1477,10 +1480,10 @@ namespace AppCore
             if (WindowManager.IsGameMode())
                 return false;
 
-            if (Settings.Current().General.Updates.LastUpdateCheckTime == null)
+            if (Settings.Instance.General.Updates.LastUpdateCheckTime == null)
                 return true;
 
-            if (!DateTime.TryParse(Settings.Current().General.Updates.LastUpdateCheckTime, CultureInfo.InvariantCulture, DateTimeStyles.None, out var lastCheckTime))
+            if (!DateTime.TryParse(Settings.Instance.General.Updates.LastUpdateCheckTime, CultureInfo.InvariantCulture, DateTimeStyles.None, out var lastCheckTime))
                 return true;
 
             return (int)(DateTime.Now - lastCheckTime).TotalDays > 3;
@@ -1566,13 +1569,13 @@ namespace AppCore
 
             // Captured before anything is paused, so only positioning that was actually running
             // gets suspended and later resumed.
-            var supense = WindowManager.GetAnchorEngine()?.IsPositioning() ?? false;
+            var supense = WindowManager.GetAnchorEngine()?.IsThreadAlive() ?? false;
             var resumeElementsManagerThread = false;
             var resumeOnRunningThread = false;
 
             try
             {
-                ActionQueue.SetQueueEnabled(false);
+                Usy.QueueManager.SetQueueEnabled(false);
                 backgroundThread?.Suspend();
                 // Set only after Suspend returns, so a failed suspend is not followed by a Resume.
                 resumeOnRunningThread = true;
@@ -1587,7 +1590,7 @@ namespace AppCore
             {
                 try
                 {
-                    WindowManager.GetAnchorEngine().SuspendPositioning();
+                    WindowManager.GetAnchorEngine().Suspend();
                     resumeElementsManagerThread = true;
                 }
                 catch (Exception ex)
@@ -1599,7 +1602,7 @@ namespace AppCore
             try
             {
                 fatalErrorWindow = new FatalErrorWindow(exception);
-                await fatalErrorWindow.ShowPopupAsync();
+                await WpfHelpers.ShowPopupAsync(fatalErrorWindow);
 
                 // Both dismiss and abort mean exit; only abort also asks for a restart.
                 isExitIssue = fatalErrorWindow.GetDismissed() || fatalErrorWindow.GetAborted();
@@ -1616,7 +1619,7 @@ namespace AppCore
             {
                 if (resumeOnRunningThread)
                 {
-                    ActionQueue.SetQueueEnabled(true);
+                    Usy.QueueManager.SetQueueEnabled(true);
                     backgroundThread?.Resume();
                 }
             }
@@ -1629,7 +1632,7 @@ namespace AppCore
             {
                 try
                 {
-                    WindowManager.GetAnchorEngine().ResumePositioning();
+                    WindowManager.GetAnchorEngine().Resume();
                 }
                 catch (Exception ex)
                 {
@@ -1768,7 +1771,7 @@ namespace AppCore
                     ShowActivated = false,
                     ShowInTaskbar = true
                 };
-                await dialog.ShowPopupAsync();
+                await WpfHelpers.ShowPopupAsync(dialog);
 
                 Cache.Values.Other.AskedToRate = true;
                 Cache.Values.Other.DontAskRateAgain = dialog.IsDontShowChecked();
@@ -1790,7 +1793,7 @@ namespace AppCore
                     var f = new ConfirmDialog();
                     f.Message.Text = Tx.T("_PROVIDE_FEEDBACK_QUESTION_");
 
-                    await f.ShowPopupAsync();
+                    await WpfHelpers.ShowPopupAsync(f);
                     if (f.IsConfirmed())
                     {
                         Process.Start("https://support.example/contact/");
@@ -1809,10 +1812,10 @@ namespace AppCore
             if (WindowManager.IsAnchorEnabled())
                 return true;
 
-            if (ToolBarHoverController.ToolBarPopup()?.IsActive() ?? false)
+            if (ToolBarHoverController.ToolBarPopup()?.IsActive ?? false)
                 return true;
 
-            if (ToolBarHoverController.ToolBar()?.IsActive() ?? false)
+            if (ToolBarHoverController.ToolBar()?.IsActive ?? false)
                 return true;
 
             return WindowManager.Windows.GetItems().Any(w => w.HasActiveFeature());
@@ -1932,7 +1935,7 @@ namespace AppCore
         /// </summary>
         public static void ResetSettings()
         {
-            Settings.Reload();
+            Settings.Load();
         }
 
         /// <summary>
@@ -1945,13 +1948,13 @@ namespace AppCore
             try
             {
                 Logger.Info(string.Format("Exporting settings (filePath={0},includeLicenseKey={1})", filePath, includeLicenseKey));
-                var settings = Settings.Current();
+                var settings = Settings.Instance;
                 if (!includeLicenseKey)
                 {
                     settings = settings.Clone();
-                    settings.Activation = new Settings.ActivationSettings();
+                    settings.Activation = new Settings.ActivationType();
                 }
-                SettingsFileWriter.Write(filePath, settings.Serialize());
+                SettingsFileWriter.Write(filePath, settings.ToStringValue());
 
                 Logger.Info("Settings exported successfully");
 
@@ -1977,7 +1980,7 @@ namespace AppCore
             Settings s;
             try
             {
-                s = Settings.LoadFromFile(settingsFilePath);
+                s = Settings.FromFile(settingsFilePath);
             }
             catch (Exception ex)
             {
@@ -1994,7 +1997,7 @@ namespace AppCore
                 // one, so the import leaves activation as it is.
                 if (GetActivationManager().IsPreviewing())
                 {
-                    s.Activation = Settings.Current().Activation;
+                    s.Activation = Settings.Instance.Activation;
                 }
 
                 Logger.Info($"ImportSettings(): {GetAppManager().IsInstalled()},{GetAppManager().StartsWithWindows()},{s.General.StartWithWindows},{s.General.AskForStartWithWindows}");
@@ -2009,7 +2012,7 @@ namespace AppCore
                     {
                         s.General.StartWithWindows = true;
                         s.General.AskForStartWithWindows = false;
-                        s.General.IsRunAsAdmin = Settings.Current().General.IsRunAsAdmin;
+                        s.General.IsRunAsAdmin = Settings.Instance.General.IsRunAsAdmin;
                     }
                     else
                     {
@@ -2082,7 +2085,7 @@ namespace AppCore
                 GetNotifier().ShowError(string.Format(Tx.T("_NOTIFICATION_ERROR_IMPORT_SETTINGS_INVALID_FILE_"), settingsFilePath), null, null, null, false);
                 Settings.RestoreBackup();
                 Logger.Info("Reloading settings (after handling import settings failure)");
-                Settings.Reload();
+                Settings.Load();
                 return false;
             }
         }
@@ -2100,7 +2103,7 @@ namespace AppCore
         /// </summary>
         public void SetDefinedLanguage(bool save = true)
         {
-            var language = Settings.Current().General.Language;
+            var language = Settings.Instance.General.Language;
             if (language == LanguageType.Unknown)
             {
                 var culture = CultureInfo.CurrentUICulture;
@@ -2159,7 +2162,7 @@ namespace AppCore
                 if (save)
                 {
                     Logger.Info("Saving language");
-                    Settings.Current().General.Language = language;
+                    Settings.Instance.General.Language = language;
                 }
             }
 
@@ -2228,7 +2231,7 @@ namespace AppCore
             var culture = CultureInfo.GetCultureInfo(cultureName);
             Thread.CurrentThread.CurrentCulture = culture;
             Thread.CurrentThread.CurrentUICulture = culture;
-            Settings.Current().General.Language = language;
+            Settings.Instance.General.Language = language;
 
             if (notify)
             {
@@ -2246,7 +2249,7 @@ namespace AppCore
             if (HasIpcClient())
                 return;
 
-            ActionQueue.EnsureRunInUiThread(ShowActivationLoadFailure, "HCQ4A", false, DispatcherPriority.ApplicationIdle);
+            Usy.QueueManager.EnsureRunInUiThread(ShowActivationLoadFailure, "HCQ4A", false, DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>
@@ -2293,7 +2296,7 @@ namespace AppCore
         /// </summary>
         public void ShowActivationNotification(bool changed, bool deactivated = false, bool trialExpired = false, bool timeTrialExpired = false, bool forceShow = false)
         {
-            ActionQueue.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (!GetActivationManager().IsTopmost())
                 {
@@ -2311,7 +2314,7 @@ namespace AppCore
                             // also needs forceShow. Example: timeTrialExpired true with forceShow
                             // false never opens it.
                             if ((!GetActivationManager().IsCollapsed() || trialExpired || timeTrialExpired)
-                                && Settings.Current().Activation.ShowTrialExpiredDialog
+                                && Settings.Instance.Activation.ShowTrialExpiredDialog
                                 && trialExpiredDialog == null
                                 && (!timeTrialExpired || forceShow))
                             {
@@ -2343,7 +2346,7 @@ namespace AppCore
                                 }
                                 else
                                 {
-                                    GetNotifier().ShowNotification(NotificationType.Error, Tx.T("BriroTix license issue"), LicenseStatusText.GetText(GetActivationManager()), null, "", null, null, false);
+                                    GetNotifier().ShowNotification(NotificationType.Error, Tx.T("BriroTix license issue"), fdb.edo.bdt(GetActivationManager()), null, "", null, null, false);
                                 }
                             }
                         }
@@ -2353,7 +2356,7 @@ namespace AppCore
                         }
                     }
                 }
-                else if (!GetActivationManager().IsLocked())
+                else if (!GetActivationManager().IsTimeBasedTrialActive())
                 {
                     if (GetActivationManager().IsDirty())
                     {
@@ -2441,13 +2444,13 @@ namespace AppCore
 
             // Stop the background thread
             SetIsExiting(true);
-            ActionQueue.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
-                if (WindowManager.GetAnchorHost().HasHiddenIcons())
+                if (WindowManager.GetAnchorHost().HasTrackedWindows())
                 {
                     try
                     {
-                        WindowManager.GetAnchorHost().ShowHiddenIcons();
+                        WindowManager.GetAnchorHost().RefreshAll();
                     }
                     catch (Exception ex)
                     {
@@ -2462,7 +2465,7 @@ namespace AppCore
 
                 if (HasIpcServer())
                 {
-                    GetIpcServer().Stop();
+                    GetIpcServer().Close();
                 }
 
                 DisableInputHooks();
@@ -2575,7 +2578,7 @@ namespace AppCore
         /// </summary>
         public static void EnableInputHooks(bool enable = true)
         {
-            HotkeyManager.Enable(enable);
+            BriroTix.HotKeys.HotKeysManager.LoadHotKeys(enable);
             MouseHotkeyManager.Start();
         }
 
@@ -2585,7 +2588,7 @@ namespace AppCore
         /// </summary>
         public static void DisableInputHooks()
         {
-            HotkeyManager.Disable();
+            BriroTix.HotKeys.HotKeysManager.UnloadHotKeys();
             MouseHotkeyManager.Stop();
         }
     }

@@ -19,7 +19,7 @@ using VersionCheck;
 using Wpf.Helpers;
 
 namespace AppLifecycle {
-  public class AppController: VersionInfo, NcKr.AppManager {
+  public class AppController: VersionInfo, AppManager {
     string _NewVersion;
     bool? _IsProgramInstalled;
     bool? _CanStartWithWindowsViaResource;
@@ -34,6 +34,9 @@ namespace AppLifecycle {
     readonly StartupEventArgs _StartupEventArgs;
 
     static readonly AppLogger _Log = new AppLogger("C57YX");
+
+    /// <summary>The release feed the update check reads; tests point it at a local stand-in.</summary>
+    public static string UpdateFeedAddress { get; set; } = "https://updates.example/category/stable_versions_win10_2004/feed/";
 
     public AppController(StartupEventArgs StartupEventArgs) {
       _StartupEventArgs = StartupEventArgs;
@@ -51,7 +54,7 @@ namespace AppLifecycle {
 
     public bool IsScheduledLaunch() => _CheckScheduledLaunch();
 
-    public bool IsRestartProcessRunning() => K3B.k3R.l3e(_RestartAppProcess);
+    public bool IsRestartProcessRunning() => Odd.qdy.Td8(_RestartAppProcess);
 
     public string GetVersionText() => _GetAppVersion();
 
@@ -119,7 +122,7 @@ namespace AppLifecycle {
           if(IsScheduledLaunch())
             _CanStartWithWindowsViaResource = true;
           else
-            _CanStartWithWindowsViaResource = BriroTix.Settings.nnm().General.StartWithWindows;
+            _CanStartWithWindowsViaResource = BriroTix.Settings.Instance.General.StartWithWindows;
         }
         else {
           _CanStartWithWindowsViaResource = _IsRegStartWithWindows();
@@ -149,7 +152,7 @@ namespace AppLifecycle {
     }
 
     public bool IsAnotherInstanceRunning() {
-      if(BriroTix.Settings.nnm().General.AllowMultiInstances)
+      if(BriroTix.Settings.Instance.General.AllowMultiInstances)
         return false;
 
       return Process.GetProcessesByName(ShellApplication.GetAppName()).Length > 1;
@@ -162,9 +165,9 @@ namespace AppLifecycle {
       if(VersionNumber == null)
         throw new Exception("Failed to get version number");
 
-      var WebReqt = (HttpWebRequest)WebRequest.Create("https://updates.example/category/stable_versions_win10_2004/feed/");
+      var WebReqt = (HttpWebRequest)WebRequest.Create(UpdateFeedAddress);
       WebReqt.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-      WebReqt.UserAgent = Identity.MachineIdentity2.GetMachineId();
+      WebReqt.UserAgent = BriroTix.Web.UserAgentProvider.GetUserAgent();
 
       string NewVersion = null;
       try {
@@ -175,7 +178,7 @@ namespace AppLifecycle {
             if(Title == null)
               continue;
 
-            if(!(BriroTix.Settings.nnm().General.Updates.IncludeBetaVersions || !Title.Contains("-beta")))
+            if(!(BriroTix.Settings.Instance.General.Updates.IncludeBetaVersions || !Title.Contains("-beta")))
               continue;
 
             if(!VersionComparer.IsNewerThanVersion(VersionNumber, Title))
@@ -205,12 +208,12 @@ namespace AppLifecycle {
       }
       catch(Exception Ex) {
         if(ShowError)
-          ShellApplication.GetNotifier().tHr(Ex, "Check for updates");
+          ShellApplication.GetNotifier().ShowException(Ex, "Check for updates");
 
         return null;
       }
 
-      BriroTix.Settings.nnm().General.Updates.LastUpdateCheckTime = DateTime.Now.ToString(CultureInfo.InvariantCulture);
+      BriroTix.Settings.Instance.General.Updates.LastUpdateCheckTime = DateTime.Now.ToString(CultureInfo.InvariantCulture);
       _SetNewVersion(NewVersion);
       return GetLatestVersion() != null;
     }
@@ -269,9 +272,9 @@ namespace AppLifecycle {
           },
         };
         bool ShouldUpdate = false;
-        Dialog.YZg((sender, args) => {
+        Dialog.YesButtonClicked += (sender, args) => {
           ShouldUpdate = true;
-        });
+        };
         await WpfHelpers.ShowPopupAsync(Dialog);
         if(!ShouldUpdate) {
           _Log.Info($"User decided to not install the new version ({GetLatestVersion()})");
@@ -280,7 +283,7 @@ namespace AppLifecycle {
       }
 
       var WaitTime = TimeSpan.FromSeconds(15);
-      ShellApplication.GetNotifier().oHJ(Tx.T("_BRIROTIX_UPDATING_NOTIFICATION_"), "BriroTix", null, null, WaitTime);
+      ShellApplication.GetNotifier().ShowInformation(Tx.T("_BRIROTIX_UPDATING_NOTIFICATION_"), "BriroTix", null, null, WaitTime);
       await Task.Delay(WaitTime);
 
       var TypeOfSetup = ShouldDownloadArm64Setup() ? "_arm64" : "";
@@ -295,7 +298,7 @@ namespace AppLifecycle {
         if(IsDownloadSuccessful != true) {
           _Log.WarnMessage($"Operation to download the setup file failed with result {IsDownloadSuccessful}");
           if(!SilentInstall) {
-            ShellApplication.GetNotifier().nHM(Tx.T("_BRIROTIX_UPDATE_FAILED_NOTIFICATION_"), () => ShellApplication.GetAppManager().OpenReleasesPage(), null, TimeSpan.FromSeconds(20), false);
+            ShellApplication.GetNotifier().ShowError(Tx.T("_BRIROTIX_UPDATE_FAILED_NOTIFICATION_"), () => ShellApplication.GetAppManager().OpenReleasesPage(), null, TimeSpan.FromSeconds(20), false);
           }
 
           return IsDownloadSuccessful;
@@ -332,7 +335,7 @@ namespace AppLifecycle {
             if(!Response.IsSuccessStatusCode) {
               _Log.WarnMessage($"Update failed with status code {Response.StatusCode}");
               if(!SilentInstall) {
-                ShellApplication.GetNotifier().nHM(string.Format(Tx.T("_BRIROTIX_UPDATE_FAILED_DOWNLOAD_NOTIFICATION_"), GetLatestVersion(), Response.StatusCode), null, null, null, false);
+                ShellApplication.GetNotifier().ShowError(string.Format(Tx.T("_BRIROTIX_UPDATE_FAILED_DOWNLOAD_NOTIFICATION_"), GetLatestVersion(), Response.StatusCode), null, null, null, false);
               }
               if(Response.StatusCode == HttpStatusCode.NotFound) {
                 _Log.WarnMessage($"The download link \"{_UpdateLink}\" was not found");
@@ -353,7 +356,7 @@ namespace AppLifecycle {
       catch(System.Net.Http.HttpRequestException HttpRequestException) {
         _Log.WarnMessage($"The request to download installation file was failed due to HttpRequestException. Exception: {HttpRequestException}");
         if(!SilentInstall) {
-          ShellApplication.GetNotifier().nHM(
+          ShellApplication.GetNotifier().ShowError(
             string.Format(
               Tx.T("_BRIROTIX_UPDATE_FAILED_DOWNLOAD_UNEXPECTED_NOTIFICATION_"),
               GetLatestVersion(),
@@ -441,7 +444,7 @@ namespace AppLifecycle {
     }
 
     public bool SetRunAsAdminOnStartup(bool RunAsAdmin) {
-      if(IsAdministrator() | RunAsAdmin || BriroTix.Settings.nnm().General.IsRunAsAdmin) {
+      if(IsAdministrator() | RunAsAdmin || BriroTix.Settings.Instance.General.IsRunAsAdmin) {
         if(RunAsAdmin) {
           if(!_RunSchTasks($"/create /sc onlogon /rl highest /f /tn \"{_APP_SCH_TASK_NAME}\" /tr \"\\\"{System.Windows.Forms.Application.ExecutablePath}\\\" {RunAsAdminOnStartupArg}", Tx.T("Set BriroTix to start with Windows")))
             return false;
@@ -451,7 +454,7 @@ namespace AppLifecycle {
         }
       }
 
-      BriroTix.Settings.nnm().General.IsRunAsAdmin = RunAsAdmin;
+      BriroTix.Settings.Instance.General.IsRunAsAdmin = RunAsAdmin;
       return true;
     }
 
@@ -468,12 +471,12 @@ namespace AppLifecycle {
 
       try {
         if(!process.Start()) {
-          ShellApplication.GetNotifier().nHM("Operation \"" + Operation + "\" Failed", null, null, null, false);
+          ShellApplication.GetNotifier().ShowError("Operation \"" + Operation + "\" Failed", null, null, null, false);
           return false;
         }
       }
       catch(Exception ex) {
-        ShellApplication.GetNotifier().tHr(ex, Operation);
+        ShellApplication.GetNotifier().ShowException(ex, Operation);
         return false;
       }
 
@@ -490,7 +493,7 @@ namespace AppLifecycle {
         return WindowsRunStartupKey.GetValue(ShellApplication.GetAppName()) != null;
       }
       catch(Exception ex) {
-        ShellApplication.GetNotifier().nHM(
+        ShellApplication.GetNotifier().ShowError(
           $"Failed to enable/disable the option to start the program with windows. Error: {ex.Message}", null, null, null, false);
         return false;
       }
@@ -514,7 +517,7 @@ namespace AppLifecycle {
         return true;
       }
       catch(Exception ex) {
-        ShellApplication.GetNotifier().nHM(
+        ShellApplication.GetNotifier().ShowError(
           $"Failed to enable/disable the option to start the program with windows. Error: {ex.Message}", null, null, null, false);
         return false;
       }
@@ -529,7 +532,7 @@ namespace AppLifecycle {
 
     public bool SetStartWithWindows(bool State, bool RunAsAdmin) {
       if(!IsInstalled()) {
-        ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Error, Tx.T("Not allowed in portable mode"), Tx.T("BriroTix must be installed to make it start with Windows"), null, "", null, null, false);
+        ShellApplication.GetNotifier().ShowNotification(Notifications.Wpf.NotificationType.Error, Tx.T("Not allowed in portable mode"), Tx.T("BriroTix must be installed to make it start with Windows"), null, "", null, null, false);
         return false;
       }
       _RemoveLegacyStartupLinkInUsersStartup();
@@ -550,8 +553,8 @@ namespace AppLifecycle {
       }
 
       _CanStartWithWindowsViaResource = State;
-      BriroTix.Settings.nnm().General.StartWithWindows = State;
-      BriroTix.Settings.nnm().General.IsRunAsAdmin = RunAsAdmin;
+      BriroTix.Settings.Instance.General.StartWithWindows = State;
+      BriroTix.Settings.Instance.General.IsRunAsAdmin = RunAsAdmin;
       return true;
     }
   }

@@ -1,10 +1,8 @@
 using System;
-using sP3p.aP3x;
 using Directions;
 using Monitors;
 using Windows.Graphics.Display.Core;
 using BriroTix;
-using hyv;
 
 namespace AutoMove
 {
@@ -28,8 +26,8 @@ namespace AutoMove
         /// Returns a position that the other overload accepts, so computing and applying a move can
         /// happen separately.
         /// </summary>
-        bPlE.JPlY MoveToMonitorCurrentRelativeLocation(IMonitorPreference m, VirtualPositioning.IVirtualPosition vP, IntPtr win, int defaultVirtualXSize, int defaultVirtualYSize);
-        void MoveToMonitorCurrentRelativeLocation(bPlE.JPlY p);
+        ScreenPositioning.WpfScreenElement MoveToMonitorCurrentRelativeLocation(IMonitorPreference m, VirtualPositioning.IVirtualPosition vP, IntPtr win, int defaultVirtualXSize, int defaultVirtualYSize);
+        void MoveToMonitorCurrentRelativeLocation(ScreenPositioning.WpfScreenElement p);
         void DetachMonitor();
         void TryMoveToMonitorCurrentRelativeLocationLeft();
         void TryMoveToMonitorCurrentRelativeLocationRight();
@@ -38,7 +36,7 @@ namespace AutoMove
         /// <summary>
         /// The window is set from an item but cleared and updated by handle.
         /// </summary>
-        void SetWindow(Iy0 newItem);
+        void SetWindow(WindowManagement.ManagedWindow newItem);
         void ClearWindow(IntPtr hWnd);
         void UpdateWindow(IntPtr hWnd);
         #endregion // Methods

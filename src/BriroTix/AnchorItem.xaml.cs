@@ -7,13 +7,16 @@ using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using NLog;
+using Directions;
+using Interop2;
+using BriroTix.UI.Features.Anchor;
 
 namespace BriroTix;
 
 /// <summary>
 ///     Interaction logic for AnchorItem.xaml
 /// </summary>
-public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPreviewItem
+public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, Monitors.IMonitorPreference, Preview.IPreviewItem
 {
     private readonly Stopwatch TwoClicksStopwatch = new();
 
@@ -29,7 +32,7 @@ public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPrevi
 
     private bool AnchorVisible;
 
-    private readonly WindowInfo? _assocWindowItem;
+    private readonly WindowManagement.ManagedWindow? _assocWindowItem;
     private bool dragging;
     private bool movedByDrag;
     private bool ActualPreviewVisible;
@@ -46,7 +49,7 @@ public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPrevi
 
     private bool ProgrammaticMove;
 
-    private readonly WindowInfo? ti;
+    private readonly WindowManagement.ManagedWindow? ti;
 
     private bool WasFullscreen;
     private int virtualX;
@@ -75,7 +78,7 @@ public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPrevi
     /// With an OriginalWindowInfo, the original becomes WindowItem and wi is kept as the associated
     /// item, which enables crop preview and the mode icon. Otherwise wi is used directly.
     /// </summary>
-    public AnchorItem(WindowInfo wi)
+    public AnchorItem(WindowManagement.ManagedWindow wi)
         : this()
     {
         if (wi.OriginalWindowInfo != null)
@@ -99,11 +102,18 @@ public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPrevi
 
     public AnchorPreviewUpdater? PreviewableUpdate { get; set; }
 
+    /// <summary>The anchor engine's element for this anchor while auto-move places it.</summary>
+    private ScreenPositioning.WpfScreenElement? autoMoveElement;
+
+    public ScreenPositioning.WpfScreenElement? AutoMoveElement() => autoMoveElement;
+
+    public void SetAutoMoveElement(ScreenPositioning.WpfScreenElement? value) => autoMoveElement = value;
+
     public IntPtr PreviewItemHwnd => WpfHandle;
 
     public Window? PreviewItemWpfWindow => this;
 
-    public WindowInfo? WindowItem => ti;
+    public WindowManagement.ManagedWindow? WindowItem => ti;
 
 
     /// <summary>
@@ -232,18 +242,18 @@ public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPrevi
     /// <summary>
     /// Prefers CharacteristicMonitor and falls back to DisplayMonitor.
     /// </summary>
-    public MonitorInfo TargetMonitorInfoEx => WindowItem!.CharacteristicMonitor != null ? WindowItem.CharacteristicMonitor!.Info : WindowItem.DisplayMonitor!.Info;
+    public NativeMethods.MonitorInfo TargetMonitorInfoEx => WindowItem!.CharacteristicMonitor != null ? WindowItem.CharacteristicMonitor!.Info : WindowItem.DisplayMonitor!.Info;
 
     public IntPtr CurrentMonitorHandle { get; set; }
 
-    public MonitorInfo CurrentMonitorInfoEx { get; set; } = new();
+    public NativeMethods.MonitorInfo CurrentMonitorInfoEx { get; set; } = new();
 
 
     public double WpfHandleOpacity => AnchorOpacity;
 
     public bool IsVisibleExact => AnchorVisible && NextLoadDone;
 
-    public Anchor PreferredLocation => BriroTix.Settings.GetCurrent().Features.Anchor.PreferredLocation;
+    public Locations.PreferredSide PreferredLocation => BriroTix.Settings.Instance.Features.Anchor.PreferredLocation;
 
     public List<Direction>? DirectionPriorities { get; set; }
 
@@ -263,17 +273,17 @@ public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPrevi
             return;
         }
 
-        switch (BriroTix.Settings.GetCurrent().Features.Anchor.PreferredLocation)
+        switch (BriroTix.Settings.Instance.Features.Anchor.PreferredLocation)
         {
-            case Anchor.Right:
+            case Locations.PreferredSide.Right:
                 DirectionPriorities = new List<Direction> { Direction.Right, Direction.Bottom, Direction.Top, Direction.Left };
                 break;
-            case Anchor.Left:
+            case Locations.PreferredSide.Left:
                 DirectionPriorities = new List<Direction> { Direction.Left, Direction.Bottom, Direction.Top, Direction.Right };
                 break;
             default:
-            // Anchor.None and any other value fall back to Right, Left, Bottom, Top.
-            case Anchor.None:
+            // Locations.PreferredSide.None and any other value fall back to Right, Left, Bottom, Top.
+            case Locations.PreferredSide.None:
                 DirectionPriorities = new List<Direction> { Direction.Right, Direction.Left, Direction.Bottom, Direction.Top };
                 break;
         }
@@ -298,9 +308,9 @@ public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPrevi
 
                 PreviewableUpdate?.SetAllTheTimeVisibility(false);
 
-                if (PreviewWindow.GetInstance().IsVisible)
+                if (BriroTix.HoverPreviewItem.Instance.IsVisible)
                 {
-                    PreviewWindow.GetInstance().HidePreview();
+                    BriroTix.HoverPreviewItem.Instance.DwmPreviewClose();
                 }
 
                 UpdateVirtualContainer();
@@ -391,7 +401,7 @@ public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPrevi
             }
             case 517: {
                 MLog.Info("WM_RBUTTONUP");
-                switch (BriroTix.Settings.GetCurrent().Features.Anchor.RightClickOperation)
+                switch (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation)
                 {
                     case Defines.ClickOperationType.OpenMenu:
                         CallMenu();
@@ -408,7 +418,7 @@ public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPrevi
             }
             case 520: {
                 MLog.Info("WM_MBUTTONUP");
-                switch (BriroTix.Settings.GetCurrent().Features.Anchor.MiddleClickOperation)
+                switch (BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation)
                 {
                     case Defines.ClickOperationType.MinimizeWindow:
                         Minimize();
@@ -496,7 +506,7 @@ public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPrevi
     {
         if (OptionMenu == null)
         {
-            OptionMenu = new AnchorOptionMenu(this)
+            OptionMenu = new AnchorItemContextMenu(this)
             {
                 Owner = this
             };
@@ -504,7 +514,7 @@ public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPrevi
             OptionMenu.Closed += AnchorMenu_Closed;
         }
 
-        Dispatcher.InvokeAsync(((AnchorOptionMenu)OptionMenu).ShowMenu, DispatcherPriority.ApplicationIdle);
+        Dispatcher.InvokeAsync(((AnchorItemContextMenu)OptionMenu).DisplayContextMenu, DispatcherPriority.ApplicationIdle);
     }
 
     public void Minimize()
@@ -755,14 +765,14 @@ public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPrevi
         Opacity = 1;
 
         // No preview while the left button is held, so entering during a drag does not open it.
-        if (BriroTix.Settings.GetCurrent().Features.Anchor.ShowPreviewOnMouseHover && Mouse.LeftButton != MouseButtonState.Pressed)
+        if (BriroTix.Settings.Instance.Features.Anchor.ShowPreviewOnMouseHover && Mouse.LeftButton != MouseButtonState.Pressed)
         {
             if (WindowItem!.HasMousePreview)
             {
                 MousePreview.Destroy();
             }
 
-            PreviewWindow.GetInstance().ShowPreview(this, 520);
+            BriroTix.HoverPreviewItem.Instance.DwmPreviewShow(this, 520);
         }
     }
 
@@ -775,7 +785,7 @@ public partial class AnchorItem : Window, IMoveThreadSafe, IMoveProvider, IPrevi
         }
 
         Opacity = AnchorOpacity;
-        PreviewWindow.GetInstance().RestoreVisibility();
+        BriroTix.HoverPreviewItem.Instance.FrontPreviewUpdateVisibility();
     }
 
     private void AnchorItem_OnDragEnter(object sender, DragEventArgs e)

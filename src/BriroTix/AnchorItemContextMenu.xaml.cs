@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Interop;
+using SharpDxHelperMethods = Interop2.NativeMethods;
 
 namespace BriroTix
 {
@@ -54,18 +55,18 @@ namespace BriroTix
 
         public void DisplayContextMenu()
         {
-            SharpDxHelperMethods.GetCursorPos(out SharpDxHelperMethods.POINT MainMouseLoc);
+            Interop2.NativeMethods.GetCursorPos(out Interop2.NativeMethods.POINT MainMouseLoc);
 
             // Account for DPI scaling
-            Left = PInvokeUtils.DevicePixelsToLogicalX(MainMouseLoc.x + 15);
-            Top = PInvokeUtils.DevicePixelsToLogicalY(MainMouseLoc.y);
+            Left = Wpf.Helpers.WpfHelpers.ToDipX(MainMouseLoc.x + 15);
+            Top = Wpf.Helpers.WpfHelpers.ToDipY(MainMouseLoc.y);
 
             Show();
             if (hwnd == IntPtr.Zero)
             {
                 // The handle exists only after Show, which is why this comes after it.
                 hwnd = new WindowInteropHelper(this).Handle;
-                WindowHelper.SetBriroTixMost(hwnd);
+                Platform.WindowNative.MakeTopMost(hwnd);
             }
 
             // The submenu is opened right away so the menu appears without an extra click.
@@ -74,12 +75,12 @@ namespace BriroTix
 
         private void MinimizeWindowCheckboxClicked(object sender, RoutedEventArgs e)
         {
-            _menu.Anchor_Minimize();
+            _menu.Minimize();
         }
 
         private void CloseWindowCheckboxClicked(object sender, RoutedEventArgs e)
         {
-            _menu.Anchor_Close();
+            _menu.CloseWindow();
         }
     }
 }

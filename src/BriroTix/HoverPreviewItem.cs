@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
+using SharpDxHelperMethods = Interop2.NativeMethods;
 
 namespace BriroTix
 {
@@ -23,7 +24,7 @@ namespace BriroTix
         // WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW | WS_EX_TOPMOST
         private const uint PreviewWindowExStyles = 0x08000088;
 
-        private static readonly LogToCsv logger = new LogToCsv("CBBGK");
+        private static readonly Logging.AppLogger logger = new Logging.AppLogger("CBBGK");
         private static HoverPreviewItem __instance = null;
 
         private bool _isShown;
@@ -38,15 +39,15 @@ namespace BriroTix
             get { return IsShown ? RefPreviewItemSettings?.ShowMousePreview ?? false : false; }
         }
 
-        private Preview_Mouse _MousePreview;
-        public Preview_Mouse MousePreview
+        private UI.Features.HoverPreview.HoverCropRectPreview _MousePreview;
+        public UI.Features.HoverPreview.HoverCropRectPreview MousePreview
         {
             get { return _MousePreview; }
             private set { _MousePreview = value; }
         }
 
-        private Preview_Crop _CropPreview;
-        public Preview_Crop CropPreview
+        private UI.Features.HoverPreview.HoverCropRectPreviewWindow _CropPreview;
+        public UI.Features.HoverPreview.HoverCropRectPreviewWindow CropPreview
         {
             get { return _CropPreview; }
             private set { _CropPreview = value; }
@@ -68,16 +69,16 @@ namespace BriroTix
         private IntPtr DwmPreviewWindowHandle = IntPtr.Zero;
 
         public int PreviewSize;
-        private HoverPreviewSettings RefPreviewItemSettings;
+        private Preview.IPreviewItem RefPreviewItemSettings;
 
         private Thread PreviewOpenTickThread;
-        private SharpDxHelperMethods.POINT CurrentMousePosition;
+        private Interop2.NativeMethods.POINT CurrentMousePosition;
         /// <summary>
         /// RECTSOURCE is left out here and is set or cleared on each show, depending on whether
         /// cropping is on. Because fSourceClientAreaOnly is false, the thumbnail includes the
         /// window frame.
         /// </summary>
-        private SharpDxHelperMethods.DwmThumbnailProperties DwmThumbnailProps = new SharpDxHelperMethods.DwmThumbnailProperties()
+        private Interop2.NativeMethods.DwmThumbnailProperties DwmThumbnailProps = new Interop2.NativeMethods.DwmThumbnailProperties()
         {
             dwFlags = DWM_TNP_RECTDESTINATION | DWM_TNP_OPACITY | DWM_TNP_VISIBLE | DWM_TNP_SOURCECLIENTAREAONLY,
             fVisible = true,
@@ -124,7 +125,7 @@ namespace BriroTix
         /// <param name="h">Outputs the calculated height for the preview item</param>
         /// <param name="forceLeftRight">Keeps the preview on the right side of the anchor window.</param>
         /// <returns>True if the positions could be calculated successfully, else false.</returns>
-        private bool CalculatePosition(SharpDxHelperMethods.POINT mousePosition, out int x, out int y, out int w, out int h, bool forceLeftRight = false)
+        private bool CalculatePosition(Interop2.NativeMethods.POINT mousePosition, out int x, out int y, out int w, out int h, bool forceLeftRight = false)
         {
             // Out values must be assigned before the early return. They stay 0 when the original
             // window size is not positive, which is the only false result.
@@ -160,7 +161,7 @@ namespace BriroTix
             {
                 // WPF Left/Width/Top/Height are logical units. They are converted to device pixels
                 // so they can be compared with rcMonitor.
-                int AnchorWindowLeft = (int)PInvokeUtils.LogicalToDevicePixelsX(RefPreviewItemSettings.PreviewItemWpfWindow.Left);
+                int AnchorWindowLeft = (int)Wpf.Helpers.WpfHelpers.DipsToPixelsX(RefPreviewItemSettings.PreviewItemWpfWindow.Left);
 
                 // A 25 px gap separates the preview from the anchor window on every side.
                 x = AnchorWindowLeft - w - 25;
@@ -168,7 +169,7 @@ namespace BriroTix
                 // If position at left of window is invalid, try right
                 if (IsPreviewNotOnCurrentMonitor(x, RefPreviewItemSettings.CurrentMonitorInfoEx.rcMonitor.Top))
                 {
-                    int AnchorWindowWidth = (int)PInvokeUtils.LogicalToDevicePixelsX(RefPreviewItemSettings.PreviewItemWpfWindow.Width);
+                    int AnchorWindowWidth = (int)Wpf.Helpers.WpfHelpers.DipsToPixelsX(RefPreviewItemSettings.PreviewItemWpfWindow.Width);
 
                     x = AnchorWindowLeft + AnchorWindowWidth + 25;
 
@@ -197,10 +198,10 @@ namespace BriroTix
                                 x = (AnchorWindowLeft + AnchorWindowWidth) + 25;
 
                                 // Adjust size to fit in available space
-                                int SizeFixWidth = (int)((RefPreviewItemSettings.CurrentMonitorInfoEx.rcMonitor.Right - x).DoubleToRoundedInt());
+                                int SizeFixWidth = (int)((RefPreviewItemSettings.CurrentMonitorInfoEx.rcMonitor.Right - x));
                                 // The shrunk height keeps the aspect ratio. For example, 300 px of
                                 // free width for an 800x600 window gives 225.
-                                int SizeFixHeight = (int)(((int)(SizeFixWidth / (double)RefPreviewItemSettings.OriginalWindowXSize * RefPreviewItemSettings.OriginalWindowYSize)).DoubleToRoundedInt());
+                                int SizeFixHeight = (int)(((int)(SizeFixWidth / (double)RefPreviewItemSettings.OriginalWindowXSize * RefPreviewItemSettings.OriginalWindowYSize)));
                                 w = SizeFixWidth;
                                 h = SizeFixHeight;
                             }
@@ -220,8 +221,8 @@ namespace BriroTix
                                 x = AnchorWindowLeft - SpaceOnLeft - 25;
 
                                 // Adjust size to fit in available space
-                                int SizeFixWidth = (int)((SpaceOnLeft).DoubleToRoundedInt());
-                                int SizeFixHeight = (int)(((int)(SizeFixWidth / (double)RefPreviewItemSettings.OriginalWindowXSize * RefPreviewItemSettings.OriginalWindowYSize)).DoubleToRoundedInt());
+                                int SizeFixWidth = (int)((SpaceOnLeft));
+                                int SizeFixHeight = (int)(((int)(SizeFixWidth / (double)RefPreviewItemSettings.OriginalWindowXSize * RefPreviewItemSettings.OriginalWindowYSize)));
                                 w = SizeFixWidth;
                                 h = SizeFixHeight;
                             }
@@ -231,7 +232,7 @@ namespace BriroTix
 
                 // y is computed after x because h may have been reduced by the width fitting
                 // above.
-                int AnchorBriroTix = (int)PInvokeUtils.LogicalToDevicePixelsY(RefPreviewItemSettings.PreviewItemWpfWindow.Top);
+                int AnchorBriroTix = (int)Wpf.Helpers.WpfHelpers.DipsToPixelsY(RefPreviewItemSettings.PreviewItemWpfWindow.Top);
 
                 // Above the anchor window
                 y = AnchorBriroTix - h - 25;
@@ -241,7 +242,7 @@ namespace BriroTix
                 {
                     // When there is no room below either, the preview is aligned to the monitor
                     // bottom and may overlap the anchor window.
-                    y = AnchorBriroTix + (int)PInvokeUtils.LogicalToDevicePixelsY(RefPreviewItemSettings.PreviewItemWpfWindow.Height) + 25;
+                    y = AnchorBriroTix + (int)Wpf.Helpers.WpfHelpers.DipsToPixelsY(RefPreviewItemSettings.PreviewItemWpfWindow.Height) + 25;
 
                     // Below doesn't fit either, align to the monitor's bottom
                     if (IsPreviewNotOnCurrentMonitor(RefPreviewItemSettings.CurrentMonitorInfoEx.rcMonitor.Left, y + h))
@@ -258,19 +259,19 @@ namespace BriroTix
         /// </summary>
         private bool IsPreviewNotOnCurrentMonitor(int x, int y)
         {
-            return SharpDxHelperMethods.MonitorFromPoint(new SharpDxHelperMethods.POINT(x, y), SharpDxHelperMethods.MonitorOptions.MONITOR_DEFAULTTONULL)
+            return Interop2.NativeMethods.MonitorFromPoint(new Interop2.NativeMethods.POINT(x, y), Interop2.NativeMethods.MonitorOptions.MONITOR_DEFAULTTONULL)
                 != RefPreviewItemSettings.CurrentMonitorHandle;
         }
 
         private void RecalculateScreenSizes()
         {
-            CropPreview.Width = PInvokeUtils.DevicePixelsToLogicalX(Width);
-            CropPreview.Height = PInvokeUtils.DevicePixelsToLogicalX(Height);
+            CropPreview.Width = Wpf.Helpers.WpfHelpers.ToDipX(Width);
+            CropPreview.Height = Wpf.Helpers.WpfHelpers.ToDipX(Height);
 
             // The crop is measured against the target window's current rectangle rather than the
             // size stored in the settings.
-            SharpDxHelperMethods.RECT pos = default(SharpDxHelperMethods.RECT);
-            WindowHelper.GetWindowRect(RefPreviewItemSettings.WindowItem.GetWindowHandle(), ref pos);
+            Interop2.NativeMethods.RECT pos = default(Interop2.NativeMethods.RECT);
+            Interop2.NativeMethods.GetWindowLocRect(RefPreviewItemSettings.WindowItem.Handle(), ref pos);
 
             DwmCropRectWidth = pos.Right - pos.Left;
             DwmCropRectHeight = pos.Bottom - pos.Top;
@@ -286,11 +287,11 @@ namespace BriroTix
                 DwmCropRectHeight = RefPreviewItemSettings.OriginalWindowYSize;
 
             // Update screen location
-            CropPreview.SetScreenLocation((double)RefPreviewItemSettings.CropLeft / DwmCropRectWidth * Width,
+            CropPreview.UpdateCropRect((double)RefPreviewItemSettings.CropLeft / DwmCropRectWidth * Width,
                 (double)RefPreviewItemSettings.CropTop / DwmCropRectHeight * Height,
                 (double)RefPreviewItemSettings.CropRight / DwmCropRectWidth * Width,
                 (double)RefPreviewItemSettings.CropBottom / DwmCropRectHeight * Height);
-            CropPreview.UpdateCropBorderPositions();
+            CropPreview.UpdateLocation();
         }
 
         /// <summary>
@@ -306,7 +307,7 @@ namespace BriroTix
         /// </summary>
         /// <param name="previewSettings">The settings used for this preview.</param>
         /// <param name="previewSize">The preview size. Must be greater than 0.</param>
-        public void DwmPreviewShow(HoverPreviewSettings previewSettings, int previewSize)
+        public void DwmPreviewShow(Preview.IPreviewItem previewSettings, int previewSize)
         {
             // Showing again while shown does nothing; DwmPreviewClose has to run first.
             if (IsShown)
@@ -319,20 +320,20 @@ namespace BriroTix
             // If preview size is not valid
             if (previewSize <= 0)
             {
-                logger.Log($"Invalid preview size ({previewSize}), falling back to 2");
+                logger.Info($"Invalid preview size ({previewSize}), falling back to 2");
                 previewSize = 2;
             }
 
             // Preview size is interpreted as width, height is calculated from width
-            PreviewSize = (int)PInvokeUtils.LogicalToDevicePixelsX(previewSize);
+            PreviewSize = (int)Wpf.Helpers.WpfHelpers.DipsToPixelsX(previewSize);
 
-            SharpDxHelperMethods.GetCursorPos(out CurrentMousePosition);
+            Interop2.NativeMethods.GetCursorPos(out CurrentMousePosition);
 
             // The locals Width and Height shadow the window's properties, which is why the window
             // size is set through this.Width and this.Height.
             if (!CalculatePosition(CurrentMousePosition, out int x, out int y, out int Width, out int Height, false))
             {
-                logger.LogError("CalculatePosition failed", false);
+                logger.ErrorAndNotify("CalculatePosition failed", false);
 
                 // Don't show preview
                 return;
@@ -354,31 +355,31 @@ namespace BriroTix
             if (DwmControlWindowHandle == IntPtr.Zero)
             {
                 DwmControlWindowHandle = new WindowInteropHelper(this).EnsureHandle();
-                WindowHelper.SetWindowExStyle(DwmControlWindowHandle, PreviewWindowExStyles);
+                Platform.WindowNative.SetWindowExStyle(DwmControlWindowHandle, PreviewWindowExStyles);
                 var hwndSource = HwndSource.FromHwnd(DwmControlWindowHandle);
                 hwndSource?.AddHook(WinMessage);
             }
 
             // The thumbnail is drawn into this window and is registered for each show;
             // DwmPreviewClose unregisters it.
-            result = SharpDxHelperMethods.RegisterThumbnailWithWindows(DwmControlWindowHandle, previewSettings.WindowItem.GetWindowHandle(), out DwmPreviewWindowHandle);
+            result = Interop2.NativeMethods.RegisterThumbnailWithWindows(DwmControlWindowHandle, previewSettings.WindowItem.Handle(), out DwmPreviewWindowHandle);
 
             if (result != 0) // S_OK
             {
-                logger.LogError($"DwmRegisterThumbnail failed with error {result}", false);
+                logger.ErrorAndNotify($"DwmRegisterThumbnail failed with error {result}", false);
 
                 // Don't show preview
                 return;
             }
 
             // Position and size the preview window
-            Left = PInvokeUtils.DevicePixelsToLogicalX(x);
-            Top = PInvokeUtils.DevicePixelsToLogicalY(y);
+            Left = Wpf.Helpers.WpfHelpers.ToDipX(x);
+            Top = Wpf.Helpers.WpfHelpers.ToDipY(y);
             this.Width = Width;
             this.Height = Height;
 
             // Prepare thumbnail properties
-            DwmThumbnailProps.rcDestination = new SharpDxHelperMethods.RECT(0, 0, Width, Height);
+            DwmThumbnailProps.rcDestination = new Interop2.NativeMethods.RECT(0, 0, Width, Height);
 
             // The thumbnail starts fully transparent, and the tick thread fades it in.
             DwmThumbnailProps.opacity = 0;
@@ -387,16 +388,16 @@ namespace BriroTix
             if (RefPreviewItemSettings.ShowMousePreview)
             {
                 if (MousePreview == null)
-                    MousePreview = new Preview_Mouse(this);
+                    MousePreview = new UI.Features.HoverPreview.HoverCropRectPreview(this);
 
-                MousePreview.PreviewMouseItemOpen();
-                MousePreview.UpdateMousePreviewBitmapScaling();
+                MousePreview.ShowAreaPreview();
+                MousePreview.FollowOwner();
             }
 
             if (RefPreviewItemSettings.ShowCropPreview)
             {
                 if (CropPreview == null)
-                    CropPreview = new Preview_Crop(this) { Owner = this };
+                    CropPreview = new UI.Features.HoverPreview.HoverCropRectPreviewWindow(this) { Owner = this };
 
                 CropPreview.Show();
                 CropPreview.Opacity = 0;
@@ -404,11 +405,11 @@ namespace BriroTix
                 // Needs this window's size set above. It fills DwmCropRectWidth and
                 // DwmCropRectHeight, which the source rectangle below reads.
                 RecalculateScreenSizes();
-                CropPreview.UpdateCropBorderPositions();
+                CropPreview.UpdateLocation();
 
                 DwmThumbnailProps.dwFlags |= DWM_TNP_RECTSOURCE;
 
-                DwmThumbnailProps.rcSource = new SharpDxHelperMethods.RECT(
+                DwmThumbnailProps.rcSource = new Interop2.NativeMethods.RECT(
                     previewSettings.DwmCropLeftOffsetFix,
                     previewSettings.DwmCropTopOffsetFix,
                     previewSettings.DwmCropLeftOffsetFix + DwmCropRectWidth,
@@ -417,10 +418,10 @@ namespace BriroTix
             else
                 DwmThumbnailProps.dwFlags &= ~DWM_TNP_RECTSOURCE;
 
-            result = SharpDxHelperMethods.UpdateThumbnailWithProperties(DwmPreviewWindowHandle, ref DwmThumbnailProps);
+            result = Interop2.NativeMethods.UpdateThumbnailWithProperties(DwmPreviewWindowHandle, ref DwmThumbnailProps);
             if (result != 0)
             {
-                logger.LogError($"DwmUpdateThumbnailProperties failed with error {result}", false);
+                logger.ErrorAndNotify($"DwmUpdateThumbnailProperties failed with error {result}", false);
 
                 // Don't show preview
                 return;
@@ -447,7 +448,7 @@ namespace BriroTix
         {
             double AnchorWindowArea = RefPreviewItemSettings.PreviewItemWpfWindow.ActualWidth
                 * RefPreviewItemSettings.PreviewItemWpfWindow.ActualHeight;
-            return PInvokeUtils.DevicePixelsToLogicalX(width) * PInvokeUtils.DevicePixelsToLogicalY(height) / AnchorWindowArea
+            return Wpf.Helpers.WpfHelpers.ToDipX(width) * Wpf.Helpers.WpfHelpers.ToDipY(height) / AnchorWindowArea
                 > 1.25;
         }
 
@@ -455,7 +456,7 @@ namespace BriroTix
         {
             while (true)
             {
-                DispatcherUtils.Invoke(
+                Usy.QueueManager.EnsureRunInUiThread(
                 new Action(DwmAnimationTick),
                 "W2OHA",
                 true,
@@ -468,19 +469,19 @@ namespace BriroTix
 
         public void FrontPreviewUpdateVisibility()
         {
-            WindowHelper.SetWindowHighestZOrder(DwmControlWindowHandle);
+            Platform.WindowNative.MakeTopMost(DwmControlWindowHandle);
 
             if (RefPreviewItemSettings.ShowMousePreview)
-                MousePreview.SetMouseBitmapToTop();
+                MousePreview.ShowInFront();
         }
 
         public void DwmPreviewClose()
         {
             // Closing pieces while skipping those never created lets this run safely when the
             // preview is not fully open.
-            if (MousePreview?.IsPreviewMouseItemOpen() ?? false)
+            if (MousePreview?.AreaPreviewShown ?? false)
             {
-                MousePreview.PreviewMouseItemClose();
+                MousePreview.HideAreaPreview();
             }
 
             // Additional pieces that might cause issues
@@ -505,7 +506,7 @@ namespace BriroTix
             if (DwmPreviewWindowHandle != IntPtr.Zero)
             {
                 // The handle is zeroed so a second close does not unregister it again.
-                SharpDxHelperMethods.UnregisterThumbnail(DwmPreviewWindowHandle);
+                Interop2.NativeMethods.UnregisterThumbnail(DwmPreviewWindowHandle);
                 DwmPreviewWindowHandle = IntPtr.Zero;
             }
 
@@ -521,7 +522,7 @@ namespace BriroTix
         /// </summary>
         private void DwmAnimationTick()
         {
-            SharpDxHelperMethods.GetCursorPos(out CurrentMousePosition);
+            Interop2.NativeMethods.GetCursorPos(out CurrentMousePosition);
 
             if (!CalculatePosition(CurrentMousePosition, out int x, out int y, out int width, out int height, false))
                 return;
@@ -537,8 +538,8 @@ namespace BriroTix
             // Only update size if the preview is placed beside the anchor window
             if (!RefPreviewItemSettings.TrackWithMouse)
             {
-                double UiWidth = PInvokeUtils.DevicePixelsToLogicalX(width);
-                double UiHeight = PInvokeUtils.DevicePixelsToLogicalY(height);
+                double UiWidth = Wpf.Helpers.WpfHelpers.ToDipX(width);
+                double UiHeight = Wpf.Helpers.WpfHelpers.ToDipY(height);
                 // The window and thumbnail are resized only when the size actually changes,
                 // avoiding a DWM update on every tick.
                 if (Math.Abs(UiWidth - this.Width) > 0.01 || Math.Abs(UiHeight - this.Height) > 0.01)
@@ -550,7 +551,7 @@ namespace BriroTix
                     DwmThumbnailProps.rcDestination.Right = width;
                     // Left and Top of the destination stay 0, so only the extent changes.
                     DwmThumbnailProps.rcDestination.Bottom = height;
-                    SharpDxHelperMethods.UpdateThumbnailWithProperties(DwmPreviewWindowHandle, ref DwmThumbnailProps);
+                    Interop2.NativeMethods.UpdateThumbnailWithProperties(DwmPreviewWindowHandle, ref DwmThumbnailProps);
 
                     // Recalculate crop preview size
                     if (CropPreview != null)
@@ -558,14 +559,14 @@ namespace BriroTix
                 }
             }
 
-            Left = PInvokeUtils.DevicePixelsToLogicalX(x);
-            Top = PInvokeUtils.DevicePixelsToLogicalY(y);
+            Left = Wpf.Helpers.WpfHelpers.ToDipX(x);
+            Top = Wpf.Helpers.WpfHelpers.ToDipY(y);
 
             // Update mouse crop too, in case it changed because the window resized
             CropPreview?.UpdateCropBorderPositions();
 
             if (RefPreviewItemSettings.ShowMousePreview)
-                MousePreview.UpdateMousePreviewBitmapScaling();
+                MousePreview.FollowOwner();
 
             // Close when the mouse button is up and the mouse has left the target window
             bool MouseIsDown = Mouse.LeftButton == MouseButtonState.Pressed;
@@ -595,7 +596,7 @@ namespace BriroTix
                 }
                 else DwmThumbnailProps.opacity = (byte)(((double)DwmPreviewOpenStopwatch.ElapsedMilliseconds / 500) * 255);
 
-                SharpDxHelperMethods.UpdateThumbnailWithProperties(DwmPreviewWindowHandle, ref DwmThumbnailProps);
+                Interop2.NativeMethods.UpdateThumbnailWithProperties(DwmPreviewWindowHandle, ref DwmThumbnailProps);
             }
         }
     }

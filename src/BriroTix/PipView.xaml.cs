@@ -5,7 +5,7 @@ using System.Windows.Interop;
 using XamlAnimatedGif;
 using System.Collections.Generic;
 using BriroTix.DataUnits;
-using BriroTix.UI.Observer;
+using BriroTix.HotKeys;
 using BriroTix.UI.Settings;
 using BriroTix.UI.Settings.Controls.HotKeyControl;
 using Application = System.Windows.Application;
@@ -25,12 +25,12 @@ namespace BriroTix
         /// </summary>
         private bool _isSettingUI;
         private System.Windows.Media.Brush _hotKeyControlOriginalForeground;
-        private ShrinkCropWindowPreview _shrinkCropWindowPreview;
+        private BriroTix.Ui.Settings.Views.Windows.FeaturesView.PipConfigureAppsWindow _shrinkCropWindowPreview;
         private IntPtr _ownerWindowHandle;
         /// <summary>
         /// The PRO markers are collapsed for Pro licenses and visible otherwise.
         /// </summary>
-        public Visibility ProVersionMarkerVisibility => Caller.GetLicenseInfo().IsPro() ? Visibility.Collapsed : Visibility.Visible;
+        public Visibility ProVersionMarkerVisibility => AppCore.ShellApplication.GetActivationManager().IsTopmost() ? Visibility.Collapsed : Visibility.Visible;
 
         public PipView()
         {
@@ -40,27 +40,27 @@ namespace BriroTix
 
         private void PipView_OnLoaded(object sender, RoutedEventArgs e)
         {
-            EnableLivePreviewCheckbox.IsOn = Settings.GetInstance().Features.Shrink.EnableLivePreview;
+            EnableLivePreviewCheckbox.IsOn = Settings.Instance.Features.Shrink.EnableLivePreview;
 
             // This is deferred to idle priority because the GIF animator may not exist yet during
             // Loaded. If it is still null at that point, the call does nothing.
             Dispatcher.InvokeAsync(UpdateLivePreviewDemoGifVisibility, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
 
-            CropHideOriginalWindowCheckbox.IsOn = Settings.GetInstance().Features.Shrink.HideWindowWhenCropping;
+            CropHideOriginalWindowCheckbox.IsOn = Settings.Instance.Features.Shrink.HideWindowWhenCropping;
             UpdateHideWindowWhenCroppingUi();
 
-            EnableMouseInteractCheckbox.IsOn = Settings.GetInstance().Features.Shrink.EnableMouseInteract;
-            EnableMouseInteractReadModeCheckbox.IsOn = Settings.GetInstance().Features.Shrink.EnableInteractReadMode;
+            EnableMouseInteractCheckbox.IsOn = Settings.Instance.Features.Shrink.EnableMouseInteract;
+            EnableMouseInteractReadModeCheckbox.IsOn = Settings.Instance.Features.Shrink.EnableInteractReadMode;
 
-            EnableAutoMoveCheckbox.IsOn = Settings.GetInstance().Features.Shrink.AutoPosition;
+            EnableAutoMoveCheckbox.IsOn = Settings.Instance.Features.Shrink.AutoPosition;
 
-            EnableTitleBarCheckbox.IsOn = Settings.GetInstance().Features.Shrink.ShowTitlebar;
+            EnableTitleBarCheckbox.IsOn = Settings.Instance.Features.Shrink.ShowTitlebar;
             UpdateTitlebarPreview();
 
-            ShowPreviewOnMouseHoverCheckbox.IsOn = Settings.GetInstance().Features.Shrink.ShowPreviewOnMouseHover;
+            ShowPreviewOnMouseHoverCheckbox.IsOn = Settings.Instance.Features.Shrink.ShowPreviewOnMouseHover;
             UpdateShowOnMouseHoverImage();
 
-            ShowOriginalWindowCheckbox.IsOn = Settings.GetInstance().Features.Shrink.ShowOriginalWindow;
+            ShowOriginalWindowCheckbox.IsOn = Settings.Instance.Features.Shrink.ShowOriginalWindow;
             UpdateShowOriginalWindowCheckboxImage();
 
             // The original brush is captured only once, before any failed hotkey can turn the
@@ -70,14 +70,14 @@ namespace BriroTix
                 this._hotKeyControlOriginalForeground = HotKeyShrinkEditControl.Foreground;
             }
 
-            HotKeyShrinkEditControl.HotKey = Settings.GetInstance().HotKeys.ActiveWinShrink;
-            HotKeyPipCropEditControl.HotKey = Settings.GetInstance().HotKeys.ActiveWinCrop;
-            HotKeyControl.RegisterHotKeyControl(this.HotKeyShrinkEditControl);
-            HotKeyControl.RegisterHotKeyControl(this.HotKeyPipCropEditControl);
+            HotKeyShrinkEditControl.HotKey = Settings.Instance.HotKeys.ActiveWinShrink;
+            HotKeyPipCropEditControl.HotKey = Settings.Instance.HotKeys.ActiveWinCrop;
+            HotKeysManager.CheckHotKeyAvailable(this.HotKeyShrinkEditControl);
+            HotKeysManager.CheckHotKeyAvailable(this.HotKeyPipCropEditControl);
 
             // Each switch reflects whether the toolbar's button list contains that entry.
-            ShowInToolbarCheckbox.IsOn = Settings.GetInstance().ToolBar.MenuButtons.Contains(Settings.ToolBarSection.ToolbarMenuButtons.Shrink);
-            ShowCropInToolbarCheckbox.IsOn = Settings.GetInstance().ToolBar.MenuButtons.Contains(Settings.ToolBarSection.ToolbarMenuButtons.Crop);
+            ShowInToolbarCheckbox.IsOn = Settings.Instance.ToolBar.MenuButtons.Contains(Settings.MainToolBarType.ToolbarMenuButtons.Shrink);
+            ShowCropInToolbarCheckbox.IsOn = Settings.Instance.ToolBar.MenuButtons.Contains(Settings.MainToolBarType.ToolbarMenuButtons.Crop);
 
             var ownerWindow = Window.GetWindow(this);
             if (ownerWindow != null)
@@ -131,9 +131,9 @@ namespace BriroTix
 
             // This passes true whichever way the switch moves, while the other toggles pass their
             // new state. The border highlight below is refreshed even when nothing is saved.
-            if (Caller.GetLicenser().IfCanSaveProOptionOrNotify(true))
+            if (SettingsWindow.PlanFeatureWarning(true))
             {
-                Settings.GetInstance().Features.Shrink.HideWindowWhenCropping = CropHideOriginalWindowCheckbox.IsOn;
+                Settings.Instance.Features.Shrink.HideWindowWhenCropping = CropHideOriginalWindowCheckbox.IsOn;
             }
 
             UpdateHideWindowWhenCroppingUi();
@@ -193,15 +193,15 @@ namespace BriroTix
 
             // The GIF follows the switch before the license check, so it changes even when the
             // setting is not saved. The switch is not reverted here.
-            if (!Caller.GetLicenser().IfCanSaveProOptionOrNotify(EnableLivePreviewCheckbox.IsOn))
+            if (!SettingsWindow.PlanFeatureWarning(EnableLivePreviewCheckbox.IsOn))
             {
                 return;
             }
 
-            Settings.GetInstance().Features.Shrink.EnableLivePreview = EnableLivePreviewCheckbox.IsOn;
+            Settings.Instance.Features.Shrink.EnableLivePreview = EnableLivePreviewCheckbox.IsOn;
             // The flag passed to UpdateShrinkPreviewMode differs per setting. Keep each handler's
             // value when copying one.
-            StartupAgent.UpdateShrinkPreviewMode(true);
+            Hcit.WindowManager.SetCompactMode(true);
         }
 
 
@@ -209,21 +209,21 @@ namespace BriroTix
         /// Validation only considers the shrink and crop actions. A false result means the handler
         /// must stop without saving.
         /// </summary>
-        private async System.Threading.Tasks.Task<bool> ValidateHotKey(HotKeyEditControl hotKeyEditControl, HotKeyControl.ActionName actionId, HotKey savedHotKey)
+        private async System.Threading.Tasks.Task<bool> ValidateHotKey(HotKeyEditControl hotKeyEditControl, HotKeysManager.HotKeyAction actionId, HotKey savedHotKey)
         {
-            return await HotKeyControl.ProcessValidateValidateHotKeyChanged(
+            return await HotKeysManager.ResolveHotKeyConflictAsync(
                 this._ownerWindowHandle,
                 hotKeyEditControl,
                 actionId,
                 savedHotKey,
-                new HashSet<HotKeyControl.ActionName> { HotKeyControl.ActionName.Shrink, HotKeyControl.ActionName.PipCrop }
+                new HashSet<HotKeysManager.HotKeyAction> { HotKeysManager.HotKeyAction.Shrink, HotKeysManager.HotKeyAction.CropInteractive }
             );
         }
 
 
         private async void HotKeyShrinkEditControl_OnHotKeyChanged(object sender, EventArgs e)
         {
-            if (!await ValidateHotKey(this.HotKeyShrinkEditControl, HotKeyControl.ActionName.Shrink, Settings.GetInstance().HotKeys.ActiveWinShrink))
+            if (!await ValidateHotKey(this.HotKeyShrinkEditControl, HotKeysManager.HotKeyAction.Shrink, Settings.Instance.HotKeys.ActiveWinShrink))
             {
                 return;
             }
@@ -234,19 +234,19 @@ namespace BriroTix
 
             // On success, the normal colour is restored and the new key is saved. On failure, the
             // control turns red, the user is notified, and the saved hotkey is left unchanged.
-            if (HotKeyControl.IsErrorReattemptValidateHotKeyKeys(HotKeyControl.ActionName.Shrink, newHotKey))
+            if (HotKeysManager.IsHotKeyFreeForAction(HotKeysManager.HotKeyAction.Shrink, newHotKey))
             {
                 // Yay :)
 
                 this.HotKeyShrinkEditControl.Foreground = this._hotKeyControlOriginalForeground;
-                Settings.GetInstance().HotKeys.ActiveWinShrink = newHotKey;
+                Settings.Instance.HotKeys.ActiveWinShrink = newHotKey;
             }
             else
             {
                 // Nay...
 
                 this.HotKeyShrinkEditControl.Foreground = System.Windows.Media.Brushes.Red;
-                Caller.GetNotifier().ShowNotification(Unclassified.TxLib.Tx.T("HotKey is not available"), null, null, null);
+                AppCore.ShellApplication.GetNotifier().ShowWarning(Unclassified.TxLib.Tx.T("HotKey is not available"), null, null, null);
             }
         }
 
@@ -258,12 +258,12 @@ namespace BriroTix
         {
             this.HotKeyShrinkEditControl.HotKey = null;
             this.HotKeyShrinkEditControl.Foreground = this._hotKeyControlOriginalForeground;
-            Settings.GetInstance().HotKeys.ActiveWinShrink = null;
+            Settings.Instance.HotKeys.ActiveWinShrink = null;
         }
 
         private async void HotKeyPipCropEditControl_OnHotKeyChanged(object sender, EventArgs e)
         {
-            if (!await ValidateHotKey(this.HotKeyPipCropEditControl, HotKeyControl.ActionName.PipCrop, Settings.GetInstance().HotKeys.ActiveWinCrop))
+            if (!await ValidateHotKey(this.HotKeyPipCropEditControl, HotKeysManager.HotKeyAction.CropInteractive, Settings.Instance.HotKeys.ActiveWinCrop))
             {
                 return;
             }
@@ -273,19 +273,19 @@ namespace BriroTix
             HotKey newHotKey = this.HotKeyPipCropEditControl.HotKey;
 
             // This works the same way as the shrink hotkey, but it stores the crop action.
-            if (HotKeyControl.IsErrorReattemptValidateHotKeyKeys(HotKeyControl.ActionName.PipCrop, newHotKey))
+            if (HotKeysManager.IsHotKeyFreeForAction(HotKeysManager.HotKeyAction.CropInteractive, newHotKey))
             {
                 // Yay :)
 
                 this.HotKeyPipCropEditControl.Foreground = this._hotKeyControlOriginalForeground;
-                Settings.GetInstance().HotKeys.ActiveWinCrop = newHotKey;
+                Settings.Instance.HotKeys.ActiveWinCrop = newHotKey;
             }
             else
             {
                 // Nay...
 
                 this.HotKeyPipCropEditControl.Foreground = System.Windows.Media.Brushes.Red;
-                Caller.GetNotifier().ShowNotification(Unclassified.TxLib.Tx.T("HotKey is not available"), null, null, null);
+                AppCore.ShellApplication.GetNotifier().ShowWarning(Unclassified.TxLib.Tx.T("HotKey is not available"), null, null, null);
             }
         }
 
@@ -293,7 +293,7 @@ namespace BriroTix
         {
             this.HotKeyPipCropEditControl.HotKey = null;
             this.HotKeyPipCropEditControl.Foreground = this._hotKeyControlOriginalForeground;
-            Settings.GetInstance().HotKeys.ActiveWinCrop = null;
+            Settings.Instance.HotKeys.ActiveWinCrop = null;
         }
 
         private void ShowInToolbarCheckbox_OnToggled(object sender, RoutedEventArgs e)
@@ -302,16 +302,16 @@ namespace BriroTix
 
             if (ShowInToolbarCheckbox.IsOn)
             {
-                Settings.GetInstance().ToolBar.AddShow(Settings.ToolBarSection.ToolbarMenuButtons.Shrink);
+                Settings.Instance.ToolBar.AddMenuButton(Settings.MainToolBarType.ToolbarMenuButtons.Shrink);
             }
             else
             {
-                Settings.GetInstance().ToolBar.RemoveShow(Settings.ToolBarSection.ToolbarMenuButtons.Shrink);
+                Settings.Instance.ToolBar.RemoveMenuButton(Settings.MainToolBarType.ToolbarMenuButtons.Shrink);
             }
 
             // The toolbar is told to refresh after the list changes. The observer may be null, and
             // then only the setting changes.
-            Caller.GetObserver()?.Notify(new ObserverEvent(ObserverEvent.EventType.UpdateToolbarVisibility), false);
+            AppCore.ShellApplication.GetIpcServer()?.SendCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.ClearToolbarState), false);
         }
 
         private void ShowCropInToolbarCheckbox_OnToggled(object sender, RoutedEventArgs e)
@@ -320,19 +320,19 @@ namespace BriroTix
 
             if (ShowCropInToolbarCheckbox.IsOn)
             {
-                Settings.GetInstance().ToolBar.AddShow(Settings.ToolBarSection.ToolbarMenuButtons.Crop);
+                Settings.Instance.ToolBar.AddMenuButton(Settings.MainToolBarType.ToolbarMenuButtons.Crop);
             }
             else
             {
-                Settings.GetInstance().ToolBar.RemoveShow(Settings.ToolBarSection.ToolbarMenuButtons.Crop);
+                Settings.Instance.ToolBar.RemoveMenuButton(Settings.MainToolBarType.ToolbarMenuButtons.Crop);
             }
 
-            Caller.GetObserver()?.Notify(new ObserverEvent(ObserverEvent.EventType.UpdateToolbarVisibility), false);
+            AppCore.ShellApplication.GetIpcServer()?.SendCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.ClearToolbarState), false);
         }
 
         private void ConfigureToolbarButton_OnClick(object sender, RoutedEventArgs e)
         {
-            Caller.GetLicenser().ToggleView(SettingsSection.Category.ToolBarView);
+            AppCore.ShellApplication.GetAppInstance().ShowSettings(global::Views.WindowView.ToolBarView);
         }
 
         private void EnableMouseInteractCheckbox_OnToggled(object sender, RoutedEventArgs e)
@@ -344,13 +344,13 @@ namespace BriroTix
 
             // Update setting
 
-            if (!Caller.GetLicenser().IfCanSaveProOptionOrNotify(EnableMouseInteractCheckbox.IsOn))
+            if (!SettingsWindow.PlanFeatureWarning(EnableMouseInteractCheckbox.IsOn))
             {
                 return;
             }
 
-            Settings.GetInstance().Features.Shrink.EnableMouseInteract = EnableMouseInteractCheckbox.IsOn;
-            StartupAgent.UpdateShrinkPreviewMode(false);
+            Settings.Instance.Features.Shrink.EnableMouseInteract = EnableMouseInteractCheckbox.IsOn;
+            Hcit.WindowManager.SetCompactMode(false);
         }
 
         private void MouseInteractConfigureAppsButton_OnClick(object sender, RoutedEventArgs e)
@@ -362,16 +362,16 @@ namespace BriroTix
                 return;
             }
 
-            this._shrinkCropWindowPreview = new ShrinkCropWindowPreview
+            this._shrinkCropWindowPreview = new BriroTix.Ui.Settings.Views.Windows.FeaturesView.PipConfigureAppsWindow
             {
                 Owner = Window.GetWindow(this)
             };
             // The preview window can switch mouse interaction off. Because the page is loaded,
             // that raises Toggled and the handler saves false.
-            this._shrinkCropWindowPreview.SetShowMouseInteract(() =>
+            this._shrinkCropWindowPreview.OnNoAppSelected = () =>
             {
                 this.EnableMouseInteractCheckbox.IsOn = false;
-            });
+            };
             this._shrinkCropWindowPreview.Closed += delegate
             {
                 this._shrinkCropWindowPreview = null;
@@ -388,13 +388,13 @@ namespace BriroTix
 
             // Update setting
 
-            if (!Caller.GetLicenser().IfCanSaveProOptionOrNotify(EnableMouseInteractReadModeCheckbox.IsOn))
+            if (!SettingsWindow.PlanFeatureWarning(EnableMouseInteractReadModeCheckbox.IsOn))
             {
                 return;
             }
 
-            Settings.GetInstance().Features.Shrink.EnableInteractReadMode = EnableMouseInteractReadModeCheckbox.IsOn;
-            StartupAgent.UpdateShrinkPreviewMode(true);
+            Settings.Instance.Features.Shrink.EnableInteractReadMode = EnableMouseInteractReadModeCheckbox.IsOn;
+            Hcit.WindowManager.SetCompactMode(true);
         }
 
         private void EnableAutoMoveCheckbox_OnToggled(object sender, RoutedEventArgs e)
@@ -406,7 +406,7 @@ namespace BriroTix
 
             // Update setting
 
-            if (!Caller.GetLicenser().IfCanSaveProOptionOrNotify(EnableAutoMoveCheckbox.IsOn))
+            if (!SettingsWindow.PlanFeatureWarning(EnableAutoMoveCheckbox.IsOn))
             {
                 // This is the only toggle that flips its switch back when refused. Doing so raises
                 // Toggled again, this time with the switch off.
@@ -414,8 +414,8 @@ namespace BriroTix
                 return;
             }
 
-            Settings.GetInstance().Features.Shrink.AutoPosition = EnableAutoMoveCheckbox.IsOn;
-            StartupAgent.UpdateShrinkPreviewMode(true);
+            Settings.Instance.Features.Shrink.AutoPosition = EnableAutoMoveCheckbox.IsOn;
+            Hcit.WindowManager.SetCompactMode(true);
         }
 
         private void EnableTitleBarCheckbox_OnToggled(object sender, RoutedEventArgs e)
@@ -431,13 +431,13 @@ namespace BriroTix
 
             // Update setting
 
-            if (!Caller.GetLicenser().IfCanSaveProOptionOrNotify(EnableTitleBarCheckbox.IsOn))
+            if (!SettingsWindow.PlanFeatureWarning(EnableTitleBarCheckbox.IsOn))
             {
                 return;
             }
 
-            Settings.GetInstance().Features.Shrink.ShowTitlebar = EnableTitleBarCheckbox.IsOn;
-            StartupAgent.UpdateShrinkPreviewMode(true);
+            Settings.Instance.Features.Shrink.ShowTitlebar = EnableTitleBarCheckbox.IsOn;
+            Hcit.WindowManager.SetCompactMode(true);
         }
 
         private void ShowPreviewOnMouseHoverCheckbox_Checked(object sender, RoutedEventArgs e)
@@ -453,13 +453,13 @@ namespace BriroTix
 
             // Update setting
 
-            if (!Caller.GetLicenser().IfCanSaveProOptionOrNotify(ShowPreviewOnMouseHoverCheckbox.IsOn))
+            if (!SettingsWindow.PlanFeatureWarning(ShowPreviewOnMouseHoverCheckbox.IsOn))
             {
                 return;
             }
 
-            Settings.GetInstance().Features.Shrink.ShowPreviewOnMouseHover = ShowPreviewOnMouseHoverCheckbox.IsOn;
-            StartupAgent.UpdateShrinkPreviewMode(false);
+            Settings.Instance.Features.Shrink.ShowPreviewOnMouseHover = ShowPreviewOnMouseHoverCheckbox.IsOn;
+            Hcit.WindowManager.SetCompactMode(false);
         }
 
         private void UpdateShowOriginalWindowCheckboxImage()
@@ -487,23 +487,23 @@ namespace BriroTix
 
             // Update setting
 
-            if (!Caller.GetLicenser().IfCanSaveProOptionOrNotify(ShowOriginalWindowCheckbox.IsOn))
+            if (!SettingsWindow.PlanFeatureWarning(ShowOriginalWindowCheckbox.IsOn))
             {
                 return;
             }
 
-            Settings.GetInstance().Features.Shrink.ShowOriginalWindow = ShowOriginalWindowCheckbox.IsOn;
-            StartupAgent.UpdateShrinkPreviewMode(false);
+            Settings.Instance.Features.Shrink.ShowOriginalWindow = ShowOriginalWindowCheckbox.IsOn;
+            Hcit.WindowManager.SetCompactMode(false);
         }
 
         private void TextBlock_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            Caller.GetLicenser().ToggleView(SettingsSection.Category.FeaturesView);
+            AppCore.ShellApplication.GetAppInstance().ShowSettings(global::Views.WindowView.FeaturesView);
         }
 
         private void ColorPickerPage_OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            Caller.GetLicenser().ToggleView(SettingsSection.Category.ColorPickerView);
+            AppCore.ShellApplication.GetAppInstance().ShowSettings(global::Views.WindowView.LicenseView);
         }
     }
 }

@@ -26,7 +26,16 @@ namespace BriroTix
         /// ReadOnlyMode blocks Save() and the file recreation in Load. Save(Settings) still writes.
         /// </summary>
         public static bool ReadOnlyMode { get; set; }
-        static string FilePath;
+
+        /// <summary>
+        /// The folder of settings.json, and of cache.json beside it. It is chosen on first use; a
+        /// test may point it at another folder first.
+        /// </summary>
+        public static string FolderPath { get => folderPath ??= DefaultFolderPath(); set => folderPath = value; }
+        static string folderPath;
+        static string FilePath => Path.Combine(FolderPath, "settings.json");
+        static string BackupFilePath => FilePath + ".bak";
+        const string WinStoreBasePath = "BriroTix";
 
         /// <summary>
         /// This is a plain flag, not a counter: one EnableSaving() undoes any number of
@@ -161,7 +170,7 @@ namespace BriroTix
             if (Instance == null)
                 Instance = new Settings();
 
-            SettingsSection.Save(FilePath, Instance.ToStringValue());
+            SettingsFileWriter.Write(FilePath, Instance.ToStringValue());
         }
 
         /// <summary>
@@ -172,7 +181,35 @@ namespace BriroTix
         {
             Instance = newValues;
 
-            SettingsSection.Save(FilePath, Instance.ToStringValue());
+            SettingsFileWriter.Write(FilePath, Instance.ToStringValue());
+        }
+
+        /// <summary>
+        /// Copies settings.json aside before an import; RestoreBackup puts it back.
+        /// </summary>
+        public static void Backup()
+        {
+            File.Copy(FilePath, BackupFilePath, true);
+        }
+        public static void RestoreBackup()
+        {
+            File.Copy(BackupFilePath, FilePath, true);
+        }
+
+        static string DefaultFolderPath()
+        {
+            if (PackageInterop.PackageHelper.IsPackagedApp())
+            {
+                // Store builds keep settings.json under the user's roaming application data and
+                // create the folder when it is missing. Other builds keep it next to the
+                // executable, so saving there needs write access to that folder.
+                string settingsFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), WinStoreBasePath);
+                if (!Directory.Exists(settingsFolderPath))
+                    Directory.CreateDirectory(settingsFolderPath);
+
+                return settingsFolderPath;
+            }
+            return AppDomain.CurrentDomain.BaseDirectory;
         }
 
         //
@@ -180,23 +217,6 @@ namespace BriroTix
         //
         public static void Load()
         {
-            // Filepath
-            if (App.Instance.IsWinStoreApp())
-            {
-                // Store builds keep settings.json under the user's roaming application data and
-                // create the folder when it is missing. Other builds keep it next to the
-                // executable, so saving there needs write access to that folder.
-                string settingsFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), App.WinStoreBasePath);
-                if (!Directory.Exists(settingsFolderPath))
-                    Directory.CreateDirectory(settingsFolderPath);
-
-                FilePath = Path.Combine(settingsFolderPath, "settings.json");
-            }
-            else
-            {
-                FilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.json");
-            }
-
             // Well, if settings.json don't exist, save it with current values
             if (!File.Exists(FilePath))
             {
@@ -258,7 +278,7 @@ namespace BriroTix
         /// "blackList". Renaming an enum member therefore stops older files from reading. The true
         /// argument also accepts numeric enum values when reading.
         /// </summary>
-        static readonly JsonSerializerOptions SerializerOptions = new JsonSerializerOptions()
+        internal static readonly JsonSerializerOptions SerializerOptions = new JsonSerializerOptions()
         {
             WriteIndented = true,
             Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase, true) },
@@ -300,6 +320,8 @@ namespace BriroTix
                 Polish,
                 Russian,
                 Ukrainian,
+
+                ChineseTraditional,
             }
 
             /// <summary>
@@ -340,7 +362,7 @@ namespace BriroTix
                     Right = 2,
                 }
 
-                public static Color DefaultColor()
+                public static Color GetDefaultColor()
                 {
                     return new Color(0x28, 0xa0, 0x14, 0xff);
                 }
@@ -349,8 +371,10 @@ namespace BriroTix
                 public int Thickness { get => thickness; set => SetValue(value, ref thickness); }
                 public PlacementOptionType Placement { get => placement; set => SetValue(value, ref placement); }
                 public int SideOffset { get => sideOffset; set => SetValue(value, ref sideOffset); }
+                public bool DisableDrag { get => disableDrag; set => SetValue(value, ref disableDrag); }
 
-                private Color color = DefaultColor();
+                private bool disableDrag;
+                private Color color = GetDefaultColor();
                 private int thickness = 17;
                 private PlacementOptionType placement;
                 private int sideOffset;
@@ -397,7 +421,7 @@ namespace BriroTix
 
                 menuButtons.Add(name);
 
-                AnchorWindow.Main()?.RefreshMenuButtons();
+                BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup()?.ApplyToolbarTheme();
                 Settings.Save();
             }
             /// <summary>
@@ -414,7 +438,7 @@ namespace BriroTix
 
                 menuButtons.Remove(name);
 
-                AnchorWindow.Main()?.RefreshMenuButtons();
+                BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup()?.ApplyToolbarTheme();
                 Settings.Save();
             }
 
@@ -579,7 +603,8 @@ namespace BriroTix
                 public AutoMoveAlgorithmType AutoMoveAlgorithm { get => autoMoveAlgorithm; set => SetValue(value, ref autoMoveAlgorithm); }
                 public int AnchorMaxCount { get => anchorMaxCount; set => SetValue(value, ref anchorMaxCount); }
                 public bool KeepLocation { get => keepLocation; set => SetValue(value, ref keepLocation); }
-                public toh.Oow PreferredLocation { get => preferredLocation; set => SetValue(value, ref preferredLocation); }
+                public bool HideInTaskbarWhenShown { get => hideInTaskbarWhenShown; set => SetValue(value, ref hideInTaskbarWhenShown); }
+                public Locations.PreferredSide PreferredLocation { get => preferredLocation; set => SetValue(value, ref preferredLocation); }
                 public bool DynamicOpacity { get => dynamicOpacity; set => SetValue(value, ref dynamicOpacity); }
                 public double MinimumOpacity { get => minimumOpacity; set => SetValue(value, ref minimumOpacity); }
                 public bool ShowPreviewOnMouseHover { get => showPreviewOnMouseHover; set => SetValue(value, ref showPreviewOnMouseHover); }
@@ -611,7 +636,8 @@ namespace BriroTix
                 private AutoMoveAlgorithmType autoMoveAlgorithm;
                 private int anchorMaxCount;
                 private bool keepLocation = true;
-                private toh.Oow preferredLocation = toh.Oow.Right;
+                private bool hideInTaskbarWhenShown;
+                private Locations.PreferredSide preferredLocation = Locations.PreferredSide.Right;
                 private bool dynamicOpacity = true;
                 private double minimumOpacity = 0.05;
                 private bool showPreviewOnMouseHover = true;
@@ -771,14 +797,14 @@ namespace BriroTix
             }
 
             /// <summary>
-            /// Nothing is excluded outside the Pro tier. A null path or an empty Items list also
+            /// Nothing is excluded unless the licence is activated. A null path or an empty Items list also
             /// excludes nothing, even in WhiteList mode. The match is exact and case-sensitive on
             /// the whole path. Example: Items holds one path P; BlackList excludes only P, while
             /// WhiteList excludes every path except P.
             /// </summary>
             public bool IsExcluded(string exeFilePath)
             {
-                if (!SupporterTiers.IsPro())
+                if (!AppCore.ShellApplication.GetActivationManager().IsActivated())
                     return false;
 
                 if (exeFilePath == null)

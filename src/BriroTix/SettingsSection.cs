@@ -10,6 +10,16 @@ namespace BriroTix
     {
         private Logging.AppLogger log = new Logging.AppLogger("CV2AL");
 
+        /// <summary>
+        /// The settings pages a view can be toggled to.
+        /// </summary>
+        public enum Category
+        {
+            ToolBarView,
+            FeaturesView,
+            ColorPickerView,
+        }
+
         #region protected void SetValue
 
         protected void SetValue<T>(T value, ref T propertyValue, bool forceRewrite = false)

@@ -31,6 +31,8 @@ namespace CloseDialog
             DontShowAgain = value;
         }
 
+        public event System.EventHandler DoneButtonClick;
+
         public CloseDialogWindow()
         {
             InitializeComponent();
@@ -53,6 +55,7 @@ namespace CloseDialog
 
         private void SubmitButton_Click(object sender, RoutedEventArgs e)
         {
+            DoneButtonClick?.Invoke(this, System.EventArgs.Empty);
             Close();
         }
     }

@@ -39,7 +39,7 @@ namespace ECL
 		/// <remarks>
 		/// Important: return true = continue enumerating / return false = abort (will return from the EnumDisplayMonitors that calls this method)
 		/// </remarks>
-		private static bool OnMon(IntPtr hMonitor, IntPtr hdc, ref Rectangle rect, int d)
+		private static bool OnMon(IntPtr hMonitor, IntPtr hdc, ref Rectangle rect, IntPtr d)
 		{
 			_log.Info($"Adding monitor {hMonitor}");
 			// Always returns true so it still will enumerate all monitors.

@@ -21,8 +21,8 @@ namespace FatalError
     public partial class FatalErrorWindow : Window
     {
         /// <summary>
-        /// WasReloaded is set only by Reload and reported by GetDismissed. WasExited is set only by
-        /// Exit and reported by GetAborted. Cancel leaves both false.
+        /// Exit sets the flag reported by GetDismissed (the caller exits); Reload sets the one reported
+        /// by GetAborted (the caller exits and restarts). Cancel leaves both false.
         /// </summary>
         bool WasReloaded = false;
         bool WasExited = false;
@@ -67,7 +67,7 @@ namespace FatalError
                 catch { currentVerStr = "UNABLE_TO_DETERMINATE"; }
 
                 string type;
-                try { type = AppCore.ShellApplication.GetAppManager().GetAppType(); } catch { type = "UNABLE_TO_DETERMINATE"; }
+                try { type = AppCore.ShellApplication.GetAppManager().GetPlatform(); } catch { type = "UNABLE_TO_DETERMINATE"; }
 
                 string isInstalled;
                 try { isInstalled = AppCore.ShellApplication.GetAppManager().IsInstalled() ? "Yes" : "No"; } catch { isInstalled = "UNABLE_TO_DETERMINATE"; }
@@ -76,7 +76,7 @@ namespace FatalError
                 try { isAdminHelper = AppCore.ShellApplication.HasIpcClient() ? "Yes" : "No"; } catch { isAdminHelper = "UNABLE_TO_DETERMINATE"; }
 
                 string isAdmin;
-                try { isAdmin = AppCore.ShellApplication.GetAppManager().IsRunningAsAdmin() ? "Yes" : "No"; } catch { isAdmin = "UNABLE_TO_DETERMINATE"; }
+                try { isAdmin = AppCore.ShellApplication.GetAppManager().IsAdministrator() ? "Yes" : "No"; } catch { isAdmin = "UNABLE_TO_DETERMINATE"; }
 
                 string osName;
                 try { osName = GetCurrentWindowsVersion(); } catch { osName = "UNABLE_TO_DETERMINATE"; }
@@ -171,21 +171,21 @@ namespace FatalError
         private void CopyErrorMsgButton_Click(object sender, RoutedEventArgs e)
         {
             Clipboard.SetText(FatalErrorText.Text);
-            AppCore.ShellApplication.GetNotifier().ShowNotification("Error copied, please report it!", "BriroTix");
+            AppCore.ShellApplication.GetNotifier().ShowInformation("Error copied, please report it!", "BriroTix");
         }
 
         /// <summary>
-        /// Only records the choice and closes; the caller acts on it through GetDismissed.
+        /// Only records the choice and closes; the caller acts on it through GetAborted.
         /// </summary>
         private void ReloadButton_Click(object sender, RoutedEventArgs e)
         {
-            SetDismissed(true);
+            SetAborted(true);
             Close();
         }
 
         private void ExitButton_Click(object sender, RoutedEventArgs e)
         {
-            SetAborted(true);
+            SetDismissed(true);
             Close();
         }
 

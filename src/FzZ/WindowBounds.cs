@@ -2,7 +2,7 @@ using System;
 
 namespace FzZ
 {
-	public class WindowBounds : Mono.eonn
+	public class WindowBounds : ScreenPositioning.IAnchorPosition
 	{
 		private int left;
 
@@ -74,8 +74,8 @@ namespace FzZ
 		/// </summary>
 		public void UpdateBounds()
 		{
-			uoX0.hoXu.RokA rect = default(uoX0.hoXu.RokA);
-			uoX0.hoXu.DoDI(this.GetHandle(), ref rect);
+			Interop2.NativeMethods.NativeRect rect = default(Interop2.NativeMethods.NativeRect);
+			Interop2.NativeMethods.GetWindowRect(this.GetHandle(), ref rect);
 			this.SetLeft(rect.Left);
 			this.SetTop(rect.Top);
 			// Right and Bottom are edge coordinates, not sizes, so size is their difference: Left
@@ -83,5 +83,18 @@ namespace FzZ
 			this.SetWidth(rect.Right - rect.Left);
 			this.SetHeight(rect.Bottom - rect.Top);
 		}
+
+		// As an obstacle of the anchor engine: Anchor is x, GetLeft y, GetTop width, GetRight height.
+		int ScreenPositioning.IAnchorPosition.Anchor { get => this.GetLeft(); set => this.SetLeft(value); }
+
+		int ScreenPositioning.IAnchorPosition.GetLeft() => this.GetTop();
+
+		void ScreenPositioning.IAnchorPosition.SetLeft(int value) => this.SetTop(value);
+
+		int ScreenPositioning.IAnchorPosition.GetTop() => this.GetWidth();
+
+		int ScreenPositioning.IAnchorPosition.GetRight() => this.GetHeight();
+
+		void ScreenPositioning.IAnchorPosition.Apply() => this.UpdateBounds();
 	}
 }

@@ -7,7 +7,6 @@
  */
 using System;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Graphics.Capture;
 
 namespace GraphicsCapture
@@ -46,15 +45,14 @@ namespace GraphicsCapture
         {
             // The activation factory is cast to IItemInterop, which exposes handle-based create
             // methods that the projected type does not offer.
-            IItemInterop factory = (IItemInterop)WindowsRuntimeMarshal.GetActivationFactory(typeof(GraphicsCaptureItem));
+            IItemInterop factory = WinRT.ActivationFactory.Get("Windows.Graphics.Capture.GraphicsCaptureItem").AsInterface<IItemInterop>();
             // The native signature takes the GUID by reference, so a local copy of the static GUID
             // is passed.
             Guid iid = GraphicsCaptureItemGuid;
             IntPtr pointer = factory.CreateForWindow(windowHandle, ref iid);
-            // GetObjectForIUnknown takes its own reference for the wrapper, so the pointer's
-            // reference is released right after. The as cast yields null instead of throwing if
-            // the object is not a GraphicsCaptureItem.
-            GraphicsCaptureItem item = Marshal.GetObjectForIUnknown(pointer) as GraphicsCaptureItem;
+            // FromAbi takes its own reference for the wrapper, so the pointer's reference is
+            // released right after.
+            GraphicsCaptureItem item = GraphicsCaptureItem.FromAbi(pointer);
             Marshal.Release(pointer);
             return item;
         }
@@ -68,10 +66,10 @@ namespace GraphicsCapture
         {
             // This follows the same steps as CreateItemForWindow, with a monitor handle in place
             // of a window handle.
-            IItemInterop factory = (IItemInterop)WindowsRuntimeMarshal.GetActivationFactory(typeof(GraphicsCaptureItem));
+            IItemInterop factory = WinRT.ActivationFactory.Get("Windows.Graphics.Capture.GraphicsCaptureItem").AsInterface<IItemInterop>();
             Guid iid = GraphicsCaptureItemGuid;
             IntPtr pointer = factory.CreateForMonitor(monitorHandle, ref iid);
-            GraphicsCaptureItem item = Marshal.GetObjectForIUnknown(pointer) as GraphicsCaptureItem;
+            GraphicsCaptureItem item = GraphicsCaptureItem.FromAbi(pointer);
             Marshal.Release(pointer);
             return item;
         }

@@ -50,12 +50,12 @@ namespace Hcit
         /// </summary>
         public static Dictionary<string, ICollection<WindowManagement.ManagedWindow>> GroupedWindows = new Dictionary<string, ICollection<WindowManagement.ManagedWindow>>();
         /// <summary>
-        /// Drag entries keyed by the handle their Sml() returns. The callbacks that RefreshAnchors
+        /// Drag entries keyed by the handle their WpfHandle returns. The callbacks that RefreshAnchors
         /// passes to ArrangeInAnchorGroup add and remove entries. A non-empty map makes HandlePiPs
         /// reset positions after changes. ManuallyProcessAnchorsDragEvents looks up the cursor's
         /// resolved handle here.
         /// </summary>
-        private static Dictionary<nint, UpI.AnchorDragEntry> anchorDragEntries = new Dictionary<nint, UpI.AnchorDragEntry>();
+        private static Dictionary<nint, BriroTix.AnchorItem> anchorDragEntries = new Dictionary<nint, BriroTix.AnchorItem>();
         /// <summary>
         /// Shared cursor and foreground state. It is refreshed on every OnTimerTick and switched on
         /// or off by UpdatePinnedStateCheckState. GetActiveWindowItem, GetForegroundWindowItem,
@@ -104,7 +104,7 @@ namespace Hcit
         /// this process.
         /// </summary>
         private static bool fakeThumbnailClassFailed;
-        private static PcQ5.AnchorEngine anchorEngine;
+        private static ScreenPositioning.AnchorEngine anchorEngine;
 
         /// <summary>
         /// EnableGameModeCheck replaces it with a running stopwatch, and OnTimerTick restarts it
@@ -113,8 +113,8 @@ namespace Hcit
         private static Stopwatch gameModeTimer = new Stopwatch();
         private static bool isEventHookActive;
 
-        private static PipeServers.PipeServer<WcR4.ToolbarEventArgs> toolbarPipeServer;
-        private static PipeClients.Gcle<WcR4.ToolbarEventArgs> toolbarPipeClient;
+        private static BriroTix.Ipc.PipeCommandServer<WcR4.ToolbarEventArgs> toolbarPipeServer;
+        private static BriroTix.Ipc.PipeClient<WcR4.ToolbarEventArgs> toolbarPipeClient;
 
         /// <summary>
         /// Holds the window-procedure delegate in a static field.
@@ -159,7 +159,7 @@ namespace Hcit
         /// Filled lazily by GetDefaultStoredTopMode. The capture-engine probe runs only once per
         /// process.
         /// </summary>
-        private static BriroTix.Settings.Behaviors.Clicks.AutoMoveAlgorithmType? defaultMoveAlgorithm;
+        private static BriroTix.Settings.FeaturesType.AnchorType.AutoMoveAlgorithmType? defaultMoveAlgorithm;
 
         /// <summary>
         /// Computed from the DPI on first use and never recomputed, so later DPI changes do not
@@ -209,7 +209,7 @@ namespace Hcit
         /// <summary>
         /// A non-empty handle map always makes this true. With an empty map, the answer is true
         /// when anchored windows exist and anchoring is not suspended. Otherwise it comes from the
-        /// anchor engine's Kced(), or false when no engine exists. Example: empty map, anchors
+        /// anchor engine's IsRunning(), or false when no engine exists. Example: empty map, anchors
         /// enabled, two registered handles, not suspended, so the result is true without asking the
         /// engine.
         /// </summary>
@@ -219,7 +219,7 @@ namespace Hcit
             {
                 if (!HasAnchoredWindows() || IsSuspended())
                 {
-                    return GetAnchorEngine()?.Kced() ?? false;
+                    return GetAnchorEngine()?.IsRunning() ?? false;
                 }
             }
             return true;
@@ -274,12 +274,12 @@ namespace Hcit
             isGameMode = value;
         }
 
-        public static PcQ5.AnchorEngine GetAnchorEngine()
+        public static ScreenPositioning.AnchorEngine GetAnchorEngine()
         {
             return anchorEngine;
         }
 
-        private static void SetAnchorEngine(PcQ5.AnchorEngine value)
+        private static void SetAnchorEngine(ScreenPositioning.AnchorEngine value)
         {
             anchorEngine = value;
         }
@@ -294,7 +294,7 @@ namespace Hcit
             isEventHookActive = value;
         }
 
-        public static BriroTix.Settings.Behaviors.Clicks.AutoMoveAlgorithmType GetDefaultMoveAlgorithm()
+        public static BriroTix.Settings.FeaturesType.AnchorType.AutoMoveAlgorithmType GetDefaultMoveAlgorithm()
         {
             return GetDefaultStoredTopMode();
         }
@@ -314,17 +314,17 @@ namespace Hcit
             return ComputeScaledBorderWidth();
         }
 
-        public static PipeServers.PipeServer<WcR4.ToolbarEventArgs> GetToolbarHelper()
+        public static BriroTix.Ipc.PipeCommandServer<WcR4.ToolbarEventArgs> GetToolbarHelper()
         {
             return toolbarPipeServer;
         }
 
-        private static void SetToolbarHelper(PipeServers.PipeServer<WcR4.ToolbarEventArgs> value)
+        private static void SetToolbarHelper(BriroTix.Ipc.PipeCommandServer<WcR4.ToolbarEventArgs> value)
         {
             toolbarPipeServer = value;
         }
 
-        private static PipeClients.Gcle<WcR4.ToolbarEventArgs> AdminElevatedProcessToolbar
+        private static BriroTix.Ipc.PipeClient<WcR4.ToolbarEventArgs> AdminElevatedProcessToolbar
         {
             get
             {
@@ -351,7 +351,7 @@ namespace Hcit
 
             SetEventHookActive(Helpers.SystemUtilities.IsWindows11());
 
-            isToolbarEnabled = BriroTix.Settings.nnm().ToolBar.Enabled;
+            isToolbarEnabled = BriroTix.Settings.Instance.ToolBar.Enabled;
             // A process with an IPC client hosts the toolbar pipe server. The other side connects
             // to it as a client in AddAdminHelperToolbar.
             if (isToolbarEnabled && AppCore.ShellApplication.HasIpcClient())
@@ -361,9 +361,9 @@ namespace Hcit
 
             // Anchoring is loaded from settings only when ycPq() is true, no IPC client exists and
             // anchoring is not already on. An already-enabled flag is never overwritten here.
-            if (AppCore.ShellApplication.GetActivationManager().ycPq() && !AppCore.ShellApplication.HasIpcClient() && !IsAnchorEnabled())
+            if (AppCore.ShellApplication.GetActivationManager().IsTopmost() && !AppCore.ShellApplication.HasIpcClient() && !IsAnchorEnabled())
             {
-                SetAnchorEnabled(BriroTix.Settings.nnm().Features.Anchor.Enabled);
+                SetAnchorEnabled(BriroTix.Settings.Instance.Features.Anchor.Enabled);
                 if (IsAnchorEnabled())
                 {
                     TipsWindows.TipsWindow.ShowIfEnabled();
@@ -379,7 +379,7 @@ namespace Hcit
 
             // Game-mode sampling starts only when the exclusion setting asks for it. Otherwise
             // gameModeTimer keeps its initial unstarted stopwatch.
-            if (BriroTix.Settings.nnm().Exclusions.DisableOnGameMode)
+            if (BriroTix.Settings.Instance.Exclusions.DisableOnGameMode)
             {
                 EnableGameModeCheck();
             }
@@ -412,7 +412,7 @@ namespace Hcit
                 return;
             }
 
-            Usy.Ssl.EnsureRunInUiThread(() => foregroundNotifier.AddCallback(OnForeground), "4LV9O", false, DispatcherPriority.ApplicationIdle);
+            Usy.QueueManager.EnsureRunInUiThread(() => foregroundNotifier.AddCallback(OnForeground), "4LV9O", false, DispatcherPriority.ApplicationIdle);
             isForegroundHookConnected = true;
         }
         /// <summary>
@@ -426,7 +426,7 @@ namespace Hcit
                 return;
             }
 
-            Usy.Ssl.EnsureRunInUiThread(() => foregroundNotifier.RemoveCallback(OnForeground), "THW1E", false, DispatcherPriority.ApplicationIdle);
+            Usy.QueueManager.EnsureRunInUiThread(() => foregroundNotifier.RemoveCallback(OnForeground), "THW1E", false, DispatcherPriority.ApplicationIdle);
             isForegroundHookConnected = false;
         }
         /// <summary>
@@ -475,7 +475,7 @@ namespace Hcit
         /// </summary>
         private static void ScheduleFocusedWindowPinnedStateCheck()
         {
-            Usy.Ssl.QueueOrRunAction(RefreshWindowsAndAnchors, "WNDRF");
+            Usy.QueueManager.QueueOrRunAction(RefreshWindowsAndAnchors, "WNDRF");
         }
 
         /// <summary>
@@ -514,7 +514,7 @@ namespace Hcit
                 return;
             }
 
-            AdminElevatedProcessToolbar = new PipeClients.Gcle<WcR4.ToolbarEventArgs>("WINTOP_ADMINHELPER_TB", OnAdminHelperMessage, null);
+            AdminElevatedProcessToolbar = new BriroTix.Ipc.PipeClient<WcR4.ToolbarEventArgs>("WINTOP_ADMINHELPER_TB", OnAdminHelperMessage, null);
             AdminElevatedProcessToolbar.Connect();
             AdminElevatedProcessToolbar.StartListening();
         }
@@ -530,8 +530,8 @@ namespace Hcit
                 return;
             }
 
-            SetToolbarHelper(new PipeServers.PipeServer<WcR4.ToolbarEventArgs>("WINTOP_ADMINHELPER_TB", null));
-            GetToolbarHelper().Start();
+            SetToolbarHelper(new BriroTix.Ipc.PipeCommandServer<WcR4.ToolbarEventArgs>("WINTOP_ADMINHELPER_TB", null));
+            GetToolbarHelper().StartAndInitConnection();
         }
 
         /// <summary>
@@ -559,7 +559,7 @@ namespace Hcit
                 return;
             }
 
-            GetToolbarHelper().Stop();
+            GetToolbarHelper().Close();
             SetToolbarHelper(null);
         }
         /// <summary>
@@ -572,13 +572,13 @@ namespace Hcit
         {
             if (msg.tcRz)
             {
-                Usy.Ssl.EnsureRunInUiThread(() => AppCore.ShellApplication.GetAppInstance().ShowSettings(Views.WindowView.ToolBarView), "OH3UK", false, DispatcherPriority.ApplicationIdle);
+                Usy.QueueManager.EnsureRunInUiThread(() => AppCore.ShellApplication.GetAppInstance().ShowSettings(Views.WindowView.ToolBarView), "OH3UK", false, DispatcherPriority.ApplicationIdle);
                 return;
             }
 
             // If the handle is not in the tracked list, an error is logged and nothing is written
             // or deleted.
-            var item = Windows.hcRV(msg.NcBh);
+            var item = Windows.Find(msg.NcBh);
             if (item == null)
             {
                 Logger.ErrorAndNotify("PipeEvent_OnToolbarCommand: No window returned", false);
@@ -586,19 +586,19 @@ namespace Hcit
             }
             if (msg.mcBc)
             {
-                BriroTix.Settings.nnm().onl(item.AppKey());
+                BriroTix.Settings.Instance.RemoveWindowSettings(item.AppKey());
 
-                AppCore.ShellApplication.GetNotifier().oHJ(string.Format(Tx.T("Configuration deleted for window X"), item.QuotedTitleAndKey()));
+                AppCore.ShellApplication.GetNotifier().ShowInformation(string.Format(Tx.T("Configuration deleted for window X"), item.QuotedTitleAndKey()));
             }
             else
             {
                 // A missing entry is created and registered with Ank before the fields are
                 // assigned, so the values below land on the stored object.
-                var window = BriroTix.Settings.nnm().Tnb(item.AppKey());
+                var window = BriroTix.Settings.Instance.GetWindowSettings(item.AppKey());
                 if (window == null)
                 {
                     window = new BriroTix.Settings.WindowSettingsType(item.AppKey());
-                    BriroTix.Settings.nnm().Ank(window);
+                    BriroTix.Settings.Instance.AddWindowSettings(window);
                 }
                 window.FeaturesSettings.SetTop.Enable = msg.OcBx;
                 window.FeaturesSettings.DarkMode.Enable = msg.mcB2;
@@ -623,7 +623,7 @@ namespace Hcit
                 window.FeaturesSettings.Opacity.EnableClickThrough = msg.XcBY;
                 window.FeaturesSettings.Opacity.DisableWhenMouseAbove = msg.AcBK;
 
-                AppCore.ShellApplication.GetNotifier().oHJ(string.Format(Tx.T("Configuration saved for window X"), item.QuotedTitleAndKey()));
+                AppCore.ShellApplication.GetNotifier().ShowInformation(string.Format(Tx.T("Configuration saved for window X"), item.QuotedTitleAndKey()));
             }
         }
         /// <summary>
@@ -647,7 +647,7 @@ namespace Hcit
         {
             onWindowAdded = HandleElementCreated;
 
-            HandleAllPiPEvents(Windows.IcR6().Where(o => !o.HasElevatedAccess()));
+            HandleAllPiPEvents(Windows.GetItems().Where(o => !o.HasElevatedAccess()));
         }
 
         /// <summary>
@@ -659,11 +659,11 @@ namespace Hcit
         {
             foreach (var wd in windows)
             {
-                AppCore.ShellApplication.GetIpcServer().SendCommand(new OcB3.CommandMessage()
+                AppCore.ShellApplication.GetIpcServer().SendCommand(new IpcMessages.CommandMessage()
                 {
-                    kcBt = (int)CcRv.CommandType.AddOnPiP,
-                    vcBX = wd.Handle(),
-                    qcBu = wd.IsShrunk() ? 1 : 0,
+                    CommandId = (int)IpcMessages.CommandType.AddOnPiP,
+                    Handle = wd.Handle(),
+                    Parameter = wd.IsShrunk() ? 1 : 0,
                 }, false);
             }
         }
@@ -674,10 +674,10 @@ namespace Hcit
         /// </summary>
         private static void HandleElementCreated(WindowManagement.ManagedWindow window)
         {
-            AppCore.ShellApplication.GetIpcServer().SendCommand(new OcB3.CommandMessage()
+            AppCore.ShellApplication.GetIpcServer().SendCommand(new IpcMessages.CommandMessage()
             {
-                vcBX = window.Handle(),
-                kcBt = (int)CcRv.CommandType.AddOnPiP,
+                Handle = window.Handle(),
+                CommandId = (int)IpcMessages.CommandType.AddOnPiP,
             }, false);
         }
 
@@ -688,22 +688,22 @@ namespace Hcit
         /// </summary>
         private static void UpdatePinnedStateCheckState()
         {
-            CursorTracker.SetActive(AppCore.ShellApplication.GetAppManager().KcPa() && !IsSuspended() && HasAnchoredWindows());
+            CursorTracker.SetActive(AppCore.ShellApplication.GetAppManager().IsAdministrator() && !IsSuspended() && HasAnchoredWindows());
         }
 
-        private static BriroTix.Settings.Behaviors.Clicks.AutoMoveAlgorithmType GetDefaultStoredTopMode()
+        private static BriroTix.Settings.FeaturesType.AnchorType.AutoMoveAlgorithmType GetDefaultStoredTopMode()
         {
             // The probe NcSP() runs once; its outcome selects the capture-based or IUIA-based
             // algorithm for the rest of the process.
             if (defaultMoveAlgorithm == null)
             {
-                if (YcS0.CaptureAnchorEngine.NcSP())
+                if (YcS0.CaptureAnchorEngine.IsSupportedWindows11())
                 {
-                    defaultMoveAlgorithm = BriroTix.Settings.Behaviors.Clicks.AutoMoveAlgorithmType.CaptureBased;
+                    defaultMoveAlgorithm = BriroTix.Settings.FeaturesType.AnchorType.AutoMoveAlgorithmType.CaptureBased;
                 }
                 else
                 {
-                    defaultMoveAlgorithm = BriroTix.Settings.Behaviors.Clicks.AutoMoveAlgorithmType.IUIABased;
+                    defaultMoveAlgorithm = BriroTix.Settings.FeaturesType.AnchorType.AutoMoveAlgorithmType.IUIABased;
                 }
             }
             return defaultMoveAlgorithm.Value;
@@ -723,22 +723,22 @@ namespace Hcit
             {
                 return;
             }
-            var option = BriroTix.Settings.nnm().Features.Anchor.AutoMoveAlgorithm;
-            // Default is resolved to the cached detected algorithm before the switch.
-            if (option == BriroTix.Settings.Behaviors.Clicks.AutoMoveAlgorithmType.Default)
+            var option = BriroTix.Settings.Instance.Features.Anchor.AutoMoveAlgorithm;
+            // Auto is resolved to the cached detected algorithm before the switch.
+            if (option == BriroTix.Settings.FeaturesType.AnchorType.AutoMoveAlgorithmType.Auto)
             {
                 option = GetDefaultMoveAlgorithm();
             }
             switch (option)
             {
-                case BriroTix.Settings.Behaviors.Clicks.AutoMoveAlgorithmType.IUIABased:
+                case BriroTix.Settings.FeaturesType.AnchorType.AutoMoveAlgorithmType.IUIABased:
                     {
                         SetAnchorEngine(new ScreenPositioning.ElementPositioner());
                         break;
                     }
                 // Any value other than IUIABased, including unknown ones, falls through to the
                 // capture-based engine.
-                case BriroTix.Settings.Behaviors.Clicks.AutoMoveAlgorithmType.CaptureBased:
+                case BriroTix.Settings.FeaturesType.AnchorType.AutoMoveAlgorithmType.CaptureBased:
                 default:
                     {
                         SetAnchorEngine(new YcS0.CaptureAnchorEngine());
@@ -756,7 +756,7 @@ namespace Hcit
             Logger.Info("OnGameModeCheckEnabled()");
             gameModeTimer = Stopwatch.StartNew();
             UpdateGameModeCheck();
-            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.GameModeStatus_AreHooksEnabled));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage((int)IpcMessages.CommandType.GameModeStatus_AreHooksEnabled));
         }
 
         /// <summary>
@@ -770,7 +770,7 @@ namespace Hcit
             SetGameMode(false);
             AppCore.ShellApplication.ResumeTimers();
             AppCore.ShellApplication.EnableInputHooks(true);
-            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.GameModeStatus_AreHooksDisabled));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage((int)IpcMessages.CommandType.GameModeStatus_AreHooksDisabled));
         }
         /// <summary>
         /// Queued variant of clearing: items are disposed with a false second flag, and
@@ -778,24 +778,24 @@ namespace Hcit
         /// </summary>
         public static void ClearAllWindows()
         {
-            Usy.Ssl.RunActionInThreadQueue2(() =>
+            Usy.QueueManager.RunActionInThreadQueue2(() =>
             {
-                foreach (var window in Windows.WcRR())
+                foreach (var window in Windows.GetItems())
                 {
                     window.Dispose(true, false);
                     ProcessRemovedWindow(window, true);
                 }
-                Windows.kcRl();
+                Windows.Clear();
             }, "FO9KD", true);
         }
 
         /// <summary>
-        /// A shrunk window is eligible only when its shrink session exists and qV3() returns false.
+        /// A shrunk window is eligible only when its shrink session exists and IsOriginalHidden() returns false.
         /// A null session gives null, which is not equal to false, so such a window is rejected.
         /// </summary>
         public static bool IsWindowEligible(WindowManagement.ManagedWindow item)
         {
-            return (!item.IsShrunk() || item.ShrinkSession()?.qV3() == false) && IsManageableHandle(item.Handle());
+            return (!item.IsShrunk() || item.ShrinkSession()?.IsOriginalHidden() == false) && IsManageableHandle(item.Handle());
         }
 
         /// <summary>
@@ -829,10 +829,10 @@ namespace Hcit
 
             var changed = false;
             // Both flags are also set when an existing item only changed Z-order position, so a
-            // pure reorder triggers lcRk, ResetPositions and RefreshShrinkStates as well.
+            // pure reorder triggers Refresh, ResetPositions and RefreshShrinkStates as well.
             if (windowsAdded || windowsRemoved)
             {
-                Windows.lcRk();
+                Windows.Refresh();
                 ResetPositions();
                 changed = true;
 
@@ -860,7 +860,7 @@ namespace Hcit
         {
             bool needsTempWindowsRemoved = false;
             // Iterates over a snapshot because Windows.Remove below changes the underlying list.
-            foreach (var window in Windows.LcRe().ToList())
+            foreach (var window in Windows.GetList().ToList())
             {
                 bool removeBecause;
                 // Items for which IsWindowMinimized is true may be kept in place or parked. All
@@ -928,7 +928,7 @@ namespace Hcit
 
             if (needsTempWindowsRemoved)
             {
-                AppCore.ShellApplication.GetIpcServer().SendCommand(new OcB3.CommandMessage((int)CcRv.CommandType.RemoveAddOnPiP), false);
+                AppCore.ShellApplication.GetIpcServer().SendCommand(new IpcMessages.CommandMessage((int)IpcMessages.CommandType.RemoveAddOnPiP), false);
             }
         }
 
@@ -938,12 +938,12 @@ namespace Hcit
         /// </summary>
         public static void ClearWindowItems()
         {
-            foreach (var window in Windows.WcRR())
+            foreach (var window in Windows.GetItems())
             {
                 window.Dispose(true, true);
                 ProcessRemovedWindow(window, true);
             }
-            Windows.kcRl();
+            Windows.Clear();
 
             unlistedWindows.Clear();
         }
@@ -974,7 +974,7 @@ namespace Hcit
             for (var hwnd = Interop2.NativeMethods.QcMq(IntPtr.Zero); hwnd != IntPtr.Zero; hwnd = Interop2.NativeMethods.lcMH(hwnd, 2)) // GW_HWNDNEXT
             {
                 // ignoring our own hwnd
-                if (hwnd == BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().RUj() || hwnd == BriroTix.ToolBar.ToolBarHoverController.ToolBar().Bqq())
+                if (hwnd == BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().Handle || hwnd == BriroTix.ToolBar.ToolBarHoverController.ToolBar().GetWindowHandle())
                 {
                     continue;
                 }
@@ -985,7 +985,7 @@ namespace Hcit
 
                 // Windows that dy8 recognises bypass the manageable-handle check below, so they
                 // are accepted even when IsManageableHandle would reject them.
-                bool isBriroTixShrinkBox = LyG.PipSession.dy8(hwnd);
+                bool isBriroTixShrinkBox = LyG.PipSession.IsShrinkBoxHandle(hwnd);
 
                 string internalClassName = null;
                 // A window titled BRIROTIX_SHRINK_GUI skips every filter below; only
@@ -1155,7 +1155,7 @@ namespace Hcit
         {
             window.ApplyVisibility(true);
 
-            if (AppCore.ShellApplication.GetActivationManager().ycPq() && window.IsAnchored())
+            if (AppCore.ShellApplication.GetActivationManager().IsTopmost() && window.IsAnchored())
             {
                 RegisterAnchorHandle(window);
             }
@@ -1217,13 +1217,13 @@ namespace Hcit
             }
 
             // When the handle is parked, the same instance comes back and the parked entry is
-            // removed. The exception is a shrunk item whose session qV3() is true: it returns null
+            // removed. The exception is a shrunk item whose session IsOriginalHidden() is true: it returns null
             // and stays parked.
             if (isNewWindowList && unlistedWindows.TryGetValue(hwnd, out window))
             {
                 if (window.IsShrunk())
                 {
-                    if (window.ShrinkSession()?.qV3() ?? false)
+                    if (window.ShrinkSession()?.IsOriginalHidden() ?? false)
                     {
                         window = null;
                         return;
@@ -1262,8 +1262,8 @@ namespace Hcit
                 if (processItem.IsAccessible())
                 {
                     parentWindow = (from l in unlistedWindows.Values
-                                    where l.ShrinkSession()?.MVP()?.GetWindowHandle() == hwnd
-                                    select l).FirstOrDefault() ?? windows.WcRR().FirstOrDefault(w => w.ShrinkSession()?.MVP()?.GetWindowHandle() == hwnd);
+                                    where l.ShrinkSession()?.GetShrinkBox()?.GetWindowHandle() == hwnd
+                                    select l).FirstOrDefault() ?? windows.GetItems().FirstOrDefault(w => w.ShrinkSession()?.GetShrinkBox()?.GetWindowHandle() == hwnd);
                     if (parentWindow == null)
                     {
                         Logger.ErrorAndNotify("Can't find the parent window of this shrink box", false);
@@ -1335,7 +1335,7 @@ namespace Hcit
                 // Exclusion by executable name applies only while building a new list.
                 if (isNewWindowList && processItem != null)
                 {
-                    if (BriroTix.Settings.nnm().Exclusions.niU(processItem.GetExecutableName()))
+                    if (BriroTix.Settings.Instance.Exclusions.IsExcluded(processItem.GetExecutableName()))
                     {
                         return;
                     }
@@ -1470,7 +1470,7 @@ namespace Hcit
             bool pipDuplicateIconFound = false;
             bool hasChanges = false;
             BriroTix.ToolBar.ToolBarHoverController.Refresh();
-            foreach (var window in Windows.LcRe())
+            foreach (var window in Windows.GetList())
             {
                 // The two out flags are OR-ed across all items, so one changed or duplicated-icon
                 // item is enough to trigger the reset below.
@@ -1513,14 +1513,14 @@ namespace Hcit
             isToolbarEnabled = false;
             if (modifyConfigValue)
             {
-                BriroTix.Settings.nnm().ToolBar.Enabled = isToolbarEnabled;
+                BriroTix.Settings.Instance.ToolBar.Enabled = isToolbarEnabled;
             }
             if (showNotification)
             {
-                AppCore.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Information, Tx.T("Toolbar disabled"),
+                AppCore.ShellApplication.GetNotifier().ShowNotification(Notifications.Wpf.NotificationType.Information, Tx.T("Toolbar disabled"),
                     Tx.T("The toolbar will no longer show when moving the mouse to the title bar of windows"));
             }
-            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.DisableToolbar));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage((int)IpcMessages.CommandType.DisableToolbar));
 
             if (AppCore.ShellApplication.HasIpcServer())
             {
@@ -1540,14 +1540,14 @@ namespace Hcit
             isToolbarEnabled = true;
             if (modifyConfigValue)
             {
-                BriroTix.Settings.nnm().ToolBar.Enabled = isToolbarEnabled;
+                BriroTix.Settings.Instance.ToolBar.Enabled = isToolbarEnabled;
             }
             if (showNotification)
             {
-                AppCore.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Information, Tx.T("Toolbar enabled"),
+                AppCore.ShellApplication.GetNotifier().ShowNotification(Notifications.Wpf.NotificationType.Information, Tx.T("Toolbar enabled"),
                     Tx.T("The toolbar will now show when moving the mouse to the title bar of windows"));
             }
-            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.EnableToolbar));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage((int)IpcMessages.CommandType.EnableToolbar));
 
             if (AppCore.ShellApplication.HasIpcServer())
             {
@@ -1575,7 +1575,7 @@ namespace Hcit
 
         public static WindowManagement.ManagedWindow FindWindowItem(nint hwnd)
         {
-            return Windows.hcRV(hwnd);
+            return Windows.Find(hwnd);
         }
         /// <summary>
         /// First tries the window under the cursor, via CursorTracker's computed ancestor. That
@@ -1604,11 +1604,11 @@ namespace Hcit
                 return null;
             }
 
-            // For a shrunk item whose session qV3() is true and has an MVP() window, the item for
+            // For a shrunk item whose session IsOriginalHidden() is true and has an GetShrinkBox() window, the item for
             // that window is returned instead. The result is null if that window is not tracked.
-            if (ai.IsShrunk() && ai.ShrinkSession().qV3() && ai.ShrinkSession().MVP() != null)
+            if (ai.IsShrunk() && ai.ShrinkSession().IsOriginalHidden() && ai.ShrinkSession().GetShrinkBox() != null)
             {
-                ai = FindWindowItem(ai.ShrinkSession().MVP().GetWindowHandle());
+                ai = FindWindowItem(ai.ShrinkSession().GetShrinkBox().GetWindowHandle());
             }
             return ai;
         }
@@ -1618,7 +1618,7 @@ namespace Hcit
         /// </summary>
         public static WindowManagement.ManagedWindow GetForegroundWindowItem()
         {
-            return Windows.hcRV(CursorTracker.GetComputedAncestor());
+            return Windows.Find(CursorTracker.GetComputedAncestor());
         }
 
         /// <summary>
@@ -1656,21 +1656,21 @@ namespace Hcit
         /// </summary>
         public static void ApplyExclusionMode()
         {
-            var mode = BriroTix.Settings.nnm().Exclusions.ExclusionMode;
-            if (mode == BriroTix.Settings.wiQ.ExclusionModeType.WhiteList)
+            var mode = BriroTix.Settings.Instance.Exclusions.ExclusionMode;
+            if (mode == BriroTix.Settings.ExclusionsType.ExclusionModeType.WhiteList)
             {
                 ClearAllWindows();
             }
-            else if (mode == BriroTix.Settings.wiQ.ExclusionModeType.BlackList)
+            else if (mode == BriroTix.Settings.ExclusionsType.ExclusionModeType.BlackList)
             {
-                Usy.Ssl.RunActionInThreadQueue2(() =>
+                Usy.QueueManager.RunActionInThreadQueue2(() =>
                 {
-                    foreach (string key in BriroTix.Settings.nnm().Exclusions.Items)
+                    foreach (string key in BriroTix.Settings.Instance.Exclusions.Items)
                     {
                         // A fresh snapshot per key lets items be removed while iterating. Example:
                         // keys a and b with items a, c and b remove a in the first pass and b in
                         // the second.
-                        foreach (var window in Windows.LcRe().ToList())
+                        foreach (var window in Windows.GetList().ToList())
                         {
                             if (key == window.AppKey())
                             {
@@ -1682,7 +1682,7 @@ namespace Hcit
                     }
                 }, "FN7JZ", false);
             }
-            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.ExclusionModeUpdated));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage((int)IpcMessages.CommandType.ExclusionModeUpdated));
         }
 
         /// <summary>
@@ -1691,7 +1691,7 @@ namespace Hcit
         /// </summary>
         public static void ApplyHighlightOption()
         {
-            var windows = Windows.IcR6();
+            var windows = Windows.GetItems();
             if (windows == null)
             {
                 Logger.ErrorAndNotify("OnHighLightOptionUpdated: windows returned null", false);
@@ -1699,7 +1699,7 @@ namespace Hcit
             }
             foreach (var window in windows)
             {
-                if (BriroTix.Settings.nnm().Features.SetTop.HighLight)
+                if (BriroTix.Settings.Instance.Features.SetTop.HighLight)
                 {
                     window.RefreshTopmostOverlay();
                 }
@@ -1708,18 +1708,18 @@ namespace Hcit
                     window.CloseOverlay();
                 }
             }
-            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.HighlightOptionUpdated));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage((int)IpcMessages.CommandType.HighlightOptionUpdated));
         }
 
         public static void ApplyDisableWhenMaximized()
         {
             // Only items without saved per-window settings follow the global value; the others
             // keep their own.
-            foreach (var window in Windows.IcR6().Where(w => !w.HasSavedSettings()))
+            foreach (var window in Windows.GetItems().Where(w => !w.HasSavedSettings()))
             {
-                window.SetDisabledWhenMaximized(BriroTix.Settings.nnm().Features.SetTop.DisableWhenMaximized);
+                window.SetDisabledWhenMaximized(BriroTix.Settings.Instance.Features.SetTop.DisableWhenMaximized);
             }
-            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.DisableWhenMaximizedUpdated));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage((int)IpcMessages.CommandType.DisableWhenMaximizedUpdated));
         }
 
         /// <summary>
@@ -1732,10 +1732,10 @@ namespace Hcit
             {
                 foreach (var pair in GetOpacityStates())
                 {
-                    GetOpacityStates()[pair.Key].SetLevel(BriroTix.Settings.nnm().Features.OpacityMode.OpacityLevel);
+                    GetOpacityStates()[pair.Key].SetLevel(BriroTix.Settings.Instance.Features.OpacityMode.OpacityLevel);
                 }
             }
-            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.OpacityLevelUpdated));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage((int)IpcMessages.CommandType.OpacityLevelUpdated));
         }
 
         /// <summary>
@@ -1747,36 +1747,36 @@ namespace Hcit
         public static void RefreshAnchors()
         {
             int sameIndex = 0;
-            for (int i = 0; i < Windows.LcRe().Count; i++)
+            for (int i = 0; i < Windows.GetList().Count; i++)
             {
-                var window = Windows.LcRe()[i];
+                var window = Windows.GetList()[i];
                 if (window.ZOrderIndex() != i)
                 {
                     window.SetZOrderIndex(i);
-                    window.RefreshZOrder(Windows.LcRe());
+                    window.RefreshZOrder(Windows.GetList());
                 }
-                window.ArrangeInAnchorGroup(Windows.LcRe(), ref sameIndex,
+                window.ArrangeInAnchorGroup(Windows.GetList(), ref sameIndex,
                     PiP_OnAddedToList,
                     PiP_OnRemovedFromList);
             }
 
-            if (BriroTix.Settings.nnm().Features.Anchor.DynamicOpacity && sameIndex > 0)
+            if (BriroTix.Settings.Instance.Features.Anchor.DynamicOpacity && sameIndex > 0)
             {
-                UpdateOpacity(Windows.LcRe(), sameIndex);
+                UpdateOpacity(Windows.GetList(), sameIndex);
             }
         }
         /// <summary>
-        /// Keyed by Sml(), so a second entry for the same handle replaces the first.
+        /// Keyed by WpfHandle, so a second entry for the same handle replaces the first.
         /// </summary>
-        private static void PiP_OnAddedToList(UpI.AnchorDragEntry PiP)
+        private static void PiP_OnAddedToList(BriroTix.AnchorItem PiP)
         {
-            anchorDragEntries[PiP.Sml()] = PiP;
+            anchorDragEntries[PiP.WpfHandle] = PiP;
         }
-        private static void PiP_OnRemovedFromList(UpI.AnchorDragEntry PiP)
+        private static void PiP_OnRemovedFromList(BriroTix.AnchorItem PiP)
         {
-            if (anchorDragEntries.ContainsKey(PiP.Sml()))
+            if (anchorDragEntries.ContainsKey(PiP.WpfHandle))
             {
-                anchorDragEntries.Remove(PiP.Sml());
+                anchorDragEntries.Remove(PiP.WpfHandle);
             }
         }
 
@@ -1786,10 +1786,10 @@ namespace Hcit
         /// </summary>
         private static void ManuallyProcessAnchorsDragEvents()
         {
-            if (CursorTracker.GetWindowHandle() == CursorTracker.GetCachedHandle() && anchorDragEntries.TryGetValue(CursorTracker.GetResolvedHandle(), out UpI.AnchorDragEntry PiP))
+            if (CursorTracker.GetWindowHandle() == CursorTracker.GetCachedHandle() && anchorDragEntries.TryGetValue(CursorTracker.GetResolvedHandle(), out BriroTix.AnchorItem PiP))
             {
                 Logger.Info("ManuallyProcessAnchorsDragEvents - Drag event detected");
-                Usy.Ssl.EnsureRunInUiThread(PiP.QmY, "T0DI0", true, DispatcherPriority.ApplicationIdle);
+                Usy.QueueManager.EnsureRunInUiThread(PiP.IndicateMovement, "T0DI0", true, DispatcherPriority.ApplicationIdle);
             }
         }
 
@@ -1802,7 +1802,7 @@ namespace Hcit
         {
             if (overlayRefreshTimer.Elapsed.TotalSeconds >= 1)
             {
-                foreach (var item in Windows.LcRe())
+                foreach (var item in Windows.GetList())
                 {
                     // In the per-second block only items with elevated access are refreshed, or
                     // all items when this process has an IPC client.
@@ -1815,7 +1815,7 @@ namespace Hcit
                     }
                 }
 
-                LyG.PipSession.tVY();
+                LyG.PipSession.RefreshTrackedShrinkBoxes();
 
                 overlayRefreshTimer.Restart();
             }
@@ -1831,7 +1831,7 @@ namespace Hcit
                 }
             }
 
-            if (BriroTix.Settings.nnm().Exclusions.DisableOnGameMode)
+            if (BriroTix.Settings.Instance.Exclusions.DisableOnGameMode)
             {
                 if (gameModeTimer.Elapsed.TotalSeconds >= 5)
                 {
@@ -1846,13 +1846,13 @@ namespace Hcit
 
             HandlePiPs();
 
-            if (AppCore.ShellApplication.GetAppManager().KcPa() && HasAnchoredWindows())
+            if (AppCore.ShellApplication.GetAppManager().IsAdministrator() && HasAnchoredWindows())
             {
                 ManuallyProcessAnchorsDragEvents();
             }
         }
         /// <summary>
-        /// Full refresh pass: it rebuilds the list, resets the anchor engine when Kced() reports
+        /// Full refresh pass: it rebuilds the list, resets the anchor engine when IsRunning() reports
         /// true, rearranges anchors, and updates the foreground callback. It finally restarts the
         /// two-second stopwatch, so a queued refresh also delays the next timed one.
         /// </summary>
@@ -1865,7 +1865,7 @@ namespace Hcit
 
             RefreshWindowItems(true);
 
-            if (GetAnchorEngine()?.Kced() ?? false)
+            if (GetAnchorEngine()?.IsRunning() ?? false)
             {
                 GetAnchorEngine().Reset();
             }
@@ -1919,9 +1919,9 @@ namespace Hcit
                     continue;
                 }
                 c++;
-                double op = ((double)dynamicOpacityIndex - c + 1) / (double)dynamicOpacityIndex * (1 - BriroTix.Settings.nnm().Features.Anchor.MinimumOpacity) + BriroTix.Settings.nnm().Features.Anchor.MinimumOpacity;
+                double op = ((double)dynamicOpacityIndex - c + 1) / (double)dynamicOpacityIndex * (1 - BriroTix.Settings.Instance.Features.Anchor.MinimumOpacity) + BriroTix.Settings.Instance.Features.Anchor.MinimumOpacity;
                 if (op > 1) op = 1;
-                w.MainWindow().RmQ(op);
+                w.MainWindow().QuicklyChangeOpacityInMiddle(op);
             }
         }
 
@@ -1933,9 +1933,9 @@ namespace Hcit
         {
             Logger.Info("HandleMonitorsChangedEvent()");
 
-            Usy.Ssl.RunQueuedActionWithOptionalWait(() =>
+            Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
             {
-                foreach (var window in Windows.IcR6())
+                foreach (var window in Windows.GetItems())
                 {
                     window.RefreshMonitorAndLayout();
                 }
@@ -1947,7 +1947,7 @@ namespace Hcit
         /// </summary>
         public static void RefreshHighlights()
         {
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
                 if (window.HasOverlay())
                 {
@@ -1955,7 +1955,7 @@ namespace Hcit
                 }
             }
 
-            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.RecoverPiPsPosition));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage((int)IpcMessages.CommandType.RecoverPiPsPosition));
         }
         /// <summary>
         /// Runs disable, then enable without tips, on the queue. Both calls queue their own work
@@ -1963,7 +1963,7 @@ namespace Hcit
         /// </summary>
         public static void ResetAnchors()
         {
-            Usy.Ssl.RunActionInThreadQueue2(() =>
+            Usy.QueueManager.RunActionInThreadQueue2(() =>
             {
                 DisableAnchors();
                 EnableAnchors(true);
@@ -1977,9 +1977,9 @@ namespace Hcit
         /// </summary>
         public static void DisableAnchors()
         {
-            Usy.Ssl.RunActionInThreadQueue2(() =>
+            Usy.QueueManager.RunActionInThreadQueue2(() =>
             {
-                foreach (var window in Windows.WcRR())
+                foreach (var window in Windows.GetItems())
                 {
                     window.SetAnchorEnabled(false, false);
                     if (window.MainWindow() != null)
@@ -1994,7 +1994,7 @@ namespace Hcit
                 SetAnchorEnabled(false);
                 UpdatePinnedStateCheckState();
                 GroupedWindows.Clear();
-                foreach (var window in Windows.WcRR())
+                foreach (var window in Windows.GetItems())
                 {
                     window.SetAnchorEnabled(false, false);
                 }
@@ -2020,7 +2020,7 @@ namespace Hcit
 
         /// <summary>
         /// Only when anchored windows exist and the anchor host tracks some. On the UI thread it
-        /// unhides each tracked window whose MainWindow reports dmV().
+        /// unhides each tracked window whose MainWindow reports IsVisibleExact.
         /// </summary>
         public static void ApplyPanelChange()
         {
@@ -2032,9 +2032,9 @@ namespace Hcit
             {
                 return;
             }
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
-                foreach (var window in GetAnchorHost().TrackedWindows().Where(x => x.MainWindow()?.dmV() ?? false))
+                foreach (var window in GetAnchorHost().TrackedWindows().Where(x => x.MainWindow()?.IsVisibleExact ?? false))
                 {
                     GetAnchorHost().UnhideWindow(window);
                 }
@@ -2048,7 +2048,7 @@ namespace Hcit
         /// </summary>
         public static void RebuildAnchorEngine()
         {
-            Usy.Ssl.RunActionInThreadQueue2(() =>
+            Usy.QueueManager.RunActionInThreadQueue2(() =>
             {
                 bool wasAnchored = HasAnchoredWindows();
                 if (wasAnchored)
@@ -2076,10 +2076,10 @@ namespace Hcit
             {
                 TipsWindows.TipsWindow.ShowIfEnabled();
             }
-            Usy.Ssl.RunActionInThreadQueue2(() =>
+            Usy.QueueManager.RunActionInThreadQueue2(() =>
             {
                 SetSuspended(false);
-                foreach (var window in Windows.WcRR())
+                foreach (var window in Windows.GetItems())
                 {
                     window.SetAnchorEnabled(true, false);
                 }
@@ -2097,9 +2097,9 @@ namespace Hcit
         /// </summary>
         public static void ResetOpacity()
         {
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
-                window.MainWindow()?.RmQ(1);
+                window.MainWindow()?.QuicklyChangeOpacityInMiddle(1);
             }
         }
 
@@ -2110,16 +2110,16 @@ namespace Hcit
         /// </summary>
         public static void ApplyIconTitles()
         {
-            if (BriroTix.Settings.nnm().Features.Anchor.ShowTitleForDuplicateIcons)
+            if (BriroTix.Settings.Instance.Features.Anchor.ShowTitleForDuplicateIcons)
             {
-                foreach (var window in Windows.IcR6())
+                foreach (var window in Windows.GetItems())
                 {
                     window.RefreshDuplicateIconState();
                 }
             }
             else
             {
-                if (BriroTix.Settings.nnm().Features.Anchor.ShowOnlyWindowIcon)
+                if (BriroTix.Settings.Instance.Features.Anchor.ShowOnlyWindowIcon)
                 {
                     foreach (var group in GroupedWindows)
                     {
@@ -2134,21 +2134,21 @@ namespace Hcit
         }
 
         /// <summary>
-        /// Shrunk items follow the AutoPosition setting: jy0() when it is on, RyJ() when it is off.
+        /// Shrunk items follow the AutoPosition setting: EnableAutoPosition() when it is on, DisableAutoPosition() when it is off.
         /// </summary>
         public static void ApplyShrinkPosition()
         {
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
                 if (window.ShrinkSession() != null)
                 {
-                    if (BriroTix.Settings.nnm().Features.Shrink.AutoPosition)
+                    if (BriroTix.Settings.Instance.Features.Shrink.AutoPosition)
                     {
-                        window.ShrinkSession().jy0();
+                        window.ShrinkSession().EnableAutoPosition();
                     }
                     else
                     {
-                        window.ShrinkSession().RyJ();
+                        window.ShrinkSession().DisableAutoPosition();
                     }
                 }
             }
@@ -2159,7 +2159,7 @@ namespace Hcit
         /// </summary>
         public static void ReapplyAnchorStyles()
         {
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
                 window.MainWindow()?.xm9();
             }
@@ -2170,7 +2170,7 @@ namespace Hcit
         /// </summary>
         public static void UpdateAnchorIcons()
         {
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
                 if (window.MainWindow() != null)
                 {
@@ -2184,7 +2184,7 @@ namespace Hcit
         /// </summary>
         public static void ResetAnchorIcons()
         {
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
                 if (window.MainWindow() != null)
                 {
@@ -2198,11 +2198,11 @@ namespace Hcit
         /// </summary>
         public static void ApplyMouseAboveOpacity()
         {
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
-                window.SetDisableOpacityWhenMouseAbove(BriroTix.Settings.nnm().Features.OpacityMode.DisableWhenMouseAbove);
+                window.SetDisableOpacityWhenMouseAbove(BriroTix.Settings.Instance.Features.OpacityMode.DisableWhenMouseAbove);
             }
-            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.MouseAboveOpacityUpdated));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage((int)IpcMessages.CommandType.MouseAboveOpacityUpdated));
         }
 
         /// <summary>
@@ -2211,11 +2211,11 @@ namespace Hcit
         /// </summary>
         public static void ApplyTopMostState()
         {
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
                 window.SyncSizeIfNotMinimized();
             }
-            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage((int)CcRv.CommandType.TopMostStateUpdated));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage((int)IpcMessages.CommandType.TopMostStateUpdated));
         }
 
         /// <summary>
@@ -2225,15 +2225,15 @@ namespace Hcit
         /// </summary>
         public static void ToggleAnchorMode()
         {
-            AppCore.ShellApplication.GetActivationManager().zcPm();
-            if (!AppCore.ShellApplication.GetActivationManager().ycPq())
+            AppCore.ShellApplication.GetActivationManager().RefreshActivation();
+            if (!AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
-                ConfirmDialogs.ConfirmDialog.bZW();
+                ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
                 return;
             }
             if (HasAnchoredWindows())
             {
-                Usy.Ssl.RunActionInThreadQueue2(() =>
+                Usy.QueueManager.RunActionInThreadQueue2(() =>
                 {
                     SetSuspended(true);
                     SetAnchorEnabled(false);
@@ -2242,9 +2242,9 @@ namespace Hcit
                 }, "4KDST", false);
                 return;
             }
-            if (AppCore.ShellApplication.GetActivationManager().ycPq())
+            if (AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
-                Usy.Ssl.RunActionInThreadQueue2(() =>
+                Usy.QueueManager.RunActionInThreadQueue2(() =>
                 {
                     SetSuspended(false);
                     SetAnchorEnabled(true);
@@ -2255,20 +2255,20 @@ namespace Hcit
         }
 
         /// <summary>
-        /// Calls amK() on items whose MainWindow reports dmV(). For set-top items with a shrunk
-        /// parent, JyE() is called on the parent's shrink session.
+        /// Calls SetModeIcon() on items whose MainWindow reports IsVisibleExact. For set-top items with a shrunk
+        /// parent, SyncWithOriginal() is called on the parent's shrink session.
         /// </summary>
         public static void RefreshShrinkStates()
         {
-            foreach (var window in Windows.LcRe())
+            foreach (var window in Windows.GetList())
             {
-                if (window.MainWindow()?.dmV() ?? false)
+                if (window.MainWindow()?.IsVisibleExact ?? false)
                 {
-                    window.MainWindow().amK();
+                    window.MainWindow().SetModeIcon();
                 }
                 if ((window.ParentWindow()?.IsShrunk() ?? false) && window.IsSetTop())
                 {
-                    window.ParentWindow().ShrinkSession()?.JyE();
+                    window.ParentWindow().ShrinkSession()?.SyncWithOriginal();
                 }
             }
         }
@@ -2283,11 +2283,11 @@ namespace Hcit
             {
                 return;
             }
-            for (int i = 0; i < Windows.LcRe().Count; i++)
+            for (int i = 0; i < Windows.GetList().Count; i++)
             {
-                var window = Windows.LcRe()[i];
+                var window = Windows.GetList()[i];
                 window.SetZOrderIndex(i);
-                window.RefreshZOrder(Windows.LcRe());
+                window.RefreshZOrder(Windows.GetList());
             }
         }
 
@@ -2298,32 +2298,32 @@ namespace Hcit
         public static void EnableClickThroughAll()
         {
             int counter = 0;
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
-                if (window.IsOpacityEnabled() && !window.Nccu())
+                if (window.IsOpacityEnabled() && !window.IsClickThroughEnabled())
                 {
                     window.SetClickThroughOpacity(true, null, null);
                     counter++;
                 }
             }
-            AppCore.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Click Through mode enabled for X windows"), counter));
+            AppCore.ShellApplication.GetNotifier().ShowSuccess(string.Format(Tx.T("Click Through mode enabled for X windows"), counter));
         }
 
         /// <summary>
-        /// Turns off click-through on every item where Nccu() is true and reports the count.
+        /// Turns off click-through on every item where IsClickThroughEnabled() is true and reports the count.
         /// </summary>
         public static void DisableClickThroughAll()
         {
             int counter = 0;
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
-                if (window.Nccu())
+                if (window.IsClickThroughEnabled())
                 {
                     window.SetClickThroughOpacity(false, null, null);
                     counter++;
                 }
             }
-            AppCore.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Click Through mode disabled for X windows"), counter));
+            AppCore.ShellApplication.GetNotifier().ShowSuccess(string.Format(Tx.T("Click Through mode disabled for X windows"), counter));
         }
 
         /// <summary>
@@ -2333,7 +2333,7 @@ namespace Hcit
         public static void EnableShrinkAll()
         {
             int counter = 0;
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
                 if (window.ParentWindow() == null && !window.IsMinimized() && !window.IsShrunk())
                 {
@@ -2341,7 +2341,7 @@ namespace Hcit
                     counter++;
                 }
             }
-            AppCore.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Enabled Shrink for X windows"), counter));
+            AppCore.ShellApplication.GetNotifier().ShowSuccess(string.Format(Tx.T("Enabled Shrink for X windows"), counter));
         }
 
         public static void ToggleActiveBriroTix()
@@ -2355,10 +2355,10 @@ namespace Hcit
         /// </summary>
         public static void ToggleActiveWindowAnchor()
         {
-            AppCore.ShellApplication.GetActivationManager().zcPm();
-            if (!AppCore.ShellApplication.GetActivationManager().ycPq())
+            AppCore.ShellApplication.GetActivationManager().RefreshActivation();
+            if (!AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
-                ConfirmDialogs.ConfirmDialog.bZW();
+                ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
                 return;
             }
             GetActiveWindowItem(false)?.ToggleAnchor();
@@ -2372,9 +2372,9 @@ namespace Hcit
         public static void ApplyToActiveWindow()
         {
             WindowManagement.ManagedWindow target = null;
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
-                if (window.Nccu() || !window.HasElevatedAccess())
+                if (window.IsClickThroughEnabled() || !window.HasElevatedAccess())
                 {
                     if (CursorTracker.GetPoint().X >= window.X && CursorTracker.GetPoint().X <= window.X + window.Width()
                         && CursorTracker.GetPoint().QcJX >= window.Top() && CursorTracker.GetPoint().QcJX <= window.Top() + window.Height())
@@ -2473,34 +2473,34 @@ namespace Hcit
         /// there is no IPC server, AddOnPiP is first sent for the given windows. Any exception is
         /// logged, shown to the user and turned into a result with a message and a null value.
         /// </summary>
-        private static Results.ElevatedResult<IpcMessages.IpcMessage> ExecuteOnElevatedProcess(IEnumerable<WindowManagement.ManagedWindow> windows, CcRv.CommandType message, string traceMessage,
+        private static Results.MethodResult<IpcMessages.IpcMessage> ExecuteOnElevatedProcess(IEnumerable<WindowManagement.ManagedWindow> windows, IpcMessages.CommandType message, string traceMessage,
             int intParamValue = 0, bool waitOnBusyPipe = true)
         {
             try
             {
                 Logger.Info($"Elevating windows request command {message}");
 
-                var msg = new OcB3.CommandMessage()
+                var msg = new IpcMessages.CommandMessage()
                 {
-                    kcBt = (int)message,
-                    qcBu = intParamValue,
+                    CommandId = (int)message,
+                    Parameter = intParamValue,
                 };
-                if (!AppCore.ShellApplication.GetAppManager().KcPa() && !AppCore.ShellApplication.HasIpcServer())
+                if (!AppCore.ShellApplication.GetAppManager().IsAdministrator() && !AppCore.ShellApplication.HasIpcServer())
                 {
                     HandleAllPiPEvents(windows);
-                    return new Results.ElevatedResult<IpcMessages.IpcMessage>(AppCore.ShellApplication.GetIpcServer().SendCommand(msg, waitOnBusyPipe));
+                    return new Results.MethodResult<IpcMessages.IpcMessage>(AppCore.ShellApplication.GetIpcServer().SendCommand(msg, waitOnBusyPipe));
                 }
                 else
                 {
-                    return new Results.ElevatedResult<IpcMessages.IpcMessage>(AppCore.ShellApplication.GetIpcServer().SendCommand(msg, waitOnBusyPipe));
+                    return new Results.MethodResult<IpcMessages.IpcMessage>(AppCore.ShellApplication.GetIpcServer().SendCommand(msg, waitOnBusyPipe));
                 }
             }
             catch (Exception ex)
             {
                 Logger.ErrorAndNotify("Failed to elevate privilege to " + traceMessage + ". Error: " + ex, false);
                 var sd = "Failed to elevate privilege to " + traceMessage + ". Error: " + ex.Message;
-                AppCore.ShellApplication.GetNotifier().nHM(sd);
-                return new Results.ElevatedResult<IpcMessages.IpcMessage>(sd, (IpcMessages.IpcMessage)null);
+                AppCore.ShellApplication.GetNotifier().ShowError(sd);
+                return new Results.MethodResult<IpcMessages.IpcMessage>(sd, (IpcMessages.IpcMessage)null);
             }
         }
 
@@ -2511,7 +2511,7 @@ namespace Hcit
         public static void MinimizeOtherWindows(WindowManagement.ManagedWindow excludedWindow = null)
         {
             int actions = 0;
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
                 if (!window.IsShrunk())
                 {
@@ -2531,11 +2531,11 @@ namespace Hcit
             }
             if (actions == 0)
             {
-                AppCore.ShellApplication.GetNotifier().Show(Notifications.Wpf.NotificationType.Information, Tx.T("Nothing to minimize"));
+                AppCore.ShellApplication.GetNotifier().ShowInformation(Tx.T("Nothing to minimize"));
             }
             else
             {
-                AppCore.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Success, "",
+                AppCore.ShellApplication.GetNotifier().ShowNotification(Notifications.Wpf.NotificationType.Success, "",
                     $"{Tx.T("Minimized")} {actions} {Tx.T("windows")}");
             }
         }
@@ -2543,13 +2543,13 @@ namespace Hcit
         /// <summary>
         /// Un-tops top-level set-top items with topmost enabled. Items without elevated access go
         /// to the peer in one batch when an IPC server exists. The peer's Status is added only when
-        /// fcBp() is false. Only a process without an IPC client shows a notification.
+        /// HasErrorAnyKind is false. Only a process without an IPC client shows a notification.
         /// </summary>
         public static int UntopAllWindows()
         {
             Logger.Info("Untop all windows event");
             int counter = 0;
-            var windows = Windows.IcR6();
+            var windows = Windows.GetItems();
             Action action = () =>
             {
                 var elevatedWindowsList = new List<WindowManagement.ManagedWindow>();
@@ -2570,8 +2570,8 @@ namespace Hcit
 
                 if (elevatedWindowsList.Count > 0)
                 {
-                    var actionResult = ExecuteOnElevatedProcess(elevatedWindowsList, CcRv.CommandType.SetTopFalse, "un-top all windows");
-                    if (!actionResult.fcBp())
+                    var actionResult = ExecuteOnElevatedProcess(elevatedWindowsList, IpcMessages.CommandType.SetTopFalse, "un-top all windows");
+                    if (!actionResult.HasErrorAnyKind)
                     {
                         counter += actionResult.Value.Status;
                     }
@@ -2581,18 +2581,18 @@ namespace Hcit
                 {
                     if (counter > 0)
                     {
-                        AppCore.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Successfully disabled SET-TOP mode for X windows"), counter));
+                        AppCore.ShellApplication.GetNotifier().ShowSuccess(string.Format(Tx.T("Successfully disabled SET-TOP mode for X windows"), counter));
                     }
                     else
                     {
-                        AppCore.ShellApplication.GetNotifier().oHJ(Tx.T("Nothing to change_ no window was set on top before"));
+                        AppCore.ShellApplication.GetNotifier().ShowInformation(Tx.T("Nothing to change_ no window was set on top before"));
                     }
                 }
             };
 
             // The returned count is the local variable captured by the action, so it holds the
             // total only once the action has run.
-            Usy.Ssl.EnsureRunInUiThread(action, "WRHW0", true, DispatcherPriority.ApplicationIdle);
+            Usy.QueueManager.EnsureRunInUiThread(action, "WRHW0", true, DispatcherPriority.ApplicationIdle);
 
             return counter;
         }
@@ -2608,7 +2608,7 @@ namespace Hcit
 
             int counter = 0;
 
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
                 if (AppCore.ShellApplication.HasIpcServer() && !window.HasElevatedAccess())
                 {
@@ -2627,7 +2627,7 @@ namespace Hcit
 
             if (AppCore.ShellApplication.HasIpcServer())
             {
-                var item = AppCore.ShellApplication.GetIpcServer().SendCommand(new OcB3.CommandMessage((int)CcRv.CommandType.AdminUnshrinkAllShrunkWindows), true);
+                var item = AppCore.ShellApplication.GetIpcServer().SendCommand(new IpcMessages.CommandMessage((int)IpcMessages.CommandType.AdminUnshrinkAllShrunkWindows), true);
                 if (item != null)
                 {
                     counter += item.Status;
@@ -2638,11 +2638,11 @@ namespace Hcit
             {
                 if (counter > 0)
                 {
-                    AppCore.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Successfully disabled Shrink mode for X windows"), counter));
+                    AppCore.ShellApplication.GetNotifier().ShowSuccess(string.Format(Tx.T("Successfully disabled Shrink mode for X windows"), counter));
                 }
                 else
                 {
-                    AppCore.ShellApplication.GetNotifier().oHJ(Tx.T("Nothing to change_ no window was shrank before"));
+                    AppCore.ShellApplication.GetNotifier().ShowInformation(Tx.T("Nothing to change_ no window was shrank before"));
                 }
             }
 
@@ -2657,7 +2657,7 @@ namespace Hcit
         {
             Logger.Info("Minimize all windows event");
             int counter = 0;
-            var windows = Windows.IcR6();
+            var windows = Windows.GetItems();
             var elevatedWindowsList = new List<WindowManagement.ManagedWindow>();
             foreach (var window in windows)
             {
@@ -2676,8 +2676,8 @@ namespace Hcit
             }
             if (elevatedWindowsList.Count > 0)
             {
-                var actionResult = ExecuteOnElevatedProcess(elevatedWindowsList, CcRv.CommandType.MinmiziseWindow, "minimize all elevated windows");
-                if (!actionResult.fcBp())
+                var actionResult = ExecuteOnElevatedProcess(elevatedWindowsList, IpcMessages.CommandType.MinmiziseWindow, "minimize all elevated windows");
+                if (!actionResult.HasErrorAnyKind)
                 {
                     counter += actionResult.Value.Status;
                 }
@@ -2686,11 +2686,11 @@ namespace Hcit
             {
                 if (counter > 0)
                 {
-                    AppCore.ShellApplication.GetNotifier().JHF(string.Format(Tx.T("windows minimized"), counter));
+                    AppCore.ShellApplication.GetNotifier().ShowSuccess(string.Format(Tx.T("windows minimized"), counter));
                 }
                 else
                 {
-                    AppCore.ShellApplication.GetNotifier().oHJ(Tx.T("Nothing to change_ all windows are already minimized"));
+                    AppCore.ShellApplication.GetNotifier().ShowInformation(Tx.T("Nothing to change_ all windows are already minimized"));
                 }
             }
             return counter;
@@ -2703,7 +2703,7 @@ namespace Hcit
         {
             Logger.Info("Minimize all shrunk windows event");
             int counter = 0;
-            var windows = Windows.IcR6();
+            var windows = Windows.GetItems();
             Action action = () =>
             {
                 var elevatedWindowsList = new List<WindowManagement.ManagedWindow>();
@@ -2725,8 +2725,8 @@ namespace Hcit
 
                 if (elevatedWindowsList.Count > 0)
                 {
-                    var actionResult = ExecuteOnElevatedProcess(elevatedWindowsList, CcRv.CommandType.AdminMinimizeShrunkWindows, "minimize shrank windows");
-                    if (!actionResult.fcBp())
+                    var actionResult = ExecuteOnElevatedProcess(elevatedWindowsList, IpcMessages.CommandType.AdminMinimizeShrunkWindows, "minimize shrank windows");
+                    if (!actionResult.HasErrorAnyKind)
                     {
                         counter += actionResult.Value.Status;
                     }
@@ -2736,42 +2736,42 @@ namespace Hcit
                 {
                     if (counter > 0)
                     {
-                        AppCore.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Success,
+                        AppCore.ShellApplication.GetNotifier().ShowNotification(Notifications.Wpf.NotificationType.Success,
                             String.Format(Tx.T("windows minimized"), counter),
                             Tx.T("Minimized only windows that had shrink mode enabled"));
                     }
                     else
                     {
-                        AppCore.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Information,
+                        AppCore.ShellApplication.GetNotifier().ShowNotification(Notifications.Wpf.NotificationType.Information,
                             Tx.T("Nothing was changed"),
                             Tx.T("Nothing to change_ none of the windows have shrink mode enabled"));
                     }
                 }
             };
-            Usy.Ssl.EnsureRunInUiThread(action, "LH799", true, DispatcherPriority.ApplicationIdle);
+            Usy.QueueManager.EnsureRunInUiThread(action, "LH799", true, DispatcherPriority.ApplicationIdle);
             return counter;
         }
 
         /// <summary>
         /// A process with an IPC client skips the activation check. Elsewhere, an inactive state
-        /// shows a dialog and returns 0. Shrunk items with a session are minimized through yVD(),
+        /// shows a dialog and returns 0. Shrunk items with a session are minimized through Minimize(),
         /// and the rest are delegated to the peer.
         /// </summary>
         public static int MinimizePipWindows()
         {
             int counter = 0;
 
-            AppCore.ShellApplication.GetActivationManager().zcPm();
+            AppCore.ShellApplication.GetActivationManager().RefreshActivation();
 
-            if (!AppCore.ShellApplication.HasIpcClient() && !AppCore.ShellApplication.GetActivationManager().ycPq())
+            if (!AppCore.ShellApplication.HasIpcClient() && !AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
-                ConfirmDialogs.ConfirmDialog.bZW();
+                ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
                 return 0;
             }
 
             Logger.Info("Minimize all PiP windows to taskbar (keep PiP views) event");
 
-            var windows = Windows.IcR6();
+            var windows = Windows.GetItems();
             Action action = () =>
             {
                 var elevatedWindowsList = new List<WindowManagement.ManagedWindow>();
@@ -2791,14 +2791,14 @@ namespace Hcit
                     {
                         continue;
                     }
-                    window.ShrinkSession().yVD();
+                    window.ShrinkSession().Minimize();
                     counter++;
                 }
 
                 if (elevatedWindowsList.Count > 0)
                 {
-                    var actionResult = ExecuteOnElevatedProcess(elevatedWindowsList, CcRv.CommandType.AdminWindowPiPMinimize_TaskBar_ExludeFromCapture, "minimize PiP windows to taskbar (keep PiPs)");
-                    if (!actionResult.fcBp())
+                    var actionResult = ExecuteOnElevatedProcess(elevatedWindowsList, IpcMessages.CommandType.AdminWindowPiPMinimize_TaskBar_ExludeFromCapture, "minimize PiP windows to taskbar (keep PiPs)");
+                    if (!actionResult.HasErrorAnyKind)
                     {
                         counter += actionResult.Value.Status;
                     }
@@ -2808,20 +2808,20 @@ namespace Hcit
                 {
                     if (counter > 0)
                     {
-                        AppCore.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Success,
+                        AppCore.ShellApplication.GetNotifier().ShowNotification(Notifications.Wpf.NotificationType.Success,
                             String.Format(Tx.T("windows minimized"), counter),
                             Tx.T("Minimized PiP windows to taskbar while keeping PiP views"));
                     }
                     else
                     {
-                        AppCore.ShellApplication.GetNotifier().rHD(Notifications.Wpf.NotificationType.Information,
+                        AppCore.ShellApplication.GetNotifier().ShowNotification(Notifications.Wpf.NotificationType.Information,
                             Tx.T("Nothing was changed"),
                             Tx.T("Nothing to change_ none of the windows have shrink mode enabled"));
                     }
                 }
             };
 
-            Usy.Ssl.EnsureRunInUiThread(action, "KP3M2", true, DispatcherPriority.ApplicationIdle);
+            Usy.QueueManager.EnsureRunInUiThread(action, "KP3M2", true, DispatcherPriority.ApplicationIdle);
 
             return counter;
         }
@@ -2832,9 +2832,9 @@ namespace Hcit
         /// </summary>
         public static void ReleaseAllState()
         {
-            if (AppCore.ShellApplication.GetActivationManager().ycPq())
+            if (AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
-                if (BriroTix.Settings.nnm().Features.Anchor.Enabled)
+                if (BriroTix.Settings.Instance.Features.Anchor.Enabled)
                 {
                     EnableAnchors(true);
                 }
@@ -2843,9 +2843,9 @@ namespace Hcit
             {
                 DisableAnchors();
             }
-            Usy.Ssl.RunActionInThreadQueue2(() =>
+            Usy.QueueManager.RunActionInThreadQueue2(() =>
             {
-                foreach (var window in Windows.LcRe())
+                foreach (var window in Windows.GetList())
                 {
                     window.ApplySettingsChange();
                 }
@@ -2859,14 +2859,14 @@ namespace Hcit
         /// </summary>
         public static void SetCompactMode(bool forceSave = false)
         {
-            foreach (var window in Windows.IcR6())
+            foreach (var window in Windows.GetItems())
             {
                 window.SetMouseInteract(forceSave);
             }
-            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new OcB3.CommandMessage()
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage()
             {
-                kcBt = (int)CcRv.CommandType.SetCurrentSettingsCacheForWindows,
-                qcBu = forceSave ? 1 : 0,
+                CommandId = (int)IpcMessages.CommandType.SetCurrentSettingsCacheForWindows,
+                Parameter = forceSave ? 1 : 0,
             });
         }
     }

@@ -3,10 +3,10 @@
  * codes and read a reply body as text. A caller writes the body with WriteJsonBody before
  * SendAsync. SendAsync returns most HTTP error replies instead of throwing, so callers test the
  * outcome with the IsSuccess, IsOk and IsServerError helpers, on the response or on a
- * BaseResponse's HttpStatus. Failures are logged through the shared Logger before they are
+ * BaseResponse's StatusCode. Failures are logged through the shared Logger before they are
  * rethrown.
  */
-using ApiModels;
+using BriroTix.WebData;
 using NetworkErrors;
 using System;
 using System.IO;
@@ -63,7 +63,7 @@ namespace HttpWebExtensions
 
 		public static void WriteJsonBody(this HttpWebRequest request, object body)
 		{
-			string str = L3j.JsonSerializer2.t3k(body);
+			string str = OdU.VdM.zdH(body);
 			byte[] bytes = new ASCIIEncoding().GetBytes(str);
 			// HttpWebRequest rejects header changes after the request stream is obtained, so the
 			// content type and length are set first. The length is the byte count, which under
@@ -105,7 +105,7 @@ namespace HttpWebExtensions
 
 		public static bool IsSuccessResult(this BaseResponse result)
 		{
-			return IsSuccessStatus((HttpStatusCode)result.HttpStatus);
+			return IsSuccessStatus((HttpStatusCode)result.StatusCode);
 		}
 
 		public static bool IsOkStatus(this HttpStatusCode status)
@@ -120,12 +120,12 @@ namespace HttpWebExtensions
 
 		public static bool IsOkResult(this BaseResponse result)
 		{
-			return IsOkStatus((HttpStatusCode)result.HttpStatus);
+			return IsOkStatus((HttpStatusCode)result.StatusCode);
 		}
 
 		public static bool IsServerErrorResult(this BaseResponse result)
 		{
-			return IsServerErrorStatus((HttpStatusCode)result.HttpStatus);
+			return IsServerErrorStatus((HttpStatusCode)result.StatusCode);
 		}
 
 		public static async Task<string> ReadBodyAsync(this HttpWebResponse response)

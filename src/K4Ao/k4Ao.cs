@@ -9,16 +9,9 @@ using System.Windows;
 using System.Windows.Threading;
 using Unclassified.TxLib;
 using BriroTix;
-using D4N6;
-using S3;
-using b4N0;
 using Windows.ApplicationModel;
 using Windows.Services.Store;
 using Windows.Foundation;
-using S4AG;
-using Sum;
-using B4WF;
-using W4n8;
 using Odd;
 using Logging;
 
@@ -28,51 +21,51 @@ namespace K4Ao
     /// Store-packaged edition: start at sign-in uses the package StartupTask, and updates use
     /// StoreContext.
     /// </summary>
-    public class h4AD : A4nd, P4A0
+    public class UwpAppManager : AppEnvironment.VersionInfo, AppLifecycle.AppManager
     {
         private static readonly AppLogger log = new AppLogger("1HYXF");
         private string latestVersion;
-        public string X496()
+        public string GetPlatform()
         {
             return "MS Store";
         }
 
-        public bool a49M()
+        public bool IsInstalled()
         {
             return true;
         }
 
-        public bool w49U()
+        public bool StartsWithWindows()
         {
             return IsStartupTaskEnabled();
         }
 
-        public bool b49L()
+        public bool SupportsAutoUpdate()
         {
             return false;
         }
 
-        public bool r49J()
+        public bool IsNormalLaunch()
         {
             return IsStartedWithoutArguments();
         }
 
-        public bool p49H()
+        public bool IsScheduledLaunch()
         {
             return false;
         }
 
-        public bool f49F()
+        public bool IsRestartProcessRunning()
         {
             return qdy.Td8(restartProcess);
         }
 
-        public string g49m()
+        public string GetVersionText()
         {
             return GetCurrentVersion();
         }
 
-        public string q49f()
+        public string GetLatestVersion()
         {
             return latestVersion;
         }
@@ -82,21 +75,21 @@ namespace K4Ao
             latestVersion = version;
         }
 
-        public string a49I()
+        public string GetTempFolder()
         {
             // The package's temporary folder, which the system may clear.
             return Windows.Storage.ApplicationData.Current.TemporaryFolder.Path;
         }
 
 
-        public bool b49i()
+        public bool HasUpdateAvailable()
         {
             return true;
         }
 
         private Windows.ApplicationModel.StartupTask cachedStartupTask;
         private readonly StartupEventArgs startupArgs;
-        public h4AD(StartupEventArgs e)
+        public UwpAppManager(StartupEventArgs e)
         {
             startupArgs = e;
         }
@@ -147,23 +140,23 @@ namespace K4Ao
         private string GetCurrentVersion()
         {
 
-            return cachedCurrentVersion ?? (cachedCurrentVersion = z4N9.g4NH());
+            return cachedCurrentVersion ?? (cachedCurrentVersion = PackageInterop.PackageHelper.GetCurrentPackageVersion());
         }
 
         private IReadOnlyList<StorePackageUpdate> pendingUpdates;
 
-        public bool x49y()
+        public bool IsAnotherInstanceRunning()
         {
             // When multiple instances are allowed, this always reports no other instance.
-            if (global::BriroTix.Settings.mqb().General.AllowMultiInstances)
+            if (global::BriroTix.Settings.Instance.General.AllowMultiInstances)
             {
                 return false;
             }
             // The count includes this process, so more than one means another instance is running.
-            return Process.GetProcessesByName(YA.i4R()).Length > 1;
+            return Process.GetProcessesByName(AppCore.ShellApplication.GetAppName()).Length > 1;
         }
 
-        public bool t498(bool enable, bool option)
+        public bool SetStartWithWindows(bool enable, bool option)
         {
             Windows.ApplicationModel.StartupTask startupTask = GetStartupTask();
             if (startupTask == null)
@@ -183,23 +176,23 @@ namespace K4Ao
             return true;
         }
 
-        public bool S49d(bool enable)
+        public bool SetRunAsAdminOnStartup(bool enable)
         {
-            // Always throws; in this edition, start with Windows goes through t498.
+            // Always throws; in this edition, start with Windows goes through SetStartWithWindows.
             throw new NotImplementedException("This function should not be called in the UWP implementation");
         }
 
-        public async Task<bool?> N49C(Window ownerWindow, bool showError = true)
+        public async Task<bool?> CheckForUpdatesAsync(Window ownerWindow, bool showError = true)
         {
             try
             {
-                StoreContext storeContext = Sum.vuF.fuI(ownerWindow);
+                StoreContext storeContext = StoreIntegration.StoreContextProvider.GetStoreContext(ownerWindow);
                 if (storeContext == null)
                 {
                     log.ErrorAndNotify("Failed to check for updates. store context returned as null");
                     if (showError)
                     {
-                        YA.K45().vW0(log.GetLastMessage());
+                        AppCore.ShellApplication.GetNotifier().ShowError(log.GetLastMessage());
                     }
                     // null means the check itself failed; true and false say whether updates are
                     // pending.
@@ -215,13 +208,13 @@ namespace K4Ao
                     log.ErrorAndNotify($"Failed to check for updates. exception: {ex}");
                     if (showError)
                     {
-                        YA.K45().LWb(ex, Tx.T("Check for updates"));
+                        AppCore.ShellApplication.GetNotifier().ShowException(ex, Tx.T("Check for updates"));
                     }
                     return null;
                 }
                 // Written only after a successful query, in invariant culture so it parses the
                 // same under any locale.
-                global::BriroTix.Settings.mqb().General.Updates.LastUpdateCheckTime = DateTime.Now.ToString(CultureInfo.InvariantCulture);
+                global::BriroTix.Settings.Instance.General.Updates.LastUpdateCheckTime = DateTime.Now.ToString(CultureInfo.InvariantCulture);
                 if (pendingUpdates.Count > 0)
                 {
                     // With any pending update, the latest version reads as the literal "latest",
@@ -230,7 +223,7 @@ namespace K4Ao
                     return true;
                 }
                 // With no update, the latest version equals the running version.
-                SetLatestVersion(g49m());
+                SetLatestVersion(GetVersionText());
                 return false;
             }
             catch (Exception ex2)
@@ -238,39 +231,39 @@ namespace K4Ao
                 log.ErrorAndNotify($"There was unexpected error while checking for updates. exception: {ex2}");
                 if (showError)
                 {
-                    YA.K45().vW0(log.GetLastMessage());
+                    AppCore.ShellApplication.GetNotifier().ShowError(log.GetLastMessage());
                 }
                 return null;
             }
         }
 
         // See https://stackoverflow.com/questions/44392679/programmatically-update-uwp-app-from-ms-store
-        public async Task<bool?> B49v(Window ownerWindow, bool silentInstall, bool showError)
+        public async Task<bool?> InstallUpdateAsync(Window ownerWindow, bool silentInstall, bool showError)
         {
             bool firstProgress = false;
             bool updateCanceled = false;
-            // N49C must have completed a query first. An empty list still passes this check and is
+            // CheckForUpdatesAsync must have completed a query first. An empty list still passes this check and is
             // handed to the Store as is.
             if (pendingUpdates == null)
             {
                 throw new InvalidOperationException("Method called while updates=null");
             }
-            StoreContext storeContext = Sum.vuF.fuI(ownerWindow);
+            StoreContext storeContext = StoreIntegration.StoreContextProvider.GetStoreContext(ownerWindow);
             if (storeContext == null)
             {
                 log.ErrorAndNotify("Install updates failed, store context is null");
                 return false;
             }
             // Shown for 15 s before the install begins.
-            YA.K45().jWD(Tx.T("_BRIROTIX_UPDATING_NOTIFICATION_"), "BriroTix", null, null, TimeSpan.FromSeconds(15.0));
+            AppCore.ShellApplication.GetNotifier().ShowInformation(Tx.T("_BRIROTIX_UPDATING_NOTIFICATION_"), "BriroTix", null, null, TimeSpan.FromSeconds(15.0));
             // The relaunch watcher starts before the install request, because the Store may close
             // this process while installing and nothing here would run afterwards. It must be
             // stopped on every path that does not end in Completed, or the app is relaunched for
             // no reason.
             StartRestartAfterUpdateProcess();
             // Stopping on shutdown passes force=false, so the watcher is killed then only when
-            // YA.v4A() is true.
-            YA.J4W().Dispatcher.ShutdownStarted += OnDispatcherShutdownStarted;
+            // AppCore.ShellApplication.IsExiting() is true.
+            AppCore.ShellApplication.GetAppInstance().Dispatcher.ShutdownStarted += OnDispatcherShutdownStarted;
             // Silent install is used only if both the caller asks for it and the Store allows it.
             bool silentDownload = storeContext.CanSilentlyDownloadStorePackageUpdates & silentInstall;
             IAsyncOperationWithProgress<StorePackageUpdateResult, StorePackageUpdateStatus> operation = silentDownload ? storeContext.TrySilentDownloadAndInstallStorePackageUpdatesAsync(pendingUpdates) : storeContext.RequestDownloadAndInstallStorePackageUpdatesAsync(pendingUpdates);
@@ -284,7 +277,7 @@ namespace K4Ao
                 {
                     if (progressInfo.PackageUpdateState != StorePackageUpdateState.Canceled)
                     {
-                        YA.K45().jWD(Tx.T("BriroTix is updating and will soon restart"), "BriroTix");
+                        AppCore.ShellApplication.GetNotifier().ShowInformation(Tx.T("BriroTix is updating and will soon restart"), "BriroTix");
                     }
                     else
                     {
@@ -301,10 +294,10 @@ namespace K4Ao
             }
             catch (Exception exception)
             {
-                log.R434(exception);
+                log.ErrorException(exception);
                 if (showError)
                 {
-                    YA.K45().TWG("There was an error in updating BriroTix. Error: " + exception.Message);
+                    AppCore.ShellApplication.GetNotifier().ShowWarning("There was an error in updating BriroTix. Error: " + exception.Message);
                 }
                 ex = exception;
                 // The fallback runs only when the silent attempt threw; it retries once with the
@@ -319,7 +312,7 @@ namespace K4Ao
                         {
                             if (progressInfo.PackageUpdateState != StorePackageUpdateState.Canceled)
                             {
-                                YA.K45().jWD(Tx.T("BriroTix is updating and will soon restart"), "BriroTix");
+                                AppCore.ShellApplication.GetNotifier().ShowInformation(Tx.T("BriroTix is updating and will soon restart"), "BriroTix");
                             }
                             else
                             {
@@ -337,7 +330,7 @@ namespace K4Ao
                     {
                         if (showError)
                         {
-                            YA.K45().TWG("There was an error in updating BriroTix. Error: " + exception2.Message);
+                            AppCore.ShellApplication.GetNotifier().ShowWarning("There was an error in updating BriroTix. Error: " + exception2.Message);
                         }
                         ex = exception2;
                     }
@@ -351,14 +344,14 @@ namespace K4Ao
             }
             // Every outcome other than Completed removes the handler and force-kills the watcher,
             // so a failed or cancelled install does not relaunch the app.
-            YA.J4W().Dispatcher.ShutdownStarted -= OnDispatcherShutdownStarted;
+            AppCore.ShellApplication.GetAppInstance().Dispatcher.ShutdownStarted -= OnDispatcherShutdownStarted;
             StopRestartAfterUpdateProcess(true);
             if (updateResult == null)
             {
                 log.ErrorAndNotify(Tx.T("Failed to update the app") + $" Exception: {ex}");
                 if (showError)
                 {
-                    YA.K45().vW0(log.GetLastMessage());
+                    AppCore.ShellApplication.GetNotifier().ShowError(log.GetLastMessage());
                 }
                 return null;
             }
@@ -391,7 +384,7 @@ namespace K4Ao
                 log.ErrorAndNotify(Tx.T("Failed to update BriroTix_ Reason_") + " " + text);
                 if (showError)
                 {
-                    YA.K45().vW0(log.GetLastMessage());
+                    AppCore.ShellApplication.GetNotifier().ShowError(log.GetLastMessage());
                 }
                 return null;
             }
@@ -404,7 +397,7 @@ namespace K4Ao
         /// show the elevation prompt. The path points into the app execution alias folder under
         /// LocalAppData.
         /// </summary>
-        public Process T49Q(string runasParams)
+        public Process CreateElevatedProcess(string runasParams)
         {
             Process process = new Process();
             string text = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\microsoft\\windowsapps\\BriroTixUwpElevated.exe";
@@ -415,7 +408,7 @@ namespace K4Ao
             return process;
         }
 
-        public void s49V()
+        public void RegisterRestartApp()
         {
             restartProcess = new Process();
             restartProcess.StartInfo.FileName = "powershell.exe";
@@ -432,7 +425,7 @@ namespace K4Ao
             }
         }
 
-        public void w49w()
+        public void UnRegisterRestartApp()
         {
             try
             {
@@ -441,7 +434,7 @@ namespace K4Ao
             catch (Exception ex)
             {
                 log.WarnMessage(string.Format("There was an error in UnRegisterRestartApp, error: {0}", ex));
-                log.L432(ex);
+                log.WarnException(ex);
             }
 
             // Cleared even when the kill failed, so the process is not tracked twice.
@@ -470,7 +463,7 @@ namespace K4Ao
             catch (Exception ex)
             {
                 log.WarnMessage("There was an exception while starting the powershall process, error: " + ex.Message);
-                log.L432(ex);
+                log.WarnException(ex);
             }
         }
 
@@ -488,7 +481,7 @@ namespace K4Ao
             {
                 return;
             }
-            if (YA.v4A() || force)
+            if (AppCore.ShellApplication.IsExiting() || force)
             {
                 try
                 {
@@ -505,7 +498,7 @@ namespace K4Ao
             StopRestartAfterUpdateProcess(false);
         }
 
-        public void d49r()
+        public void LoadNativeLibraries()
         {
             // We can't load the dll from the installed folder, we need to copy the files to local folder, this is because GDI dll is in system32, there for the dll gets loaded from there
             // See https://github.com/microsoft/terminal/issues/271
@@ -525,7 +518,7 @@ namespace K4Ao
                 log.Info(text3 + " Not found, coping this file to " + text3);
                 File.Copy(text2, text3);
             }
-            else if (!c4Nx.q4No(text3, text2))
+            else if (!Helpers.SystemUtilities.AreFilesEqual(text3, text2))
             {
                 log.Info("The dll " + text3 + " is not updated. Updating it now");
                 try
@@ -543,13 +536,13 @@ namespace K4Ao
             log.Info("Adding dll folder as " + text);
             // The folder is registered only after the copy, so the DLL is found there and not
             // elsewhere.
-            a4WH.q4SP(text);
-            c4Nx.n4ND(new string[] { text });
+            Interop2.NativeMethods.SetDllDirectory(text);
+            Helpers.SystemUtilities.AppendToPath(new string[] { text });
         }
 
-        public async Task<bool> y49u(Window ownerWindow)
+        public async Task<bool> ReviewAppAsync(Window ownerWindow)
         {
-            StoreContext storeContext = Sum.vuF.fuI(ownerWindow);
+            StoreContext storeContext = StoreIntegration.StoreContextProvider.GetStoreContext(ownerWindow);
             if (storeContext == null)
             {
                 log.ErrorAndNotify("RequestRateAppAsync failed. store context is null");
@@ -559,7 +552,7 @@ namespace K4Ao
             return (await storeContext.RequestRateAndReviewAppAsync()).Status == StoreRateAndReviewStatus.Succeeded;
         }
 
-        public void U49B()
+        public void OpenReleasesPage()
         {
             Process.Start("ms-windows-store://pdp/?ProductId=9PG6GHB4CT57");
         }
@@ -567,11 +560,11 @@ namespace K4Ao
     }
 }
 
-namespace b4AB
+namespace BriroTix
 {
-    public static class x4Av
+    public static class SettingsFileWriter
     {
-        public static void w4Ar(string path, string contents)
+        public static void Write(string path, string contents)
         {
             // Overwrites any existing file; Encoding.UTF8 writes a byte order mark first.
             System.IO.File.WriteAllText(path, contents, System.Text.Encoding.UTF8);

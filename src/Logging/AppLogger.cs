@@ -122,7 +122,7 @@ namespace Logging
             // With notify false the notifier is never touched. With true, a null notifier is
             // skipped by the null-conditional call.
             if (notify)
-                ShellApplication.GetNotifier()?.nHM(message, null, null, default(TimeSpan?), false);
+                ShellApplication.GetNotifier()?.ShowError(message, null, null, default(TimeSpan?), false);
             Record(LogLevel.Error, message);
         }
 
@@ -136,14 +136,14 @@ namespace Logging
         {
             logger.Fatal(message);
             if (notify)
-                ShellApplication.GetNotifier()?.hHj(message, null);
+                ShellApplication.GetNotifier()?.ShowFatalError(message, null);
             Record(LogLevel.Fatal, message);
         }
 
         /// <summary>
         /// Logs the message as an error and throws an exception with it
         /// </summary>
-        [w9h.Halt("=> halt")]
+        [JetBrains.Annotations.ContractAnnotation("=> halt")]
         public void ErrorAndThrow([Localizable(false)] string message)
         {
             // The message is logged and recorded before the throw, so it stays in the history even

@@ -36,6 +36,9 @@ namespace Monitoring2
 
 		public double GetWidthScale() => _widthScale;
 
+		/// <summary>GetWidthScale under the name the crop box calls.</summary>
+		public double ScaleFactor() => _widthScale;
+
 		public double GetInverseWidthScale() => _inverseWidthScale;
 
 		public MonitorItem(IntPtr handle)

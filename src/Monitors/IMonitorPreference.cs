@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Locations;
-using sP3p.aP3x;
 using Directions;
 
 namespace Monitors
@@ -22,7 +21,7 @@ namespace Monitors
         /// <summary>
         /// Returns information on the monitor that this <see cref="IMonitorPreference"/> refers to.
         /// </summary>
-        HPLe TargetMonitorInfoEx { get; }
+        Interop2.NativeMethods.MonitorInfo TargetMonitorInfoEx { get; }
 
         /// <summary>
         /// Returns a preference where a window shall be positioned in.

@@ -129,7 +129,7 @@ namespace MouseHotkeys
 
 		public static bool HasMouseHotKey()
 		{
-			return BriroTix.Settings.nnm().HotKeys.OpacityMouseScrollHotKey != null;
+			return BriroTix.Settings.Instance.HotKeys.OpacityMouseScrollHotKey != null;
 		}
 
 		private static IntPtr HookCallback(int code, IntPtr message, IntPtr data)
@@ -140,7 +140,7 @@ namespace MouseHotkeys
 			{
 				return NativeMethods.qc0f(hookHandle, code, message, data);
 			}
-			if (TryHandleMouseHotKey(message, data, BriroTix.Settings.nnm().HotKeys.OpacityMouseScrollHotKey, Hcit.WindowManager.ScrollActiveWindow))
+			if (TryHandleMouseHotKey(message, data, BriroTix.Settings.Instance.HotKeys.OpacityMouseScrollHotKey, Hcit.WindowManager.ScrollActiveWindow))
 			{
 				return (IntPtr)1;
 			}
@@ -154,9 +154,9 @@ namespace MouseHotkeys
 				return false;
 			}
 			bool isUp;
-			// Only hotkeys without a key are handled, and only for message 522. The sign of the
+			// Only scroll-wheel hotkeys are handled, and only for message 522. The sign of the
 			// high 16 bits of scrA gives the direction: a positive value sets isUp.
-			if (hotKey.Key == System.Windows.Input.Key.None)
+			if (hotKey.Key == BriroTix.DataUnits.MouseKeys.ScrollWheel)
 			{
 				if (message.ToInt32() != 522)
 				{
@@ -198,7 +198,7 @@ namespace MouseHotkeys
 			catch (Exception ex)
 			{
 				Logger.ErrorAndNotify($"There was a fatal error by the mouse hotkey handler. Exception: {ex}", false);
-				Usy.Ssl.EnsureRunInUiThread(delegate
+				Usy.QueueManager.EnsureRunInUiThread(delegate
 				{
 					ShellApplication.GetAppInstance()?.HandleExceptionAsync(ex);
 				}, "XVK9N", false, System.Windows.Threading.DispatcherPriority.ApplicationIdle);

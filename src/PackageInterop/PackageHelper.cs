@@ -2,7 +2,7 @@
  * Answers questions about app packages: whether this process has package identity, its package
  * version, and the logo icon of the packaged app hosted in a window. For the icon, it finds the
  * first child window owned by a different process than the window itself and resolves that process
- * through Acbs.AppInfo.scb4. It then loads the logo's scale variant closest to the current display
+ * through AppInfo.FromProcessId. It then loads the logo's scale variant closest to the current display
  * scale. The icon methods swallow every exception and return null.
  */
 using System;
@@ -99,7 +99,7 @@ namespace PackageInterop
             return (int)context.foundProcessId;
         }
 
-        public static System.Drawing.Icon? LoadPackageLogoIcon(Acbs.AppInfo? pkg)
+        public static System.Drawing.Icon? LoadPackageLogoIcon(PackageInterop.AppInfo? pkg)
         {
             try
             {
@@ -187,9 +187,9 @@ namespace PackageInterop
                 var f = GetOwningProcessId(hwnd);
                 if (f <= 0)
                     return null;
-                // Acbs.AppInfo.scb4 receives the process ID. A null result, or one without a logo,
+                // AppInfo.FromProcessId receives the process ID. A null result, or one without a logo,
                 // makes LoadPackageLogoIcon return null.
-                var icon = LoadPackageLogoIcon(Acbs.AppInfo.scb4(f));
+                var icon = LoadPackageLogoIcon(PackageInterop.AppInfo.FromProcessId(f));
                 return icon;
             }
             catch (Exception)

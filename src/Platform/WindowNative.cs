@@ -182,6 +182,9 @@ namespace Platform
       return Interop2.NativeMethods.DwmGetWindowAttribute(hWnd, 5u, ref rect, size) == 0; // DWMWA_CAPTION_BUTTON_BOUNDS
     }
 
+    /// <summary>TryGetCaptionBoundsOfWindow under the name the window item calls.</summary>
+    public static bool Acrv(IntPtr hWnd, ref Interop2.NativeMethods.NativeRect rect) => TryGetCaptionBoundsOfWindow(hWnd, ref rect);
+
     /// <summary>
     /// The DWMWA_EXTENDED_FRAME_BOUNDS of a window, scaled to 96 DPI using the DPI of the window.
     /// </summary>
@@ -955,7 +958,7 @@ namespace Platform
       var monitors = new List<Interop2.NativeMethods.MonitorInfo>();
       // EnumDisplayMonitors calls this synchronously, once per monitor, and each call appends one
       // MonitorInfo to the captured list.
-      var callback = new Interop2.NativeMethods.MonitorEnumProc((IntPtr hMonitor, IntPtr hdc, ref BriroTix.DataUnits.Rect rect, int data) =>
+      var callback = new Interop2.NativeMethods.MonitorEnumProc((IntPtr hMonitor, IntPtr hdc, ref BriroTix.DataUnits.Rect rect, IntPtr data) =>
       {
         Interop2.NativeMethods.MonitorInfo info = new Interop2.NativeMethods.MonitorInfo();
         Interop2.NativeMethods.GetMonitorInfo(hMonitor, info);
@@ -1012,10 +1015,37 @@ namespace Platform
       // and additionalFlags are ORed into the fixed flags.
       for (int i = 0; i < numberOfTries; i++)
       {
-        if (!Interop2.NativeMethods.SetWindowPos(hWnd, insertAfter, 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0040 | additionalFlags))
+        if (!Interop2.NativeMethods.SetWindowPos(hWnd, insertAfter, 0, 0, 0, 0, (uint)(0x0001 | 0x0002 | 0x0040 | additionalFlags)))
           allSucceeded = false;
       }
       return allSucceeded;
+    }
+    /// <summary>
+    /// Adds or removes the window's taskbar button through the shell's taskbar list; false when
+    /// the shell call fails.
+    /// </summary>
+    public static bool SetTaskbarButtonVisible(nint hWnd, bool visible)
+    {
+      TaskbarInterop.TaskbarHelper.IShellTaskbar taskbarList = null;
+      try
+      {
+        taskbarList = (TaskbarInterop.TaskbarHelper.IShellTaskbar)new TaskbarInterop.TaskbarHelper.Lcys();
+        taskbarList.Initialize();
+        if (visible)
+          taskbarList.AddTab(hWnd);
+        else
+          taskbarList.DeleteTab(hWnd);
+        return true;
+      }
+      catch (COMException)
+      {
+        return false;
+      }
+      finally
+      {
+        if (taskbarList != null)
+          Marshal.ReleaseComObject(taskbarList);
+      }
     }
     public static bool IsBriroTixMost(nint hWnd)
     {
@@ -1078,6 +1108,7 @@ namespace Platform
       int titleBarHeight;
       Interop2.NativeMethods.WindowPlacementInfo titleBarInfo;
       titleBarInfo = default(Interop2.NativeMethods.WindowPlacementInfo);
+      titleBarInfo.Size = Marshal.SizeOf(typeof(Interop2.NativeMethods.WindowPlacementInfo));
       bool hasTitleBarInfo = Interop2.NativeMethods.GetTitleBarInfo(hWnd, ref titleBarInfo);
       if (hasTitleBarInfo)
       {
@@ -1311,6 +1342,48 @@ namespace Platform
       Top,
       Right,
       Bottom
+    }
+
+    /// <summary>
+    /// The hardware parts ComputeMachineFingerprint reads; Default leaves out the drive serials,
+    /// which change whenever a drive is added or removed.
+    /// </summary>
+    [Flags]
+    public enum FingerprintOptions
+    {
+      MainBoard = 1,
+      Processor = 2,
+      LogicalDrives = 4,
+      Default = MainBoard | Processor
+    }
+
+    /// <summary>PACKAGE_FILTER_* flags of GetPackageInfo.</summary>
+    [Flags]
+    public enum PackageFilter : uint
+    {
+      Head = 0x10,
+      Direct = 0x20,
+      Resource = 0x40,
+      Bundle = 0x80
+    }
+
+    /// <summary>APPX_PACKAGE_ARCHITECTURE, the processor field of ShellInfoBlock (PACKAGE_ID).</summary>
+    public enum ShellInfoKind
+    {
+      X86 = 0,
+      Arm = 5,
+      X64 = 9,
+      Neutral = 11,
+      Arm64 = 12
+    }
+
+    /// <summary>The desktop windows GetDesktopHandle finds.</summary>
+    public enum DesktopHandleKind
+    {
+      Shell,
+      Worker,
+      DefView,
+      ListView
     }
 
     /// <summary>

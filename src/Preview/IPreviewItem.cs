@@ -1,8 +1,5 @@
 using System;
 using System.Windows;
-using hyv;
-using BriroTix;
-using sP3p.aP3x;
 
 namespace Preview
 {
@@ -14,7 +11,7 @@ namespace Preview
     {
         Window PreviewItemWpfWindow { get; }
         IntPtr PreviewItemHwnd { get; }
-        Iy0 WindowItem { get; }
+        WindowManagement.ManagedWindow WindowItem { get; }
         int OriginalWindowXSize { get; }
         int OriginalWindowYSize { get; }
         bool PreviewWithBigOffset { get; }
@@ -28,6 +25,6 @@ namespace Preview
         int CropBottom { get; }
         bool TrackWithMouse { get; }
         IntPtr CurrentMonitorHandle { get; }
-        HPLe CurrentMonitorInfoEx { get; }
+        Interop2.NativeMethods.MonitorInfo CurrentMonitorInfoEx { get; }
     }
 }

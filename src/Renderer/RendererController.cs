@@ -212,7 +212,7 @@ namespace Renderer
                 catch (Exception e)
                 {
                     log.FatalException(e);
-                    AppCore.ShellApplication.GetNotifier().tHr(e, null);
+                    AppCore.ShellApplication.GetNotifier().ShowException(e, null);
                     return false;
                 }
 

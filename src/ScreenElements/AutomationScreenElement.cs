@@ -7,7 +7,7 @@ using Interop.UIAutomationClient;
 
 namespace ScreenElements
 {
-  public class AutomationScreenElement : Geometry.IAnchorPosition
+  public class AutomationScreenElement : ScreenPositioning.IAnchorPosition
   {
     private int anchor;
     private int left;

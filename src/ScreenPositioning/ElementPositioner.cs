@@ -33,7 +33,7 @@ namespace ScreenPositioning
     /// <summary>
     /// Windows keyed by handle that count as obstacles but are never moved.
     /// </summary>
-    private readonly List<StaticScreenElement> staticElements = new List<StaticScreenElement>();
+    private readonly List<FzZ.WindowBounds> staticElements = new List<FzZ.WindowBounds>();
     /// <summary>
     /// Created once and reused by every later thread; the walker's condition matches every element,
     /// so the walk visits all children.
@@ -46,7 +46,7 @@ namespace ScreenPositioning
     private Thread moverThread;
 
     [System.Runtime.CompilerServices.SpecialName]
-    public bool IsRunning()
+    public override bool IsRunning()
     {
       // Can turn false without StopThread, because the loop thread exits on its own once elements
       // is empty.
@@ -54,7 +54,7 @@ namespace ScreenPositioning
     }
 
     [System.Runtime.CompilerServices.SpecialName]
-    public bool IsThreadAlive()
+    public override bool IsThreadAlive()
     {
       Thread moverThread = this.moverThread;
       return moverThread != null && moverThread.IsAlive;
@@ -74,7 +74,7 @@ namespace ScreenPositioning
     {
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
       // With no overlays the loop ends by itself, so only a running loop is aborted.
       if (!this.IsRunning())
@@ -82,7 +82,7 @@ namespace ScreenPositioning
       this.StopThread();
     }
 
-    public WpfScreenElement AddElement(AutoMove.IAutoMoveTarget target, VirtualScreen.IVirtualScreen screen, IntPtr handle, int x, int y)
+    public override WpfScreenElement AddElement(Monitors.IMonitorPreference target, VirtualPositioning.IVirtualPosition screen, IntPtr handle, int x, int y)
     {
       // Only wrappers already in elements are found; one still waiting in pendingActions is not,
       // so two calls for one target before the next pass build two wrappers.
@@ -109,7 +109,7 @@ namespace ScreenPositioning
       return wpfScreenElement;
     }
 
-    public void AddElement(WpfScreenElement element)
+    public override void AddElement(WpfScreenElement element)
     {
       // Same flow as the overload above, for a wrapper the caller built, matched by its NcUb()
       // target.
@@ -149,20 +149,20 @@ namespace ScreenPositioning
       this.moverThread.Start();
     }
 
-    public void Stop()
+    public override void Stop()
     {
     }
 
-    public void Reset()
+    public override void Reset()
     {
     }
 
-    public void Suspend()
+    public override void Suspend()
     {
       this.moverThread?.Suspend();
     }
 
-    public void Resume()
+    public override void Resume()
     {
       this.moverThread?.Resume();
     }
@@ -190,7 +190,7 @@ namespace ScreenPositioning
       this.moverThread = (Thread) null;
     }
 
-    public void RemoveElement(AutoMove.IAutoMoveTarget target)
+    public override void RemoveElement(Monitors.IMonitorPreference target)
     {
       WpfScreenElement wpfScreenElement = this.FindElement(target);
       if (wpfScreenElement == null)
@@ -201,32 +201,32 @@ namespace ScreenPositioning
         this.pendingActions.Add((Action) (() => this.elements.Remove(wpfScreenElement)));
     }
 
-    private StaticScreenElement FindStaticElement(IntPtr handle)
+    private FzZ.WindowBounds FindStaticElement(IntPtr handle)
     {
-      return this.staticElements.FirstOrDefault<StaticScreenElement>((Func<StaticScreenElement, bool>) (staticScreenElementsHwnd => handle == staticScreenElementsHwnd.acUh()));
+      return this.staticElements.FirstOrDefault<FzZ.WindowBounds>((Func<FzZ.WindowBounds, bool>) (staticScreenElementsHwnd => handle == staticScreenElementsHwnd.GetHandle()));
     }
 
-    public void AddStaticElement(IntPtr handle)
+    public override void AddStaticElement(IntPtr handle)
     {
       // A handle already registered is ignored, so each window is an obstacle once.
       if (this.FindStaticElement(handle) != null)
         return;
-      this.staticElements.Add(new StaticScreenElement(handle));
+      this.staticElements.Add(new FzZ.WindowBounds(handle));
     }
 
-    public void RemoveStaticElement(IntPtr handle)
+    public override void RemoveStaticElement(IntPtr handle)
     {
-      StaticScreenElement staticElement = this.FindStaticElement(handle);
+      FzZ.WindowBounds staticElement = this.FindStaticElement(handle);
       if (staticElement == null)
         return;
       this.staticElements.Remove(staticElement);
     }
 
-    public void HandleWindow(WindowManagement.ManagedWindow window)
+    public override void HandleWindow(WindowManagement.ManagedWindow window)
     {
     }
 
-    private WpfScreenElement FindElement(AutoMove.IAutoMoveTarget target)
+    private WpfScreenElement FindElement(Monitors.IMonitorPreference target)
     {
       return this.elements.FirstOrDefault<WpfScreenElement>((Func<WpfScreenElement, bool>) (wpfScreenElement => wpfScreenElement.NcUb() == target));
     }
@@ -258,19 +258,19 @@ namespace ScreenPositioning
             // overlay, then each static window after Apply refreshes it. The overlays are the same
             // objects as in elements, so one moved earlier in this pass is tested at its new place
             // by later ones.
-            List<Geometry.IAnchorPosition> positions = new List<Geometry.IAnchorPosition>((IEnumerable<Geometry.IAnchorPosition>) this.GetAutomationElements(out listChanged));
-            positions.AddRange((IEnumerable<Geometry.IAnchorPosition>) this.elements);
-            foreach (StaticScreenElement staticElement in this.staticElements)
+            List<IAnchorPosition> positions = new List<IAnchorPosition>((IEnumerable<IAnchorPosition>) this.GetAutomationElements(out listChanged));
+            positions.AddRange((IEnumerable<IAnchorPosition>) this.elements);
+            foreach (FzZ.WindowBounds staticElement in this.staticElements)
             {
-              staticElement.Apply();
-              positions.Add((Geometry.IAnchorPosition) staticElement);
+              staticElement.UpdateBounds();
+              positions.Add((IAnchorPosition) staticElement);
             }
             // The copy gives TryFindFreePosition its fallback start points, the positions of the
             // other overlays.
             List<WpfScreenElement> elementsSnapshot = new List<WpfScreenElement>((IEnumerable<WpfScreenElement>) this.elements);
             foreach (WpfScreenElement element in this.elements)
             {
-              if (element.DcUD() && ElementPositioner.TryFindFreePosition(element, (IEnumerable<WpfScreenElement>) elementsSnapshot, (IReadOnlyCollection<Geometry.IAnchorPosition>) positions, out int newLeft, out int newTop))
+              if (element.DcUD() && ElementPositioner.TryFindFreePosition(element, (IEnumerable<WpfScreenElement>) elementsSnapshot, (IReadOnlyCollection<IAnchorPosition>) positions, out int newLeft, out int newTop))
               {
                 // Keeps the whole overlay inside the monitor's EcJB rectangle, with GetTop() as
                 // width and GetRight() as height. Example: Right 1920, width 200 and newLeft 1800
@@ -384,7 +384,7 @@ namespace ScreenPositioning
     private static bool TryFindFreePosition(
       WpfScreenElement wpfScreenElement,
       IEnumerable<WpfScreenElement> allWpfScreenElements,
-      IReadOnlyCollection<Geometry.IAnchorPosition> allScreenElements,
+      IReadOnlyCollection<IAnchorPosition> allScreenElements,
       out int newLeft,
       out int newTop)
     {
@@ -405,7 +405,7 @@ namespace ScreenPositioning
       // Right tries right-side ones, and Default tries single-axis moves before diagonal ones.
       switch (wpfScreenElement.NcUb().PreferredLocation)
       {
-        case Placement.ScreenSide.Left:
+        case Locations.PreferredSide.Left:
           leftStep = 1;
           leftAboveStep = 2;
           leftAboveRetryStep = 3;
@@ -415,7 +415,7 @@ namespace ScreenPositioning
           belowStep = 7;
           aboveStep = 8;
           break;
-        case Placement.ScreenSide.Right:
+        case Locations.PreferredSide.Right:
           rightStep = 1;
           rightBelowStep = 2;
           rightAboveStep = 3;
@@ -459,16 +459,16 @@ namespace ScreenPositioning
           while (!isFree && !outOfBounds)
           {
             bool collided = false;
-            foreach (Geometry.IAnchorPosition allScreenElement in (IEnumerable<Geometry.IAnchorPosition>) allScreenElements)
+            foreach (IAnchorPosition allScreenElement in (IEnumerable<IAnchorPosition>) allScreenElements)
             {
               // The overlay never blocks itself. A static window whose acUh() equals the overlay's
               // xcUj() is ignored, and so is any overlay of lower Priority, so equal priorities
               // block each other.
               if ((object) allScreenElement != (object) wpfScreenElement)
               {
-                if (allScreenElement is StaticScreenElement staticElement)
+                if (allScreenElement is FzZ.WindowBounds staticElement)
                 {
-                  if (wpfScreenElement.xcUj() == staticElement.acUh())
+                  if (wpfScreenElement.xcUj() == staticElement.GetHandle())
                     continue;
                 }
                 else
@@ -490,14 +490,14 @@ namespace ScreenPositioning
                   if (attempt == leftStep)
                   {
                     left = allScreenElement.Anchor - wpfScreenElement.GetTop() - 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Placement.ScreenSide.Default)
+                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
                       candidateDistance = newLeft - left;
                   }
                   else if (attempt == leftAboveStep)
                   {
                     left = allScreenElement.Anchor - wpfScreenElement.GetTop() - 1;
                     top = allScreenElement.GetLeft() - wpfScreenElement.GetRight() - 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Placement.ScreenSide.Default)
+                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
                     {
                       int dx = newLeft - left;
                       dy = newTop - top;
@@ -509,7 +509,7 @@ namespace ScreenPositioning
                     // Repeats the left-above placement under its own attempt number.
                     left = allScreenElement.Anchor - wpfScreenElement.GetTop() - 1;
                     top = allScreenElement.GetLeft() - wpfScreenElement.GetRight() - 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Placement.ScreenSide.Default)
+                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
                     {
                       int dx = newLeft - left;
                       dy = newTop - top;
@@ -519,7 +519,7 @@ namespace ScreenPositioning
                   else if (attempt == rightStep)
                   {
                     left = allScreenElement.Anchor + allScreenElement.GetTop() + 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Placement.ScreenSide.Default)
+                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
                       candidateDistance = left - newLeft;
                   }
                   else if (attempt == rightAboveStep)
@@ -528,7 +528,7 @@ namespace ScreenPositioning
                     if (left + wpfScreenElement.GetTop() >= wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Right)
                       outOfBounds = true;
                     top = allScreenElement.GetLeft() - wpfScreenElement.GetRight() - 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Placement.ScreenSide.Default)
+                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
                     {
                       int dx = left - newLeft;
                       dy = newTop - top;
@@ -539,7 +539,7 @@ namespace ScreenPositioning
                   {
                     left = allScreenElement.Anchor + allScreenElement.GetTop() + 1;
                     top = allScreenElement.GetLeft() + allScreenElement.GetRight() + 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Placement.ScreenSide.Default)
+                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
                     {
                       int dx = left - newLeft;
                       dy = top - newTop;
@@ -549,13 +549,13 @@ namespace ScreenPositioning
                   else if (attempt == aboveStep)
                   {
                     top = allScreenElement.GetLeft() - wpfScreenElement.GetRight() - 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Placement.ScreenSide.Default)
+                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
                       candidateDistance = newTop - top;
                   }
                   else if (attempt == belowStep)
                   {
                     top = allScreenElement.GetLeft() + allScreenElement.GetRight() + 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Placement.ScreenSide.Default)
+                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
                       candidateDistance = top - newTop;
                   }
                   // The left, top and right edges may not be touched, but the bottom edge may.
@@ -571,7 +571,7 @@ namespace ScreenPositioning
                   // Because && binds tighter than ||, distance is set by the first in-bounds
                   // Default candidate or by any candidate not larger than it; for other sides
                   // candidateDistance stays 0.
-                  if (wpfScreenElement.NcUb().PreferredLocation == Placement.ScreenSide.Default && !outOfBounds && firstCandidate || candidateDistance <= distance)
+                  if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default && !outOfBounds && firstCandidate || candidateDistance <= distance)
                   {
                     distance = candidateDistance;
                     firstCandidate = false;
@@ -586,7 +586,7 @@ namespace ScreenPositioning
             foundPosition = true;
             if (bestDistance == -1 || distance < bestDistance)
             {
-              if (wpfScreenElement.NcUb().PreferredLocation == Placement.ScreenSide.Default)
+              if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
                 bestDistance = distance;
               newLeft = left;
               newTop = top;
@@ -617,7 +617,7 @@ namespace ScreenPositioning
     private IEnumerable<ScreenElements.AutomationScreenElement> GetAutomationElements(out bool otherWindowsListChanged)
     {
       otherWindowsListChanged = false;
-      List<WindowManagement.ManagedWindow> windows = WindowManager.Windows.IcR6();
+      List<WindowManagement.ManagedWindow> windows = Hcit.WindowManager.Windows.GetItems();
       List<ScreenElements.AutomationScreenElement> result = new List<ScreenElements.AutomationScreenElement>();
       for (int windowIndex = 0; windowIndex < windows.Count; ++windowIndex)
       {

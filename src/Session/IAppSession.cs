@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using Unclassified.TxLib;
-using Res = BriroTix.Properties.Resources;
 
 namespace Session
 {

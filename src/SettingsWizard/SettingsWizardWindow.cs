@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using AppCore;
+using Hcit;
 using TipsWindows;
 using BriroTix;
 using BriroTix.UI.Settings.Views;
@@ -43,13 +44,13 @@ namespace SettingsWizard
         public SettingsWizardWindow() : base(Translator.T("BriroTix Wizard"), null)
         {
             GetPages().Add(new WizardWelcomeView(this));
-            GetPages().Add(new WizardStepTwoView());
-            GetPages().Add(new WizardStepThreeView());
-            GetPages().Add(new WizardStepFourView());
-            GetPages().Add(new WizardStepFiveView());
-            GetPages().Add(new WizardStepSixView());
+            GetPages().Add(new BriroTix.UI.Settings.Views.GettingStartedViews.SetTopView());
+            GetPages().Add(new BriroTix.PipView());
+            GetPages().Add(new BriroTix.UI.Settings.Views.GettingStartedViews.OpacityView());
+            GetPages().Add(new BriroTix.Views.GettingStartedViews.AnchorsView());
+            GetPages().Add(new BriroTix.UI.Settings.Views.GettingStartedViews.DarkModeView());
             GetPages().Add(new ToolBarView(ScrollViewer, ContentFrame, null));
-            GetPages().Add(new WizardStepSevenView());
+            GetPages().Add(new BriroTix.UI.Settings.Views.GettingStartedViews.MoreView());
             UpdateNavigationButtons();
 
             Width = 825;
@@ -89,7 +90,7 @@ namespace SettingsWizard
 
             if (GetFinished())
             {
-                Settings.GetInstance().General.ShowSettingsWizard = false;
+                Settings.Instance.General.ShowSettingsWizard = false;
                 return;
             }
 
@@ -106,17 +107,17 @@ namespace SettingsWizard
             confirmYesNoAllWindow.DontShowCheckBox.Visibility = Visibility.Visible;
             confirmYesNoAllWindow.DontShowCheckBox.IsChecked = true;
             confirmYesNoAllWindow.Closed += (_, _) => confirmYesNoAllWindow = null;
-            confirmYesNoAllWindow.SetYesNoButtonsFocus((_, _) =>
+            confirmYesNoAllWindow.YesButtonClicked += (_, _) =>
             {
                 // The setting becomes the inverse of the dialog's result option, and the wizard is
                 // marked finished only when that turns the wizard off for later runs.
-                Settings.GetInstance().General.ShowSettingsWizard = !confirmYesNoAllWindow.GetResultOption();
-                if (!Settings.GetInstance().General.ShowSettingsWizard)
+                Settings.Instance.General.ShowSettingsWizard = !confirmYesNoAllWindow.IsDontShowChecked();
+                if (!Settings.Instance.General.ShowSettingsWizard)
                     SetFinished(true);
 
                 forceCloseWizard = true;
                 Close();
-            });
+            };
 
             confirmYesNoAllWindow.Show();
             return;

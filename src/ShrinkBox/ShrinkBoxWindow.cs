@@ -13,24 +13,22 @@ using AutoMove;
 using Capture;
 using ElementMapping;
 using ElementRegions;
+using Hcit;
 using Interop2;
 using Logging;
-using MoveDirections;
-using Overlays;
-using Pip;
-using Placement;
+using Directions;
+using LyG;
+using Locations;
 using Platform;
 using Preview;
-using ShrinkMenu;
-using ShrinkPreview;
+using BriroTix.UI.Features.ShrinkBox;
 using Usy;
 using WindowManagement;
 using BriroTix.ToolBar;
-using WindowTracking;
 using Wpf.Helpers;
 
 namespace ShrinkBox {
-    public partial class ShrinkBoxWindow : Window, IAutoMoveTarget, IPreviewItem {
+    public partial class ShrinkBoxWindow : Window, Monitors.IMonitorPreference, IPreviewItem {
         private static readonly AppLogger Logger = new AppLogger("G8C84");
         /// <summary>
         /// Last point on the original window that a forwarded mouse message mapped to, in screen
@@ -85,7 +83,7 @@ namespace ShrinkBox {
         /// </summary>
         private int lastHitTest;
         private int initialWidth;
-        private ShrinkContextMenuController contextMenuController;
+        private ShrinkBoxContextMenu contextMenuController;
         private System.Diagnostics.Stopwatch mapperRefreshStopwatch;
         /// <summary>
         /// Native handle of the title bar popup, captured each time the bar is shown; it stays zero
@@ -116,7 +114,7 @@ namespace ShrinkBox {
         /// on closing.
         /// </summary>
         private System.Drawing.Bitmap minimizedSnapshot;
-        private List<MoveDirection> directionPriorities;
+        private List<Direction> directionPriorities;
         private readonly NativeMethods.MonitorInfo monitorInfo;
         private ElementMapper elementMapper;
         private bool isMoveModeInitialized;
@@ -187,14 +185,14 @@ namespace ShrinkBox {
         /// is a plain thumbnail (not interactive, or not big-offset), when the cursor is over the
         /// title bar, or when drag-on-non-text is enabled and the cursor is not the text I-beam.
         /// </summary>
-        private bool CanDrag() => !this.isTextSelecting && (!this.GetState().IsInteractive() || !this.GetState().IsPreviewWithBigOffset() || this.isOverTitleBar || (this.GetState().IsDragOnNonTextEnabled() && !((object)this.Cursor == (object)Cursors.IBeam)));
+        private bool CanDrag() => !this.isTextSelecting && (!this.GetState().IsLivePreview() || !this.GetState().IsInteractive() || this.isOverTitleBar || (this.GetState().IsDragOnNonTextEnabled() && !((object)this.Cursor == (object)Cursors.IBeam)));
 
         /// <summary>
         /// A live capture of the original is used unless the original is kept visible in
         /// non-interactive mode, or the original is minimized; in those cases the stored snapshot
         /// is used instead.
         /// </summary>
-        private bool CanCaptureLive() => (!this.GetState().KeepsOriginalVisible() || this.GetState().IsInteractive()) && !this.WindowItem.IsMinimized();
+        private bool CanCaptureLive() => (!this.GetState().KeepsOriginalVisible() || this.GetState().IsLivePreview()) && !this.WindowItem.IsMinimized();
 
         public PipSession GetState() {
             return this.session;
@@ -204,13 +202,13 @@ namespace ShrinkBox {
 
         public int OriginalWindowYSize => this.GetState().GetOriginalHeight();
 
-        public bool PreviewWithBigOffset => this.GetState().IsPreviewWithBigOffset();
+        public bool PreviewWithBigOffset => this.GetState().IsInteractive();
 
         /// <summary>
         /// The mouse preview needs interactive mode, the big-offset preview and the mouse-preview
         /// setting all to be on. TrackWithMouse is simply its inverse.
         /// </summary>
-        public bool ShowMousePreview => this.GetState().IsPreviewWithBigOffset() && this.GetState().IsInteractive() && this.GetState().IsMousePreviewEnabled();
+        public bool ShowMousePreview => this.GetState().IsInteractive() && this.GetState().IsLivePreview() && this.GetState().IsInteractReadMode();
 
         public bool ShowCropPreview => this.GetState().IsCropPreviewEnabled();
 
@@ -265,9 +263,9 @@ namespace ShrinkBox {
 
         public NativeMethods.MonitorInfo TargetMonitorInfoEx => this.GetState().GetWindowItem().MonitorItem().Info;
 
-        public ScreenSide PreferredLocation => ScreenSide.None;
+        public PreferredSide PreferredLocation => PreferredSide.None;
 
-        public List<MoveDirection> DirectionPriorities {
+        public List<Direction> DirectionPriorities {
             get {
                 return this.directionPriorities;
             }
@@ -324,7 +322,7 @@ namespace ShrinkBox {
                 case 28:
                     // In interactive big-offset mode the overlay is hidden, and auto-move is
                     // re-enabled, before the session is notified.
-                    if (this.GetState().IsInteractive() && this.GetState().IsPreviewWithBigOffset()) {
+                    if (this.GetState().IsLivePreview() && this.GetState().IsInteractive()) {
                         this.GetState().SetOverlayVisible(false);
                     }
                     if (this.GetState().IsAutoMoveEnabled() && this.GetState().AutoMover != null) {
@@ -352,7 +350,7 @@ namespace ShrinkBox {
                     break;
                 case 532:
                     // A locked box skips all sizing bookkeeping and is left to default handling.
-                    if (this.GetState().IsLocked()) {
+                    if (this.GetState().IsCropWindowOpen()) {
                         return IntPtr.Zero;
                     }
                     this.isWindowChanging = true;
@@ -429,7 +427,7 @@ namespace ShrinkBox {
                     }
                     break;
                 case 32:
-                    if (this.GetState().IsLocked()) {
+                    if (this.GetState().IsCropWindowOpen()) {
                         return IntPtr.Zero;
                     }
                     // This message ends any drag or resize recorded above: auto-move comes back
@@ -459,12 +457,12 @@ namespace ShrinkBox {
                     bool sendClick = false;
                     switch (msg) {
                         case 513:
-                            if (this.GetState().IsLocked()) {
+                            if (this.GetState().IsCropWindowOpen()) {
                                 return IntPtr.Zero;
                             }
                             // Pressing the box hides any open hover preview at once.
-                            if (ShrinkBoxManager.GetInstance().IsVisible) {
-                                ShrinkBoxManager.GetInstance().HideImmediately();
+                            if (BriroTix.HoverPreviewItem.Instance.IsVisible) {
+                                BriroTix.HoverPreviewItem.Instance.DwmPreviewClose();
                             }
                             // A press that may drag starts the click/drag tracking and is not
                             // forwarded. Otherwise, in text-aware interactive mode, the press
@@ -474,13 +472,13 @@ namespace ShrinkBox {
                                 forward = false;
                                 break;
                             }
-                            else if (this.GetState().IsInteractive() && this.GetState().IsPreviewWithBigOffset() && this.GetState().IsDragOnNonTextEnabled() == true) {
+                            else if (this.GetState().IsLivePreview() && this.GetState().IsInteractive() && this.GetState().IsDragOnNonTextEnabled() == true) {
                                 this.isTextSelecting = true;
                             }
                             break;
                         case 514:
                             this.isWindowChanging = false;
-                            if (this.GetState().IsLocked()) {
+                            if (this.GetState().IsCropWindowOpen()) {
                                 return IntPtr.Zero;
                             }
                             // A release at the same position as the press is a click. In
@@ -491,7 +489,7 @@ namespace ShrinkBox {
                             if (this.CanDrag()) {
                                 base.ResizeMode = ResizeMode.CanResize;
                                 if (this.GetWindowLeft() == (int)base.Left && this.GetBriroTixPosition() == (int)base.Top) {
-                                    if (this.GetState().IsInteractive() && this.GetState().IsPreviewWithBigOffset()) {
+                                    if (this.GetState().IsLivePreview() && this.GetState().IsInteractive()) {
                                         sendClick = true;
                                     }
                                     else if (!this.isOverTitleBar && this.clickStopwatch.Elapsed.TotalMilliseconds <= 500.0) {
@@ -515,12 +513,12 @@ namespace ShrinkBox {
                             }
                             // In interactive mode with the original kept visible, focus goes back
                             // to the original window after every release.
-                            if (this.GetState().IsInteractive() && this.GetState().KeepsOriginalVisible() && this.GetState().IsPreviewWithBigOffset()) {
+                            if (this.GetState().IsLivePreview() && this.GetState().KeepsOriginalVisible() && this.GetState().IsInteractive()) {
                                 NativeMethods.FocusWindow(this.WindowItem.Handle());
                             }
                             break;
                         case 512:
-                            if (this.GetState().IsLocked()) {
+                            if (this.GetState().IsCropWindowOpen()) {
                                 return IntPtr.Zero;
                             }
                             // Hover handlers are only called when the session has some registered.
@@ -530,7 +528,7 @@ namespace ShrinkBox {
                             // Any mouse move marks the cursor as over the box until the leave
                             // message clears it.
                             this.SetIsLiveMoving(true);
-                            if (this.GetState().IsInteractive() && this.GetState().IsPreviewWithBigOffset()) {
+                            if (this.GetState().IsLivePreview() && this.GetState().IsInteractive()) {
                                 this.GetState().SetOverlayVisible(false);
                             }
                             // With wParam equal to 1 and dragging allowed, the box is moved with
@@ -558,7 +556,7 @@ namespace ShrinkBox {
                             }
                             break;
                         case 675:
-                            if (this.GetState().IsLocked()) {
+                            if (this.GetState().IsCropWindowOpen()) {
                                 return IntPtr.Zero;
                             }
                             // On leave, auto-move resumes and hover handlers end. In interactive
@@ -571,8 +569,8 @@ namespace ShrinkBox {
                                 this.GetState().OnHoverEnded();
                             }
                             this.SetIsLiveMoving(false);
-                            if (this.GetState().IsInteractive()) {
-                                if (this.GetState().IsPreviewWithBigOffset()) {
+                            if (this.GetState().IsLivePreview()) {
+                                if (this.GetState().IsInteractive()) {
                                     this.GetState().SetOverlayVisible(true);
                                 }
                                 this.GetState().OnMouseLeft();
@@ -582,7 +580,7 @@ namespace ShrinkBox {
                     // Forwarding needs all of the following: an interactive big-offset box, the
                     // message not consumed by a drag, the box not locked, a last hit test of 1,
                     // and no toolbar popup shown.
-                    if (forward && this.GetState().IsInteractive() && this.GetState().IsPreviewWithBigOffset() && !this.GetState().IsLocked() && this.lastHitTest == 1 && !ToolBarHoverController.ToolBarPopup().IsShown()) {
+                    if (forward && this.GetState().IsLivePreview() && this.GetState().IsInteractive() && !this.GetState().IsCropWindowOpen() && this.lastHitTest == 1 && !ToolBarHoverController.ToolBarPopup().ToolbarShown) {
                         switch (msg) {
                             case 132:
                             case 160:
@@ -644,14 +642,14 @@ namespace ShrinkBox {
                                 // same fraction of its size. In the cropped case that fraction is
                                 // taken against the target rectangle, e.g. 300 of 800 px gives
                                 // 0.375 of the width.
-                                if (ShrinkBoxManager.GetInstance().IsMousePreviewShown() == true) {
+                                if (BriroTix.HoverPreviewItem.Instance.ShowMousePreview == true) {
                                     if (this.GetState().IsCropped()) {
-                                        ShrinkBoxManager.GetInstance().GetCursorOverlay().SetX(ShrinkBoxManager.GetInstance().Width * ((double)cursorPoint.X / (double)(targetRect.Right - targetRect.Left)));
-                                        ShrinkBoxManager.GetInstance().GetCursorOverlay().SetY(ShrinkBoxManager.GetInstance().Height * ((double)cursorPoint.Y / (double)(targetRect.Bottom - targetRect.Top)));
+                                        BriroTix.HoverPreviewItem.Instance.MousePreview.LeftPadding = BriroTix.HoverPreviewItem.Instance.Width * ((double)cursorPoint.X / (double)(targetRect.Right - targetRect.Left));
+                                        BriroTix.HoverPreviewItem.Instance.MousePreview.TopPadding = BriroTix.HoverPreviewItem.Instance.Height * ((double)cursorPoint.Y / (double)(targetRect.Bottom - targetRect.Top));
                                     }
                                     else {
-                                        ShrinkBoxManager.GetInstance().GetCursorOverlay().SetX(ShrinkBoxManager.GetInstance().Width * relativeX);
-                                        ShrinkBoxManager.GetInstance().GetCursorOverlay().SetY(ShrinkBoxManager.GetInstance().Height * relativeY);
+                                        BriroTix.HoverPreviewItem.Instance.MousePreview.LeftPadding = BriroTix.HoverPreviewItem.Instance.Width * relativeX;
+                                        BriroTix.HoverPreviewItem.Instance.MousePreview.TopPadding = BriroTix.HoverPreviewItem.Instance.Height * relativeY;
                                     }
                                 }
                                 // The layout is captured first, because the target point below is
@@ -672,14 +670,14 @@ namespace ShrinkBox {
                                 }
                                 this.lastTargetX = targetPoint.X;
                                 this.lastTargetY = targetPoint.Y;
-                                if (this.GetState().IsInteractive() && this.GetState().IsPreviewWithBigOffset()) {
+                                if (this.GetState().IsLivePreview() && this.GetState().IsInteractive()) {
                                     // A 522 message always forces an element reload. The callback
                                     // re-applies the cursor on the UI thread at the latest target
                                     // point, which may have moved since the reload began.
                                     if (msg == 522) {
                                         this.elementMapper?.ReloadElements(() => {
                                             base.Dispatcher.BeginInvoke(new Action(() => {
-                                                if (this.GetState().IsInteractive() && this.GetState().IsPreviewWithBigOffset()) {
+                                                if (this.GetState().IsLivePreview() && this.GetState().IsInteractive()) {
                                                     this.UpdateCursorAt(this.lastTargetX, this.lastTargetY);
                                                 }
                                             }));
@@ -692,7 +690,7 @@ namespace ShrinkBox {
                                         if (!this.mapperRefreshStopwatch.IsRunning || this.mapperRefreshStopwatch.Elapsed.Milliseconds >= 500) {
                                             this.elementMapper?.ReloadElements(() => {
                                                 base.Dispatcher.BeginInvoke(new Action(() => {
-                                                    if (this.GetState().IsInteractive() && this.GetState().IsPreviewWithBigOffset()) {
+                                                    if (this.GetState().IsLivePreview() && this.GetState().IsInteractive()) {
                                                         this.UpdateCursorAt(this.lastTargetX, this.lastTargetY);
                                                     }
                                                 }));
@@ -778,7 +776,7 @@ namespace ShrinkBox {
                                         // instead restored by the watcher-thread helper, through
                                         // the delegate passed to it.
                                         changedExStyles.Clear();
-                                        ThreadUtils.StartWatcherThread(() => {
+                                        Usy.QueueManager.StartWatcherThread(() => {
                                             if (sendClick) {
                                                 // Delivery here is synchronous with a 2000 ms
                                                 // timeout, so it runs on a watcher thread and not on
@@ -796,7 +794,7 @@ namespace ShrinkBox {
                                     else if (sendClick) {
                                         // A synthesized click also runs on a watcher thread,
                                         // because SendClick sleeps between press and release.
-                                        ThreadUtils.StartWatcherThread(() => ShrinkBoxWindow.SendClick(targetHandle, wParam, lParam), "5SV7L", null, 4000, true);
+                                        Usy.QueueManager.StartWatcherThread(() => ShrinkBoxWindow.SendClick(targetHandle, wParam, lParam), "5SV7L", null, 4000, true);
                                     }
                                     else {
                                         // Plain forwarding posts the message and returns at once.
@@ -983,8 +981,8 @@ namespace ShrinkBox {
             // If the configured default size is smaller than either designed dimension, the box
             // becomes a square of that size. For example, a setting of 300 with a designed 400×250
             // gives 300×300.
-            if ((double)BriroTix.Settings.GetCurrent().Features.Shrink.ShrinkDefaultSize < base.Width || (double)BriroTix.Settings.GetCurrent().Features.Shrink.ShrinkDefaultSize < base.Height) {
-                base.Width = base.Height = (double)BriroTix.Settings.GetCurrent().Features.Shrink.ShrinkDefaultSize;
+            if ((double)BriroTix.Settings.Instance.Features.Shrink.ShrinkDefaultSize < base.Width || (double)BriroTix.Settings.Instance.Features.Shrink.ShrinkDefaultSize < base.Height) {
+                base.Width = base.Height = (double)BriroTix.Settings.Instance.Features.Shrink.ShrinkDefaultSize;
             }
             this.session = session;
             // The window icon is only shown when the title bar is enabled or pinned.
@@ -1101,7 +1099,7 @@ namespace ShrinkBox {
             if (!double.IsNaN(this.TitleBarPopup.Width)) {
                 return;
             }
-            ThreadUtils.EnsureRunInUiThread(delegate {
+            Usy.QueueManager.EnsureRunInUiThread(delegate {
                 if (this.titleBarHandle == IntPtr.Zero) {
                     return;
                 }
@@ -1123,7 +1121,7 @@ namespace ShrinkBox {
             if (this.contextMenuController?.ShrinkContextMenu.IsSubmenuOpen == true) {
                 return;
             }
-            OverlayManager.SetVisible(false);
+            ToolBarHoverController.ResetHover();
             string title = this.GetState().GetWindowItem().GetTitle();
             this.TitleBarPopup.IsOpen = true;
             this.WindowName.Text = title;
@@ -1180,10 +1178,10 @@ namespace ShrinkBox {
                     return;
                 }
             }
-            if (ShrinkBoxManager.GetInstance().IsMousePreviewShown() == false) {
+            if (BriroTix.HoverPreviewItem.Instance.ShowMousePreview == false) {
                 return;
             }
-            ShrinkBoxManager.GetInstance().GetCursorOverlay().SetCursor(this.Cursor);
+            BriroTix.HoverPreviewItem.Instance.MousePreview.SetCurrentCursor(this.Cursor);
         }
 
         /// <summary>
@@ -1210,7 +1208,7 @@ namespace ShrinkBox {
         /// the user is notified and the static arrow is used instead.
         /// </summary>
         public void RefreshCursor() {
-            if (this.GetState().IsPreviewWithBigOffset()) {
+            if (this.GetState().IsInteractive()) {
                 try {
                     this.UseDynamicCursor();
                 }
@@ -1310,7 +1308,7 @@ namespace ShrinkBox {
         /// </summary>
         public void HideShrinkBox() {
             if (base.IsVisible) {
-                ShrinkBoxManager.GetInstance().HidePreview();
+                BriroTix.HoverPreviewItem.Instance.DwmPreviewClose();
             }
             base.Hide();
         }
@@ -1327,7 +1325,7 @@ namespace ShrinkBox {
             if (this.GetWindowHandle() != IntPtr.Zero) {
                 HwndSource.FromHwnd(this.GetWindowHandle())?.RemoveHook(new HwndSourceHook(this.WndProc));
             }
-            ShrinkBoxManager.GetInstance().HidePreview();
+            BriroTix.HoverPreviewItem.Instance.DwmPreviewClose();
             this.contextMenuController?.Close();
             base.Close();
         }
@@ -1529,7 +1527,7 @@ namespace ShrinkBox {
             if (this.contextMenuController?.ShrinkContextMenu.IsSubmenuOpen == true) {
                 return;
             }
-            if ((!BriroTix.Settings.GetCurrent().Features.Shrink.ShowPreviewOnMouseHover && !this.GetState().IsMousePreviewEnabled()) || this.GetState().IsLocked()) {
+            if ((!BriroTix.Settings.Instance.Features.Shrink.ShowPreviewOnMouseHover && !this.GetState().IsInteractReadMode()) || this.GetState().IsCropWindowOpen()) {
                 return;
             }
             if (WindowNative.HasMinimizeStyle(this.WindowItem.Handle())) {
@@ -1539,21 +1537,21 @@ namespace ShrinkBox {
             int previewSize;
             // In mouse-preview mode the preview is at least 1024 and the size threshold at least
             // 340. Otherwise both come straight from the settings.
-            if (this.GetState().IsPreviewWithBigOffset() && this.GetState().IsMousePreviewEnabled() == true) {
-                previewSize = BriroTix.Settings.GetCurrent().Features.Shrink.ShrinkHoverPreviewSize;
+            if (this.GetState().IsInteractive() && this.GetState().IsInteractReadMode() == true) {
+                previewSize = BriroTix.Settings.Instance.Features.Shrink.ShrinkHoverPreviewSize;
                 if (previewSize < 1024) {
                     previewSize = 1024;
                 }
-                maxSize = ((BriroTix.Settings.GetCurrent().Features.Shrink.MaximumSizeForHoverPreview > 340) ? BriroTix.Settings.GetCurrent().Features.Shrink.MaximumSizeForHoverPreview : 340);
+                maxSize = ((BriroTix.Settings.Instance.Features.Shrink.MaximumSizeForHoverPreview > 340) ? BriroTix.Settings.Instance.Features.Shrink.MaximumSizeForHoverPreview : 340);
             }
             else {
-                maxSize = BriroTix.Settings.GetCurrent().Features.Shrink.MaximumSizeForHoverPreview;
-                previewSize = BriroTix.Settings.GetCurrent().Features.Shrink.ShrinkHoverPreviewSize;
+                maxSize = BriroTix.Settings.Instance.Features.Shrink.MaximumSizeForHoverPreview;
+                previewSize = BriroTix.Settings.Instance.Features.Shrink.ShrinkHoverPreviewSize;
             }
             // The preview appears only when the box is at most the threshold in width or in
             // height. For example, a 300×500 box with threshold 340 qualifies.
             if (base.Width <= (double)maxSize || base.Height <= (double)maxSize) {
-                ShrinkBoxManager.GetInstance().ShowPreview(this, previewSize);
+                BriroTix.HoverPreviewItem.Instance.DwmPreviewShow(this, previewSize);
             }
         }
 
@@ -1562,7 +1560,7 @@ namespace ShrinkBox {
         /// tick then decides visibility.
         /// </summary>
         public void StartHoverTimerIfNeeded() {
-            if ((this.GetState().IsTitleBarEnabled() || this.GetState().IsLocked()) && !this.GetState().IsTitleBarPinned()) {
+            if ((this.GetState().IsTitleBarEnabled() || this.GetState().IsCropWindowOpen()) && !this.GetState().IsTitleBarPinned()) {
                 if (this.TitleBarPopup.IsOpen) {
                     this.titleBarTimer.Stop();
                 }
@@ -1577,17 +1575,17 @@ namespace ShrinkBox {
         /// is refreshed first so that check is current.
         /// </summary>
         private void OnBoxMouseLeave(object sender, MouseEventArgs e) {
-            if (BriroTix.Settings.GetCurrent().Features.Shrink.ShowPreviewOnMouseHover && ShrinkBoxManager.GetInstance().IsMousePreviewShown() == true) {
+            if (BriroTix.Settings.Instance.Features.Shrink.ShowPreviewOnMouseHover && BriroTix.HoverPreviewItem.Instance.ShowMousePreview == true) {
                 WindowManager.CursorTracker.Refresh();
                 if (WindowManager.CursorTracker.GetWindowUnderCursor() != this.GetWindowHandle()) {
-                    ShrinkBoxManager.GetInstance().HidePreview();
+                    BriroTix.HoverPreviewItem.Instance.DwmPreviewClose();
                 }
             }
             this.RestartHoverTimer();
         }
 
         public void RestartHoverTimer() {
-            if ((this.GetState().IsTitleBarEnabled() || this.GetState().IsLocked()) && !this.GetState().IsTitleBarPinned()) {
+            if ((this.GetState().IsTitleBarEnabled() || this.GetState().IsCropWindowOpen()) && !this.GetState().IsTitleBarPinned()) {
                 this.titleBarTimer.Start();
             }
         }
@@ -1598,12 +1596,12 @@ namespace ShrinkBox {
         /// </summary>
         private void ShowContextMenu() {
             if (this.contextMenuController == null) {
-                this.contextMenuController = new ShrinkContextMenuController(this.GetState());
+                this.contextMenuController = new ShrinkBoxContextMenu(this.GetState());
             }
-            if (ShrinkBoxManager.GetInstance().IsPreviewOpen() == true) {
-                ShrinkBoxManager.GetInstance().HidePreview();
+            if (BriroTix.HoverPreviewItem.Instance.IsShown == true) {
+                BriroTix.HoverPreviewItem.Instance.DwmPreviewClose();
             }
-            this.contextMenuController.Show();
+            this.contextMenuController.ShowContextMenu();
         }
 
         /// <summary>
@@ -1715,7 +1713,7 @@ namespace ShrinkBox {
         /// In interactive big-offset mode a right click is left alone rather than opening the menu.
         /// </summary>
         private void OnBoxRightButtonUp(object sender, MouseButtonEventArgs e) {
-            if (this.GetState().IsInteractive() && this.GetState().IsPreviewWithBigOffset()) {
+            if (this.GetState().IsLivePreview() && this.GetState().IsInteractive()) {
                 return;
             }
             this.ShowContextMenu();
@@ -1824,11 +1822,11 @@ namespace ShrinkBox {
             if (this.isMoveModeInitialized == true) {
                 return;
             }
-            this.DirectionPriorities = new List<MoveDirection>() {
-                MoveDirection.Right,
-                MoveDirection.Left,
-                MoveDirection.Bottom,
-                MoveDirection.Top
+            this.DirectionPriorities = new List<Direction>() {
+                Direction.Right,
+                Direction.Left,
+                Direction.Bottom,
+                Direction.Top
             };
             this.isMoveModeInitialized = true;
         }

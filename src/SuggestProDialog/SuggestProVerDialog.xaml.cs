@@ -30,19 +30,19 @@ namespace SuggestProDialog
             LicenseButtonsControl.AttachToWindow(this);
             // The box shows the inverse of the stored setting. Setting IsChecked here can raise
             // Checked before backdropLock.Enable is called.
-            DontShowCheckBox.IsChecked = !Settings.GetInstance().Activation.ShowSuggestProVerDialog;
+            DontShowCheckBox.IsChecked = !Settings.Instance.Activation.ShowSuggestProVerDialog;
             backdropLock.Enable();
         }
 
         private void DontShowCheckBox_Checked(object sender, RoutedEventArgs e)
         {
             // Each handler writes the inverse of the box's state back to the setting.
-            backdropLock.Run(() => Settings.GetInstance().Activation.ShowSuggestProVerDialog = false);
+            backdropLock.Run(() => Settings.Instance.Activation.ShowSuggestProVerDialog = false);
         }
 
         private void DontShowCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
-            backdropLock.Run(() => Settings.GetInstance().Activation.ShowSuggestProVerDialog = true);
+            backdropLock.Run(() => Settings.Instance.Activation.ShowSuggestProVerDialog = true);
         }
 
         private void PurchaseLink_Click(object sender, MouseButtonEventArgs e)
@@ -51,19 +51,19 @@ namespace SuggestProDialog
         }
 
         /// <summary>
-        /// The store edition needs a loaded pro license that is either not a subscription or an
-        /// active one; other editions only need IsProActivated.
+        /// With a stored licence key, the key must be activated and validated and be either not a
+        /// subscription or an active one; without one, the Pro features only need to be unlocked.
         /// </summary>
         private void LicenseButtonsControl_UpdateLicenseControlsEvent(object sender, EventArgs e)
         {
-            if (AppCore.ShellApplication.GetActivationManager().IsStoreVersion())
+            if (AppCore.ShellApplication.GetActivationManager().IsLicenseKeyStored())
             {
-                if (AppCore.ShellApplication.GetActivationManager().IsLicenseLoaded() && AppCore.ShellApplication.GetActivationManager().HasProLicense() && (!AppCore.ShellApplication.GetActivationManager().IsSubscription() || AppCore.ShellApplication.GetActivationManager().IsSubscriptionActive()))
+                if (AppCore.ShellApplication.GetActivationManager().IsPreviewing() && AppCore.ShellApplication.GetActivationManager().IsVisible() && (!AppCore.ShellApplication.GetActivationManager().IsSubscription() || AppCore.ShellApplication.GetActivationManager().IsSubscriptionActive()))
                 {
                     this.Close();
                 }
             }
-            else if (AppCore.ShellApplication.GetActivationManager().IsProActivated())
+            else if (AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
                 this.Close();
             }

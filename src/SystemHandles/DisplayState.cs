@@ -82,13 +82,24 @@ namespace SystemHandles
 			return WindowManager.GetMappedParent(ComputeResolvedHandle());
 		}
 
+		// The names the window item, the shrink box and the crop box call these by.
+		public IntPtr vs9() => GetResolvedAncestor();
+
+		public IntPtr gsi() => GetComputedAncestor();
+
+		public NativeMethods.NativePoint js7() => GetPoint();
+
+		public IntPtr GetWindowUnderCursor() => GetComputedAncestor();
+
+		public IntPtr GetHoveredWindow() => GetComputedAncestor();
+
 		private IntPtr LoadSharedCursor(ref IntPtr? handle, int cursorId)
 		{
 			if (!handle.HasValue)
 			{
 				// Loaded shared and cached on first use; a zero result is cached too, so a failed
 				// load is not retried.
-				handle = NativeMethods.LoadImage(IntPtr.Zero, cursorId, ImageCursor, 0, 0, LoadShared);
+				handle = NativeMethods.LoadImage(IntPtr.Zero, new IntPtr(cursorId), ImageCursor, 0, 0, LoadShared);
 			}
 			return handle.Value;
 		}

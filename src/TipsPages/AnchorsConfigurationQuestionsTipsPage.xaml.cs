@@ -59,11 +59,11 @@ namespace TipsPages
         {
             // Right click is checked first and wins if both clicks close. If neither click closes,
             // no item is selected.
-            if (BriroTix.Settings.nnm().Features.Anchor.RightClickOperation == BriroTix.Settings.Behaviors.Clicks.ClickOperationType.CloseWindow)
+            if (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow)
             {
                 CloseRightClickOption.IsSelected = true;
             }
-            else if (BriroTix.Settings.nnm().Features.Anchor.MiddleClickOperation == BriroTix.Settings.Behaviors.Clicks.ClickOperationType.CloseWindow)
+            else if (BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow)
             {
                 CloseMiddleClickOption.IsSelected = true;
             }
@@ -71,11 +71,11 @@ namespace TipsPages
 
         private void SelectMinimizeOption()
         {
-            if (BriroTix.Settings.nnm().Features.Anchor.RightClickOperation == BriroTix.Settings.Behaviors.Clicks.ClickOperationType.MinimizeWindow)
+            if (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow)
             {
                 MinimizeRightClickOption.IsSelected = true;
             }
-            else if (BriroTix.Settings.nnm().Features.Anchor.MiddleClickOperation == BriroTix.Settings.Behaviors.Clicks.ClickOperationType.MinimizeWindow)
+            else if (BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow)
             {
                 MinimizeMiddleClickOption.IsSelected = true;
             }
@@ -92,18 +92,18 @@ namespace TipsPages
 
             if (CloseRightClickOption.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.RightClickOperation = BriroTix.Settings.Behaviors.Clicks.ClickOperationType.CloseWindow;
-                if (BriroTix.Settings.nnm().Features.Anchor.MiddleClickOperation == BriroTix.Settings.Behaviors.Clicks.ClickOperationType.CloseWindow)
+                BriroTix.Settings.Instance.Features.Anchor.RightClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow;
+                if (BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow)
                 {
-                    BriroTix.Settings.nnm().Features.Anchor.MiddleClickOperation = BriroTix.Settings.Behaviors.Clicks.ClickOperationType.MinimizeWindow;
+                    BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow;
                 }
             }
             else if (CloseMiddleClickOption.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.MiddleClickOperation = BriroTix.Settings.Behaviors.Clicks.ClickOperationType.CloseWindow;
-                if (BriroTix.Settings.nnm().Features.Anchor.RightClickOperation == BriroTix.Settings.Behaviors.Clicks.ClickOperationType.CloseWindow)
+                BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow;
+                if (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow)
                 {
-                    BriroTix.Settings.nnm().Features.Anchor.RightClickOperation = BriroTix.Settings.Behaviors.Clicks.ClickOperationType.MinimizeWindow;
+                    BriroTix.Settings.Instance.Features.Anchor.RightClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow;
                 }
             }
 
@@ -122,18 +122,18 @@ namespace TipsPages
 
             if (MinimizeRightClickOption.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.RightClickOperation = BriroTix.Settings.Behaviors.Clicks.ClickOperationType.MinimizeWindow;
-                if (BriroTix.Settings.nnm().Features.Anchor.MiddleClickOperation == BriroTix.Settings.Behaviors.Clicks.ClickOperationType.MinimizeWindow)
+                BriroTix.Settings.Instance.Features.Anchor.RightClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow;
+                if (BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow)
                 {
-                    BriroTix.Settings.nnm().Features.Anchor.MiddleClickOperation = BriroTix.Settings.Behaviors.Clicks.ClickOperationType.CloseWindow;
+                    BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow;
                 }
             }
             else if (MinimizeMiddleClickOption.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.MiddleClickOperation = BriroTix.Settings.Behaviors.Clicks.ClickOperationType.MinimizeWindow;
-                if (BriroTix.Settings.nnm().Features.Anchor.RightClickOperation == BriroTix.Settings.Behaviors.Clicks.ClickOperationType.MinimizeWindow)
+                BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow;
+                if (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow)
                 {
-                    BriroTix.Settings.nnm().Features.Anchor.RightClickOperation = BriroTix.Settings.Behaviors.Clicks.ClickOperationType.CloseWindow;
+                    BriroTix.Settings.Instance.Features.Anchor.RightClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow;
                 }
             }
 
@@ -145,10 +145,10 @@ namespace TipsPages
         /// </summary>
         private static bool HasCloseAndMinimizeClicks()
         {
-            return (BriroTix.Settings.nnm().Features.Anchor.RightClickOperation == BriroTix.Settings.Behaviors.Clicks.ClickOperationType.MinimizeWindow ||
-                    BriroTix.Settings.nnm().Features.Anchor.MiddleClickOperation == BriroTix.Settings.Behaviors.Clicks.ClickOperationType.MinimizeWindow) &&
-                    (BriroTix.Settings.nnm().Features.Anchor.RightClickOperation == BriroTix.Settings.Behaviors.Clicks.ClickOperationType.CloseWindow ||
-                    BriroTix.Settings.nnm().Features.Anchor.MiddleClickOperation == BriroTix.Settings.Behaviors.Clicks.ClickOperationType.CloseWindow);
+            return (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow ||
+                    BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow) &&
+                    (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow ||
+                    BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow);
         }
 
         private void LoadTaskbarOption()
@@ -159,7 +159,7 @@ namespace TipsPages
 
         private void SelectTaskbarOption()
         {
-            if (BriroTix.Settings.nnm().Features.Anchor.HideInTaskbarWhenShown)
+            if (BriroTix.Settings.Instance.Features.Anchor.HideInTaskbarWhenShown)
             {
                 HideTaskbarYesClickOption.IsSelected = true;
             }
@@ -197,13 +197,13 @@ namespace TipsPages
             if (!isLoaded) return;
 
             // The setting takes the Yes item's state, so any other selection saves false.
-            BriroTix.Settings.nnm().Features.Anchor.HideInTaskbarWhenShown = HideTaskbarYesClickOption.IsSelected;
+            BriroTix.Settings.Instance.Features.Anchor.HideInTaskbarWhenShown = HideTaskbarYesClickOption.IsSelected;
 
             UpdateTaskbarPreview();
 
             // Unlike the anchor handlers below, this one saves and applies without asking
             // CanLeaveUnsavedConfig.
-            if (BriroTix.Settings.nnm().Features.Anchor.HideInTaskbarWhenShown)
+            if (BriroTix.Settings.Instance.Features.Anchor.HideInTaskbarWhenShown)
                 Hcit.WindowManager.ReregisterWindowSubscription();
             else
                 Hcit.WindowManager.ApplyPanelChange();
@@ -213,7 +213,7 @@ namespace TipsPages
         {
             // Values 1 to 10 select the matching item. 0 and any other value, including negatives
             // or anything above ten, show Unlimited.
-            switch (BriroTix.Settings.nnm().Features.Anchor.AnchorMaxCount)
+            switch (BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount)
             {
                 case 1:
                     MaximumAnchorsAmountCombobox.SelectedItem = OneAnchors;
@@ -252,18 +252,18 @@ namespace TipsPages
 
             // Any Toggled event raised by this assignment finds isLoaded still false, so nothing
             // is saved.
-            AnchorAutoMove.IsOn = BriroTix.Settings.nnm().Features.Anchor.EnableAutoMove;
+            AnchorAutoMove.IsOn = BriroTix.Settings.Instance.Features.Anchor.EnableAutoMove;
             // A PreferredLocation outside these three leaves no item selected, and the preview
             // then shows the center image.
-            switch (BriroTix.Settings.nnm().Features.Anchor.PreferredLocation)
+            switch (BriroTix.Settings.Instance.Features.Anchor.PreferredLocation)
             {
-                case Placement.ScreenSide.None:
+                case Locations.PreferredSide.None:
                     AnchorNoneScreenItem.IsSelected = true;
                     break;
-                case Placement.ScreenSide.Left:
+                case Locations.PreferredSide.Left:
                     AnchorLeftScreenItem.IsSelected = true;
                     break;
-                case Placement.ScreenSide.Right:
+                case Locations.PreferredSide.Right:
                     AnchorRightScreenItem.IsSelected = true;
                     break;
             }
@@ -285,47 +285,47 @@ namespace TipsPages
             if (UnlimitedAnchors.IsSelected)
             {
                 // 0 is the value that LoadAnchorOptions shows as Unlimited.
-                BriroTix.Settings.nnm().Features.Anchor.AnchorMaxCount = 0;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 0;
             }
             else if (OneAnchors.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.AnchorMaxCount = 1;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 1;
             }
             else if (TwoAnchors.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.AnchorMaxCount = 2;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 2;
             }
             else if (ThreeAnchors.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.AnchorMaxCount = 3;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 3;
             }
             else if (FourAnchors.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.AnchorMaxCount = 4;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 4;
             }
             else if (FiveAnchors.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.AnchorMaxCount = 5;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 5;
             }
             else if (SixAnchors.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.AnchorMaxCount = 6;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 6;
             }
             else if (SevenAnchors.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.AnchorMaxCount = 7;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 7;
             }
             else if (EightAnchors.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.AnchorMaxCount = 8;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 8;
             }
             else if (NineAnchors.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.AnchorMaxCount = 9;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 9;
             }
             else if (TenAnchors.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.AnchorMaxCount = 10;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 10;
             }
         }
 
@@ -339,14 +339,14 @@ namespace TipsPages
 
             if (!AppCore.ShellApplication.GetAppInstance().CanLeaveUnsavedConfig(true)) return;
 
-            BriroTix.Settings.nnm().Features.Anchor.EnableAutoMove = AnchorAutoMove.IsOn;
+            BriroTix.Settings.Instance.Features.Anchor.EnableAutoMove = AnchorAutoMove.IsOn;
 
             // With no anchored windows only the setting changes; otherwise the anchor icons are
             // updated or reset to match it.
             if (!Hcit.WindowManager.HasAnchoredWindows())
                 return;
 
-            if (BriroTix.Settings.nnm().Features.Anchor.EnableAutoMove)
+            if (BriroTix.Settings.Instance.Features.Anchor.EnableAutoMove)
             {
                 Hcit.WindowManager.UpdateAnchorIcons();
             }
@@ -386,15 +386,15 @@ namespace TipsPages
 
             if (AnchorNoneScreenItem.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.PreferredLocation = Placement.ScreenSide.None;
+                BriroTix.Settings.Instance.Features.Anchor.PreferredLocation = Locations.PreferredSide.None;
             }
             else if (AnchorLeftScreenItem.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.PreferredLocation = Placement.ScreenSide.Left;
+                BriroTix.Settings.Instance.Features.Anchor.PreferredLocation = Locations.PreferredSide.Left;
             }
             else if (AnchorRightScreenItem.IsSelected)
             {
-                BriroTix.Settings.nnm().Features.Anchor.PreferredLocation = Placement.ScreenSide.Right;
+                BriroTix.Settings.Instance.Features.Anchor.PreferredLocation = Locations.PreferredSide.Right;
             }
 
             // Existing anchors are reset only when some window is anchored, and only after the new

@@ -1,5 +1,5 @@
 /*
- * Builds the four-page anchors tips wizard and keeps at most one open through a static instance.
+ * Builds the anchors tips wizard (four pages, six with the shortcut tips) and keeps at most one open through a static instance.
  * Closing the window while GetFinished() returns false turns ShowAnchorsTips off, so ShowIfEnabled
  * will not open it again.
  */
@@ -21,6 +21,11 @@ namespace TipsWindows
             Height = 770;
 
             GetPages().Add(new TipsPages.AnchorsTipsPage());
+            if (ShouldShowShortcutTips())
+            {
+                GetPages().Add(new BriroTix.UI.Controls.Wizards.AnchorsTipsWizard.Views.AnchorsMinimizeShortcutTipView());
+                GetPages().Add(new BriroTix.UI.Controls.Wizards.AnchorsTipsWizard.Views.AnchorsCloseShortcutTipView());
+            }
             GetPages().Add(new AnchorsDragTips.AnchorsDragTipsPage());
             GetPages().Add(new AnchorsEnableTips.AnchorsEnableTipsPage());
             GetPages().Add(new AnchorsTipsFinish.AnchorsTipsFinishPage());
@@ -33,12 +38,23 @@ namespace TipsWindows
         private void OnTipsClosing(object sender, CancelEventArgs e)
         {
             if (!GetFinished())
-                BriroTix.Settings.nnm().Features.Anchor.ShowAnchorsTips = false;
+                BriroTix.Settings.Instance.Features.Anchor.ShowAnchorsTips = false;
+        }
+
+        /// <summary>
+        /// For example, right = minimize and middle = close shows the pages. Right = minimize alone
+        /// does not.
+        /// </summary>
+        private static bool ShouldShowShortcutTips()
+        {
+            var anchor = BriroTix.Settings.Instance.Features.Anchor;
+            return (anchor.RightClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow || anchor.MiddleClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow) &&
+                   (anchor.RightClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow || anchor.MiddleClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow);
         }
 
         public static void ShowIfEnabled()
         {
-            if (!BriroTix.Settings.nnm().Features.Anchor.ShowAnchorsTips) return;
+            if (!BriroTix.Settings.Instance.Features.Anchor.ShowAnchorsTips) return;
             OpenTips();
         }
 

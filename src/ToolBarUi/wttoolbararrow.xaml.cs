@@ -13,7 +13,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using AppCore;
-using OcB3;
+using IpcMessages;
 using Platform;
 using BriroTix;
 
@@ -144,14 +144,14 @@ namespace ToolBarUi
         /// </summary>
         public void RefreshFromSettings()
         {
-            if (ShellApplication.GetActivationManager().IsActivated())
+            if (ShellApplication.GetActivationManager().IsTopmost())
             {
-                ApplyArrowColor(Settings.Instance().ToolBar.Arrow.Color, false);
-                ApplyArrowSize(Settings.Instance().ToolBar.Arrow.Thickness, false);
+                ApplyArrowColor(Settings.Instance.ToolBar.Arrow.Color, false);
+                ApplyArrowSize(Settings.Instance.ToolBar.Arrow.Thickness, false);
             }
             else
             {
-                ApplyArrowColor(Settings.ToolBarSettings.ArrowSettings.GetDefaultColor(), false);
+                ApplyArrowColor(Settings.MainToolBarType.ArrowType.GetDefaultColor(), false);
                 ApplyArrowSize(17, false);
             }
 
@@ -165,19 +165,19 @@ namespace ToolBarUi
         /// </summary>
         private void UpdateIsDefaultStyle()
         {
-            if (!ShellApplication.GetActivationManager().IsActivated())
+            if (!ShellApplication.GetActivationManager().IsTopmost())
             {
                 SetIsDefaultStyle(false);
                 return;
             }
-            SetIsDefaultStyle(Settings.Instance().ToolBar.Arrow.Color == Settings.ToolBarSettings.ArrowSettings.GetDefaultColor() || Settings.Instance().ToolBar.Arrow.Thickness == 17);
+            SetIsDefaultStyle(Settings.Instance.ToolBar.Arrow.Color == Settings.MainToolBarType.ArrowType.GetDefaultColor() || Settings.Instance.ToolBar.Arrow.Thickness == 17);
         }
 
         /// <summary>
         /// Uses the configured thickness only when activated, otherwise 17, and recomputes the
         /// default-style flag.
         /// </summary>
-        public void ApplyArrowThickness() => ApplyArrowSize(ShellApplication.GetActivationManager().IsActivated() ? Settings.Instance().ToolBar.Arrow.Thickness : 17);
+        public void ApplyArrowThickness() => ApplyArrowSize(ShellApplication.GetActivationManager().IsTopmost() ? Settings.Instance.ToolBar.Arrow.Thickness : 17);
 
         public void ApplyArrowSize(
             int thickness,
@@ -209,10 +209,10 @@ namespace ToolBarUi
             }
 
             // The null-conditional skips the broadcast when no IPC server exists.
-            ShellApplication.GetIpcServer()?.Broadcast(new CommandMessage(39));
+            ShellApplication.GetIpcServer()?.QueueCommand(new CommandMessage(CommandType.ResetToolbarPosition));
         }
 
-        public void ApplyDefaultColor() => ApplyArrowColor(ShellApplication.GetActivationManager().IsActivated() ? Settings.Instance().ToolBar.Arrow.Color : Settings.ToolBarSettings.ArrowSettings.GetDefaultColor());
+        public void ApplyDefaultColor() => ApplyArrowColor(ShellApplication.GetActivationManager().IsTopmost() ? Settings.Instance.ToolBar.Arrow.Color : Settings.MainToolBarType.ArrowType.GetDefaultColor());
 
         public void ApplyArrowColor(
             BriroTix.DataUnits.Color color,
@@ -220,7 +220,7 @@ namespace ToolBarUi
         {
             // A new brush is built on every call from the colour converted to a WPF colour.
             ArrowIcon.Stroke = new SolidColorBrush(color.AsWindowsMediaColor());
-            ShellApplication.GetIpcServer()?.Send(new CommandMessage(38), false);
+            ShellApplication.GetIpcServer()?.SendCommand(new CommandMessage(CommandType.ClearToolbarState), false);
             if (updateStyle)
             {
                 UpdateIsDefaultStyle();
@@ -286,7 +286,7 @@ namespace ToolBarUi
 
                 // The top sits two pixels below the target's stored top.
                 SetArrowTop((GetTargetWindow().StoredTop() + 2));
-                if (Settings.Instance().ToolBar.Arrow.Placement == Settings.ToolBarSettings.ArrowSettings.PlacementOptionType.Center)
+                if (Settings.Instance.ToolBar.Arrow.Placement == Settings.MainToolBarType.ArrowType.PlacementOptionType.Center)
                 {
                     // Centre mode uses the per-window ratio saved by a drag, else 0.5; X 100,
                     // width 800, ratio 0.5 and arrow width 61 give 100 + 400 − 30.5 = 469.5.
@@ -297,8 +297,8 @@ namespace ToolBarUi
                 {
                     // A per-window offset saved by a drag takes precedence over the global side
                     // offset.
-                    int offset = GetTargetWindow().Settings() != null && GetTargetWindow().Settings().ToolBar.HaveOffset ? GetTargetWindow().Settings().ToolBar.SideOffset : Settings.Instance().ToolBar.Arrow.SideOffset;
-                    if (Settings.Instance().ToolBar.Arrow.Placement == Settings.ToolBarSettings.ArrowSettings.PlacementOptionType.Left)
+                    int offset = GetTargetWindow().Settings() != null && GetTargetWindow().Settings().ToolBar.HaveOffset ? GetTargetWindow().Settings().ToolBar.SideOffset : Settings.Instance.ToolBar.Arrow.SideOffset;
+                    if (Settings.Instance.ToolBar.Arrow.Placement == Settings.MainToolBarType.ArrowType.PlacementOptionType.Left)
                     {
                         SetArrowLeft(GetTargetWindow().X + offset);
                     }
@@ -335,7 +335,7 @@ namespace ToolBarUi
         private void OnMouseDown()
         {
             // With dragging disabled no offset is recorded and isDragging stays false.
-            if (Settings.Instance().ToolBar.Arrow.DisableDrag)
+            if (Settings.Instance.ToolBar.Arrow.DisableDrag)
             {
                 return;
             }
@@ -361,7 +361,7 @@ namespace ToolBarUi
             }
             try
             {
-                if (Settings.Instance().ToolBar.Arrow.Placement == Settings.ToolBarSettings.ArrowSettings.PlacementOptionType.Center)
+                if (Settings.Instance.ToolBar.Arrow.Placement == Settings.MainToolBarType.ArrowType.PlacementOptionType.Center)
                 {
                     // The new left edge is cursor X minus offset; its centre is expressed as a
                     // fraction of the target width. Cursor 600, offset 31, target X 100, arrow
@@ -371,7 +371,7 @@ namespace ToolBarUi
                 }
                 else
                 {
-                    if (Settings.Instance().ToolBar.Arrow.Placement == Settings.ToolBarSettings.ArrowSettings.PlacementOptionType.Left)
+                    if (Settings.Instance.ToolBar.Arrow.Placement == Settings.MainToolBarType.ArrowType.PlacementOptionType.Left)
                     {
                         // Distance from the target's left edge to the arrow's left edge, which
                         // matches the left value used while dragging.
@@ -393,7 +393,7 @@ namespace ToolBarUi
             {
                 // Logs which links of the chains were null instead of rethrowing.
                 Log.WarnMessage(
-                    $"OnMouseUp: NullReferenceException - null variables: ${GetTargetWindow() == null},{Hcit.WindowManager.CursorTracker?.GetPoint() == null},{Settings.Instance()?.ToolBar?.Arrow == null},{GetTargetWindow()?.Settings()?.ToolBar == null}, exception: ${ex}");
+                    $"OnMouseUp: NullReferenceException - null variables: ${GetTargetWindow() == null},{Hcit.WindowManager.CursorTracker?.GetPoint() == null},{Settings.Instance?.ToolBar?.Arrow == null},{GetTargetWindow()?.Settings()?.ToolBar == null}, exception: ${ex}");
             }
             finally
             {

@@ -72,7 +72,7 @@ namespace TrayUi
                 NotActivatedItem.Foreground = Brushes.DarkOrange;
                 NotActivatedItem.Visibility = Visibility.Visible;
             }
-            else if (!ShellApplication.GetActivationManager().IsActivated())
+            else if (!ShellApplication.GetActivationManager().IsTopmost())
             {
                 NotActivatedItem.Header = Unclassified.TxLib.Tx.T("Not Activated");
                 NotActivatedItem.Foreground = Brushes.Red;
@@ -84,57 +84,57 @@ namespace TrayUi
                 NotActivatedItem.Visibility = Visibility.Collapsed;
             }
 
-            StartWithWindowsItem.IsChecked = ShellApplication.GetAppManager().GetStartWithWindows();
-            DisableToolBarMenuItem.IsChecked = !Settings.Instance().ToolBar.Enabled;
+            StartWithWindowsItem.IsChecked = ShellApplication.GetAppManager().StartsWithWindows();
+            DisableToolBarMenuItem.IsChecked = !Settings.Instance.ToolBar.Enabled;
 
             // The anchor item is checked only with activation, even when the setting is on.
-            EnableAnchorsCheckbox.IsChecked = ShellApplication.GetActivationManager().IsActivated() && Settings.Instance().Features.Anchor.Enabled;
+            EnableAnchorsCheckbox.IsChecked = ShellApplication.GetActivationManager().IsTopmost() && Settings.Instance.Features.Anchor.Enabled;
 
             // Clearing first means a language value without a matching case leaves no item
             // checked.
             UncheckAllLanguages();
-            switch (Settings.Instance().General.Language)
+            switch (Settings.Instance.General.Language)
             {
-                case Settings.GeneralSettings.LanguageType.English:
+                case Settings.GeneralType.LanguageType.English:
                     EnglishItem.IsChecked = true;
                     break;
-                case Settings.GeneralSettings.LanguageType.Chinese:
+                case Settings.GeneralType.LanguageType.Chinese:
                     ChineseItem.IsChecked = true;
                     break;
-                case Settings.GeneralSettings.LanguageType.ChineseTraditional:
+                case Settings.GeneralType.LanguageType.ChineseTraditional:
                     TrChineseItem.IsChecked = true;
                     break;
-                case Settings.GeneralSettings.LanguageType.Japanese:
+                case Settings.GeneralType.LanguageType.Japanese:
                     JapaneseItem.IsChecked = true;
                     break;
-                case Settings.GeneralSettings.LanguageType.Korean:
+                case Settings.GeneralType.LanguageType.Korean:
                     KoreanItem.IsChecked = true;
                     break;
-                case Settings.GeneralSettings.LanguageType.German:
+                case Settings.GeneralType.LanguageType.German:
                     GermanItem.IsChecked = true;
                     break;
-                case Settings.GeneralSettings.LanguageType.Portuguese:
+                case Settings.GeneralType.LanguageType.Portuguese:
                     PortugueseItem.IsChecked = true;
                     break;
-                case Settings.GeneralSettings.LanguageType.French:
+                case Settings.GeneralType.LanguageType.French:
                     FrenchItem.IsChecked = true;
                     break;
-                case Settings.GeneralSettings.LanguageType.Italian:
+                case Settings.GeneralType.LanguageType.Italian:
                     ItalianItem.IsChecked = true;
                     break;
-                case Settings.GeneralSettings.LanguageType.Swedish:
+                case Settings.GeneralType.LanguageType.Swedish:
                     SwedishItem.IsChecked = true;
                     break;
-                case Settings.GeneralSettings.LanguageType.Turkish:
+                case Settings.GeneralType.LanguageType.Turkish:
                     TurkishItem.IsChecked = true;
                     break;
-                case Settings.GeneralSettings.LanguageType.Polish:
+                case Settings.GeneralType.LanguageType.Polish:
                     PolishItem.IsChecked = true;
                     break;
-                case Settings.GeneralSettings.LanguageType.Russian:
+                case Settings.GeneralType.LanguageType.Russian:
                     RussianItem.IsChecked = true;
                     break;
-                case Settings.GeneralSettings.LanguageType.Ukrainian:
+                case Settings.GeneralType.LanguageType.Ukrainian:
                     UkrainianItem.IsChecked = true;
                     break;
             }
@@ -221,9 +221,9 @@ namespace TrayUi
         {
             // Asks the app manager to flip the start-up state, passing the run-as-admin setting;
             // the check is changed only when that call returns true.
-            if (ShellApplication.GetAppManager().SetStartWithWindows(!ShellApplication.GetAppManager().GetStartWithWindows(), Settings.Instance().General.IsRunAsAdmin))
+            if (ShellApplication.GetAppManager().SetStartWithWindows(!ShellApplication.GetAppManager().StartsWithWindows(), Settings.Instance.General.IsRunAsAdmin))
             {
-                StartWithWindowsItem.IsChecked = !ShellApplication.GetAppManager().GetStartWithWindows();
+                StartWithWindowsItem.IsChecked = !ShellApplication.GetAppManager().StartsWithWindows();
             }
         }
 
@@ -233,8 +233,8 @@ namespace TrayUi
         {
             // The setting is flipped first, so it already holds the new value when EnableToolbar
             // or DisableToolbar runs.
-            Settings.Instance().ToolBar.Enabled = !Settings.Instance().ToolBar.Enabled;
-            if (Settings.Instance().ToolBar.Enabled)
+            Settings.Instance.ToolBar.Enabled = !Settings.Instance.ToolBar.Enabled;
+            if (Settings.Instance.ToolBar.Enabled)
             {
                 WindowManager.EnableToolbar(false, true);
             }
@@ -244,7 +244,7 @@ namespace TrayUi
             }
 
             // The check mirrors the disabled state, the inverse of ToolBar.Enabled.
-            DisableToolBarMenuItem.IsChecked = !Settings.Instance().ToolBar.Enabled;
+            DisableToolBarMenuItem.IsChecked = !Settings.Instance.ToolBar.Enabled;
         }
 
         /// <summary>
@@ -253,7 +253,7 @@ namespace TrayUi
         /// </summary>
         private void SelectLanguage(
             ref MenuItem item,
-            Settings.GeneralSettings.LanguageType language)
+            Settings.GeneralType.LanguageType language)
         {
             UncheckAllLanguages();
             ShellApplication.GetAppInstance().SetLanguage(language, true);
@@ -267,98 +267,98 @@ namespace TrayUi
             object sender,
             RoutedEventArgs e)
         {
-            SelectLanguage(ref EnglishItem, Settings.GeneralSettings.LanguageType.English);
+            SelectLanguage(ref EnglishItem, Settings.GeneralType.LanguageType.English);
         }
 
         private void OnChineseClick(
             object sender,
             RoutedEventArgs e)
         {
-            SelectLanguage(ref ChineseItem, Settings.GeneralSettings.LanguageType.Chinese);
+            SelectLanguage(ref ChineseItem, Settings.GeneralType.LanguageType.Chinese);
         }
 
         private void OnTraditionalChineseClick(
             object sender,
             RoutedEventArgs e)
         {
-            SelectLanguage(ref TrChineseItem, Settings.GeneralSettings.LanguageType.ChineseTraditional);
+            SelectLanguage(ref TrChineseItem, Settings.GeneralType.LanguageType.ChineseTraditional);
         }
 
         private void OnJapaneseClick(
             object sender,
             RoutedEventArgs e)
         {
-            SelectLanguage(ref JapaneseItem, Settings.GeneralSettings.LanguageType.Japanese);
+            SelectLanguage(ref JapaneseItem, Settings.GeneralType.LanguageType.Japanese);
         }
 
         private void OnKoreanClick(
             object sender,
             RoutedEventArgs e)
         {
-            SelectLanguage(ref KoreanItem, Settings.GeneralSettings.LanguageType.Korean);
+            SelectLanguage(ref KoreanItem, Settings.GeneralType.LanguageType.Korean);
         }
 
         private void OnGermanClick(
             object sender,
             RoutedEventArgs e)
         {
-            SelectLanguage(ref GermanItem, Settings.GeneralSettings.LanguageType.German);
+            SelectLanguage(ref GermanItem, Settings.GeneralType.LanguageType.German);
         }
 
         private void OnFrenchClick(
             object sender,
             RoutedEventArgs e)
         {
-            SelectLanguage(ref FrenchItem, Settings.GeneralSettings.LanguageType.French);
+            SelectLanguage(ref FrenchItem, Settings.GeneralType.LanguageType.French);
         }
 
         private void OnItalianClick(
             object sender,
             RoutedEventArgs e)
         {
-            SelectLanguage(ref ItalianItem, Settings.GeneralSettings.LanguageType.Italian);
+            SelectLanguage(ref ItalianItem, Settings.GeneralType.LanguageType.Italian);
         }
 
         private void OnSwedishClick(
             object sender,
             RoutedEventArgs e)
         {
-            SelectLanguage(ref SwedishItem, Settings.GeneralSettings.LanguageType.Swedish);
+            SelectLanguage(ref SwedishItem, Settings.GeneralType.LanguageType.Swedish);
         }
 
         private void OnPortugueseClick(
             object sender,
             RoutedEventArgs e)
         {
-            SelectLanguage(ref PortugueseItem, Settings.GeneralSettings.LanguageType.Portuguese);
+            SelectLanguage(ref PortugueseItem, Settings.GeneralType.LanguageType.Portuguese);
         }
 
         private void OnTurkishClick(
             object sender,
             RoutedEventArgs e)
         {
-            SelectLanguage(ref TurkishItem, Settings.GeneralSettings.LanguageType.Turkish);
+            SelectLanguage(ref TurkishItem, Settings.GeneralType.LanguageType.Turkish);
         }
 
         private void OnPolishClick(
             object sender,
             RoutedEventArgs e)
         {
-            SelectLanguage(ref PolishItem, Settings.GeneralSettings.LanguageType.Polish);
+            SelectLanguage(ref PolishItem, Settings.GeneralType.LanguageType.Polish);
         }
 
         private void OnRussianClick(
             object sender,
             RoutedEventArgs e)
         {
-            SelectLanguage(ref RussianItem, Settings.GeneralSettings.LanguageType.Russian);
+            SelectLanguage(ref RussianItem, Settings.GeneralType.LanguageType.Russian);
         }
 
         private void OnUkrainianClick(
             object sender,
             RoutedEventArgs e)
         {
-            SelectLanguage(ref UkrainianItem, Settings.GeneralSettings.LanguageType.Ukrainian);
+            SelectLanguage(ref UkrainianItem, Settings.GeneralType.LanguageType.Ukrainian);
         }
 
         private void OnNotActivatedClick(
@@ -382,15 +382,15 @@ namespace TrayUi
                 // Activation is refreshed before it is tested; on failure the upgrade dialog is
                 // shown and neither the setting nor the window manager is changed.
                 ShellApplication.GetActivationManager().RefreshActivation();
-                if (!ShellApplication.GetActivationManager().IsActivated())
+                if (!ShellApplication.GetActivationManager().IsTopmost())
                 {
-                    ConfirmDialogs.ConfirmDialog.ShowUpgradeRequired();
+                    ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
                     return;
                 }
             }
             EnableAnchorsCheckbox.IsChecked = newValue;
             // The setting is stored before the window manager call below.
-            Settings.Instance().Features.Anchor.Enabled = newValue;
+            Settings.Instance.Features.Anchor.Enabled = newValue;
 
             if (newValue)
             {

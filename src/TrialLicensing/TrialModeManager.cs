@@ -18,7 +18,7 @@ using Licensing.MachineIdentity;
 using Logging;
 using TrialModels;
 using TrialRegistration;
-using TrialRegistration2;
+using BriroTix.Trial;
 using Usy;
 using BriroTix;
 
@@ -114,17 +114,17 @@ namespace TrialLicensing
             DateTime registerTime;
             try
             {
-                RegisterTimeResponse registerTimeTaskResult = await TrialRegistrationClient.GetRegisterTimeAsync(computerId);
+                RegisterTimeResponse registerTimeTaskResult = await TrialApi.GetRegisterTimeAsync(computerId);
 
                 // Every failure, whether a warning, a non-success status or a missing time, is
                 // thrown so it reaches the single fallback in the catch block.
-                if (registerTimeTaskResult.HasWarning)
+                if (registerTimeTaskResult.IsConnectivityError)
                     throw new Exception("Connectivity error while requesting trial register time");
                 else if (!HttpExtensions.IsSuccessResult(registerTimeTaskResult))
                 {
                     throw new Exception("Request trial register time failed. " +
-                                        $"Status:{registerTimeTaskResult.HttpStatus}, " +
-                                        $"ErrorCode:{registerTimeTaskResult.Error?.ErrorEnum()}, " +
+                                        $"Status:{registerTimeTaskResult.StatusCode}, " +
+                                        $"ErrorCode:{registerTimeTaskResult.Error?.Code}, " +
                                         $"Message:{registerTimeTaskResult.Error?.Message}");
                 }
 
@@ -151,7 +151,7 @@ namespace TrialLicensing
                 // the license window opens only if it still holds when the callback runs.
                 if (PromotionCouponDialog.ShouldSuggestPromotion())
                 {
-                    Ssl.EnsureRunInUiThread(() =>
+                    Usy.QueueManager.EnsureRunInUiThread(() =>
                     {
                         if (PromotionCouponDialog.ShouldSuggestPromotion())
                         {

@@ -79,7 +79,7 @@ namespace TrialTiming
                 return;
             if (ShellApplication.GetActivationManager().IsActivated())
                 return;
-            if (ShellApplication.GetActivationManager().IsInTrialPeriod() || IsTimerRunning())
+            if (ShellApplication.GetActivationManager().IsDirty() || IsTimerRunning())
                 return;
             if (IsTrialExpired())
                 return;

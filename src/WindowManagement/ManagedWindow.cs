@@ -122,7 +122,7 @@ namespace WindowManagement
         private bool isBrowserWindow;
         /// <summary>
         /// Non-null for a window tracked on behalf of another ManagedWindow. Such a window takes
-        /// its AppKey from LyG.PipSession.HyO(parent), is never closed or minimized here, gets no
+        /// its AppKey from LyG.PipSession.GetAppKey(parent), is never closed or minimized here, gets no
         /// highlight frame, and passes crop editor toggles to the parent.
         /// </summary>
         private readonly ManagedWindow parentWindow;
@@ -137,7 +137,7 @@ namespace WindowManagement
         /// handler it installs sets this field back to null, so RemoveOverlay only needs to close
         /// the entry.
         /// </summary>
-        private UpI.AnchorDragEntry mainWindow;
+        private BriroTix.AnchorItem mainWindow;
         private bool isGlassMode;
         private bool glassModeFilterImages;
         private double backgroundLevel;
@@ -148,7 +148,7 @@ namespace WindowManagement
         private uint storedExtendedStyle;
         private nint monitorHandle;
         private Monitoring2.MonitorItem monitorItem;
-        private zcL6.DisplayStateInfo displayState;
+        private SystemHandles.DisplayState displayState;
         /// <summary>
         /// Counts renderer restarts in HandleRendererCrash. The fifth crash turns glass mode off;
         /// starting dark or glass mode with resetCrashes, or stopping either mode, resets it to
@@ -236,7 +236,7 @@ namespace WindowManagement
         /// the timer was started is kept.
         /// </summary>
         private Action pendingRefreshAction;
-        private Acbs.AppInfo appInfo;
+        private PackageInterop.AppInfo appInfo;
         private System.Drawing.Icon icon;
         private bool iconLoaded;
         private System.Windows.Media.ImageSource imageSource;
@@ -273,7 +273,7 @@ namespace WindowManagement
         /// <summary>
         /// Starts at the global default level; Initialize and LoadFeatureSettings overwrite it.
         /// </summary>
-        private byte opacityLevel = BriroTix.Settings.nnm().Features.OpacityMode.OpacityLevel;
+        private byte opacityLevel = BriroTix.Settings.Instance.Features.OpacityMode.OpacityLevel;
         private int blurLevel = 1;
         private double imagesLevel = 1d;
         private double textsLevel = 1d;
@@ -296,7 +296,7 @@ namespace WindowManagement
         /// <summary>
         /// Adds itself to processItem.Windows at once; Dispose with isClosing takes it out again. A
         /// window without a parent takes AppKey from the executable name and ProcessName from the
-        /// process; a window with a parent takes AppKey from LyG.PipSession.HyO(parent) and leaves
+        /// process; a window with a parent takes AppKey from LyG.PipSession.GetAppKey(parent) and leaves
         /// ProcessName null. Settings and features are not loaded until Initialize runs.
         /// </summary>
         public ManagedWindow(nint handle, ProcessTracking.ProcessItem processItem, string windowClass, string title, ManagedWindow parent = null)
@@ -315,7 +315,7 @@ namespace WindowManagement
                 return;
             }
 
-            SetAppKey(LyG.PipSession.HyO(parent));
+            SetAppKey(LyG.PipSession.GetAppKey(parent));
         }
 
         /// <summary>
@@ -338,13 +338,13 @@ namespace WindowManagement
         /// </summary>
         public bool HasElevatedAccess()
         {
-            return ShellApplication.GetAppManager().KcPa() || processItem.IsAccessible();
+            return ShellApplication.GetAppManager().IsAdministrator() || processItem.IsAccessible();
         }
 
         /// <summary>
         /// Loaded once through LoadAppInfo; a null result is kept as well.
         /// </summary>
-        public Acbs.AppInfo AppInfo() => LoadAppInfo();
+        public PackageInterop.AppInfo AppInfo() => LoadAppInfo();
 
         /// <summary>
         /// Gets the process name
@@ -616,12 +616,12 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// False unless the window is shrunk; then it is the shrink session's qV3(), or false if
+        /// False unless the window is shrunk; then it is the shrink session's IsOriginalHidden(), or false if
         /// there is no session.
         /// </summary>
         public bool IsPipPlaybackActive()
         {
-            if (IsShrunk()) return ShrinkSession()?.qV3() ?? false;
+            if (IsShrunk()) return ShrinkSession()?.IsOriginalHidden() ?? false;
             return false;
         }
 
@@ -766,9 +766,16 @@ namespace WindowManagement
             shrinkSession = value;
         }
 
-        public UpI.AnchorDragEntry MainWindow() => mainWindow;
+        /// <summary>Set by the capture-based auto-move on first use and reused after.</summary>
+        private YcS0.WindowCapture windowCapture;
 
-        private void SetMainWindow(UpI.AnchorDragEntry value)
+        public YcS0.WindowCapture WindowCapture() => windowCapture;
+
+        public void SetWindowCapture(YcS0.WindowCapture value) => windowCapture = value;
+
+        public BriroTix.AnchorItem MainWindow() => mainWindow;
+
+        private void SetMainWindow(BriroTix.AnchorItem value)
         {
             mainWindow = value;
         }
@@ -870,9 +877,9 @@ namespace WindowManagement
             monitorItem = value;
         }
 
-        public zcL6.DisplayStateInfo DisplayState() => displayState;
+        public SystemHandles.DisplayState DisplayState() => displayState;
 
-        public void SetDisplayState(zcL6.DisplayStateInfo value)
+        public void SetDisplayState(SystemHandles.DisplayState value)
         {
             displayState = value;
         }
@@ -886,12 +893,12 @@ namespace WindowManagement
 
         /// <summary>
         /// Requires that no crop selector is open, no shrink transition is running and the
-        /// session's X6m() is exactly false. With no session, null == false is false, so the
+        /// session's IsCropWindowOpen() is exactly false. With no session, null == false is false, so the
         /// refresh is not allowed.
         /// </summary>
         private bool IsShrinkRefreshAllowed()
         {
-            return !isCropSelectorOpen && !IsShrinkTransitioning() && ShrinkSession()?.X6m() == false;
+            return !isCropSelectorOpen && !IsShrinkTransitioning() && ShrinkSession()?.IsCropWindowOpen() == false;
         }
 
         /// <summary>
@@ -935,31 +942,31 @@ namespace WindowManagement
 
         /// <summary>
         /// True if this window or its parent has a crop window open, or if either one's shrink
-        /// session reports X6m(); a missing parent or session counts as false.
+        /// session reports IsCropWindowOpen(); a missing parent or session counts as false.
         /// </summary>
         public bool IsCropInEffect()
         {
-            return this.CropWindow() != null || (this.ParentWindow()?.CropWindow() != null) || (this.ShrinkSession()?.X6m() ?? false) || (this.ParentWindow()?.ShrinkSession()?.X6m() ?? false);
+            return this.CropWindow() != null || (this.ParentWindow()?.CropWindow() != null) || (this.ShrinkSession()?.IsCropWindowOpen() ?? false) || (this.ParentWindow()?.ShrinkSession()?.IsCropWindowOpen() ?? false);
         }
 
         /// <summary>
         /// Narrower than IsCropInEffect: only this window's own crop window or the parent session's
-        /// X6m() count.
+        /// IsCropWindowOpen() count.
         /// </summary>
         public bool IsParentCropInEffect()
         {
-            return this.CropWindow() != null || (this.ParentWindow()?.ShrinkSession()?.X6m() ?? false);
+            return this.CropWindow() != null || (this.ParentWindow()?.ShrinkSession()?.IsCropWindowOpen() ?? false);
         }
 
         /// <summary>
         /// This window's own session counts only while the window is shrunk; the parent's session
-        /// i6e() counts whether or not anything is shrunk.
+        /// IsCropped() counts whether or not anything is shrunk.
         /// </summary>
         public bool IsCropEnabled()
         {
-            if (this.IsShrunk() && (this.ShrinkSession()?.i6e() ?? false)) return true;
+            if (this.IsShrunk() && (this.ShrinkSession()?.IsCropped() ?? false)) return true;
 
-            return this.ParentWindow()?.ShrinkSession()?.i6e() ?? false;
+            return this.ParentWindow()?.ShrinkSession()?.IsCropped() ?? false;
         }
 
         public override string ToString()
@@ -983,8 +990,8 @@ namespace WindowManagement
         /// </summary>
         public void SaveSettings()
         {
-            if (BriroTix.Settings.nnm().Tnb(AppKey()) == null)
-                BriroTix.Settings.nnm().Ank(Settings());
+            if (BriroTix.Settings.Instance.GetWindowSettings(AppKey()) == null)
+                BriroTix.Settings.Instance.AddWindowSettings(Settings());
             Logger.Info("SaveSettings: Settings saved for " + AppKey());
         }
 
@@ -1025,7 +1032,7 @@ namespace WindowManagement
 
         /// <summary>
         /// Resolution order is groupKey when set, then AppKey when no AppInfo could be loaded, then
-        /// AppInfo().Pckw(); AppInfo is cached, so calling it twice does not reload it.
+        /// AppInfo().GroupKey(); AppInfo is cached, so calling it twice does not reload it.
         /// </summary>
         private string GetGroupKey()
         {
@@ -1033,7 +1040,7 @@ namespace WindowManagement
                 return groupKey;
             if (AppInfo() == null)
                 return AppKey();
-            return AppInfo().Pckw();
+            return AppInfo().GroupKey();
         }
 
         /// <summary>
@@ -1341,7 +1348,7 @@ namespace WindowManagement
                 // 33 band can mean up to 1815 hit tests.
                 if (isForeTitleWindow)
                 {
-                    Usy.Ssl.RunQueuedActionWithOptionalWait(() =>
+                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         for (int y = bounds.Top; y <= bounds.Bottom; y++)
                         {
@@ -1402,7 +1409,7 @@ namespace WindowManagement
         /// Exceptions are swallowed and leave appInfo null. The loaded flag is set either way, so a
         /// failed or non-positive process id lookup is never retried.
         /// </summary>
-        private Acbs.AppInfo LoadAppInfo()
+        private PackageInterop.AppInfo LoadAppInfo()
         {
             if (appInfoLoaded)
                 return appInfo;
@@ -1410,7 +1417,7 @@ namespace WindowManagement
             {
                 var owningProcessId = PackageInterop.PackageHelper.GetOwningProcessId(Handle());
                 if (owningProcessId > 0)
-                    appInfo = Acbs.AppInfo.scb4(owningProcessId);
+                    appInfo = PackageInterop.AppInfo.FromProcessId(owningProcessId);
             }
             catch (Exception)
             {
@@ -1446,7 +1453,7 @@ namespace WindowManagement
 
                 SetIsGlassMode(false);
                 SetRendererCrashCount(0);
-                ShellApplication.GetNotifier().nHM(string.Format("Failed to restart dark mode effect more than {0} times.", 5), null, null, null, false);
+                ShellApplication.GetNotifier().ShowError(string.Format("Failed to restart dark mode effect more than {0} times.", 5), null, null, null, false);
             }
         }
 
@@ -1462,21 +1469,21 @@ namespace WindowManagement
 
         /// <summary>
         /// Does nothing unless both anchor icon settings are on. The work is queued and then run on
-        /// the UI thread at idle priority. If this window's anchor entry dmV() is true, it joins
+        /// the UI thread at idle priority. If this window's anchor entry IsVisibleExact is true, it joins
         /// the GroupedWindows list under its GroupKey; joining an existing group calls o1s(true)
         /// and jmi() on every member's entry. Otherwise it calls o1s(false), leaves the group,
         /// calls Am8(false) on a sole remaining member and drops an empty group.
         /// </summary>
         public void RefreshDuplicateIconState()
         {
-            if (!BriroTix.Settings.nnm().Features.Anchor.ShowOnlyWindowIcon || !BriroTix.Settings.nnm().Features.Anchor.ShowTitleForDuplicateIcons)
+            if (!BriroTix.Settings.Instance.Features.Anchor.ShowOnlyWindowIcon || !BriroTix.Settings.Instance.Features.Anchor.ShowTitleForDuplicateIcons)
                 return;
 
-            Usy.Ssl.RunQueuedActionWithOptionalWait(() =>
+            Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
             {
-                Usy.Ssl.EnsureRunInUiThread(() =>
+                Usy.QueueManager.EnsureRunInUiThread(() =>
                 {
-                    if (MainWindow()?.dmV() ?? false)
+                    if (MainWindow()?.IsVisibleExact ?? false)
                     {
                         if (!Hcit.WindowManager.GroupedWindows.TryGetValue(GroupKey(), out var group))
                         {
@@ -1495,7 +1502,7 @@ namespace WindowManagement
                             if (window.MainWindow() != null)
                             {
                                 window.MainWindow().MainControl.o1s(true);
-                                window.MainWindow().jmi();
+                                window.MainWindow().ReloadIcon();
                             }
                         }
                     }
@@ -1527,16 +1534,16 @@ namespace WindowManagement
 
         /// <summary>
         /// Called once per window with a shared counter. The overlay is shown only if the window is
-        /// visible, anchored and covered, the manager is not suspended, a shrunk window's qV3() is
+        /// visible, anchored and covered, the manager is not suspended, a shrunk window's IsOriginalHidden() is
         /// false, the AnchorMaxCount limit allows it and the window is not minimized. A limit of 0
         /// means no limit and pinned windows skip it; with a limit of 3, count 2 passes (3 &lt;= 3)
         /// and count 3 fails.
         /// </summary>
-        public void ArrangeInAnchorGroup(List<ManagedWindow> windows, ref int count, Action<UpI.AnchorDragEntry> onCreated, Action<UpI.AnchorDragEntry> onRemoved)
+        public void ArrangeInAnchorGroup(List<ManagedWindow> windows, ref int count, Action<BriroTix.AnchorItem> onCreated, Action<BriroTix.AnchorItem> onRemoved)
         {
             var shouldShow = IsVisible() && IsAnchored() && IsCovered() && !Hcit.WindowManager.IsSuspended()
-                && (!IsShrunk() || ShrinkSession()?.qV3() == false)
-                && (IsAnchorPinned() || BriroTix.Settings.nnm().Features.Anchor.AnchorMaxCount == 0 || count + 1 <= BriroTix.Settings.nnm().Features.Anchor.AnchorMaxCount)
+                && (!IsShrunk() || ShrinkSession()?.IsOriginalHidden() == false)
+                && (IsAnchorPinned() || BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount == 0 || count + 1 <= BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount)
                 && !WindowNative.HasMinimizeStyle(Handle());
 
             // Runs before the early return, so windows that are not shown get their taskbar entry
@@ -1545,23 +1552,23 @@ namespace WindowManagement
             if (!shouldShow)
             {
                 // Hiding detaches the entry from the anchor engine at once, then on the UI thread
-                // calls YmR(null) (unless suspended) and Mmx; the dmV() check is repeated there
+                // calls SetAutoMoveElement(null) (unless suspended) and HideAnchor; the IsVisibleExact check is repeated there
                 // because state may change before the UI thread runs it.
-                if (MainWindow() != null && MainWindow().dmV())
+                if (MainWindow() != null && MainWindow().IsVisibleExact)
                 {
                     if (Hcit.WindowManager.GetAnchorEngine() != null)
                     {
-                        Hcit.WindowManager.GetAnchorEngine().nceI(MainWindow());
-                        Hcit.WindowManager.GetAnchorEngine().Scez(MainWindow().Sml());
+                        Hcit.WindowManager.GetAnchorEngine().RemoveElement(MainWindow());
+                        Hcit.WindowManager.GetAnchorEngine().RemoveStaticElement(MainWindow().WpfHandle);
                     }
 
-                    Usy.Ssl.EnsureRunInUiThread(() =>
+                    Usy.QueueManager.EnsureRunInUiThread(() =>
                     {
-                        if (MainWindow() != null && MainWindow().dmV())
+                        if (MainWindow() != null && MainWindow().IsVisibleExact)
                         {
                             if (!Hcit.WindowManager.IsSuspended())
-                                MainWindow().YmR(null);
-                            MainWindow().Mmx();
+                                MainWindow().SetAutoMoveElement(null);
+                            MainWindow().HideAnchor();
                         }
                     }, "1MVPK", false, DispatcherPriority.ApplicationIdle);
                 }
@@ -1572,7 +1579,7 @@ namespace WindowManagement
             // The slot number is copied before the increment, so each shown overlay gets its own
             // index even though the UI work runs later.
             var index = count;
-            Usy.Ssl.EnsureRunInUiThread(() => ShowAnchorOverlay(windows, index, onCreated, onRemoved), "WO6GE", false, DispatcherPriority.ApplicationIdle);
+            Usy.QueueManager.EnsureRunInUiThread(() => ShowAnchorOverlay(windows, index, onCreated, onRemoved), "WO6GE", false, DispatcherPriority.ApplicationIdle);
             count = count + 1;
         }
 
@@ -1582,7 +1589,7 @@ namespace WindowManagement
         /// Each call sets the slot through A1R and calls RmS; when the entry was not visible,
         /// layout is scheduled at idle priority on a queued worker.
         /// </summary>
-        private void ShowAnchorOverlay(List<ManagedWindow> windows, int index, Action<UpI.AnchorDragEntry> onCreated, Action<UpI.AnchorDragEntry> onRemoved)
+        private void ShowAnchorOverlay(List<ManagedWindow> windows, int index, Action<BriroTix.AnchorItem> onCreated, Action<BriroTix.AnchorItem> onRemoved)
         {
             var needsLayout = false;
             var wasCreated = false;
@@ -1590,14 +1597,14 @@ namespace WindowManagement
             {
                 // The off-screen start keeps the new entry out of view until ApplyAnchorLayout
                 // moves it.
-                SetMainWindow(new UpI.AnchorDragEntry(this) { Left = -9999d, Top = -9999d });
+                SetMainWindow(new BriroTix.AnchorItem(this) { Left = -9999d, Top = -9999d });
                 MainWindow().Closed += (sender, args) =>
                 {
                     onRemoved(MainWindow());
                     SetMainWindow(null);
                     RefreshDuplicateIconState();
                 };
-                MainWindow().Lm5(RefreshDuplicateIconState);
+                MainWindow().IsVisibleCallback = RefreshDuplicateIconState;
                 onCreated(MainWindow());
                 wasCreated = true;
             }
@@ -1616,16 +1623,16 @@ namespace WindowManagement
                     wasCreated = true;
                 }
 
-                MainWindow().smh();
+                MainWindow().ShowAnchor();
             }
 
-            MainWindow().RmS();
+            MainWindow().UpdateUI();
             if (!needsLayout)
                 return;
 
             ShellApplication.GetAppInstance().Dispatcher.BeginInvoke(new Action(() =>
             {
-                Usy.Ssl.RunQueuedActionWithOptionalWait(() => ApplyAnchorLayout(windows, wasCreated), "JJRLI", false, null);
+                Usy.QueueManager.RunQueuedActionWithOptionalWait(() => ApplyAnchorLayout(windows, wasCreated), "JJRLI", false, null);
             }), DispatcherPriority.ApplicationIdle);
         }
 
@@ -1642,18 +1649,18 @@ namespace WindowManagement
             if (entry == null)
                 return;
 
-            entry.xmT();
+            entry.UpdateVirtualContainer();
             var sizeX = entry.VirtualXSize;
             var sizeY = entry.VirtualYSize;
             int x, y;
             if (wasCreated)
             {
-                switch (BriroTix.Settings.nnm().Features.Anchor.PreferredLocation)
+                switch (BriroTix.Settings.Instance.Features.Anchor.PreferredLocation)
                 {
-                    case Placement.ScreenSide.Left:
+                    case Locations.PreferredSide.Left:
                         x = MonitorItem().Info.EcJB.Left;
                         break;
-                    case Placement.ScreenSide.Right:
+                    case Locations.PreferredSide.Right:
                         x = MonitorItem().Info.EcJB.Right - sizeX;
                         break;
                     default:
@@ -1678,10 +1685,10 @@ namespace WindowManagement
                 moved = false;
                 foreach (var other in windows)
                 {
-                    if (other != this && other.MainWindow() != null && other.MainWindow().dmV())
+                    if (other != this && other.MainWindow() != null && other.MainWindow().IsVisibleExact)
                     {
                         var otherEntry = other.MainWindow();
-                        otherEntry.xmT();
+                        otherEntry.UpdateVirtualContainer();
                         if (x <= otherEntry.VirtualX + otherEntry.VirtualXSize && x + sizeX >= otherEntry.VirtualX
                             && y <= otherEntry.VirtualY + otherEntry.VirtualYSize && y + sizeY >= otherEntry.VirtualY)
                         {
@@ -1700,22 +1707,22 @@ namespace WindowManagement
 
             entry.VirtualEnsurePositionThreadSafe(x, y);
             Hcit.WindowManager.InitializeAnchorEngine();
-            // With auto-move on, a missing auto-move target is created through Ucet and stored
-            // with YmR, while an existing one is passed to Ucet again; without it, the entry is
-            // registered through Xce4.
-            if (BriroTix.Settings.nnm().Features.Anchor.EnableAutoMove)
+            // With auto-move on, a missing auto-move target is created through AddElement and stored
+            // with SetAutoMoveElement, while an existing one is passed to AddElement again; without it, the entry is
+            // registered through AddStaticElement.
+            if (BriroTix.Settings.Instance.Features.Anchor.EnableAutoMove)
             {
-                if (entry.Umf() == null)
+                if (entry.AutoMoveElement() == null)
                 {
-                    entry.YmR(Hcit.WindowManager.GetAnchorEngine().Ucet((AutoMove.IAutoMoveTarget)entry, (VirtualScreen.IVirtualScreen)entry, entry.Sml(), x, y));
+                    entry.SetAutoMoveElement(Hcit.WindowManager.GetAnchorEngine().AddElement((Monitors.IMonitorPreference)entry, (VirtualPositioning.IVirtualPosition)entry, entry.WpfHandle, x, y));
                     return;
                 }
 
-                Hcit.WindowManager.GetAnchorEngine().Ucet(entry.Umf());
+                Hcit.WindowManager.GetAnchorEngine().AddElement(entry.AutoMoveElement());
                 return;
             }
 
-            Hcit.WindowManager.GetAnchorEngine().Xce4(entry.Sml());
+            Hcit.WindowManager.GetAnchorEngine().AddStaticElement(entry.WpfHandle);
         }
 
         /// <summary>
@@ -1727,7 +1734,7 @@ namespace WindowManagement
         {
             if (!IsHiddenFromTaskbar())
                 return;
-            if (!BriroTix.Settings.nnm().Features.Anchor.HideInTaskbarWhenShown)
+            if (!BriroTix.Settings.Instance.Features.Anchor.HideInTaskbarWhenShown)
                 return;
             if (IsShrunk())
                 return;
@@ -1802,19 +1809,19 @@ namespace WindowManagement
         /// the style lacks the maximize bit and has the 0x40000 bit, takes a snapshot from the
         /// session unless options were given, and makes the window topmost while editing.
         /// </summary>
-        public void ShowCropSelector2(bool askAdmin = false, UPb.CropOriginRef cropOptions = null, bool useSnapshot = true, bool askRunAsAdmin = true)
+        public void ShowCropSelector2(bool askAdmin = false, LyG.CropOriginRef cropOptions = null, bool useSnapshot = true, bool askRunAsAdmin = true)
         {
             Logger.Info(string.Format("ShowCropSelector(): askRunAsAdmin={0}", askRunAsAdmin));
-            ShellApplication.GetActivationManager().zcPm();
-            if (!ShellApplication.GetActivationManager().ycPq())
+            ShellApplication.GetActivationManager().RefreshActivation();
+            if (!ShellApplication.GetActivationManager().IsTopmost())
             {
-                ConfirmDialogs.ConfirmDialog.bZW();
+                ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
                 return;
             }
 
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.ShowCropSelector, "show crop selector", true, 0, askRunAsAdmin, null, null);
+                RequestElevation(IpcMessages.CommandType.ShowCropSelector, "show crop selector", true, 0, askRunAsAdmin, null, null);
                 return;
             }
 
@@ -1824,7 +1831,7 @@ namespace WindowManagement
             // Set before the UI hop, so shrink refreshes are already blocked while the crop window
             // is being built.
             isCropSelectorOpen = true;
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 SuspendEffects();
                 var style = WindowNative.GetWindowStyle(Handle());
@@ -1838,7 +1845,7 @@ namespace WindowManagement
                 // Caller options win; otherwise the session's myb() result is used, or null when
                 // there is no session.
                 if (cropOptions == null && useSnapshot)
-                    cropOptions = ShrinkSession()?.myb();
+                    cropOptions = ShrinkSession()?.GetCropOrigin();
 
                 WindowNative.SetWindowAlwaysOnTop(Handle(), true, 16);
                 EnsureDynamicState();
@@ -1881,13 +1888,13 @@ namespace WindowManagement
                 return;
             }
 
-            Usy.Ssl.EnsureRunInUiThread(() => CropWindow().Close(), "2DYC7", false, DispatcherPriority.ApplicationIdle);
+            Usy.QueueManager.EnsureRunInUiThread(() => CropWindow().Close(), "2DYC7", false, DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>
         /// Does nothing during a transition or without a session. When not shrunk, with no dark or
         /// glass mode, no mouse button held, not minimized and ly1() false, it calls Iyg at most
-        /// twice until the counter is reset. When shrunk, it calls HyP if qV3, BVa, G67 and ly1 are
+        /// twice until the counter is reset. When shrunk, it calls HyP if IsOriginalHidden, IsLivePreview, IsInteractive and ly1 are
         /// all true, and then always calls Uyd.
         /// </summary>
         public void TryRecoverShrink()
@@ -1908,7 +1915,7 @@ namespace WindowManagement
             }
             else
             {
-                if (ShrinkSession().qV3() && ShrinkSession().BVa() && ShrinkSession().G67() && ShrinkSession().ly1())
+                if (ShrinkSession().IsOriginalHidden() && ShrinkSession().IsLivePreview() && ShrinkSession().IsInteractive() && ShrinkSession().ly1())
                     ShrinkSession().HyP();
                 ShrinkSession().Uyd();
             }
@@ -1932,15 +1939,15 @@ namespace WindowManagement
         {
             // Compared before LoadFeatureSettings runs, because that call overwrites these flags
             // with the new values.
-            var darkModeChanged = FilterImages() != BriroTix.Settings.nnm().Features.DarkMode.FilterImagesV2
-                || AutoDisableDarkMode() != BriroTix.Settings.nnm().Features.DarkMode.AutoDisable
-                || FixColors() != BriroTix.Settings.nnm().Features.DarkMode.FixColors;
+            var darkModeChanged = FilterImages() != BriroTix.Settings.Instance.Features.DarkMode.FilterImagesV2
+                || AutoDisableDarkMode() != BriroTix.Settings.Instance.Features.DarkMode.AutoDisable
+                || FixColors() != BriroTix.Settings.Instance.Features.DarkMode.FixColors;
 
             // When activated, new values are loaded and dark mode is restarted if its options
             // changed. Otherwise the three dark-mode options are cleared, dark mode is restarted
             // if needed, and shrink, glass mode, the anchor overlay and disable-when-maximized are
             // turned off.
-            if (ShellApplication.GetActivationManager().ycPq())
+            if (ShellApplication.GetActivationManager().IsTopmost())
             {
                 LoadFeatureSettings();
                 if (IsDarkModeActive() && darkModeChanged)
@@ -1992,7 +1999,7 @@ namespace WindowManagement
         /// </summary>
         public void Initialize(byte? opacity, bool createSession)
         {
-            SetSettings(BriroTix.Settings.nnm().Tnb(AppKey()));
+            SetSettings(BriroTix.Settings.Instance.GetWindowSettings(AppKey()));
             if (Settings() != null)
                 SetHasSavedSettings(true);
             else
@@ -2024,7 +2031,7 @@ namespace WindowManagement
             // level.
             if (opacity == 255)
             {
-                SetOpacityLevel(BriroTix.Settings.nnm().Features.OpacityMode.OpacityLevel);
+                SetOpacityLevel(BriroTix.Settings.Instance.Features.OpacityMode.OpacityLevel);
                 SetIsOpacityEnabled(false);
             }
             else
@@ -2079,18 +2086,18 @@ namespace WindowManagement
                         break;
                 }
 
-                Usy.Ssl.EnsureRunInUiThread(() =>
+                Usy.QueueManager.EnsureRunInUiThread(() =>
                 {
                     // When the session's jVR() is true, opacity is reset to off with the global
-                    // level, shrink is restarted through AyY, and the window is marked shrunk; a
+                    // level, shrink is restarted through Shrink, and the window is marked shrunk; a
                     // failure only shows a notification.
                     if (ShrinkSession()?.jVR() ?? false)
                     {
-                        SetOpacityLevel(BriroTix.Settings.nnm().Features.OpacityMode.OpacityLevel);
+                        SetOpacityLevel(BriroTix.Settings.Instance.Features.OpacityMode.OpacityLevel);
                         SetIsOpacityEnabled(false);
-                        ShrinkSession().AyY(null, error =>
+                        ShrinkSession().Shrink(null, error =>
                         {
-                            ShellApplication.GetNotifier().nHM("Failed to recover window " + QuotedTitleAndKey() + ". Error: " + error, null, null, null, false);
+                            ShellApplication.GetNotifier().ShowError("Failed to recover window " + QuotedTitleAndKey() + ". Error: " + error, null, null, null, false);
                         }, true, false);
                         SetIsShrunk(true);
                     }
@@ -2101,14 +2108,14 @@ namespace WindowManagement
                     // the AppKey.
                     if (!IsShrunk() && !IsMinimized())
                     {
-                        if (LyG.PipSession.Oy4(AppKey()))
+                        if (LyG.PipSession.HasShrinkBoxForApp(AppKey()))
                         {
-                            if (LyG.PipSession.zyz(this))
+                            if (LyG.PipSession.IsNearlyTransparent(this))
                                 WindowNative.CenterWindowOnWindow(Handle(), NativeMethods.Oc0r());
                         }
                         else if (BriroTix.Cache.Values.ShrinkFeature.Processes.Contains(AppKey()))
                         {
-                            if (LyG.PipSession.zyz(this))
+                            if (LyG.PipSession.IsNearlyTransparent(this))
                                 WindowNative.CenterWindowOnWindow(Handle(), NativeMethods.Oc0r());
                             BriroTix.Cache.Values.ShrinkFeature.U8c(AppKey());
                         }
@@ -2175,7 +2182,7 @@ namespace WindowManagement
             var visibleHeight = bottom - top;
             var visibleArea = visibleWidth * visibleHeight;
             if (windows == null)
-                windows = Hcit.WindowManager.Windows.IcR6();
+                windows = Hcit.WindowManager.Windows.GetItems();
 
             int otherLeft = 0, otherTop = 0, otherRight = 0, otherBottom = 0;
 
@@ -2270,14 +2277,14 @@ namespace WindowManagement
             }
 
             if (Hcit.WindowManager.GetAnchorEngine() != null)
-                Hcit.WindowManager.GetAnchorEngine().nceI(MainWindow());
+                Hcit.WindowManager.GetAnchorEngine().RemoveElement(MainWindow());
 
-            Usy.Ssl.EnsureRunInUiThread(() => MainWindow()?.Close(), "06HHE", true, DispatcherPriority.ApplicationIdle);
+            Usy.QueueManager.EnsureRunInUiThread(() => MainWindow()?.Close(), "06HHE", true, DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>
-        /// Keeps the entry and only detaches it from the anchor engine and calls Mmx on the UI
-        /// thread when dmV() is true.
+        /// Keeps the entry and only detaches it from the anchor engine and calls HideAnchor on the UI
+        /// thread when IsVisibleExact is true.
         /// </summary>
         public void HideOverlay()
         {
@@ -2285,27 +2292,27 @@ namespace WindowManagement
                 return;
 
             if (Hcit.WindowManager.GetAnchorEngine() != null)
-                Hcit.WindowManager.GetAnchorEngine().nceI(MainWindow());
+                Hcit.WindowManager.GetAnchorEngine().RemoveElement(MainWindow());
 
-            if (MainWindow().dmV())
-                Usy.Ssl.EnsureRunInUiThread(MainWindow().Mmx, "YZ4S7", false, DispatcherPriority.ApplicationIdle);
+            if (MainWindow().IsVisibleExact)
+                Usy.QueueManager.EnsureRunInUiThread(MainWindow().HideAnchor, "YZ4S7", false, DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>
-        /// Detaches the entry and registers it again through Xce4 with its Sml() value.
+        /// Detaches the entry and registers it again through AddStaticElement with its WpfHandle value.
         /// </summary>
         public void RepositionOverlay()
         {
             if (MainWindow() == null)
                 return;
 
-            Hcit.WindowManager.GetAnchorEngine().nceI(MainWindow());
-            Hcit.WindowManager.GetAnchorEngine().Xce4(MainWindow().Sml());
+            Hcit.WindowManager.GetAnchorEngine().RemoveElement(MainWindow());
+            Hcit.WindowManager.GetAnchorEngine().AddStaticElement(MainWindow().WpfHandle);
         }
 
         /// <summary>
         /// The target point is computed on the calling thread from the cached bounds and the
-        /// entry's actual size, centering the entry on the window. Scez is always called, but a new
+        /// entry's actual size, centering the entry on the window. RemoveStaticElement is always called, but a new
         /// auto-move target is only created when auto-move is on.
         /// </summary>
         public void CenterOverlay()
@@ -2314,16 +2321,16 @@ namespace WindowManagement
                 return;
 
             Hcit.WindowManager.InitializeAnchorEngine();
-            Hcit.WindowManager.GetAnchorEngine().Scez(MainWindow().Sml());
+            Hcit.WindowManager.GetAnchorEngine().RemoveStaticElement(MainWindow().WpfHandle);
             var targetX = (int)(X + Width() / 2 - MainWindow().ActualWidth / 2d);
             var targetY = (int)(Top() + Height() / 2 - MainWindow().ActualHeight / 2d);
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (MainWindow() == null)
                     return;
 
-                if (BriroTix.Settings.nnm().Features.Anchor.EnableAutoMove)
-                    MainWindow().YmR(Hcit.WindowManager.GetAnchorEngine().Ucet((AutoMove.IAutoMoveTarget)MainWindow(), (VirtualScreen.IVirtualScreen)MainWindow(), MainWindow().Sml(), targetX, targetY));
+                if (BriroTix.Settings.Instance.Features.Anchor.EnableAutoMove)
+                    MainWindow().SetAutoMoveElement(Hcit.WindowManager.GetAnchorEngine().AddElement((Monitors.IMonitorPreference)MainWindow(), (VirtualPositioning.IVirtualPosition)MainWindow(), MainWindow().WpfHandle, targetX, targetY));
             }, "VSYXF", false, DispatcherPriority.ApplicationIdle);
         }
 
@@ -2338,14 +2345,14 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// Does nothing while shrunk with qV3() true. A zero monitor handle keeps the previous
+        /// Does nothing while shrunk with IsOriginalHidden() true. A zero monitor handle keeps the previous
         /// monitor and logs an error; a handle without a registry item falls back to the primary
         /// monitor's handle and item, and if even that is missing both fields keep their old
         /// values.
         /// </summary>
         private void RefreshMonitor()
         {
-            if (IsShrunk() && (ShrinkSession()?.qV3() ?? false))
+            if (IsShrunk() && (ShrinkSession()?.IsOriginalHidden() ?? false))
                 return;
 
             var newMonitorHandle = NativeMethods.ccM7(Handle(), NativeMethods.MonitorDefault.Nearest);
@@ -2408,7 +2415,7 @@ namespace WindowManagement
                 Hcit.WindowManager.GetAnchorHost().ForgetWindow(this);
             }
 
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (BriroTix.ToolBar.ToolBarHoverController.HoveredWindow() != null)
                     BriroTix.ToolBar.ToolBarHoverController.ResetHover();
@@ -2430,13 +2437,13 @@ namespace WindowManagement
                 if (!isClosing)
                     return;
 
-                // playbackActive is read before myy ends the session; U8c is called only when
+                // playbackActive is read before Unshrink ends the session; U8c is called only when
                 // playback was not active and Oy4(AppKey) is false.
                 if (IsShrunk())
                 {
-                    var playbackActive = ShrinkSession().qV3();
-                    ShrinkSession()?.myy(false, false, true);
-                    if (!playbackActive && !LyG.PipSession.Oy4(AppKey()))
+                    var playbackActive = ShrinkSession().IsOriginalHidden();
+                    ShrinkSession()?.Unshrink(false, false, true);
+                    if (!playbackActive && !LyG.PipSession.HasShrinkBoxForApp(AppKey()))
                         BriroTix.Cache.Values.ShrinkFeature.U8c(AppKey());
                 }
 
@@ -2472,7 +2479,7 @@ namespace WindowManagement
             }, "M7CGV", wait, DispatcherPriority.ApplicationIdle);
 
             // Runs on the calling thread right after the UI work is queued or finished.
-            Hcit.WindowManager.GetAnchorEngine()?.scPh(this);
+            Hcit.WindowManager.GetAnchorEngine()?.HandleWindow(this);
         }
 
         /// <summary>
@@ -2488,7 +2495,7 @@ namespace WindowManagement
                 return;
 
             Logger.ErrorAndNotify("Failed to suspend renderer", false);
-            ShellApplication.GetNotifier().nHM(Logger.GetLastMessage(), null, null, null, false);
+            ShellApplication.GetNotifier().ShowError(Logger.GetLastMessage(), null, null, null, false);
             if (IsDarkModeActive())
             {
                 DisableDarkMode(null, true);
@@ -2515,7 +2522,7 @@ namespace WindowManagement
             }
 
             Logger.ErrorAndNotify("Failed to resume renderer", false);
-            ShellApplication.GetNotifier().nHM(Logger.GetLastMessage(), null, null, null, false);
+            ShellApplication.GetNotifier().ShowError(Logger.GetLastMessage(), null, null, null, false);
             if (IsDarkModeActive())
             {
                 DisableDarkMode(() => EnableDarkMode(null, null, true, false), true);
@@ -2654,9 +2661,9 @@ namespace WindowManagement
             if (styleChanged || exStyleChanged)
                 OnStylesChanged(styleChanged, exStyleChanged);
 
-            // Visibility comes from the exclusion store's bcyb(handle); a change also refreshes
+            // Visibility comes from the exclusion store's IsVisibleOnCurrentDesktop(handle); a change also refreshes
             // the frame through ApplyVisibility.
-            var visible = Hcit.WindowManager.GetExclusionStore().bcyb(Handle());
+            var visible = Hcit.WindowManager.GetExclusionStore().IsVisibleOnCurrentDesktop(Handle());
             if (visible != IsVisible())
                 ApplyVisibility(visible);
 
@@ -2725,7 +2732,7 @@ namespace WindowManagement
         /// <summary>
         /// The local ApplyHighlight captures the layout at most once per call and never while
         /// minimized. With a crop window, the crop box is synced to the window; otherwise the
-        /// session's zVp() elements are reloaded. A shrunk window gets wyB when refresh is allowed,
+        /// session's zVp() elements are reloaded. A shrunk window gets OnSourceWindowResized when refresh is allowed,
         /// and a topmost window with highlighting gets a fresh capture, a debounced position check
         /// and a frame refresh.
         /// </summary>
@@ -2747,17 +2754,17 @@ namespace WindowManagement
             {
                 if (!IsMinimized())
                     ApplyHighlight();
-                Usy.Ssl.EnsureRunInUiThread(() => CropWindow().SyncBoundsToTarget(null, null), "3WDRI", false, DispatcherPriority.ApplicationIdle);
+                Usy.QueueManager.EnsureRunInUiThread(() => CropWindow().SyncBoundsToTarget(null, null), "3WDRI", false, DispatcherPriority.ApplicationIdle);
             }
-            else if (ShrinkSession()?.zVp() != null)
+            else if (ShrinkSession()?.GetCropWindow() != null)
             {
-                Usy.Ssl.EnsureRunInUiThread(() => ShrinkSession()?.zVp()?.ForceReloadElements(), "VHE3K", false, DispatcherPriority.ApplicationIdle);
+                Usy.QueueManager.EnsureRunInUiThread(() => ShrinkSession()?.GetCropWindow()?.ForceReloadElements(), "VHE3K", false, DispatcherPriority.ApplicationIdle);
             }
 
             if (IsShrunk() && IsShrinkRefreshAllowed())
-                Usy.Ssl.EnsureRunInUiThread(ShrinkSession().wyB, "YU2T9", false, DispatcherPriority.ApplicationIdle);
+                Usy.QueueManager.EnsureRunInUiThread(ShrinkSession().OnSourceWindowResized, "YU2T9", false, DispatcherPriority.ApplicationIdle);
 
-            if (IsSetTop() && IsTopmostEnabled() && BriroTix.Settings.nnm().Features.SetTop.HighLight)
+            if (IsSetTop() && IsTopmostEnabled() && BriroTix.Settings.Instance.Features.SetTop.HighLight)
             {
                 ApplyHighlight();
                 // With the event hook active, a debounced CheckPosition runs later and calls
@@ -2773,7 +2780,7 @@ namespace WindowManagement
         /// </summary>
         private void OnStylesChanged(bool styleChanged, bool exStyleChanged)
         {
-            if (BriroTix.Settings.nnm().ToolBar.ShowOnMinimizeHover)
+            if (BriroTix.Settings.Instance.ToolBar.ShowOnMinimizeHover)
                 SyncSizeWithMonitor();
 
             if (styleChanged)
@@ -2788,7 +2795,7 @@ namespace WindowManagement
                     CropWindow().Dispatcher.InvokeAsync(new Action(CropWindow().Close));
 
                 if (IsShrunk() && IsShrinkRefreshAllowed())
-                    Usy.Ssl.EnsureRunInUiThread(ShrinkSession().wyB, "QZV2K", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(ShrinkSession().OnSourceWindowResized, "QZV2K", false, DispatcherPriority.ApplicationIdle);
             }
         }
 
@@ -2804,20 +2811,20 @@ namespace WindowManagement
             if (!IsOpacityEnabled())
                 SetOpacityLevel(opacityState.Level());
 
-            SetDisableOpacityWhenMouseAbove(BriroTix.Settings.nnm().Features.OpacityMode.DisableWhenMouseAbove);
-            if (!ShellApplication.GetActivationManager().ycPq())
+            SetDisableOpacityWhenMouseAbove(BriroTix.Settings.Instance.Features.OpacityMode.DisableWhenMouseAbove);
+            if (!ShellApplication.GetActivationManager().IsTopmost())
                 return;
 
-            SetFilterImages(BriroTix.Settings.nnm().Features.DarkMode.FilterImagesV2);
-            SetFixColors(BriroTix.Settings.nnm().Features.DarkMode.FixColors);
-            SetAutoDisableDarkMode(BriroTix.Settings.nnm().Features.DarkMode.AutoDisable);
-            GlassModeFilterImages = BriroTix.Settings.nnm().Features.GlassMode.FilterImages;
-            SetBackgroundLevel(BriroTix.Settings.nnm().Features.GlassMode.BackgroundLevel);
-            SetBlurLevel(BriroTix.Settings.nnm().Features.GlassMode.BlurLevel);
-            SetImagesLevel(BriroTix.Settings.nnm().Features.GlassMode.ImagesLevel);
-            SetTextsLevel(BriroTix.Settings.nnm().Features.GlassMode.TextsLevel);
-            SetIsDisabledWhenMaximized(BriroTix.Settings.nnm().Features.SetTop.DisableWhenMaximized);
-            SetIsAnchored(BriroTix.Settings.nnm().Features.Anchor.Enabled);
+            SetFilterImages(BriroTix.Settings.Instance.Features.DarkMode.FilterImagesV2);
+            SetFixColors(BriroTix.Settings.Instance.Features.DarkMode.FixColors);
+            SetAutoDisableDarkMode(BriroTix.Settings.Instance.Features.DarkMode.AutoDisable);
+            GlassModeFilterImages = BriroTix.Settings.Instance.Features.GlassMode.FilterImages;
+            SetBackgroundLevel(BriroTix.Settings.Instance.Features.GlassMode.BackgroundLevel);
+            SetBlurLevel(BriroTix.Settings.Instance.Features.GlassMode.BlurLevel);
+            SetImagesLevel(BriroTix.Settings.Instance.Features.GlassMode.ImagesLevel);
+            SetTextsLevel(BriroTix.Settings.Instance.Features.GlassMode.TextsLevel);
+            SetIsDisabledWhenMaximized(BriroTix.Settings.Instance.Features.SetTop.DisableWhenMaximized);
+            SetIsAnchored(BriroTix.Settings.Instance.Features.Anchor.Enabled);
 
             // Without a saved entry only the global values apply and no feature is switched on
             // here.
@@ -2834,7 +2841,7 @@ namespace WindowManagement
                     if (!Hcit.WindowManager.IsAnchorEnabled())
                     {
                         Hcit.WindowManager.SetAnchorEnabled(true);
-                        Usy.Ssl.RunActionInThreadQueue2(() => Hcit.WindowManager.RegisterAnchorHandle(this), "YH41Z", false);
+                        Usy.QueueManager.RunActionInThreadQueue2(() => Hcit.WindowManager.RegisterAnchorHandle(this), "YH41Z", false);
                     }
                 }
             }
@@ -2856,7 +2863,7 @@ namespace WindowManagement
             // disappears after 15 seconds; with an IPC server, nothing is done here.
             if (HasElevatedAccess())
             {
-                Usy.Ssl.RunInUiThreadIfAvailable(() =>
+                Usy.QueueManager.RunInUiThreadIfAvailable(() =>
                 {
                     if (Settings().FeaturesSettings.SetTop.Enable)
                         SetOnTop(true, true, true);
@@ -2877,7 +2884,7 @@ namespace WindowManagement
 
             if (!ShellApplication.HasIpcServer())
             {
-                ShellApplication.GetNotifier().oHJ(string.Format(Tx.T("_ASK_ELEVATE_APLLY_SAVE_WINCONFIG_"), QuotedTitleAndKey()), "BriroTix",
+                ShellApplication.GetNotifier().ShowInformation(string.Format(Tx.T("_ASK_ELEVATE_APLLY_SAVE_WINCONFIG_"), QuotedTitleAndKey()), "BriroTix",
                     () => ShellApplication.GetAppInstance().StartAdminHelper(), null, TimeSpan.FromSeconds(15d));
             }
         }
@@ -2949,28 +2956,28 @@ namespace WindowManagement
         /// go to HandleFailure, which logs, notifies when asked and passes the message to
         /// onFailure.
         /// </summary>
-        private void RequestElevation(CcRv.CommandType command, string requestName, bool notifyUser = true, int value = 0, bool askRunAsAdmin = false, Action<string> onFailure = null, Action onSent = null)
+        private void RequestElevation(IpcMessages.CommandType command, string requestName, bool notifyUser = true, int value = 0, bool askRunAsAdmin = false, Action<string> onFailure = null, Action onSent = null)
         {
             void HandleFailure(Exception exception)
             {
                 Logger.ErrorAndNotify(string.Format("Failed to elevate privilege to {0}. Error: {1}", requestName, exception), false);
                 var message = "Failed to elevate privilege to " + requestName + ". Error: " + exception.Message;
                 if (notifyUser)
-                    ShellApplication.GetNotifier().nHM(message, null, null, null, false);
+                    ShellApplication.GetNotifier().ShowError(message, null, null, null, false);
                 onFailure?.Invoke(message);
             }
 
             try
             {
                 Logger.Info(string.Format("Elevating window request command {0}", command));
-                var commandMessage = new OcB3.CommandMessage { kcBt = (int)command, qcBu = value, vcBX = Handle() };
-                if (!ShellApplication.GetAppManager().KcPa() && !ShellApplication.HasIpcServer())
+                var commandMessage = new IpcMessages.CommandMessage { CommandId = (int)command, Parameter = value, Handle = Handle() };
+                if (!ShellApplication.GetAppManager().IsAdministrator() && !ShellApplication.HasIpcServer())
                 {
-                    ShellApplication.GetAppInstance().ExecuteCommands(new List<OcB3.CommandMessage> { commandMessage }, askRunAsAdmin, new Action<Exception>(HandleFailure), onSent);
+                    ShellApplication.GetAppInstance().ExecuteCommands(new List<IpcMessages.CommandMessage> { commandMessage }, askRunAsAdmin, new Action<Exception>(HandleFailure), onSent);
                 }
                 else
                 {
-                    ShellApplication.GetIpcServer().wcyi(commandMessage, false);
+                    ShellApplication.GetIpcServer().SendCommand(commandMessage, false);
                     onSent?.Invoke();
                 }
             }
@@ -2992,32 +2999,32 @@ namespace WindowManagement
 
         /// <summary>
         /// Checks activation and elevation like the other shrink entry points, then asks a shrunk
-        /// window's session to minimize through yVD() on the UI thread.
+        /// window's session to minimize through Minimize() on the UI thread.
         /// </summary>
         public void ShrinkMinimizeToTaskbar(bool askRunAsAdmin = true)
         {
             Logger.Info(string.Format("ShrinkMinimizeToTaskbarWithShrinkActive(): askRunAsAdmin={0}", askRunAsAdmin));
-            ShellApplication.GetActivationManager().zcPm();
-            if (!ShellApplication.GetActivationManager().ycPq())
+            ShellApplication.GetActivationManager().RefreshActivation();
+            if (!ShellApplication.GetActivationManager().IsTopmost())
             {
-                ConfirmDialogs.ConfirmDialog.bZW();
+                ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
                 return;
             }
 
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.MinimizePipToTaskbar, "minimize PiP to taskbar while PiP active", true, 0, askRunAsAdmin, null, null);
+                RequestElevation(IpcMessages.CommandType.MinimizePipToTaskbar, "minimize PiP to taskbar while PiP active", true, 0, askRunAsAdmin, null, null);
                 return;
             }
 
             if (IsShrunk() && ShrinkSession() != null)
-                Usy.Ssl.EnsureRunInUiThread(() => ShrinkSession().yVD(), "7IUWA", false, DispatcherPriority.ApplicationIdle);
+                Usy.QueueManager.EnsureRunInUiThread(() => ShrinkSession().Minimize(), "7IUWA", false, DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>
         /// Sets the transition flag at once, which makes ApplyWindowState stand aside, and captures
         /// the layout on the calling thread. On the UI thread it ensures a session, suspends
-        /// effects unless OV5() is true, and starts AyY. Success marks the window shrunk, calls
+        /// effects unless OV5() is true, and starts Shrink. Success marks the window shrunk, calls
         /// R8h, refreshes the window list unless this is an IPC client, calls onShrunk and clears
         /// the flag at idle priority. Failure restores effects, notifies, calls onError and clears
         /// the flag.
@@ -3025,22 +3032,22 @@ namespace WindowManagement
         public void ShrinkWindow2(Action onShrunk = null, Action<string> onError = null, bool askRunAsAdmin = true, bool askAdmin = false)
         {
             Logger.Info(string.Format("ShrinkWindow(): askRunAsAdmin={0}", askRunAsAdmin));
-            ShellApplication.GetActivationManager().zcPm();
-            if (!ShellApplication.GetActivationManager().ycPq())
+            ShellApplication.GetActivationManager().RefreshActivation();
+            if (!ShellApplication.GetActivationManager().IsTopmost())
             {
-                ConfirmDialogs.ConfirmDialog.bZW();
+                ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
                 return;
             }
 
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.Shrink, "shrink window", true, 1, askRunAsAdmin, onError, null);
+                RequestElevation(IpcMessages.CommandType.Shrink, "shrink window", true, 1, askRunAsAdmin, onError, null);
                 return;
             }
 
             SetIsShrinkTransitioning(true);
             CaptureMonitorLayout();
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 Logger.InfoCodeString("NRGIK", string.Format("{0},{1},{2},{3}", ShrinkSession() == null, highlighter == null, IsDarkModeActive(), IsGlassMode()));
                 if (ShrinkSession() == null)
@@ -3048,19 +3055,19 @@ namespace WindowManagement
                 if (!ShrinkSession().OV5())
                     SuspendEffects();
 
-                ShrinkSession().AyY(() =>
+                ShrinkSession().Shrink(() =>
                 {
                     SetIsShrunk(true);
                     BriroTix.Cache.Values.ShrinkFeature.R8h(AppKey());
                     if (!ShellApplication.HasIpcClient())
-                        Usy.Ssl.RunActionInThreadQueue2(() => Hcit.WindowManager.RefreshWindowItems(false), "KOZ4A", false);
+                        Usy.QueueManager.RunActionInThreadQueue2(() => Hcit.WindowManager.RefreshWindowItems(false), "KOZ4A", false);
                     onShrunk?.Invoke();
-                    Usy.Ssl.EnsureRunInUiThread(() => SetIsShrinkTransitioning(false), "EX4DX", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(() => SetIsShrinkTransitioning(false), "EX4DX", false, DispatcherPriority.ApplicationIdle);
                 }, errorMessage =>
                 {
                     Logger.InfoCodeString("A65JR", string.Format("{0},{1}", restoreDarkMode, restoreGlassMode));
                     RestoreEffects();
-                    ShellApplication.GetNotifier().nHM(Tx.T("Failed to shrink window due to error") + ": " + errorMessage, null, null, null, false);
+                    ShellApplication.GetNotifier().ShowError(Tx.T("Failed to shrink window due to error") + ": " + errorMessage, null, null, null, false);
                     onError?.Invoke(errorMessage);
                     SetIsShrinkTransitioning(false);
                 }, true, askAdmin);
@@ -3068,8 +3075,8 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// Without elevation the command is sent and, once sent, the session's myy ends it and the
-        /// window is marked unshrunk. With elevation, on the UI thread: transition flag on, myy
+        /// Without elevation the command is sent and, once sent, the session's Unshrink ends it and the
+        /// window is marked unshrunk. With elevation, on the UI thread: transition flag on, Unshrink
         /// with keepSession, window list refresh unless IPC client, unshrunk, effects restored when
         /// restoreOverlay, attempts reset, flag off, and U8c unless Oy4(AppKey).
         /// </summary>
@@ -3077,26 +3084,26 @@ namespace WindowManagement
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.Shrink, "un-shrink window", true, 0, false, null, () =>
+                RequestElevation(IpcMessages.CommandType.Shrink, "un-shrink window", true, 0, false, null, () =>
                 {
-                    ShrinkSession().myy(false, false, false);
+                    ShrinkSession().Unshrink(false, false, false);
                     SetIsShrunk(false);
                 });
                 return;
             }
 
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 SetIsShrinkTransitioning(true);
-                ShrinkSession().myy(false, false, keepSession);
+                ShrinkSession().Unshrink(false, false, keepSession);
                 if (!ShellApplication.HasIpcClient())
-                    Usy.Ssl.RunActionInThreadQueue2(() => Hcit.WindowManager.RefreshWindowItems(true), "CTQG2", false);
+                    Usy.QueueManager.RunActionInThreadQueue2(() => Hcit.WindowManager.RefreshWindowItems(true), "CTQG2", false);
                 SetIsShrunk(false);
                 if (restoreOverlay)
                     RestoreEffects();
                 recoverAttempts = 0;
                 SetIsShrinkTransitioning(false);
-                if (!LyG.PipSession.Oy4(AppKey()))
+                if (!LyG.PipSession.HasShrinkBoxForApp(AppKey()))
                     BriroTix.Cache.Values.ShrinkFeature.U8c(AppKey());
                 onComplete?.Invoke();
             }, "2ZWPU", false, DispatcherPriority.ApplicationIdle);
@@ -3110,7 +3117,7 @@ namespace WindowManagement
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.ToggleShrink, "toggle shrink window", true, 0, true, null, null);
+                RequestElevation(IpcMessages.CommandType.ToggleShrink, "toggle shrink window", true, 0, true, null, null);
                 return;
             }
 
@@ -3124,14 +3131,14 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// Acts only for windows with a parent: G67() true on the parent's session calls qVO(null),
-        /// otherwise dVc(null, null).
+        /// Acts only for windows with a parent: IsInteractive() true on the parent's session calls DisableMouseInteract(null),
+        /// otherwise EnableMouseInteract(null, null).
         /// </summary>
         public void ToggleShrinkMouseInteract()
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.ToggleShrinkMouseInteract, "toggle shrink mouse-interact", true, 0, true, null, null);
+                RequestElevation(IpcMessages.CommandType.ToggleShrinkMouseInteract, "toggle shrink mouse-interact", true, 0, true, null, null);
                 return;
             }
 
@@ -3142,25 +3149,25 @@ namespace WindowManagement
             if (session == null)
                 return;
 
-            if (session.G67())
+            if (session.IsInteractive())
             {
-                session.qVO(null);
+                session.DisableMouseInteract(null);
                 return;
             }
 
-            session.dVc(null, null);
+            session.EnableMouseInteract(null, null);
         }
 
         /// <summary>
-        /// Windows with a parent pass the toggle to the parent. A shrunk window calls kV9(true)
-        /// when X6m() is true and dVi otherwise; a window that is not shrunk opens the crop
+        /// Windows with a parent pass the toggle to the parent. A shrunk window calls EndCropEditing(true)
+        /// when IsCropWindowOpen() is true and EnterShrinkMode otherwise; a window that is not shrunk opens the crop
         /// selector with a snapshot.
         /// </summary>
         public void ToggleShrinkCropEditor()
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.ToggleShrinkCropEditor, "toggle shrink crop editor", true, 0, true, null, null);
+                RequestElevation(IpcMessages.CommandType.ToggleShrinkCropEditor, "toggle shrink crop editor", true, 0, true, null, null);
                 return;
             }
 
@@ -3172,20 +3179,20 @@ namespace WindowManagement
 
             if (IsShrunk())
             {
-                Usy.Ssl.EnsureRunInUiThread(() =>
+                Usy.QueueManager.EnsureRunInUiThread(() =>
                 {
-                    if (ShrinkSession().X6m())
+                    if (ShrinkSession().IsCropWindowOpen())
                     {
-                        ShrinkSession().kV9(true);
+                        ShrinkSession().EndCropEditing(true);
                         return;
                     }
 
-                    ShrinkSession().dVi(true, false, null, true);
+                    ShrinkSession().EnterShrinkMode(true, false, null, true);
                 }, "CIJEG", false, DispatcherPriority.ApplicationIdle);
                 return;
             }
 
-            Usy.Ssl.EnsureRunInUiThread(() => ShowCropSelector2(false, null, true, true), "4YN6H", false, DispatcherPriority.ApplicationIdle);
+            Usy.QueueManager.EnsureRunInUiThread(() => ShowCropSelector2(false, null, true, true), "4YN6H", false, DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>
@@ -3233,7 +3240,7 @@ namespace WindowManagement
                 restoreGlassMode = false;
             }
 
-            if (BriroTix.Settings.nnm().Features.SetTop.HighLight)
+            if (BriroTix.Settings.Instance.Features.SetTop.HighLight)
                 RefreshHighlighter();
         }
 
@@ -3266,11 +3273,11 @@ namespace WindowManagement
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.SetDark, "set window dark", true, 1, false, error => onFailure?.Invoke(), null);
+                RequestElevation(IpcMessages.CommandType.SetDark, "set window dark", true, 1, false, error => onFailure?.Invoke(), null);
                 return;
             }
 
-            Usy.Ssl.RunInUiThreadIfAvailable(() =>
+            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (resetCrashes)
                     SetRendererCrashCount(0);
@@ -3290,7 +3297,7 @@ namespace WindowManagement
                     SetIsDarkModeActive(true);
                     if (highlighter != null)
                     {
-                        Usy.Ssl.EnsureRunInUiThread(() =>
+                        Usy.QueueManager.EnsureRunInUiThread(() =>
                         {
                             if (highlighter != null)
                                 RefreshHighlighter();
@@ -3303,7 +3310,7 @@ namespace WindowManagement
                     return;
                 }
 
-                ShellApplication.GetNotifier().nHM(Tx.T("Failed to start the _rendererManager process"), null, null, null, false);
+                ShellApplication.GetNotifier().ShowError(Tx.T("Failed to start the _rendererManager process"), null, null, null, false);
                 onFailure?.Invoke();
             }, "R229G", true);
         }
@@ -3317,11 +3324,11 @@ namespace WindowManagement
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.SetDark, "un-set window dark", notifyUser, 0, false, null, null);
+                RequestElevation(IpcMessages.CommandType.SetDark, "un-set window dark", notifyUser, 0, false, null, null);
                 return;
             }
 
-            Usy.Ssl.RunInUiThreadIfAvailable(() =>
+            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (renderer == null)
                     return;
@@ -3331,7 +3338,7 @@ namespace WindowManagement
                 SetIsDarkModeActive(false);
                 if (highlighter != null)
                 {
-                    Usy.Ssl.EnsureRunInUiThread(() =>
+                    Usy.QueueManager.EnsureRunInUiThread(() =>
                     {
                         if (highlighter != null)
                             RefreshHighlighter();
@@ -3352,7 +3359,7 @@ namespace WindowManagement
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.ToggleDark, "toggle set window dark", true, 0, true, null, null);
+                RequestElevation(IpcMessages.CommandType.ToggleDark, "toggle set window dark", true, 0, true, null, null);
                 return;
             }
 
@@ -3372,7 +3379,7 @@ namespace WindowManagement
         /// </summary>
         public void RequestFilterImages(bool filter)
         {
-            Usy.Ssl.RunInUiThreadIfAvailable(() =>
+            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 SetFilterImages(filter);
                 if (!IsDarkModeActive())
@@ -3392,7 +3399,7 @@ namespace WindowManagement
         /// </summary>
         public void RequestFixColors(bool fix)
         {
-            Usy.Ssl.RunInUiThreadIfAvailable(() =>
+            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 SetFixColors(fix);
                 if (!IsDarkModeActive())
@@ -3409,14 +3416,14 @@ namespace WindowManagement
         /// <summary>
         /// Returns true on every path, including the elevation path where the outcome is not known.
         /// Both topmost flags follow onTop; the native state is set unless the window is maximized
-        /// with disable-when-maximized on and onTop is true. The parent's session gets dVz(onTop),
+        /// with disable-when-maximized on and onTop is true. The parent's session gets SetTopmost(onTop),
         /// and with highlighting on the frame is refreshed or closed on the UI thread.
         /// </summary>
         public bool SetOnTop(bool onTop, bool notifyUser = true, bool askRunAsAdmin = true)
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.SetTop, "set window on top", notifyUser, onTop ? 1 : 0, askRunAsAdmin, null, null);
+                RequestElevation(IpcMessages.CommandType.SetTop, "set window on top", notifyUser, onTop ? 1 : 0, askRunAsAdmin, null, null);
                 return true;
             }
 
@@ -3426,16 +3433,16 @@ namespace WindowManagement
                 WindowNative.SetWindowAlwaysOnTop(Handle(), onTop, 0);
 
             if (ParentWindow()?.ShrinkSession() != null)
-                ParentWindow().ShrinkSession().dVz(onTop);
+                ParentWindow().ShrinkSession().SetTopmost(onTop);
 
-            if (!BriroTix.Settings.nnm().Features.SetTop.HighLight)
+            if (!BriroTix.Settings.Instance.Features.SetTop.HighLight)
                 return true;
 
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (onTop)
                 {
-                    if (BriroTix.Settings.nnm().Features.SetTop.HighLight)
+                    if (BriroTix.Settings.Instance.Features.SetTop.HighLight)
                         RefreshHighlighter();
                 }
                 else
@@ -3454,21 +3461,21 @@ namespace WindowManagement
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.ToggleTop, "toggle window on top", true, 0, true, null, null);
+                RequestElevation(IpcMessages.CommandType.ToggleTop, "toggle window on top", true, 0, true, null, null);
                 return;
             }
 
             if (IsSetTop())
             {
                 SetOnTop(false, true, true);
-                if (BriroTix.Settings.nnm().Features.SetTop.ShowToggledHotKeyNotification)
-                    ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Unset on top window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
+                if (BriroTix.Settings.Instance.Features.SetTop.ShowToggledHotKeyNotification)
+                    ShellApplication.GetNotifier().ShowSuccess(string.Format(Tx.T("Unset on top window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
             }
             else
             {
                 SetOnTop(true, true, true);
-                if (BriroTix.Settings.nnm().Features.SetTop.ShowToggledHotKeyNotification)
-                    ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Set on top window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
+                if (BriroTix.Settings.Instance.Features.SetTop.ShowToggledHotKeyNotification)
+                    ShellApplication.GetNotifier().ShowSuccess(string.Format(Tx.T("Set on top window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
             }
         }
 
@@ -3508,10 +3515,10 @@ namespace WindowManagement
         {
             if (disable)
             {
-                ShellApplication.GetActivationManager().zcPm();
-                if (!ShellApplication.GetActivationManager().ycPq())
+                ShellApplication.GetActivationManager().RefreshActivation();
+                if (!ShellApplication.GetActivationManager().IsTopmost())
                 {
-                    ConfirmDialogs.ConfirmDialog.bZW();
+                    ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
                     return;
                 }
             }
@@ -3562,10 +3569,10 @@ namespace WindowManagement
         /// </summary>
         private void RefreshHighlighter()
         {
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (IsVisible() && IsSetTop() && IsTopmostEnabled() && ParentWindow() == null
-                    && (!IsShrunk() || ShrinkSession()?.qV3() == false)
+                    && (!IsShrunk() || ShrinkSession()?.IsOriginalHidden() == false)
                     && !IsMinimized() && NativeMethods.lcMw(Handle()))
                 {
                     if (highlighter == null)
@@ -3645,10 +3652,10 @@ namespace WindowManagement
         /// </summary>
         public void SetAnchorEnabled(bool enable, bool pin = false)
         {
-            if (enable && pin && BriroTix.Settings.nnm().Features.Anchor.ShowAnchorsTips)
-                Usy.Ssl.EnsureRunInUiThread(TipsWindows.TipsWindow.OpenTips, "XTRZ2", false, DispatcherPriority.ApplicationIdle);
+            if (enable && pin && BriroTix.Settings.Instance.Features.Anchor.ShowAnchorsTips)
+                Usy.QueueManager.EnsureRunInUiThread(TipsWindows.TipsWindow.OpenTips, "XTRZ2", false, DispatcherPriority.ApplicationIdle);
 
-            Usy.Ssl.RunActionInThreadQueue2(() =>
+            Usy.QueueManager.RunActionInThreadQueue2(() =>
             {
                 SetIsAnchored(enable);
                 if (enable)
@@ -3660,7 +3667,7 @@ namespace WindowManagement
                         SetIsAnchorPinned(true);
                         if (Hcit.WindowManager.IsSuspended())
                         {
-                            foreach (var window in Hcit.WindowManager.Windows.LcRe())
+                            foreach (var window in Hcit.WindowManager.Windows.GetList())
                             {
                                 if (window != this)
                                 {
@@ -3690,12 +3697,12 @@ namespace WindowManagement
             if (IsAnchored())
             {
                 SetAnchorEnabled(false, true);
-                ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Anchor point disabled for window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
+                ShellApplication.GetNotifier().ShowSuccess(string.Format(Tx.T("Anchor point disabled for window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
                 return;
             }
 
             SetAnchorEnabled(true, true);
-            ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Anchor point enabled for window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
+            ShellApplication.GetNotifier().ShowSuccess(string.Format(Tx.T("Anchor point enabled for window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
         }
 
         /// <summary>
@@ -3706,19 +3713,19 @@ namespace WindowManagement
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.SetOpacity, "enable window opacity", true, 1, false, error => onFailure?.Invoke(), null);
+                RequestElevation(IpcMessages.CommandType.SetOpacity, "enable window opacity", true, 1, false, error => onFailure?.Invoke(), null);
                 return;
             }
 
-            Usy.Ssl.RunInUiThreadIfAvailable(() =>
+            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 var level = OpacityLevel();
                 if (level == 255)
-                    level = BriroTix.Settings.nnm().Features.OpacityMode.OpacityLevel;
+                    level = BriroTix.Settings.Instance.Features.OpacityMode.OpacityLevel;
 
                 RequestOpacityLevel(level, onSuccess, () =>
                 {
-                    ShellApplication.GetNotifier().nHM(Tx.T("Failed to enable opacity for the window_ Please try to run BriroTix as admin and try again"), null, null, null, false);
+                    ShellApplication.GetNotifier().ShowError(Tx.T("Failed to enable opacity for the window_ Please try to run BriroTix as admin and try again"), null, null, null, false);
                     onFailure?.Invoke();
                 });
             }, "HOHPA", true);
@@ -3760,16 +3767,16 @@ namespace WindowManagement
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.SetOpacity, "disable window opacity", notifyUser, 0, false, null, null);
+                RequestElevation(IpcMessages.CommandType.SetOpacity, "disable window opacity", notifyUser, 0, false, null, null);
                 return;
             }
 
-            Usy.Ssl.RunInUiThreadIfAvailable(() =>
+            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (!WindowNative.SetWindowOpacity(Handle(), 255))
                 {
                     if (notifyUser)
-                        ShellApplication.GetNotifier().nHM(Tx.T("Failed to disable opacity for the window"), null, null, null, false);
+                        ShellApplication.GetNotifier().ShowError(Tx.T("Failed to disable opacity for the window"), null, null, null, false);
                     return;
                 }
 
@@ -3787,7 +3794,7 @@ namespace WindowManagement
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.ToggleOpacity, "toggle window opacity", true, 0, true, null, null);
+                RequestElevation(IpcMessages.CommandType.ToggleOpacity, "toggle window opacity", true, 0, true, null, null);
                 return;
             }
 
@@ -3809,7 +3816,7 @@ namespace WindowManagement
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.ChangeOpacityLevel, string.Format("change opacity level by {0} units", delta), true, delta, false, null, null);
+                RequestElevation(IpcMessages.CommandType.ChangeOpacityLevel, string.Format("change opacity level by {0} units", delta), true, delta, false, null, null);
                 return;
             }
 
@@ -3824,7 +3831,7 @@ namespace WindowManagement
 
             RequestOpacityLevel((byte)level, null, () =>
             {
-                ShellApplication.GetNotifier().nHM(Tx.T("Failed to adjust opacity_ the window may not support this feature"), null, null, null, true);
+                ShellApplication.GetNotifier().ShowError(Tx.T("Failed to adjust opacity_ the window may not support this feature"), null, null, null, true);
             });
         }
 
@@ -3838,7 +3845,7 @@ namespace WindowManagement
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.SetOpacityLevel, "set opacity level", true, level, false, null, null);
+                RequestElevation(IpcMessages.CommandType.SetOpacityLevel, "set opacity level", true, level, false, null, null);
                 return;
             }
 
@@ -3850,7 +3857,7 @@ namespace WindowManagement
             }
 
             opacityRequested = true;
-            Usy.Ssl.RunQueuedActionWithOptionalWait(() =>
+            Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
             {
                 if (IsGlassMode())
                     DisableGlassMode(null, true);
@@ -3879,7 +3886,7 @@ namespace WindowManagement
         /// </summary>
         public void SetMouseAwayOpacity(bool enable)
         {
-            Usy.Ssl.RunInUiThreadIfAvailable(() =>
+            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (enable)
                 {
@@ -3910,7 +3917,7 @@ namespace WindowManagement
                 savedExtendedStyle = WindowNative.GetWindowExStyle(Handle());
                 if (savedExtendedStyle == 0u)
                 {
-                    ShellApplication.GetNotifier().nHM(Tx.T("Failed to enable click-through") + " Error: Win32Wrapper.GetWindowExStyle(Hwnd) failed", null, null, null, false);
+                    ShellApplication.GetNotifier().ShowError(Tx.T("Failed to enable click-through") + " Error: Win32Wrapper.GetWindowExStyle(Hwnd) failed", null, null, null, false);
                     return false;
                 }
             }
@@ -3918,7 +3925,7 @@ namespace WindowManagement
             //WS_EX_TRANSPARENT
             if (WindowNative.SetWindowExStyle(Handle(), savedExtendedStyle | 0x20u) == 0)
             {
-                ShellApplication.GetNotifier().nHM(Tx.T("Failed to enable click-through") + " Error: Win32Wrapper.SetWindowExStyle(...) failed", null, null, null, false);
+                ShellApplication.GetNotifier().ShowError(Tx.T("Failed to enable click-through") + " Error: Win32Wrapper.SetWindowExStyle(...) failed", null, null, null, false);
                 return false;
             }
 
@@ -3935,7 +3942,7 @@ namespace WindowManagement
             Logger.Info("Disabling click through mode");
             if (WindowNative.SetWindowExStyle(Handle(), savedExtendedStyle) == 0)
             {
-                ShellApplication.GetNotifier().nHM(Tx.T("Failed to enable click-through") + " Error: Win32Wrapper.SetWindowExStyle(...) failed", null, null, null, false);
+                ShellApplication.GetNotifier().ShowError(Tx.T("Failed to enable click-through") + " Error: Win32Wrapper.SetWindowExStyle(...) failed", null, null, null, false);
                 return false;
             }
 
@@ -3955,13 +3962,13 @@ namespace WindowManagement
             Logger.Info("Setting click through for opacity effect");
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.SetClickThrough, "enable opacity with click through", true, enable ? 1 : 0, false, error => onFailure?.Invoke(), null);
+                RequestElevation(IpcMessages.CommandType.SetClickThrough, "enable opacity with click through", true, enable ? 1 : 0, false, error => onFailure?.Invoke(), null);
                 return;
             }
 
             if (enable)
             {
-                Usy.Ssl.RunInUiThreadIfAvailable(() =>
+                Usy.QueueManager.RunInUiThreadIfAvailable(() =>
                 {
                     if (!IsOpacityEnabled())
                     {
@@ -4009,21 +4016,21 @@ namespace WindowManagement
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.ToggleClickThrough, "toggle opacity click-through", true, 0, true, null, null);
+                RequestElevation(IpcMessages.CommandType.ToggleClickThrough, "toggle opacity click-through", true, 0, true, null, null);
                 return;
             }
 
             Action onToggled = null;
             if (IsClickThroughEnabled())
             {
-                if (BriroTix.Settings.nnm().Features.OpacityMode.ShowClickThroughToggledHotKeyNotification)
-                    onToggled = () => ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Click Through mode disabled for window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
+                if (BriroTix.Settings.Instance.Features.OpacityMode.ShowClickThroughToggledHotKeyNotification)
+                    onToggled = () => ShellApplication.GetNotifier().ShowSuccess(string.Format(Tx.T("Click Through mode disabled for window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
                 SetClickThroughOpacity(false, onToggled, null);
                 return;
             }
 
-            if (BriroTix.Settings.nnm().Features.OpacityMode.ShowClickThroughToggledHotKeyNotification)
-                onToggled = () => ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Click Through mode enabled for window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
+            if (BriroTix.Settings.Instance.Features.OpacityMode.ShowClickThroughToggledHotKeyNotification)
+                onToggled = () => ShellApplication.GetNotifier().ShowSuccess(string.Format(Tx.T("Click Through mode enabled for window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
             SetClickThroughOpacity(true, onToggled, null);
         }
 
@@ -4036,20 +4043,20 @@ namespace WindowManagement
         /// </summary>
         public void EnableGlassMode(Action onSuccess = null, Action onFailure = null, bool force = false, bool resetCrashes = true)
         {
-            ShellApplication.GetActivationManager().zcPm();
-            if (!ShellApplication.GetActivationManager().ycPq())
+            ShellApplication.GetActivationManager().RefreshActivation();
+            if (!ShellApplication.GetActivationManager().IsTopmost())
             {
-                ConfirmDialogs.ConfirmDialog.bZW();
+                ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
                 return;
             }
 
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.SetGlassMode, "enable glass mode", true, 1, false, error => onFailure?.Invoke(), null);
+                RequestElevation(IpcMessages.CommandType.SetGlassMode, "enable glass mode", true, 1, false, error => onFailure?.Invoke(), null);
                 return;
             }
 
-            Usy.Ssl.RunInUiThreadIfAvailable(() =>
+            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (resetCrashes)
                     SetRendererCrashCount(0);
@@ -4078,7 +4085,7 @@ namespace WindowManagement
                     return;
                 }
 
-                ShellApplication.GetNotifier().nHM(Tx.T("Failed to enable glass mode") + " Error: Failed to start the _rendererManager process", null, null, null, false);
+                ShellApplication.GetNotifier().ShowError(Tx.T("Failed to enable glass mode") + " Error: Failed to start the _rendererManager process", null, null, null, false);
                 if (WindowNative.GetWindowOpacity(Handle()) != OpacityLevel())
                 {
                     Logger.WarnMessage("Opacity level was changed by the _rendererManager process. Restoring now");
@@ -4099,11 +4106,11 @@ namespace WindowManagement
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.SetGlassMode, "disable glass mode", true, 0, false, null, null);
+                RequestElevation(IpcMessages.CommandType.SetGlassMode, "disable glass mode", true, 0, false, null, null);
                 return;
             }
 
-            Usy.Ssl.RunInUiThreadIfAvailable(() =>
+            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (!IsGlassMode())
                     return;
@@ -4130,7 +4137,7 @@ namespace WindowManagement
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.ToggleGlassMode, "toggle glass mode", true, 0, true, null, null);
+                RequestElevation(IpcMessages.CommandType.ToggleGlassMode, "toggle glass mode", true, 0, true, null, null);
                 return;
             }
 
@@ -4149,7 +4156,7 @@ namespace WindowManagement
         /// </summary>
         public void SetGlassFilterImages(bool filter)
         {
-            Usy.Ssl.RunInUiThreadIfAvailable(() =>
+            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (IsGlassRendererAlive())
                     DisableGlassMode(null, true);
@@ -4173,12 +4180,12 @@ namespace WindowManagement
         /// </summary>
         private void ShowOperationError(string error)
         {
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
-                if (BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().GUD() && (IntPtr)BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().RUj() == Handle())
-                    BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().oQT();
+                if (BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().ToolbarShown && (IntPtr)BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().Handle == Handle())
+                    BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().HideToolbar();
 
-                ShellApplication.GetNotifier().nHM(Tx.T("Operation failed_ Error") + " " + error, null, null, null, false);
+                ShellApplication.GetNotifier().ShowError(Tx.T("Operation failed_ Error") + " " + error, null, null, null, false);
             }, "WG8UI", false, DispatcherPriority.ApplicationIdle);
         }
 
@@ -4189,7 +4196,7 @@ namespace WindowManagement
         /// </summary>
         public void RequestBlurLevel(int level)
         {
-            Usy.Ssl.RunInUiThreadIfAvailable(() =>
+            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (!IsGlassRendererAlive())
                 {
@@ -4213,7 +4220,7 @@ namespace WindowManagement
         /// </summary>
         public void RequestBackgroundLevel(double level)
         {
-            Usy.Ssl.StartTemporaryThread(() =>
+            Usy.QueueManager.StartTemporaryThread(() =>
             {
                 if (!IsGlassRendererAlive())
                 {
@@ -4237,7 +4244,7 @@ namespace WindowManagement
         /// </summary>
         public void RequestImagesLevel(double level)
         {
-            Usy.Ssl.StartTemporaryThread(() =>
+            Usy.QueueManager.StartTemporaryThread(() =>
             {
                 if (!IsGlassRendererAlive())
                 {
@@ -4261,7 +4268,7 @@ namespace WindowManagement
         /// </summary>
         public void RequestTextsLevel(double level)
         {
-            Usy.Ssl.StartTemporaryThread(() =>
+            Usy.QueueManager.StartTemporaryThread(() =>
             {
                 if (!IsGlassRendererAlive())
                 {
@@ -4304,7 +4311,7 @@ namespace WindowManagement
             }
             else if (Hcit.WindowManager.GetHandleMap().ContainsKey(Handle()))
             {
-                Usy.Ssl.RunInUiThreadIfAvailable(() =>
+                Usy.QueueManager.RunInUiThreadIfAvailable(() =>
                 {
                     if (Hcit.WindowManager.GetHandleMap().ContainsKey(Handle()))
                         Hcit.WindowManager.GetHandleMap().Remove(Handle());
@@ -4314,13 +4321,13 @@ namespace WindowManagement
 
         /// <summary>
         /// Ignored for windows with a parent. A shrunk window is closed through its session's
-        /// TyX(); any other window gets message 16, then the manager refreshes.
+        /// CloseWindow(); any other window gets message 16, then the manager refreshes.
         /// </summary>
         public void CloseWindow(bool askRunAsAdmin = true)
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.CloseWindow, "close window", true, 0, askRunAsAdmin, null, null);
+                RequestElevation(IpcMessages.CommandType.CloseWindow, "close window", true, 0, askRunAsAdmin, null, null);
                 return;
             }
 
@@ -4328,7 +4335,7 @@ namespace WindowManagement
                 return;
 
             if (IsShrunk())
-                ShrinkSession()?.TyX();
+                ShrinkSession()?.CloseWindow();
             else
                 NativeMethods.zc0W(Handle(), 16, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE
 
@@ -4336,14 +4343,14 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// Ignored for windows with a parent. A shrunk window goes through its session's myy(true,
+        /// Ignored for windows with a parent. A shrunk window goes through its session's Unshrink(true,
         /// true, true); any other window gets RcM1 with 6, then the manager refreshes.
         /// </summary>
         public void MinimizeWindow(bool askRunAsAdmin = true)
         {
             if (!HasElevatedAccess())
             {
-                RequestElevation(CcRv.CommandType.MinimizeWindow, "minimize window", true, 0, askRunAsAdmin, null, null);
+                RequestElevation(IpcMessages.CommandType.MinimizeWindow, "minimize window", true, 0, askRunAsAdmin, null, null);
                 return;
             }
 
@@ -4351,7 +4358,7 @@ namespace WindowManagement
                 return;
 
             if (IsShrunk() && ShrinkSession() != null)
-                ShrinkSession()?.myy(true, true, true);
+                ShrinkSession()?.Unshrink(true, true, true);
             else
                 NativeMethods.RcM1(Handle(), 6);
 
@@ -4365,7 +4372,7 @@ namespace WindowManagement
         public void ActivateParentWindow()
         {
             if (ParentWindow() != null)
-                NativeMethods.oc0U(BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().RUj());
+                NativeMethods.oc0U(BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().Handle);
         }
 
         /// <summary>
@@ -4377,14 +4384,14 @@ namespace WindowManagement
         /// </summary>
         public void SaveWindowConfig()
         {
-            ShellApplication.GetActivationManager().zcPm();
-            if (!ShellApplication.GetActivationManager().ycPq())
+            ShellApplication.GetActivationManager().RefreshActivation();
+            if (!ShellApplication.GetActivationManager().IsTopmost())
             {
-                ConfirmDialogs.ConfirmDialog.bZW();
+                ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
                 return;
             }
 
-            BriroTix.Settings.xnj();
+            BriroTix.Settings.DisableSaving();
             Settings().FeaturesSettings.SetTop.Enable = IsSetTop();
             Settings().FeaturesSettings.SetTop.DisableWhenMaximized = IsDisabledWhenMaximized();
             // Anchoring is saved as on only when it is both enabled and pinned.
@@ -4403,26 +4410,26 @@ namespace WindowManagement
             if (ParentWindow()?.ShrinkSession() != null)
             {
                 var session = ParentWindow().ShrinkSession();
-                Settings().FeaturesSettings.ShrinkMode.KeepResizeRatio = session.BVu();
-                Settings().FeaturesSettings.ShrinkMode.EnableLivePreview = session.BVa();
-                Settings().FeaturesSettings.ShrinkMode.EnableMouseInteract = session.G67();
-                Settings().FeaturesSettings.ShrinkMode.EnableSmartDrag = session.jfc();
-                Settings().FeaturesSettings.ShrinkMode.EnableInteractReadMode = session.p65();
-                // Ryl() is called before the PiP geometry values are read.
-                session.Ryl();
-                Settings().FeaturesSettings.ShrinkMode.PipTop = session.h6M();
-                Settings().FeaturesSettings.ShrinkMode.PipLeft = session.a6A();
-                Settings().FeaturesSettings.ShrinkMode.PipWidth = session.s6J();
-                Settings().FeaturesSettings.ShrinkMode.PipHeight = session.h6r();
-                Settings().FeaturesSettings.ShrinkMode.IsCropEnabled = session.i6e();
+                Settings().FeaturesSettings.ShrinkMode.KeepResizeRatio = session.IsAspectRatioLocked();
+                Settings().FeaturesSettings.ShrinkMode.EnableLivePreview = session.IsLivePreview();
+                Settings().FeaturesSettings.ShrinkMode.EnableMouseInteract = session.IsInteractive();
+                Settings().FeaturesSettings.ShrinkMode.EnableSmartDrag = session.IsDragOnNonTextEnabled();
+                Settings().FeaturesSettings.ShrinkMode.EnableInteractReadMode = session.IsInteractReadMode();
+                // UpdatePipGeometry() is called before the PiP geometry values are read.
+                session.UpdatePipGeometry();
+                Settings().FeaturesSettings.ShrinkMode.PipTop = session.GetPipTop();
+                Settings().FeaturesSettings.ShrinkMode.PipLeft = session.GetPipLeft();
+                Settings().FeaturesSettings.ShrinkMode.PipWidth = session.GetPipWidth();
+                Settings().FeaturesSettings.ShrinkMode.PipHeight = session.GetPipHeight();
+                Settings().FeaturesSettings.ShrinkMode.IsCropEnabled = session.IsCropped();
                 // Crop edges are written only when cropping is on, so earlier saved edges stay
                 // otherwise.
-                if (session.i6e())
+                if (session.IsCropped())
                 {
-                    Settings().FeaturesSettings.ShrinkMode.CropLeft = session.B6o();
-                    Settings().FeaturesSettings.ShrinkMode.CropTop = session.X6k();
-                    Settings().FeaturesSettings.ShrinkMode.CropRight = session.M6y();
-                    Settings().FeaturesSettings.ShrinkMode.CropBottom = session.c66();
+                    Settings().FeaturesSettings.ShrinkMode.CropLeft = session.GetCropLeft();
+                    Settings().FeaturesSettings.ShrinkMode.CropTop = session.GetCropTop();
+                    Settings().FeaturesSettings.ShrinkMode.CropRight = session.GetCropRight();
+                    Settings().FeaturesSettings.ShrinkMode.CropBottom = session.GetCropBottom();
                 }
             }
 
@@ -4430,17 +4437,17 @@ namespace WindowManagement
             Settings().FeaturesSettings.Opacity.OpacityLevel = OpacityLevel();
             Settings().FeaturesSettings.Opacity.EnableClickThrough = IsClickThroughEnabled();
             Settings().FeaturesSettings.Opacity.DisableWhenMouseAbove = DisableOpacityWhenMouseAbove();
-            BriroTix.Settings.ino();
+            BriroTix.Settings.EnableSaving();
 
-            if (BriroTix.Settings.nnm().Tnb(AppKey()) == null)
-                BriroTix.Settings.nnm().Ank(Settings());
+            if (BriroTix.Settings.Instance.GetWindowSettings(AppKey()) == null)
+                BriroTix.Settings.Instance.AddWindowSettings(Settings());
             else
                 BriroTix.Settings.Save();
 
             SetHasSavedSettings(true);
             if (Hcit.WindowManager.GetToolbarHelper() == null)
             {
-                ShellApplication.GetNotifier().JHF(string.Format(Tx.T("Configuration saved for window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
+                ShellApplication.GetNotifier().ShowSuccess(string.Format(Tx.T("Configuration saved for window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
                 return;
             }
 
@@ -4467,11 +4474,11 @@ namespace WindowManagement
             // parent's.
             if (ShrinkSession() != null)
             {
-                args.NcB7 = ShrinkSession().BVu();
-                args.GcBq = ShrinkSession().BVa();
+                args.NcB7 = ShrinkSession().IsAspectRatioLocked();
+                args.GcBq = ShrinkSession().IsLivePreview();
             }
 
-            Hcit.WindowManager.GetToolbarHelper().wcyi(args, false);
+            Hcit.WindowManager.GetToolbarHelper().SendCommand(args, false);
         }
 
         /// <summary>
@@ -4485,16 +4492,16 @@ namespace WindowManagement
             if (!HasSavedSettings())
                 return;
 
-            BriroTix.Settings.nnm().onl(AppKey());
+            BriroTix.Settings.Instance.RemoveWindowSettings(AppKey());
             SetHasSavedSettings(false);
             LoadFeatureSettings();
             if (Hcit.WindowManager.GetToolbarHelper() == null)
             {
-                ShellApplication.GetNotifier().oHJ(string.Format(Tx.T("Configuration deleted for window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
+                ShellApplication.GetNotifier().ShowInformation(string.Format(Tx.T("Configuration deleted for window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
                 return;
             }
 
-            Hcit.WindowManager.GetToolbarHelper().wcyi(new WcR4.ToolbarEventArgs { NcBh = Handle(), mcBc = true }, false);
+            Hcit.WindowManager.GetToolbarHelper().SendCommand(new WcR4.ToolbarEventArgs { NcBh = Handle(), mcBc = true }, false);
         }
 
         /// <summary>
@@ -4511,7 +4518,7 @@ namespace WindowManagement
                 level = value;
             }
 
-            private byte level = BriroTix.Settings.nnm().Features.OpacityMode.OpacityLevel;
+            private byte level = BriroTix.Settings.Instance.Features.OpacityMode.OpacityLevel;
         }
     }
 }

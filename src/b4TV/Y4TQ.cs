@@ -5,13 +5,13 @@ using System.Threading;
 using v4YC;
 using Windows.Foundation.Metadata;
 
-namespace b4TV
+namespace YcS0
 {
     /// <summary>
     /// Keeps the registered floating elements placed in free screen space. A background thread
     /// captures visible windows, maps each monitor, and moves elements on their target monitor.
     /// </summary>
-    public class Y4TQ : u4ZW.q4ZN, IDisposable
+    public class CaptureAnchorEngine : ScreenPositioning.AnchorEngine, IDisposable
     {
         #region Static
         /// <summary>
@@ -31,8 +31,8 @@ namespace b4TV
         /// Once the loop is running, this list is changed only through queued actions, so the loop
         /// never sees it change mid-iteration. The loop also ends as soon as this list is empty.
         /// </summary>
-        private readonly List<j4Zm.L4ZF> _autoMoveElements = new List<j4Zm.L4ZF>();
-        private readonly List<Q4Zt.M4Zb> _hwndElements = new List<Q4Zt.M4Zb>();
+        private readonly List<ScreenPositioning.WpfScreenElement> _autoMoveElements = new List<ScreenPositioning.WpfScreenElement>();
+        private readonly List<FzZ.WindowBounds> _hwndElements = new List<FzZ.WindowBounds>();
         /// <summary>
         /// Pending changes that run on the loop thread at the start of its next tick. Always lock
         /// this list when adding to it.
@@ -42,15 +42,15 @@ namespace b4TV
         /// Keyed by monitor handle, with at most one mapper per monitor. Entries are created by
         /// ManageCaptures and dropped when their screenshot cannot begin.
         /// </summary>
-        private readonly Dictionary<IntPtr, q42J.S42L> _monitorMappers = new Dictionary<IntPtr, q42J.S42L>();
+        private readonly Dictionary<IntPtr, MonitorMapper> _monitorMappers = new Dictionary<IntPtr, MonitorMapper>();
         /// <summary>
         /// At most one entry per window, compared by XVV() rather than by reference.
         /// </summary>
-        private readonly List<o42l.d42q> _captureMappers = new List<o42l.d42q>();
+        private readonly List<WindowCapture> _captureMappers = new List<WindowCapture>();
         #endregion
 
         #region Properties
-        public bool n411()
+        public override bool IsThreadAlive()
         {
             return _autoMoveThread?.IsAlive ?? false;
         }
@@ -58,31 +58,31 @@ namespace b4TV
         /// <summary>
         /// False while the element list is empty, even if the thread is still alive.
         /// </summary>
-        public bool A41s()
+        public override bool IsRunning()
         {
             if (this._autoMoveElements.Count <= 0) return false;
             return _autoMoveThread?.IsAlive ?? false;
         }
 
-        public static bool S4YZ()
+        public static bool IsSupportedWindows11()
         {
             return IsCaptureApiSupported();
         }
         #endregion
 
-        public Y4TQ()
+        public CaptureAnchorEngine()
         {
-            this.d419();
+            this.Reset();
         }
 
-        public void d419()
+        public override void Reset()
         {
         }
 
         /// <summary>
         /// Clearing the list makes the loop's while condition end the thread at its next check.
         /// </summary>
-        public void Dispose()
+        public override void Dispose()
         {
             this._autoMoveElements.Clear();
         }
@@ -92,16 +92,16 @@ namespace b4TV
         /// Returns the already registered element for this target. The config and size passed in
         /// are then ignored.
         /// </summary>
-        public j4Zm.L4ZF l41M(L4O7.B4Op target, e4O5.h4OS config, IntPtr singleWindow, int width, int height)
+        public override ScreenPositioning.WpfScreenElement AddElement(Monitors.IMonitorPreference target, VirtualPositioning.IVirtualPosition config, IntPtr singleWindow, int width, int height)
         {
             var element = GetAutoMoveElement(target);
             if (element != null) return element;
-            element = new j4Zm.L4ZF(target, config, singleWindow, width, height, false);
+            element = new ScreenPositioning.WpfScreenElement(target, config, singleWindow, width, height, false);
             var addAction = new Action(
                 () =>
                 {
                     _autoMoveElements.Add(element);
-                    element.w4Zf();
+                    element.FcUS();
                 }
             );
             // With no elements the loop is stopped or about to stop, so nothing else reads the
@@ -109,7 +109,7 @@ namespace b4TV
             if (this._autoMoveElements.Count == 0)
             {
                 addAction();
-                this.s41U();
+                this.StartMoverThread();
                 return element;
             }
 
@@ -135,20 +135,20 @@ namespace b4TV
             return _isCaptureApiSupported.Value;
         }
 
-        public void l41M(j4Zm.L4ZF element)
+        public override void AddElement(ScreenPositioning.WpfScreenElement element)
         {
             // Duplicates are detected by the target reference returned by Y4OK().
-            if (GetAutoMoveElement(element.Y4OK()) != null) return;
+            if (GetAutoMoveElement(element.NcUb()) != null) return;
             Action addAction = () =>
             {
                 _autoMoveElements.Add(element);
-                element.w4Zf();
+                element.FcUS();
             };
 
             if (_autoMoveElements.Count == 0)
             {
                 addAction();
-                s41U();
+                StartMoverThread();
                 return;
             }
 
@@ -161,7 +161,7 @@ namespace b4TV
         /// <summary>
         /// Any live loop thread is aborted first, so only one loop runs at a time.
         /// </summary>
-        public void s41U()
+        public void StartMoverThread()
         {
             if (_autoMoveThread != null && _autoMoveThread.IsAlive)
                 _autoMoveThread.Abort();
@@ -177,7 +177,7 @@ namespace b4TV
         {
             if (_captureMappers?.Count <= 0) return;
             foreach (var m in _captureMappers)
-                m.a422();
+                m.Stop();
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace b4TV
         /// </summary>
         private void ManageCaptures()
         {
-            var allWindows = y4eq.d4ee.Windows.P4E7();
+            var allWindows = Hcit.WindowManager.Windows.GetItems();
             if (allWindows == null)
             {
                 _logger.WarnMessage("ManageCaptures: windows is null");
@@ -195,63 +195,63 @@ namespace b4TV
 
             foreach (var w in allWindows)
             {
-                var windowStart = !w.Lhg()
-                                 && !w.nhA()
-                                 && (w.rjt() == null || w.rjt().kjs()?.o6b() == false);
+                var windowStart = !w.IsCovered()
+                                 && !w.IsMinimized()
+                                 && (w.ParentWindow() == null || w.ParentWindow().ShrinkSession()?.IsAutoMoveEnabled() == false);
 
                 if (windowStart)
                 {
                     // The capture mapper is attached to the window on first use and reused on
                     // later checks.
-                    if (w.GkO() == null)
+                    if (w.WindowCapture() == null)
                     {
-                        var mapper = new o42l.d42q(w);
-                        w.Kkc(mapper);
+                        var mapper = new WindowCapture(w);
+                        w.SetWindowCapture(mapper);
                     }
 
                     // A capture that is already running is left alone. This keeps a second check
                     // from restarting it.
-                    if (w.GkO().O42S()) continue;
-                    w.GkO().B42Y();
+                    if (w.WindowCapture().IsCapturing()) continue;
+                    w.WindowCapture().Start();
                     // If B42Y() did not get the capture running, the window is skipped and retried
                     // on a later check.
-                    if (!w.GkO().O42S()) continue;
+                    if (!w.WindowCapture().IsCapturing()) continue;
                     if (!IsCaptureMapped(w))
-                        _captureMappers.Add(w.GkO());
+                        _captureMappers.Add(w.WindowCapture());
                     // Only one monitor mapper is created per monitor handle, however many windows
                     // sit on it.
-                    if (_monitorMappers.ContainsKey(w.bkq())) continue;
-                    _logger.Info($"Loading monitor mapper for monitor {w.bkq()}");
-                    _monitorMappers.Add(w.bkq(), new q42J.S42L(w.bkq()));
+                    if (_monitorMappers.ContainsKey(w.MonitorHandle())) continue;
+                    _logger.Info($"Loading monitor mapper for monitor {w.MonitorHandle()}");
+                    _monitorMappers.Add(w.MonitorHandle(), new MonitorMapper(w.MonitorHandle()));
                     continue;
                 }
 
                 // For a window that no longer qualifies, only a running capture needs stopping.
-                if (w.GkO()?.O42S() != true) continue;
-                w.GkO().a422();
+                if (w.WindowCapture()?.IsCapturing() != true) continue;
+                w.WindowCapture().Stop();
                 if (IsCaptureMapped(w))
-                    _captureMappers.Remove(w.GkO());
+                    _captureMappers.Remove(w.WindowCapture());
             }
         }
 
         /// <summary>
         /// Matches by window XVV(), because a mapper object may differ from the one in the list.
         /// </summary>
-        private bool IsCaptureMapped(tuC.Bu8 w)
+        private bool IsCaptureMapped(WindowManagement.ManagedWindow w)
         {
-            return _captureMappers.FirstOrDefault(c => c.A42n().XVV() == w.XVV()) != null;
+            return _captureMappers.FirstOrDefault(c => c.GetWindow().Handle() == w.Handle()) != null;
         }
 
-        public void A41J()
+        public override void Stop()
         {
         }
 
-        public void z41H()
+        public override void Suspend()
         {
             _autoMoveThread?.Suspend();
         }
 
-        public void M41F()
+        public override void Resume()
         {
             _autoMoveThread?.Resume();
         }
@@ -260,7 +260,7 @@ namespace b4TV
         /// Exceptions thrown by Abort are logged and not rethrown, so the reference is always
         /// cleared.
         /// </summary>
-        public void e41m()
+        public void StopThread()
         {
             if (_autoMoveThread != null && _autoMoveThread.IsAlive)
             {
@@ -270,7 +270,7 @@ namespace b4TV
                 }
                 catch (Exception e)
                 {
-                    _logger.L432(e);
+                    _logger.WarnException(e);
                 }
             }
 
@@ -280,7 +280,7 @@ namespace b4TV
         /// <summary>
         /// Removal is always deferred to the loop thread, even when the loop is not running.
         /// </summary>
-        public void z41f(L4O7.B4Op target)
+        public override void RemoveElement(Monitors.IMonitorPreference target)
         {
             var element = GetAutoMoveElement(target);
             if (element == null) return;
@@ -296,13 +296,13 @@ namespace b4TV
         /// <summary>
         /// Handles are kept unique. A second add of the same handle does nothing.
         /// </summary>
-        public void W41I(IntPtr hWnd)
+        public override void AddStaticElement(IntPtr hWnd)
         {
             if (Hwnd(hWnd) != null) return;
-            _hwndElements.Add(new Q4Zt.M4Zb(hWnd));
+            _hwndElements.Add(new FzZ.WindowBounds(hWnd));
         }
 
-        public void q41i(IntPtr hWnd)
+        public override void RemoveStaticElement(IntPtr hWnd)
         {
             var element = Hwnd(hWnd);
             if (element == null) return;
@@ -312,16 +312,16 @@ namespace b4TV
         /// <summary>
         /// The capture stops at once, but removal from the list waits for the loop thread.
         /// </summary>
-        public void j41y(tuC.Bu8 w)
+        public override void HandleWindow(WindowManagement.ManagedWindow w)
         {
-            if (w.GkO()?.O42S() == true)
-                w.GkO().a422();
+            if (w.WindowCapture()?.IsCapturing() == true)
+                w.WindowCapture().Stop();
             lock (_windowsActions)
             {
                 _windowsActions.Add(() =>
                 {
                     if (IsCaptureMapped(w))
-                        _captureMappers.Remove(w.GkO());
+                        _captureMappers.Remove(w.WindowCapture());
                 });
             }
         }
@@ -338,9 +338,9 @@ namespace b4TV
         /// </summary>
         /// <param name="target"> target instance</param>
         /// <returns></returns>
-        private j4Zm.L4ZF GetAutoMoveElement(L4O7.B4Op target)
+        private ScreenPositioning.WpfScreenElement GetAutoMoveElement(Monitors.IMonitorPreference target)
         {
-            return _autoMoveElements.FirstOrDefault(wpfScreenElement => ReferenceEquals(wpfScreenElement.Y4OK(), target));
+            return _autoMoveElements.FirstOrDefault(wpfScreenElement => ReferenceEquals(wpfScreenElement.NcUb(), target));
         }
 
         /// <summary>
@@ -348,24 +348,28 @@ namespace b4TV
         /// </summary>
         /// <param name="hWnd"></param>
         /// <returns></returns>
-        private Q4Zt.M4Zb Hwnd(IntPtr hWnd)
+        private FzZ.WindowBounds Hwnd(IntPtr hWnd)
         {
-            return _hwndElements.FirstOrDefault(hwndElement => hwndElement.t4ZE() == hWnd);
+            return _hwndElements.FirstOrDefault(hwndElement => hwndElement.GetHandle() == hWnd);
         }
 
         /// <summary>
         /// Other auto-move elements are checked before the HWND elements. Both use inclusive edges,
-        /// so a rectangle with A41d()=100 and K41B()=50 occupies columns 100 through 150.
+        /// so a rectangle with Anchor=100 and GetTop()=50 occupies columns 100 through 150.
         /// </summary>
-        private E4ZH.m4ZJ GetElementAt(j4Zm.L4ZF current, int targetX, int targetY)
+        private ScreenPositioning.IAnchorPosition GetElementAt(ScreenPositioning.WpfScreenElement current, int targetX, int targetY)
         {
             var element = _autoMoveElements.FirstOrDefault(candidate => !ReferenceEquals(candidate, current)
-                                                                        && s4Y2(targetX, targetY, candidate.A41d(), candidate.C41C(), candidate.A41d() + candidate.K41B(), candidate.C41C() + candidate.I41u()));
+                                                                        && s4Y2(targetX, targetY, candidate.Anchor, candidate.GetLeft(), candidate.Anchor + candidate.GetTop(), candidate.GetLeft() + candidate.GetRight()));
             if (element != null) return element;
-            // Skips the HWND element whose handle is the current element's own S4OX(), so an
+            // Skips the HWND element whose handle is the current element's own xcUj(), so an
             // element never blocks itself.
-            return _hwndElements.FirstOrDefault(candidate => candidate.t4ZE() != current.S4OX()
-                                                             && s4Y2(targetX, targetY, candidate.A41d(), candidate.C41C(), candidate.A41d() + candidate.K41B(), candidate.C41C() + candidate.I41u()));
+            return _hwndElements.FirstOrDefault(window =>
+            {
+                ScreenPositioning.IAnchorPosition candidate = window;
+                return window.GetHandle() != current.xcUj()
+                       && s4Y2(targetX, targetY, candidate.Anchor, candidate.GetLeft(), candidate.Anchor + candidate.GetTop(), candidate.GetLeft() + candidate.GetRight());
+            });
         }
         #endregion
 
@@ -393,11 +397,11 @@ namespace b4TV
         private void StopAllCaptures()
         {
             _logger.Info("StopAllCaptures()");
-            var allWindows = y4eq.d4ee.Windows.P4E7();
+            var allWindows = Hcit.WindowManager.Windows.GetItems();
             foreach (var w in allWindows)
             {
-                if (w.GkO()?.O42S() == true)
-                    w.GkO().a422();
+                if (w.WindowCapture()?.IsCapturing() == true)
+                    w.WindowCapture().Stop();
             }
             lock (_windowsActions)
             {
@@ -414,7 +418,7 @@ namespace b4TV
         /// </summary>
         private void AutoMoveLoop()
         {
-            while (this._autoMoveElements.Count > 0 && !S3.YA.v4A())
+            while (this._autoMoveElements.Count > 0 && !AppCore.ShellApplication.IsExiting())
             {
                 try
                 {
@@ -449,15 +453,15 @@ namespace b4TV
 
                     // HWND element bounds are refreshed before they are used as obstacles.
                     foreach (var i in this._hwndElements)
-                        i.v41V();
-                    List< q42J.S42L > mappersToRemove = null;
+                        i.UpdateBounds();
+                    List< MonitorMapper > mappersToRemove = null;
                     foreach (var m in this._monitorMappers)
                     {
-                        if (!m.Value.u42H()) /* BeginBuildScreenshot() */
+                        if (!m.Value.BeginScreenshot())
                         {
-                            _logger.WarnMessage($"BeginBuildScreenshot() failed for monitor {m.Value.h42y()}");
+                            _logger.WarnMessage($"BeginBuildScreenshot() failed for monitor {m.Value.GetMonitorHandle()}");
                             m.Value.Dispose();
-                            if (mappersToRemove == null) mappersToRemove = new List<q42J.S42L>();
+                            if (mappersToRemove == null) mappersToRemove = new List<MonitorMapper>();
                             mappersToRemove.Add(m.Value);
                         }
                     }
@@ -469,37 +473,37 @@ namespace b4TV
                         _logger.Info($"Removing {mappersToRemove.Count} monitor mappers");
                         foreach (var m in mappersToRemove)
                         {
-                            this._monitorMappers.Remove(m.h42y());
+                            this._monitorMappers.Remove(m.GetMonitorHandle());
                         }
                     }
 
-                    // Sorted descending by ohT(), so B42F receives higher values first.
-                    this._captureMappers.Sort((item1, item2) => item2.A42n().ohT().CompareTo(item1.A42n().ohT()));
+                    // Sorted descending by ohT(), so DrawWindow receives higher values first.
+                    this._captureMappers.Sort((item1, item2) => item2.GetWindow().EdgeOffset().CompareTo(item1.GetWindow().EdgeOffset()));
                     if (!this._monitorMappers.Any()) continue;
                     bool hasErrors = false;
                     foreach (var c in this._captureMappers)
                     {
                         // Captures whose monitor has no mapper are skipped for this tick.
-                        if (!this._monitorMappers.TryGetValue(c.A42n().bkq(), out var d)) continue;
-                        d.B42F(c);
+                        if (!this._monitorMappers.TryGetValue(c.GetWindow().MonitorHandle(), out var d)) continue;
+                        d.DrawWindow(c);
                     }
 
                     foreach (var m in this._monitorMappers)
                     {
                         try
                         {
-                            m.Value.D42m();
+                            m.Value.BuildMap();
                         }
                         catch (Exception e)
                         {
                             // One failing monitor stops the rest of the mapping and skips
                             // placement for this tick.
-                            _logger.R434(e);
+                            _logger.ErrorException(e);
                             hasErrors = true;
                             break;
                         }
 
-                        m.Value.R42f();
+                        m.Value.EndScreenshot();
                     }
 
                     if (hasErrors) continue;
@@ -514,38 +518,38 @@ namespace b4TV
                         passCount++;
                         foreach (var wpfScreenElement in this._autoMoveElements)
                         {
-                            if (wpfScreenElement.c4ZV() && this.TryFindFreePosition(wpfScreenElement, out var newLeft, out var newTop))
+                            if (wpfScreenElement.DcUD() && this.TryFindFreePosition(wpfScreenElement, out var newLeft, out var newTop))
                             {
-                                if (newLeft != wpfScreenElement.A41d() || newTop != wpfScreenElement.C41C())
+                                if (newLeft != wpfScreenElement.Anchor || newTop != wpfScreenElement.GetLeft())
                                 {
                                     moved = true;
-                                    if (wpfScreenElement.c4ZV())
+                                    if (wpfScreenElement.DcUD())
                                     {
                                         // Keeps the element inside the target monitor. The left
                                         // edge is kept one pixel inside, while the right edge may
-                                        // sit at Right - K41B().
-                                        if (newLeft <= wpfScreenElement.Y4OK().TargetMonitorInfoEx.U45O.Left)
-                                            newLeft = wpfScreenElement.Y4OK().TargetMonitorInfoEx.U45O.Left + 1;
-                                        else if (newLeft + wpfScreenElement.K41B() + 1 > wpfScreenElement.Y4OK().TargetMonitorInfoEx.U45O.Right)
-                                            newLeft = wpfScreenElement.Y4OK().TargetMonitorInfoEx.U45O.Right - wpfScreenElement.K41B();
-                                        if (newTop < wpfScreenElement.Y4OK().TargetMonitorInfoEx.U45O.Top)
-                                            newTop = wpfScreenElement.Y4OK().TargetMonitorInfoEx.U45O.Top;
-                                        else if (newTop + wpfScreenElement.I41u() > wpfScreenElement.Y4OK().TargetMonitorInfoEx.U45O.Bottom)
-                                            newTop = wpfScreenElement.Y4OK().TargetMonitorInfoEx.U45O.Bottom - wpfScreenElement.I41u();
-                                        wpfScreenElement.C418(newLeft);
-                                        wpfScreenElement.V41v(newTop);
+                                        // sit at Right - GetTop().
+                                        if (newLeft <= wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Left)
+                                            newLeft = wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Left + 1;
+                                        else if (newLeft + wpfScreenElement.GetTop() + 1 > wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Right)
+                                            newLeft = wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Right - wpfScreenElement.GetTop();
+                                        if (newTop < wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Top)
+                                            newTop = wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Top;
+                                        else if (newTop + wpfScreenElement.GetRight() > wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Bottom)
+                                            newTop = wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Bottom - wpfScreenElement.GetRight();
+                                        wpfScreenElement.Anchor = newLeft;
+                                        wpfScreenElement.SetLeft(newTop);
                                         // The S4Zd/m4Zv pair is updated only while b4Zr() is
                                         // false.
-                                        if (!wpfScreenElement.b4Zr())
+                                        if (!wpfScreenElement.bcUK())
                                         {
-                                            wpfScreenElement.S4Zd(newLeft);
-                                            wpfScreenElement.m4Zv(newTop);
+                                            wpfScreenElement.JcU7(newLeft);
+                                            wpfScreenElement.VcUw(newTop);
                                         }
 
                                         // Bounds are refreshed so later elements in this pass see
                                         // the new position.
-                                        wpfScreenElement.w4Zf();
-                                        wpfScreenElement.v41V();
+                                        wpfScreenElement.FcUS();
+                                        wpfScreenElement.Apply();
                                     }
                                 }
                             }
@@ -555,7 +559,7 @@ namespace b4TV
                     // The thread survives any error and pauses 10 seconds so a repeating failure
                     // does not spin.
                     _logger.ErrorAndNotify("Unexpected error:", false);
-                    _logger.R434(e);
+                    _logger.ErrorException(e);
                     _logger.Info("Waiting 10 seconds before continue the thread");
                     Thread.Sleep(10000);
                 }
@@ -570,52 +574,52 @@ namespace b4TV
         /// direction that finds a different spot wins, and finding the current spot returns false.
         /// With MinMoveMode, candidates are collected and the closest one is chosen.
         /// </summary>
-        private bool TryFindFreePosition(j4Zm.L4ZF element, out int newLeft, out int newTop)
+        private bool TryFindFreePosition(ScreenPositioning.WpfScreenElement element, out int newLeft, out int newTop)
         {
-            newLeft = element.A41d();
-            newTop = element.C41C();
+            newLeft = element.Anchor;
+            newTop = element.GetLeft();
             // Refreshed first so the search starts from the element's live position.
-            element.v41V();
+            element.Apply();
             // An element whose monitor has no mapper is left where it is.
-            if (!this._monitorMappers.TryGetValue(element.Y4OK().TargetMonitorHandle, out var targetMonitor))
+            if (!this._monitorMappers.TryGetValue(element.NcUb().TargetMonitorHandle, out var targetMonitor))
                 return false;
-            element.Y4OK().EnsureInitMoveMode();
+            element.NcUb().EnsureInitMoveMode();
             var moves = new List<B4Y8>();
-            for (var i = 0; i < element.Y4OK().DirectionPriorities.Count; ++i)
+            for (var i = 0; i < element.NcUb().DirectionPriorities.Count; ++i)
             {
-                var direction = element.Y4OK().DirectionPriorities[i];
+                var direction = element.NcUb().DirectionPriorities[i];
                 switch (direction)
                 {
-                    case J4Oa.l4OW.Right:
+                    case Directions.Direction.Right:
                     {
                         var x = newLeft;
                         var freeCount = 0;
                         var found = false;
-                        // Scans columns rightwards until K41B() consecutive free columns are
+                        // Scans columns rightwards until GetTop() consecutive free columns are
                         // found. The loop's x++ runs once more after the run is found.
-                        for (; !found && x < element.Y4OK().TargetMonitorInfoEx.U45O.Right; x++)
+                        for (; !found && x < element.NcUb().TargetMonitorInfoEx.EcJB.Right; x++)
                         {
                             var isFree = true;
                             var other = GetElementAt(element, x, newTop);
                             // A blocking element makes x jump past its right edge,
-                            // A41d()+K41B()+1, and the free run restarts.
-                            if (other != null && other.A41d() <= x)
+                            // Anchor+GetTop()+1, and the free run restarts.
+                            if (other != null && other.Anchor <= x)
                             {
                                 isFree = false;
-                                var t = other.A41d() + other.K41B() + 1;
+                                var t = other.Anchor + other.GetTop() + 1;
                                 if (t > x) x = t;
                                 else ++x;
                             }
                             else
                             {
-                                for (var y = element.C41C(); y <= element.C41C() + element.I41u(); y++)
+                                for (var y = element.GetLeft(); y <= element.GetLeft() + element.GetRight(); y++)
                                 {
                                     // Monitor mapper coordinates are relative to the monitor's
                                     // top-left corner.
-                                    var result = targetMonitor.Y42i(x - element.Y4OK().TargetMonitorInfoEx.U45O.Left, y - element.Y4OK().TargetMonitorInfoEx.U45O.Top);
+                                    var result = targetMonitor.GetFreeRun(x - element.NcUb().TargetMonitorInfoEx.EcJB.Left, y - element.NcUb().TargetMonitorInfoEx.EcJB.Top);
                                     // A row counts as free only if the mapper has a result and
-                                    // K4Zg() - o4ZZ() is at least K41B().
-                                    if (result != null && result.K4Zg() - result.o4ZZ() >= element.K41B()) continue;
+                                    // Length() - Offset() is at least the element width.
+                                    if (result != null && result.Length() - result.Offset() >= element.GetTop()) continue;
                                     isFree = false;
                                     break;
                                 }
@@ -624,7 +628,7 @@ namespace b4TV
                             if (isFree)
                             {
                                 ++freeCount;
-                                if (freeCount >= element.K41B()) found = true;
+                                if (freeCount >= element.GetTop()) found = true;
                             }
                             else
                             {
@@ -635,14 +639,14 @@ namespace b4TV
                         if (found)
                         {
                             // x is one past the run, so this is the run's first column. With
-                            // newLeft=100, K41B()=50 and all columns free, x ends at 150 and
+                            // newLeft=100, GetTop()=50 and all columns free, x ends at 150 and
                             // t=100, meaning the element is already in place.
-                            var t = x - element.K41B();
+                            var t = x - element.GetTop();
                             if (t != newLeft)
                             {
                                 // When the preferred side is Right, a right move is taken at once
                                 // even in MinMoveMode.
-                                if (element.Y4OK().MinMoveMode && element.Y4OK().PreferredLocation != toh.Oow.Right)
+                                if (element.NcUb().MinMoveMode && element.NcUb().PreferredLocation != Locations.PreferredSide.Right)
                                 {
                                     // The candidate targets one column left of the run start.
                                     // Offset is its distance from newLeft.
@@ -654,7 +658,7 @@ namespace b4TV
                                 }
                                 else
                                 {
-                                    newLeft = x - element.K41B();
+                                    newLeft = x - element.GetTop();
                                     return true;
                                 }
                             }
@@ -662,36 +666,36 @@ namespace b4TV
                             {
                                 // The current spot is free, so without MinMoveMode no move is
                                 // made.
-                                if (!element.Y4OK().MinMoveMode) return false;
+                                if (!element.NcUb().MinMoveMode) return false;
                             }
                         }
 
                         break;
                     }
-                    case J4Oa.l4OW.Left:
+                    case Directions.Direction.Left:
                     {
-                        var x = newLeft + element.K41B();
+                        var x = newLeft + element.GetTop();
                         var freeCount = 0;
                         var found = false;
-                        for (; !found && x > element.Y4OK().TargetMonitorInfoEx.U45O.Left; x--)
+                        for (; !found && x > element.NcUb().TargetMonitorInfoEx.EcJB.Left; x--)
                         {
                             var isFree = true;
                             var other = GetElementAt(element, x, newTop);
                             // A blocking element whose right edge is at or beyond x makes x jump
-                            // to A41d() - K41B() - 1.
-                            if (other != null && x <= other.A41d() + other.K41B())
+                            // to Anchor - GetTop() - 1.
+                            if (other != null && x <= other.Anchor + other.GetTop())
                             {
                                 isFree = false;
-                                var v = other.A41d() - element.K41B() - 1;
+                                var v = other.Anchor - element.GetTop() - 1;
                                 if (v < x) x = v;
                                 else --x;
                             }
                             else
                             {
-                                for (var y = element.C41C(); y <= element.C41C() + element.I41u(); y++)
+                                for (var y = element.GetLeft(); y <= element.GetLeft() + element.GetRight(); y++)
                                 {
-                                    var result = targetMonitor.Y42i(x + element.K41B() - element.Y4OK().TargetMonitorInfoEx.U45O.Left, y - element.Y4OK().TargetMonitorInfoEx.U45O.Top);
-                                    if (result != null && result.K4Zg() - result.o4ZZ() >= element.K41B()) continue;
+                                    var result = targetMonitor.GetFreeRun(x + element.GetTop() - element.NcUb().TargetMonitorInfoEx.EcJB.Left, y - element.NcUb().TargetMonitorInfoEx.EcJB.Top);
+                                    if (result != null && result.Length() - result.Offset() >= element.GetTop()) continue;
                                     isFree = false;
                                     break;
                                 }
@@ -700,7 +704,7 @@ namespace b4TV
                             if (isFree)
                             {
                                 ++freeCount;
-                                if (freeCount >= element.K41B()) found = true;
+                                if (freeCount >= element.GetTop()) found = true;
                             }
                             else
                             {
@@ -711,14 +715,14 @@ namespace b4TV
                         if (found)
                         {
                             // Only a spot that ends up left of newLeft is recorded. With
-                            // newLeft=100, K41B()=50 and everything free, x ends at 100 and v=150,
+                            // newLeft=100, GetTop()=50 and everything free, x ends at 100 and v=150,
                             // so nothing moves.
-                            var v = x + element.K41B();
+                            var v = x + element.GetTop();
                             if (v < newLeft)
                             {
                                 if (x != newLeft)
                                 {
-                                    if (element.Y4OK().MinMoveMode && element.Y4OK().PreferredLocation != toh.Oow.Left)
+                                    if (element.NcUb().MinMoveMode && element.NcUb().PreferredLocation != Locations.PreferredSide.Left)
                                     {
                                         var move = new B4Y8 { Offset = newLeft - v };
                                         move.M4YB(direction);
@@ -733,29 +737,29 @@ namespace b4TV
                                 }
                                 else
                                 {
-                                    if (!element.Y4OK().MinMoveMode) return false;
+                                    if (!element.NcUb().MinMoveMode) return false;
                                 }
                             }
                         }
 
                         break;
                     }
-                    case J4Oa.l4OW.Bottom:
+                    case Directions.Direction.Bottom:
                     {
                         var freeCount = 0;
                         var y = newTop;
                         int? minFreeWidth = null;
                         // Scans rows downward from newTop, probing only column newLeft, until
-                        // I41u() consecutive free rows are found.
-                        while (freeCount < element.I41u() && y < element.Y4OK().TargetMonitorInfoEx.U45O.Bottom)
+                        // GetRight() consecutive free rows are found.
+                        while (freeCount < element.GetRight() && y < element.NcUb().TargetMonitorInfoEx.EcJB.Bottom)
                         {
                             var other = GetElementAt(element, newLeft, y);
                             if (other != null)
                             {
                                 // Jumps just below the blocking element's bottom edge. The run
                                 // count restarts.
-                                if (other.C41C() + other.I41u() + 1 > y)
-                                    y = other.C41C() + other.I41u() + 1;
+                                if (other.GetLeft() + other.GetRight() + 1 > y)
+                                    y = other.GetLeft() + other.GetRight() + 1;
                                 else
                                     ++y;
                                 freeCount = 0;
@@ -763,11 +767,11 @@ namespace b4TV
                             }
                             else
                             {
-                                var result = targetMonitor.Y42i(newLeft - element.Y4OK().TargetMonitorInfoEx.U45O.Left, y - element.Y4OK().TargetMonitorInfoEx.U45O.Top);
-                                if (result != null && (minFreeWidth == null || result.K4Zg() < minFreeWidth))
-                                    minFreeWidth = result.K4Zg();
+                                var result = targetMonitor.GetFreeRun(newLeft - element.NcUb().TargetMonitorInfoEx.EcJB.Left, y - element.NcUb().TargetMonitorInfoEx.EcJB.Top);
+                                if (result != null && (minFreeWidth == null || result.Length() < minFreeWidth))
+                                    minFreeWidth = result.Length();
 
-                                if (result == null || result.K4Zg() - result.o4ZZ() < element.K41B())
+                                if (result == null || result.Length() - result.Offset() < element.GetTop())
                                 {
                                     freeCount = 0;
                                     minFreeWidth = null;
@@ -781,18 +785,18 @@ namespace b4TV
                             }
                         }
 
-                        // y is one past the run, so y - I41u() is the run's first row. With
-                        // newTop=200, I41u()=30 and all rows free, y ends at 230 and the element
+                        // y is one past the run, so y - GetRight() is the run's first row. With
+                        // newTop=200, GetRight()=30 and all rows free, y ends at 230 and the element
                         // stays.
-                        if (freeCount >= element.I41u())
+                        if (freeCount >= element.GetRight())
                         {
-                            if (y - element.I41u() != newTop)
+                            if (y - element.GetRight() != newTop)
                             {
                                 // The target is one row above the run start.
-                                var top = y - element.I41u() - 1;
+                                var top = y - element.GetRight() - 1;
                                 if (top != newTop)
                                 {
-                                    if (element.Y4OK().MinMoveMode)
+                                    if (element.NcUb().MinMoveMode)
                                     {
                                         var move = new B4Y8 { Offset = top - newTop };
                                         move.M4YB(direction);
@@ -808,26 +812,26 @@ namespace b4TV
                             }
                             else
                             {
-                                if (!element.Y4OK().MinMoveMode) return false;
+                                if (!element.NcUb().MinMoveMode) return false;
                             }
                         }
 
                         break;
                     }
-                    // Mirrors Bottom, scanning upward from newTop + I41u().
-                    case J4Oa.l4OW.Top:
+                    // Mirrors Bottom, scanning upward from newTop + GetRight().
+                    case Directions.Direction.Top:
                     {
                         var freeCount = 0;
-                        var y = newTop + element.I41u();
+                        var y = newTop + element.GetRight();
                         int? minFreeWidth = null;
-                        while (freeCount < element.I41u() && y > element.Y4OK().TargetMonitorInfoEx.U45O.Top)
+                        while (freeCount < element.GetRight() && y > element.NcUb().TargetMonitorInfoEx.EcJB.Top)
                         {
                             var other = GetElementAt(element, newLeft, y);
                             if (other != null)
                             {
-                                if (other.C41C() - element.I41u() - 1 > y)
+                                if (other.GetLeft() - element.GetRight() - 1 > y)
                                 {
-                                    y = other.C41C() - element.I41u() - 1;
+                                    y = other.GetLeft() - element.GetRight() - 1;
                                 }
                                 else
                                 {
@@ -839,11 +843,11 @@ namespace b4TV
                             }
                             else
                             {
-                                var result = targetMonitor.Y42i(newLeft - element.Y4OK().TargetMonitorInfoEx.U45O.Left, y - element.Y4OK().TargetMonitorInfoEx.U45O.Top);
-                                if (result != null && (minFreeWidth == null || result.K4Zg() < minFreeWidth))
-                                    minFreeWidth = result.K4Zg();
+                                var result = targetMonitor.GetFreeRun(newLeft - element.NcUb().TargetMonitorInfoEx.EcJB.Left, y - element.NcUb().TargetMonitorInfoEx.EcJB.Top);
+                                if (result != null && (minFreeWidth == null || result.Length() < minFreeWidth))
+                                    minFreeWidth = result.Length();
 
-                                if (result == null || result.K4Zg() - result.o4ZZ() < element.K41B())
+                                if (result == null || result.Length() - result.Offset() < element.GetTop())
                                 {
                                     freeCount = 0;
                                     minFreeWidth = null;
@@ -858,13 +862,13 @@ namespace b4TV
                         }
 
                         // After the scan, y is the row reached by the last decrement. With
-                        // newTop=200, I41u()=30 and all rows free, y ends at 200 and nothing is
+                        // newTop=200, GetRight()=30 and all rows free, y ends at 200 and nothing is
                         // recorded.
-                        if (freeCount >= element.I41u() && y != newTop)
+                        if (freeCount >= element.GetRight() && y != newTop)
                         {
-                            if (y + element.I41u() != newTop)
+                            if (y + element.GetRight() != newTop)
                             {
-                                if (element.Y4OK().MinMoveMode)
+                                if (element.NcUb().MinMoveMode)
                                 {
                                     var move = new B4Y8 { Offset = newTop - y };
                                     move.M4YB(direction);
@@ -879,7 +883,7 @@ namespace b4TV
                             }
                             else
                             {
-                                if (!element.Y4OK().MinMoveMode) return false;
+                                if (!element.NcUb().MinMoveMode) return false;
                             }
                         }
 
@@ -900,15 +904,15 @@ namespace b4TV
             {
                 switch (move.D4Yv())
                 {
-                    case J4Oa.l4OW.Right:
-                    case J4Oa.l4OW.Left:
+                    case Directions.Direction.Right:
+                    case Directions.Direction.Left:
                     {
                         if (horizontalMove == null || move.Offset < horizontalMove.Offset)
                             horizontalMove = move;
                         break;
                     }
-                    case J4Oa.l4OW.Bottom:
-                    case J4Oa.l4OW.Top:
+                    case Directions.Direction.Bottom:
+                    case Directions.Direction.Top:
                     {
                         if (verticalMove == null || move.Offset < verticalMove.Offset)
                             verticalMove = move;

@@ -1,6 +1,5 @@
-using A4OQ;
-using q4Or;
-using R8e;
+using HttpWebExtensions;
+using D4OB = LicenseModels.ActivationState;
 using System;
 using Unclassified.TxLib;
 
@@ -12,15 +11,15 @@ namespace fdb
         /// An issue code, when present, wins over the other checks. Its values go to ld9 by
         /// position, so their order must match its parameters.
         /// </summary>
-        public static string bdt(this d4Ou status)
+        public static string bdt(this Monitoring.IMonitorWindow status)
         {
-            if (status.C41k().HasValue)
+            if (status.GetActivationIssue().HasValue)
             {
-                return status.C41k().ld9(status.V49X(), status.G49l(), status.k49O(), status.B49c());
+                return status.GetActivationIssue().ld9(status.GetUnknownIssueCode(), status.GetLicenseMaxVersionTime(), status.GetLicenseMaxComputers(), status.GetLicenseMaxUsers());
             }
             // Reached only when there is no issue code. Any other state gets a fixed code so the
             // message can still be traced.
-            if (status.A49q() && !status.M494())
+            if (status.IsLicenseKeyStored() && !status.IsVisible())
             {
                 return Tx.T("_COULD_NOT_VALIDATE_KEY_TEXT_");
             }
@@ -31,22 +30,22 @@ namespace fdb
         /// Checks run from the most basic failure outward: connection first, then HTTP status, then
         /// issue code, then key validity.
         /// </summary>
-        public static string GdE(this F4cR.G4cg.R4g7 result)
+        public static string GdE(this BriroTix.Licensing.BriroTixAccountHelper.LicenseVerificationResult result)
         {
-            if (result.m4gd())
+            if (result.IsConnectionError)
             {
                 return Tx.T("_FAILURE_TEXT_LICENSE_INTERNET_CONNECTION_");
             }
             // Any status outside 200–299 is reported, and the status value goes into the message.
-            if (!result.i4gv().B8Y())
+            if (!result.StatusCode.IsSuccessStatus())
             {
-                return string.Format(Tx.T("_FAILURE_TEXT_LICENSE_SERVER_ERROR_"), result.i4gv());
+                return string.Format(Tx.T("_FAILURE_TEXT_LICENSE_SERVER_ERROR_"), result.StatusCode);
             }
-            if (result.Y4gb().HasValue)
+            if (result.Issue.HasValue)
             {
-                return result.Y4gb().ld9(result.w4gs(), result.H4gI(), result.R4gL(), result.i4gF());
+                return result.Issue.ld9(result.UnknownIssueCode, result.MaxVersionTime, result.MaxComputers, result.MaxUsers);
             }
-            if (!result.p4g6())
+            if (!result.Validated)
             {
                 return Tx.T("_COULD_NOT_VALIDATE_KEY_TEXT_");
             }

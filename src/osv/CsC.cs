@@ -1,36 +1,20 @@
-using B4WF;
-using dbs;
-using DU4;
-using e4O5;
-using hbA;
-using HJ5;
-using j4Zm;
-using L47R;
-using L4O7;
-using LJR;
-using n4W3;
-using OBS;
-using Qs9;
-using S3;
-using syp;
+using Interop2;
+using Platform;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
-using TCU;
-using tuC;
 using Unclassified.TxLib;
 using Logging;
-using y4eq;
 
-namespace osv
+namespace LyG
 {
     /// <summary>
     /// Handle enabling, disabling and managing Picture-in-Picture mode
     /// </summary>
-    public class CsC
+    public class PipSession
     {
         private const uint WS_MAXIMIZE = 0x01000000;
         private const uint WS_MINIMIZE = 0x20000000;
@@ -40,21 +24,21 @@ namespace osv
         /// Every active PiP view. Used for staggering in CenterOnOriginalWindow and for the lookup
         /// in h1f.
         /// </summary>
-        private static readonly List<rUX> shrinkBoxes = new List<rUX>();
+        private static readonly List<ShrinkBox.ShrinkBoxWindow> shrinkBoxes = new List<ShrinkBox.ShrinkBoxWindow>();
         /// <summary>
         /// Only views whose item reports OjD(). B9q does nothing while this list is empty.
         /// </summary>
-        private static readonly List<rUX> trackedShrinkBoxes = new List<rUX>();
+        private static readonly List<ShrinkBox.ShrinkBoxWindow> trackedShrinkBoxes = new List<ShrinkBox.ShrinkBoxWindow>();
         /// <summary>
         /// Shared by all instances and set by P1i. See X9e for how they are used.
         /// </summary>
         private static int hiddenLeft;
         private static int hiddenBottom;
 
-        private readonly Bu8 windowItem;
+        private readonly WindowManagement.ManagedWindow windowItem;
         private bool isRestoring;
-        private rUX shrinkBoxItem;
-        private mbE cropWindow;
+        private ShrinkBox.ShrinkBoxWindow shrinkBoxItem;
+        private BriroTix.Features.ShrinkBox.ShrinkCropBox cropWindow;
         private bool showOriginalWindow;
         private bool isOriginalHidden;
         private bool keepResizeRatio;
@@ -64,7 +48,7 @@ namespace osv
         private int originalTop;
         private int originalWidth;
         private int originalHeight;
-        public L4ZF TM4;
+        public ScreenPositioning.WpfScreenElement AutoMover;
         private bool isMouseInteract;
         private int cropLeft;
         private int cropTop;
@@ -88,17 +72,17 @@ namespace osv
         private double minWidth;
         private double minHeight;
         private IntPtr lastMonitorHandle;
-        private wCM cropMonitor;
+        private Monitoring2.MonitorItem cropMonitor;
         private double minimumSize;
-        private a4WH.c4pO originalRect;
-        private a4WH.N45T sourceMonitorInfo;
-        private a4WH.N45T pipMonitorInfo;
-        private a4WH.c4pO lastOriginalRect;
+        private NativeMethods.NativeRect originalRect;
+        private NativeMethods.MonitorInfo sourceMonitorInfo;
+        private NativeMethods.MonitorInfo pipMonitorInfo;
+        private NativeMethods.NativeRect lastOriginalRect;
         private uint windowThreadId;
         private bool pipMoved;
         private int lastPipLeft;
         private int lastPipTop;
-        private vs1 helper;
+        private ElementMapping.ElementMapper helper;
         private double savedLeft;
         private double savedTop;
         private double savedWidth;
@@ -112,7 +96,7 @@ namespace osv
         /// </summary>
         private DateTime lastCropRefresh = DateTime.MinValue;
 
-        public Bu8 R9R()
+        public WindowManagement.ManagedWindow GetWindowItem()
         {
             return windowItem;
         }
@@ -127,37 +111,37 @@ namespace osv
             isRestoring = value;
         }
 
-        public rUX K9W()
+        public ShrinkBox.ShrinkBoxWindow GetShrinkBox()
         {
             return shrinkBoxItem;
         }
 
-        private void SetShrinkBoxItem(rUX value)
+        private void SetShrinkBoxItem(ShrinkBox.ShrinkBoxWindow value)
         {
             shrinkBoxItem = value;
         }
 
-        public mbE D95()
+        public BriroTix.Features.ShrinkBox.ShrinkCropBox GetCropWindow()
         {
             return cropWindow;
         }
 
-        private void SetCropWindow(mbE value)
+        private void SetCropWindow(BriroTix.Features.ShrinkBox.ShrinkCropBox value)
         {
             cropWindow = value;
         }
 
-        public bool e9P()
+        public bool KeepsOriginalVisible()
         {
             return showOriginalWindow;
         }
 
-        public void F9x(bool value)
+        public void SetShowWindowWhileCropping(bool value)
         {
             showOriginalWindow = value;
         }
 
-        public bool u9G()
+        public bool IsOriginalHidden()
         {
             return isOriginalHidden;
         }
@@ -167,7 +151,7 @@ namespace osv
             isOriginalHidden = value;
         }
 
-        public bool O9b()
+        public bool IsAspectRatioLocked()
         {
             return keepResizeRatio;
         }
@@ -180,7 +164,7 @@ namespace osv
             keepResizeRatio = value;
         }
 
-        public bool r9s()
+        public bool IsLivePreview()
         {
             return isLivePreview;
         }
@@ -195,7 +179,7 @@ namespace osv
             return topmost;
         }
 
-        public void p9M(bool value)
+        public void SetTopmost(bool value)
         {
             topmost = value;
         }
@@ -230,7 +214,7 @@ namespace osv
             originalTop = value;
         }
 
-        public int l9d()
+        public int GetOriginalWidth()
         {
             return originalWidth;
         }
@@ -240,7 +224,7 @@ namespace osv
             originalWidth = value;
         }
 
-        public int m9v()
+        public int GetOriginalHeight()
         {
             return originalHeight;
         }
@@ -250,7 +234,7 @@ namespace osv
             originalHeight = value;
         }
 
-        public bool I9u()
+        public bool IsInteractive()
         {
             return isMouseInteract;
         }
@@ -262,30 +246,30 @@ namespace osv
 
         public int x9w()
         {
-            return R9R().AkP();
+            return GetWindowItem().AkP();
         }
 
         public int o9j()
         {
-            return R9R().GkG();
+            return GetWindowItem().GkG();
         }
 
-        public double r9z()
+        public double GetPipLeft()
         {
             return pipLeft;
         }
 
-        public double g64()
+        public double GetPipTop()
         {
             return pipTop;
         }
 
-        public double g6e()
+        public double GetPipWidth()
         {
             return pipWidth;
         }
 
-        public double L6l()
+        public double GetPipHeight()
         {
             return pipHeight;
         }
@@ -294,36 +278,36 @@ namespace osv
         /// The crop getters refresh from the stored window values first. T6A below uses the cached
         /// values as they are.
         /// </summary>
-        public int x6Y()
+        public int GetCropLeft()
         {
             RefreshCropProps();
             return cropLeft;
         }
 
-        public int B6Z()
+        public int GetCropTop()
         {
             RefreshCropProps();
             return cropTop;
         }
 
-        public int b6c()
+        public int GetCropRight()
         {
             RefreshCropProps();
             return cropRight;
         }
 
-        public int E6R()
+        public int GetCropBottom()
         {
             RefreshCropProps();
             return cropBottom;
         }
 
-        public bool T6A()
+        public bool HasCropState()
         {
             return cropLeft + cropTop + cropRight + cropBottom > 0;
         }
 
-        public bool K6N()
+        public bool IsCropped()
         {
             RefreshCropProps();
             return isCropEnabled;
@@ -341,17 +325,17 @@ namespace osv
             isCropEnabled = value;
         }
 
-        public bool y6S()
+        public bool IsCropPreviewEnabled()
         {
-            return K6N();
+            return IsCropped();
         }
 
-        public bool Y6p()
+        public bool IsCropWindowOpen()
         {
-            return D95() != null;
+            return GetCropWindow() != null;
         }
 
-        public bool P6P()
+        public bool IsInteractReadMode()
         {
             return isInteractReadMode;
         }
@@ -371,7 +355,7 @@ namespace osv
             isOriginalTransparent = value;
         }
 
-        public bool o6b()
+        public bool IsAutoMoveEnabled()
         {
             return autoPosition;
         }
@@ -381,7 +365,7 @@ namespace osv
             autoPosition = value;
         }
 
-        public bool k6s()
+        public bool IsTitleBarEnabled()
         {
             return showTitlebar;
         }
@@ -391,7 +375,7 @@ namespace osv
             showTitlebar = value;
         }
 
-        public bool R66()
+        public bool IsTitleBarPinned()
         {
             return alwaysShowTitleBar;
         }
@@ -401,7 +385,7 @@ namespace osv
             alwaysShowTitleBar = value;
         }
 
-        public bool A6L()
+        public bool IsDragOnNonTextEnabled()
         {
             return smartDrag;
         }
@@ -435,7 +419,7 @@ namespace osv
         /// Settings are read once here. restore makes T1q rebuild from the values stored on the
         /// window instead of its current placement.
         /// </summary>
-        public CsC(Bu8 windowItem, bool restore = false)
+        public PipSession(WindowManagement.ManagedWindow windowItem, bool restore = false)
         {
             this.windowItem = windowItem;
             LoadSettings();
@@ -446,21 +430,21 @@ namespace osv
         /// <summary>
         /// Returns the key that is used to store the settings of a window settings profile
         /// </summary>
-        public static string RsB(Bu8 windowItem)
+        public static string GetAppKey(WindowManagement.ManagedWindow windowItem)
         {
             // The key depends only on Hwe(), so all windows with the same Hwe() share one settings
             // profile.
-            return "PIP_" + windowItem.Hwe();
+            return "PIP_" + windowItem.AppKey();
         }
 
         private string GetSettingsKey()
         {
-            return RsB(R9R());
+            return GetAppKey(GetWindowItem());
         }
 
-        public static bool tsu(IntPtr handle)
+        public static bool IsShrinkBoxHandle(IntPtr handle)
         {
-            return a4WH.g4Sq(handle, "PROP_BRIROTIX_SHRINK_ENABLED") != IntPtr.Zero;
+            return NativeMethods.GetProp(handle, "PROP_BRIROTIX_SHRINK_ENABLED") != IntPtr.Zero;
         }
 
         /// <summary>
@@ -473,33 +457,33 @@ namespace osv
             {
                 return;
             }
-            if (!u9G())
+            if (!IsOriginalHidden())
             {
                 return;
             }
-            a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_ENABLED", new IntPtr(1));
+            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_ENABLED", new IntPtr(1));
             // Boolean flags are written only when true. A missing property reads back as zero,
             // which LoadWindowProps treats as false.
-            if (R9R().njz())
+            if (GetWindowItem().njz())
             {
-                a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_TASKBAR_BUTTON", new IntPtr(1));
+                NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_TASKBAR_BUTTON", new IntPtr(1));
             }
-            a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_IS_LIVE_PREVIEW", new IntPtr(1));
+            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_IS_LIVE_PREVIEW", new IntPtr(1));
             if (wasMaximized)
             {
-                a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_WIN_MAXIMIZED", new IntPtr(1));
+                NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_MAXIMIZED", new IntPtr(1));
             }
-            if (K9W() != null)
+            if (GetShrinkBox() != null)
             {
-                a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_GUI_X_POS", new IntPtr(K9W().hLT()));
-                a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_GUI_Y_POS", new IntPtr(K9W().LLZ()));
-                a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_GUI_X_SIZE", new IntPtr((int)W4WA.J4WS(K9W().QLg())));
-                a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_GUI_Y_SIZE", new IntPtr((int)W4WA.B4WP(K9W().sLA())));
+                NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_X_POS", new IntPtr(GetShrinkBox().GetWindowLeft()));
+                NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_Y_POS", new IntPtr(GetShrinkBox().GetBriroTixPosition()));
+                NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_X_SIZE", new IntPtr((int)Wpf.Helpers.WpfHelpers.ToDipX(GetShrinkBox().GetWindowWidth())));
+                NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_Y_SIZE", new IntPtr((int)Wpf.Helpers.WpfHelpers.ToDipY(GetShrinkBox().GetWindowHeight())));
             }
-            a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_WIN_X_POS", new IntPtr(a9F()));
-            a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_WIN_Y_POS", new IntPtr(L9I()));
-            a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_WIN_X_SIZE", new IntPtr(l9d()));
-            a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_WIN_Y_SIZE", new IntPtr(m9v()));
+            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_X_POS", new IntPtr(a9F()));
+            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_Y_POS", new IntPtr(L9I()));
+            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_X_SIZE", new IntPtr(GetOriginalWidth()));
+            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_Y_SIZE", new IntPtr(GetOriginalHeight()));
             SaveCropProps();
         }
 
@@ -510,30 +494,30 @@ namespace osv
         /// </summary>
         private void LoadWindowProps()
         {
-            SetLivePreview(a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_IS_LIVE_PREVIEW") != IntPtr.Zero);
-            R9R().lkX(a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_TASKBAR_BUTTON") != IntPtr.Zero);
-            SetOriginalLeft(a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_WIN_X_POS").ToInt32());
-            SetOriginalTop(a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_WIN_Y_POS").ToInt32());
-            SetOriginalWidth(a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_WIN_X_SIZE").ToInt32());
-            if (l9d() <= 0)
+            SetLivePreview(NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_IS_LIVE_PREVIEW") != IntPtr.Zero);
+            GetWindowItem().lkX(NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_TASKBAR_BUTTON") != IntPtr.Zero);
+            SetOriginalLeft(NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_X_POS").ToInt32());
+            SetOriginalTop(NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_Y_POS").ToInt32());
+            SetOriginalWidth(NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_X_SIZE").ToInt32());
+            if (GetOriginalWidth() <= 0)
             {
                 SetOriginalWidth(400);
             }
-            SetOriginalHeight(a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_WIN_Y_SIZE").ToInt32());
-            if (m9v() <= 0)
+            SetOriginalHeight(NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_Y_SIZE").ToInt32());
+            if (GetOriginalHeight() <= 0)
             {
                 SetOriginalHeight(400);
             }
-            originalRect = new a4WH.c4pO(a9F(), L9I(), a9F() + l9d(), L9I() + m9v());
-            wasMaximized = a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_WIN_MAXIMIZED") != IntPtr.Zero;
-            pipLeft = a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_GUI_X_POS").ToInt32();
-            pipTop = a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_GUI_Y_POS").ToInt32();
-            pipWidth = a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_GUI_X_SIZE").ToInt32();
+            originalRect = new NativeMethods.NativeRect(a9F(), L9I(), a9F() + GetOriginalWidth(), L9I() + GetOriginalHeight());
+            wasMaximized = NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_MAXIMIZED") != IntPtr.Zero;
+            pipLeft = NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_X_POS").ToInt32();
+            pipTop = NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_Y_POS").ToInt32();
+            pipWidth = NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_X_SIZE").ToInt32();
             if (pipWidth <= 0d)
             {
                 pipWidth = 0d;
             }
-            pipHeight = a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_GUI_Y_SIZE").ToInt32();
+            pipHeight = NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_Y_SIZE").ToInt32();
             if (pipWidth <= 0d)
             {
                 pipHeight = 0d;
@@ -543,37 +527,37 @@ namespace osv
 
         private void RemoveWindowProps()
         {
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_ENABLED");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_TASKBAR_BUTTON");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_IS_LIVE_PREVIEW");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_OLD_EX_STYLE");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_WIN_X_POS");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_WIN_Y_POS");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_WIN_X_SIZE");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_WIN_Y_SIZE");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_GUI_X_POS");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_GUI_Y_POS");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_GUI_X_SIZE");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_GUI_Y_SIZE");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_ENABLED");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_TASKBAR_BUTTON");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_IS_LIVE_PREVIEW");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_OLD_EX_STYLE");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_X_POS");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_Y_POS");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_X_SIZE");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_Y_SIZE");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_X_POS");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_Y_POS");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_X_SIZE");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_Y_SIZE");
             RemoveCropProps();
         }
 
         private void RemoveCropProps()
         {
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_ENABLED");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_LEFT");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_TOP");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_RIGHT");
-            a4WH.d4Sl(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_BOTTOM");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_ENABLED");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_LEFT");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_TOP");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_RIGHT");
+            NativeMethods.RemoveProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_BOTTOM");
         }
 
         private void LoadCropProps()
         {
-            isCropEnabled = a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_ENABLED") != IntPtr.Zero;
-            cropLeft = a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_LEFT").ToInt32();
-            cropTop = a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_TOP").ToInt32();
-            cropRight = a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_RIGHT").ToInt32();
-            cropBottom = a4WH.g4Sq(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_BOTTOM").ToInt32();
+            isCropEnabled = NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_ENABLED") != IntPtr.Zero;
+            cropLeft = NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_LEFT").ToInt32();
+            cropTop = NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_TOP").ToInt32();
+            cropRight = NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_RIGHT").ToInt32();
+            cropBottom = NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_BOTTOM").ToInt32();
         }
 
         /// <summary>
@@ -581,20 +565,20 @@ namespace osv
         /// </summary>
         private void SaveCropProps()
         {
-            if (!u9G())
+            if (!IsOriginalHidden())
             {
                 return;
             }
-            a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_ENABLED", new IntPtr(isCropEnabled ? 1 : 0));
-            a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_LEFT", new IntPtr(cropLeft));
-            a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_TOP", new IntPtr(cropTop));
-            a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_RIGHT", new IntPtr(cropRight));
-            a4WH.y4Se(R9R().XVV(), "PROP_BRIROTIX_SHRINK_CROP_BOTTOM", new IntPtr(cropBottom));
+            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_ENABLED", new IntPtr(isCropEnabled ? 1 : 0));
+            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_LEFT", new IntPtr(cropLeft));
+            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_TOP", new IntPtr(cropTop));
+            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_RIGHT", new IntPtr(cropRight));
+            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_CROP_BOTTOM", new IntPtr(cropBottom));
         }
 
         private void RefreshCropProps()
         {
-            if (!YA.J49() || R9R().BVh())
+            if (!AppCore.ShellApplication.HasIpcServer() || GetWindowItem().BVh())
             {
                 return;
             }
@@ -614,13 +598,13 @@ namespace osv
         /// </summary>
         private void LoadSettings()
         {
-            F9x(BriroTix.Settings.mqb().Features.Shrink.ShowOriginalWindow);
+            SetShowWindowWhileCropping(BriroTix.Settings.Instance.Features.Shrink.ShowOriginalWindow);
             // The default PiP starts square until a profile or stored values override it.
-            pipWidth = pipHeight = BriroTix.Settings.mqb().Features.Shrink.ShrinkDefaultSize;
-            if (YA.v4G().h49K())
+            pipWidth = pipHeight = BriroTix.Settings.Instance.Features.Shrink.ShrinkDefaultSize;
+            if (AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
                 string key = GetSettingsKey();
-                BriroTix.Settings.WindowSettingsType windowSettings = BriroTix.Settings.mqb().Tq3(key);
+                BriroTix.Settings.WindowSettingsType windowSettings = BriroTix.Settings.Instance.GetWindowSettings(key);
                 if (windowSettings != null)
                 {
                     SetKeepResizeRatio(windowSettings.FeaturesSettings.ShrinkMode.KeepResizeRatio);
@@ -646,16 +630,16 @@ namespace osv
                 }
                 else
                 {
-                    SetLivePreview(BriroTix.Settings.mqb().Features.Shrink.EnableLivePreview);
-                    SetKeepResizeRatio(BriroTix.Settings.mqb().Features.Shrink.KeepResizeRatio);
-                    S6J(BriroTix.Settings.mqb().Features.Shrink.EnableSmartDrag);
-                    B6x(BriroTix.Settings.mqb().Features.Shrink.EnableInteractReadMode);
-                    if (BriroTix.Settings.mqb().Features.Shrink.EnableMouseInteract)
+                    SetLivePreview(BriroTix.Settings.Instance.Features.Shrink.EnableLivePreview);
+                    SetKeepResizeRatio(BriroTix.Settings.Instance.Features.Shrink.KeepResizeRatio);
+                    S6J(BriroTix.Settings.Instance.Features.Shrink.EnableSmartDrag);
+                    B6x(BriroTix.Settings.Instance.Features.Shrink.EnableInteractReadMode);
+                    if (BriroTix.Settings.Instance.Features.Shrink.EnableMouseInteract)
                     {
                         // With the app restriction on, interaction is enabled only when this app's
                         // Hwe() is in the list. The match ignores case and uses current-culture
                         // rules.
-                        SetMouseInteract(!BriroTix.Settings.mqb().Features.Shrink.EnableInteractForSpecificApps || BriroTix.Settings.mqb().Features.Shrink.MouseInteractApps.Any(IsCurrentApp));
+                        SetMouseInteract(!BriroTix.Settings.Instance.Features.Shrink.EnableInteractForSpecificApps || BriroTix.Settings.Instance.Features.Shrink.MouseInteractApps.Any(IsCurrentApp));
                     }
                     else
                     {
@@ -663,19 +647,19 @@ namespace osv
                     }
                 }
                 // These three always follow the global settings, even when a profile exists.
-                SetAutoPosition(BriroTix.Settings.mqb().Features.Shrink.AutoPosition);
-                W61(BriroTix.Settings.mqb().Features.Shrink.ShowTitlebar);
-                SetAlwaysShowTitleBar(BriroTix.Settings.mqb().Features.Shrink.AlwaysShowTitleBar);
+                SetAutoPosition(BriroTix.Settings.Instance.Features.Shrink.AutoPosition);
+                W61(BriroTix.Settings.Instance.Features.Shrink.ShowTitlebar);
+                SetAlwaysShowTitleBar(BriroTix.Settings.Instance.Features.Shrink.AlwaysShowTitleBar);
             }
         }
 
-        public vs1 n14()
+        public ElementMapping.ElementMapper GetElementMapper()
         {
             if (helper != null)
             {
                 return helper;
             }
-            helper = new vs1(R9R());
+            helper = new ElementMapping.ElementMapper(GetWindowItem());
             return helper;
         }
 
@@ -685,32 +669,32 @@ namespace osv
         /// </summary>
         public void y1K()
         {
-            if (YA.v4G().h49K())
+            if (AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
-                if (K9W() != null)
+                if (GetShrinkBox() != null)
                 {
-                    if (!r9s() && BriroTix.Settings.mqb().Features.Shrink.EnableLivePreview)
+                    if (!IsLivePreview() && BriroTix.Settings.Instance.Features.Shrink.EnableLivePreview)
                     {
                         u1J();
                     }
-                    if (!O9b() && BriroTix.Settings.mqb().Features.Shrink.KeepResizeRatio)
+                    if (!IsAspectRatioLocked() && BriroTix.Settings.Instance.Features.Shrink.KeepResizeRatio)
                     {
                         N1F();
                     }
                 }
                 else
                 {
-                    SetLivePreview(BriroTix.Settings.mqb().Features.Shrink.EnableLivePreview);
-                    SetKeepResizeRatio(BriroTix.Settings.mqb().Features.Shrink.KeepResizeRatio);
+                    SetLivePreview(BriroTix.Settings.Instance.Features.Shrink.EnableLivePreview);
+                    SetKeepResizeRatio(BriroTix.Settings.Instance.Features.Shrink.KeepResizeRatio);
                 }
             }
-            else if (K9W() != null)
+            else if (GetShrinkBox() != null)
             {
-                if (r9s())
+                if (IsLivePreview())
                 {
                     Q1H();
                 }
-                if (O9b())
+                if (IsAspectRatioLocked())
                 {
                     D1m();
                 }
@@ -732,22 +716,22 @@ namespace osv
         /// teardown. It returns quietly when a view already exists. If SU7 fails it reports through
         /// onError without throwing. Any exception undoes the work, calls onError and is rethrown.
         /// </summary>
-        public void T1q(Action onSuccess = null, Action<string> onError = null, bool placeAtDefault = true, bool placeOverCrop = false)
+        public void Shrink(Action onSuccess = null, Action<string> onError = null, bool placeAtDefault = true, bool placeOverCrop = false)
         {
             try
             {
                 log.Info("Start shrinking WindowItem");
                 // Taken before anything moves, so the code below and w1G can compare the source
                 // monitor with the monitor the PiP lands on.
-                sourceMonitorInfo = R9R().fkY().Info.Y45Y();
+                sourceMonitorInfo = GetWindowItem().MonitorItem().Info.ucJ6();
                 string error;
                 // On restore the placement comes from the values stored on the window
                 // (LoadWindowProps), not from the window's current placement.
                 if (!c9A())
                 {
-                    a4WH.H4pP placement = default(a4WH.H4pP);
-                    a4WH.y4ah(R9R().XVV(), ref placement);
-                    originalRect = placement.i4pE;
+                    NativeMethods.WindowAttributeData placement = default(NativeMethods.WindowAttributeData);
+                    NativeMethods.GetWindowPlacement(GetWindowItem().Handle(), ref placement);
+                    originalRect = placement.NormalPosition;
                 }
                 // The constructor loads settings once. After t1e clears the flag they are read
                 // again here.
@@ -755,46 +739,46 @@ namespace osv
                 {
                     LoadSettings();
                 }
-                if (K9W() != null)
+                if (GetShrinkBox() != null)
                 {
                     return;
                 }
-                SetShrinkBoxItem(new rUX(this) { Topmost = B96() });
+                SetShrinkBoxItem(new ShrinkBox.ShrinkBoxWindow(this) { Topmost = B96() });
                 // A minimumSize of 0 means no view has been built yet, so the default size seeds
                 // the square minimum. Later rebuilds reuse the last pipWidth.
                 if (minimumSize == 0d)
                 {
-                    K9W().Width = K9W().Height = BriroTix.Settings.mqb().Features.Shrink.ShrinkDefaultSize;
-                    minimumSize = K9W().Width;
-                    minWidth = minHeight = K9W().Width;
+                    GetShrinkBox().Width = GetShrinkBox().Height = BriroTix.Settings.Instance.Features.Shrink.ShrinkDefaultSize;
+                    minimumSize = GetShrinkBox().Width;
+                    minWidth = minHeight = GetShrinkBox().Width;
                 }
                 else
                 {
-                    K9W().Width = K9W().Height = pipWidth;
+                    GetShrinkBox().Width = GetShrinkBox().Height = pipWidth;
                 }
-                pipMonitorInfo = R9R().fkY().Info.Y45Y();
+                pipMonitorInfo = GetWindowItem().MonitorItem().Info.ucJ6();
                 // The stored PiP position only holds for the monitor it was saved on. A different
                 // monitor handle drops it, so the view is centred again.
-                if (lastMonitorHandle != IntPtr.Zero && lastMonitorHandle != R9R().bkq())
+                if (lastMonitorHandle != IntPtr.Zero && lastMonitorHandle != GetWindowItem().MonitorHandle())
                 {
                     hasPipPosition = false;
                     SetOriginalTop(0);
                     SetOriginalLeft(0);
-                    lastMonitorHandle = R9R().bkq();
+                    lastMonitorHandle = GetWindowItem().MonitorHandle();
                 }
                 // A crop saved at another monitor scale no longer matches the content, so the crop
                 // is dropped and the PiP is resized to the window's ratio. For example, pipWidth
                 // 400 with VwC 900 and vwy 1600 gives pipHeight 225.
-                if (cropMonitor != null && !Cdm.PdF.wdi(cropMonitor.yCv(), R9R().fkY().yCv()))
+                if (cropMonitor != null && !UnclassifiedSharedLibrary.Win32.Win32Extensions.IsCloseTo(cropMonitor.GetInverseWidthScale(), GetWindowItem().MonitorItem().GetInverseWidthScale()))
                 {
                     SetCropEnabled(false);
                     if (pipWidth > pipHeight)
                     {
-                        pipHeight = (int)(pipWidth * ((double)R9R().VwC() / R9R().vwy()));
+                        pipHeight = (int)(pipWidth * ((double)GetWindowItem().VwC() / GetWindowItem().vwy()));
                     }
                     else
                     {
-                        pipWidth = (int)(pipHeight * ((double)R9R().vwy() / R9R().VwC()));
+                        pipWidth = (int)(pipHeight * ((double)GetWindowItem().vwy() / GetWindowItem().VwC()));
                     }
                     cropLeft = cropRight = cropTop = cropBottom = 0;
                     SaveCropProps();
@@ -803,7 +787,7 @@ namespace osv
                 {
                     LoadWindowProps();
                     P1i();
-                    R9R().NQM();
+                    GetWindowItem().NQM();
                     ResetInvalidCrop();
                     SetOriginalHidden(true);
                 }
@@ -811,14 +795,14 @@ namespace osv
                 {
                     // Puts the PiP exactly over the cropped area on screen. Crop values are scaled
                     // by the monitor's yCv() and offset from Bwo()/iwE().
-                    pipWidth = W4WA.J4WS((cropRight - cropLeft) * R9R().fkY().yCv());
-                    pipHeight = W4WA.B4WP((cropBottom - cropTop) * R9R().fkY().yCv());
-                    pipLeft = W4WA.J4WS(R9R().Bwo() + cropLeft * R9R().fkY().yCv());
-                    pipTop = W4WA.B4WP(R9R().iwE() + cropTop * R9R().fkY().yCv());
-                    SetOriginalLeft(R9R().GwN());
-                    SetOriginalTop(R9R().SwS());
-                    SetOriginalWidth(R9R().ow7());
-                    SetOriginalHeight(R9R().zw0());
+                    pipWidth = Wpf.Helpers.WpfHelpers.ToDipX((cropRight - cropLeft) * GetWindowItem().MonitorItem().GetInverseWidthScale());
+                    pipHeight = Wpf.Helpers.WpfHelpers.ToDipY((cropBottom - cropTop) * GetWindowItem().MonitorItem().GetInverseWidthScale());
+                    pipLeft = Wpf.Helpers.WpfHelpers.ToDipX(GetWindowItem().Bwo() + cropLeft * GetWindowItem().MonitorItem().GetInverseWidthScale());
+                    pipTop = Wpf.Helpers.WpfHelpers.ToDipY(GetWindowItem().iwE() + cropTop * GetWindowItem().MonitorItem().GetInverseWidthScale());
+                    SetOriginalLeft(GetWindowItem().GwN());
+                    SetOriginalTop(GetWindowItem().SwS());
+                    SetOriginalWidth(GetWindowItem().ow7());
+                    SetOriginalHeight(GetWindowItem().zw0());
                     hasPipPosition = true;
                 }
                 else if (placeAtDefault)
@@ -830,8 +814,8 @@ namespace osv
                     bool recenter = !hasPipPosition;
                     if (!recenter)
                     {
-                        a4WH.c4pO pipRect = new a4WH.c4pO((int)W4WA.p4Wp(pipLeft), (int)W4WA.a4Wx(pipTop), (int)W4WA.p4Wp(pipLeft + pipWidth), (int)W4WA.a4Wx(pipTop + pipHeight));
-                        if (a4WH.W4Wj(ref pipRect, a4WH.p455.MONITOR_DEFAULTTONULL) == IntPtr.Zero)
+                        NativeMethods.NativeRect pipRect = new NativeMethods.NativeRect((int)Wpf.Helpers.WpfHelpers.DipsToPixelsX(pipLeft), (int)Wpf.Helpers.WpfHelpers.DipsToPixelsY(pipTop), (int)Wpf.Helpers.WpfHelpers.DipsToPixelsX(pipLeft + pipWidth), (int)Wpf.Helpers.WpfHelpers.DipsToPixelsY(pipTop + pipHeight));
+                        if (NativeMethods.MonitorFromRect(ref pipRect, NativeMethods.MonitorDefault.MONITOR_DEFAULTTONULL) == IntPtr.Zero)
                         {
                             recenter = true;
                         }
@@ -841,19 +825,19 @@ namespace osv
                         CenterOnOriginalWindow();
                         hasPipPosition = true;
                     }
-                    SetOriginalLeft(R9R().GwN());
-                    SetOriginalTop(R9R().SwS());
-                    SetOriginalWidth(R9R().ow7());
-                    SetOriginalHeight(R9R().zw0());
+                    SetOriginalLeft(GetWindowItem().GwN());
+                    SetOriginalTop(GetWindowItem().SwS());
+                    SetOriginalWidth(GetWindowItem().ow7());
+                    SetOriginalHeight(GetWindowItem().zw0());
                 }
                 UpdateMinimumSize();
                 // When the two monitor origins differ, the PiP is shifted by their difference and
                 // then clamped inside the source monitor. For example, source at 0, PiP monitor at
                 // 1920, pipLeft 2500 gives 580.
-                if (pipMonitorInfo.X45Z.Left != sourceMonitorInfo.X45Z.Left || pipMonitorInfo.X45Z.Top != sourceMonitorInfo.X45Z.Top)
+                if (pipMonitorInfo.MonitorArea.Left != sourceMonitorInfo.MonitorArea.Left || pipMonitorInfo.MonitorArea.Top != sourceMonitorInfo.MonitorArea.Top)
                 {
-                    a4WH.c4pO sourceBounds = W4WA.s4W5(sourceMonitorInfo.X45Z);
-                    a4WH.c4pO pipBounds = W4WA.s4W5(pipMonitorInfo.X45Z);
+                    NativeMethods.NativeRect sourceBounds = Wpf.Helpers.WpfHelpers.ConvertRectToDips(sourceMonitorInfo.MonitorArea);
+                    NativeMethods.NativeRect pipBounds = Wpf.Helpers.WpfHelpers.ConvertRectToDips(pipMonitorInfo.MonitorArea);
                     pipLeft += sourceBounds.Left - pipBounds.Left;
                     pipTop += sourceBounds.Top - pipBounds.Top;
                     if (pipLeft < sourceBounds.Left)
@@ -873,10 +857,10 @@ namespace osv
                         pipTop = sourceBounds.Bottom - pipHeight;
                     }
                 }
-                if (!K9W().SU7(pipLeft, pipTop, pipWidth, pipHeight, out error))
+                if (!GetShrinkBox().ShowShrinkBox(pipLeft, pipTop, pipWidth, pipHeight, out error))
                 {
-                    // Clearing the box leaves K9W() null, so a later T1q call can build it again.
-                    K9W().Close();
+                    // Clearing the box leaves GetShrinkBox() null, so a later T1q call can build it again.
+                    GetShrinkBox().Close();
                     SetShrinkBoxItem(null);
                     if (onError != null)
                     {
@@ -884,11 +868,11 @@ namespace osv
                     }
                     return;
                 }
-                lastPipLeft = (int)K9W().Left;
-                lastPipTop = (int)K9W().Top;
-                if (!e9P())
+                lastPipLeft = (int)GetShrinkBox().Left;
+                lastPipTop = (int)GetShrinkBox().Top;
+                if (!KeepsOriginalVisible())
                 {
-                    bool livePreview = r9s();
+                    bool livePreview = IsLivePreview();
                     // A restored window was already hidden in an earlier session. A live hide can
                     // fail (transparency not applied), and then it falls back to the minimized
                     // hide.
@@ -909,30 +893,30 @@ namespace osv
                 {
                     // With the original left visible, only its maximized state is recorded, for
                     // later restores.
-                    wasMaximized = (R9R().WindowStyle & WS_MAXIMIZE) != 0u;
+                    wasMaximized = (GetWindowItem().WindowStyle & WS_MAXIMIZE) != 0u;
                 }
-                if (o6b())
+                if (IsAutoMoveEnabled())
                 {
-                    w1O();
+                    EnableAutoPosition();
                 }
-                if (k6s())
+                if (IsTitleBarEnabled())
                 {
                     H1T();
-                    if (R66())
+                    if (IsTitleBarPinned())
                     {
                         u12();
                     }
                 }
-                if (r9s() && I9u())
+                if (IsLivePreview() && IsInteractive())
                 {
-                    J1y(null, null);
+                    EnableMouseInteract(null, null);
                 }
                 // The box is registered only after every step succeeded, so shrinkBoxes never
                 // holds a view that failed to build.
-                shrinkBoxes.Add(K9W());
-                if (R9R().OjD())
+                shrinkBoxes.Add(GetShrinkBox());
+                if (GetWindowItem().OjD())
                 {
-                    trackedShrinkBoxes.Add(K9W());
+                    trackedShrinkBoxes.Add(GetShrinkBox());
                 }
                 SetRestoring(false);
                 // From here on FitToSourceRatio keeps the PiP's own longer side instead of the
@@ -949,7 +933,7 @@ namespace osv
                 // The original is shown before the teardown so it is not left hidden or
                 // transparent.
                 w1G();
-                O1a(false, false, true);
+                Unshrink(false, false, true);
                 if (onError != null)
                 {
                     onError(ex.Message);
@@ -964,9 +948,9 @@ namespace osv
         /// </summary>
         public void H1l()
         {
-            if (k6s() != BriroTix.Settings.mqb().Features.Shrink.ShowTitlebar)
+            if (IsTitleBarEnabled() != BriroTix.Settings.Instance.Features.Shrink.ShowTitlebar)
             {
-                if (BriroTix.Settings.mqb().Features.Shrink.ShowTitlebar)
+                if (BriroTix.Settings.Instance.Features.Shrink.ShowTitlebar)
                 {
                     H1T();
                 }
@@ -975,9 +959,9 @@ namespace osv
                     F1Y();
                 }
             }
-            if (R66() != BriroTix.Settings.mqb().Features.Shrink.AlwaysShowTitleBar)
+            if (IsTitleBarPinned() != BriroTix.Settings.Instance.Features.Shrink.AlwaysShowTitleBar)
             {
-                if (BriroTix.Settings.mqb().Features.Shrink.AlwaysShowTitleBar)
+                if (BriroTix.Settings.Instance.Features.Shrink.AlwaysShowTitleBar)
                 {
                     u12();
                 }
@@ -986,9 +970,9 @@ namespace osv
                     o1Z();
                 }
             }
-            if (A6L() != BriroTix.Settings.mqb().Features.Shrink.EnableSmartDrag)
+            if (IsDragOnNonTextEnabled() != BriroTix.Settings.Instance.Features.Shrink.EnableSmartDrag)
             {
-                if (BriroTix.Settings.mqb().Features.Shrink.EnableSmartDrag)
+                if (BriroTix.Settings.Instance.Features.Shrink.EnableSmartDrag)
                 {
                     r1C();
                 }
@@ -997,9 +981,9 @@ namespace osv
                     u1v();
                 }
             }
-            if (r9s() != BriroTix.Settings.mqb().Features.Shrink.EnableLivePreview)
+            if (IsLivePreview() != BriroTix.Settings.Instance.Features.Shrink.EnableLivePreview)
             {
-                if (BriroTix.Settings.mqb().Features.Shrink.EnableLivePreview)
+                if (BriroTix.Settings.Instance.Features.Shrink.EnableLivePreview)
                 {
                     u1J();
                 }
@@ -1008,9 +992,9 @@ namespace osv
                     Q1H();
                 }
             }
-            if (e9P() != BriroTix.Settings.mqb().Features.Shrink.ShowOriginalWindow)
+            if (KeepsOriginalVisible() != BriroTix.Settings.Instance.Features.Shrink.ShowOriginalWindow)
             {
-                if (BriroTix.Settings.mqb().Features.Shrink.ShowOriginalWindow)
+                if (BriroTix.Settings.Instance.Features.Shrink.ShowOriginalWindow)
                 {
                     w1G();
                 }
@@ -1019,66 +1003,66 @@ namespace osv
                     j10();
                 }
             }
-            B6x(BriroTix.Settings.mqb().Features.Shrink.EnableInteractReadMode);
+            B6x(BriroTix.Settings.Instance.Features.Shrink.EnableInteractReadMode);
         }
 
         public void H1T()
         {
             W61(true);
-            K9W().dUY();
+            GetShrinkBox().dUY();
         }
 
         public void F1Y()
         {
             W61(false);
-            K9W().xU2();
+            GetShrinkBox().xU2();
         }
 
         public void u12()
         {
             SetAlwaysShowTitleBar(true);
-            K9W().PUZ();
+            GetShrinkBox().PUZ();
         }
 
         public void o1Z()
         {
             SetAlwaysShowTitleBar(false);
-            K9W().qUO();
+            GetShrinkBox().qUO();
         }
 
         /// <summary>
         /// The queued action waits two seconds before attaching. It then checks h49K() and the PiP
         /// again.
         /// </summary>
-        public void w1O()
+        public void EnableAutoPosition()
         {
-            d4ee.h4eS();
-            cBa.LBG(new Action(AttachAutoPosition), "UHBLB", true, null);
+            Hcit.WindowManager.InitializeAnchorEngine();
+            Usy.QueueManager.RunQueuedActionWithOptionalWait(new Action(AttachAutoPosition), "UHBLB", true, null);
         }
 
-        public void N1c()
+        public void DisableAutoPosition()
         {
-            cBa.LBG(new Action(DetachAutoPosition), "BJ42N", true, null);
+            Usy.QueueManager.RunQueuedActionWithOptionalWait(new Action(DetachAutoPosition), "BJ42N", true, null);
         }
 
         public void X1g()
         {
-            if (!u9G())
+            if (!IsOriginalHidden())
             {
                 return;
             }
             w1G();
-            F9x(true);
+            SetShowWindowWhileCropping(true);
         }
 
         public void E1R()
         {
-            if (u9G())
+            if (IsOriginalHidden())
             {
                 return;
             }
             j10();
-            F9x(false);
+            SetShowWindowWhileCropping(false);
         }
 
         /// <summary>
@@ -1087,17 +1071,17 @@ namespace osv
         /// </summary>
         public void B1n()
         {
-            if (K6N())
+            if (IsCropped())
             {
-                R9R().aQc();
+                GetWindowItem().aQc();
                 SaveCropLayout();
             }
-            if (K9W() != null)
+            if (GetShrinkBox() != null)
             {
-                if (lastPipLeft != (int)K9W().Left || lastPipTop != (int)K9W().Top)
+                if (lastPipLeft != (int)GetShrinkBox().Left || lastPipTop != (int)GetShrinkBox().Top)
                 {
-                    lastPipLeft = (int)K9W().Left;
-                    lastPipTop = (int)K9W().Top;
+                    lastPipLeft = (int)GetShrinkBox().Left;
+                    lastPipTop = (int)GetShrinkBox().Top;
                     pipMoved = true;
                 }
             }
@@ -1105,43 +1089,40 @@ namespace osv
 
         public void M1A()
         {
-            if (TM4 == null)
+            if (AutoMover == null)
             {
                 return;
             }
-            a4WH.c4pO rect = default(a4WH.c4pO);
-            a4WH.y4aY(K9W().yLe(), ref rect);
-            TM4.S4Zd(rect.Left);
-            TM4.m4Zv(rect.Top);
-            TM4.C418(rect.Left);
-            TM4.V41v(rect.Top);
-            TM4.u41r(rect.Right - rect.Left);
-            TM4.g41Q(rect.Bottom - rect.Top);
+            NativeMethods.NativeRect rect = default(NativeMethods.NativeRect);
+            NativeMethods.GetWindowRect(GetShrinkBox().GetWindowHandle(), ref rect);
+            AutoMover.JcU7(rect.Left);
+            AutoMover.VcUw(rect.Top);
+            AutoMover.Apply();
         }
 
         /// <summary>
         /// An empty state is returned when the monitor scale has changed by more than 0.01, or when
         /// an active crop extends beyond the current source size.
         /// </summary>
-        public FJS p13()
+        public CropOriginRef GetCropOrigin()
         {
-            if (cropMonitor != null && Math.Abs(R9R().fkY().yCv() - cropMonitor.yCv()) > 0.01)
+            if (cropMonitor != null && Math.Abs(GetWindowItem().MonitorItem().GetInverseWidthScale() - cropMonitor.GetInverseWidthScale()) > 0.01)
             {
-                return new FJS(null);
+                return new CropOriginRef();
             }
             if (isCropEnabled)
             {
-                if (cropRight > R9R().vwy() || cropBottom > R9R().VwC())
+                if (cropRight > GetWindowItem().vwy() || cropBottom > GetWindowItem().VwC())
                 {
-                    return new FJS(null);
+                    return new CropOriginRef();
                 }
             }
-            FJS cropState = new FJS(null);
-            cropState.gJ7(isCropEnabled);
-            cropState.bJ0(cropLeft);
-            cropState.MJo(cropTop);
-            cropState.TJE(cropRight);
-            cropState.NJ9(cropBottom);
+            CropOriginRef cropState = new CropOriginRef();
+            cropState.Enabled = isCropEnabled;
+            cropState.Left = cropLeft;
+            cropState.Top = cropTop;
+            cropState.Right = cropRight;
+            cropState.Bottom = cropBottom;
             return cropState;
         }
 
@@ -1151,11 +1132,11 @@ namespace osv
         /// </summary>
         private void SaveCropLayout()
         {
-            if (K6N() && K9W() != null)
+            if (IsCropped() && GetShrinkBox() != null)
             {
-                savedLeft = K9W().Left;
-                savedTop = K9W().Top;
-                if (!Y6p())
+                savedLeft = GetShrinkBox().Left;
+                savedTop = GetShrinkBox().Top;
+                if (!IsCropWindowOpen())
                 {
                     savedWidth = pipWidth;
                     savedHeight = pipHeight;
@@ -1168,47 +1149,47 @@ namespace osv
         /// <summary>
         /// A hidden PiP has no meaningful geometry, so the cached values are left untouched.
         /// </summary>
-        public void E1W()
+        public void UpdatePipGeometry()
         {
-            if (!K9W().IsVisible)
+            if (!GetShrinkBox().IsVisible)
             {
                 return;
             }
-            pipLeft = K9W().Left;
-            pipTop = K9W().Top;
-            pipWidth = K9W().Width;
-            pipHeight = K9W().Height;
+            pipLeft = GetShrinkBox().Left;
+            pipTop = GetShrinkBox().Top;
+            pipWidth = GetShrinkBox().Width;
+            pipHeight = GetShrinkBox().Height;
         }
 
         /// <summary>
         /// Tears down the PiP and brings back the original. The PiP's geometry, monitor and opacity
-        /// are read before Close, because K9W() is null afterwards.
+        /// are read before Close, because GetShrinkBox() is null afterwards.
         /// </summary>
-        public void O1a(bool minimizeOriginal = false, bool closeWindowItem = false, bool restoreOriginal = true)
+        public void Unshrink(bool minimizeOriginal = false, bool closeWindowItem = false, bool restoreOriginal = true)
         {
             byte? opacity = null;
-            if (K9W() != null)
+            if (GetShrinkBox() != null)
             {
-                if (d4ee.y4qQ() != null)
+                if (Hcit.WindowManager.GetAnchorEngine() != null)
                 {
-                    d4ee.y4qQ().z41f(K9W());
+                    Hcit.WindowManager.GetAnchorEngine().RemoveElement(GetShrinkBox());
                 }
-                TM4 = null;
-                E1W();
-                pipMonitorInfo = K9W().CurrentMonitorInfoEx.Y45Y();
-                lastMonitorHandle = K9W().CurrentMonitorHandle;
-                shrinkBoxes.Remove(K9W());
-                if (R9R().OjD())
+                AutoMover = null;
+                UpdatePipGeometry();
+                pipMonitorInfo = GetShrinkBox().CurrentMonitorInfoEx.ucJ6();
+                lastMonitorHandle = GetShrinkBox().CurrentMonitorHandle;
+                shrinkBoxes.Remove(GetShrinkBox());
+                if (GetWindowItem().OjD())
                 {
-                    trackedShrinkBoxes.Remove(K9W());
+                    trackedShrinkBoxes.Remove(GetShrinkBox());
                 }
                 if (g9L())
                 {
                     // The PiP's current opacity is carried over to the original only when
                     // restoreOpacity is set.
-                    opacity = K47g.p47W(K9W().yLe());
+                    opacity = WindowNative.GetWindowOpacity(GetShrinkBox().GetWindowHandle());
                 }
-                K9W().Close();
+                GetShrinkBox().Close();
                 SetShrinkBoxItem(null);
             }
             // The hook is removed even when no PiP window exists, so a failed build does not leave
@@ -1219,11 +1200,11 @@ namespace osv
                 SetHookInstalled(false);
             }
             // Nothing is done to the original or its stored properties unless BVh() is true.
-            if (R9R().BVh())
+            if (GetWindowItem().BVh())
             {
                 // A hidden original has to be un-hidden. Otherwise only the opacity and the window
                 // state are applied.
-                if (u9G())
+                if (IsOriginalHidden())
                 {
                     if (minimizeOriginal)
                     {
@@ -1235,22 +1216,22 @@ namespace osv
                     }
                     if (opacity.HasValue)
                     {
-                        R9R().QV3(opacity.Value, null, null);
+                        GetWindowItem().QV3(opacity.Value, null, null);
                     }
                 }
                 else
                 {
                     if (opacity.HasValue)
                     {
-                        R9R().QV3(opacity.Value, null, null);
+                        GetWindowItem().QV3(opacity.Value, null, null);
                     }
                     if (minimizeOriginal)
                     {
-                        a4WH.W4a0(R9R().XVV(), 6);
+                        NativeMethods.ShowWindow(GetWindowItem().Handle(), 6);
                     }
                     else if (restoreOriginal)
                     {
-                        R9R().lQa();
+                        GetWindowItem().lQa();
                     }
                 }
                 // The stored values are removed only once the original is restored, so a session
@@ -1259,7 +1240,7 @@ namespace osv
             }
             if (closeWindowItem)
             {
-                R9R().YQQ(false, false);
+                GetWindowItem().YQQ(false, false);
             }
         }
 
@@ -1270,9 +1251,9 @@ namespace osv
         /// </summary>
         private void UpdateMinimumSize(bool? useCrop = null)
         {
-            if (O9b())
+            if (IsAspectRatioLocked())
             {
-                if (useCrop ?? K6N())
+                if (useCrop ?? IsCropped())
                 {
                     int xSize = cropRight - cropLeft;
                     int ySize = cropBottom - cropTop;
@@ -1285,19 +1266,19 @@ namespace osv
                     }
                     if (xSize >= ySize)
                     {
-                        K9W().MinHeight = (double)ySize / xSize * minWidth;
-                        K9W().MinWidth = minWidth;
+                        GetShrinkBox().MinHeight = (double)ySize / xSize * minWidth;
+                        GetShrinkBox().MinWidth = minWidth;
                         return;
                     }
-                    K9W().MinWidth = (double)xSize / ySize * minHeight;
-                    K9W().MinHeight = minHeight;
+                    GetShrinkBox().MinWidth = (double)xSize / ySize * minHeight;
+                    GetShrinkBox().MinHeight = minHeight;
                     return;
                 }
-                R9R().NQM();
-                UpdateMinimumSizeFromReference(R9R().vwy(), R9R().VwC());
+                GetWindowItem().NQM();
+                UpdateMinimumSizeFromReference(GetWindowItem().vwy(), GetWindowItem().VwC());
                 return;
             }
-            K9W().MinHeight = K9W().MinWidth = minimumSize;
+            GetShrinkBox().MinHeight = GetShrinkBox().MinWidth = minimumSize;
         }
 
         /// <summary>
@@ -1312,7 +1293,7 @@ namespace osv
                 log.WarnMessage(string.Format("Invalid referenceXSize and/or referenceYSize: {0},{1}", referenceXSize, referenceYSize));
                 return;
             }
-            if (O9b())
+            if (IsAspectRatioLocked())
             {
                 double newMinimumYSize, newMinimumXSize;
                 if (referenceXSize >= referenceYSize)
@@ -1329,10 +1310,10 @@ namespace osv
             }
             else
             {
-                K9W().MinHeight = K9W().MinWidth = minimumSize;
+                GetShrinkBox().MinHeight = GetShrinkBox().MinWidth = minimumSize;
             }
-            minHeight = K9W().MinHeight;
-            minWidth = K9W().MinWidth;
+            minHeight = GetShrinkBox().MinHeight;
+            minWidth = GetShrinkBox().MinWidth;
         }
 
         /// <summary>
@@ -1352,8 +1333,8 @@ namespace osv
                 newMinimumXSize *= scale;
                 newMinimumYSize *= scale;
             }
-            K9W().MinHeight = newMinimumYSize;
-            K9W().MinWidth = newMinimumXSize;
+            GetShrinkBox().MinHeight = newMinimumYSize;
+            GetShrinkBox().MinWidth = newMinimumXSize;
         }
 
         /// <summary>
@@ -1361,11 +1342,11 @@ namespace osv
         /// </summary>
         private void FitInitialSize()
         {
-            if (!O9b() && l9d() != 0 && m9v() != 0)
+            if (!IsAspectRatioLocked() && GetOriginalWidth() != 0 && GetOriginalHeight() != 0)
             {
                 return;
             }
-            if (K6N())
+            if (IsCropped())
             {
                 ApplyCropLayout(true, true);
                 SaveCropLayout();
@@ -1378,18 +1359,18 @@ namespace osv
         /// Ignored while nhA() is true. Otherwise the stored size follows the source, and the PiP
         /// is refitted or its crop rechecked.
         /// </summary>
-        public void I1P()
+        public void OnSourceWindowResized()
         {
-            log.Info(string.Format("Handling HandleSourceWindowSizeChanged. IsMinimizedStyle: {0}, KeepResizeRatio: {1}, IsCropEnabled: {2}, XS+YS: {3},{4}", R9R().nhA(), O9b(), K6N(), R9R().ow7(), R9R().zw0()));
-            if (R9R().nhA())
+            log.Info(string.Format("Handling HandleSourceWindowSizeChanged. IsMinimizedStyle: {0}, KeepResizeRatio: {1}, IsCropEnabled: {2}, XS+YS: {3},{4}", GetWindowItem().IsMinimized(), IsAspectRatioLocked(), IsCropped(), GetWindowItem().ow7(), GetWindowItem().zw0()));
+            if (GetWindowItem().IsMinimized())
             {
                 return;
             }
-            SetOriginalWidth(R9R().ow7());
-            SetOriginalHeight(R9R().zw0());
-            if (O9b())
+            SetOriginalWidth(GetWindowItem().ow7());
+            SetOriginalHeight(GetWindowItem().zw0());
+            if (IsAspectRatioLocked())
             {
-                if (K6N())
+                if (IsCropped())
                 {
                     ApplyCropLayout(true, true);
                     SaveCropLayout();
@@ -1401,10 +1382,10 @@ namespace osv
             }
             else
             {
-                R9R().NQM();
+                GetWindowItem().NQM();
                 ResetInvalidCrop();
             }
-            K9W()?.fU0(false, false);
+            GetShrinkBox()?.UpdateThumbnail(false, false);
         }
 
         /// <summary>
@@ -1414,15 +1395,15 @@ namespace osv
         /// </summary>
         private void CenterOnOriginalWindow()
         {
-            pipLeft = W4WA.J4WS(R9R().GwN() + R9R().ow7() / 2) - pipWidth / 2d;
-            pipTop = W4WA.J4WS(R9R().SwS() + R9R().zw0() / 2) - pipHeight / 2d;
+            pipLeft = Wpf.Helpers.WpfHelpers.ToDipX(GetWindowItem().GwN() + GetWindowItem().ow7() / 2) - pipWidth / 2d;
+            pipTop = Wpf.Helpers.WpfHelpers.ToDipX(GetWindowItem().SwS() + GetWindowItem().zw0() / 2) - pipHeight / 2d;
             bool moved;
             do
             {
                 moved = false;
-                foreach (rUX other in shrinkBoxes)
+                foreach (ShrinkBox.ShrinkBoxWindow other in shrinkBoxes)
                 {
-                    if (other != K9W() && (int)pipLeft == (int)other.Left && (int)pipTop == (int)other.Top)
+                    if (other != GetShrinkBox() && (int)pipLeft == (int)other.Left && (int)pipTop == (int)other.Top)
                     {
                         pipLeft += 20d;
                         pipTop += 20d;
@@ -1435,7 +1416,7 @@ namespace osv
 
         public void j10()
         {
-            if (r9s())
+            if (IsLivePreview())
             {
                 HideOriginalWindowLive(true);
                 return;
@@ -1450,69 +1431,69 @@ namespace osv
         public void w1G()
         {
             bool monitorChanged = false;
-            if (sourceMonitorInfo.X45Z.Left != pipMonitorInfo.X45Z.Left || sourceMonitorInfo.X45Z.Top != pipMonitorInfo.X45Z.Top)
+            if (sourceMonitorInfo.MonitorArea.Left != pipMonitorInfo.MonitorArea.Left || sourceMonitorInfo.MonitorArea.Top != pipMonitorInfo.MonitorArea.Top)
             {
-                // K47g.Y478 places the original's rectangle on the PiP's monitor. The width and
+                // GetCenteredPoint places the original's rectangle on the PiP's monitor. The width and
                 // height are kept and only the origin changes.
-                a4WH.Y45p position = K47g.Y478(new a4WH.c4pO(pipMonitorInfo.X45Z.Left, pipMonitorInfo.X45Z.Top, pipMonitorInfo.X45Z.Right, pipMonitorInfo.X45Z.Bottom), originalRect);
-                originalRect = new a4WH.c4pO(position.C457, position.M45P, position.C457 + (originalRect.Right - originalRect.Left), position.M45P + (originalRect.Bottom - originalRect.Top));
+                NativeMethods.NativePoint position = WindowNative.GetCenteredPoint(new NativeMethods.NativeRect(pipMonitorInfo.MonitorArea.Left, pipMonitorInfo.MonitorArea.Top, pipMonitorInfo.MonitorArea.Right, pipMonitorInfo.MonitorArea.Bottom), originalRect);
+                originalRect = new NativeMethods.NativeRect(position.X, position.Y, position.X + (originalRect.Right - originalRect.Left), position.Y + (originalRect.Bottom - originalRect.Top));
                 if (wasMaximized)
                 {
                     // For a maximized window only the origin moves, by the offset between the two
                     // monitors.
-                    SetOriginalLeft(a9F() + (pipMonitorInfo.X45Z.Left - sourceMonitorInfo.X45Z.Left));
-                    SetOriginalTop(L9I() + (pipMonitorInfo.X45Z.Top - sourceMonitorInfo.X45Z.Top));
+                    SetOriginalLeft(a9F() + (pipMonitorInfo.MonitorArea.Left - sourceMonitorInfo.MonitorArea.Left));
+                    SetOriginalTop(L9I() + (pipMonitorInfo.MonitorArea.Top - sourceMonitorInfo.MonitorArea.Top));
                 }
                 else
                 {
-                    SetOriginalLeft(position.C457);
-                    SetOriginalTop(position.M45P);
+                    SetOriginalLeft(position.X);
+                    SetOriginalTop(position.Y);
                     // Clamped to the U45O bounds of the PiP's monitor. An overflow on the right or
                     // bottom shrinks the size instead of moving the window.
-                    if (a9F() < pipMonitorInfo.U45O.Left)
+                    if (a9F() < pipMonitorInfo.WorkArea.Left)
                     {
-                        SetOriginalLeft(pipMonitorInfo.U45O.Left);
+                        SetOriginalLeft(pipMonitorInfo.WorkArea.Left);
                     }
-                    if (L9I() < pipMonitorInfo.U45O.Top)
+                    if (L9I() < pipMonitorInfo.WorkArea.Top)
                     {
-                        SetOriginalTop(pipMonitorInfo.U45O.Top);
+                        SetOriginalTop(pipMonitorInfo.WorkArea.Top);
                     }
-                    if (a9F() + l9d() > pipMonitorInfo.U45O.Right)
+                    if (a9F() + GetOriginalWidth() > pipMonitorInfo.WorkArea.Right)
                     {
-                        SetOriginalWidth(pipMonitorInfo.U45O.Right - a9F());
+                        SetOriginalWidth(pipMonitorInfo.WorkArea.Right - a9F());
                     }
-                    if (L9I() + m9v() > pipMonitorInfo.U45O.Bottom)
+                    if (L9I() + GetOriginalHeight() > pipMonitorInfo.WorkArea.Bottom)
                     {
-                        SetOriginalHeight(pipMonitorInfo.U45O.Bottom - L9I());
+                        SetOriginalHeight(pipMonitorInfo.WorkArea.Bottom - L9I());
                     }
                 }
                 monitorChanged = true;
             }
             // The live-hidden original was never minimized, so it only needs to be moved back and
             // made opaque again.
-            if (r9s())
+            if (IsLivePreview())
             {
-                K47g.T479(R9R().XVV(), a9F(), L9I());
-                K47g.Q470(R9R().XVV(), 4u, true);
+                WindowNative.SetWindowPosition(GetWindowItem().Handle(), a9F(), L9I());
+                WindowNative.SetWindowVisibilityState(GetWindowItem().Handle(), 4u, true);
                 if (wasMaximized)
                 {
-                    a4WH.z4aT(R9R().XVV(), IntPtr.Zero, originalRect.Left, originalRect.Top, originalRect.Right - originalRect.Left, originalRect.Bottom - originalRect.Top, 0);
-                    a4WH.W4a0(R9R().XVV(), 3);
+                    NativeMethods.SetWindowPos(GetWindowItem().Handle(), IntPtr.Zero, originalRect.Left, originalRect.Top, originalRect.Right - originalRect.Left, originalRect.Bottom - originalRect.Top, 0);
+                    NativeMethods.ShowWindow(GetWindowItem().Handle(), 3);
                 }
-                else if ((K47g.B47E(R9R().XVV()) & WS_MINIMIZE) != 0u)
+                else if ((WindowNative.GetWindowStyle(GetWindowItem().Handle()) & WS_MINIMIZE) != 0u)
                 {
-                    K47g.T479(R9R().XVV(), a9F(), L9I());
+                    WindowNative.SetWindowPosition(GetWindowItem().Handle(), a9F(), L9I());
                 }
                 // Uses full opacity unless the item has its own opacity (Uhk()), in which case
                 // Fj4() is used.
-                byte opacity = (byte)(!R9R().Uhk() ? 255 : R9R().Fj4());
-                K47g.f47x(R9R().XVV(), opacity);
+                byte opacity = (byte)(!GetWindowItem().Uhk() ? 255 : GetWindowItem().Fj4());
+                WindowNative.SetWindowOpacity(GetWindowItem().Handle(), opacity);
                 SetOriginalTransparent(false);
-                if (R9R().njz())
+                if (GetWindowItem().njz())
                 {
-                    K47g.e47r(R9R().XVV(), true);
+                    WindowNative.SetTaskbarButtonVisible(GetWindowItem().Handle(), true);
                 }
-                a4WH.q4av(R9R().XVV());
+                NativeMethods.SetForegroundWindow(GetWindowItem().Handle());
             }
             else
             {
@@ -1520,43 +1501,43 @@ namespace osv
                 // the m4pt origin comes from the stored left/top.
                 if (monitorChanged)
                 {
-                    a4WH.H4pP placement = default(a4WH.H4pP);
-                    a4WH.y4ah(R9R().XVV(), ref placement);
-                    placement.i4pE = originalRect;
+                    NativeMethods.WindowAttributeData placement = default(NativeMethods.WindowAttributeData);
+                    NativeMethods.GetWindowPlacement(GetWindowItem().Handle(), ref placement);
+                    placement.NormalPosition = originalRect;
                     if (wasMaximized)
                     {
-                        placement.m4pt.C457 = a9F();
-                        placement.m4pt.M45P = L9I();
+                        placement.MaxPosition.X = a9F();
+                        placement.MaxPosition.Y = L9I();
                     }
                     else
                     {
-                        placement.m4pt.C457 += pipMonitorInfo.X45Z.Left - sourceMonitorInfo.X45Z.Left;
-                        placement.m4pt.M45P += pipMonitorInfo.X45Z.Top - sourceMonitorInfo.X45Z.Top;
+                        placement.MaxPosition.X += pipMonitorInfo.MonitorArea.Left - sourceMonitorInfo.MonitorArea.Left;
+                        placement.MaxPosition.Y += pipMonitorInfo.MonitorArea.Top - sourceMonitorInfo.MonitorArea.Top;
                     }
-                    a4WH.T4aj(R9R().XVV(), ref placement);
+                    NativeMethods.SetWindowPlacement(GetWindowItem().Handle(), ref placement);
                 }
-                if (!K47g.Q470(R9R().XVV(), 5u, false))
+                if (!WindowNative.SetWindowVisibilityState(GetWindowItem().Handle(), 5u, false))
                 {
-                    a4WH.W4a0(R9R().XVV(), 5);
+                    NativeMethods.ShowWindow(GetWindowItem().Handle(), 5);
                 }
                 if (wasMaximized)
                 {
-                    if (!K47g.Q470(R9R().XVV(), 3u, false))
+                    if (!WindowNative.SetWindowVisibilityState(GetWindowItem().Handle(), 3u, false))
                     {
-                        a4WH.W4a0(R9R().XVV(), 3);
+                        NativeMethods.ShowWindow(GetWindowItem().Handle(), 3);
                     }
                 }
-                else if (!K47g.Q470(R9R().XVV(), 9u, false))
+                else if (!WindowNative.SetWindowVisibilityState(GetWindowItem().Handle(), 9u, false))
                 {
-                    a4WH.W4a0(R9R().XVV(), 9);
+                    NativeMethods.ShowWindow(GetWindowItem().Handle(), 9);
                 }
-                if (R9R().njz())
+                if (GetWindowItem().njz())
                 {
-                    K47g.e47r(R9R().XVV(), true);
+                    WindowNative.SetTaskbarButtonVisible(GetWindowItem().Handle(), true);
                 }
-                byte opacity = (byte)(!R9R().Uhk() ? 255 : R9R().Fj4());
-                K47g.f47x(R9R().XVV(), opacity);
-                a4WH.q4av(R9R().XVV());
+                byte opacity = (byte)(!GetWindowItem().Uhk() ? 255 : GetWindowItem().Fj4());
+                WindowNative.SetWindowOpacity(GetWindowItem().Handle(), opacity);
+                NativeMethods.SetForegroundWindow(GetWindowItem().Handle());
             }
             // Runs on every path, including a failed restore step.
             SetOriginalHidden(false);
@@ -1564,19 +1545,19 @@ namespace osv
 
         /// <summary>
         /// False when the original's opacity is 2 or less, when it should have a taskbar button but
-        /// W47B() says no, or when S1I holds.
+        /// IsInteractiveWindow says no, or when S1I holds.
         /// </summary>
         public bool e1D()
         {
-            if (K47g.p47W(R9R().XVV()) <= 2)
+            if (WindowNative.GetWindowOpacity(GetWindowItem().Handle()) <= 2)
             {
                 return false;
             }
-            if (R9R().njz() && !K47g.W47B(R9R().XVV()))
+            if (GetWindowItem().njz() && !WindowNative.IsInteractiveWindow(GetWindowItem().Handle()))
             {
                 return false;
             }
-            if (S1I(R9R()))
+            if (IsNearlyTransparent(GetWindowItem()))
             {
                 return false;
             }
@@ -1589,7 +1570,7 @@ namespace osv
         /// </summary>
         public void o1o(bool transparent)
         {
-            if (!u9G())
+            if (!IsOriginalHidden())
             {
                 return;
             }
@@ -1597,7 +1578,7 @@ namespace osv
             {
                 return;
             }
-            K47g.f47x(R9R().XVV(), (byte)(transparent ? 0 : 1));
+            WindowNative.SetWindowOpacity(GetWindowItem().Handle(), (byte)(transparent ? 0 : 1));
             SetOriginalTransparent(transparent);
         }
 
@@ -1606,19 +1587,19 @@ namespace osv
         /// </summary>
         public void C1b()
         {
-            a4WH.c4pO rect = default(a4WH.c4pO);
-            a4WH.y4aY(R9R().XVV(), ref rect);
+            NativeMethods.NativeRect rect = default(NativeMethods.NativeRect);
+            NativeMethods.GetWindowRect(GetWindowItem().Handle(), ref rect);
             if (rect.Left == 0 && rect.Top == 0)
             {
                 return;
             }
-            log.Info(string.Format("Moving the original window to non-offscreen position on the monitor where the shrink is: {0}, {1}", pipMonitorInfo.U45O.Left, pipMonitorInfo.U45O.Top));
-            a4WH.z4aT(R9R().XVV(), IntPtr.Zero, 0, 0, 0, 0, 1045);
+            log.Info(string.Format("Moving the original window to non-offscreen position on the monitor where the shrink is: {0}, {1}", pipMonitorInfo.WorkArea.Left, pipMonitorInfo.WorkArea.Top));
+            NativeMethods.SetWindowPos(GetWindowItem().Handle(), IntPtr.Zero, 0, 0, 0, 0, 1045);
         }
 
-        public void Q1t()
+        public void Minimize()
         {
-            K9W()?.DU8();
+            GetShrinkBox()?.EnterPipMode();
         }
 
         /// <summary>
@@ -1628,16 +1609,16 @@ namespace osv
         /// </summary>
         private void SyncOriginalPosition()
         {
-            if (!u9G())
+            if (!IsOriginalHidden())
             {
                 return;
             }
-            a4WH.c4pO rect = default(a4WH.c4pO);
-            if (!a4WH.y4aY(R9R().XVV(), ref rect))
+            NativeMethods.NativeRect rect = default(NativeMethods.NativeRect);
+            if (!NativeMethods.GetWindowRect(GetWindowItem().Handle(), ref rect))
             {
                 return;
             }
-            if (r9s() && I9u())
+            if (IsLivePreview() && IsInteractive())
             {
                 if (rect.Left != lastOriginalRect.Left || rect.Top != lastOriginalRect.Top || rect.Right != lastOriginalRect.Right || rect.Bottom != lastOriginalRect.Bottom)
                 {
@@ -1645,19 +1626,19 @@ namespace osv
                     lastOriginalRect.Top = rect.Top;
                     lastOriginalRect.Right = rect.Right;
                     lastOriginalRect.Bottom = rect.Bottom;
-                    cBa.xBP(new Action(() => K9W()?.lUS(rect)), "8O5LF", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(new Action(() => GetShrinkBox()?.lUS(rect)), "8O5LF", false, DispatcherPriority.ApplicationIdle);
                     return;
                 }
                 X9e(rect);
             }
         }
 
-        public void e1s()
+        public void SyncWithOriginal()
         {
             SyncOriginalPosition();
-            if (K9W() != null)
+            if (GetShrinkBox() != null)
             {
-                cBa.xBP(new Action(RefreshShrinkBox), "Z7OKX", false, DispatcherPriority.ApplicationIdle);
+                Usy.QueueManager.EnsureRunInUiThread(new Action(RefreshShrinkBox), "Z7OKX", false, DispatcherPriority.ApplicationIdle);
             }
         }
 
@@ -1669,11 +1650,11 @@ namespace osv
         private bool HideOriginalWindowLive(bool fromHidden = false)
         {
             // A failure to remove the taskbar button is only logged. The hide still goes ahead.
-            if (!K47g.e47r(R9R().XVV(), false))
+            if (!WindowNative.SetTaskbarButtonVisible(GetWindowItem().Handle(), false))
             {
                 log.WarnMessage("Failed to remove taskbar button from the window");
             }
-            if (!K47g.f47x(R9R().XVV(), 0))
+            if (!WindowNative.SetWindowOpacity(GetWindowItem().Handle(), 0))
             {
                 log.ErrorAndNotify("Win32Wrapper.SetWindowOpacity failed", false);
                 return false;
@@ -1683,30 +1664,30 @@ namespace osv
             // from the first hide are kept.
             if (!fromHidden)
             {
-                wasMaximized = (R9R().WindowStyle & WS_MAXIMIZE) != 0u;
+                wasMaximized = (GetWindowItem().WindowStyle & WS_MAXIMIZE) != 0u;
                 if (wasMaximized)
                 {
-                    a4WH.W4a0(R9R().XVV(), 9);
+                    NativeMethods.ShowWindow(GetWindowItem().Handle(), 9);
                 }
-                a4WH.y4aY(R9R().XVV(), ref originalRect);
+                NativeMethods.GetWindowRect(GetWindowItem().Handle(), ref originalRect);
             }
             else
             {
-                a4WH.W4a0(R9R().XVV(), 4);
+                NativeMethods.ShowWindow(GetWindowItem().Handle(), 4);
             }
-            IntPtr monitor = a4WH.W4Wj(ref originalRect, a4WH.p455.MONITOR_DEFAULTTONEAREST);
-            a4WH.N45T monitorInfo = new a4WH.N45T();
-            a4WH.d4Ww(monitor, monitorInfo);
+            IntPtr monitor = NativeMethods.MonitorFromRect(ref originalRect, NativeMethods.MonitorDefault.MONITOR_DEFAULTTONEAREST);
+            NativeMethods.MonitorInfo monitorInfo = new NativeMethods.MonitorInfo();
+            NativeMethods.GetMonitorInfo(monitor, monitorInfo);
             // A maximized window is sized to the U45O bounds of its nearest monitor, so the live
             // view matches its maximized layout.
             if (wasMaximized)
             {
-                lastOriginalRect = monitorInfo.U45O.P4pc();
-                a4WH.z4aT(R9R().XVV(), IntPtr.Zero, lastOriginalRect.Left, lastOriginalRect.Top, lastOriginalRect.Right - lastOriginalRect.Left, lastOriginalRect.Bottom - lastOriginalRect.Top, 0);
+                lastOriginalRect = monitorInfo.WorkArea;
+                NativeMethods.SetWindowPos(GetWindowItem().Handle(), IntPtr.Zero, lastOriginalRect.Left, lastOriginalRect.Top, lastOriginalRect.Right - lastOriginalRect.Left, lastOriginalRect.Bottom - lastOriginalRect.Top, 0);
             }
             else
             {
-                lastOriginalRect = originalRect.P4pc();
+                lastOriginalRect = originalRect;
             }
             SetLivePreview(true);
             // Must be set before asQ, which stores nothing while the original is not marked
@@ -1723,16 +1704,16 @@ namespace osv
         private void HideOriginalWindowMinimized()
         {
             // wasMaximized is read again only when mhF() is false.
-            if (!R9R().mhF())
+            if (!GetWindowItem().mhF())
             {
-                wasMaximized = (R9R().WindowStyle & WS_MAXIMIZE) != 0u;
+                wasMaximized = (GetWindowItem().WindowStyle & WS_MAXIMIZE) != 0u;
             }
-            // The K47g call is tried first. The direct call is used only when it reports failure.
-            if (!K47g.Q470(R9R().XVV(), 6u, false))
+            // SetWindowVisibilityState is tried first. ShowWindow is used only when it reports failure.
+            if (!WindowNative.SetWindowVisibilityState(GetWindowItem().Handle(), 6u, false))
             {
-                a4WH.W4a0(R9R().XVV(), 6);
+                NativeMethods.ShowWindow(GetWindowItem().Handle(), 6);
             }
-            a4WH.W4a0(R9R().XVV(), 0);
+            NativeMethods.ShowWindow(GetWindowItem().Handle(), 0);
             SetLivePreview(false);
             SetOriginalHidden(true);
             asQ();
@@ -1740,20 +1721,20 @@ namespace osv
 
         private void RestoreOriginalPlacement()
         {
-            if (r9s())
+            if (IsLivePreview())
             {
                 if (wasMaximized)
                 {
-                    a4WH.z4aT(R9R().XVV(), IntPtr.Zero, originalRect.Left, originalRect.Top, originalRect.Right - originalRect.Left, originalRect.Bottom - originalRect.Top, 0);
-                    a4WH.W4a0(R9R().XVV(), 3);
+                    NativeMethods.SetWindowPos(GetWindowItem().Handle(), IntPtr.Zero, originalRect.Left, originalRect.Top, originalRect.Right - originalRect.Left, originalRect.Bottom - originalRect.Top, 0);
+                    NativeMethods.ShowWindow(GetWindowItem().Handle(), 3);
                     return;
                 }
-                a4WH.z4aT(R9R().XVV(), IntPtr.Zero, a9F(), L9I(), l9d(), m9v(), 0);
-                a4WH.W4a0(R9R().XVV(), 6);
+                NativeMethods.SetWindowPos(GetWindowItem().Handle(), IntPtr.Zero, a9F(), L9I(), GetOriginalWidth(), GetOriginalHeight(), 0);
+                NativeMethods.ShowWindow(GetWindowItem().Handle(), 6);
                 return;
             }
-            K47g.T479(R9R().XVV(), a9F(), L9I());
-            a4WH.W4a0(R9R().XVV(), wasMaximized ? 3 : 6);
+            WindowNative.SetWindowPosition(GetWindowItem().Handle(), a9F(), L9I());
+            NativeMethods.ShowWindow(GetWindowItem().Handle(), wasMaximized ? 3 : 6);
         }
 
         /// <summary>
@@ -1761,31 +1742,31 @@ namespace osv
         /// caller is blocked for that time by Join. If the window still exists, it is moved back to
         /// where it was and the user is told it refused.
         /// </summary>
-        public void p1M()
+        public void CloseWindow()
         {
             log.Info("Close window event");
-            a4WH.c4pO originalPosition = default(a4WH.c4pO);
+            NativeMethods.NativeRect originalPosition = default(NativeMethods.NativeRect);
             // Only a live-hidden original has a meaningful spot to return to. Otherwise
             // originalPosition stays at zero.
-            if (r9s())
+            if (IsLivePreview())
             {
-                a4WH.y4aY(R9R().XVV(), ref originalPosition);
+                NativeMethods.GetWindowRect(GetWindowItem().Handle(), ref originalPosition);
             }
             RestoreOriginalPlacement();
-            a4WH.K4aB(R9R().XVV(), 16, IntPtr.Zero, IntPtr.Zero);
+            NativeMethods.PostMessage(GetWindowItem().Handle(), 16, IntPtr.Zero, IntPtr.Zero);
             Thread thread = new Thread(() =>
             {
                 Thread.Sleep(1000);
-                if (K47g.T476(R9R().XVV()))
+                if (NativeMethods.IsWindow(GetWindowItem().Handle()))
                 {
-                    if (r9s())
+                    if (IsLivePreview())
                     {
-                        K47g.T479(R9R().XVV(), originalPosition.Left, originalPosition.Top);
+                        WindowNative.SetWindowPosition(GetWindowItem().Handle(), originalPosition.Left, originalPosition.Top);
                     }
-                    log.Info(string.Format("Window {0} refused to close", R9R()));
-                    YA.K45().TWG(Tx.Text("Window refused to close"), null, null, null);
+                    log.Info(string.Format("Window {0} refused to close", GetWindowItem()));
+                    AppCore.ShellApplication.GetNotifier().ShowError(Tx.Text("Window refused to close"), null, null, null);
                 }
-            }) { Name = string.Format("Close window thread for {0}", R9R()) };
+            }) { Name = string.Format("Close window thread for {0}", GetWindowItem()) };
             thread.Start();
             thread.Join();
         }
@@ -1793,23 +1774,23 @@ namespace osv
         private void RestoreOriginalWindow()
         {
             RestoreOriginalPlacement();
-            if (R9R().njz())
+            if (GetWindowItem().njz())
             {
-                K47g.e47r(R9R().XVV(), true);
+                WindowNative.SetTaskbarButtonVisible(GetWindowItem().Handle(), true);
             }
-            if ((K47g.B47E(R9R().XVV()) & WS_MAXIMIZE) == 0u)
+            if ((WindowNative.GetWindowStyle(GetWindowItem().Handle()) & WS_MAXIMIZE) == 0u)
             {
-                K47g.Q470(R9R().XVV(), 9u, true);
+                WindowNative.SetWindowVisibilityState(GetWindowItem().Handle(), 9u, true);
             }
-            K47g.Q470(R9R().XVV(), 6u, true);
-            K47g.f47x(R9R().XVV(), R9R().Uhk() ? R9R().Fj4() : (byte)255);
+            WindowNative.SetWindowVisibilityState(GetWindowItem().Handle(), 6u, true);
+            WindowNative.SetWindowOpacity(GetWindowItem().Handle(), GetWindowItem().Uhk() ? GetWindowItem().Fj4() : (byte)255);
             SetOriginalTransparent(false);
         }
 
         public void v1L()
         {
             log.Info("Minimize other windows event");
-            d4ee.B4qo(R9R());
+            Hcit.WindowManager.MinimizeOtherWindows(GetWindowItem());
         }
 
         /// <summary>
@@ -1819,36 +1800,36 @@ namespace osv
         public void u1J()
         {
             log.Info("Enable live preview event");
-            O1a(false, false, true);
-            R9R().YQQ(false, true);
+            Unshrink(false, false, true);
+            GetWindowItem().YQQ(false, true);
             SetLivePreview(true);
-            T1q(new Action(OnReshrinkSucceeded), new Action<string>(OnReshrinkFailed), false, false);
+            Shrink(new Action(OnReshrinkSucceeded), new Action<string>(OnReshrinkFailed), false, false);
         }
 
         /// <summary>
-        /// Needs an open PiP, since K9W() is used without a null check.
+        /// Needs an open PiP, since GetShrinkBox() is used without a null check.
         /// </summary>
         public void Q1H()
         {
             log.Info("Disable live preview event");
-            if (A6L())
+            if (IsDragOnNonTextEnabled())
             {
                 u1v();
             }
-            if (I9u())
+            if (IsInteractive())
             {
                 u1v();
             }
             RestoreOriginalWindow();
-            a4WH.W4a0(R9R().XVV(), 0);
+            NativeMethods.ShowWindow(GetWindowItem().Handle(), 0);
             SetLivePreview(false);
-            K9W().sUa();
+            GetShrinkBox().sUa();
         }
 
         public void N1F()
         {
             SetKeepResizeRatio(true);
-            if (K6N())
+            if (IsCropped())
             {
                 ApplyCropLayout(true, true);
                 SaveCropLayout();
@@ -1857,7 +1838,7 @@ namespace osv
             {
                 FitToSourceRatio();
             }
-            K9W()?.fU0(false, false);
+            GetShrinkBox()?.UpdateThumbnail(false, false);
         }
 
         public void D1m()
@@ -1866,50 +1847,50 @@ namespace osv
             UpdateMinimumSize();
         }
 
-        public static bool h1f(string processName)
+        public static bool HasShrinkBoxForApp(string processName)
         {
-            return shrinkBoxes.Any(shrinkBoxItem => processName == shrinkBoxItem.SUh().R9R().Hwe());
+            return shrinkBoxes.Any(shrinkBoxItem => processName == shrinkBoxItem.GetState().GetWindowItem().AppKey());
         }
 
         /// <summary>
         /// A window at 0.15 or less counts for this check.
         /// </summary>
-        public static bool S1I(Bu8 windowItem)
+        public static bool IsNearlyTransparent(WindowManagement.ManagedWindow windowItem)
         {
-            return K47g.C47V(windowItem.XVV()) <= 0.15;
+            return WindowNative.GetVisibleAreaRatio(windowItem.Handle()) <= 0.15;
         }
 
         public void P1i()
         {
             // These fields are static, so the last window to call P1i decides the hidden spot for
             // every instance.
-            hiddenLeft = R9R().fkY().Info.X45Z.Left - 1;
-            hiddenBottom = R9R().fkY().Info.X45Z.Bottom - 1;
+            hiddenLeft = GetWindowItem().MonitorItem().Info.MonitorArea.Left - 1;
+            hiddenBottom = GetWindowItem().MonitorItem().Info.MonitorArea.Bottom - 1;
         }
 
         /// <summary>
-        /// Runs at idle priority. Without h49K() only Ry5.Byb() is called. The hook is installed
+        /// Runs at idle priority. Without IsTopmost() only ConfirmDialog.ShowProOnlyDialog() is called. The hook is installed
         /// once per window thread, and a failure leaves z6F() false.
         /// </summary>
-        public void J1y(Action onDone = null, Action onFailed = null)
+        public void EnableMouseInteract(Action onDone = null, Action onFailed = null)
         {
-            cBa.xBP(new Action(() =>
+            Usy.QueueManager.EnsureRunInUiThread(new Action(() =>
             {
-                if (!YA.v4G().h49K())
+                if (!AppCore.ShellApplication.GetActivationManager().IsTopmost())
                 {
-                    Ry5.Byb();
+                    ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
                     return;
                 }
                 SetMouseInteract(true);
-                if (A6L() && BriroTix.Settings.mqb().Features.Shrink.ShowMouseInteractTipDialog)
+                if (IsDragOnNonTextEnabled() && BriroTix.Settings.Instance.Features.Shrink.ShowMouseInteractTipDialog)
                 {
-                    pJg.gJn();
+                    BriroTix.UI.Features.ShrinkBox.ShrinkPIPTipDialog.ShowTipDialog();
                 }
-                K9W()?.GUW();
+                GetShrinkBox()?.GUW();
                 if (!z6F())
                 {
-                    int processId = R9R().uwT();
-                    windowThreadId = a4WH.o4a1(R9R().XVV(), ref processId);
+                    int processId = GetWindowItem().uwT();
+                    windowThreadId = NativeMethods.lcMX(GetWindowItem().Handle(), ref processId);
                     SetHookInstalled(Nbn.Mb3(windowThreadId));
                     if (!z6F())
                     {
@@ -1933,7 +1914,7 @@ namespace osv
             {
                 return;
             }
-            a4WH.u4S0(windowThreadId, Nbn.bbW(), UIntPtr.Zero, R9R().XVV());
+            NativeMethods.Mc0u(windowThreadId, Nbn.bbW(), UIntPtr.Zero, GetWindowItem().Handle());
         }
 
         public void Q18()
@@ -1946,16 +1927,16 @@ namespace osv
             {
                 return;
             }
-            a4WH.u4S0(windowThreadId, Nbn.bbW(), UIntPtr.Zero, IntPtr.Zero);
+            NativeMethods.Mc0u(windowThreadId, Nbn.bbW(), UIntPtr.Zero, IntPtr.Zero);
         }
 
         public void r1C()
         {
             log.Info("Enable smart drag event");
             S6J(true);
-            if (I9u() && BriroTix.Settings.mqb().Features.Shrink.ShowMouseInteractTipDialog)
+            if (IsInteractive() && BriroTix.Settings.Instance.Features.Shrink.ShowMouseInteractTipDialog)
             {
-                pJg.gJn();
+                BriroTix.UI.Features.ShrinkBox.ShrinkPIPTipDialog.ShowTipDialog();
             }
         }
 
@@ -1968,17 +1949,17 @@ namespace osv
         /// <summary>
         /// The hook is removed at once, while the PiP update is queued for idle time.
         /// </summary>
-        public void e1B(Action onDone = null)
+        public void DisableMouseInteract(Action onDone = null)
         {
             if (z6F())
             {
                 Nbn.gbN(windowThreadId);
                 SetHookInstalled(false);
             }
-            cBa.xBP(new Action(() =>
+            Usy.QueueManager.EnsureRunInUiThread(new Action(() =>
             {
                 SetMouseInteract(false);
-                K9W()?.sUa();
+                GetShrinkBox()?.sUa();
                 onDone?.Invoke();
             }), "TG95M", false, DispatcherPriority.ApplicationIdle);
         }
@@ -1987,74 +1968,74 @@ namespace osv
         /// Opens at most one crop window, and only while a PiP exists. With applyLayout the crop is
         /// turned off first so the whole source is shown while selecting.
         /// </summary>
-        public void f1r(bool applyLayout = true, bool freshSelection = false, FJS cropState = null, bool useCurrentCrop = true)
+        public void EnterShrinkMode(bool applyLayout = true, bool freshSelection = false, CropOriginRef cropState = null, bool useCurrentCrop = true)
         {
-            if (!YA.v4G().h49K())
+            if (!AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
-                Ry5.Byb();
+                ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
                 return;
             }
-            if (D95() != null)
-            {
-                return;
-            }
-            if (K9W() == null)
+            if (GetCropWindow() != null)
             {
                 return;
             }
-            R9R().aQc();
+            if (GetShrinkBox() == null)
+            {
+                return;
+            }
+            GetWindowItem().aQc();
             SaveCropLayout();
             // The non-short-circuit & works the same here, since both operands are plain bools.
             if (cropState == null & useCurrentCrop)
             {
-                cropState = p13();
+                cropState = GetCropOrigin();
             }
-            SetCropWindow(new mbE(this, cropState, freshSelection) { Owner = K9W() });
-            D95().Closing += OnCropWindowClosing;
+            SetCropWindow(new BriroTix.Features.ShrinkBox.ShrinkCropBox(this, cropState, freshSelection) { Owner = GetShrinkBox() });
+            GetCropWindow().Closing += OnCropWindowClosing;
             if (applyLayout)
             {
-                c1V(K6N(), false);
+                ResetCropView(IsCropped(), false);
             }
-            D95().Show();
+            GetCropWindow().Show();
         }
 
-        public void f1u(mbE window)
+        public void f1u(BriroTix.Features.ShrinkBox.ShrinkCropBox window)
         {
             SetCropWindow(window);
-            D95().Owner = K9W();
-            D95().Closing += OnAttachedCropWindowClosing;
-            K47g.c47L(window.jtB(), true, 0);
+            GetCropWindow().Owner = GetShrinkBox();
+            GetCropWindow().Closing += OnAttachedCropWindowClosing;
+            WindowNative.SetWindowAlwaysOnTop(window.jtB(), true, 0);
         }
 
-        public void b1Q(bool apply)
+        public void EndCropEditing(bool apply)
         {
-            if (D95() == null)
+            if (GetCropWindow() == null)
             {
                 return;
             }
-            D95().YE2(apply);
-            D95().Close();
+            GetCropWindow().YE2(apply);
+            GetCropWindow().Close();
         }
 
         /// <summary>
         /// On a thumbnail failure the PiP is turned off through gQ8. SaveCropProps runs last so the
         /// stored values match the final state.
         /// </summary>
-        public void c1V(bool fitToSource = false, bool resetCrop = false)
+        public void ResetCropView(bool fitToSource = false, bool resetCrop = false)
         {
             SetCropEnabled(false);
-            if (K9W() != null)
+            if (GetShrinkBox() != null)
             {
                 if (fitToSource)
                 {
                     FitToSourceRatio();
                 }
                 int errorCode = 0;
-                if (K9W()?.OUG(out errorCode, true, false) != true)
+                if (GetShrinkBox()?.OUG(out errorCode, true, false) != true)
                 {
-                    log.ErrorAndNotify(string.Format("DisableCropZoom: ShrinkBoxItem.DwmResizeThumbnail failed ({0}, {1}). Aborting", K9W() == null, errorCode), false);
-                    YA.K45().TWG(string.Format("There was un unexpected error while updating the PiP thumbnail view ({0}, {1}). PiP was disabled", K9W() == null, errorCode), null, null, null);
-                    R9R().gQ8(null, true, true);
+                    log.ErrorAndNotify(string.Format("DisableCropZoom: ShrinkBoxItem.DwmResizeThumbnail failed ({0}, {1}). Aborting", GetShrinkBox() == null, errorCode), false);
+                    AppCore.ShellApplication.GetNotifier().ShowError(string.Format("There was un unexpected error while updating the PiP thumbnail view ({0}, {1}). PiP was disabled", GetShrinkBox() == null, errorCode), null, null, null);
+                    GetWindowItem().gQ8(null, true, true);
                 }
             }
             if (resetCrop)
@@ -2064,93 +2045,93 @@ namespace osv
             SaveCropProps();
         }
 
-        public void F1w()
+        public void ApplySavedCrop()
         {
-            if (!YA.v4G().h49K())
+            if (!AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
-                Ry5.Byb();
+                ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
                 return;
             }
-            J1h(cropLeft, cropRight, cropTop, cropBottom, O9b(), true, true);
+            SetCropState(cropLeft, cropRight, cropTop, cropBottom, IsAspectRatioLocked(), true, true);
         }
 
         /// <summary>
         /// Stores a crop and turns cropping on. Left and top are clamped to at least 0, and right
         /// and bottom to at most vwy()/VwC(). For example, right 2000 with vwy 1920 becomes 1920.
         /// </summary>
-        public void J1h(int left, int right, int top, int bottom, bool applyLayout = false, bool keepPipSize = true, bool refresh = false)
+        public void SetCropState(int left, int right, int top, int bottom, bool applyLayout = false, bool keepPipSize = true, bool refresh = false)
         {
             // The saved position is brought back only when the crop goes from off to on, so
             // re-applying an active crop does not snap the PiP back.
             bool wasDisabled = !isCropEnabled;
             isCropEnabled = true;
             cropLeft = left >= 0 ? left : 0;
-            cropRight = right <= R9R().vwy() ? right : R9R().vwy();
+            cropRight = right <= GetWindowItem().vwy() ? right : GetWindowItem().vwy();
             cropTop = top >= 0 ? top : 0;
-            cropBottom = bottom <= R9R().VwC() ? bottom : R9R().VwC();
+            cropBottom = bottom <= GetWindowItem().VwC() ? bottom : GetWindowItem().VwC();
             // Records the monitor, so T1q and p13 can drop the crop once the scale changes.
-            cropMonitor = R9R().fkY();
+            cropMonitor = GetWindowItem().MonitorItem();
             if (applyLayout)
             {
                 ApplyCropLayout(keepPipSize, wasDisabled);
             }
             if (refresh)
             {
-                R9R().aQc();
+                GetWindowItem().aQc();
             }
-            if (K9W()?.fU0(false, false) == false)
+            if (GetShrinkBox()?.UpdateThumbnail(false, false) == false)
             {
                 log.ErrorAndNotify("SetCropState: ShrinkBoxItem?.DwmResizeThumbnail() failed", false);
             }
             SaveCropProps();
         }
 
-        public void K1j()
+        public void ClearCropState()
         {
-            if (K9W() == null)
+            if (GetShrinkBox() == null)
             {
                 return;
             }
             FitToSourceRatio();
-            E1W();
-            c1V(false, false);
+            UpdatePipGeometry();
+            ResetCropView(false, false);
         }
 
         /// <summary>
         /// An unusable state resets the PiP to the full window. Otherwise the minimums and size
         /// from before editing come back, at the current spot if the PiP was moved.
         /// </summary>
-        public void U1k(FJS cropState)
+        public void RestoreCropOrigin(CropOriginRef cropState)
         {
-            if (!cropState.uJp())
+            if (!cropState.Enabled)
             {
-                K1j();
+                ClearCropState();
                 return;
             }
-            if (K9W() != null)
+            if (GetShrinkBox() != null)
             {
-                K9W().MinWidth = minWidth = savedMinWidth;
-                K9W().MinHeight = minHeight = savedMinHeight;
+                GetShrinkBox().MinWidth = minWidth = savedMinWidth;
+                GetShrinkBox().MinHeight = minHeight = savedMinHeight;
                 double left, top;
                 if (pipMoved)
                 {
-                    left = K9W().Left;
-                    top = K9W().Top;
+                    left = GetShrinkBox().Left;
+                    top = GetShrinkBox().Top;
                 }
                 else
                 {
                     left = savedLeft;
                     top = savedTop;
                 }
-                K9W().lUb(left, top, savedWidth, savedHeight);
-                E1W();
-                if (K6N())
+                GetShrinkBox().ClampBounds(left, top, savedWidth, savedHeight);
+                UpdatePipGeometry();
+                if (IsCropped())
                 {
-                    R9R().aQc();
+                    GetWindowItem().aQc();
                 }
             }
-            J1h(cropState.qJx(), cropState.YJt(), cropState.uJD(), cropState.BJ1(), true, true, false);
-            K9W()?.VU5();
+            SetCropState(cropState.Left, cropState.Right, cropState.Top, cropState.Bottom, true, true, false);
+            GetShrinkBox()?.VU5();
         }
 
         /// <summary>
@@ -2159,54 +2140,54 @@ namespace osv
         /// </summary>
         private void FitToSourceRatio()
         {
-            if (K9W() == null)
+            if (GetShrinkBox() == null)
             {
                 return;
             }
-            E1W();
-            if (K6N())
+            UpdatePipGeometry();
+            if (IsCropped())
             {
-                R9R().aQc();
+                GetWindowItem().aQc();
             }
             else
             {
-                R9R().NQM();
+                GetWindowItem().NQM();
             }
-            if (R9R().vwy() <= 0 || R9R().VwC() <= 0)
+            if (GetWindowItem().vwy() <= 0 || GetWindowItem().VwC() <= 0)
             {
-                log.WarnMessage(string.Format("Invalid WindowItem.DwmXSize and/or WindowItem.DwmYSiz: {0},{1}", R9R().vwy(), R9R().VwC()));
+                log.WarnMessage(string.Format("Invalid WindowItem.DwmXSize and/or WindowItem.DwmYSiz: {0},{1}", GetWindowItem().vwy(), GetWindowItem().VwC()));
                 return;
             }
-            UpdateMinimumSizeFromReference(R9R().vwy(), R9R().VwC());
+            UpdateMinimumSizeFromReference(GetWindowItem().vwy(), GetWindowItem().VwC());
             double width = pipWidth;
             double height = pipHeight;
             // Q6I() is true only until the first successful T1q.
             bool fitByPip = !Q6I();
             // First layout: 300x300 with vwy 1600 and VwC 900 gives width 533.3, height 300.
             // Later: 400x300 gives height 225.
-            if (Q6I() ? R9R().vwy() >= R9R().VwC() : pipWidth >= pipHeight)
+            if (Q6I() ? GetWindowItem().vwy() >= GetWindowItem().VwC() : pipWidth >= pipHeight)
             {
                 if (fitByPip)
                 {
-                    height = pipWidth * R9R().VwC() / R9R().vwy();
+                    height = pipWidth * GetWindowItem().VwC() / GetWindowItem().vwy();
                 }
                 else
                 {
-                    width = pipHeight * R9R().vwy() / R9R().VwC();
+                    width = pipHeight * GetWindowItem().vwy() / GetWindowItem().VwC();
                 }
             }
             else if (fitByPip)
             {
-                width = pipHeight * R9R().vwy() / R9R().VwC();
+                width = pipHeight * GetWindowItem().vwy() / GetWindowItem().VwC();
             }
             else
             {
-                height = pipWidth * R9R().VwC() / R9R().vwy();
+                height = pipWidth * GetWindowItem().VwC() / GetWindowItem().vwy();
             }
-            K9W().XUo(width, height);
+            GetShrinkBox().XUo(width, height);
             pipWidth = width;
             pipHeight = height;
-            K9W().pUp(width, height);
+            GetShrinkBox().pUp(width, height);
             // The new size is the PiP's own choice, so a later crop layout falls back to
             // savedLeft/savedTop instead of the current spot.
             pipMoved = false;
@@ -2218,10 +2199,10 @@ namespace osv
         /// </summary>
         private bool ResetInvalidCrop()
         {
-            if (cropLeft > R9R().vwy() || cropTop > R9R().VwC())
+            if (cropLeft > GetWindowItem().vwy() || cropTop > GetWindowItem().VwC())
             {
                 log.Info("Invalid crop state");
-                c1V(true, true);
+                ResetCropView(true, true);
                 return true;
             }
             return false;
@@ -2235,14 +2216,14 @@ namespace osv
         /// </summary>
         private void ApplyCropLayout(bool keepPipSize, bool restoreSavedPosition = true)
         {
-            if (K9W() == null)
+            if (GetShrinkBox() == null)
             {
                 return;
             }
-            E1W();
-            if (K6N())
+            UpdatePipGeometry();
+            if (IsCropped())
             {
-                R9R().aQc();
+                GetWindowItem().aQc();
                 // A crop that starts beyond the source size has already been reset to the full
                 // window by ResetInvalidCrop, so no layout is applied.
                 if (ResetInvalidCrop())
@@ -2256,8 +2237,8 @@ namespace osv
             {
                 width = pipWidth;
                 height = pipHeight;
-                left = K9W().Left;
-                top = K9W().Top;
+                left = GetShrinkBox().Left;
+                top = GetShrinkBox().Top;
                 // The PiP's position before editing is restored only if the user has not moved it
                 // and a saved size exists.
                 if (!pipMoved)
@@ -2281,23 +2262,23 @@ namespace osv
             }
             else
             {
-                left = W4WA.J4WS(R9R().Bwo() + cropLeft * R9R().fkY().yCv());
-                top = W4WA.B4WP(R9R().iwE() + cropTop * R9R().fkY().yCv());
-                width = W4WA.J4WS((cropRight - cropLeft) * R9R().fkY().yCv());
-                height = W4WA.B4WP((cropBottom - cropTop) * R9R().fkY().yCv());
+                left = Wpf.Helpers.WpfHelpers.ToDipX(GetWindowItem().Bwo() + cropLeft * GetWindowItem().MonitorItem().GetInverseWidthScale());
+                top = Wpf.Helpers.WpfHelpers.ToDipY(GetWindowItem().iwE() + cropTop * GetWindowItem().MonitorItem().GetInverseWidthScale());
+                width = Wpf.Helpers.WpfHelpers.ToDipX((cropRight - cropLeft) * GetWindowItem().MonitorItem().GetInverseWidthScale());
+                height = Wpf.Helpers.WpfHelpers.ToDipY((cropBottom - cropTop) * GetWindowItem().MonitorItem().GetInverseWidthScale());
             }
-            K9W().lUb(left, top, width, height);
-            K9W().VU5();
+            GetShrinkBox().ClampBounds(left, top, width, height);
+            GetShrinkBox().VU5();
         }
 
         public void r9K()
         {
-            if (!u9G())
+            if (!IsOriginalHidden())
             {
                 return;
             }
-            a4WH.c4pO rect = default(a4WH.c4pO);
-            a4WH.y4aY(R9R().XVV(), ref rect);
+            NativeMethods.NativeRect rect = default(NativeMethods.NativeRect);
+            NativeMethods.GetWindowRect(GetWindowItem().Handle(), ref rect);
             X9e(rect);
         }
 
@@ -2306,14 +2287,14 @@ namespace osv
         /// example, a monitor edge of 0 and a bottom of 1080 give hiddenLeft -1 and hiddenBottom
         /// 1079, so the window goes to (0, 1078).
         /// </summary>
-        public void X9e(a4WH.c4pO rect)
+        public void X9e(NativeMethods.NativeRect rect)
         {
-            if (!u9G())
+            if (!IsOriginalHidden())
             {
                 return;
             }
             // Nothing is moved while the PiP's MLS() is true.
-            if (K9W()?.MLS() ?? false)
+            if (GetShrinkBox()?.IsLiveMoving() ?? false)
             {
                 return;
             }
@@ -2323,21 +2304,21 @@ namespace osv
                 return;
             }
             log.Info(string.Format("Moving original window to near hidden position: ({0},{1}) (previous position: ({2},{3})", hiddenLeft, hiddenBottom, rect.Left, rect.Top));
-            a4WH.z4aT(R9R().XVV(), IntPtr.Zero, hiddenLeft + 1, hiddenBottom - 1, 0, 0, 1045);
+            NativeMethods.SetWindowPos(GetWindowItem().Handle(), IntPtr.Zero, hiddenLeft + 1, hiddenBottom - 1, 0, 0, 1045);
         }
 
-        public static void B9q()
+        public static void RefreshTrackedShrinkBoxes()
         {
             if (trackedShrinkBoxes.Count == 0)
             {
                 return;
             }
-            d4ee.X4eJ();
+            Hcit.WindowManager.X4eJ();
         }
 
         private bool IsCurrentApp(string appName)
         {
-            return string.Equals(appName, R9R().Hwe(), StringComparison.CurrentCultureIgnoreCase);
+            return string.Equals(appName, GetWindowItem().AppKey(), StringComparison.CurrentCultureIgnoreCase);
         }
 
         /// <summary>
@@ -2347,49 +2328,49 @@ namespace osv
         private void AttachAutoPosition()
         {
             Thread.Sleep(2000);
-            if (!YA.v4G().h49K())
+            if (!AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
                 return;
             }
             SetAutoPosition(true);
-            if (K9W() == null)
+            if (GetShrinkBox() == null)
             {
                 return;
             }
-            if (TM4 != null)
+            if (AutoMover != null)
             {
                 return;
             }
-            TM4 = d4ee.y4qQ()?.l41M((B4Op)K9W(), (h4OS)null, K9W().yLe(), (int)W4WA.p4Wp(pipLeft), (int)W4WA.a4Wx(pipTop));
+            AutoMover = Hcit.WindowManager.GetAnchorEngine()?.AddElement((Monitors.IMonitorPreference)GetShrinkBox(), (VirtualPositioning.IVirtualPosition)null, GetShrinkBox().GetWindowHandle(), (int)Wpf.Helpers.WpfHelpers.DipsToPixelsX(pipLeft), (int)Wpf.Helpers.WpfHelpers.DipsToPixelsY(pipTop));
         }
 
         private void DetachAutoPosition()
         {
             Thread.Sleep(2000);
             SetAutoPosition(false);
-            if (TM4 == null)
+            if (AutoMover == null)
             {
                 return;
             }
-            if (K9W() == null)
+            if (GetShrinkBox() == null)
             {
                 return;
             }
-            if (d4ee.y4qQ() != null)
+            if (Hcit.WindowManager.GetAnchorEngine() != null)
             {
-                d4ee.y4qQ().z41f(K9W());
+                Hcit.WindowManager.GetAnchorEngine().RemoveElement(GetShrinkBox());
             }
-            TM4 = null;
+            AutoMover = null;
         }
 
         private void RefreshShrinkBox()
         {
-            K9W()?.HUd();
+            GetShrinkBox()?.HUd();
         }
 
         private void OnReshrinkSucceeded()
         {
-            R9R().YQQ(true, true);
+            GetWindowItem().YQQ(true, true);
         }
 
         /// <summary>
@@ -2397,8 +2378,8 @@ namespace osv
         /// </summary>
         private void OnReshrinkFailed(string error)
         {
-            YA.K45().vW0("Failed to re-shrink window due to error: " + error, null, null, null, false);
-            R9R().YQQ(false, false);
+            AppCore.ShellApplication.GetNotifier().ShowError("Failed to re-shrink window due to error: " + error, null, null, null, false);
+            GetWindowItem().YQQ(false, false);
         }
 
         private void OnCropWindowClosing(object sender, CancelEventArgs e)

@@ -7,16 +7,24 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Unclassified.TxLib;
 using SourceChord.FluentWPF;
-using Application = BriroTix.Application;
+using AppCore;
+using Hcit;
+using Platform;
+using Usy;
+using Views;
+using Wpf.Helpers;
+using WpfExtensions;
+using BriroTix.ToolBar;
+using ConfirmDialogs;
 using Settings = BriroTix.Settings;
-using ToolbarMenuButtons = BriroTix.Settings.Schema.ToolbarMenuButtons;
-using ToolbarThemeType = BriroTix.Settings.Schema.ToolbarThemeType;
+using ToolbarMenuButtons = BriroTix.Settings.MainToolBarType.ToolbarMenuButtons;
+using ToolbarThemeType = BriroTix.Settings.MainToolBarType.ToolbarThemeType;
 
 namespace telvirix
 {
     public partial class WtToolbar : AcrylicWindow
     {
-        private static readonly KLogger Log = new KLogger("5W6KP");
+        private static readonly Logging.AppLogger Log = new Logging.AppLogger("5W6KP");
 
         private readonly DispatcherTimer MouseLeaveTimer;
         
@@ -63,7 +71,7 @@ namespace telvirix
         private bool _shrinkMenuOpened;
         private Style _defaultStyle;
         private Style _pressedStyle;
-        private WindowItem _currentWindowItem;
+        private WindowManagement.ManagedWindow _currentWindowItem;
         
         private readonly nint _windowHandle;
 
@@ -98,7 +106,7 @@ namespace telvirix
             // window-style changes below act on it immediately.
             _windowHandle = new System.Windows.Interop.WindowInteropHelper(this).EnsureHandle();
             
-            User32.HideFromAltTab(Handle);
+            WindowNative.SetToolWindowStyle(Handle);
             MouseLeaveTimer = new DispatcherTimer {Interval = TimeSpan.FromMilliseconds(500)};
             
             // Only an attached toolbar hides itself when the pointer leaves. In standalone mode
@@ -111,7 +119,7 @@ namespace telvirix
             {
                 // A standalone toolbar is neither topmost nor auto-hidden. Its sliders start from
                 // the global feature settings.
-                User32.SetWindowStyle(Handle, 0x40000000u); // WS_CHILD
+                WindowNative.SetWindowStyle(Handle, 0x40000000u); // WS_CHILD
                 SetOpacityValue(Settings.Instance.Features.OpacityMode.OpacityLevel, true);
                 
                 UpdateBlurSliderLabel(Settings.Instance.Features.GlassMode.BlurLevel);
@@ -175,7 +183,7 @@ namespace telvirix
             ApplyToolbarTheme();
         }
 
-        public WindowItem CurrentWindowItem
+        public WindowManagement.ManagedWindow CurrentWindowItem
         {
             get => _currentWindowItem;
             set => ChangeCurrentWindowItem(value);
@@ -205,13 +213,13 @@ namespace telvirix
         /// </summary>
         public double ToolbarTop { get; set; }
 
-        private bool HasCroppedWindow => CurrentWindowItem?.CroppedWindow != null;
+        private bool HasCroppedWindow => CurrentWindowItem?.ParentWindow() != null;
 
         /// <summary>
         /// True for a separate cropped window, or when the item itself is shrunk. The second test
         /// dereferences _currentWindowItem, so an item is required when there is no cropped window.
         /// </summary>
-        private bool IsWindowShrunk => HasCroppedWindow || _currentWindowItem.IsShrinked();
+        private bool IsWindowShrunk => HasCroppedWindow || _currentWindowItem.IsShrunk();
 
         /// <summary>
         /// With a cropped window, that window's crop state decides. Otherwise the item's own crop
@@ -223,15 +231,15 @@ namespace telvirix
             {
                 if (!HasCroppedWindow)
                 {
-                    if (_currentWindowItem?.IsShrinked() ?? false)
+                    if (_currentWindowItem?.IsShrunk() ?? false)
                     {
-                        return _currentWindowItem.CropState()?.Cropped == true;
+                        return _currentWindowItem.ShrinkSession()?.IsCropped() == true;
                     }
 
                     return false;
                 }
 
-                return CurrentWindowItem.CroppedWindow.CropState().Cropped;
+                return CurrentWindowItem.ParentWindow().ShrinkSession().IsCropped();
             }
         }
 
@@ -264,9 +272,9 @@ namespace telvirix
             // Show-original and auto-move apply only to a separate cropped window. The crop
             // checkbox appears only when there is no cropped window and the crop button is not
             // configured, so crop is offered in one place, not two.
-            UiExtensions.SetVisible(shrinkShowOriginalWindow, HasCroppedWindow);
-            UiExtensions.SetVisible(shrinkAutoMoveCheckbox, HasCroppedWindow);
-            UiExtensions.SetVisible(shrinkSetCropStateCheckbox, !HasCroppedWindow && !_shouldShowShrinkWitCropButton);
+            WindowExtensions.SetVisible(shrinkShowOriginalWindow, HasCroppedWindow);
+            WindowExtensions.SetVisible(shrinkAutoMoveCheckbox, HasCroppedWindow);
+            WindowExtensions.SetVisible(shrinkSetCropStateCheckbox, !HasCroppedWindow && !_shouldShowShrinkWitCropButton);
             ShrinkPopupTimer.Stop();
         }
 
@@ -319,10 +327,10 @@ namespace telvirix
 
         public void ApplyToolbarTheme()
         {
-            // Themes other than Default apply only for donors or standalone instances.
-            SetTheme(Application.Instance.IsDonor() || StandAlone
+            // Themes other than Default apply only when activated or in standalone instances.
+            SetTheme(ShellApplication.GetActivationManager().IsTopmost() || StandAlone
                 ? Settings.Instance.ToolBar.Theme
-                : ToolbarThemeType.Default);
+                : ToolbarThemeType.DefaultTheme);
 
             var menuButtons = Settings.Instance.ToolBar.MenuButtons;
 
@@ -424,7 +432,7 @@ namespace telvirix
 
             // When anchoring hides the toolbar, a hint is appended and the tooltip shows with no
             // delay.
-            if ((_currentWindowItem?.IsAutoSetToolbarOn() ?? false) && AppState.AnchorHidesToolbar)
+            if ((_currentWindowItem?.IsAnchored() ?? false) && !WindowManager.IsAnchorEnabled())
             {
                 if (tooltip.Length > 0)
                 {
@@ -465,47 +473,47 @@ namespace telvirix
             // button is made visible.
             if (HasCroppedWindow)
             {
-                UiExtensions.SetVisible(setDarkButton, false);
-                UiExtensions.SetVisible(glassButton, false);
-                if (CurrentWindowItem.CroppedWindow.CropState()?.SupportsMouseInteraction ?? false)
+                WindowExtensions.SetVisible(setDarkButton, false);
+                WindowExtensions.SetVisible(glassButton, false);
+                if (CurrentWindowItem.ParentWindow().ShrinkSession()?.SupportsMouseInteraction ?? false)
                 {
-                    UiExtensions.SetVisible(shrinkMouseInteractButton, true);
+                    WindowExtensions.SetVisible(shrinkMouseInteractButton, true);
                     UpdateMouseInteractButtonToggleState();
                 }
                 else
                 {
-                    UiExtensions.SetVisible(shrinkMouseInteractButton, false);
+                    WindowExtensions.SetVisible(shrinkMouseInteractButton, false);
                 }
 
                 UpdateShrinkButtonToggleState();
-                UiExtensions.SetVisible(shrinkButton, true);
+                WindowExtensions.SetVisible(shrinkButton, true);
                 UpdateShrinkWithCropButtonToggleState();
-                UiExtensions.SetVisible(shrinkCropButton, true);
+                WindowExtensions.SetVisible(shrinkCropButton, true);
             }
             else
             {
                 // Without a cropped window, visibility follows the configured flags.
-                UiExtensions.SetVisible(shrinkMouseInteractButton, false);
+                WindowExtensions.SetVisible(shrinkMouseInteractButton, false);
                 if (_shouldShowSetDarkButton)
                 {
                     UpdateSetDarkButtonToggleState();
                 }
-                UiExtensions.SetVisible(setDarkButton, _shouldShowSetDarkButton);
+                WindowExtensions.SetVisible(setDarkButton, _shouldShowSetDarkButton);
                 if (_shouldShowGlassButton)
                 {
                     UpdateGlassButtonState();
                 }
-                UiExtensions.SetVisible(glassButton, _shouldShowGlassButton);
+                WindowExtensions.SetVisible(glassButton, _shouldShowGlassButton);
                 if (_shouldShowShrinkButton)
                 {
                     UpdateShrinkButtonToggleState();
                 }
-                UiExtensions.SetVisible(shrinkButton, _shouldShowShrinkButton);
+                WindowExtensions.SetVisible(shrinkButton, _shouldShowShrinkButton);
                 if (_shouldShowShrinkWitCropButton)
                 {
                     UpdateShrinkWithCropButtonToggleState();
                 }
-                UiExtensions.SetVisible(shrinkCropButton, _shouldShowShrinkWitCropButton);
+                WindowExtensions.SetVisible(shrinkCropButton, _shouldShowShrinkWitCropButton);
             }
 
             // Refreshed in both cases, and each of these dereferences the current window item.
@@ -514,7 +522,7 @@ namespace telvirix
             UpdateOpacityButtonToggleState();
         }
 
-        private void ChangeCurrentWindowItem(WindowItem windowItem)
+        private void ChangeCurrentWindowItem(WindowManagement.ManagedWindow windowItem)
         {
             // Assigning the same instance again does not refresh the buttons.
             if (ReferenceEquals(_currentWindowItem, windowItem))
@@ -538,22 +546,22 @@ namespace telvirix
 
             if (darkModeFilterImagesCheckbox.IsChecked == true)
             {
-                // Non-donors get the box unchecked again and the donate link opened instead.
-                if (!Application.Instance.IsDonor())
+                // Without activation the box is unchecked again and the Pro-only dialog shown instead.
+                if (!ShellApplication.GetActivationManager().IsTopmost())
                 {
                     darkModeFilterImagesCheckbox.IsChecked = false;
-                    AppResources.OpenDonateLink();
+                    ConfirmDialog.ShowProOnlyDialog();
                     return;
                 }
                 
                 // Both branches show the dark button pressed.
                 SetDarkPressedState(true);
-                _currentWindowItem?.ModifyFilterImages(true);
+                _currentWindowItem?.RequestFilterImages(true);
             }
             else
             {
                 SetDarkPressedState(true);
-                _currentWindowItem?.ModifyFilterImages(false);
+                _currentWindowItem?.RequestFilterImages(false);
             }
         }
 
@@ -570,8 +578,8 @@ namespace telvirix
             {
                 return;
             }
-            _currentWindowItem.SetFilterImages(filterImagesCheckbox.IsChecked == true);
-            UiExtensions.SetVisible(FilterImagesContainer, filterImagesCheckbox.IsChecked == true);
+            _currentWindowItem.SetGlassFilterImages(filterImagesCheckbox.IsChecked == true);
+            WindowExtensions.SetVisible(FilterImagesContainer, filterImagesCheckbox.IsChecked == true);
         }
 
         private void DarkModeKeepColorsCheckbox(object sender, RoutedEventArgs e)
@@ -584,20 +592,20 @@ namespace telvirix
 
             if (darkModeKeepColorsCheckbox.IsChecked == true)
             {
-                if (!Application.Instance.IsDonor())
+                if (!ShellApplication.GetActivationManager().IsTopmost())
                 {
                     darkModeKeepColorsCheckbox.IsChecked = false;
-                    AppResources.OpenDonateLink();
+                    ConfirmDialog.ShowProOnlyDialog();
                     return;
                 }
                 
                 SetDarkPressedState(true);
-                _currentWindowItem?.ModifyHue(true);
+                _currentWindowItem?.RequestFixColors(true);
             }
             else
             {
                 SetDarkPressedState(true);
-                _currentWindowItem?.ModifyHue(false);
+                _currentWindowItem?.RequestFixColors(false);
             }
         }
 
@@ -605,33 +613,33 @@ namespace telvirix
         {
             // Width is scaled into the same space as CurrentWindowItemLeft/Right and the screen
             // work area. The result is unscaled again before being assigned to Left and Top.
-            _toolbarWidth = DpiHelper.Scale(Width);
+            _toolbarWidth = WpfHelpers.DipsToPixelsX(Width);
             // Centres the toolbar over the window. Example: left 100, right 900 and width 200 give
             // 100 + 400 - 100 = 400. The int cast truncates toward zero.
             var newLeft = (int) (CurrentWindowItemLeft + (CurrentWindowItemRight - CurrentWindowItemLeft) / 2 - _toolbarWidth / 2);
 
-            if (CurrentWindowItem != null && CurrentWindowItem.Handle != IntPtr.Zero)
+            if (CurrentWindowItem != null && CurrentWindowItem.Handle() != IntPtr.Zero)
             {
                 // Clamps to the work area of the window's screen. The left edge is tested first,
                 // so a toolbar wider than the work area is pinned to the left. With no window
                 // item, or a zero handle, the centred value is used unchanged.
-                if (newLeft < CurrentWindowItem.GetScreen().Info.WorkArea.Left)
+                if (newLeft < CurrentWindowItem.MonitorItem().Info.WorkArea.Left)
                 {
-                    newLeft = CurrentWindowItem.GetScreen().Info.WorkArea.Left;
+                    newLeft = CurrentWindowItem.MonitorItem().Info.WorkArea.Left;
                 }
-                else if (newLeft + _toolbarWidth > CurrentWindowItem.GetScreen().Info.WorkArea.Right)
+                else if (newLeft + _toolbarWidth > CurrentWindowItem.MonitorItem().Info.WorkArea.Right)
                 {
-                    newLeft = CurrentWindowItem.GetScreen().Info.WorkArea.Right - (int) _toolbarWidth;
+                    newLeft = CurrentWindowItem.MonitorItem().Info.WorkArea.Right - (int) _toolbarWidth;
                 }
             }
 
-            Left = DpiHelper.Unscale(newLeft);
-            Top = DpiHelper.Unscale(ToolbarTop);
+            Left = WpfHelpers.ToDipX(newLeft);
+            Top = WpfHelpers.ToDipY(ToolbarTop);
         }
 
         private void ToolbarSizeChanged(object sender, SizeChangedEventArgs e)
         {
-            _toolbarWidth = DpiHelper.Scale(Width);
+            _toolbarWidth = WpfHelpers.DipsToPixelsX(Width);
         }
 
         private void ToolbarIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs)
@@ -649,7 +657,7 @@ namespace telvirix
             {
                 // Delete is offered only when the item has a saved configuration; in standalone
                 // mode the visibility is left unchanged.
-                deleteWinConfigButton.Visibility = CurrentWindowItem.HasConfiguration()
+                deleteWinConfigButton.Visibility = CurrentWindowItem.HasSavedSettings()
                     ? Visibility.Visible
                     : Visibility.Collapsed;
             }
@@ -691,7 +699,7 @@ namespace telvirix
             Log.Info("Save windowItem configuration event");
             if (!StandAlone)
             {
-                CurrentWindowItem.SaveConfiguration();
+                CurrentWindowItem.SaveWindowConfig();
             }
             
             // In standalone mode only the button changes.
@@ -703,7 +711,7 @@ namespace telvirix
             Log.Info("Delete window configuration event");
             if (!StandAlone)
             {
-                CurrentWindowItem.DeleteConfiguration();
+                CurrentWindowItem.DeleteWindowConfig();
             }
             
             deleteWinConfigButton.Visibility = Visibility.Collapsed;
@@ -717,15 +725,15 @@ namespace telvirix
                 return;
             }
 
-            // If a settings view is already open, it shows the toolbar presets; otherwise the
-            // shared toolbar view is opened.
-            if (AppState.ActiveSettingsView == null)
+            // In the elevated helper, which runs the toolbar pipe server, the normal instance is
+            // asked to open the toolbar page; otherwise it opens here.
+            if (WindowManager.GetToolbarHelper() == null)
             {
-                Application.MainForm.OpenSharedView(SharedView.ToolBarView);
+                ShellApplication.GetAppInstance().ShowSettings(WindowView.ToolBarView);
             }
             else
             {
-                AppState.ActiveSettingsView.ShowPresetsBox(new PresetsBoxParams{ShowToolbarPresets = true}, false);
+                WindowManager.GetToolbarHelper().SendCommand(new WcR4.ToolbarEventArgs { tcRz = true }, false);
             }
         }
 
@@ -737,9 +745,9 @@ namespace telvirix
         {
             // -1 is HWND_TOPMOST. This raises the toolbar into the topmost band without
             // activating, moving or resizing it.
-            User32.SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0,
-                User32.SetWindowPosFlags.SWP_NOACTIVATE | User32.SetWindowPosFlags.SWP_NOMOVE |
-                User32.SetWindowPosFlags.SWP_NOSIZE);
+            WindowNative.SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0,
+                WindowNative.SetWindowPosFlags.SWP_NOACTIVATE | WindowNative.SetWindowPosFlags.SWP_NOMOVE |
+                WindowNative.SetWindowPosFlags.SWP_NOSIZE);
         }
 
         #endregion
@@ -759,10 +767,10 @@ namespace telvirix
             MouseLeaveTimer.Start();
             // Baseline for MouseLeaveTimerTick. If the window's position differs from these values
             // on a later tick, the toolbar hides.
-            _lastMouseX = AppState.MouseHook.GetPosition().X;
-            _lastMouseY = AppState.MouseHook.GetPosition().Y;
-            _lastWindowX = _currentWindowItem.GetLeft();
-            _lastWindowY = _currentWindowItem.GetTop();
+            _lastMouseX = WindowManager.CursorTracker.GetPoint().X;
+            _lastMouseY = WindowManager.CursorTracker.GetPoint().QcJX;
+            _lastWindowX = _currentWindowItem.X;
+            _lastWindowY = _currentWindowItem.Top();
 
             // Positioning waits for ApplicationIdle, so layout has run after UpdateVisibleButtons
             // and the visibility change. The SizeToContent width read by PositionToolbar then
@@ -772,7 +780,7 @@ namespace telvirix
             {
                 PositionToolbar();
                 ToolbarShown = true;
-                CurrentWindowItem.OnToolbarShown();
+                CurrentWindowItem.ActivateParentWindow();
             }, DispatcherPriority.ApplicationIdle);
         }
 
@@ -794,17 +802,17 @@ namespace telvirix
         {
             // Hides the toolbar once the target window has moved since the last tick, or has been
             // hidden. Only a window that stays still and visible gets the pointer checks below.
-            if (_currentWindowItem.GetLeft() == _lastWindowX &&
-                _currentWindowItem.GetTop() == _lastWindowY &&
-                !CurrentWindowItem.IsHidden())
+            if (_currentWindowItem.X == _lastWindowX &&
+                _currentWindowItem.Top() == _lastWindowY &&
+                CurrentWindowItem.IsVisible())
             {
                 // Compared against the previous tick, after which the baseline moves forward. So
                 // this means "moved during the last interval", not "moved since the toolbar was
                 // shown".
-                var mouseMoved = _lastMouseX != AppState.MouseHook.GetPosition().X ||
-                                 _lastMouseY != AppState.MouseHook.GetPosition().Y;
-                _lastMouseX = AppState.MouseHook.GetPosition().X;
-                _lastMouseY = AppState.MouseHook.GetPosition().Y;
+                var mouseMoved = _lastMouseX != WindowManager.CursorTracker.GetPoint().X ||
+                                 _lastMouseY != WindowManager.CursorTracker.GetPoint().QcJX;
+                _lastMouseX = WindowManager.CursorTracker.GetPoint().X;
+                _lastMouseY = WindowManager.CursorTracker.GetPoint().QcJX;
 
                 // While one of these four popups is open, the tick returns without hiding the
                 // toolbar or restarting the timer. The timer keeps running, so the check repeats
@@ -823,11 +831,11 @@ namespace telvirix
                     // either have moved during the last interval or lie within the window's
                     // horizontal span. A pointer resting still outside that span hides the toolbar
                     // on the next tick.
-                    if (AppState.MouseHook.GetPosition().Y >= CurrentWindowItemTop &&
-                        AppState.MouseHook.GetPosition().Y <= ToolbarTop + 4 &&
+                    if (WindowManager.CursorTracker.GetPoint().QcJX >= CurrentWindowItemTop &&
+                        WindowManager.CursorTracker.GetPoint().QcJX <= ToolbarTop + 4 &&
                         (mouseMoved ||
-                         (AppState.MouseHook.GetPosition().X >= CurrentWindowItemLeft &&
-                          AppState.MouseHook.GetPosition().X <= CurrentWindowItemRight)))
+                         (WindowManager.CursorTracker.GetPoint().X >= CurrentWindowItemLeft &&
+                          WindowManager.CursorTracker.GetPoint().X <= CurrentWindowItemRight)))
                     {
                         // Stop then Start restarts the 500 ms interval from now.
                         MouseLeaveTimer.Stop();
@@ -835,11 +843,11 @@ namespace telvirix
                         return;
                     }
                 }
-                else if (CurrentWindowItem.ForceShowToolbar ||
-                         (AppState.MouseHook.GetPosition().X >= CurrentWindowItemLeft - AppState.ToolbarActivationMargin / 2.0 &&
-                          AppState.MouseHook.GetPosition().X <= CurrentWindowItemRight + AppState.ToolbarActivationMargin / 2.0 &&
-                          AppState.MouseHook.GetPosition().Y >= _currentWindowItem.GetTop() &&
-                          AppState.MouseHook.GetPosition().Y <= Top * (DpiHelper.Dpi / 96.0) + Height * 0.1 * (DpiHelper.Dpi / 96.0)))
+                else if (CurrentWindowItem.IsCursorOverTitle() ||
+                         (WindowManager.CursorTracker.GetPoint().X >= CurrentWindowItemLeft - WindowManager.GetScaledBorderWidth() / 2.0 &&
+                          WindowManager.CursorTracker.GetPoint().X <= CurrentWindowItemRight + WindowManager.GetScaledBorderWidth() / 2.0 &&
+                          WindowManager.CursorTracker.GetPoint().QcJX >= _currentWindowItem.Top() &&
+                          WindowManager.CursorTracker.GetPoint().QcJX <= Top * (WpfHelpers.Dpi / 96.0) + Height * 0.1 * (WpfHelpers.Dpi / 96.0)))
                 {
                     MouseLeaveTimer.Stop();
                     MouseLeaveTimer.Start();
@@ -894,7 +902,7 @@ namespace telvirix
             // a Style.
             if (themeToApply is null)
             {
-                Log.Error("Failed to load the theme. The resource not found.", false);
+                Log.ErrorAndNotify("Failed to load the theme. The resource not found.", false);
                 return;
             }
 
@@ -961,9 +969,9 @@ namespace telvirix
 
         private void UpdateSetDarkButtonToggleState()
         {
-            SetDarkPressedState(_currentWindowItem.IsDarkMode());
-            darkModeFilterImagesCheckbox.IsChecked = CurrentWindowItem.GetInvertImages();
-            darkModeKeepColorsCheckbox.IsChecked = CurrentWindowItem.GetKeepHue();
+            SetDarkPressedState(_currentWindowItem.IsDarkModeActive());
+            darkModeFilterImagesCheckbox.IsChecked = CurrentWindowItem.FilterImages();
+            darkModeKeepColorsCheckbox.IsChecked = CurrentWindowItem.FixColors();
         }
 
         private void SetDarkButtonClicked(object sender, RoutedEventArgs e)
@@ -980,12 +988,12 @@ namespace telvirix
             if (!_setDarkPressed)
             {
                 SetDarkPressedState(true);
-                _currentWindowItem.SetDarkMode(WindowDarkModeSet, WindowDarkModeFailed, true, false);
+                _currentWindowItem.EnableDarkMode(WindowDarkModeSet, WindowDarkModeFailed, true, false);
             }
             else
             {
                 SetDarkPressedState(false);
-                _currentWindowItem.RemoveDarkMode(null, true);
+                _currentWindowItem.DisableDarkMode(null, true);
             }
         }
 
@@ -994,7 +1002,7 @@ namespace telvirix
             // Dark, opacity and glass exclude each other on the toolbar: when one succeeds, the
             // other two buttons are shown unpressed. The update is queued on the UI thread at idle
             // priority, and the toolbar is raised afterwards.
-            UiThread.BeginInvoke(() =>
+            QueueManager.EnsureRunInUiThread(() =>
             {
                 ActivateOpacityMode(false);
                 ActivateGlassMode(false);
@@ -1004,7 +1012,7 @@ namespace telvirix
 
         private void WindowDarkModeFailed()
         {
-            UiThread.BeginInvoke(() => SetDarkPressedState(false), "TCYJS", false, DispatcherPriority.ApplicationIdle);
+            QueueManager.EnsureRunInUiThread(() => SetDarkPressedState(false), "TCYJS", false, DispatcherPriority.ApplicationIdle);
         }
 
         private void SetDarkModeMouseEnterTimerElapsed(object sender, EventArgs e)
@@ -1029,13 +1037,13 @@ namespace telvirix
                 return;
             }
             
-            if (!_currentWindowItem.Elevated())
+            if (!_currentWindowItem.HasElevatedAccess())
             {
                 requiresElevatedNote.Visibility = Visibility.Visible;
                 return;
             }
 
-            if (_currentWindowItem.CroppedWindow?.Elevated() == false)
+            if (_currentWindowItem.ParentWindow()?.HasElevatedAccess() == false)
             {
                 requiresElevatedNote.Visibility = Visibility.Visible;
                 return;
@@ -1057,18 +1065,18 @@ namespace telvirix
             // box appears only while the crop box is checked.
             if (HasCroppedWindow)
             {
-                shrinkAutoMoveCheckbox.IsChecked = CurrentWindowItem.CroppedWindow.CropState().AutoMoveWindow;
-                shrinkShowOriginalWindow.IsChecked = CurrentWindowItem.CroppedWindow.CropState().ShowOriginalWindow;
+                shrinkAutoMoveCheckbox.IsChecked = CurrentWindowItem.ParentWindow().ShrinkSession().IsAutoMoveEnabled();
+                shrinkShowOriginalWindow.IsChecked = CurrentWindowItem.ParentWindow().ShrinkSession().KeepsOriginalVisible();
                 shrinkButtonCropUpdateCropCheckbox.Visibility = Visibility.Collapsed;
             }
             else
             {
-                shrinkSetCropStateCheckbox.IsChecked = _currentWindowItem.CropModeEnabled() ||
-                                                       _currentWindowItem.WindowIsCropped;
+                shrinkSetCropStateCheckbox.IsChecked = _currentWindowItem.IsCropEnabled() ||
+                                                       _currentWindowItem.IsCropInEffect();
                 
                 if (shrinkSetCropStateCheckbox.IsChecked == true)
                 {
-                    shrinkButtonCropUpdateCropCheckbox.IsChecked = _currentWindowItem.WindowIsCropped;
+                    shrinkButtonCropUpdateCropCheckbox.IsChecked = _currentWindowItem.IsCropInEffect();
                     shrinkButtonCropUpdateCropCheckbox.Visibility = Visibility.Visible;
                 }
                 else
@@ -1082,7 +1090,7 @@ namespace telvirix
         {
             // The interact button is pressed while the cropped window passes input through. With
             // no cropped window every value here reads false.
-            var inputInterceptionOn = _currentWindowItem.CroppedWindow?.CropState().PassThroughInputEnabled ?? false;
+            var inputInterceptionOn = _currentWindowItem.ParentWindow()?.ShrinkSession().IsInteractive() ?? false;
             
             if (_mouseInteractPressed != inputInterceptionOn)
             {
@@ -1090,13 +1098,13 @@ namespace telvirix
                 UpdateToolbarButtonTheme(shrinkMouseInteractButton, _mouseInteractPressed);
             }
             
-            shrinkSmartDragCheckbox.IsChecked = _currentWindowItem.CroppedWindow?.CropState().WindowSmartDragMode ?? false;
-            shrinkInteractReadModeCheckbox.IsChecked = _currentWindowItem.CroppedWindow?.CropState().ReadMode ?? false;
+            shrinkSmartDragCheckbox.IsChecked = _currentWindowItem.ParentWindow()?.ShrinkSession().IsDragOnNonTextEnabled() ?? false;
+            shrinkInteractReadModeCheckbox.IsChecked = _currentWindowItem.ParentWindow()?.ShrinkSession().IsInteractReadMode() ?? false;
         }
         
         private void UpdateShrinkWithCropButtonToggleState()
         {
-            var croppedEnabled = _currentWindowItem.CropModeEnabled();
+            var croppedEnabled = _currentWindowItem.IsCropEnabled();
             if (_shrinkCropPressed != croppedEnabled)
             {
                 _shrinkCropPressed = croppedEnabled;
@@ -1107,12 +1115,12 @@ namespace telvirix
             // their earlier values.
             if (shrinkCropButton.Visibility == Visibility.Visible)
             {
-                shrinkCropUpdateCropCheckbox.IsChecked = _currentWindowItem.WindowIsCropped;
+                shrinkCropUpdateCropCheckbox.IsChecked = _currentWindowItem.IsCropInEffect();
             }
 
             if (shrinkButton.Visibility == Visibility.Visible)
             {
-                shrinkSetCropStateCheckbox.IsChecked = _currentWindowItem.WindowIsCropped;
+                shrinkSetCropStateCheckbox.IsChecked = _currentWindowItem.IsCropInEffect();
             }
         }
 
@@ -1133,8 +1141,8 @@ namespace telvirix
             // not being shown.
             if (IsWindowShrunk)
             {
-                (_currentWindowItem.CroppedWindow ?? _currentWindowItem).ToggleShrinkMode(null,
-                    HasCroppedWindow && !_currentWindowItem.CroppedWindow.CropState().ShowOriginalWindow, true);
+                (_currentWindowItem.ParentWindow() ?? _currentWindowItem).UnshrinkWindow(null,
+                    HasCroppedWindow && !_currentWindowItem.ParentWindow().ShrinkSession().KeepsOriginalVisible(), true);
 
                 if (HasCroppedWindow)
                 {
@@ -1160,7 +1168,7 @@ namespace telvirix
                 // thread.
                 _shrinkPressed = true;
                 UpdateToolbarButtonTheme(shrinkButton, _shrinkPressed);
-                _currentWindowItem.BeginShrink(WindowShrinked, WindowShrinkFailed, false, false);
+                _currentWindowItem.ShrinkWindow2(WindowShrinked, WindowShrinkFailed, false, false);
             }
         }
 
@@ -1168,15 +1176,15 @@ namespace telvirix
         {
             // When the shrink was started with a crop request, the crop button is also shown
             // pressed, but only if it can be shown.
-            if (_currentWindowItem.CropState().CropRequested && CanShowCropButton)
+            if (_currentWindowItem.ShrinkSession().HasCropState() && CanShowCropButton)
             {
                 _shrinkCropPressed = true;
                 UpdateToolbarButtonTheme(shrinkCropButton, _shrinkCropPressed);
             }
             
-            if (_currentWindowItem.CropState().HideToolbarAfterShrink)
+            if (_currentWindowItem.ShrinkSession().HideToolbarAfterShrink)
             {
-                UiThread.BeginInvoke(() =>
+                QueueManager.EnsureRunInUiThread(() =>
                 {
                     // Force Toolbar to hide
                     Thread.Sleep(500);
@@ -1192,8 +1200,8 @@ namespace telvirix
          */
         private void WindowShrinkFailed(string error)
         {
-            Log.Error(error, false);
-            UiThread.BeginInvoke(() =>
+            Log.ErrorAndNotify(error, false);
+            QueueManager.EnsureRunInUiThread(() =>
             {
                 _shrinkPressed = false;
                 UpdateToolbarButtonTheme(shrinkButton, _shrinkPressed);
@@ -1209,11 +1217,11 @@ namespace telvirix
             {
                 // Does nothing without a cropped window or crop state. The pressed state changes
                 // only in the callbacks.
-                _currentWindowItem.CroppedWindow?.CropState()?.DisableMouseInteraction(MouseInteractionDisabled);
+                _currentWindowItem.ParentWindow()?.ShrinkSession()?.DisableMouseInteract(MouseInteractionDisabled);
             }
             else
             {
-                _currentWindowItem.CroppedWindow?.CropState()?.EnableMouseInteraction(MouseInteractionEnabled, null);
+                _currentWindowItem.ParentWindow()?.ShrinkSession()?.EnableMouseInteract(MouseInteractionEnabled, null);
             }
         }
 
@@ -1234,25 +1242,25 @@ namespace telvirix
          */
         private void UpdateAutoMoveCropState(object sender, RoutedEventArgs e)
         {
-            if (CurrentWindowItem.CroppedWindow == null)
+            if (CurrentWindowItem.ParentWindow() == null)
             {
                 return;
             }
             
-            if (!Application.Instance.IsDonor())
+            if (!ShellApplication.GetActivationManager().IsTopmost())
             {
-                AppResources.OpenDonateLink();
+                ConfirmDialog.ShowProOnlyDialog();
                 e.Handled = true;
                 return;
             }
 
             if (shrinkAutoMoveCheckbox.IsChecked == true)
             {
-                CurrentWindowItem.CroppedWindow.CropState().EnableAutoMove();
+                CurrentWindowItem.ParentWindow().ShrinkSession().EnableAutoPosition();
             }
             else
             {
-                CurrentWindowItem.CroppedWindow.CropState().DisableAutoMove();
+                CurrentWindowItem.ParentWindow().ShrinkSession().DisableAutoPosition();
             }
         }
 
@@ -1264,9 +1272,9 @@ namespace telvirix
                 return;
             }
 
-            if (!Application.Instance.IsDonor())
+            if (!ShellApplication.GetActivationManager().IsTopmost())
             {
-                AppResources.OpenDonateLink();
+                ConfirmDialog.ShowProOnlyDialog();
                 return;
             }
 
@@ -1278,30 +1286,30 @@ namespace telvirix
         private void CropStateChangedFromShrinkPopup()
         {
             shrinkButtonCropUpdateCropCheckbox.IsChecked = false;
-            UiExtensions.SetVisible(shrinkButtonCropUpdateCropCheckbox, shrinkSetCropStateCheckbox.IsChecked == true);
+            WindowExtensions.SetVisible(shrinkButtonCropUpdateCropCheckbox, shrinkSetCropStateCheckbox.IsChecked == true);
         }
 
         private void ShowOriginalWindowCheckboxClicked(object sender, RoutedEventArgs e)
         {
-            if (CurrentWindowItem.CroppedWindow == null)
+            if (CurrentWindowItem.ParentWindow() == null)
             {
                 return;
             }
 
-            if (!Application.Instance.IsDonor())
+            if (!ShellApplication.GetActivationManager().IsTopmost())
             {
-                AppResources.OpenDonateLink();
+                ConfirmDialog.ShowProOnlyDialog();
                 e.Handled = true;
                 return;
             }
 
             if (shrinkShowOriginalWindow.IsChecked == true)
             {
-                CurrentWindowItem.CroppedWindow.CropState().ShowOriginal();
+                CurrentWindowItem.ParentWindow().ShrinkSession().X1g();
             }
             else
             {
-                CurrentWindowItem.CroppedWindow.CropState().HideOriginal();
+                CurrentWindowItem.ParentWindow().ShrinkSession().E1R();
             }
         }
 
@@ -1413,7 +1421,7 @@ namespace telvirix
             {
                 // Hidden only when the item reports no opacity support. With no item, ?. yields
                 // null rather than false, so the button stays visible. Standalone always shows it.
-                if (!StandAlone && CurrentWindowItem?.SupportsOpacityMode() == false)
+                if (!StandAlone && CurrentWindowItem?.SupportsOpacity() == false)
                 {
                     opacityButton.Visibility = Visibility.Collapsed;
                 }
@@ -1423,22 +1431,22 @@ namespace telvirix
                 }
             }
 
-            ActivateOpacityMode(_currentWindowItem.IsTransparent());
-            if (opacityClickThroughCheckbox.IsChecked != _currentWindowItem.IsClickThrough())
+            ActivateOpacityMode(_currentWindowItem.IsOpacityEnabled());
+            if (opacityClickThroughCheckbox.IsChecked != _currentWindowItem.IsClickThroughEnabled())
             {
-                opacityClickThroughCheckbox.IsChecked = _currentWindowItem.IsClickThrough();
+                opacityClickThroughCheckbox.IsChecked = _currentWindowItem.IsClickThroughEnabled();
             }
-            if (opacityOnMouseAwayCheckbox.IsChecked != _currentWindowItem.AutoMakeTransparent())
+            if (opacityOnMouseAwayCheckbox.IsChecked != _currentWindowItem.DisableOpacityWhenMouseAbove())
             {
-                opacityOnMouseAwayCheckbox.IsChecked = _currentWindowItem.AutoMakeTransparent();
+                opacityOnMouseAwayCheckbox.IsChecked = _currentWindowItem.DisableOpacityWhenMouseAbove();
             }
             UpdateOpacityCheckboxes();
 
             // 255 means the window is currently opaque. The slider then shows the configured
             // default level instead of 100%.
-            if (_currentWindowItem.GetOpacity() < 255)
+            if (_currentWindowItem.OpacityLevel() < 255)
             {
-                SetOpacityValue(_currentWindowItem.GetOpacity(), true);
+                SetOpacityValue(_currentWindowItem.OpacityLevel(), true);
             }
             else
             {
@@ -1461,18 +1469,18 @@ namespace telvirix
             if (!_opacityPressed)
             {
                 ActivateOpacityMode(true);
-                _currentWindowItem.SetTransparent(OpacitySet, OpacitySetFailed);
+                _currentWindowItem.EnableOpacity(OpacitySet, OpacitySetFailed);
             }
             else
             {
                 ActivateOpacityMode(false);
-                _currentWindowItem.ToggleOpacity(null, true);
+                _currentWindowItem.DisableOpacity(null, true);
             }
         }
 
         private void OpacitySet()
         {
-            UiThread.BeginInvoke(() =>
+            QueueManager.EnsureRunInUiThread(() =>
             {
                 SetDarkPressedState(false);
                 ActivateGlassMode(false);
@@ -1482,7 +1490,7 @@ namespace telvirix
 
         private void OpacitySetFailed()
         {
-            UiThread.BeginInvoke(() => ActivateOpacityMode(false), "7W3CV", false, DispatcherPriority.ApplicationIdle);
+            QueueManager.EnsureRunInUiThread(() => ActivateOpacityMode(false), "7W3CV", false, DispatcherPriority.ApplicationIdle);
         }
 
         /**
@@ -1560,10 +1568,10 @@ namespace telvirix
             // this handler before the confirmation answers. On refusal the slider is reset to the
             // default level. That raises ValueChanged again and runs this handler with the
             // default.
-            var checkResult = await AppResources.ConfirmOpacityLevel(newValue, Window.GetWindow(this));
+            var checkResult = await ConfirmDialog.ConfirmLowOpacityAsync(newValue, Window.GetWindow(this));
             if (!checkResult)
             {
-                SetOpacityValue(Settings.Defaults.OpacityMode.OpacityLevel, true);
+                SetOpacityValue(Settings.FeaturesType.OpacityModeType.DefaultOpacityLevel, true);
                 return;
             }
 
@@ -1582,9 +1590,9 @@ namespace telvirix
 
             // Elevated items get every slider step at once. For other items each step restarts
             // OpacityElevatedTimer. Only the value left after 500 ms without movement is applied.
-            if (_currentWindowItem == null || _currentWindowItem.Elevated())
+            if (_currentWindowItem == null || _currentWindowItem.HasElevatedAccess())
             {
-                _currentWindowItem?.SetOpacity(newValue, null, null);
+                _currentWindowItem?.RequestOpacityLevel(newValue, null, null);
             }
             else
             {
@@ -1604,7 +1612,7 @@ namespace telvirix
             var newValue = (byte)(opacitySlider.Value * 255);
             if (newValue < 255)
             {
-                _currentWindowItem?.SetOpacity(newValue, null, null);
+                _currentWindowItem?.RequestOpacityLevel(newValue, null, null);
             }
         }
 
@@ -1615,7 +1623,7 @@ namespace telvirix
         {
             if (!StandAlone && _currentWindowItem != null)
             {
-                _currentWindowItem.SetAutoMakeTransparent(opacityOnMouseAwayCheckbox.IsChecked == true);
+                _currentWindowItem.SetMouseAwayOpacity(opacityOnMouseAwayCheckbox.IsChecked == true);
                 if (opacityOnMouseAwayCheckbox.IsChecked == true)
                 {
                     UpdateToolbarButtonTheme(opacityButton, true);
@@ -1641,12 +1649,12 @@ namespace telvirix
 
             if (clickThroughEnabled)
             {
-                _currentWindowItem.SetClickThrough(true, WindowClickThrough, WindowClickThroughFailed);
+                _currentWindowItem.SetClickThroughOpacity(true, WindowClickThrough, WindowClickThroughFailed);
             }
             else
             {
                 // Turning click-through off has no callback, so the box is cleared immediately.
-                _currentWindowItem.SetClickThrough(false, null, null);
+                _currentWindowItem.SetClickThroughOpacity(false, null, null);
                 opacityClickThroughCheckbox.IsChecked = false;
                 UpdateOpacityCheckboxes();
             }
@@ -1654,12 +1662,12 @@ namespace telvirix
 
         private void WindowClickThrough()
         {
-            // Raises the toolbar held by ToolbarManager immediately, then queues the UI updates at
+            // Raises the toolbar popup immediately, then queues the UI updates at
             // idle priority. Closing and reopening the opacity popup shows it again after that
             // z-order change. Set-top is styled pressed and glass and dark unpressed, but only the
             // styles change; the pressed fields keep their values.
-            ToolbarManager.Toolbar.BringToTop();
-            UiThread.BeginInvoke(() =>
+            ToolBarHoverController.ToolBarPopup().BringToTop();
+            QueueManager.EnsureRunInUiThread(() =>
             {
                 opacityClickThroughCheckbox.IsChecked = true;
                 UpdateToolbarButtonTheme(opacityButton, true);
@@ -1675,7 +1683,7 @@ namespace telvirix
 
         private void WindowClickThroughFailed()
         {
-            UiThread.BeginInvoke(() =>
+            QueueManager.EnsureRunInUiThread(() =>
             {
                 opacityClickThroughCheckbox.IsChecked = false;
                 UpdateOpacityCheckboxes();
@@ -1687,14 +1695,14 @@ namespace telvirix
         
         private void UpdateTopMostButtonToggleState()
         {
-            if (_setTopPressed != _currentWindowItem.IsTopMost())
+            if (_setTopPressed != _currentWindowItem.IsTopmostEnabled())
             {
-                _setTopPressed = _currentWindowItem.IsTopMost();
+                _setTopPressed = _currentWindowItem.IsTopmostEnabled();
                 UpdateToolbarButtonTheme(setTopButton, _setTopPressed);
             }
-            if (setTopDisableWhenMaximized.IsChecked != _currentWindowItem.DisableTopMostOnMaximize())
+            if (setTopDisableWhenMaximized.IsChecked != _currentWindowItem.IsDisabledWhenMaximized())
             {
-                setTopDisableWhenMaximized.IsChecked = _currentWindowItem.DisableTopMostOnMaximize();
+                setTopDisableWhenMaximized.IsChecked = _currentWindowItem.IsDisabledWhenMaximized();
             }
         }
 
@@ -1711,13 +1719,13 @@ namespace telvirix
             }
             var newSetTop = !_setTopPressed;
             // When SetTopMost returns false, the button keeps its state.
-            if (!_currentWindowItem.SetTopMost(newSetTop, true, false))
+            if (!_currentWindowItem.SetOnTop(newSetTop, true, false))
             {
                 return;
             }
             _setTopPressed = newSetTop;
             UpdateToolbarButtonTheme(setTopButton, _setTopPressed);
-            ToolbarManager.Toolbar.BringToTop();
+            ToolBarHoverController.ToolBarPopup().BringToTop();
         }
 
         /**
@@ -1728,7 +1736,7 @@ namespace telvirix
             if (!StandAlone && _currentWindowItem != null)
             {
                 // Standalone instances only keep the checkbox state.
-                _currentWindowItem.SetDisableTopMostOnMaximize(setTopDisableWhenMaximized.IsChecked == true);
+                _currentWindowItem.SetDisabledWhenMaximized(setTopDisableWhenMaximized.IsChecked == true);
             }
             
             UpdateOpacityCheckboxes();
@@ -1810,9 +1818,9 @@ namespace telvirix
 
         private void UpdateAnchorButtonToggleState()
         {
-            if (_anchorPressed != _currentWindowItem.IsAutoSetToolbarOn())
+            if (_anchorPressed != _currentWindowItem.IsAnchored())
             {
-                _anchorPressed = _currentWindowItem.IsAutoSetToolbarOn();
+                _anchorPressed = _currentWindowItem.IsAnchored();
                 UpdateToolbarButtonTheme(anchorButton, _anchorPressed);
             }
 
@@ -1831,17 +1839,17 @@ namespace telvirix
                 return;
             }
             
-            // Attached toolbars need a donor for anchoring; standalone only toggles the button.
-            if (!Application.Instance.IsDonor())
+            // Attached toolbars need activation for anchoring; standalone only toggles the button.
+            if (!ShellApplication.GetActivationManager().IsTopmost())
             {
-                AppResources.OpenDonateLink();
+                ConfirmDialog.ShowProOnlyDialog();
                 return;
             }
 
             _anchorPressed = !_anchorPressed;
             // Pressed before TurnOnAnchor runs.
             UpdateToolbarButtonTheme(anchorButton, _anchorPressed);
-            CurrentWindowItem.TurnOnAnchor(_anchorPressed, true);
+            CurrentWindowItem.SetAnchorEnabled(_anchorPressed, true);
         }
         #endregion
         
@@ -1851,21 +1859,21 @@ namespace telvirix
         {
             // The slider handlers return early while _glassMenuOpened is false, so the loads below
             // write nothing back unless the glass popup is open.
-            if (_glassPressed != _currentWindowItem.IsUsingGlassMode())
+            if (_glassPressed != _currentWindowItem.IsGlassMode())
             {
-                _glassPressed = _currentWindowItem.IsUsingGlassMode();
+                _glassPressed = _currentWindowItem.IsGlassMode();
                 UpdateToolbarButtonTheme(glassButton, _glassPressed);
             }
             
             // Sets the correct text values for the popup window.
-            UpdateBlurSliderLabel(_currentWindowItem.GetBlurLevel());
-            UpdateBlurSlider(_currentWindowItem.GetBlurLevel());
-            UpdateBackgroundSliderLabel(_currentWindowItem.GetBackgroundLevel(), backgroundLevelPercentage);
-            UpdateBackgroundLevelSlider(_currentWindowItem.GetBackgroundLevel(), backgroundSlider);
-            UpdateBackgroundSliderLabel(_currentWindowItem.GetImagesLevel(), imagesLevelPercentage);
-            UpdateBackgroundLevelSlider(_currentWindowItem.GetImagesLevel(), imagesLevelSlider);
-            UpdateBackgroundSliderLabel(_currentWindowItem.GetTextsLevel(), textsLevelPercentage);
-            UpdateBackgroundLevelSlider(_currentWindowItem.GetTextsLevel(), textsLevelSlider);
+            UpdateBlurSliderLabel(_currentWindowItem.BlurLevel());
+            UpdateBlurSlider(_currentWindowItem.BlurLevel());
+            UpdateBackgroundSliderLabel(_currentWindowItem.BackgroundLevel(), backgroundLevelPercentage);
+            UpdateBackgroundLevelSlider(_currentWindowItem.BackgroundLevel(), backgroundSlider);
+            UpdateBackgroundSliderLabel(_currentWindowItem.ImagesLevel(), imagesLevelPercentage);
+            UpdateBackgroundLevelSlider(_currentWindowItem.ImagesLevel(), imagesLevelSlider);
+            UpdateBackgroundSliderLabel(_currentWindowItem.TextsLevel(), textsLevelPercentage);
+            UpdateBackgroundLevelSlider(_currentWindowItem.TextsLevel(), textsLevelSlider);
             
             if (_currentWindowItem.GlassModeFilterImages)
             {
@@ -1906,18 +1914,18 @@ namespace telvirix
             {
                 ActivateGlassMode(true);
                 // Pressed before the window item reports back; GlassModeFailed reverts it.
-                _currentWindowItem.SetGlass(GlassModeSet, GlassModeFailed, false, true);
+                _currentWindowItem.EnableGlassMode(GlassModeSet, GlassModeFailed, false, true);
             }
             else
             {
                 ActivateGlassMode(false);
-                _currentWindowItem.RemoveGlass(null, true);
+                _currentWindowItem.DisableGlassMode(null, true);
             }
         }
 
         private void GlassModeSet()
         {
-            UiThread.BeginInvoke(() =>
+            QueueManager.EnsureRunInUiThread(() =>
             {
                 SetDarkPressedState(false);
                 ActivateOpacityMode(false);
@@ -1927,7 +1935,7 @@ namespace telvirix
 
         private void GlassModeFailed()
         {
-            UiThread.BeginInvoke(() => ActivateGlassMode(false), "YFMGB", false, DispatcherPriority.ApplicationIdle);
+            QueueManager.EnsureRunInUiThread(() => ActivateGlassMode(false), "YFMGB", false, DispatcherPriority.ApplicationIdle);
         }
 
         /**
@@ -1938,7 +1946,7 @@ namespace telvirix
             GlassUpdatedTimer.Stop();
             // Requests glass mode with no callbacks; the slider handler has already shown the
             // button pressed.
-            _currentWindowItem.SetGlass(null, null, false, true);
+            _currentWindowItem.EnableGlassMode(null, null, false, true);
         }
 
         private void ToggleGlassPopup()
@@ -2036,7 +2044,7 @@ namespace telvirix
             // glassSlider snaps to whole ticks, so the int cast loses nothing.
             var newValue = (int) glassSlider.Value;
             UpdateBlurSliderLabel(newValue);
-            _currentWindowItem?.UpdateBlurLevel(newValue);
+            _currentWindowItem?.RequestBlurLevel(newValue);
         }
 
         /**
@@ -2080,14 +2088,14 @@ namespace telvirix
             // enables glass first and applies the level in the ready callback. Otherwise glass is
             // requested again once the slider has been still for 500 ms, and the level itself is
             // not passed on that path.
-            if (_currentWindowItem.IsUsingGlassMode())
+            if (_currentWindowItem.IsGlassMode())
             {
-                _currentWindowItem.UpdateBackgroundLevel(newValue);
+                _currentWindowItem.RequestBackgroundLevel(newValue);
             }
-            else if (_currentWindowItem.Elevated())
+            else if (_currentWindowItem.HasElevatedAccess())
             {
                 // We are elevated
-                _currentWindowItem.SetGlass(GlassBackgroundLevelReady, null, false, true);
+                _currentWindowItem.EnableGlassMode(GlassBackgroundLevelReady, null, false, true);
             }
             else
             {
@@ -2101,7 +2109,7 @@ namespace telvirix
         {
             // Reads the slider when the callback runs, so moves made while glass was being enabled
             // are included.
-            UiThread.BeginInvoke(() => _currentWindowItem.UpdateBackgroundLevel(backgroundSlider.Value / 10),
+            QueueManager.EnsureRunInUiThread(() => _currentWindowItem.RequestBackgroundLevel(backgroundSlider.Value / 10),
                 "6YPBQ", false, DispatcherPriority.ApplicationIdle);
         }
 
@@ -2122,14 +2130,14 @@ namespace telvirix
             {
                 return;
             }
-            if (_currentWindowItem.IsUsingGlassMode())
+            if (_currentWindowItem.IsGlassMode())
             {
-                _currentWindowItem.UpdateImagesLevel(newValue);
+                _currentWindowItem.RequestImagesLevel(newValue);
             }
-            else if (_currentWindowItem.Elevated())
+            else if (_currentWindowItem.HasElevatedAccess())
             {
                 // We are elevated
-                _currentWindowItem.SetGlass(GlassImagesLevelReady, null, false, true);
+                _currentWindowItem.EnableGlassMode(GlassImagesLevelReady, null, false, true);
             }
             else
             {
@@ -2141,7 +2149,7 @@ namespace telvirix
 
         private void GlassImagesLevelReady()
         {
-            UiThread.BeginInvoke(() => _currentWindowItem.UpdateImagesLevel(imagesLevelSlider.Value / 10),
+            QueueManager.EnsureRunInUiThread(() => _currentWindowItem.RequestImagesLevel(imagesLevelSlider.Value / 10),
                 "31BFJ", false, DispatcherPriority.ApplicationIdle);
         }
 
@@ -2162,14 +2170,14 @@ namespace telvirix
             {
                 return;
             }
-            if (_currentWindowItem.IsUsingGlassMode())
+            if (_currentWindowItem.IsGlassMode())
             {
-                _currentWindowItem.UpdateTextsLevel(newValue);
+                _currentWindowItem.RequestTextsLevel(newValue);
             }
-            else if (_currentWindowItem.Elevated())
+            else if (_currentWindowItem.HasElevatedAccess())
             {
                 // We are elevated
-                _currentWindowItem.SetGlass(GlassTextsLevelReady, null, false, true);
+                _currentWindowItem.EnableGlassMode(GlassTextsLevelReady, null, false, true);
             }
             else
             {
@@ -2181,7 +2189,7 @@ namespace telvirix
 
         private void GlassTextsLevelReady()
         {
-            UiThread.BeginInvoke(() => _currentWindowItem.UpdateTextsLevel(textsLevelSlider.Value / 10),
+            QueueManager.EnsureRunInUiThread(() => _currentWindowItem.RequestTextsLevel(textsLevelSlider.Value / 10),
                 "OPGO4", false, DispatcherPriority.ApplicationIdle);
         }
         #endregion
@@ -2195,7 +2203,7 @@ namespace telvirix
         private void MouseInteractSettingsButtonMouseEntered(object sender, MouseEventArgs e)
         {
             // The interact popup applies only to a separate cropped window.
-            if (CurrentWindowItem?.CroppedWindow == null)
+            if (CurrentWindowItem?.ParentWindow() == null)
             {
                 return;
             }
@@ -2212,7 +2220,7 @@ namespace telvirix
          */
         private void MouseInteractSettingsButtonMouseLeft(object sender, MouseEventArgs e)
         {
-            if (CurrentWindowItem?.CroppedWindow == null)
+            if (CurrentWindowItem?.ParentWindow() == null)
             {
                 return;
             }
@@ -2247,30 +2255,30 @@ namespace telvirix
         private void ReadModeCheckboxClicked(object sender, RoutedEventArgs e)
         {
             // Read mode applies only to a separate cropped window's crop state.
-            if (_currentWindowItem.CroppedWindow?.CropState() == null)
+            if (_currentWindowItem.ParentWindow()?.ShrinkSession() == null)
             {
                 return;
             }
 
-            var cropState = _currentWindowItem.CroppedWindow.CropState();
-            cropState.SetReadMode(shrinkInteractReadModeCheckbox.IsChecked == true);
+            var cropState = _currentWindowItem.ParentWindow().ShrinkSession();
+            cropState.B6x(shrinkInteractReadModeCheckbox.IsChecked == true);
         }
         
         private void SmartDragEnableSwitch(object sender, RoutedEventArgs e)
         {
-            if (_currentWindowItem.CroppedWindow?.CropState() == null)
+            if (_currentWindowItem.ParentWindow()?.ShrinkSession() == null)
             {
                 return;
             }
 
-            var cropState = _currentWindowItem.CroppedWindow.CropState();
+            var cropState = _currentWindowItem.ParentWindow().ShrinkSession();
             if (shrinkSmartDragCheckbox.IsChecked == true)
             {
-                cropState.EnableSmartDrag();
+                cropState.r1C();
             }
             else
             {
-                cropState.DisableSmartDrag();
+                cropState.u1v();
             }
         }
 
@@ -2337,9 +2345,9 @@ namespace telvirix
                 return;
             }
 
-            if (!Application.Instance.IsDonor())
+            if (!ShellApplication.GetActivationManager().IsTopmost())
             {
-                AppResources.OpenDonateLink();
+                ConfirmDialog.ShowProOnlyDialog();
                 return;
             }
 
@@ -2353,32 +2361,32 @@ namespace telvirix
             // crop is started.
             if (HasCroppedWindow)
             {
-                if (_currentWindowItem.CroppedWindow.CropSelector != null)
+                if (_currentWindowItem.ParentWindow().CropWindow() != null)
                 {
-                    _currentWindowItem.CroppedWindow.CloseCropSelection();
+                    _currentWindowItem.ParentWindow().CloseCropWindow();
                 }
 
-                ToggleCropState(_currentWindowItem.CroppedWindow.CropState());
+                ToggleCropState(_currentWindowItem.ParentWindow().ShrinkSession());
                 onDone?.Invoke();
             }
             else
             {
-                if (_currentWindowItem.CropSelector != null)
+                if (_currentWindowItem.CropWindow() != null)
                 {
-                    _currentWindowItem.CloseCropSelection();
+                    _currentWindowItem.CloseCropWindow();
                 }
 
                 if (IsCropActive)
                 {
-                    if (_currentWindowItem.IsShrinked())
+                    if (_currentWindowItem.IsShrunk())
                     {
-                        ToggleCropState(_currentWindowItem.CropState());
+                        ToggleCropState(_currentWindowItem.ShrinkSession());
                         onDone?.Invoke();
                     }
                     else
                     {
-                        _currentWindowItem.CropState().ReapplyCrop();
-                        _currentWindowItem.BeginShrink(onDone, null, true, false);
+                        _currentWindowItem.ShrinkSession().ApplySavedCrop();
+                        _currentWindowItem.ShrinkWindow2(onDone, null, true, false);
                     }
                 }
                 else
@@ -2390,32 +2398,32 @@ namespace telvirix
             }
         }
 
-        private void ToggleCropState(WindowCropState cropState)
+        private void ToggleCropState(LyG.PipSession cropState)
         {
             // An ongoing selection is cancelled first. A pressed button then removes the crop.
             // Otherwise an existing crop is reapplied, or a new selection begins, and the button
             // ends up pressed.
-            if (cropState.IsSelectingCrop)
+            if (cropState.IsCropWindowOpen())
             {
-                cropState.CancelCropSelection(true);
+                cropState.EndCropEditing(true);
             }
 
             if (_shrinkCropPressed)
             {
-                cropState.RemoveCrop(true, false);
+                cropState.ResetCropView(true, false);
                 UpdateToolbarButtonTheme(shrinkCropButton, false);
                 _shrinkCropPressed = false;
                 shrinkCropUpdateCropCheckbox.IsChecked = false;
                 return;
             }
 
-            if (cropState.Cropped)
+            if (cropState.IsCropped())
             {
-                cropState.ReapplyCrop();
+                cropState.ApplySavedCrop();
             }
             else
             {
-                cropState.BeginCropSelection(true, false, null, true);
+                cropState.EnterShrinkMode(true, false, null, true);
                 shrinkCropUpdateCropCheckbox.IsChecked = true;
             }
 
@@ -2427,7 +2435,7 @@ namespace telvirix
         {
             // The button and the update box are set at once, without waiting for the crop to
             // begin.
-            _currentWindowItem.BeginCrop(updateCrop, null, true, false);
+            _currentWindowItem.ShowCropSelector2(updateCrop, null, true, false);
             shrinkCropUpdateCropCheckbox.IsChecked = true;
             UpdateToolbarButtonTheme(shrinkCropButton, true);
             _shrinkCropPressed = true;
@@ -2438,9 +2446,9 @@ namespace telvirix
             // Shared by the update-crop boxes in the shrink and crop popups, so the sender tells
             // which box was clicked. Checking starts a new selection. Unchecking closes an open
             // selector, or else cancels an ongoing selection.
-            if (!Application.Instance.IsDonor())
+            if (!ShellApplication.GetActivationManager().IsTopmost())
             {
-                AppResources.OpenDonateLink();
+                ConfirmDialog.ShowProOnlyDialog();
                 return;
             }
 
@@ -2448,7 +2456,7 @@ namespace telvirix
             {
                 if (HasCroppedWindow)
                 {
-                    _currentWindowItem.CroppedWindow.CropState().BeginCropSelection(true, false, null, true);
+                    _currentWindowItem.ParentWindow().ShrinkSession().EnterShrinkMode(true, false, null, true);
                 }
                 else
                 {
@@ -2462,23 +2470,23 @@ namespace telvirix
 
             if (HasCroppedWindow)
             {
-                if (_currentWindowItem.CroppedWindow.CropSelector != null)
+                if (_currentWindowItem.ParentWindow().CropWindow() != null)
                 {
-                    _currentWindowItem.CroppedWindow.CloseCropSelection();
+                    _currentWindowItem.ParentWindow().CloseCropWindow();
                     return;
                 }
 
-                _currentWindowItem.CroppedWindow.CropState().CancelCropSelection(true);
+                _currentWindowItem.ParentWindow().ShrinkSession().EndCropEditing(true);
                 return;
             }
 
-            if (_currentWindowItem.CropState()?.IsSelectingCrop ?? false)
+            if (_currentWindowItem.ShrinkSession()?.IsCropWindowOpen() ?? false)
             {
-                _currentWindowItem.CropState().CancelCropSelection(true);
+                _currentWindowItem.ShrinkSession().EndCropEditing(true);
                 return;
             }
 
-            _currentWindowItem.CloseCropSelection();
+            _currentWindowItem.CloseCropWindow();
         }
 
         #endregion

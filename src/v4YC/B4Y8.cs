@@ -6,16 +6,16 @@ namespace v4YC
     /// </summary>
     public class B4Y8
     {
-        private J4Oa.l4OW _direction;
+        private Directions.Direction _direction;
         private int? _targetX;
         private int? _targetY;
 
-        public J4Oa.l4OW D4Yv()
+        public Directions.Direction D4Yv()
         {
             return _direction;
         }
 
-        public void M4YB(J4Oa.l4OW direction)
+        public void M4YB(Directions.Direction direction)
         {
             _direction = direction;
         }

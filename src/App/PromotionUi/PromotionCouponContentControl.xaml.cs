@@ -99,7 +99,7 @@ namespace App.PromotionUi
 			if (!string.IsNullOrWhiteSpace(text))
 			{
 				SetClipboardText(text);
-				AppCore.ShellApplication.GetNotifier().oHJ(Translator.T("_PROMOTION_CONTROL_COPY_CLIPBOARD_TOAST_"), "BriroTix");
+				AppCore.ShellApplication.GetNotifier().ShowInformation(Translator.T("_PROMOTION_CONTROL_COPY_CLIPBOARD_TOAST_"), "BriroTix");
 			}
 		}
 
@@ -119,21 +119,21 @@ namespace App.PromotionUi
 			// The Instagram and X links carry no text, so the share text goes to the clipboard for
 			// pasting, and a translated message is passed to the notifier.
 			SetClipboardText(GetShareText());
-			AppCore.ShellApplication.GetNotifier().oHJ(Translator.T("_PROMOTION_CONTROL_SHARE_CLIPBOARD_INSTAGRAM_TOAST_"), "BriroTix");
+			AppCore.ShellApplication.GetNotifier().ShowInformation(Translator.T("_PROMOTION_CONTROL_SHARE_CLIPBOARD_INSTAGRAM_TOAST_"), "BriroTix");
 			_=System.Diagnostics.Process.Start(GetInstagramUrl());
 		}
 
 		private void ShareX_Click(object sender, RoutedEventArgs e)
 		{
 			SetClipboardText(GetShareText());
-			AppCore.ShellApplication.GetNotifier().oHJ(Translator.T("_PROMOTION_CONTROL_SHARE_CLIPBOARD_X_TOAST_"), "BriroTix");
+			AppCore.ShellApplication.GetNotifier().ShowInformation(Translator.T("_PROMOTION_CONTROL_SHARE_CLIPBOARD_X_TOAST_"), "BriroTix");
 			_=System.Diagnostics.Process.Start(GetXUrl());
 		}
 
 		private void ShareFacebook_Click(object sender, RoutedEventArgs e)
 		{
 			SetClipboardText(GetShareText());
-			AppCore.ShellApplication.GetNotifier().oHJ(Translator.T("_PROMOTION_CONTROL_SHARE_CLIPBOARD_FACEBOOK_TOAST_"), "BriroTix");
+			AppCore.ShellApplication.GetNotifier().ShowInformation(Translator.T("_PROMOTION_CONTROL_SHARE_CLIPBOARD_FACEBOOK_TOAST_"), "BriroTix");
 			_=System.Diagnostics.Process.Start(GetFacebookShareUrl());
 		}
 

@@ -50,12 +50,12 @@ namespace App.TrialDialogs
 		private void DontShowCheckBox_Unchecked(object sender, RoutedEventArgs e)
 		{
 			// Unchecking restores true, so clearing the box undoes the choice immediately.
-			BriroTix.Settings.nnm().Activation.ShowTrialExpiredDialog = true;
+			BriroTix.Settings.Instance.Activation.ShowTrialExpiredDialog = true;
 		}
 
 		private void DontShowCheckBox_Checked(object sender, RoutedEventArgs e)
 		{
-			BriroTix.Settings.nnm().Activation.ShowTrialExpiredDialog = false;
+			BriroTix.Settings.Instance.Activation.ShowTrialExpiredDialog = false;
 		}
 
 		private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -70,7 +70,7 @@ namespace App.TrialDialogs
 
 		private void LicenseButtonsControl_OnUpdateLicenseControlsEvent(object sender, EventArgs e)
 		{
-			if (AppCore.ShellApplication.GetActivationManager().ycPq())
+			if (AppCore.ShellApplication.GetActivationManager().IsTopmost())
 			{
 				Close();
 			}

@@ -67,7 +67,7 @@ namespace BriroTix.HotKeys
             if (!RegisterHotKey(hiddenWindowHandle, (int)action, (uint)hotKey.Modifiers, (uint)KeyInterop.VirtualKeyFromKey(hotKey.Key)))
             {
                 if (showError)
-                    S3.YA.K45().vW0(string.Format("{0} {1}. {2}", Tx.T("Failed to register hot-key"), hotKey, Tx.T("This hot-key may be in use by another program")));
+                    AppCore.ShellApplication.GetNotifier().ShowError(string.Format("{0} {1}. {2}", Tx.T("Failed to register hot-key"), hotKey, Tx.T("This hot-key may be in use by another program")));
             }
         }
 
@@ -79,41 +79,41 @@ namespace BriroTix.HotKeys
         {
             if (hotKey == null)
                 return true;
-            if (action != HotKeyAction.SetTop && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinSetTop))
+            if (action != HotKeyAction.SetTop && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinSetTop))
                 return false;
-            if (action != HotKeyAction.Opacity && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinSetOpacity))
+            if (action != HotKeyAction.Opacity && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinSetOpacity))
                 return false;
-            if (action != HotKeyAction.ToggleAnchorsHide && hotKey.Equals(Settings.mqb().HotKeys.ToggleAnchorsHide))
+            if (action != HotKeyAction.ToggleAnchorsHide && hotKey.Equals(Settings.Instance.HotKeys.ToggleAnchorsHide))
                 return false;
-            if (action != HotKeyAction.Anchor && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinSetAnchor))
+            if (action != HotKeyAction.Anchor && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinSetAnchor))
                 return false;
-            if (action != HotKeyAction.ClickThrough && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinSetClickThrough))
+            if (action != HotKeyAction.ClickThrough && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinSetClickThrough))
                 return false;
-            if (action != HotKeyAction.AllTransWinsClickThrough && hotKey.Equals(Settings.mqb().HotKeys.AllTransWinsSetClickThrough))
+            if (action != HotKeyAction.AllTransWinsClickThrough && hotKey.Equals(Settings.Instance.HotKeys.AllTransWinsSetClickThrough))
                 return false;
-            if (action != HotKeyAction.Shrink && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinShrink))
+            if (action != HotKeyAction.Shrink && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinShrink))
                 return false;
-            if (action != HotKeyAction.ShrinkLeaveCursor && hotKey.Equals(Settings.mqb().HotKeys.ActiveShrinkMouseInteract))
+            if (action != HotKeyAction.ShrinkLeaveCursor && hotKey.Equals(Settings.Instance.HotKeys.ActiveShrinkMouseInteract))
                 return false;
-            if (action != HotKeyAction.CropInteractive && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinCrop))
+            if (action != HotKeyAction.CropInteractive && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinCrop))
                 return false;
-            if (action != HotKeyAction.AllWinsShrink && hotKey.Equals(Settings.mqb().HotKeys.AllWinsShrink))
+            if (action != HotKeyAction.AllWinsShrink && hotKey.Equals(Settings.Instance.HotKeys.AllWinsShrink))
                 return false;
-            if (action != HotKeyAction.Glass && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinSetGlass))
+            if (action != HotKeyAction.Glass && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinSetGlass))
                 return false;
-            if (action != HotKeyAction.Dark && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinSetDark))
+            if (action != HotKeyAction.Dark && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinSetDark))
                 return false;
-            if (action != HotKeyAction.AllWinsDisableClickThrough && hotKey.Equals(Settings.mqb().HotKeys.AllWinsDisableClickThrough))
+            if (action != HotKeyAction.AllWinsDisableClickThrough && hotKey.Equals(Settings.Instance.HotKeys.AllWinsDisableClickThrough))
                 return false;
-            if (action != HotKeyAction.AllWinsDisableSetTop && hotKey.Equals(Settings.mqb().HotKeys.AllWinsDisableSetTop))
+            if (action != HotKeyAction.AllWinsDisableSetTop && hotKey.Equals(Settings.Instance.HotKeys.AllWinsDisableSetTop))
                 return false;
-            if (action != HotKeyAction.AllWinsDisableShrink && hotKey.Equals(Settings.mqb().HotKeys.AllWinsDisableShrink))
+            if (action != HotKeyAction.AllWinsDisableShrink && hotKey.Equals(Settings.Instance.HotKeys.AllWinsDisableShrink))
                 return false;
-            if (action != HotKeyAction.AllWinsMinimizeShrinkWins && hotKey.Equals(Settings.mqb().HotKeys.AllWinsMinimizeShrinkWins))
+            if (action != HotKeyAction.AllWinsMinimizeShrinkWins && hotKey.Equals(Settings.Instance.HotKeys.AllWinsMinimizeShrinkWins))
                 return false;
-            if (action != HotKeyAction.AllWinsMinimize && hotKey.Equals(Settings.mqb().HotKeys.AllWinsMinimize))
+            if (action != HotKeyAction.AllWinsMinimize && hotKey.Equals(Settings.Instance.HotKeys.AllWinsMinimize))
                 return false;
-            if (action != HotKeyAction.EnableDisableToolbar && hotKey.Equals(Settings.mqb().HotKeys.EnableDisableToolbar))
+            if (action != HotKeyAction.EnableDisableToolbar && hotKey.Equals(Settings.Instance.HotKeys.EnableDisableToolbar))
                 return false;
             return true;
         }
@@ -130,7 +130,7 @@ namespace BriroTix.HotKeys
             if (IsHotKeyAvailable(hotKeyEditControl.HotKey))
                 return true;
             // HOTKEY fills the placeholder in the translated message.
-            S3.YA.K45().TWG(Tx.T("The current hotkey is not available because another software uses it",
+            AppCore.ShellApplication.GetNotifier().ShowWarning(Tx.T("The current hotkey is not available because another software uses it",
                 new Dictionary<string, string>
                 {
                     { "HOTKEY", hotKeyEditControl.HotKey.ToString() }
@@ -150,7 +150,7 @@ namespace BriroTix.HotKeys
         {
             if (excludedActions.Contains(actionId))
                 return true;
-            var popup = new syp.Ry5
+            var popup = new ConfirmDialogs.ConfirmDialog
             {
                 Message =
                 {
@@ -163,11 +163,11 @@ namespace BriroTix.HotKeys
             };
             // These calls on parentHwnd surround the awaited popup; keep them paired so the later
             // ones run only after the popup closes.
-            B4WF.a4WH.F4aK(parentHwnd, false);
-            await n4W3.W4WA.ShowPopupAsync(popup);
-            B4WF.a4WH.F4aK(parentHwnd, true);
-            B4WF.a4WH.q4av(parentHwnd);
-            if (!popup.MyL())
+            Interop2.NativeMethods.EnableWindow(parentHwnd, false);
+            await Wpf.Helpers.WpfHelpers.ShowPopupAsync(popup);
+            Interop2.NativeMethods.EnableWindow(parentHwnd, true);
+            Interop2.NativeMethods.SetForegroundWindow(parentHwnd);
+            if (!popup.IsConfirmed())
             {
                 hotKeyEditControl.HotKey = savedHotKey;
                 return false;
@@ -188,68 +188,68 @@ namespace BriroTix.HotKeys
                 return true;
             // Each description is passed to Tx.T as a text key, so it must match the dictionary
             // entry exactly, including the leading space of the AllWinsShrink entry.
-            if (actionId != HotKeyAction.SetTop && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinSetTop))
+            if (actionId != HotKeyAction.SetTop && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinSetTop))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.SetTop, "Set window on top", savedHotKey,
-                    () => { Settings.mqb().HotKeys.ActiveWinSetTop = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.Anchor && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinSetAnchor))
+                    () => { Settings.Instance.HotKeys.ActiveWinSetTop = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.Anchor && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinSetAnchor))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.Anchor, "Toggle window anchor", savedHotKey,
-                    () => { Settings.mqb().HotKeys.ActiveWinSetAnchor = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.Opacity && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinSetOpacity))
+                    () => { Settings.Instance.HotKeys.ActiveWinSetAnchor = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.Opacity && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinSetOpacity))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.Opacity, "Set window opacity", savedHotKey,
-                    () => { Settings.mqb().HotKeys.ActiveWinSetOpacity = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.ToggleAnchorsHide && hotKey.Equals(Settings.mqb().HotKeys.ToggleAnchorsHide))
+                    () => { Settings.Instance.HotKeys.ActiveWinSetOpacity = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.ToggleAnchorsHide && hotKey.Equals(Settings.Instance.HotKeys.ToggleAnchorsHide))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.ToggleAnchorsHide, "Hide_Unhide anchors", savedHotKey,
-                    () => { Settings.mqb().HotKeys.ToggleAnchorsHide = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.ClickThrough && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinSetClickThrough))
+                    () => { Settings.Instance.HotKeys.ToggleAnchorsHide = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.ClickThrough && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinSetClickThrough))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.ClickThrough,
                     "Set Click-Through mode for the currently active window", savedHotKey,
-                    () => { Settings.mqb().HotKeys.ActiveWinSetClickThrough = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.AllTransWinsClickThrough && hotKey.Equals(Settings.mqb().HotKeys.AllTransWinsSetClickThrough))
+                    () => { Settings.Instance.HotKeys.ActiveWinSetClickThrough = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.AllTransWinsClickThrough && hotKey.Equals(Settings.Instance.HotKeys.AllTransWinsSetClickThrough))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.AllTransWinsClickThrough,
                     "Enable Click-Through mode for the all transparent windows", savedHotKey,
-                    () => { Settings.mqb().HotKeys.AllTransWinsSetClickThrough = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.Shrink && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinShrink))
+                    () => { Settings.Instance.HotKeys.AllTransWinsSetClickThrough = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.Shrink && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinShrink))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.Shrink, "Shrink window", savedHotKey,
-                    () => { Settings.mqb().HotKeys.ActiveWinShrink = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.ShrinkLeaveCursor && hotKey.Equals(Settings.mqb().HotKeys.ActiveShrinkMouseInteract))
+                    () => { Settings.Instance.HotKeys.ActiveWinShrink = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.ShrinkLeaveCursor && hotKey.Equals(Settings.Instance.HotKeys.ActiveShrinkMouseInteract))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.ShrinkLeaveCursor,
                     "Shrink feature _ Enable or disable mouse interact mode", savedHotKey,
-                    () => { Settings.mqb().HotKeys.ActiveShrinkMouseInteract = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.CropInteractive && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinCrop))
+                    () => { Settings.Instance.HotKeys.ActiveShrinkMouseInteract = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.CropInteractive && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinCrop))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.CropInteractive,
                     "Choose the crop region in picture-in-picture mode or directly in the window", savedHotKey,
-                    () => { Settings.mqb().HotKeys.ActiveWinCrop = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.AllWinsShrink && hotKey.Equals(Settings.mqb().HotKeys.AllWinsShrink))
+                    () => { Settings.Instance.HotKeys.ActiveWinCrop = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.AllWinsShrink && hotKey.Equals(Settings.Instance.HotKeys.AllWinsShrink))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.AllWinsShrink, " Shrink all non minimized windows", savedHotKey,
-                    () => { Settings.mqb().HotKeys.AllWinsShrink = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.Glass && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinSetGlass))
+                    () => { Settings.Instance.HotKeys.AllWinsShrink = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.Glass && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinSetGlass))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.Glass,
                     "Enable Glass (Smart Transparency) mode for the currently active window", savedHotKey,
-                    () => { Settings.mqb().HotKeys.ActiveWinSetGlass = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.Dark && hotKey.Equals(Settings.mqb().HotKeys.ActiveWinSetDark))
+                    () => { Settings.Instance.HotKeys.ActiveWinSetGlass = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.Dark && hotKey.Equals(Settings.Instance.HotKeys.ActiveWinSetDark))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.Dark, "Set window dark", savedHotKey,
-                    () => { Settings.mqb().HotKeys.ActiveWinSetDark = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.AllWinsDisableClickThrough && hotKey.Equals(Settings.mqb().HotKeys.AllWinsDisableClickThrough))
+                    () => { Settings.Instance.HotKeys.ActiveWinSetDark = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.AllWinsDisableClickThrough && hotKey.Equals(Settings.Instance.HotKeys.AllWinsDisableClickThrough))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.AllWinsDisableClickThrough,
                     "Disable Click-Through mode for all windows", savedHotKey,
-                    () => { Settings.mqb().HotKeys.AllWinsDisableClickThrough = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.AllWinsDisableSetTop && hotKey.Equals(Settings.mqb().HotKeys.AllWinsDisableSetTop))
+                    () => { Settings.Instance.HotKeys.AllWinsDisableClickThrough = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.AllWinsDisableSetTop && hotKey.Equals(Settings.Instance.HotKeys.AllWinsDisableSetTop))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.AllWinsDisableSetTop, "Disable Set-Top mode for all windows", savedHotKey,
-                    () => { Settings.mqb().HotKeys.AllWinsDisableSetTop = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.AllWinsDisableShrink && hotKey.Equals(Settings.mqb().HotKeys.AllWinsDisableShrink))
+                    () => { Settings.Instance.HotKeys.AllWinsDisableSetTop = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.AllWinsDisableShrink && hotKey.Equals(Settings.Instance.HotKeys.AllWinsDisableShrink))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.AllWinsDisableShrink, "Disable Shrink mode for all windows", savedHotKey,
-                    () => { Settings.mqb().HotKeys.AllWinsDisableShrink = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.AllWinsMinimizeShrinkWins && hotKey.Equals(Settings.mqb().HotKeys.AllWinsMinimizeShrinkWins))
+                    () => { Settings.Instance.HotKeys.AllWinsDisableShrink = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.AllWinsMinimizeShrinkWins && hotKey.Equals(Settings.Instance.HotKeys.AllWinsMinimizeShrinkWins))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.AllWinsMinimizeShrinkWins,
                     "Minimize all shrunk windows to the taskbar", savedHotKey,
-                    () => { Settings.mqb().HotKeys.AllWinsMinimizeShrinkWins = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.AllWinsMinimize && hotKey.Equals(Settings.mqb().HotKeys.AllWinsMinimize))
+                    () => { Settings.Instance.HotKeys.AllWinsMinimizeShrinkWins = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.AllWinsMinimize && hotKey.Equals(Settings.Instance.HotKeys.AllWinsMinimize))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.AllWinsMinimize, "Minimize all windows", savedHotKey,
-                    () => { Settings.mqb().HotKeys.AllWinsMinimize = null; }, actionsWithUnloadDialog);
-            if (actionId != HotKeyAction.EnableDisableToolbar && hotKey.Equals(Settings.mqb().HotKeys.EnableDisableToolbar))
+                    () => { Settings.Instance.HotKeys.AllWinsMinimize = null; }, actionsWithUnloadDialog);
+            if (actionId != HotKeyAction.EnableDisableToolbar && hotKey.Equals(Settings.Instance.HotKeys.EnableDisableToolbar))
                 return await ConfirmReassignAsync(parentHwnd, hotKeyEditControl, HotKeyAction.EnableDisableToolbar,
                     "Temporary enable or disable toolbar menu", savedHotKey,
-                    () => { Settings.mqb().HotKeys.EnableDisableToolbar = null; }, actionsWithUnloadDialog);
+                    () => { Settings.Instance.HotKeys.EnableDisableToolbar = null; }, actionsWithUnloadDialog);
             return true;
         }
 
@@ -259,12 +259,12 @@ namespace BriroTix.HotKeys
         /// </summary>
         public static void LoadHotKeys(bool showErrors = true)
         {
-            if (S3.YA.x4s())
+            if (AppCore.ShellApplication.HasIpcClient())
             {
                 Log.Info("Avoid loading hotkeys in admin helper instance");
                 return;
             }
-            if (y4eq.d4ee.m4qB())
+            if (Hcit.WindowManager.IsGameMode())
             {
                 Log.Info("Loading hotkeys is blocked because game mode detected");
                 return;
@@ -278,27 +278,27 @@ namespace BriroTix.HotKeys
             // afterwards. A failed key is only retried after UnloadHotKeys followed by another
             // load.
             Log.Info("Loading hotkeys");
-            RegisterActionHotKey(HotKeyAction.SetTop, Settings.mqb().HotKeys.ActiveWinSetTop, showErrors);
-            RegisterActionHotKey(HotKeyAction.Anchor, Settings.mqb().HotKeys.ActiveWinSetAnchor, showErrors);
-            RegisterActionHotKey(HotKeyAction.Opacity, Settings.mqb().HotKeys.ActiveWinSetOpacity, showErrors);
-            RegisterActionHotKey(HotKeyAction.ToggleAnchorsHide, Settings.mqb().HotKeys.ToggleAnchorsHide, showErrors);
-            RegisterActionHotKey(HotKeyAction.ClickThrough, Settings.mqb().HotKeys.ActiveWinSetClickThrough, showErrors);
-            RegisterActionHotKey(HotKeyAction.AllTransWinsClickThrough, Settings.mqb().HotKeys.AllTransWinsSetClickThrough, showErrors);
-            RegisterActionHotKey(HotKeyAction.Shrink, Settings.mqb().HotKeys.ActiveWinShrink, showErrors);
-            RegisterActionHotKey(HotKeyAction.CropInteractive, Settings.mqb().HotKeys.ActiveWinCrop, showErrors);
-            RegisterActionHotKey(HotKeyAction.ShrinkLeaveCursor, Settings.mqb().HotKeys.ActiveShrinkMouseInteract, showErrors);
-            RegisterActionHotKey(HotKeyAction.AllWinsShrink, Settings.mqb().HotKeys.AllWinsShrink, showErrors);
-            RegisterActionHotKey(HotKeyAction.Glass, Settings.mqb().HotKeys.ActiveWinSetGlass, showErrors);
-            RegisterActionHotKey(HotKeyAction.Dark, Settings.mqb().HotKeys.ActiveWinSetDark, showErrors);
-            RegisterActionHotKey(HotKeyAction.AllWinsDisableClickThrough, Settings.mqb().HotKeys.AllWinsDisableClickThrough, showErrors);
-            RegisterActionHotKey(HotKeyAction.AllWinsDisableSetTop, Settings.mqb().HotKeys.AllWinsDisableSetTop, showErrors);
-            RegisterActionHotKey(HotKeyAction.AllWinsDisableShrink, Settings.mqb().HotKeys.AllWinsDisableShrink, showErrors);
-            RegisterActionHotKey(HotKeyAction.AllWinsMinimizeShrinkWins, Settings.mqb().HotKeys.AllWinsMinimizeShrinkWins, showErrors);
-            RegisterActionHotKey(HotKeyAction.AllWinsMinimize, Settings.mqb().HotKeys.AllWinsMinimize, showErrors);
-            RegisterActionHotKey(HotKeyAction.EnableDisableToolbar, Settings.mqb().HotKeys.EnableDisableToolbar, showErrors);
+            RegisterActionHotKey(HotKeyAction.SetTop, Settings.Instance.HotKeys.ActiveWinSetTop, showErrors);
+            RegisterActionHotKey(HotKeyAction.Anchor, Settings.Instance.HotKeys.ActiveWinSetAnchor, showErrors);
+            RegisterActionHotKey(HotKeyAction.Opacity, Settings.Instance.HotKeys.ActiveWinSetOpacity, showErrors);
+            RegisterActionHotKey(HotKeyAction.ToggleAnchorsHide, Settings.Instance.HotKeys.ToggleAnchorsHide, showErrors);
+            RegisterActionHotKey(HotKeyAction.ClickThrough, Settings.Instance.HotKeys.ActiveWinSetClickThrough, showErrors);
+            RegisterActionHotKey(HotKeyAction.AllTransWinsClickThrough, Settings.Instance.HotKeys.AllTransWinsSetClickThrough, showErrors);
+            RegisterActionHotKey(HotKeyAction.Shrink, Settings.Instance.HotKeys.ActiveWinShrink, showErrors);
+            RegisterActionHotKey(HotKeyAction.CropInteractive, Settings.Instance.HotKeys.ActiveWinCrop, showErrors);
+            RegisterActionHotKey(HotKeyAction.ShrinkLeaveCursor, Settings.Instance.HotKeys.ActiveShrinkMouseInteract, showErrors);
+            RegisterActionHotKey(HotKeyAction.AllWinsShrink, Settings.Instance.HotKeys.AllWinsShrink, showErrors);
+            RegisterActionHotKey(HotKeyAction.Glass, Settings.Instance.HotKeys.ActiveWinSetGlass, showErrors);
+            RegisterActionHotKey(HotKeyAction.Dark, Settings.Instance.HotKeys.ActiveWinSetDark, showErrors);
+            RegisterActionHotKey(HotKeyAction.AllWinsDisableClickThrough, Settings.Instance.HotKeys.AllWinsDisableClickThrough, showErrors);
+            RegisterActionHotKey(HotKeyAction.AllWinsDisableSetTop, Settings.Instance.HotKeys.AllWinsDisableSetTop, showErrors);
+            RegisterActionHotKey(HotKeyAction.AllWinsDisableShrink, Settings.Instance.HotKeys.AllWinsDisableShrink, showErrors);
+            RegisterActionHotKey(HotKeyAction.AllWinsMinimizeShrinkWins, Settings.Instance.HotKeys.AllWinsMinimizeShrinkWins, showErrors);
+            RegisterActionHotKey(HotKeyAction.AllWinsMinimize, Settings.Instance.HotKeys.AllWinsMinimize, showErrors);
+            RegisterActionHotKey(HotKeyAction.EnableDisableToolbar, Settings.Instance.HotKeys.EnableDisableToolbar, showErrors);
             // Queued at ApplicationIdle, so it runs after pending dispatcher work instead of
             // inside this call.
-            OBS.cBa.xBP(() => { U8r.R8B.TC2().Egm(); }, "T2P5Q", false, DispatcherPriority.ApplicationIdle);
+            Usy.QueueManager.EnsureRunInUiThread(() => { BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().UpdateTooltips(); }, "T2P5Q", false, DispatcherPriority.ApplicationIdle);
             hotKeysLoaded = true;
         }
 
@@ -309,7 +309,7 @@ namespace BriroTix.HotKeys
         public static void UnloadHotKeys()
         {
             // In the helper instance this returns without clearing hotKeysLoaded.
-            if (S3.YA.x4s())
+            if (AppCore.ShellApplication.HasIpcClient())
             {
                 Log.Info("Avoid hotkeys logic in admin helper instance");
                 return;
@@ -377,58 +377,58 @@ namespace BriroTix.HotKeys
             switch ((HotKeyAction)(int)wParam.ToInt64())
             {
                 case HotKeyAction.SetTop:
-                    y4eq.d4ee.q4qW();
+                    Hcit.WindowManager.ToggleActiveBriroTix();
                     break;
                 case HotKeyAction.Anchor:
-                    y4eq.d4ee.g4qa();
+                    Hcit.WindowManager.ToggleActiveWindowAnchor();
                     break;
                 case HotKeyAction.ClickThrough:
-                    y4eq.d4ee.C4qS();
+                    Hcit.WindowManager.ApplyToActiveWindow();
                     break;
                 case HotKeyAction.AllTransWinsClickThrough:
-                    y4eq.d4ee.R4qA();
+                    Hcit.WindowManager.EnableClickThroughAll();
                     break;
                 case HotKeyAction.Glass:
-                    y4eq.d4ee.q4q5();
+                    Hcit.WindowManager.ToggleActiveWindowOpacity();
                     break;
                 case HotKeyAction.Opacity:
-                    y4eq.d4ee.O4qp();
+                    Hcit.WindowManager.ToggleActiveWindowShrink();
                     break;
                 case HotKeyAction.ToggleAnchorsHide:
-                    y4eq.d4ee.t4qg();
+                    Hcit.WindowManager.ToggleAnchorMode();
                     break;
                 case HotKeyAction.Dark:
-                    y4eq.d4ee.U4qP();
+                    Hcit.WindowManager.ToggleActiveWindowLock();
                     break;
                 case HotKeyAction.Shrink:
-                    y4eq.d4ee.N4qx();
+                    Hcit.WindowManager.DockActiveWindow();
                     break;
                 case HotKeyAction.ShrinkLeaveCursor:
-                    y4eq.d4ee.t4q0();
+                    Hcit.WindowManager.ToggleForegroundTop();
                     break;
                 case HotKeyAction.CropInteractive:
-                    y4eq.d4ee.d4qG();
+                    Hcit.WindowManager.ToggleForegroundLock();
                     break;
                 case HotKeyAction.AllWinsShrink:
-                    y4eq.d4ee.M4qN();
+                    Hcit.WindowManager.EnableShrinkAll();
                     break;
                 case HotKeyAction.AllWinsDisableClickThrough:
-                    y4eq.d4ee.b4q3();
+                    Hcit.WindowManager.DisableClickThroughAll();
                     break;
                 case HotKeyAction.AllWinsDisableSetTop:
-                    y4eq.d4ee.s4qb();
+                    Hcit.WindowManager.UntopAllWindows();
                     break;
                 case HotKeyAction.AllWinsDisableShrink:
-                    y4eq.d4ee.v4qt();
+                    Hcit.WindowManager.UnshrinkAllWindows();
                     break;
                 case HotKeyAction.AllWinsMinimizeShrinkWins:
-                    y4eq.d4ee.A4qs();
+                    Hcit.WindowManager.MinimizeAllShrunkWindows();
                     break;
                 case HotKeyAction.AllWinsMinimize:
-                    y4eq.d4ee.y4qE();
+                    Hcit.WindowManager.MinimizeAllWindows();
                     break;
                 case HotKeyAction.EnableDisableToolbar:
-                    y4eq.d4ee.X4ef();
+                    Hcit.WindowManager.ToggleToolbar();
                     break;
             }
 

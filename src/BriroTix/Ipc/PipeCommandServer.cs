@@ -5,7 +5,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
 using System.Windows.Threading;
-using BriroTix.Ipc.Messages;
+using IpcMessages;
 
 namespace BriroTix.Ipc {
     /// <summary>
@@ -49,7 +49,7 @@ namespace BriroTix.Ipc {
                 new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.ReadWrite,
                 AccessControlType.Allow));
             // Only one server instance is allowed, so only one client can be connected at a time.
-            _pipeServer = new NamedPipeServerStream(_pipeName,
+            _pipeServer = NamedPipeServerStreamAcl.Create(_pipeName,
                 PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous, 0, 0, pipeSecurity);
             _logger.Info("Waiting for connection from the client admin helper process");
@@ -86,7 +86,7 @@ namespace BriroTix.Ipc {
             _requestBytes = new byte[_requestSize];
             _requestPtr = Marshal.AllocHGlobal(_requestSize);
 
-            _responseSize = Marshal.SizeOf<TCommand>();
+            _responseSize = Marshal.SizeOf<IpcMessage>();
             _responseBytes = new byte[_responseSize];
             _responsePtr = Marshal.AllocHGlobal(_responseSize);
             _logger.Info("StartAndInitConnection() finished successfully");
@@ -99,7 +99,7 @@ namespace BriroTix.Ipc {
             Marshal.FreeHGlobal(_responsePtr);
         }
 
-        public CommandResult SendCommand(TCommand command, bool waitForResponse = false) {
+        public IpcMessage SendCommand(TCommand command, bool waitForResponse = false) {
             lock (this) {
                 _logger.Info("Sending command");
                 // A direct send pushes a pending batch back by another 500 ms.
@@ -122,7 +122,7 @@ namespace BriroTix.Ipc {
 
                     Marshal.Copy(_responseBytes, 0, _responsePtr, _responseSize);
 
-                    var data = Marshal.PtrToStructure<CommandResult>(_responsePtr);
+                    var data = Marshal.PtrToStructure<IpcMessage>(_responsePtr);
                     _logger.Info("Successfully got client return value");
 
                     return data;

@@ -1,6 +1,3 @@
-using L3Q;
-using NbIo;
-using oJ4;
 using System;
 using System.Net;
 using System.Threading.Tasks;
@@ -13,12 +10,15 @@ namespace BriroTix.Licensing
 	/// </summary>
 	public static class ActivationCalls
 	{
-		private static readonly bbIE logger = new bbIE ("2GHEV");
+		private static readonly Logging.AppLogger logger = new Logging.AppLogger ("2GHEV");
+
+		/// <summary>Base address of the licence-key server; tests point it at a local stand-in.</summary>
+		public static string BaseAddress { get; set; } = "https://license-server.example";
 
 		public static async Task<BriroTixActivationResponse> CheckKey (string productKey, string computerId)
 		{
 			// The null fallback is needed because Uri.EscapeDataString throws on null.
-			string url = "https://license-server.example/wp-admin/admin-ajax.php?action=lskey_check_key&key=" + Uri.EscapeDataString (productKey ?? string.Empty) + "&computer_id=" + Uri.EscapeDataString (computerId ?? string.Empty);
+			string url = BaseAddress + "/wp-admin/admin-ajax.php?action=lskey_check_key&key=" + Uri.EscapeDataString (productKey ?? string.Empty) + "&computer_id=" + Uri.EscapeDataString (computerId ?? string.Empty);
 			var request = (HttpWebRequest) WebRequest.Create (url);
 			// HttpWebRequest throws WebException for HTTP error statuses. That exception is not
 			// caught here and reaches the caller.
@@ -53,7 +53,7 @@ namespace BriroTix.Licensing
 		public static void UnregisterKey (Action onSuccess, Action<string> onFailure, Action<string> onError)
 		{
 			// Key and computer id are read from settings when this is called.
-			var request = (HttpWebRequest) WebRequest.Create ("https://license-server.example/wp-admin/admin-ajax.php?action=lskey_unregister_key&key=" + Uri.EscapeDataString (BriroTix.Settings.vDL().Activation.LicenseKey ?? string.Empty) + "&computer_id=" + Uri.EscapeDataString (BriroTix.Settings.vDL().Activation.ComputerId ?? string.Empty));
+			var request = (HttpWebRequest) WebRequest.Create (BaseAddress + "/wp-admin/admin-ajax.php?action=lskey_unregister_key&key=" + Uri.EscapeDataString (BriroTix.Settings.Instance.Activation.LicenseKey ?? string.Empty) + "&computer_id=" + Uri.EscapeDataString (BriroTix.Settings.Instance.Activation.ComputerId ?? string.Empty));
 			request.Method = "POST";
 			request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
@@ -78,7 +78,7 @@ namespace BriroTix.Licensing
 								}
 								else
 								{
-									logger.LbIO("DSM50", errorText);
+									logger.ErrorCodeData("DSM50", errorText);
 									onFailure?.Invoke (errorText);
 								}
 							}
@@ -87,7 +87,7 @@ namespace BriroTix.Licensing
 				}
 				catch (Exception ex)
 				{
-					logger.LbIO ("52DSZ", ex.Message);
+					logger.ErrorCodeData ("52DSZ", ex.Message);
 					onError.Invoke (ex.Message);
 				}
 			});
@@ -99,7 +99,7 @@ namespace BriroTix.Licensing
 		/// </summary>
 		public static void ResetKey (string licenseKey, string computerId, Action onSuccess, Action<string> onFailure, Action<string> onError)
 		{
-			var request = (HttpWebRequest) WebRequest.Create ("https://license-server.example/wp-admin/admin-ajax.php?action=lskey_reset_key&key=" + Uri.EscapeDataString (licenseKey ?? string.Empty) + "&computer_id=" + Uri.EscapeDataString (computerId ?? string.Empty));
+			var request = (HttpWebRequest) WebRequest.Create (BaseAddress + "/wp-admin/admin-ajax.php?action=lskey_reset_key&key=" + Uri.EscapeDataString (licenseKey ?? string.Empty) + "&computer_id=" + Uri.EscapeDataString (computerId ?? string.Empty));
 			request.Method = "POST";
 			request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
@@ -121,7 +121,7 @@ namespace BriroTix.Licensing
 								}
 								else
 								{
-									logger.LbIO("G4VQ1", errorText);
+									logger.ErrorCodeData("G4VQ1", errorText);
 									onFailure?.Invoke (errorText);
 								}
 							}
@@ -130,7 +130,7 @@ namespace BriroTix.Licensing
 				}
 				catch (Exception ex)
 				{
-					logger.jbIh ("5YN3M", ex.Message);
+					logger.WarnCodeData ("5YN3M", ex.Message);
 					onError?.Invoke (ex.Message);
 				}
 			});

@@ -8,8 +8,16 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Notifications.Wpf;
-using q4Or;
-using syp;
+using BriroTix.Licensing.Responses;
+using BriroTix.Managers.ActivationManagers.Common.UI;
+using BriroTix.Utilities;
+using BriroTix.WebData;
+using ConfirmDialogs;
+using HttpWebExtensions;
+using LicenseModels;
+using Licensing.MachineIdentity;
+using TrialLicensing;
+using WpfExtensions;
 using Unclassified.TxLib;
 using Logging;
 
@@ -21,7 +29,7 @@ namespace BriroTix.Licensing
 
 		private static bool isActivated;
 
-		private static A4nJ.k4nL emailActivationWindow;
+		private static LoginLicenseProgressWindow emailActivationWindow;
 
 		#region State Properties
 
@@ -45,7 +53,7 @@ namespace BriroTix.Licensing
 
 		public static bool IsValidated { get; private set; }
 
-		public static D4OB? ActivationIssue { get; private set; }
+		public static ActivationState? ActivationIssue { get; private set; }
 
 		public static string UnknownIssueCode { get; private set; }
 
@@ -114,7 +122,7 @@ namespace BriroTix.Licensing
 
 			public bool IsSubscription { get; set; }
 
-			public D4OB? Issue { get; set; }
+			public ActivationState? Issue { get; set; }
 
 			public string UnknownIssueCode { get; set; }
 
@@ -166,7 +174,7 @@ namespace BriroTix.Licensing
 			var result = new InitializationResult();
 
 			// Check if the license key is correct
-			bool licenseKeyValid = IsProductKeyFormatValid(BriroTix.Settings.mqb().Activation.LicenseKey);
+			bool licenseKeyValid = IsProductKeyFormatValid(BriroTix.Settings.Instance.Activation.LicenseKey);
 			Log.InfoCodeString("IHLZJ", string.Format("{0}", licenseKeyValid));
 
 			if (!licenseKeyValid)
@@ -177,7 +185,7 @@ namespace BriroTix.Licensing
 			// Check if current version supports the license
 			if (BriroTix.Cache.Values.Activation.LicenseKeyIssue == BriroTix.Cache.rYy.LicenseKeyIssueType.VersionTimeExpired)
 			{
-				DateTime now = S3.YA.i4P().Y491();
+				DateTime now = AppCore.ShellApplication.GetAppManager().GetVersionTime();
 				DateTime? licenseVersionTime = MaxVersionTime;
 				if (licenseVersionTime.HasValue && now <= licenseVersionTime.GetValueOrDefault())
 				{
@@ -195,36 +203,36 @@ namespace BriroTix.Licensing
 				return result;
 			}
 
-			string computerId = f4nl.i4nq.E4n2();
+			string computerId = ComputerIdentity.GetHashedMachineId();
 			Log.InfoCodeString("P1QS2", computerId);
 
 			// No stored computer id: first run, activate the license now
-			if (BriroTix.Settings.mqb().Activation.ComputerIdV2 == null)
+			if (BriroTix.Settings.Instance.Activation.ComputerIdV2 == null)
 			{
 				Log.InfoCode("1HXPM");
 
-				await VerifyLicenseKeyAsync(computerId, BriroTix.Settings.mqb().Activation.LicenseKey, true, true);
+				await VerifyLicenseKeyAsync(computerId, BriroTix.Settings.Instance.Activation.LicenseKey, true, true);
 
-				if (!S3.YA.v4G().h49e())
+				if (!AppCore.ShellApplication.GetActivationManager().IsPreviewing())
 				{
 					Log.InfoCode("DXXRS");
 					result.ActivationRequired = true;
 				}
 			}
-			else if (BriroTix.Settings.mqb().Activation.ComputerIdV2 == computerId)
+			else if (BriroTix.Settings.Instance.Activation.ComputerIdV2 == computerId)
 			{
 				Log.InfoCode("HG41B");
 
 				// Make sure the license version time did not expire during offline usage
-				DateTime? licenseKeyMaxVersionTime = S3.YA.v4G().G49l();
+				DateTime? licenseKeyMaxVersionTime = AppCore.ShellApplication.GetActivationManager().GetLicenseMaxVersionTime();
 				if (licenseKeyMaxVersionTime != null)
 				{
-					DateTime now = S3.YA.i4P().Y491();
-					licenseKeyMaxVersionTime = S3.YA.v4G().G49l();
+					DateTime now = AppCore.ShellApplication.GetAppManager().GetVersionTime();
+					licenseKeyMaxVersionTime = AppCore.ShellApplication.GetActivationManager().GetLicenseMaxVersionTime();
 					if (licenseKeyMaxVersionTime.HasValue && now > licenseKeyMaxVersionTime.GetValueOrDefault())
 					{
-						Log.InfoCodeString("8CPO2", string.Format("{0},{1}", S3.YA.i4P().Y491(), S3.YA.v4G().G49l()));
-						ActivationIssue = D4OB.VersionTimeExpired;
+						Log.InfoCodeString("8CPO2", string.Format("{0},{1}", AppCore.ShellApplication.GetAppManager().GetVersionTime(), AppCore.ShellApplication.GetActivationManager().GetLicenseMaxVersionTime()));
+						ActivationIssue = ActivationState.VersionTimeExpired;
 						BriroTix.Cache.Values.Activation.LicenseKeyIssue = fdb.edo.wd1(ActivationIssue);
 						result.ActivationRequired = true;
 						return result;
@@ -238,17 +246,17 @@ namespace BriroTix.Licensing
 					var responseStruct = await CheckComputerRegistrationAsync(computerId, async (licenseKeyIssue, unknownIssueCode) =>
 					{
 						Log.InfoCodeString("NPPZX", string.Format("{0},{1}", licenseKeyIssue, unknownIssueCode));
-						await VerifyLicenseKeyAsync(computerId, BriroTix.Settings.mqb().Activation.LicenseKey, true, false);
+						await VerifyLicenseKeyAsync(computerId, BriroTix.Settings.Instance.Activation.LicenseKey, true, false);
 					});
 
 					Log.InfoCodeString("3WYFM", string.Format("{0}", responseStruct));
 					if (responseStruct.ConnectionError)
 					{
-						S3.YA.K45().TWG(Tx.T("Could not validate the activation key with the server"), null, null, default(TimeSpan?));
+						AppCore.ShellApplication.GetNotifier().ShowWarning(Tx.T("Could not validate the activation key with the server"), null, null, default(TimeSpan?));
 					}
 
 					IsActivated = responseStruct.Validated || responseStruct.ConnectionError;
-					if (!S3.YA.v4G().h49e())
+					if (!AppCore.ShellApplication.GetActivationManager().IsPreviewing())
 						result.ActivationRequired = true;
 				}
 				else
@@ -276,7 +284,7 @@ namespace BriroTix.Licensing
 		{
 			Log.InfoCode("GRW6A");
 
-			await CheckComputerRegistrationAsync(BriroTix.Settings.mqb().Activation.ComputerIdV2, (licenseKeyIssue, unknownIssueCode) =>
+			await CheckComputerRegistrationAsync(BriroTix.Settings.Instance.Activation.ComputerIdV2, (licenseKeyIssue, unknownIssueCode) =>
 			{
 				Log.InfoCodeString("1OGOL", string.Format("{0},{1}", licenseKeyIssue, unknownIssueCode));
 				IsActivated = false;
@@ -290,19 +298,19 @@ namespace BriroTix.Licensing
 
 		public static async Task<bool> RefreshActivationAsync()
 		{
-			Log.InfoCodeString("UDDRE", string.Format("{0}", S3.YA.v4G().h49e()));
+			Log.InfoCodeString("UDDRE", string.Format("{0}", AppCore.ShellApplication.GetActivationManager().IsPreviewing()));
 
-			bool isActivated = S3.YA.v4G().h49e();
-			D4OB? activationIssue = ActivationIssue;
+			bool isActivated = AppCore.ShellApplication.GetActivationManager().IsPreviewing();
+			ActivationState? activationIssue = ActivationIssue;
 
 			await VerifyLicenseKeyAsync(
-				BriroTix.Settings.mqb().Activation.ComputerIdV2, BriroTix.Settings.mqb().Activation.LicenseKey,
+				BriroTix.Settings.Instance.Activation.ComputerIdV2, BriroTix.Settings.Instance.Activation.LicenseKey,
 				true, false);
 
 			bool dataChanged;
-			if (isActivated == S3.YA.v4G().h49e())
+			if (isActivated == AppCore.ShellApplication.GetActivationManager().IsPreviewing())
 			{
-				D4OB? currentIssue = ActivationIssue;
+				ActivationState? currentIssue = ActivationIssue;
 				dataChanged = !(activationIssue.GetValueOrDefault() == currentIssue.GetValueOrDefault() &
 					(activationIssue != null) == (currentIssue != null));
 			}
@@ -311,11 +319,11 @@ namespace BriroTix.Licensing
 				dataChanged = true;
 			}
 
-			Log.InfoCodeString("OBGBU", string.Format("{0},{1}", isActivated, S3.YA.v4G().h49e()));
+			Log.InfoCodeString("OBGBU", string.Format("{0},{1}", isActivated, AppCore.ShellApplication.GetActivationManager().IsPreviewing()));
 
-			if (isActivated != S3.YA.v4G().h49e())
+			if (isActivated != AppCore.ShellApplication.GetActivationManager().IsPreviewing())
 			{
-				S3.YA.J4W().VV(true, false, false);
+				AppCore.ShellApplication.GetAppInstance().ShowActivationNotification(true, false, false);
 			}
 
 			return dataChanged;
@@ -324,19 +332,19 @@ namespace BriroTix.Licensing
 
 		#region License Key activation
 
-		public static void ActivateWithProductKey(string productKey, bool saveOnFailure, Action callback, Action<D4OB?> errorCallback)
+		public static void ActivateWithProductKey(string productKey, bool saveOnFailure, Action callback, Action<ActivationState?> errorCallback)
 		{
 			// Validate the license key format
 			bool validProductKey = IsProductKeyFormatValid(productKey);
 			Log.InfoCodeString("2HX39", string.Format("{0}", validProductKey));
 			if (!validProductKey)
 			{
-				S3.YA.K45().vW0(Tx.T("Invalid product key provided"), null, null, default(TimeSpan?), false);
-				errorCallback?.Invoke(D4OB.InvalidProductKey);
+				AppCore.ShellApplication.GetNotifier().ShowError(Tx.T("Invalid product key provided"), null, null, default(TimeSpan?), false);
+				errorCallback?.Invoke(ActivationState.InvalidProductKey);
 				return;
 			}
 
-			string computerId = f4nl.i4nq.E4n2();
+			string computerId = ComputerIdentity.GetHashedMachineId();
 
 			var awaiter = VerifyLicenseKeyAsync(computerId, productKey, saveOnFailure, false).GetAwaiter();
 
@@ -347,15 +355,15 @@ namespace BriroTix.Licensing
 
 				if (verificationResult.Activated)
 				{
-					S3.YA.J4W().VV(true, true, false);
+					AppCore.ShellApplication.GetAppInstance().ShowActivationNotification(true, true, false);
 					callback?.Invoke();
 					return;
 				}
 
-				NotificationType notificationType = verificationResult.Issue == D4OB.LoginRequired
+				NotificationType notificationType = verificationResult.Issue == ActivationState.LoginRequired
 					? NotificationType.Warning
 					: NotificationType.Error;
-				S3.YA.K45().NWx(notificationType, Tx.T("Activation failed"), fdb.edo.GdE(verificationResult),
+				AppCore.ShellApplication.GetNotifier().ShowNotification(notificationType, Tx.T("Activation failed"), fdb.edo.GdE(verificationResult),
 					TimeSpan.FromSeconds(10), "", null, null, false);
 				errorCallback?.Invoke(verificationResult.Issue);
 			});
@@ -376,29 +384,29 @@ namespace BriroTix.Licensing
 				ownerWindow != null, onBrowserLoginOpen != null, notifyActivationState));
 
 			// Load short-lived email session
-			T4bu.Y4br sessionResponse = await d4bP.C4b7.H4bo();
+			LoginSessionStartResponse sessionResponse = await LicenseServerClient.StartLoginSession();
 			Log.InfoCodeString("NU5RJ", string.Format("{0}", sessionResponse));
 			onBrowserLoginOpen?.Invoke();
-			if (!R8e.F8K.m8O(sessionResponse) || Odz.Kdk.D84(sessionResponse.x4bw))
+			if (!HttpExtensions.IsSuccessResult(sessionResponse) || Odz.Kdk.D84(sessionResponse.State))
 			{
-				Log.ErrorCodeData("VC325", string.Format("{0},{1},{2}", sessionResponse.c4oQ,
-					sessionResponse.C4oz, sessionResponse.x4bw));
+				Log.ErrorCodeData("VC325", string.Format("{0},{1},{2}", sessionResponse.StatusCode,
+					sessionResponse.IsConnectivityError, sessionResponse.State));
 
-				S3.YA.K45().vW0("Failed to initialize email verification request", null, null, default(TimeSpan?), false);
+				AppCore.ShellApplication.GetNotifier().ShowError("Failed to initialize email verification request", null, null, default(TimeSpan?), false);
 				return;
 			}
 
-			string stateSessionId = sessionResponse.x4bw;
+			string stateSessionId = sessionResponse.State;
 
-			emailActivationWindow = new A4nJ.k4nL();
+			emailActivationWindow = new LoginLicenseProgressWindow();
 			if (ownerWindow?.IsVisible ?? false)
 				emailActivationWindow.Owner = ownerWindow;
 
-			string computerId = f4nl.i4nq.E4n2();
-			DateTime sessionCreationTime = S3.YA.i4P().Y491();
+			string computerId = ComputerIdentity.GetHashedMachineId();
+			DateTime sessionCreationTime = AppCore.ShellApplication.GetAppManager().GetVersionTime();
 
 			var url = new StringBuilder(string.Format("{0}?state={1}&computer_id={2}&ver_time={3}",
-				"https://activation.example/license-email-activation", stateSessionId, computerId, Mdx.NdP.kdG(sessionCreationTime)));
+				"https://activation.example/license-email-activation", stateSessionId, computerId, UnixTimeExtensions.ToUnixSeconds(sessionCreationTime)));
 			if (licenseKey != null)
 			{
 				url.Append("&key=" + licenseKey);
@@ -406,21 +414,21 @@ namespace BriroTix.Licensing
 
 			Process.Start(url.ToString());
 
-			S3.YA.K45().jWD(Tx.T("_NOTIFICATION_LICENSE_LOGIN_ON_BROWSER_"), "BriroTix", null, null, TimeSpan.FromSeconds(15));
+			AppCore.ShellApplication.GetNotifier().ShowInformation(Tx.T("_NOTIFICATION_LICENSE_LOGIN_ON_BROWSER_"), "BriroTix", null, null, TimeSpan.FromSeconds(15));
 
 			int loginWaitCount = 0;
-			S4bk.Q4bj licenseResponse = null;
+			LoginSessionResponse licenseResponse = null;
 			Thread pollingThread = new Thread(delegate ()
 			{
-				while (!emailActivationWindow.a4nm())
+				while (!emailActivationWindow.GetIsCanceled())
 				{
 					try
 					{
 						Thread.Sleep(1000);
 
-						licenseResponse = d4bP.C4b7.A4bb(stateSessionId).Result;
+						licenseResponse = LicenseServerClient.GetLoginSession(stateSessionId).Result;
 
-						if (licenseResponse.C4oz)
+						if (licenseResponse.IsConnectivityError)
 						{
 							if (++loginWaitCount < 10)
 								continue;
@@ -428,14 +436,14 @@ namespace BriroTix.Licensing
 							break;
 						}
 
-						if (!R8e.F8K.m8O(licenseResponse))
+						if (!HttpExtensions.IsSuccessResult(licenseResponse))
 						{
 							Log.WarnCodeData("QJ36W", string.Format("{0}", licenseResponse));
 							break;
 						}
 
 						loginWaitCount = 0;
-						if (licenseResponse.E4t4 != null)
+						if (licenseResponse.ResultCode != null)
 						{
 							Log.InfoCode("LO05N");
 							emailActivationWindow.Dispatcher.Invoke(delegate ()
@@ -458,10 +466,10 @@ namespace BriroTix.Licensing
 			{
 				if (pollingThread.IsAlive)
 				{
-					pollingThread.Abort();
+					pollingThread.Interrupt();
 				}
 
-				await d4bP.C4b7.K4bt(stateSessionId);
+				await LicenseServerClient.DeleteLoginSession(stateSessionId);
 			};
 			emailActivationWindow.Show();
 
@@ -471,117 +479,117 @@ namespace BriroTix.Licensing
 			}
 			Log.InfoCodeString("0XCW0", string.Format("{0}", licenseResponse));
 
-			if (emailActivationWindow.a4nm())
+			if (emailActivationWindow.GetIsCanceled())
 			{
 				Log.InfoCode("SK29A");
-				S3.YA.K45().jWD(Tx.T("Activation by email canceled"), "BriroTix", null, null, default(TimeSpan?));
+				AppCore.ShellApplication.GetNotifier().ShowInformation(Tx.T("Activation by email canceled"), "BriroTix", null, null, default(TimeSpan?));
 			}
-			else if (licenseResponse?.c4oQ == HttpStatusCode.NotFound)
+			else if (licenseResponse?.StatusCode == HttpStatusCode.NotFound)
 			{
 				Log.InfoCode("3U8RY");
-				S3.YA.K45().TWG(Tx.T("The email verification session was expired"), null, null, default(TimeSpan?));
+				AppCore.ShellApplication.GetNotifier().ShowWarning(Tx.T("The email verification session was expired"), null, null, default(TimeSpan?));
 			}
-			else if (licenseResponse?.E4t4 == null || !R8e.F8K.m8O(licenseResponse))
+			else if (licenseResponse?.ResultCode == null || !HttpExtensions.IsSuccessResult(licenseResponse))
 			{
 				Log.WarnCodeData("BLWXH", string.Format("{0}", licenseResponse));
-				S3.YA.K45().vW0(Tx.T("There was an unknown error while verifying your email for the license"), null, null, default(TimeSpan?), false);
+				AppCore.ShellApplication.GetNotifier().ShowError(Tx.T("There was an unknown error while verifying your email for the license"), null, null, default(TimeSpan?), false);
 			}
-			else if (licenseResponse.C4oz)
+			else if (licenseResponse.IsConnectivityError)
 			{
 				Log.WarnCode("SLDNZ");
-				S3.YA.K45().vW0(Tx.T("_NOTIFICATION_LOGIN_FAILED_CONNECTIVITY_ERROR_"), null, null, default(TimeSpan?), false);
+				AppCore.ShellApplication.GetNotifier().ShowError(Tx.T("_NOTIFICATION_LOGIN_FAILED_CONNECTIVITY_ERROR_"), null, null, default(TimeSpan?), false);
 			}
 			else
 			{
 				Log.InfoCode("QDGTT");
 
-				long? maxVersionTime = licenseResponse.C4ta;
+				long? maxVersionTime = licenseResponse.MaxVersionTime;
 				if (maxVersionTime.GetValueOrDefault() > 0L & maxVersionTime != null)
 				{
-					MaxVersionTime = Mdx.NdP.yd0(maxVersionTime.Value);
+					MaxVersionTime = UnixTimeExtensions.FromUnixSeconds(maxVersionTime.Value);
 					BriroTix.Cache.Values.Activation.LicenseKeyMaxVersionTime = MaxVersionTime;
 				}
 
-				int? maxUsers = licenseResponse.P4tp;
+				int? maxUsers = licenseResponse.MaxUsers;
 				if (maxUsers.GetValueOrDefault() > 0 & maxUsers != null)
 				{
 					MaxUsers = maxUsers.Value;
 					BriroTix.Cache.Values.Activation.LicenseKeyMaxUsers = MaxUsers;
 				}
 
-				if (licenseResponse.I4t3 != null)
+				if (licenseResponse.LicenseKey != null)
 				{
-					BriroTix.Settings.mqb().Activation.LicenseKey = licenseResponse.I4t3;
+					BriroTix.Settings.Instance.Activation.LicenseKey = licenseResponse.LicenseKey;
 				}
 
-				int? licenseKeyType = licenseResponse.l4tq;
+				int? licenseKeyType = licenseResponse.LicenseFlags;
 				if (licenseKeyType != null)
 				{
 					IsSubscriptionLicenseKey = (licenseKeyType.Value & 4) != 0;
 				}
 
-				string emailActivationResult = licenseResponse.E4t4;
+				string emailActivationResult = licenseResponse.ResultCode;
 				switch (emailActivationResult)
 				{
 					case "LOGIN_FAILED":
-						Log.WarnCodeData("RMQYI", licenseResponse.c4tY ?? "");
-						S3.YA.K45().vW0(string.Format(
+						Log.WarnCodeData("RMQYI", licenseResponse.LoginProviderErrorCode ?? "");
+						AppCore.ShellApplication.GetNotifier().ShowError(string.Format(
 							Tx.T("The email verification was unsuccessful _"),
-							licenseResponse.c4tY), null, null, default(TimeSpan?), false);
+							licenseResponse.LoginProviderErrorCode), null, null, default(TimeSpan?), false);
 						break;
 
 					case "NO_LOGIN_SUPPORT":
 						Log.InfoCode("UP5VR");
-						S3.YA.K45().vW0(Tx.T("_NOTIFICATION_LICENSE_NO_LOGIN_SUPPORT_"), null, null, default(TimeSpan?), false);
+						AppCore.ShellApplication.GetNotifier().ShowError(Tx.T("_NOTIFICATION_LICENSE_NO_LOGIN_SUPPORT_"), null, null, default(TimeSpan?), false);
 						break;
 
 					case "USER_LIMIT_REACHED":
 						Log.InfoCodeString("2GX1G", string.Format("{0}", MaxUsers));
-						S3.YA.K45().vW0(string.Format(Tx.T("_NOTIFICATION_LICENSE_USER_LIMIT_REACHED_"), MaxUsers), null, null, default(TimeSpan?), false);
+						AppCore.ShellApplication.GetNotifier().ShowError(string.Format(Tx.T("_NOTIFICATION_LICENSE_USER_LIMIT_REACHED_"), MaxUsers), null, null, default(TimeSpan?), false);
 						IsActivated = false;
-						ActivationIssue = D4OB.UserLimitReached;
+						ActivationIssue = ActivationState.UserLimitReached;
 						BriroTix.Cache.Values.Activation.LicenseKeyIssue = BriroTix.Cache.rYy.LicenseKeyIssueType.UserLimitReached;
-						BriroTix.Settings.mqb().Activation.ComputerIdV2 = computerId;
+						BriroTix.Settings.Instance.Activation.ComputerIdV2 = computerId;
 						IsLicenseKeyStored = true;
 						break;
 
 					case "VERSION_EXPIRED":
 						Log.InfoCodeString("Q35GQ", string.Format("{0}", MaxVersionTime));
-						S3.YA.K45().vW0(string.Format(Tx.T("_NOTIFICATION_LICENSE_VERSION_NOT_SUPPORTED_"), MaxVersionTime), null, null, default(TimeSpan?), false);
-						LoginEmail = licenseResponse.p4tR;
+						AppCore.ShellApplication.GetNotifier().ShowError(string.Format(Tx.T("_NOTIFICATION_LICENSE_VERSION_NOT_SUPPORTED_"), MaxVersionTime), null, null, default(TimeSpan?), false);
+						LoginEmail = licenseResponse.UserEmail;
 						IsActivated = false;
-						ActivationIssue = D4OB.VersionTimeExpired;
+						ActivationIssue = ActivationState.VersionTimeExpired;
 						BriroTix.Cache.Values.Activation.LicenseKeyIssue = BriroTix.Cache.rYy.LicenseKeyIssueType.VersionTimeExpired;
-						BriroTix.Settings.mqb().Activation.ComputerIdV2 = computerId;
+						BriroTix.Settings.Instance.Activation.ComputerIdV2 = computerId;
 						IsLicenseKeyStored = true;
 						break;
 
 					case "LICENSE_NOT_FOUND":
 						Log.InfoCode("9JKTF");
-						S3.YA.K45().vW0(Tx.T("_NOTIFICATION_INVALID_LICENSE_KEY_PIRATED_"), null, null, default(TimeSpan?), false);
+						AppCore.ShellApplication.GetNotifier().ShowError(Tx.T("_NOTIFICATION_INVALID_LICENSE_KEY_PIRATED_"), null, null, default(TimeSpan?), false);
 						break;
 
 					case "USER_NOT_FOUND":
 						Log.InfoCode("L6Z8N");
-						S3.YA.K45().vW0(string.Format(Tx.T("_NOTIFICATION_LICENSE_USER_NOT_FOUND_"), licenseResponse.p4tR), null, null, default(TimeSpan?), false);
+						AppCore.ShellApplication.GetNotifier().ShowError(string.Format(Tx.T("_NOTIFICATION_LICENSE_USER_NOT_FOUND_"), licenseResponse.UserEmail), null, null, default(TimeSpan?), false);
 						break;
 
 					case "LOGIN_CANCELLED":
-						Log.InfoCodeString("0OCH5", licenseResponse.c4tY ?? "");
-						S3.YA.K45().jWD("The login was cancelled on the browser", "BriroTix", null, null, default(TimeSpan?));
+						Log.InfoCodeString("0OCH5", licenseResponse.LoginProviderErrorCode ?? "");
+						AppCore.ShellApplication.GetNotifier().ShowInformation("The login was cancelled on the browser", "BriroTix", null, null, default(TimeSpan?));
 						break;
 
 					case "FATAL_ERROR":
 						Log.ErrorCode("7377Z");
-						S3.YA.K45().vW0(Tx.T("_NOTIFICATION_LOGIN_FAILED_UNEXPECTED_ERROR_"), null, null, default(TimeSpan?), false);
+						AppCore.ShellApplication.GetNotifier().ShowError(Tx.T("_NOTIFICATION_LOGIN_FAILED_UNEXPECTED_ERROR_"), null, null, default(TimeSpan?), false);
 						break;
 
 					case "ACTIVATION_SUCCESS":
-						bool wasActivated = S3.YA.v4G().h49e();
+						bool wasActivated = AppCore.ShellApplication.GetActivationManager().IsPreviewing();
 						IsActivated = true;
-						LoginEmail = licenseResponse.p4tR;
+						LoginEmail = licenseResponse.UserEmail;
 						IsValidated = BriroTix.Cache.Values.Activation.Validated = true;
-						A4nc.K4nO.z4n5(false);
+						TrialModeManager.SetTrialMode(false);
 
 						// Reset issue
 						ActivationIssue = null;
@@ -589,26 +597,26 @@ namespace BriroTix.Licensing
 						BriroTix.Cache.Values.Activation.LicenseKeyUnknownIssueCode = null;
 						UnknownIssueCode = null;
 
-						BriroTix.Settings.mqb().Activation.ComputerIdV2 = computerId;
+						BriroTix.Settings.Instance.Activation.ComputerIdV2 = computerId;
 						BriroTix.Cache.Values.Activation.ActivationLastCheckTime = DateTime.Now.ToString(
 							CultureInfo.InvariantCulture);
 
-						S3.YA.K45().OWo(Tx.T("Email verification successful_"), "BriroTix", null, null, default(TimeSpan?));
+						AppCore.ShellApplication.GetNotifier().ShowSuccess(Tx.T("Email verification successful_"), "BriroTix", null, null, default(TimeSpan?));
 
 						if (!wasActivated & notifyActivationState)
 						{
-							S3.YA.J4W().VV(true, false, false);
+							AppCore.ShellApplication.GetAppInstance().ShowActivationNotification(true, false, false);
 						}
 						break;
 
 					default:
 						Log.WarnCode("99PW5");
-						string reason = licenseResponse.p4tx ?? "Unknown";
-						if (licenseResponse.c4tY != null)
+						string reason = licenseResponse.FailureMessage ?? "Unknown";
+						if (licenseResponse.LoginProviderErrorCode != null)
 						{
-							reason = reason + " (" + licenseResponse.c4tY + ")";
+							reason = reason + " (" + licenseResponse.LoginProviderErrorCode + ")";
 						}
-						S3.YA.K45().vW0(string.Format(Tx.T("Activation failed_ Reason_"), reason), null, null, default(TimeSpan?), false);
+						AppCore.ShellApplication.GetNotifier().ShowError(string.Format(Tx.T("Activation failed_ Reason_"), reason), null, null, default(TimeSpan?), false);
 						break;
 				}
 			}
@@ -625,15 +633,15 @@ namespace BriroTix.Licensing
 		public static void ResetActivation()
 		{
 			Log.InfoCode("M9NUV");
-			BriroTix.Settings.mqb().Activation.LicenseKey = null;
-			BriroTix.Settings.mqb().Activation.ComputerIdV2 = null;
+			BriroTix.Settings.Instance.Activation.LicenseKey = null;
+			BriroTix.Settings.Instance.Activation.ComputerIdV2 = null;
 			BriroTix.Cache.Values.Activation.LicenseKeyIssue = BriroTix.Cache.rYy.LicenseKeyIssueType.Undefined;
 			BriroTix.Cache.Values.Activation.LicenseKeyUnknownIssueCode = null;
 			BriroTix.Cache.Values.Activation.LicenseKeyMaxComputers = null;
 			BriroTix.Cache.Values.Activation.LicenseKeyMaxUsers = null;
 			BriroTix.Cache.Values.Activation.LicenseKeyMaxVersionTime = null;
 			IsLicenseKeyStored = false;
-			S3.YA.v4G().h41j(false);
+			AppCore.ShellApplication.GetActivationManager().SetFullVersion(false);
 			IsActivated = false;
 			ActivationIssue = null;
 			UnknownIssueCode = null;
@@ -642,18 +650,18 @@ namespace BriroTix.Licensing
 			MaxVersionTime = null;
 			LoginEmail = null;
 			IsSubscriptionLicenseKey = false;
-			A4nc.K4nO.z4n5(false);
+			TrialModeManager.SetTrialMode(false);
 
 			if (!BriroTix.Cache.Values.TrialActivation.CachedTrialStartDate.HasValue)
 			{
 				return;
 			}
 
-			bool trialWasActive = S3.YA.v4G().h49K();
-			A4nc.K4nO.b4nn();
-			if (trialWasActive != S3.YA.v4G().h49K())
+			bool trialWasActive = AppCore.ShellApplication.GetActivationManager().IsTopmost();
+			TrialModeManager.RefreshTrialMode();
+			if (trialWasActive != AppCore.ShellApplication.GetActivationManager().IsTopmost())
 			{
-				S3.YA.J4W().VV(true, true, false);
+				AppCore.ShellApplication.GetAppInstance().ShowActivationNotification(true, true, false);
 			}
 		}
 
@@ -662,34 +670,34 @@ namespace BriroTix.Licensing
 		{
 			// Deactivate license key
 			Log.InfoCode("UL7XE");
-			d4oB.f4ov response = await d4bP.C4b7.K4bG(BriroTix.Settings.mqb().Activation.ComputerIdV2,
-				BriroTix.Settings.mqb().Activation.LicenseKey);
+			BaseResponse response = await LicenseServerClient.UnregisterComputer(BriroTix.Settings.Instance.Activation.ComputerIdV2,
+				BriroTix.Settings.Instance.Activation.LicenseKey);
 
-			if (response.C4oz)
+			if (response.IsConnectivityError)
 			{
 				Log.WarnCode("5ZDGT");
-				S3.YA.K45().TWG(Tx.T("_DEACTIVATED_LOCALLY_INTERNET_ISSUE_"), null, null, default(TimeSpan?));
+				AppCore.ShellApplication.GetNotifier().ShowWarning(Tx.T("_DEACTIVATED_LOCALLY_INTERNET_ISSUE_"), null, null, default(TimeSpan?));
 			}
-			else if (!R8e.F8K.B8Y(response.c4oQ))
+			else if (!HttpExtensions.IsSuccessStatus(response.StatusCode))
 			{
 				Log.WarnCode("08GKE");
-				S3.YA.K45().TWG(string.Format(Tx.T("_DEACTIVATION_LOCALLY_SERVER_ERROR_"), response.h4oh?.Message), null, null, default(TimeSpan?));
+				AppCore.ShellApplication.GetNotifier().ShowWarning(string.Format(Tx.T("_DEACTIVATION_LOCALLY_SERVER_ERROR_"), response.Error?.Message), null, null, default(TimeSpan?));
 			}
 
 			ResetActivation();
-			S3.YA.J4W().VV(true, true, false);
+			AppCore.ShellApplication.GetAppInstance().ShowActivationNotification(true, true, false);
 		}
 
 
 		public static async Task ApplyProductKeyAsync(string productKey, Action onSuccess, Action<string> onFailure)
 		{
-			string computerId = f4nl.i4nq.E4n2();
+			string computerId = ComputerIdentity.GetHashedMachineId();
 			Log.InfoCodeString("JZUD2", computerId);
 
 			void ApplyValidatedProductKey()
 			{
-				BriroTix.Settings.mqb().Activation.ComputerIdV2 = computerId;
-				BriroTix.Settings.mqb().Activation.LicenseKey = productKey;
+				BriroTix.Settings.Instance.Activation.ComputerIdV2 = computerId;
+				BriroTix.Settings.Instance.Activation.LicenseKey = productKey;
 				IsLicenseKeyStored = true;
 				ActivationIssue = null;
 				BriroTix.Cache.Values.Activation.LicenseKeyIssue = BriroTix.Cache.rYy.LicenseKeyIssueType.Undefined;
@@ -702,19 +710,19 @@ namespace BriroTix.Licensing
 
 			try
 			{
-				d4oB.f4ov response = await d4bP.C4b7.W4bD(computerId, productKey);
-				if (response.C4oz)
+				BaseResponse response = await LicenseServerClient.ResetComputers(computerId, productKey);
+				if (response.IsConnectivityError)
 				{
 					Log.InfoCode("LC6V5");
-					S3.YA.K45().NWx(NotificationType.Warning, Tx.T("Issue"), Tx.T("_COULD_NOT_VALIDATE_KEY_TEXT_"), default(TimeSpan?), "", null, null, false);
+					AppCore.ShellApplication.GetNotifier().ShowNotification(NotificationType.Warning, Tx.T("Issue"), Tx.T("_COULD_NOT_VALIDATE_KEY_TEXT_"), default(TimeSpan?), "", null, null, false);
 					ApplyValidatedProductKey();
 				}
-				else if (R8e.F8K.l8R(response))
+				else if (HttpExtensions.IsOkResult(response))
 				{
 					Log.InfoCode("DRHPY");
 					ApplyValidatedProductKey();
 				}
-				else if (R8e.F8K.S8n(response))
+				else if (HttpExtensions.IsServerErrorResult(response))
 				{
 					Log.ErrorCodeData("FIKVK", string.Format("{0}", response));
 					ApplyValidatedProductKey();
@@ -722,7 +730,7 @@ namespace BriroTix.Licensing
 				else
 				{
 					Log.InfoCode("PKTKJ");
-					onFailure?.Invoke(response.h4oh?.X4b2());
+					onFailure?.Invoke(response.Error?.Message);
 				}
 			}
 			catch (Exception ex)
@@ -809,54 +817,54 @@ namespace BriroTix.Licensing
 		{
 			var result = new LicenseVerificationResult();
 
-			G4tV.R4tQ licenseKeyVerification = await d4bP.C4b7.d4bx(computerId, licenseKey,
-				Mdx.NdP.kdG(S3.YA.i4P().Y491()), LoginEmail);
+			ComputerRegisterResponse licenseKeyVerification = await LicenseServerClient.RegisterComputer(computerId, licenseKey,
+				UnixTimeExtensions.ToUnixSeconds(AppCore.ShellApplication.GetAppManager().GetVersionTime()), LoginEmail);
 
-			result.IsConnectionError = licenseKeyVerification.C4oz;
-			result.StatusCode = licenseKeyVerification.c4oQ;
+			result.IsConnectionError = licenseKeyVerification.IsConnectivityError;
+			result.StatusCode = licenseKeyVerification.StatusCode;
 
-			if (licenseKeyVerification.C4oz)
+			if (licenseKeyVerification.IsConnectivityError)
 			{
-				Log.WarnCodeData("5UMXN", string.Format("{0}, {1}, {2}", licenseKeyVerification.C4oz, S3.YA.v4G().w49a(), forceAllowOfflineActivation));
+				Log.WarnCodeData("5UMXN", string.Format("{0}, {1}, {2}", licenseKeyVerification.IsConnectivityError, AppCore.ShellApplication.GetActivationManager().IsOfflineActivationAllowed(), forceAllowOfflineActivation));
 
-				if (S3.YA.v4G().w49a() | forceAllowOfflineActivation)
+				if (AppCore.ShellApplication.GetActivationManager().IsOfflineActivationAllowed() | forceAllowOfflineActivation)
 				{
 					result.Activated = true;
 				}
 			}
-			else if (!R8e.F8K.B8Y(licenseKeyVerification.c4oQ))
+			else if (!HttpExtensions.IsSuccessStatus(licenseKeyVerification.StatusCode))
 			{
-				Log.ErrorCodeData("LM2KC", string.Format("{0}", licenseKeyVerification.c4oQ));
+				Log.ErrorCodeData("LM2KC", string.Format("{0}", licenseKeyVerification.StatusCode));
 				result.Validated = true;
 				result.Activated = true;
 			}
 			else
 			{
-				int? maxComputers = licenseKeyVerification.i4Ee;
+				int? maxComputers = licenseKeyVerification.MaxComputers;
 				if (maxComputers.GetValueOrDefault() > 0 & maxComputers != null)
 				{
 					result.MaxComputers = maxComputers.Value;
 				}
 
-				int? maxUsers = licenseKeyVerification.C4ET;
+				int? maxUsers = licenseKeyVerification.MaxUsers;
 				if (maxUsers.GetValueOrDefault() > 0 & maxUsers != null)
 				{
 					result.MaxUsers = maxUsers.Value;
 				}
 
-				int? licenseKeyType = licenseKeyVerification.t4EX;
+				int? licenseKeyType = licenseKeyVerification.LicenseFlags;
 				if (licenseKeyType != null)
 				{
 					result.IsSubscription = (licenseKeyType.Value & 4) != 0;
 				}
 
-				long? maxVersionTime = licenseKeyVerification.q4EZ;
+				long? maxVersionTime = licenseKeyVerification.MaxVersionTime;
 				if (maxVersionTime.GetValueOrDefault() > 0L & maxVersionTime != null)
 				{
-					result.MaxVersionTime = Mdx.NdP.yd0(maxVersionTime.Value);
+					result.MaxVersionTime = UnixTimeExtensions.FromUnixSeconds(maxVersionTime.Value);
 				}
 
-				if (licenseKeyVerification.v4tj)
+				if (licenseKeyVerification.Registered)
 				{
 					Log.InfoCode("4W8MK");
 					result.Activated = true;
@@ -866,35 +874,35 @@ namespace BriroTix.Licensing
 				{
 					Log.InfoCodeString("THN6Q", string.Format("{0},{1},{2},{3}", new object[]
 					{
-						licenseKeyVerification.O4Eg,
-						licenseKeyVerification.C4ET,
-						licenseKeyVerification.i4Ee,
-						licenseKeyVerification.q4EZ
+						licenseKeyVerification.ValidationErrorCode,
+						licenseKeyVerification.MaxUsers,
+						licenseKeyVerification.MaxComputers,
+						licenseKeyVerification.MaxVersionTime
 					}));
 
-					switch (licenseKeyVerification.O4Eg)
+					switch (licenseKeyVerification.ValidationErrorCode)
 					{
 						case "license_key_not_found":
-							result.Issue = D4OB.LicenseKeyNotFound;
+							result.Issue = ActivationState.LicenseKeyNotFound;
 							break;
 
 						case "license_login_required":
 							Log.InfoCodeString("49IA4", string.Format("{0}", IsLoggedIn));
-							result.Issue = D4OB.LoginRequired;
+							result.Issue = ActivationState.LoginRequired;
 							break;
 
 						case "version_time_expired":
-							result.Issue = D4OB.VersionTimeExpired;
+							result.Issue = ActivationState.VersionTimeExpired;
 							break;
 
 						case "license_computer_limit_reached":
-							result.Issue = D4OB.ComputerLimitReached;
+							result.Issue = ActivationState.ComputerLimitReached;
 							break;
 
 						default:
 							// Unknown issue code
-							result.Issue = D4OB.Unknown;
-							result.UnknownIssueCode = licenseKeyVerification.O4Eg;
+							result.Issue = ActivationState.Unknown;
+							result.UnknownIssueCode = licenseKeyVerification.ValidationErrorCode;
 							break;
 					}
 				}
@@ -914,11 +922,11 @@ namespace BriroTix.Licensing
 				IsSubscriptionLicenseKey = result.IsSubscription;
 
 				// Store computer id and license key
-				if (result.Activated || BriroTix.Settings.mqb().Activation.LicenseKey != null ||
-					(result.Issue != null && result.Issue != D4OB.Unknown && result.Issue != D4OB.LicenseKeyNotFound))
+				if (result.Activated || BriroTix.Settings.Instance.Activation.LicenseKey != null ||
+					(result.Issue != null && result.Issue != ActivationState.Unknown && result.Issue != ActivationState.LicenseKeyNotFound))
 				{
-					BriroTix.Settings.mqb().Activation.ComputerIdV2 = computerId;
-					BriroTix.Settings.mqb().Activation.LicenseKey = licenseKey;
+					BriroTix.Settings.Instance.Activation.ComputerIdV2 = computerId;
+					BriroTix.Settings.Instance.Activation.LicenseKey = licenseKey;
 					IsLicenseKeyStored = true;
 				}
 				else
@@ -926,7 +934,7 @@ namespace BriroTix.Licensing
 					IsLicenseKeyStored = false;
 				}
 
-				if (licenseKeyVerification.v4tj)
+				if (licenseKeyVerification.Registered)
 				{
 					BriroTix.Cache.Values.Activation.ActivationLastCheckTime = DateTime.Now.ToString(
 						CultureInfo.InvariantCulture);
@@ -940,9 +948,9 @@ namespace BriroTix.Licensing
 				BriroTix.Cache.Values.Activation.LicenseKeyMaxComputers = MaxComputers;
 				BriroTix.Cache.Values.Activation.LicenseKeyMaxUsers = MaxUsers;
 
-				if (S3.YA.v4G().h49e())
+				if (AppCore.ShellApplication.GetActivationManager().IsPreviewing())
 				{
-					A4nc.K4nO.z4n5(false);
+					TrialModeManager.SetTrialMode(false);
 				}
 			}
 
@@ -955,59 +963,59 @@ namespace BriroTix.Licensing
 			bool activated = false;
 			LoginEmail = null;
 
-			await G8W.G8N.B8P(Ry5.VyE(async (Ry5 dialog) =>
+			await WindowExtensions.ShowWindowAsync(ConfirmDialog.CreateDifferentComputerDialog(async (ConfirmDialog dialog) =>
 			{
 				Log.InfoCode("ZEPWC");
 
-				LicenseVerificationResult responseStruct = await VerifyLicenseKeyAsync(computerId, BriroTix.Settings.mqb().Activation.LicenseKey, true, false);
+				LicenseVerificationResult responseStruct = await VerifyLicenseKeyAsync(computerId, BriroTix.Settings.Instance.Activation.LicenseKey, true, false);
 
 				Log.InfoCodeString("8EY0A", string.Format("{0}", responseStruct));
 
 				bool reactivated = responseStruct.Activated;
-				if (!reactivated && responseStruct.Issue == D4OB.LoginRequired)
+				if (!reactivated && responseStruct.Issue == ActivationState.LoginRequired)
 				{
-					Ry5 loginDialog = Ry5.Hys();
-					loginDialog.By8(async (Ry5 sender) =>
+					ConfirmDialog loginDialog = ConfirmDialog.CreateLoginNeededDialog();
+					loginDialog.SetYesAction(async (ConfirmDialog sender) =>
 					{
 						loginDialog.Hide();
-						await ActivateByEmailAsync(BriroTix.Settings.mqb().Activation.LicenseKey, null, null, false);
-						reactivated = S3.YA.v4G().h49e();
+						await ActivateByEmailAsync(BriroTix.Settings.Instance.Activation.LicenseKey, null, null, false);
+						reactivated = AppCore.ShellApplication.GetActivationManager().IsPreviewing();
 					});
 
 					dialog.Hide();
-					await G8W.G8N.B8P(loginDialog);
+					await WindowExtensions.ShowWindowAsync(loginDialog);
 				}
 
 				if (reactivated)
 				{
-					S3.YA.J4W().VV(true, true, false);
+					AppCore.ShellApplication.GetAppInstance().ShowActivationNotification(true, true, false);
 					activated = true;
 					dialog.Close();
 					return;
 				}
 
-				S3.YA.K45().NWx(NotificationType.Error, Tx.T("Activation failed"),
+				AppCore.ShellApplication.GetNotifier().ShowNotification(NotificationType.Error, Tx.T("Activation failed"),
 					Tx.T("_NOTIFICATION_LICENSE_FAILED_TO_REREGISTER_DIFFERENT_COMPUTER_") + " " + fdb.edo.GdE(responseStruct),
 					TimeSpan.FromSeconds(10), "", null, null, false);
-				if (S3.YA.v4G().C41k() != null)
+				if (AppCore.ShellApplication.GetActivationManager().GetActivationIssue() != null)
 				{
 					dialog.Close();
-					S3.YA.J4W().Nf();
+					AppCore.ShellApplication.GetAppInstance().ActivateOrShowSettings();
 					return;
 				}
 
 				if (!dialog.IsVisible)
 					dialog.Show();
-			}, (Ry5 dialog) =>
+			}, (ConfirmDialog dialog) =>
 			{
 				Log.InfoCode("CXFME");
-				S3.YA.K45().NWx(NotificationType.Warning, Tx.T("BriroTix is not activated"),
+				AppCore.ShellApplication.GetNotifier().ShowNotification(NotificationType.Warning, Tx.T("BriroTix is not activated"),
 					Tx.T("_CHOOSED_NOT_TO_REGISTER__AS_RESULT_NOT_ACTIVATED_"), TimeSpan.FromSeconds(10), "", null, null, false);
-				BriroTix.Settings.mqb().Activation.ComputerIdV2 = null;
-				BriroTix.Settings.mqb().Activation.LicenseKey = null;
+				BriroTix.Settings.Instance.Activation.ComputerIdV2 = null;
+				BriroTix.Settings.Instance.Activation.LicenseKey = null;
 				IsLicenseKeyStored = false;
 				activated = false;
-				S3.YA.J4W().VV(false, false, false);
+				AppCore.ShellApplication.GetAppInstance().ShowActivationNotification(false, false, false);
 				dialog.Close();
 			}));
 
@@ -1017,64 +1025,64 @@ namespace BriroTix.Licensing
 
 
 		private static async Task<RegistrationCheckResult> CheckComputerRegistrationAsync(string computerId,
-			Func<D4OB, string, Task> handleNotRegistered = null)
+			Func<ActivationState, string, Task> handleNotRegistered = null)
 		{
-			D4t6.O4t9 registrationResponse = await d4bP.C4b7.J4b0(
+			ComputerStateResponse registrationResponse = await LicenseServerClient.GetComputerState(
 				computerId,
-				Mdx.NdP.kdG(S3.YA.i4P().Y491()));
+				UnixTimeExtensions.ToUnixSeconds(AppCore.ShellApplication.GetAppManager().GetVersionTime()));
 			Log.InfoCodeString("KG87R", string.Format("{0},{1}", computerId, registrationResponse));
 
 			bool validated = false;
 
-			if (registrationResponse.C4oz)
+			if (registrationResponse.IsConnectivityError)
 			{
 				Log.WarnCode("N71EV");
 			}
-			else if (!R8e.F8K.B8Y(registrationResponse.c4oQ))
+			else if (!HttpExtensions.IsSuccessStatus(registrationResponse.StatusCode))
 			{
-				string errorText = registrationResponse.h4oh == null ? null : OdU.VdM.zdH(registrationResponse.h4oh);
-				Log.ErrorCodeData("3Q6VX", string.Format("{0}, {1}", registrationResponse.c4oQ, errorText));
+				string errorText = registrationResponse.Error == null ? null : OdU.VdM.zdH(registrationResponse.Error);
+				Log.ErrorCodeData("3Q6VX", string.Format("{0}, {1}", registrationResponse.StatusCode, errorText));
 				validated = true;
 			}
 			else
 			{
 				Log.InfoCode("50430");
 
-				long? maxVersionTime = registrationResponse.E4tI;
+				long? maxVersionTime = registrationResponse.MaxVersionTime;
 				if (maxVersionTime != null)
 				{
-					MaxVersionTime = BriroTix.Cache.Values.Activation.LicenseKeyMaxVersionTime = Mdx.NdP.yd0(maxVersionTime.Value);
+					MaxVersionTime = BriroTix.Cache.Values.Activation.LicenseKeyMaxVersionTime = UnixTimeExtensions.FromUnixSeconds(maxVersionTime.Value);
 				}
 
-				int? licenseKeyType = registrationResponse.p4tF;
+				int? licenseKeyType = registrationResponse.LicenseFlags;
 				if (licenseKeyType != null)
 				{
 					IsSubscriptionLicenseKey = (licenseKeyType.Value & 4) != 0;
 				}
 
-				if (registrationResponse.y4tL)
+				if (registrationResponse.Registered)
 				{
 					validated = true;
 				}
 				else
 				{
-					Log.InfoCodeString("ZR6X8", registrationResponse.r4td);
+					Log.InfoCodeString("ZR6X8", registrationResponse.ValidationErrorCode);
 
-					D4OB activationIssue;
+					ActivationState activationIssue;
 					string issueName = null;
-					switch (registrationResponse.r4td)
+					switch (registrationResponse.ValidationErrorCode)
 					{
 						case null:
-							activationIssue = D4OB.ComputerNotRegistered;
+							activationIssue = ActivationState.ComputerNotRegistered;
 							break;
 
 						case "version_time_expired":
-							activationIssue = D4OB.VersionTimeExpired;
+							activationIssue = ActivationState.VersionTimeExpired;
 							break;
 
 						default:
-							activationIssue = D4OB.Unknown;
-							issueName = registrationResponse.r4td;
+							activationIssue = ActivationState.Unknown;
+							issueName = registrationResponse.ValidationErrorCode;
 							break;
 					}
 
@@ -1082,7 +1090,7 @@ namespace BriroTix.Licensing
 					{
 						await handleNotRegistered(activationIssue, issueName);
 						var handledResult = new RegistrationCheckResult();
-						handledResult.Validated = S3.YA.v4G().h49e();
+						handledResult.Validated = AppCore.ShellApplication.GetActivationManager().IsPreviewing();
 						return handledResult;
 					}
 
@@ -1099,7 +1107,7 @@ namespace BriroTix.Licensing
 
 			var result = new RegistrationCheckResult();
 			result.Validated = validated;
-			result.ConnectionError = registrationResponse.C4oz;
+			result.ConnectionError = registrationResponse.IsConnectivityError;
 			return result;
 		}
 

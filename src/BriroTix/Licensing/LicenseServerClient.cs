@@ -1,8 +1,9 @@
-using d4oB;
+using BriroTix.WebData;
 using System;
 using System.Threading.Tasks;
 using BriroTix.Licensing.Requests;
 using BriroTix.Licensing.Responses;
+using BriroTix.Web.Requests;
 using Logging;
 
 namespace BriroTix.Licensing
@@ -15,6 +16,9 @@ namespace BriroTix.Licensing
     {
         private static readonly AppLogger Log = new AppLogger("FXSMB");
 
+        /// <summary>Base address of the licence server; tests point it at a local stand-in.</summary>
+        public static string BaseAddress { get; set; } = "https://licensing.example/wp-json/app/v1";
+
         /// <summary>
         /// The computer id goes in the URL path. license_key, version_time and login_email go in
         /// the JSON body.
@@ -23,7 +27,7 @@ namespace BriroTix.Licensing
         {
             try
             {
-                var urlLicenseComputerRegister = $"https://licensing.example/wp-json/app/v1/license/computer/{computerId}/register";
+                var urlLicenseComputerRegister = $"{BaseAddress}/license/computer/{computerId}/register";
 
                 var request = new RegisterComputerRequest
                 {
@@ -32,7 +36,7 @@ namespace BriroTix.Licensing
                     LoginEmail = loginEmail
                 };
 
-                return await l4b3.S4bA.V4bN<ComputerRegisterResponse>(urlLicenseComputerRegister, "POST", request);
+                return await ApiClient.SendRequestAsync<ComputerRegisterResponse>(urlLicenseComputerRegister, "POST", request);
             }
             catch (Exception e)
             {
@@ -47,7 +51,7 @@ namespace BriroTix.Licensing
             {
                 // Unlike the other computer calls, this is a GET, and the version time travels as
                 // the ver_time query parameter rather than in a body.
-                return await l4b3.S4bA.V4bN<ComputerStateResponse>(string.Format("{0}/license/computer/{1}/state?ver_time={2}", "https://licensing.example/wp-json/app/v1", computerId, versionTime), "GET");
+                return await ApiClient.SendRequestAsync<ComputerStateResponse>(string.Format("{0}/license/computer/{1}/state?ver_time={2}", BaseAddress, computerId, versionTime), "GET");
             }
             catch (Exception e)
             {
@@ -56,15 +60,15 @@ namespace BriroTix.Licensing
             }
         }
 
-        public static async Task<f4ov> UnregisterComputer(string computerId, string licenseKey)
+        public static async Task<BaseResponse> UnregisterComputer(string computerId, string licenseKey)
         {
             try
             {
-                var urlLicenseComputerUnregister = $"https://licensing.example/wp-json/app/v1/license/computer/{computerId}/unregister";
+                var urlLicenseComputerUnregister = $"{BaseAddress}/license/computer/{computerId}/unregister";
 
                 var request = new LicenseKeyRequest { LicenseKey = licenseKey };
 
-                return await l4b3.S4bA.V4bN<f4ov>(urlLicenseComputerUnregister, "POST", request);
+                return await ApiClient.SendRequestAsync<BaseResponse>(urlLicenseComputerUnregister, "POST", request);
             }
             catch (Exception e)
             {
@@ -77,15 +81,15 @@ namespace BriroTix.Licensing
         /// Sends the same body as UnregisterComputer. Only the last path segment differs:
         /// reset-computers instead of unregister.
         /// </summary>
-        public static async Task<f4ov> ResetComputers(string computerId, string licenseKey)
+        public static async Task<BaseResponse> ResetComputers(string computerId, string licenseKey)
         {
             try
             {
-                var urlLicenseComputerUnregister = $"https://licensing.example/wp-json/app/v1/license/computer/{computerId}/reset-computers";
+                var urlLicenseComputerUnregister = $"{BaseAddress}/license/computer/{computerId}/reset-computers";
 
                 var request = new LicenseKeyRequest { LicenseKey = licenseKey };
 
-                return await l4b3.S4bA.V4bN<f4ov>(urlLicenseComputerUnregister, "POST", request);
+                return await ApiClient.SendRequestAsync<BaseResponse>(urlLicenseComputerUnregister, "POST", request);
             }
             catch (Exception e)
             {
@@ -102,8 +106,8 @@ namespace BriroTix.Licensing
         {
             try
             {
-                var url = "https://licensing.example/wp-json/app/v1/license/user/login/session";
-                return await l4b3.S4bA.V4bN<LoginSessionStartResponse>(url, "POST");
+                var url = BaseAddress + "/license/user/login/session";
+                return await ApiClient.SendRequestAsync<LoginSessionStartResponse>(url, "POST");
             }
             catch (Exception e)
             {
@@ -116,8 +120,8 @@ namespace BriroTix.Licensing
         {
             try
             {
-                var url = $"https://licensing.example/wp-json/app/v1/license/user/login/session/{state}";
-                return await l4b3.S4bA.V4bN<LoginSessionResponse>(url, "GET");
+                var url = $"{BaseAddress}/license/user/login/session/{state}";
+                return await ApiClient.SendRequestAsync<LoginSessionResponse>(url, "GET");
             }
             catch (Exception e)
             {
@@ -126,12 +130,12 @@ namespace BriroTix.Licensing
             }
         }
 
-        public static async Task<f4ov> DeleteLoginSession(string state)
+        public static async Task<BaseResponse> DeleteLoginSession(string state)
         {
             try
             {
-                var url = $"https://licensing.example/wp-json/app/v1/license/user/login/session/{state}";
-                return await l4b3.S4bA.V4bN<f4ov>(url, "DELETE");
+                var url = $"{BaseAddress}/license/user/login/session/{state}";
+                return await ApiClient.SendRequestAsync<BaseResponse>(url, "DELETE");
             }
             catch (Exception)
             {

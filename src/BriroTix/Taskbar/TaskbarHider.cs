@@ -4,8 +4,8 @@
  * adds the tab back while a XamlExplorerHostIslandWindow window is shown and removes it again when
  * that window hides. The owner route makes a hidden STATIC popup the window's owner and can clear
  * WS_EX_APPWINDOW. Both routes record per-window flags in the WindowTaskbarState returned by
- * wcch(), and record window properties named PROP_BRIROTIX_TBM_* that ReapplyHide reads back to
- * repeat a hide. Every change to the tracking dictionaries runs inside Usy.Ssl.EnsureRunInUiThread
+ * TaskbarState(), and record window properties named PROP_BRIROTIX_TBM_* that ReapplyHide reads back to
+ * repeat a hide. Every change to the tracking dictionaries runs inside Usy.QueueManager.EnsureRunInUiThread
  * at ApplicationIdle priority.
  */
 using System;
@@ -72,7 +72,7 @@ namespace BriroTix.Taskbar
         /// </summary>
         public void ApplyVisibility(ManagedWindow window, bool forced, bool useDummyOwner)
         {
-            if (window.wcch().IsManaged())
+            if (window.TaskbarState().IsManaged())
             {
                 return;
             }
@@ -93,12 +93,12 @@ namespace BriroTix.Taskbar
         /// </summary>
         public void UnhideWindow(ManagedWindow window)
         {
-            if (!window.wcch().IsManaged())
+            if (!window.TaskbarState().IsManaged())
             {
                 return;
             }
 
-            if (window.wcch().IsForceHidden())
+            if (window.TaskbarState().IsForceHidden())
             {
                 TaskbarRestore(window);
             }
@@ -110,7 +110,7 @@ namespace BriroTix.Taskbar
 
         public void RefreshAll()
         {
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (!trackedWindows.Any())
                 {
@@ -133,7 +133,7 @@ namespace BriroTix.Taskbar
         /// </summary>
         public void ForgetWindow(ManagedWindow window)
         {
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 trackedWindows.Remove(window.Handle());
 
@@ -199,7 +199,7 @@ namespace BriroTix.Taskbar
         /// </summary>
         private void AddWindow(ManagedWindow window, bool forced = true, bool restoring = false)
         {
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (trackedWindows.ContainsKey(window.Handle()))
                 {
@@ -209,9 +209,9 @@ namespace BriroTix.Taskbar
                 EnsureTaskbarInitialized();
 
                 taskbarList.DeleteTab(window.Handle());
-                window.wcch().SetManaged(true);
-                window.wcch().SetForceHidden(false);
-                window.wcch().SetOwnerCleared(false);
+                window.TaskbarState().SetManaged(true);
+                window.TaskbarState().SetForceHidden(false);
+                window.TaskbarState().SetOwnerCleared(false);
                 trackedWindows.Add(window.Handle(), window);
 
                 if (forced)
@@ -237,7 +237,7 @@ namespace BriroTix.Taskbar
         /// </summary>
         private void RemoveWindow(ManagedWindow window)
         {
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (!trackedWindows.ContainsKey(window.Handle()))
                 {
@@ -247,9 +247,9 @@ namespace BriroTix.Taskbar
                 EnsureTaskbarInitialized();
 
                 taskbarList.AddTab(window.Handle());
-                window.wcch().SetManaged(false);
-                window.wcch().SetForceHidden(false);
-                window.wcch().SetOwnerCleared(false);
+                window.TaskbarState().SetManaged(false);
+                window.TaskbarState().SetForceHidden(false);
+                window.TaskbarState().SetOwnerCleared(false);
                 trackedWindows.Remove(window.Handle());
 
                 if (switcherWindows.ContainsKey(window.Handle()))
@@ -319,7 +319,7 @@ namespace BriroTix.Taskbar
         /// </summary>
         private void TaskbarHide(ManagedWindow window, IntPtr oldParent = default, bool exStyleChanged = false, bool useDummyOwner = false, bool applyExStyle = true)
         {
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (trackedWindows.ContainsKey(window.Handle()))
                 {
@@ -361,7 +361,7 @@ namespace BriroTix.Taskbar
                     NativeMethods.Lc0o(window.Handle(), "PROP_BRIROTIX_TBM_FORCEHIDE", new IntPtr(1));
                 }
 
-                WindowTaskbarState state = window.wcch();
+                WindowTaskbarState state = window.TaskbarState();
                 state.SetExStyleChanged(exStyleChanged);
 
                 NativeMethods.NativeRect rect = new NativeMethods.NativeRect();
@@ -435,14 +435,14 @@ namespace BriroTix.Taskbar
         /// </summary>
         private void TaskbarRestore(ManagedWindow window)
         {
-            Usy.Ssl.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (!trackedWindows.ContainsKey(window.Handle()))
                 {
                     return;
                 }
 
-                WindowTaskbarState state = window.wcch();
+                WindowTaskbarState state = window.TaskbarState();
 
                 if (state.NeedsExStyleRestore())
                 {

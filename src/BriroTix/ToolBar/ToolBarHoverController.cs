@@ -13,7 +13,7 @@ using ToolBarUi;
 using Logging;
 using Hcit;
 using AppCore;
-using SSv;
+using telvirix;
 using System;
 using System.Diagnostics;
 using System.Windows;
@@ -33,9 +33,9 @@ namespace BriroTix.ToolBar
         private static void SetToolBar(ToolBarArrowWindow value) { toolBar = value; }
         private static ToolBarArrowWindow toolBar;
 
-        public static SSv.pSa ToolBarPopup() { return toolBarPopup; }
-        private static void SetToolBarPopup(SSv.pSa value) { toolBarPopup = value; }
-        private static SSv.pSa toolBarPopup;
+        public static WtToolbar ToolBarPopup() { return toolBarPopup; }
+        private static void SetToolBarPopup(WtToolbar value) { toolBarPopup = value; }
+        private static WtToolbar toolBarPopup;
 
         /// <summary>
         /// Computed once and cached. Refresh clears the cache only when no window is hovered and no
@@ -72,7 +72,7 @@ namespace BriroTix.ToolBar
             // Callback given to the popup. It is ignored during an arrow hover. During a caption
             // hover it clears the hovered window so the next tick stops the timer, and otherwise
             // it resets the whole hover.
-            SetToolBarPopup(new pSa(false, () =>
+            SetToolBarPopup(new WtToolbar(false, () =>
             {
                 if (currentState is ImmediateHoverState)
                 {
@@ -95,7 +95,7 @@ namespace BriroTix.ToolBar
         }
 
         /// <summary>
-        /// Returns the arrow to normal z-order, detaches it from any window, calls sLM on a visible
+        /// Returns the arrow to normal z-order, detaches it from any window, hides a visible
         /// popup and stops the running mode.
         /// </summary>
         public static void ResetHover()
@@ -109,7 +109,7 @@ namespace BriroTix.ToolBar
 
             if (ToolBarPopup().IsVisible)
             {
-                ToolBarPopup().sLM();
+                ToolBarPopup().HideToolbar();
             }
 
             currentState?.Stop();
@@ -121,7 +121,7 @@ namespace BriroTix.ToolBar
             // The replacement popup is built with a null callback, not the one Initialize
             // installs.
             ToolBarPopup().Close();
-            SetToolBarPopup(new pSa(false, null));
+            SetToolBarPopup(new WtToolbar(false, null));
         }
 
         public static void DismissToolBar()
@@ -129,7 +129,7 @@ namespace BriroTix.ToolBar
             // Both calls are null-conditional, so this does nothing for an object that Initialize
             // has not yet created.
             ToolBar()?.RefreshFromSettings();
-            ToolBarPopup()?.yLG();
+            ToolBarPopup()?.ApplyToolbarTheme();
         }
 
         private static bool cursorMoved = false;
@@ -145,7 +145,7 @@ namespace BriroTix.ToolBar
 
         public static void Refresh()
         {
-            if (!Settings.nnm().ToolBar.Enabled)
+            if (!Settings.Instance.ToolBar.Enabled)
             {
                 return;
             }
@@ -160,23 +160,23 @@ namespace BriroTix.ToolBar
 
         /// <summary>
         /// Requires the ShowOnMinimizeHover setting, a true ycPq result after zcPm, a window that
-        /// is neither full-monitor nor Nccu, and a cursor that resolves to that window.
+        /// is neither full-monitor nor click-through, and a cursor that resolves to that window.
         /// </summary>
         private static bool IsHoverOverCaption(ManagedWindow window)
         {
-            if (!Settings.nnm().ToolBar.ShowOnMinimizeHover)
+            if (!Settings.Instance.ToolBar.ShowOnMinimizeHover)
             {
                 return false;
             }
 
-            ShellApplication.GetActivationManager().zcPm();
+            ShellApplication.GetActivationManager().RefreshActivation();
 
-            if (!ShellApplication.GetActivationManager().ycPq())
+            if (!ShellApplication.GetActivationManager().IsTopmost())
             {
                 return false;
             }
 
-            if (!window.IsFullMonitor() && !window.Nccu() && ResolvedAncestor() == window.Handle())
+            if (!window.IsFullMonitor() && !window.IsClickThroughEnabled() && ResolvedAncestor() == window.Handle())
             {
                 window.EnsureSizeSynced();
 
@@ -214,9 +214,9 @@ namespace BriroTix.ToolBar
             bool isOver = ((cursorPoint.QcJX >= window.StoredTop() & cursorPoint.QcJX <= window.StoredTop() + ToolBar().GetOriginalHeight()) &
                         (cursorPoint.X >= window.StoredLeft() && !(cursorPoint.X > window.StoredLeft() + window.Width())));
 
-            // Unless Nccu is true, the cursor must also resolve to the window itself or to the
+            // Unless the window is click-through, the cursor must also resolve to the window itself or to the
             // arrow window, so another window overlapping the strip does not count.
-            if (!window.Nccu() & isOver)
+            if (!window.IsClickThroughEnabled() & isOver)
             {
                 isOver = ((ResolvedAncestor() == window.Handle()) || (ResolvedAncestor() == ToolBar().GetWindowHandle()));
             }
@@ -226,7 +226,7 @@ namespace BriroTix.ToolBar
 
         public static void OnCursorMoved(ManagedWindow window)
         {
-            if (!Settings.nnm().ToolBar.Enabled)
+            if (!Settings.Instance.ToolBar.Enabled)
             {
                 return;
             }
@@ -354,30 +354,30 @@ namespace BriroTix.ToolBar
 
                 // With HoverTime 500, each 10 ms tick returns here until about 500 ms of
                 // continuous title-bar hover have passed.
-                if (stopwatch.Elapsed.TotalMilliseconds < Settings.nnm().ToolBar.HoverTime)
+                if (stopwatch.Elapsed.TotalMilliseconds < Settings.Instance.ToolBar.HoverTime)
                 {
                     return;
                 }
 
-                ToolBarPopup().tUW(HoveredWindow());
-                ToolBarPopup().rUF(false);
-                ToolBarPopup().AUV(cursorPoint.X);
-                ToolBarPopup().vUk(cursorPoint.X);
-                ToolBarPopup().kUR(HoveredWindow().Top());
+                ToolBarPopup().CurrentWindowItem = HoveredWindow();
+                ToolBarPopup().ShownOnTitleBar = false;
+                ToolBarPopup().CurrentWindowItemRight = cursorPoint.X;
+                ToolBarPopup().CurrentWindowItemLeft = cursorPoint.X;
+                ToolBarPopup().CurrentWindowItemTop = HoveredWindow().Top();
                 // The caption bottom plus 4; for example, top 200 and caption height 30 give 234.
-                ToolBarPopup().XUP(HoveredWindow().Top() + HoveredWindow().CaptionHeight() + 4);
-                ToolBarPopup().xLD();
+                ToolBarPopup().ToolbarTop = HoveredWindow().Top() + HoveredWindow().CaptionHeight() + 4;
+                ToolBarPopup().ShowToolbar();
 
                 shown = true;
             }
 
             private void CheckPopupHovered()
             {
-                // The popup gets sLM and the hover ends when DisplayState.IsPrimaryButtonSwapped()
+                // The popup is hidden and the hover ends when DisplayState.IsPrimaryButtonSwapped()
                 // is true and the cursor resolves back to the hovered window.
                 if (DisplayState.IsPrimaryButtonSwapped() && WindowManager.CursorTracker.ComputeResolvedHandle() == HoveredWindow()?.Handle())
                 {
-                    ToolBarPopup().sLM();
+                    ToolBarPopup().HideToolbar();
                     Stop();
                 }
             }
@@ -423,7 +423,7 @@ namespace BriroTix.ToolBar
                 // While the arrow is dragged, no popup or topmost handling runs. Once the cursor
                 // leaves the arrow window, the drag position is either updated or committed,
                 // depending on IsPrimaryButtonSwapped.
-                if (ToolBar().GetIsDragging() && !Settings.nnm().ToolBar.Arrow.DisableDrag)
+                if (ToolBar().GetIsDragging() && !Settings.Instance.ToolBar.Arrow.DisableDrag)
                 {
                     if (WindowManager.CursorTracker.ComputeResolvedHandle() != ToolBar().GetWindowHandle())
                     {
@@ -476,16 +476,16 @@ namespace BriroTix.ToolBar
                         return;
                     }
 
-                    if (hoverStopwatch.Elapsed.TotalMilliseconds >= Settings.nnm().ToolBar.HoverTime)
+                    if (hoverStopwatch.Elapsed.TotalMilliseconds >= Settings.Instance.ToolBar.HoverTime)
                     {
                         // The popup receives the arrow's rectangle; for example, an arrow at left
                         // 400 with width 40 gives 400 and 440.
-                        ToolBarPopup().vUk(ToolBar().GetArrowLeft());
-                        ToolBarPopup().AUV(ToolBar().GetArrowLeft() + ToolBar().GetOriginalWidth());
-                        ToolBarPopup().kUR(ToolBar().GetArrowTop());
-                        ToolBarPopup().XUP(ToolBar().GetArrowTop() + ToolBar().GetOriginalHeight());
-                        ToolBarPopup().tUW(HoveredWindow());
-                        ToolBarPopup().xLD();
+                        ToolBarPopup().CurrentWindowItemLeft = ToolBar().GetArrowLeft();
+                        ToolBarPopup().CurrentWindowItemRight = ToolBar().GetArrowLeft() + ToolBar().GetOriginalWidth();
+                        ToolBarPopup().CurrentWindowItemTop = ToolBar().GetArrowTop();
+                        ToolBarPopup().ToolbarTop = ToolBar().GetArrowTop() + ToolBar().GetOriginalHeight();
+                        ToolBarPopup().CurrentWindowItem = HoveredWindow();
+                        ToolBarPopup().ShowToolbar();
 
                         // Stopping the stopwatch here means that, if the popup closes while the
                         // cursor is still on the arrow, the next tick restarts the delay.

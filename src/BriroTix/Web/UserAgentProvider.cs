@@ -2,7 +2,7 @@ namespace BriroTix.Web {
     public static class UserAgentProvider {
         public static string GetUserAgent() {
             // The two parts are joined with a hyphen. TrialApi and ApiClient send this same value.
-            return S3.YA.i4R() + "-" + S3.YA.i4P().g49m();
+            return AppCore.ShellApplication.GetAppName() + "-" + AppCore.ShellApplication.GetAppManager().GetVersionText();
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Licensing.MachineIdentity
                     return null;
                 }
             }
-            return Hashing.HashUtils.Hash(machineId).ToLower();
+            return Odz.Kdk.q8X(machineId).ToLower();
         }
     }
 }

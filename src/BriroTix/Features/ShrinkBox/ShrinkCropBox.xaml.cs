@@ -23,11 +23,10 @@ using ModernWpf.Controls;
 
 using BriroTix;
 using Logging;
-using F3y;
 using Interop2;
+using NativePoint = Interop2.NativeMethods.NativePoint;
 using AppCore;
 using LyG;
-using UPb;
 using Hcit;
 using WindowManagement;
 using ElementMapping;
@@ -36,6 +35,7 @@ using WpfExtensions;
 using Wpf.Helpers;
 using Platform;
 using Usy;
+using UnclassifiedSharedLibrary.Win32;
 
 namespace BriroTix.Features.ShrinkBox
 {
@@ -463,7 +463,7 @@ namespace BriroTix.Features.ShrinkBox
             if (IsCropActive)
                 return;
 
-            LoadCrop(session.CropLeft(), session.CropTop(), session.CropRight(), session.CropBottom());
+            LoadCrop(session.GetCropLeft(), session.GetCropTop(), session.GetCropRight(), session.GetCropBottom());
         }
 
         /// <summary>
@@ -802,7 +802,7 @@ namespace BriroTix.Features.ShrinkBox
             }
             // Any real change of size makes the result differ from what Preview or client-area
             // selection last applied, so both buttons are enabled again.
-            if (!FloatComparer.NearlyEquals(width, cropWidth) || !FloatComparer.NearlyEquals(height, cropHeight))
+            if (!width.IsCloseTo(cropWidth) || !height.IsCloseTo(cropHeight))
             {
                 EnablePreviewButton();
                 EnableClientAreaButton();
@@ -941,10 +941,10 @@ namespace BriroTix.Features.ShrinkBox
                 else
                 {
                     bool shiftedX = false, shiftedY = false;
-                    int sessionLeft = session.CropLeft();
-                    int sessionRight = session.CropRight();
-                    int sessionTop = session.CropTop();
-                    int sessionBottom = session.CropBottom();
+                    int sessionLeft = session.GetCropLeft();
+                    int sessionRight = session.GetCropRight();
+                    int sessionTop = session.GetCropTop();
+                    int sessionBottom = session.GetCropBottom();
 
                     bool atLeft = IsAtLeftEdge();
                     bool atRight = IsAtRightEdge();
@@ -1675,7 +1675,7 @@ namespace BriroTix.Features.ShrinkBox
         /// </summary>
         private void FocusTargetWindowAsync()
         {
-            ThreadHelper.StartTemporaryThread(() =>
+            Usy.QueueManager.StartTemporaryThread(() =>
             {
                 FocusTargetWindow();
             }, "H67ZK");
@@ -1691,10 +1691,10 @@ namespace BriroTix.Features.ShrinkBox
             int originX, originY, totalWidth, totalHeight;
             if (IsCropActive)
             {
-                originX = session.CropLeft();
-                originY = session.CropTop();
-                totalWidth = session.CropRight() - session.CropLeft();
-                totalHeight = session.CropBottom() - session.CropTop();
+                originX = session.GetCropLeft();
+                originY = session.GetCropTop();
+                totalWidth = session.GetCropRight() - session.GetCropLeft();
+                totalHeight = session.GetCropBottom() - session.GetCropTop();
             }
             else
             {
@@ -1798,7 +1798,7 @@ namespace BriroTix.Features.ShrinkBox
                     if (isStandaloneCrop)
                         windowItem.ShrinkSession().SetShowWindowWhileCropping(true);
                     else
-                        windowItem.ShrinkSession().SetShowWindowWhileCropping(!Settings.GetInstance().Features.Shrink.HideWindowWhenCropping);
+                        windowItem.ShrinkSession().SetShowWindowWhileCropping(!Settings.Instance.Features.Shrink.HideWindowWhenCropping);
                     windowItem.ShrinkSession().SetCropInProgress(true);
                     windowItem.ShrinkSession().SetCropState(left, right, top, bottom, false, true, false);
                     // The crop is set before shrinking and again in the success callback, after
@@ -2004,7 +2004,7 @@ namespace BriroTix.Features.ShrinkBox
 
             if (foreground == windowItem.Handle())
                 NativeMethods.SetForegroundWindow(GetWindowHandle());
-            ThreadHelper.EnsureRunInUiThread(() =>
+            Usy.QueueManager.EnsureRunInUiThread(() =>
             {
                 UpdateTopMost();
             }, "J23SN", false, DispatcherPriority.ApplicationIdle);

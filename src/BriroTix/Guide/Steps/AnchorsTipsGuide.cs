@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using ein;
+using Wizard;
 using Unclassified.TxLib;
 using BriroTix.UI.Controls.Wizards.AnchorsTipsWizard.Views;
 
@@ -8,31 +8,31 @@ namespace BriroTix.Guide.Steps {
   /// At most one guide is open at a time. The two shortcut pages appear only when both minimize and
   /// close are bound to a mouse button.
   /// </summary>
-  public class AnchorsTipsGuide:AiR {
+  public class AnchorsTipsGuide:WizardWindow {
     private static AnchorsTipsGuide instance;
     public AnchorsTipsGuide():base(Tx.T($"BriroTix Tips"),null) {
       this.Width = this.MinWidth = 830;
       this.Height = 770;
 
       if (ShouldShowShortcutTips()) {
-        this.Kio().Add(new AnchorsMinimizeShortcutTipView());
-        this.Kio().Add(new AnchorsCloseShortcutTipView());
+        this.GetPages().Add(new AnchorsMinimizeShortcutTipView());
+        this.GetPages().Add(new AnchorsCloseShortcutTipView());
       }
 
-      this.Kio().Add(new AnchorsDragTipsView());
-      this.Kio().Add(new AnchorsEnableTipsView());
-      this.Kio().Add(new AnchorsTipsFinishView());
+      this.GetPages().Add(new AnchorsDragTipsView());
+      this.GetPages().Add(new AnchorsEnableTipsView());
+      this.GetPages().Add(new AnchorsTipsFinishView());
 
-      this.oiN();
+      this.UpdateNavigationButtons();
       Closing += OnClosing;
     }
 
     /// <summary>
-    /// Closing while zi0() is false turns the tips off for later ShowIfEnabled calls.
+    /// Closing while GetFinished() is false turns the tips off for later ShowIfEnabled calls.
     /// </summary>
     void OnClosing(object sender,CancelEventArgs args) {
-      if (!this.zi0()) {
-        Settings.mqb().Features.Anchor.ShowAnchorsTips=false;
+      if (!this.GetFinished()) {
+        Settings.Instance.Features.Anchor.ShowAnchorsTips=false;
       }
     }
 
@@ -41,12 +41,12 @@ namespace BriroTix.Guide.Steps {
     /// does not.
     /// </summary>
     private static bool ShouldShowShortcutTips() {
-      return ((Settings.mqb().Features.Anchor.RightClickOperation == Settings.plA.Qlz.ClickOperationType.MinimizeWindow || Settings.mqb().Features.Anchor.MiddleClickOperation == Settings.plA.Qlz.ClickOperationType.MinimizeWindow) &&
-              (Settings.mqb().Features.Anchor.RightClickOperation == Settings.plA.Qlz.ClickOperationType.CloseWindow  || Settings.mqb().Features.Anchor.MiddleClickOperation == Settings.plA.Qlz.ClickOperationType.CloseWindow));
+      return ((Settings.Instance.Features.Anchor.RightClickOperation == Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow || Settings.Instance.Features.Anchor.MiddleClickOperation == Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow) &&
+              (Settings.Instance.Features.Anchor.RightClickOperation == Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow  || Settings.Instance.Features.Anchor.MiddleClickOperation == Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow));
     }
 
     public static void ShowIfEnabled() {
-      if (! Settings.mqb().Features.Anchor.ShowAnchorsTips)
+      if (! Settings.Instance.Features.Anchor.ShowAnchorsTips)
         return;
       ShowGuide();
     }

@@ -1,12 +1,13 @@
 using System.Runtime.InteropServices;
 
-namespace BriroTix.Ipc.Messages {
+namespace IpcMessages {
     /// <summary>
-    /// Sequential layout of two ints marshals to 8 bytes. The client must use the same field order.
+    /// The admin helper's reply to a command. Sequential layout of two ints marshals to 8 bytes.
+    /// The client must use the same field order.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    public class CommandResult {
-        public int Code;
+    public class IpcMessage {
+        public int Status;
         public int Value;
     }
 }

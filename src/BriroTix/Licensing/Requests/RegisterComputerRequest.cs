@@ -1,4 +1,3 @@
-using d4oB;
 using System.Text.Json.Serialization;
 
 namespace BriroTix.Licensing.Requests

@@ -1,4 +1,4 @@
-using d4oB;
+using BriroTix.WebData;
 using System.Text.Json.Serialization;
 
 namespace BriroTix.Licensing.Responses
@@ -7,7 +7,7 @@ namespace BriroTix.Licensing.Responses
     /// Adds MaxComputers and MaxUsers to the fields ComputerStateResponse has. The nullable members
     /// stay null when omitted.
     /// </summary>
-    public class ComputerRegisterResponse : f4ov
+    public class ComputerRegisterResponse : BaseResponse
     {
         [JsonPropertyName("registered")]
         public bool Registered { get; set; }

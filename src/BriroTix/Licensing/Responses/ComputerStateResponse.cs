@@ -1,9 +1,9 @@
-using d4oB;
+using BriroTix.WebData;
 using System.Text.Json.Serialization;
 
 namespace BriroTix.Licensing.Responses
 {
-    public class ComputerStateResponse : f4ov
+    public class ComputerStateResponse : BaseResponse
     {
         [JsonPropertyName("registered")]
         public bool Registered { get; set; }

@@ -1,4 +1,4 @@
-using d4oB;
+using BriroTix.WebData;
 using System.Text.Json.Serialization;
 
 namespace BriroTix.Licensing.Responses
@@ -7,7 +7,7 @@ namespace BriroTix.Licensing.Responses
     /// The nullable members stay null when the server omits a field, so a missing value can be told
     /// apart from zero.
     /// </summary>
-    public class LoginSessionResponse : f4ov
+    public class LoginSessionResponse : BaseResponse
     {
         [JsonPropertyName("result_code")]
         public string ResultCode { get; set; }

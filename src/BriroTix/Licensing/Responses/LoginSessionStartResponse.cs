@@ -1,10 +1,10 @@
-using d4oB;
+using BriroTix.WebData;
 using System.Text.Json.Serialization;
 
 namespace BriroTix.Licensing.Responses
 {
 
-    public class LoginSessionStartResponse : f4ov
+    public class LoginSessionStartResponse : BaseResponse
     {
         [JsonPropertyName("state")]
         public string State { get; set; }

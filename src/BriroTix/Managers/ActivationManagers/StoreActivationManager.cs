@@ -1,11 +1,11 @@
-using A4nc;
-using A4OQ;
-using F4cR;
-using I4sO;
-using J4Ot;
-using q4Or;
-using S3;
-using Sum;
+using AppCore;
+using BriroTix.Licensing;
+using LicenseModels;
+using Monitoring;
+using Results;
+using StoreIntegration;
+using TrialLicensing;
+using TrialTiming;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,11 +16,10 @@ using Unclassified.TxLib;
 using Windows.Services.Store;
 using BriroTix.Managers.ActivationManagers.UwpActivationManager.Models.SkuExtendedJsonData;
 using Logging;
-using CacheActivation = BriroTix.Cache.Values.Activation;
 
-namespace BriroTix.Managers.ActivationManagers
+namespace BriroTix.Managers.ActivationManagers.UwpActivationManager
 {
-	public partial class StoreActivationManager : d4Ou
+	public class UwpActivationManager : IMonitorWindow
 	{
 		// Logger
 
@@ -43,32 +42,24 @@ namespace BriroTix.Managers.ActivationManagers
 		/// setter stores only the store flag, so assigning false still reads true while either of
 		/// those holds.
 		/// </summary>
-		public bool IsFullVersion { get => isFullVersion || IsLicenseKeyActivated || IsSubscriptionActive; set => isFullVersion = value; }
+		public bool IsFullVersion { get => isFullVersion || IsLicenseKeyActivated || IsSubscriptionActive(); set => isFullVersion = value; }
 
-		public D4OB? LicenseType => G4cg.a4cM();
-		public bool IsLicenseKeyValid => G4cg.f4cj();
-		public string LicenseKeyOwner => G4cg.k4cJ();
-		public bool IsLicenseKeyRegistered => G4cg.s4c1();
+		public ActivationState? LicenseType => BriroTixAccountHelper.ActivationIssue;
+		public bool IsLicenseKeyValid => BriroTixAccountHelper.IsValidated;
+		public string LicenseKeyOwner => BriroTixAccountHelper.LoginEmail;
+		public bool IsLicenseKeyRegistered => BriroTixAccountHelper.IsLicenseKeyStored;
 		/// <summary>
 		/// &amp;&amp; binds tighter than ||, so the stored store flag grants premium features only
 		/// while no subscription is active. It reads the field, not the combined property.
 		/// </summary>
-		public bool HasPremiumFeatures => IsTrialActive || IsLicenseKeyActivated || isFullVersion && !IsSubscriptionActive;
-		public bool IsLicenseKeyActivated => G4cg.K4cD();
-		public bool IsSubscriptionActive => G4cg.E4ct();
-		public DateTime? LicenseExpirationDate => G4cg.f4cm();
-		public bool IsTrialActive => K4nO.g4nS() && !IsFullVersion;
-		public int DaysLeft => K4nO.H4nN();
+		public bool HasPremiumFeatures => IsTrialActive || IsLicenseKeyActivated || isFullVersion && !IsSubscriptionActive();
+		public bool IsLicenseKeyActivated => BriroTixAccountHelper.IsActivated;
+		public bool IsSubscriptionActive() => BriroTixAccountHelper.IsSubscriptionLicenseKey;
+		public bool IsTrialActive => TrialModeManager.ReadTrialMode() && !IsFullVersion;
+		public int DaysLeft => TrialModeManager.GetRemainingDays();
 		public int TrialDays => 30;
 
-		public bool IsLicenseKeyExpired => G4cg.g4cB();
-		public bool IsLicenseKeyBlocked => G4cg.g4cw();
-		public int LicenseKeyActivations => G4cg.z4ci();
-		public int LicenseKeyMaxActivations => G4cg.d4c8();
-
-
-		public bool CanPurchase => true;
-		public bool IsTrialExpired => K4nO.V4nx() && !IsFullVersion;
+		public bool CanPurchase() => true;
 		public bool ShouldAskForRating => true;
 		public bool IsLoginRequiredForPurchase => true;
 		public bool IsLoginRequiredForSync => true;
@@ -79,15 +70,15 @@ namespace BriroTix.Managers.ActivationManagers
 
 		// Constructors
 
-		public StoreActivationManager()
+		public UwpActivationManager()
 		{
-			// The cached state is used until CheckLicenseAsync runs, so features are available
+			// The cached state is used until LoadSettingsAsync runs, so features are available
 			// before the store answers.
-			if ( CacheActivation.IsLicenseCached )
+			if ( Cache.Values.Activation.IsLicenseCached )
 			{
 				// Copy cached license status from last run
 
-				IsFullVersion = CacheActivation.IsFullVersion;
+				IsFullVersion = Cache.Values.Activation.IsFullVersion;
 				IsLicenseCached = true;
 			}
 		}
@@ -97,10 +88,10 @@ namespace BriroTix.Managers.ActivationManagers
 
 		async Task SyncWithStoreAsync()
 		{
-			var dd = await CheckLicenseAsync();
-			if ( ! dd.q4OE() )
+			var dd = await LoadSettingsAsync();
+			if ( ! dd.IsSuccessful() )
 			{
-				Log.ErrorCodeData( "USOGZ", dd.o4O9() );
+				Log.ErrorCodeData( "USOGZ", dd.GetErrorMessage() );
 			}
 		}
 
@@ -110,7 +101,7 @@ namespace BriroTix.Managers.ActivationManagers
 		{
 			if ( storeContext == null )
 			{
-				storeContext = vuF.xuf( IntPtr.Zero );
+				storeContext = StoreContextProvider.GetStoreContextForHandle( IntPtr.Zero );
 				if ( storeContext == null )
 				{
 					Log.ErrorCode( "UO5VA" );
@@ -195,31 +186,47 @@ namespace BriroTix.Managers.ActivationManagers
 		}
 
 
-		public async Task<U4Ob> CheckLicenseAsync()
+		/// <summary>
+		/// The full version is the bought add-on, or the app itself bought before the add-on
+		/// existed.
+		/// </summary>
+		private static async Task<bool> HasFullVersionAsync()
 		{
-			var _ = new U4Ob();
+			var storeContext = StoreContextProvider.GetStoreContextForHandle( IntPtr.Zero );
+			var durables = await GetDurableProductsAsync( storeContext );
+			if ( durables != null && durables.Any( p => p.StoreId == "YOUR_STORE_ADDON_ID" && p.IsInUserCollection ) )
+			{
+				return true;
+			}
+			return storeContext != null && await HasFullVersionBeforeReleaseAsync( storeContext );
+		}
+
+
+		public async Task<ActivationLoadResult> LoadSettingsAsync()
+		{
+			var _ = new ActivationLoadResult();
 
 			bool updated = false;
 
-			if ( Settings.mqb().Activation.LicenseKey != null )
+			if ( Settings.Instance.Activation.LicenseKey != null )
 			{
 				Log.InfoCode( "7AZLH" );
 				try
 				{
-					var licenseResult = await G4cg.k4cn();
+					var licenseResult = await BriroTixAccountHelper.InitializeAsync();
 					// A positive key result returns at once, skipping the store check, the trial
 					// check and the cache save below.
-					if ( licenseResult.z4gN() )
+					if ( licenseResult.ComputerChanged )
 					{
-						_.b4OI( true );
+						_.SetIgnored( true );
 						Log.InfoCode( "GJGAP" );
 
 						return _;
-					} else if ( licenseResult.W4gc() )
+					} else if ( licenseResult.ActivationRequired )
 					{
 						// Setting updated skips both the store query and the trial check.
 						updated = true;
-						_.D4O6( licenseResult.t4gn() );
+						_.SetErrorMessage( licenseResult.Message );
 					}
 					Log.InfoCodeString( "PVF4X", $"{IsLicenseKeyActivated},{updated}" );
 				} catch ( Exception err )
@@ -236,17 +243,17 @@ namespace BriroTix.Managers.ActivationManagers
 				{
 					try
 					{
-						IsFullVersion = await o4cX();
+						IsFullVersion = await HasFullVersionAsync();
 						if ( IsFullVersion )
 						{
-							G4cg.O4co( false );
+							BriroTixAccountHelper.IsActivated = false;
 						}
 
 						Log.InfoCodeBool( "Y8Q9L", IsFullVersion );
 					} catch ( Exception err )
 					{
 						Log.ErrorCode( "KXYMI" );
-						_.D4O6( err.Message );
+						_.SetErrorMessage( err.Message );
 					}
 				}
 
@@ -255,54 +262,54 @@ namespace BriroTix.Managers.ActivationManagers
 				if ( ! IsFullVersion )
 				{
 					Log.InfoCode( "3R5SL" );
-					K4nO.M4ng();
+					TrialModeManager.EnableTrialModeIfUnset();
 
-					var fullyCachedData = await K4nO.h4nR();
+					var fullyCachedData = await TrialModeManager.GetTrialRegisterTimeAsync();
 
-					K4nO.u4nA( out bool hasUsedFullAndIsNotDeviceOwner, out bool hasUsedTrialAndIsNotDeviceOwner );
-					_.i4OL( fullyCachedData.C4n1() || hasUsedFullAndIsNotDeviceOwner || hasUsedTrialAndIsNotDeviceOwner );
-					_.u4OF( hasUsedTrialAndIsNotDeviceOwner );
+					TrialModeManager.UpdateTrialMode( out bool hasUsedFullAndIsNotDeviceOwner, out bool hasUsedTrialAndIsNotDeviceOwner );
+					_.SetChanged( fullyCachedData.GetIsNewRegistration() || hasUsedFullAndIsNotDeviceOwner || hasUsedTrialAndIsNotDeviceOwner );
+					_.SetTrialExpired( hasUsedTrialAndIsNotDeviceOwner );
 				}
 			}
 
 			Log.InfoCode( "58LFF" );
-			_.r4Os( true );
+			_.SetSuccessful( true );
 
 			// Updated cached license info for next run
-			SaveLicenseCache();
-			Log.InfoCodeString( "P7743", $"{HasPremiumFeatures},{IsLicenseKeyActivated},{IsTrialActive},{_.N4OU()},{_.U4OH()}" );
+			Save();
+			Log.InfoCodeString( "P7743", $"{HasPremiumFeatures},{IsLicenseKeyActivated},{IsTrialActive},{_.IsChanged()},{_.IsTrialExpired()}" );
 
 			return _;
 		}
 
 
-		public void LoadCachedLicense()
+		public void Reset()
 		{
-			K4nO.b4nn();
-			IsFullVersion = CacheActivation.IsFullVersion;
+			TrialModeManager.RefreshTrialMode();
+			IsFullVersion = Cache.Values.Activation.IsFullVersion;
 			if ( IsFullVersion )
 			{
-				G4cg.O4co( G4cg.w4cp( Settings.mqb().Activation.LicenseKey ) );
+				BriroTixAccountHelper.IsActivated = BriroTixAccountHelper.IsProductKeyFormatValid( Settings.Instance.Activation.LicenseKey );
 			}
 		}
 
 
-		public async Task<b4s2<bool>> StartTrialAsync( Window ownerWindow = null )
+		public async Task<MethodResult<bool>> StartThirtyDaysTrial( Window ownerWindow = null )
 		{
-			await K4nO.h4nR();
-			K4nO.u4nA( out bool hasUsedFullVersion, out bool hasUsedTrial );
-			YA.J4W().VV( hasUsedFullVersion, false, false );
-			return new b4s2<bool>( K4nO.g4nS() );
+			await TrialModeManager.GetTrialRegisterTimeAsync();
+			TrialModeManager.UpdateTrialMode( out bool hasUsedFullVersion, out bool hasUsedTrial );
+			ShellApplication.GetAppInstance().ShowActivationNotification( hasUsedFullVersion, false, false );
+			return new MethodResult<bool>( TrialModeManager.ReadTrialMode() );
 		}
 
 
-		public void GetUsageHistory( out bool hasUsedFullVersion, out bool hasUsedTrial )
+		public void GetStatus( out bool hasUsedFullVersion, out bool hasUsedTrial )
 		{
-			K4nO.u4nA( out hasUsedFullVersion, out hasUsedTrial );
+			TrialModeManager.UpdateTrialMode( out hasUsedFullVersion, out hasUsedTrial );
 		}
 
 
-		private static async Task<b4s2<StorePurchaseResult>> RequestPurchaseAsync( string productId, Window ownerWindow = null )
+		private static async Task<MethodResult<StorePurchaseResult>> RequestPurchaseAsync( string productId, Window ownerWindow = null )
 		{
 			var windowHandle = IntPtr.Zero;
 			if ( ownerWindow != null )
@@ -311,30 +318,30 @@ namespace BriroTix.Managers.ActivationManagers
 				// the store dialog has an owner.
 				windowHandle = new WindowInteropHelper( ownerWindow ).EnsureHandle();
 			}
-			var storeContext = vuF.xuf( windowHandle );
+			var storeContext = StoreContextProvider.GetStoreContextForHandle( windowHandle );
 			if ( storeContext == null )
 			{
 				Log.ErrorCode( "Z7GZP" );
-				return new b4s2<StorePurchaseResult>( Log.GetLastMessage(), null );
+				return new MethodResult<StorePurchaseResult>( Log.GetLastMessage(), null );
 			}
-			return new b4s2<StorePurchaseResult>( await storeContext.RequestPurchaseAsync( productId ) );
+			return new MethodResult<StorePurchaseResult>( await storeContext.RequestPurchaseAsync( productId ) );
 		}
 
 
-		public async Task<b4s2<bool>> PurchaseAsync( Window ownerWindow = null )
+		public async Task<MethodResult<bool>> PurchaseFromMicrosoftStore( Window ownerWindow = null )
 		{
 			var r = await RequestPurchaseAsync( "YOUR_STORE_ADDON_ID", ownerWindow );
-			if ( r.Y4st() )
+			if ( r.HasErrorAnyKind )
 			{
-				Log.ErrorCodeData( "8WXZG", r.H4sx() );
-				return new b4s2<bool>( Log.GetLastMessage(), false );
+				Log.ErrorCodeData( "8WXZG", r.Error );
+				return new MethodResult<bool>( Log.GetLastMessage(), false );
 			}
 
 			StorePurchaseResult spr = r.Value;
 			if ( spr.ExtendedError != null )
 			{
 				Log.ErrorCodeException( "FM1VL", spr.ExtendedError );
-				return new b4s2<bool>( Log.GetLastMessage(), false );
+				return new MethodResult<bool>( Log.GetLastMessage(), false );
 			}
 
 			// Snapshot before the change, so LicenseChanged reports true only if the full-version
@@ -348,61 +355,61 @@ namespace BriroTix.Managers.ActivationManagers
 				// Already owning the add-on is treated like a new purchase: the full version is
 				// set and cached.
 				case StorePurchaseStatus.AlreadyPurchased:
-					YA.K45().jWD( Tx.T( "TEXT_You already bought this app" ), "BriroTix", null, null, null );
+					ShellApplication.GetNotifier().ShowInformation( Tx.T( "TEXT_You already bought this app" ), "BriroTix", null, null, null );
 					IsFullVersion = true;
-					SaveLicenseCache();
+					Save();
 
 					// Event
 					LicenseChanged?.Invoke( wasFullVersion != IsFullVersion || wasTrialActive != IsTrialActive );
-					return new b4s2<bool>( true );
+					return new MethodResult<bool>( true );
 
 				case StorePurchaseStatus.Succeeded:
-					YA.K45().OWo( Tx.T( "TEXT_Your purchase was successful" ), "BriroTix", null, null, null );
+					ShellApplication.GetNotifier().ShowSuccess( Tx.T( "TEXT_Your purchase was successful" ), "BriroTix", null, null, null );
 					IsFullVersion = true;
-					SaveLicenseCache();
+					Save();
 
 					// Event
 					LicenseChanged?.Invoke( wasFullVersion != IsFullVersion || wasTrialActive != IsTrialActive );
-					return new b4s2<bool>( true );
+					return new MethodResult<bool>( true );
 
 				// No message goes into the result here, unlike the error cases below.
 				case StorePurchaseStatus.NotPurchased:
-					YA.K45().jWD( Tx.T( "Product was not purchased_ it may have been canceled" ), "BriroTix", null, null, null );
-					return new b4s2<bool>( false );
+					ShellApplication.GetNotifier().ShowInformation( Tx.T( "Product was not purchased_ it may have been canceled" ), "BriroTix", null, null, null );
+					return new MethodResult<bool>( false );
 
 				case StorePurchaseStatus.NetworkError:
 					var messageNetwork = Tx.T( "Product was not purchased due to a Network Error" );
-					YA.K45().vW0( messageNetwork, null, null, null, false );
-					return new b4s2<bool>( messageNetwork, false );
+					ShellApplication.GetNotifier().ShowError( messageNetwork, null, null, null, false );
+					return new MethodResult<bool>( messageNetwork, false );
 
 				case StorePurchaseStatus.ServerError:
 					var messageServer = Tx.T( "Product was not purchased due to a Server Error" );
-					YA.K45().vW0( messageServer, null, null, null, false );
-					return new b4s2<bool>( messageServer, false );
+					ShellApplication.GetNotifier().ShowError( messageServer, null, null, null, false );
+					return new MethodResult<bool>( messageServer, false );
 
 				default:
 					var messageError = Tx.T("Product was not purchased due to an Unknown Error");
-					YA.K45().vW0( messageError, null, null, null, false );
-					return new b4s2<bool>( messageError, false );
+					ShellApplication.GetNotifier().ShowError( messageError, null, null, null, false );
+					return new MethodResult<bool>( messageError, false );
 			}
 		}
 
 
-		public void ActivateLicenseKey( string licenseKey, bool showMessages, Action onSuccess = null, Action<D4OB?> onCompleted = null )
+		public void ActivateLicenseKey( string licenseKey, bool showMessages, Action onSuccess = null, Action<ActivationState?> onCompleted = null )
 		{
-			G4cg.A4cN( licenseKey, showMessages, onSuccess, onCompleted );
+			BriroTixAccountHelper.ActivateWithProductKey( licenseKey, showMessages, onSuccess, onCompleted );
 		}
 
 
-		public async Task LoginAsync( Window ownerWindow, string productKey, Action onBrowserLoginOpen = null )
+		public async Task LoginToLicense( Window ownerWindow, string productKey, Action onBrowserLoginOpen = null )
 		{
-			await G4cg.j4cW( productKey, ownerWindow, onBrowserLoginOpen, true );
+			await BriroTixAccountHelper.ActivateByEmailAsync( productKey, ownerWindow, onBrowserLoginOpen, true );
 		}
 
 
-		public async Task RefreshLicenseKeyAsync()
+		public async Task StartValidation()
 		{
-			await G4cg.B4cS();
+			await BriroTixAccountHelper.CheckRegistrationAsync();
 			// IsFullVersion includes key and subscription state, so the cache is cleared only when
 			// none of them grants the full version.
 			if ( ! IsFullVersion )
@@ -412,40 +419,34 @@ namespace BriroTix.Managers.ActivationManagers
 		}
 
 
-		public void ResetLicense()
+		public void RemoveLicenseInformation()
 		{
-			G4cg.O4ca();
+			BriroTixAccountHelper.ResetActivation();
 			ClearLicenseCache();
 		}
 
 
-		public async Task SyncLicenseKeyAsync()
+		public async Task<bool?> PerformOnlineCheckIfOfflineActivationAllowed()
 		{
-			await G4cg.Y4cA();
+			return await BriroTixAccountHelper.RefreshActivationAsync();
 		}
 
 
-		public async Task<bool> ValidateLicenseKeyAsync()
+		public void ResetActivationKeyUsageCount( string licenseKey, Action onSuccess, Action<string> onError )
 		{
-			return await G4cg.z4c3();
+			_ = BriroTixAccountHelper.ApplyProductKeyAsync( licenseKey, onSuccess, onError );
 		}
 
 
-		public void DeactivateLicenseKey( string licenseKey, Action onSuccess, Action<string> onError )
-		{
-			G4cg.X4c5( licenseKey, onSuccess, onError );
-		}
-
-
-		void SaveLicenseCache()
+		public void Save()
 		{
 			try
 			{
 				// This stores the combined property, so a key or subscription activation is cached
 				// as the store full-version flag and restored by LoadCachedLicense.
-				CacheActivation.IsFullVersion = IsFullVersion;
-				CacheActivation.DaysLeft = DaysLeft;
-				CacheActivation.IsLicenseCached = true;
+				Cache.Values.Activation.IsFullVersion = IsFullVersion;
+				Cache.Values.Activation.DaysLeft = DaysLeft;
+				Cache.Values.Activation.IsLicenseCached = true;
 				IsLicenseCached = true;
 				Log.InfoCode("VZ63E");
 			}
@@ -458,11 +459,56 @@ namespace BriroTix.Managers.ActivationManagers
 
 		void ClearLicenseCache()
 		{
-			CacheActivation.IsFullVersion = false;
-			CacheActivation.DaysLeft = 0;
-			CacheActivation.IsLicenseCached = false;
+			Cache.Values.Activation.IsFullVersion = false;
+			Cache.Values.Activation.DaysLeft = 0;
+			Cache.Values.Activation.IsLicenseCached = false;
 			IsLicenseCached = false;
 			Log.InfoCode("EFWAC");
 		}
+
+		// Activation-manager interface
+
+		public bool IsRunningOnStartup() => IsLicenseCached;
+		public bool IsActive() => IsFullVersion;
+		public bool IsActivated() => IsFullVersion || IsTrialActive;
+		public bool IsTopmost() => HasPremiumFeatures;
+		public bool IsDirty() => IsTrialActive;
+		public bool IsCollapsed() => TrialModeManager.IsTrialStartUnknown();
+		public bool IsLicenseKeyStored() => IsLicenseKeyRegistered;
+		public bool IsPreviewing() => IsLicenseKeyActivated;
+		public bool IsVisible() => IsLicenseKeyValid;
+		public int GetRetryCount() => DaysLeft;
+		public Action<bool> GetStateChangedHandler() => LicenseChanged;
+		public void SetStateChangedHandler( Action<bool> handler ) => LicenseChanged = handler;
+
+		public bool IsTimeBasedTrialActive() => TrialTimer.IsTimerRunning();
+		public TimeSpan? GetRemainingTrialTime() => TrialTimer.GetRemainingTime();
+		public void RefreshActivation() => TrialTimer.CheckTrialTimer();
+		public void AddTrialTimeChangedHandler( Action handler ) => TrialTimer.AddTicked( handler );
+		public void RemoveTrialTimeChangedHandler( Action handler ) => TrialTimer.RemoveTicked( handler );
+		public bool CanStartMinutesTrial() => TrialTimer.HasTrialMinutes();
+		public bool IsMinutesTrialEndedFor24h() => TrialTimer.IsTrialExpired();
+		public bool HasMinutesTrialEndedToday() => Cache.Values.TrialActivation.TrialTimerExpireDay == DateTime.Today;
+		public void StartTrialMinutes() => TrialTimer.StartTrialTimer();
+
+		public bool NeedsKeyDeactivation() => IsLicenseKeyRegistered;
+		public bool CanResetKeyUsageCount() => IsLicenseKeyRegistered;
+		public bool IsUsingLegacyActivation() => false;
+		public bool IsLegacyActivationEnabled() => false;
+		public bool KeyMatchesApp() => BriroTixAccountHelper.IsProductKeyFormatValid( Settings.Instance.Activation.LicenseKey );
+		/// <summary>The Store build starts its trial while loading the licence.</summary>
+		public bool CanStartNewTrial() => false;
+		public bool IsTrialPermanent() => false;
+		public bool IsSubscription() => BriroTixAccountHelper.IsSubscriptionLicenseKey;
+		public bool IsAccountVerified() => BriroTixAccountHelper.IsLoggedIn;
+		public ActivationState? GetActivationIssue() => LicenseType;
+		public string GetLoggedInUserEmail() => LicenseKeyOwner;
+		public string GetUnknownIssueCode() => BriroTixAccountHelper.UnknownIssueCode;
+		public DateTime? GetLicenseMaxVersionTime() => BriroTixAccountHelper.MaxVersionTime;
+		public int GetLicenseMaxComputers() => BriroTixAccountHelper.MaxComputers;
+		public int GetLicenseMaxUsers() => BriroTixAccountHelper.MaxUsers;
+		public bool IsOfflineActivationAllowed() => IsLicenseKeyValid;
+		public void SetFullVersion( bool value ) => IsFullVersion = value;
+		public Task DeactivateLicense() => BriroTixAccountHelper.DeactivateAsync();
 	}
 }

@@ -13,7 +13,6 @@ using System.Windows.Media;
 using AppCore;
 using Logging;
 using ModernWpf.Controls;
-using ModernWpf.Controls.Primitives;
 using Views;
 using BriroTix.UI.Settings.Views;
 using WpfExtensions;
@@ -84,9 +83,45 @@ namespace BriroTix.UI.Settings
             return Window.GetWindow(dependencyObject) as SettingsWindow;
         }
 
+        /// <summary>
+        /// Turning a Pro option on while Pro features are locked shows the Pro-only dialog and
+        /// returns false, so the page switches it back off; turning it off, or with Pro features
+        /// unlocked, returns true.
+        /// </summary>
+        public static bool PlanFeatureWarning(bool enabling)
+        {
+            if (!enabling || ShellApplication.GetActivationManager().IsTopmost())
+                return true;
+
+            ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
+            return false;
+        }
+
         private void OnLoaded_AcrylicWindow(object? sender, RoutedEventArgs e)
         {
+            UpdateScrollViewerHeight();
             WindowExtensions.DisableHardwareRendering(this);
+        }
+
+        public double ScrollViewerHeight
+        {
+            get { return (double)GetValue(ScrollViewerHeightProperty); }
+            set { SetValue(ScrollViewerHeightProperty, value); }
+        }
+
+        public static readonly DependencyProperty ScrollViewerHeightProperty = DependencyProperty.Register(
+            nameof(ScrollViewerHeight), typeof(double), typeof(SettingsWindow), new PropertyMetadata(0.0));
+
+        /// <summary>
+        /// Height for the ScrollViewer, which binds to this property in XAML. Example: ActualHeight
+        /// 700, frame at Y 48, root grid at Y 0 gives 652. Recomputed on load and whenever the
+        /// frame resizes.
+        /// </summary>
+        private void UpdateScrollViewerHeight()
+        {
+            Point rootOffset = RootGrid.TranslatePoint(new Point(0.0, 0.0), this);
+            Point frameOffset = ContentFrame.TranslatePoint(new Point(0.0, 0.0), this);
+            ScrollViewerHeight = ActualHeight - frameOffset.Y - rootOffset.Y;
         }
 
         #region Tips Settings Version Items Click Events
@@ -206,10 +241,10 @@ namespace BriroTix.UI.Settings
                 case WindowView.None:
                     if (NavView.SettingsItem is not NavigationViewItem settingsViewItem)
                         break;
-                    ShowView(new QuickStartView(), WindowView.None, settingsViewItem);
+                    ShowView(new GettingStartedView(), WindowView.None, settingsViewItem);
                     break;
                 case WindowView.GeneralView:
-                    ShowView(new GeneralSettingsView(), view, GeneralItem);
+                    ShowView(new GeneralView(), view, GeneralItem);
                     break;
                 case WindowView.ExclusionsView:
                     ShowView(new ExclusionsView(), view, ExclusionsItem);
@@ -262,6 +297,7 @@ namespace BriroTix.UI.Settings
 
         private void SettingsWindow_OnSizeChanged(object sender, SizeChangedEventArgs e)
         {
+            UpdateScrollViewerHeight();
             WindowExtensions.DisableHardwareRendering(this);
         }
 

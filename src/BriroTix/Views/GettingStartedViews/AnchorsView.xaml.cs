@@ -7,14 +7,11 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Unclassified.TxLib;
 using BriroTix;
-using BriroTix.Anchoring;
-using BriroTix.Input;
-using BriroTix.Screens;
-using BriroTix.UI.Settings.Navigation;
-using BriroTix.UI.Toolbar;
+using Hcit;
+using ScreenSide = Locations.PreferredSide;
 using BriroTix.UI.Settings.Controls.HotKeyControl;
-using static BriroTix.Input.HotKeys;
-using static BriroTix.Settings.FeaturesSettings.AnchorSettings;
+using static BriroTix.HotKeys.HotKeysManager;
+using static BriroTix.Settings.FeaturesType.AnchorType;
 
 namespace BriroTix.Views.GettingStartedViews;
 
@@ -37,7 +34,7 @@ public partial class AnchorsView
     private Brush? _hotKeyOriginalForeground;
     private Window? _settingsWindow;
     private nint _settingsWindowHandle;
-    private  HotKeyWindow? _hotKeyWindow;
+    private  Window? _hotKeyWindow;
     private bool _hotKeyWindowCloseFlag;
 
     #endregion
@@ -48,7 +45,7 @@ public partial class AnchorsView
     /// Hidden rather than Collapsed, so the PRO markers still take up their space and the rows keep
     /// the same layout for every license.
     /// </summary>
-    public Visibility ProVersionMarkerVisibility => App.License.HasProVersion() ? Visibility.Hidden : Visibility.Visible;
+    public Visibility ProVersionMarkerVisibility => AppCore.ShellApplication.GetActivationManager().IsTopmost() ? Visibility.Hidden : Visibility.Visible;
 
     #endregion
 
@@ -115,13 +112,13 @@ public partial class AnchorsView
         // not taken as the original on a later load.
         _hotKeyOriginalForeground ??= HotKeyToggleAnchorsHideEditControl.Foreground;
         HotKeyToggleAnchorsHideEditControl.HotKey = Settings.Instance.HotKeys.ToggleAnchorsHide;
-        HotKeys.OnHotKeyControlAttached(HotKeyToggleAnchorsHideEditControl);
+        CheckHotKeyAvailable(HotKeyToggleAnchorsHideEditControl);
         HotKeyToggleAnchorForWindowEditControl.HotKey = Settings.Instance.HotKeys.ActiveWinSetAnchor;
-        HotKeys.OnHotKeyControlAttached(HotKeyToggleAnchorForWindowEditControl);
+        CheckHotKeyAvailable(HotKeyToggleAnchorForWindowEditControl);
 
         // The switch reflects whether the Anchor button is in the toolbar's button list, not a
         // separate flag.
-        ShowInToolbarCheckbox.IsOn = Settings.Instance.ToolBar.MenuButtons.Contains(Settings.ToolBarSettings.ToolbarMenuButtons.Anchor);
+        ShowInToolbarCheckbox.IsOn = Settings.Instance.ToolBar.MenuButtons.Contains(Settings.MainToolBarType.ToolbarMenuButtons.Anchor);
         
         // Hide The Control's Own Close Button
         AnchorsConfigurationsUserControlElement.CloseButton.Visibility = Visibility.Hidden;
@@ -292,7 +289,7 @@ public partial class AnchorsView
         
         // The current state is passed to the pro check, and a failed check forces the switch back
         // off.
-        if (!App.Instance.SettingsValidatePro(AnchorEnableByDefault.IsOn)) {
+        if (!BriroTix.UI.Settings.SettingsWindow.PlanFeatureWarning(AnchorEnableByDefault.IsOn)) {
 	        AnchorEnableByDefault.IsOn = false;
 	        return;
         }
@@ -300,10 +297,10 @@ public partial class AnchorsView
         Settings.Instance.Features.Anchor.Enabled = AnchorEnableByDefault.IsOn;
         if (Settings.Instance.Features.Anchor.Enabled) {
             // Enabling shows the anchors at once and disabling hides them, with no restart needed.
-            Anchors.ShowAnchors(false, true);
+            WindowManager.EnableAnchors(false);
         }
         else {
-            Anchors.HideAnchors();
+            WindowManager.DisableAnchors();
         }
     }
 
@@ -316,7 +313,7 @@ public partial class AnchorsView
         // setting is not saved.
         UpdateShowHoverPreview();
         
-        if (!App.Instance.SettingsValidatePro(AnchorShowHoverPreview.IsOn)) return;
+        if (!BriroTix.UI.Settings.SettingsWindow.PlanFeatureWarning(AnchorShowHoverPreview.IsOn)) return;
         
         Settings.Instance.Features.Anchor.ShowPreviewOnMouseHover = AnchorShowHoverPreview.IsOn;
     }
@@ -327,7 +324,7 @@ public partial class AnchorsView
         if (!_hasLoaded) return;
         
         // Without pro nothing is saved; the stored count stays as it was.
-        if (!App.Instance.SettingsValidatePro(true)) return;
+        if (!BriroTix.UI.Settings.SettingsWindow.PlanFeatureWarning(true)) return;
 
         if (UnlimitedAnchors.IsSelected)
         {
@@ -379,19 +376,19 @@ public partial class AnchorsView
     {
         // The current saved hotkey and both anchor actions on this page are passed, so the new key
         // is checked against them. A false result stops the handler with nothing saved.
-        if (!await HotKeys.AdjustHotKeyControlToNotConflict(_settingsWindowHandle, HotKeyToggleAnchorsHideEditControl, ActionType.ToggleAnchorsHide, Settings.Instance.HotKeys.ToggleAnchorsHide, [ActionType.ToggleAnchorsHide, ActionType.Anchor])) return;
+        if (!await ResolveHotKeyConflictAsync(_settingsWindowHandle, HotKeyToggleAnchorsHideEditControl, HotKeyAction.ToggleAnchorsHide, Settings.Instance.HotKeys.ToggleAnchorsHide, [HotKeyAction.ToggleAnchorsHide, HotKeyAction.Anchor])) return;
         
         // Availability is checked without pro, so the red colour and toast still show; only the
         // save depends on pro.
-        if (HotKeys.IsHotKeyAvailable(ActionType.ToggleAnchorsHide, HotKeyToggleAnchorsHideEditControl.HotKey))
+        if (IsHotKeyFreeForAction(HotKeyAction.ToggleAnchorsHide, HotKeyToggleAnchorsHideEditControl.HotKey))
         {
             HotKeyToggleAnchorsHideEditControl.Foreground = _hotKeyOriginalForeground;
-            if (App.Instance.SettingsValidatePro(true)) Settings.Instance.HotKeys.ToggleAnchorsHide = HotKeyToggleAnchorsHideEditControl.HotKey;
+            if (BriroTix.UI.Settings.SettingsWindow.PlanFeatureWarning(true)) Settings.Instance.HotKeys.ToggleAnchorsHide = HotKeyToggleAnchorsHideEditControl.HotKey;
         }
         else
         {
             HotKeyToggleAnchorsHideEditControl.Foreground = Brushes.Red;
-            App.Notifications.ToastShow(Tx.T("HotKey is not available"));
+            AppCore.ShellApplication.GetNotifier().ShowWarning(Tx.T("HotKey is not available"));
         }
     }
 
@@ -407,17 +404,17 @@ public partial class AnchorsView
     
     private async void HotKeyToggleAnchorForWindowEditControl_OnHotKeyChanged(object sender, EventArgs e)
     {
-        if (!await HotKeys.AdjustHotKeyControlToNotConflict(_settingsWindowHandle, HotKeyToggleAnchorForWindowEditControl, ActionType.Anchor, Settings.Instance.HotKeys.ActiveWinSetAnchor, [ActionType.ToggleAnchorsHide, ActionType.Anchor])) return;
+        if (!await ResolveHotKeyConflictAsync(_settingsWindowHandle, HotKeyToggleAnchorForWindowEditControl, HotKeyAction.Anchor, Settings.Instance.HotKeys.ActiveWinSetAnchor, [HotKeyAction.ToggleAnchorsHide, HotKeyAction.Anchor])) return;
         
-        if (HotKeys.IsHotKeyAvailable(ActionType.Anchor, HotKeyToggleAnchorForWindowEditControl.HotKey))
+        if (IsHotKeyFreeForAction(HotKeyAction.Anchor, HotKeyToggleAnchorForWindowEditControl.HotKey))
         {
             HotKeyToggleAnchorForWindowEditControl.Foreground = _hotKeyOriginalForeground;
-            if (App.Instance.SettingsValidatePro(true)) Settings.Instance.HotKeys.ActiveWinSetAnchor = HotKeyToggleAnchorForWindowEditControl.HotKey;
+            if (BriroTix.UI.Settings.SettingsWindow.PlanFeatureWarning(true)) Settings.Instance.HotKeys.ActiveWinSetAnchor = HotKeyToggleAnchorForWindowEditControl.HotKey;
         }
         else
         {
             HotKeyToggleAnchorForWindowEditControl.Foreground = Brushes.Red;
-            App.Notifications.ToastShow(Tx.T("HotKey is not available"));
+            AppCore.ShellApplication.GetNotifier().ShowWarning(Tx.T("HotKey is not available"));
         }
     }
 
@@ -435,30 +432,30 @@ public partial class AnchorsView
 
         if (ShowInToolbarCheckbox.IsOn)
         {
-            Settings.Instance.ToolBar.Add(Settings.ToolBarSettings.ToolbarMenuButtons.Anchor);
+            Settings.Instance.ToolBar.AddMenuButton(Settings.MainToolBarType.ToolbarMenuButtons.Anchor);
         }
         else
         {
-            Settings.Instance.ToolBar.Remove(Settings.ToolBarSettings.ToolbarMenuButtons.Anchor);
+            Settings.Instance.ToolBar.RemoveMenuButton(Settings.MainToolBarType.ToolbarMenuButtons.Anchor);
         }
         // The toolbar is rebuilt so the button appears or disappears at once; it is skipped when
         // no toolbar exists.
-        App.Toolbar?.ReInitPanels(new ToolbarUpdateRequest(25), false);
+        AppCore.ShellApplication.GetIpcServer()?.SendCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.ReloadSettings), false);
     }
     
     private void GoToToolbarPage_OnHyperlinkClick(object sender, RoutedEventArgs e)
     {
-        App.Instance.SettingsSwitchView(ViewType.ToolBarView);
+        AppCore.ShellApplication.GetAppInstance().ShowSettings(global::Views.WindowView.ToolBarView);
     }
     
     private void LearnMoreButton_OnMouseDown(object sender, MouseButtonEventArgs e)
     {
-        App.Instance.SettingsSwitchView(ViewType.FeaturesView);
+        AppCore.ShellApplication.GetAppInstance().ShowSettings(global::Views.WindowView.FeaturesView);
     }
 
     private void ProVersionMarker_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
-        App.Instance.SettingsSwitchView(ViewType.PurchaseView);
+        AppCore.ShellApplication.GetAppInstance().ShowSettings(global::Views.WindowView.LicenseView);
     }
 
     private void AutoMoveToggleSwitch_OnToggled(object sender, RoutedEventArgs e)
@@ -470,20 +467,20 @@ public partial class AnchorsView
         // saved.
         UpdateAutoMoveSwitchBoxes();
         
-        if (!App.Instance.SettingsValidatePro(true)) return;
+        if (!BriroTix.UI.Settings.SettingsWindow.PlanFeatureWarning(true)) return;
         
         Settings.Instance.Features.Anchor.EnableAutoMove = AnchorAutoMove.IsOn;
         // The setting is saved first. The auto mover is only started or stopped while anchors are
         // loaded.
-        if (!Anchors.HasLoaded()) return;
+        if (!WindowManager.HasAnchoredWindows()) return;
         
         if (Settings.Instance.Features.Anchor.EnableAutoMove)
         {
-            Anchors.StartAutoMover();
+            WindowManager.UpdateAnchorIcons();
         }
         else
         {
-            Anchors.StopAutoMover();
+            WindowManager.ResetAnchorIcons();
         }
     }
     
@@ -499,7 +496,7 @@ public partial class AnchorsView
         // Sync Image Brush ASAP
         UpdateImageBrushForPreferredLocationPreviewBasedOnSelectedItemOnly();
 
-        if (!App.Instance.SettingsValidatePro(true)) return;
+        if (!BriroTix.UI.Settings.SettingsWindow.PlanFeatureWarning(true)) return;
         
         if (AnchorNoneScreenItem.IsSelected)
         {
@@ -515,11 +512,11 @@ public partial class AnchorsView
         }
 
         // Anchors Already Loaded Up?
-        if (!Anchors.HasLoaded()) return;
+        if (!WindowManager.HasAnchoredWindows()) return;
         
         // Anchors are hidden and shown again so they are placed on the newly chosen side.
-        Anchors.HideAnchors();
-        Anchors.ShowAnchors(false, true);
+        WindowManager.DisableAnchors();
+        WindowManager.EnableAnchors(false);
     }
     
     private void OnRightClickOperation_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -529,7 +526,7 @@ public partial class AnchorsView
         
         // The setting is only written after the pro check passes. A selection with no matching
         // item leaves it unchanged.
-        if (!App.Instance.SettingsValidatePro(true)) return;
+        if (!BriroTix.UI.Settings.SettingsWindow.PlanFeatureWarning(true)) return;
         
         if (AnchorRightClickOpenMenuItem.IsSelected)
         {
@@ -550,7 +547,7 @@ public partial class AnchorsView
         // UI Still Loading
         if (!_hasLoaded) return;
         
-        if (!App.Instance.SettingsValidatePro(true)) return;
+        if (!BriroTix.UI.Settings.SettingsWindow.PlanFeatureWarning(true)) return;
         
         if (AnchorMiddleClickNoneItem.IsSelected)
         {

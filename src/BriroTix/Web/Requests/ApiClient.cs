@@ -1,9 +1,9 @@
 using System;
 using System.Net;
 using System.Text;
-using BriroTix.Web.Responses;
+using BriroTix.WebData;
 using OdU;
-using R8e;
+using HttpWebExtensions;
 
 namespace BriroTix.Web.Requests {
     public static class ApiClient {
@@ -22,25 +22,25 @@ namespace BriroTix.Web.Requests {
 
             if (body != null) {
                 // The body is written on a thread-pool thread, and the call waits before sending.
-                await System.Threading.Tasks.Task.Run(() => F8K.d8l(request, body));
+                await System.Threading.Tasks.Task.Run(() => HttpExtensions.WriteJsonBody(request, body));
             }
 
             try {
-                using var response = await F8K.H8q(request);
+                using var response = await HttpExtensions.SendAsync(request);
 
                 // A blank or unparsable body still yields an instance that carries StatusCode.
                 var data = Activator.CreateInstance<TResponse>();
 
-                var responseString = await F8K.n8A(response);
+                var responseString = await HttpExtensions.ReadBodyAsync(response);
                 Logger.InfoCodeString("FFZ41", responseString);
 
                 var parseFailed = false;
                 BaseResponse.ErrorData errorData = null;
                 // On this branch the body is parsed as ErrorData and then parsed again below as
                 // TResponse.
-                if (!F8K.k8Z(response)) {
+                if (!HttpExtensions.IsSuccessResponse(response)) {
                     Logger.WarnCodeData("WWGYU",
-                        $"Failed for:  {F8K.T8T(request)}, Status code: {response.StatusCode}");
+                        $"Failed for:  {HttpExtensions.DescribeRequest(request)}, Status code: {response.StatusCode}");
                     if (!string.IsNullOrEmpty(responseString)) {
                         try {
                             errorData = VdM.rdL<BaseResponse.ErrorData>(responseString);
@@ -66,7 +66,7 @@ namespace BriroTix.Web.Requests {
                     // When k8Z is true but parsing failed, the result is reported as 500 so it
                     // does not pass as success. For example, a 200 with bad JSON becomes 500, and
                     // a 404 with bad JSON stays 404.
-                    data.StatusCode = F8K.k8Z(response) ? HttpStatusCode.InternalServerError : response.StatusCode;
+                    data.StatusCode = HttpExtensions.IsSuccessResponse(response) ? HttpStatusCode.InternalServerError : response.StatusCode;
                 }
                 else {
                     data.StatusCode = response.StatusCode;
@@ -92,13 +92,13 @@ namespace BriroTix.Web.Requests {
                     case WebExceptionStatus.ProxyNameResolutionFailure:
                     case WebExceptionStatus.UnknownError:
                         Logger.WarnCodeData("SWKBH",
-                            $"Request {F8K.T8T(request)} failed, connectivity error status: {ex.Status}, exception: {ex}");
+                            $"Request {HttpExtensions.DescribeRequest(request)} failed, connectivity error status: {ex.Status}, exception: {ex}");
                         var errorData = Activator.CreateInstance<TResponse>();
                         errorData.IsConnectivityError = true;
 
                         return errorData;
                     default:
-                        Logger.ErrorCodeData("VTWSK", $"Request {F8K.T8T(request)} failed. ex: {ex}");
+                        Logger.ErrorCodeData("VTWSK", $"Request {HttpExtensions.DescribeRequest(request)} failed. ex: {ex}");
                         throw;
                 }
             }

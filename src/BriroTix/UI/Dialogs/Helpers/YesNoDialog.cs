@@ -4,20 +4,17 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using n4W3;
-using OBS;
-using S3;
 using SourceChord.FluentWPF;
-using uaT;
+using Views;
 using Unclassified.TxLib;
 using AppSettings = BriroTix.Settings;
 
-namespace BriroTix.UI.Dialogs.Helpers
+namespace ConfirmDialogs
 {
     /// <summary>
     /// Simple Yes / No dialog that can be shown for an arbitrary question.
     /// </summary>
-    public partial class YesNoDialog : AcrylicWindow
+    public partial class ConfirmDialog : AcrylicWindow
     {
         // invoked when the Yes button has been clicked
         public event EventHandler YesButtonClicked;
@@ -28,7 +25,7 @@ namespace BriroTix.UI.Dialogs.Helpers
         /// <summary>
         /// Gets whether the "don't show again" check box was checked.
         /// </summary>
-        public bool GetDontShowAgain() => this.dontShowAgain;
+        public bool IsDontShowChecked() => this.dontShowAgain;
 
         private void SetDontShowAgain(bool value)
         {
@@ -38,7 +35,7 @@ namespace BriroTix.UI.Dialogs.Helpers
         /// <summary>
         /// Gets whether the Yes button has been clicked.
         /// </summary>
-        public bool GetYesPressed() => this.yesPressed;
+        public bool IsConfirmed() => this.yesPressed;
 
         private void SetYesPressed(bool value)
         {
@@ -73,10 +70,10 @@ namespace BriroTix.UI.Dialogs.Helpers
             this.closeOnButtonClick = value;
         }
 
-        public Func<YesNoDialog, Task> GetYesAction() => 
+        public Func<ConfirmDialog, Task> GetYesAction() => 
             this.yesAction;
 
-        public void SetYesAction(Func<YesNoDialog, Task> value)
+        public void SetYesAction(Func<ConfirmDialog, Task> value)
         {
             this.yesAction = value;
         }
@@ -88,15 +85,15 @@ namespace BriroTix.UI.Dialogs.Helpers
         private bool closeOnButtonClick = true;
 
         // awaited when the Yes button has been clicked
-        private Func<YesNoDialog, Task> yesAction;
+        private Func<ConfirmDialog, Task> yesAction;
 
-        private static YesNoDialog proOnlyDialog;
-        private static YesNoDialog opacityDialog;
+        private static ConfirmDialog proOnlyDialog;
+        private static ConfirmDialog opacityDialog;
         private static bool opacityQuestionAsked;
 
-        public YesNoDialog()
+        public ConfirmDialog()
         {
-            YA.J4W().jr(false);
+            AppCore.ShellApplication.GetAppInstance().SetDefinedLanguage(false);
             this.InitializeComponent();
         }
 
@@ -163,12 +160,12 @@ namespace BriroTix.UI.Dialogs.Helpers
             // Only one pro-only dialog at a time; the field is cleared on Closed.
             if (proOnlyDialog != null) return;
 
-            cBa.xBP(delegate
+            Usy.QueueManager.EnsureRunInUiThread(delegate
             {
-                proOnlyDialog = new YesNoDialog { Message = { Text = Tx.T("_THIS_OPTION_IS_ONLY_IN_PRO_VER__ASK_ACTIVATE_OR_30_DAYS_TRIAL_") } };
+                proOnlyDialog = new ConfirmDialog { Message = { Text = Tx.T("_THIS_OPTION_IS_ONLY_IN_PRO_VER__ASK_ACTIVATE_OR_30_DAYS_TRIAL_") } };
                 proOnlyDialog.YesButtonClicked += delegate
                 {
-                    YA.J4W().lF(gal.Purchase);
+                    AppCore.ShellApplication.GetAppInstance().ShowSettings(WindowView.LicenseView);
                 };
                 proOnlyDialog.Closed += delegate
                 {
@@ -178,9 +175,9 @@ namespace BriroTix.UI.Dialogs.Helpers
             }, "N30SI", false, DispatcherPriority.ApplicationIdle);
         }
 
-        public static YesNoDialog CreateRunAsAdminDialog(Action<bool, bool> callback)
+        public static ConfirmDialog CreateRunAsAdminDialog(Action<bool, bool> callback)
         {
-            YesNoDialog dialog = new YesNoDialog { Message = { Text = Tx.T("_ASK_RUN_AS_ADMIN_DIALOG_") } };
+            ConfirmDialog dialog = new ConfirmDialog { Message = { Text = Tx.T("_ASK_RUN_AS_ADMIN_DIALOG_") } };
             dialog.DontShowCheckBox.Visibility = Visibility.Visible;
             dialog.YesButtonClicked += delegate
             {
@@ -195,9 +192,9 @@ namespace BriroTix.UI.Dialogs.Helpers
             return dialog;
         }
 
-        public static YesNoDialog CreateDifferentComputerDialog(Func<YesNoDialog, Task> yesAction, Action<YesNoDialog> noAction)
+        public static ConfirmDialog CreateDifferentComputerDialog(Func<ConfirmDialog, Task> yesAction, Action<ConfirmDialog> noAction)
         {
-            YesNoDialog dialog = new YesNoDialog { Message = { Text = Tx.T("_THIS_COMPUTER_DIFFERENT__ASK_PURCHASE_TEXT_") } };
+            ConfirmDialog dialog = new ConfirmDialog { Message = { Text = Tx.T("_THIS_COMPUTER_DIFFERENT__ASK_PURCHASE_TEXT_") } };
             dialog.SetYesAction(yesAction);
             // The window stays open after either button; both actions receive the dialog instance.
             dialog.SetCloseOnButtonClick(false);
@@ -208,8 +205,8 @@ namespace BriroTix.UI.Dialogs.Helpers
             return dialog;
         }
 
-        public static YesNoDialog CreateLoginNeededDialog() =>
-          new YesNoDialog
+        public static ConfirmDialog CreateLoginNeededDialog() =>
+          new ConfirmDialog
           {
               Message =
             {
@@ -217,11 +214,11 @@ namespace BriroTix.UI.Dialogs.Helpers
             }
           };
 
-        public static YesNoDialog CreateStartWithWindowsDialog()
+        public static ConfirmDialog CreateStartWithWindowsDialog()
         {
-            YesNoDialog dialog = new YesNoDialog { Message = { Text = Tx.T("Would you like BriroTix to start with Windows") } };
+            ConfirmDialog dialog = new ConfirmDialog { Message = { Text = Tx.T("Would you like BriroTix to start with Windows") } };
             dialog.DontShowCheckBox.Visibility = Visibility.Visible;
-            // Pre-checked, so closing without touching the box makes GetDontShowAgain() return
+            // Pre-checked, so closing without touching the box makes IsDontShowChecked() return
             // true.
             dialog.DontShowCheckBox.IsChecked = true;
             return dialog;
@@ -232,13 +229,13 @@ namespace BriroTix.UI.Dialogs.Helpers
             bool result;
             // Scales 0..255 to a truncated percentage: 7 gives 2.7, stored as 2; 255 gives 100.
             int num = (int)((double) level255 / (double) byte.MaxValue * 100.0);
-            int num2 = AppSettings.plA.wTE.HTM;
+            int num2 = AppSettings.FeaturesType.OpacityModeType.DefaultOpacityStep;
             // At or above the HTM threshold no question is asked.
             if (num >= num2)
             {
                 result = true;
             }
-            else if (!AppSettings.mqb().General.AskOpacityTooLow)
+            else if (!AppSettings.Instance.General.AskOpacityTooLow)
             {
                 result = true;
             }
@@ -259,18 +256,18 @@ namespace BriroTix.UI.Dialogs.Helpers
                     }
                     else
                     {
-                        YesNoDialog dialog = new YesNoDialog { Message = { Text = Tx.T("_ASK_OPACITY_BELOW_3_PREC_") } };
+                        ConfirmDialog dialog = new ConfirmDialog { Message = { Text = Tx.T("_ASK_OPACITY_BELOW_3_PREC_") } };
                         dialog.DontShowCheckBox.Visibility = Visibility.Visible;
                         dialog.DontShowCheckBox.IsChecked = true;
                         dialog.Owner = windowOwner;
                         opacityDialog = dialog;
-                        await W4WA.ShowPopupAsync(opacityDialog);
+                        await Wpf.Helpers.WpfHelpers.ShowPopupAsync(opacityDialog);
                         opacityQuestionAsked = true;
                         // A checked box turns the setting off, so the check above returns true
                         // without asking.
-                        AppSettings.mqb().General.AskOpacityTooLow = !opacityDialog.GetDontShowAgain();
+                        AppSettings.Instance.General.AskOpacityTooLow = !opacityDialog.IsDontShowChecked();
                         // Closing the window without pressing Yes gives false.
-                        bool result2 = opacityDialog.GetYesPressed();
+                        bool result2 = opacityDialog.IsConfirmed();
                         // The result is read before the field is cleared; clearing ends the early
                         // false return above.
                         opacityDialog = null;

@@ -7,8 +7,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using dIA;
-using n4W3;
+using App.TextRendering;
 using BriroTix;
 using BriroTix.DataUnits;
 using Color = BriroTix.DataUnits.Color;
@@ -22,7 +21,7 @@ public partial class AnchorItemControl : UserControl
 
 	private Icon windowIcon;
 
-	private Color currentColor = Settings.mqb().Features.Anchor.RegularColor;
+	private Color currentColor = BriroTix.Settings.Instance.Features.Anchor.RegularColor;
 
 	private bool expandToRight = true;
 
@@ -219,7 +218,7 @@ public partial class AnchorItemControl : UserControl
 
 	public void ApplySettings()
 	{
-		if (Settings.mqb().Features.Anchor.ShowWindowIcon && GetWindowIcon() != null)
+		if (BriroTix.Settings.Instance.Features.Anchor.ShowWindowIcon && GetWindowIcon() != null)
 		{
 			if (WindowIcon.Visibility != Visibility.Visible)
 			{
@@ -243,10 +242,10 @@ public partial class AnchorItemControl : UserControl
 			}
 			currentIcon = EllipseIcon;
 		}
-		currentIcon.Height = (currentIcon.Width = Settings.mqb().Features.Anchor.IconSize);
+		currentIcon.Height = (currentIcon.Width = BriroTix.Settings.Instance.Features.Anchor.IconSize);
 		// Icon-only mode needs ShowWindowIcon as well, so it is off whenever the plain dot is
 		// shown.
-		SetIconOnlyMode(Settings.mqb().Features.Anchor.ShowWindowIcon && Settings.mqb().Features.Anchor.ShowOnlyWindowIcon);
+		SetIconOnlyMode(BriroTix.Settings.Instance.Features.Anchor.ShowWindowIcon && BriroTix.Settings.Instance.Features.Anchor.ShowOnlyWindowIcon);
 		if (GetIconOnlyMode())
 		{
 			if (!GetKeepExpanded())
@@ -265,9 +264,9 @@ public partial class AnchorItemControl : UserControl
 			AnchorTextElement.Visibility = Visibility.Visible;
 			SetIsTextVisible(value: true);
 		}
-		AnchorTextElement.MaxHeight = Settings.mqb().Features.Anchor.MaxHighest;
-		AnchorTextElement.MaxWidth = Settings.mqb().Features.Anchor.MaxWidth;
-		AnchorTextElement.FontSize = Settings.mqb().Features.Anchor.TextFontSize;
+		AnchorTextElement.MaxHeight = BriroTix.Settings.Instance.Features.Anchor.MaxHighest;
+		AnchorTextElement.MaxWidth = BriroTix.Settings.Instance.Features.Anchor.MaxWidth;
+		AnchorTextElement.FontSize = BriroTix.Settings.Instance.Features.Anchor.TextFontSize;
 	}
 
 	public void SetTextVisibility(Visibility visibility)
@@ -291,27 +290,27 @@ public partial class AnchorItemControl : UserControl
 	{
 		Color color;
 		int? size;
-		switch (Settings.mqb().Features.Anchor.EmphasisMethod)
+		switch (BriroTix.Settings.Instance.Features.Anchor.EmphasisMethod)
 		{
-		case Settings.plA.Qlz.EmphasisMethodType.ByColor:
+		case BriroTix.Settings.FeaturesType.AnchorType.EmphasisMethodType.ByColor:
 			// Indices are zero-based, so the first AnchorsCount anchors get the highlight color.
-			color = ((index + 1 <= Settings.mqb().Features.Anchor.ColorEmphasis.AnchorsCount) ? Settings.mqb().Features.Anchor.ColorEmphasis.HighlightColor : Settings.mqb().Features.Anchor.RegularColor);
-			size = Settings.mqb().Features.Anchor.IconSize;
+			color = ((index + 1 <= BriroTix.Settings.Instance.Features.Anchor.ColorEmphasis.AnchorsCount) ? BriroTix.Settings.Instance.Features.Anchor.ColorEmphasis.HighlightColor : BriroTix.Settings.Instance.Features.Anchor.RegularColor);
+			size = BriroTix.Settings.Instance.Features.Anchor.IconSize;
 			break;
-		case Settings.plA.Qlz.EmphasisMethodType.BySize:
+		case BriroTix.Settings.FeaturesType.AnchorType.EmphasisMethodType.BySize:
 		{
 			// BySize scales by (count - index + 1) / (count + 1) times IconExtraScale, and only
 			// enlarges when that reaches 1. With count 3, scale 1.5 and IconSize 16: index 0 gives
 			// 1.5 and 24, index 1 gives 1.125 and 18, index 2 gives 0.75 and stays 16.
-			double num = (double)(Settings.mqb().Features.Anchor.SizeEmphasis.AnchorsCount - index + 1) / (double)(Settings.mqb().Features.Anchor.SizeEmphasis.AnchorsCount + 1);
-			num *= Settings.mqb().Features.Anchor.SizeEmphasis.IconExtraScale;
-			size = ((!(num >= 1.0)) ? new int?(Settings.mqb().Features.Anchor.IconSize) : ((int?)(int)((double)Settings.mqb().Features.Anchor.IconSize * num)));
-			color = Settings.mqb().Features.Anchor.RegularColor;
+			double num = (double)(BriroTix.Settings.Instance.Features.Anchor.SizeEmphasis.AnchorsCount - index + 1) / (double)(BriroTix.Settings.Instance.Features.Anchor.SizeEmphasis.AnchorsCount + 1);
+			num *= BriroTix.Settings.Instance.Features.Anchor.SizeEmphasis.IconExtraScale;
+			size = ((!(num >= 1.0)) ? new int?(BriroTix.Settings.Instance.Features.Anchor.IconSize) : ((int?)(int)((double)BriroTix.Settings.Instance.Features.Anchor.IconSize * num)));
+			color = BriroTix.Settings.Instance.Features.Anchor.RegularColor;
 			break;
 		}
 		default:
-			color = Settings.mqb().Features.Anchor.RegularColor;
-			size = Settings.mqb().Features.Anchor.IconSize;
+			color = BriroTix.Settings.Instance.Features.Anchor.RegularColor;
+			size = BriroTix.Settings.Instance.Features.Anchor.IconSize;
 			break;
 		}
 		// Skips building a new brush when the color is unchanged, unless forced.
@@ -384,7 +383,7 @@ public partial class AnchorItemControl : UserControl
 
 	private double MeasureTextWidth()
 	{
-		FormattedText formattedText = new FormattedText(AnchorTextElement.Text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(AnchorTextElement.FontFamily, AnchorTextElement.KIE(), AnchorTextElement.SI9(), AnchorTextElement.yIo()), AnchorTextElement.FontSize, System.Windows.Media.Brushes.Black, new NumberSubstitution(), 1.0)
+		FormattedText formattedText = new FormattedText(AnchorTextElement.Text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(AnchorTextElement.FontFamily, AnchorTextElement.GetFontStyle(), AnchorTextElement.GetFontWeight(), AnchorTextElement.GetFontStretch()), AnchorTextElement.FontSize, System.Windows.Media.Brushes.Black, new NumberSubstitution(), 1.0)
 		{
 			MaxTextHeight = AnchorTextElement.MaxHeight,
 			MaxTextWidth = AnchorTextElement.MaxWidth,
@@ -479,7 +478,7 @@ public partial class AnchorItemControl : UserControl
 	public void OnSizeChanged(object sender, SizeChangedEventArgs e)
 	{
 		// The int cast truncates the scaled width.
-		SetLeftSideWidth((int)((double)GridLeftSide.ActualWidth * W4WA.o4Ws()));
+		SetLeftSideWidth((int)((double)GridLeftSide.ActualWidth * Wpf.Helpers.WpfHelpers.GetScaleFactor()));
 	}
 
 	private void MouseEnterStoryboard_Completed(object sender, EventArgs e)

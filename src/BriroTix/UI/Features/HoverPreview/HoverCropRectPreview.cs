@@ -22,7 +22,7 @@ namespace BriroTix.UI.Features.HoverPreview
         /// </summary>
         private readonly HoverCropRectPreviewForm previewForm;
 
-        private readonly HHo.OHD sourceWindow;
+        private readonly BriroTix.HoverPreviewItem sourceWindow;
 
         /// <summary>
         /// Wraps the source window's handle so it can be passed as the form owner. The handle is
@@ -88,7 +88,7 @@ namespace BriroTix.UI.Features.HoverPreview
         /// <param name="sourceWindow">
         /// The window the preview form is anchored to.
         /// </param>
-        public HoverCropRectPreview(HHo.OHD sourceWindow)
+        public HoverCropRectPreview(BriroTix.HoverPreviewItem sourceWindow)
         {
             this.sourceWindow = sourceWindow;
 
@@ -100,8 +100,8 @@ namespace BriroTix.UI.Features.HoverPreview
                 TransparencyKey = ColorD.FromArgb(128, 128, 128),
                 BackColor = ColorD.FromArgb(128, 128, 128),
                 MinimumSize = new System.Drawing.Size(1, 1),
-                Width = (int)n4W3.W4WA.p4Wp(32),
-                Height = (int)n4W3.W4WA.a4Wx(32),
+                Width = (int)Wpf.Helpers.WpfHelpers.DipsToPixelsX(32),
+                Height = (int)Wpf.Helpers.WpfHelpers.DipsToPixelsY(32),
                 ShowInTaskbar = false,
             };
 
@@ -130,13 +130,13 @@ namespace BriroTix.UI.Features.HoverPreview
             }
 
             // Show the form owned by the source window
-            ownerWindow.AssignHandle(sourceWindow.NHr());
+            ownerWindow.AssignHandle(sourceWindow.DwmControlWindowHandle);
 
             previewForm.Show(ownerWindow);
 
             // Queued at ApplicationIdle so the redraw runs after pending dispatcher work, once the
             // form is on screen. The timer then repaints once more after 2 seconds.
-            S3.YA.J4W().Dispatcher.BeginInvoke(new Action(ForceRedraw), DispatcherPriority.ApplicationIdle);
+            AppCore.ShellApplication.GetAppInstance().Dispatcher.BeginInvoke(new Action(ForceRedraw), DispatcherPriority.ApplicationIdle);
 
             redrawTimer.Start();
         }
@@ -163,9 +163,9 @@ namespace BriroTix.UI.Features.HoverPreview
         /// </summary>
         public void ShowInFront()
         {
-            B4WF.a4WH.z4aT(
+            Interop2.NativeMethods.SetWindowPos(
                 previewForm.Handle,
-                B4WF.a4WH.o4SC,
+                Interop2.NativeMethods.HwndTopmost,
                 0,
                 0,
                 0,
@@ -181,8 +181,8 @@ namespace BriroTix.UI.Features.HoverPreview
         {
             // Padding is added after converting the source position, and the cast truncates. For
             // example, 100 plus 10.7 gives 110.
-            previewForm.Left = (int)(n4W3.W4WA.p4Wp(sourceWindow.Left) + LeftPadding);
-            previewForm.Top = (int)(n4W3.W4WA.a4Wx(sourceWindow.Top) + TopPadding);
+            previewForm.Left = (int)(Wpf.Helpers.WpfHelpers.DipsToPixelsX(sourceWindow.Left) + LeftPadding);
+            previewForm.Top = (int)(Wpf.Helpers.WpfHelpers.DipsToPixelsY(sourceWindow.Top) + TopPadding);
         }
 
         /// <summary>
@@ -208,8 +208,8 @@ namespace BriroTix.UI.Features.HoverPreview
             {
                 Location = new System.Drawing.Point(0, 0),
                 Size = new System.Drawing.Size(
-                    (int)n4W3.W4WA.J4WS(currentCursor.Size.Width), 
-                    (int)n4W3.W4WA.B4WP(currentCursor.Size.Height))
+                    (int)Wpf.Helpers.WpfHelpers.ToDipX(currentCursor.Size.Width), 
+                    (int)Wpf.Helpers.WpfHelpers.ToDipY(currentCursor.Size.Height))
             };
 
             // Clear the drawing surface for painting.

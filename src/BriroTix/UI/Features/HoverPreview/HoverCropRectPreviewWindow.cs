@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Interop;
 
-using K = B4WF.a4WH;
+using K = Interop2.NativeMethods;
 
 namespace BriroTix.UI.Features.HoverPreview
 {
@@ -13,7 +13,7 @@ namespace BriroTix.UI.Features.HoverPreview
     /// </summary>
     public partial class HoverCropRectPreviewWindow : Window
     {
-        private readonly HHo.OHD relativeParentWindow;
+        private readonly BriroTix.HoverPreviewItem relativeParentWindow;
         /// <summary>
         /// Only the parameterized constructor sets this and relativeParentWindow. UpdateLocation
         /// requires an instance built with a parent window.
@@ -43,7 +43,7 @@ namespace BriroTix.UI.Features.HoverPreview
         /// <param name="relativeParentWindow">
         /// The parent window instance used for calculating relative locations.
         /// </param>
-        public HoverCropRectPreviewWindow(HHo.OHD relativeParentWindow) : this()
+        public HoverCropRectPreviewWindow(BriroTix.HoverPreviewItem relativeParentWindow) : this()
         {
             // EnsureHandle creates the native window before it is shown, so windowHandle is valid
             // even while the window is still hidden.
@@ -64,13 +64,13 @@ namespace BriroTix.UI.Features.HoverPreview
         {
             if (baseRegion != IntPtr.Zero)
             {
-                K.V4Ss(baseRegion);
+                K.DeleteObject(baseRegion);
                 baseRegion = IntPtr.Zero;
             }
 
             if (holeRegion != IntPtr.Zero)
             {
-                K.V4Ss(holeRegion);
+                K.DeleteObject(holeRegion);
                 holeRegion = IntPtr.Zero;
             }
         }
@@ -88,46 +88,46 @@ namespace BriroTix.UI.Features.HoverPreview
             // Set the full render region
             if (baseRegion != IntPtr.Zero)
             {
-                K.V4Ss(baseRegion);
+                K.DeleteObject(baseRegion);
             }
             // Rebuilt on every call, so the region follows the window's current ActualWidth and
             // ActualHeight.
-            baseRegion = K.s4Sf(0, 0, (int)n4W3.W4WA.p4Wp(ActualWidth), (int)n4W3.W4WA.a4Wx(ActualHeight));
+            baseRegion = K.CreateRectRgn(0, 0, (int)Wpf.Helpers.WpfHelpers.DipsToPixelsX(ActualWidth), (int)Wpf.Helpers.WpfHelpers.DipsToPixelsY(ActualHeight));
 
             // Set the "hole" that will be the hover crop rect
             if (holeRegion != IntPtr.Zero)
             {
-                K.V4Ss(holeRegion);
+                K.DeleteObject(holeRegion);
             }
             // The hole sits one pixel inside each crop edge. For example, crop 10,20 to 110,60
             // gives 11,21 to 109,59, with the right and bottom edges also capped by the converted
             // size minus 2.
-            holeRegion = K.s4Sf(
+            holeRegion = K.CreateRectRgn(
                     (int)(cropLeft + 1),
                     (int)cropTop + 1,
-                    Math.Min((int)cropRight - 1, (int)n4W3.W4WA.p4Wp(ActualWidth - 2)),
-                    Math.Min((int)cropBottom - 1, (int)n4W3.W4WA.a4Wx(ActualHeight - 2))
+                    Math.Min((int)cropRight - 1, (int)Wpf.Helpers.WpfHelpers.DipsToPixelsX(ActualWidth - 2)),
+                    Math.Min((int)cropBottom - 1, (int)Wpf.Helpers.WpfHelpers.DipsToPixelsY(ActualHeight - 2))
                 );
 
             // Remove the hole from the base region
-            K.S4SI(baseRegion, baseRegion, holeRegion, 4);
+            K.CombineRgn(baseRegion, baseRegion, holeRegion, 4);
 
-            K.l4SF(windowHandle, baseRegion, true);
+            K.SetWindowRgn(windowHandle, baseRegion, true);
 
             // Open the popup
             CropFramePopup.IsOpen = true;
 
             // Calculate new popup offset
-            popupHorizontalOffset = n4W3.W4WA.J4WS(cropLeft);
+            popupHorizontalOffset = Wpf.Helpers.WpfHelpers.ToDipX(cropLeft);
             // These offsets are only stored here. UpdateLocation is what applies them to the
             // popup.
-            popupVerticalOffset = n4W3.W4WA.B4WP(cropTop);
+            popupVerticalOffset = Wpf.Helpers.WpfHelpers.ToDipY(cropTop);
 
             // Calculate new grid width and height
-            CropFramePopupGrid.Width = n4W3.W4WA.J4WS(cropRight - cropLeft + 1);
+            CropFramePopupGrid.Width = Wpf.Helpers.WpfHelpers.ToDipX(cropRight - cropLeft + 1);
             // The +1 makes both edges inclusive. For example, left 10 and right 110 give a width
             // of 101 before conversion.
-            CropFramePopupGrid.Height = n4W3.W4WA.B4WP(cropBottom - cropTop + 1);
+            CropFramePopupGrid.Height = Wpf.Helpers.WpfHelpers.ToDipY(cropBottom - cropTop + 1);
         }
 
         /// <summary>
@@ -150,9 +150,9 @@ namespace BriroTix.UI.Features.HoverPreview
             // The window takes the parent's Left and Top as they are, with no conversion.
             Top = relativeParentWindow.Top;
 
-            G8W.G8N.C85(CropFramePopup, windowHandle, popupHorizontalOffset, popupVerticalOffset, true);
+            WpfExtensions.WindowExtensions.MovePopup(CropFramePopup, windowHandle, popupHorizontalOffset, popupVerticalOffset, true);
 
-            L47R.K47g.d47m(windowHandle, relativeParentWindow.NHr());
+            Platform.WindowNative.PlaceAfterIfChanged(windowHandle, relativeParentWindow.DwmControlWindowHandle);
         }
     }
 }

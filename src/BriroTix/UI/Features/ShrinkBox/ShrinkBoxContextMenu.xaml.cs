@@ -16,7 +16,7 @@ namespace BriroTix.UI.Features.ShrinkBox
         /// </summary>
         private static readonly Logging.AppLogger Logger = new Logging.AppLogger("WH5SM");
 
-        private readonly osv.CsC shrinkBoxWindow;
+        private readonly LyG.PipSession shrinkBoxWindow;
 
         /// <summary>
         /// This stays zero until the first ShowContextMenu call. WPF has no handle for the window
@@ -35,18 +35,18 @@ namespace BriroTix.UI.Features.ShrinkBox
         /// </summary>
         public void ShowContextMenu()
         {
-            // The position is filled through the out parameter. Its C457 value is pushed 15 to the
+            // The position is filled through the out parameter. Its X value is pushed 15 to the
             // right before conversion, so the menu opens beside that point rather than on it.
-            B4WF.a4WH.Y45p position;
-            B4WF.a4WH.h4aA(out position);
+            Interop2.NativeMethods.NativePoint position;
+            Interop2.NativeMethods.GetCursorPos(out position);
 
-            Left = n4W3.W4WA.J4WS(position.C457 + 15);
-            Top = n4W3.W4WA.B4WP(position.M45P);
+            Left = Wpf.Helpers.WpfHelpers.ToDipX(position.X + 15);
+            Top = Wpf.Helpers.WpfHelpers.ToDipY(position.Y);
 
             // K9W() is checked for null and for a zero handle before its handle is passed on.
-            if (shrinkBoxWindow.K9W() != null && shrinkBoxWindow.K9W().yLe() != IntPtr.Zero)
+            if (shrinkBoxWindow.GetShrinkBox() != null && shrinkBoxWindow.GetShrinkBox().GetWindowHandle() != IntPtr.Zero)
             {
-                B4WF.a4WH.q4av(shrinkBoxWindow.K9W().yLe());
+                Interop2.NativeMethods.SetForegroundWindow(shrinkBoxWindow.GetShrinkBox().GetWindowHandle());
             }
             Show();
 
@@ -55,13 +55,13 @@ namespace BriroTix.UI.Features.ShrinkBox
             if (windowHandle == IntPtr.Zero)
             {
                 windowHandle = new WindowInteropHelper(this).Handle;
-                L47R.K47g.x47H(windowHandle);
+                Platform.WindowNative.SetToolWindowStyle(windowHandle);
             }
 
             // The checkboxes are re-read from the shrink box on every show, so they reflect
             // changes made since the menu was last open.
-            LivePreviewCheckbox.IsChecked = shrinkBoxWindow.r9s();
-            KeepScaleRatioCheckbox.IsChecked = shrinkBoxWindow.O9b();
+            LivePreviewCheckbox.IsChecked = shrinkBoxWindow.IsLivePreview();
+            KeepScaleRatioCheckbox.IsChecked = shrinkBoxWindow.IsAspectRatioLocked();
 
             // Opening the parent item programmatically shows its child items straight away,
             // without a second click.
@@ -88,14 +88,14 @@ namespace BriroTix.UI.Features.ShrinkBox
         }
 
         /// <summary>
-        /// On false, syp.Ry5.Byb() has already run, and every click handler returns before doing
+        /// On false, ConfirmDialog.ShowProOnlyDialog() has already run, and every click handler returns before doing
         /// any work.
         /// </summary>
         private static bool EnsureFeatureAllowed()
         {
-            if (!S3.YA.v4G().h49K())
+            if (!AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
-                syp.Ry5.Byb();
+                ConfirmDialogs.ConfirmDialog.ShowProOnlyDialog();
                 return false;
             }
             return true;
@@ -111,9 +111,9 @@ namespace BriroTix.UI.Features.ShrinkBox
                 return;
             }
 
-            HHo.OHD.MHJ().sHM();
+            BriroTix.HoverPreviewItem.Instance.DwmPreviewClose();
 
-            shrinkBoxWindow.p1M();
+            shrinkBoxWindow.CloseWindow();
         }
 
         /// <summary>
@@ -126,10 +126,10 @@ namespace BriroTix.UI.Features.ShrinkBox
                 return;
             }
 
-            HHo.OHD.MHJ().sHM();
+            BriroTix.HoverPreviewItem.Instance.DwmPreviewClose();
 
             Logger.Info("Minimize window event");
-            shrinkBoxWindow.O1a(true, true, true);
+            shrinkBoxWindow.Unshrink(true, true, true);
         }
 
         /// <summary>
@@ -156,11 +156,11 @@ namespace BriroTix.UI.Features.ShrinkBox
                 return;
             }
 
-            HHo.OHD.MHJ().sHM();
+            BriroTix.HoverPreviewItem.Instance.DwmPreviewClose();
 
             // The toggle goes by the shrink box's own state, not the checkbox. The checkbox is
             // then set explicitly, so it always ends up matching the new state.
-            if (shrinkBoxWindow.r9s())
+            if (shrinkBoxWindow.IsLivePreview())
             {
                 shrinkBoxWindow.Q1H();
                 LivePreviewCheckbox.IsChecked = false;
@@ -183,13 +183,13 @@ namespace BriroTix.UI.Features.ShrinkBox
                 return;
             }
 
-            HHo.OHD.MHJ().sHM();
+            BriroTix.HoverPreviewItem.Instance.DwmPreviewClose();
 
             Logger.Info("Keep scale ratio event");
 
             // Same pattern as live preview: the current ratio state decides which call runs, and
             // the checkbox is set to the opposite of it.
-            if (shrinkBoxWindow.O9b())
+            if (shrinkBoxWindow.IsAspectRatioLocked())
             {
                 shrinkBoxWindow.D1m();
                 KeepScaleRatioCheckbox.IsChecked = false;
@@ -204,7 +204,7 @@ namespace BriroTix.UI.Features.ShrinkBox
         /// <summary>
         /// The SystemParameters subscription is static, so it outlives this instance.
         /// </summary>
-        public ShrinkBoxContextMenu(osv.CsC shrinkBoxWindow)
+        public ShrinkBoxContextMenu(LyG.PipSession shrinkBoxWindow)
         {
             InitializeComponent();
 

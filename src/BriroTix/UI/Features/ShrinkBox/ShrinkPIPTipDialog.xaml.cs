@@ -21,7 +21,7 @@ namespace BriroTix.UI.Features.ShrinkBox
         /// </summary>
         public ShrinkPIPTipDialog()
         {
-            S3.YA.J4W().jr(false);
+            AppCore.ShellApplication.GetAppInstance().SetDefinedLanguage(false);
 
             InitializeComponent();
         }
@@ -64,7 +64,7 @@ namespace BriroTix.UI.Features.ShrinkBox
             // Opt to not show the tip dialog each time the ShrinkBoxWindow is opened
             if (DontShowAgainCheckBox.IsChecked == true)
             {
-                Settings.mqb().Features.Shrink.ShowMouseInteractTipDialog = false;
+                BriroTix.Settings.Instance.Features.Shrink.ShowMouseInteractTipDialog = false;
             }
         }
 

@@ -9,16 +9,13 @@
  */
 using ColorPicker;
 using WpfExtensions;
-using LicenseDialogs;
+using BriroTix.UI.Settings.Views.Windows;
 using FontAwesome.WPF;
-using Formatting;
 using AppCore;
 using ModernWpf;
 using NLog;
-using Notification.Wpf;
 using NLog.Config;
 using NLog.Targets;
-using LoadingControls;
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
@@ -60,7 +57,7 @@ namespace BriroTix.UI.Settings.Controls
         /// Each of these three dialog fields is non-null only while its dialog is open; the Closed
         /// handlers reset them to null.
         /// </summary>
-        private KeyEntryDialog ActivateByLicenseKeyDialog;
+        private EnterKeyWindow ActivateByLicenseKeyDialog;
         private ConfirmDialog DeactivateKeyDialog;
         private ConfirmDialog ResetKeyUsageDialog;
 
@@ -162,12 +159,12 @@ namespace BriroTix.UI.Settings.Controls
         /// </summary>
         private void UpdateLicenseButtons()
         {
-            if (ShellApplication.GetActivationManager().IsTrialUnlockedForever())
+            if (ShellApplication.GetActivationManager().IsActive())
             {
                 // Once unlocked for good, no trial or key-activation buttons are offered.
                 ActivateByLicenseKeyButtons.Visibility = StartMinutesTrialPanel.Visibility = Start30DaysTrialButton.Visibility = Visibility.Collapsed;
 
-                if (ShellApplication.GetActivationManager().IsLicensed())
+                if (ShellApplication.GetActivationManager().IsPreviewing())
                 {
                     // A licensed user can still buy a further key, so the purchase button stays
                     // visible with different text.
@@ -211,7 +208,7 @@ namespace BriroTix.UI.Settings.Controls
 
             // The minutes trial is offered only when none is running, no new 30-day trial can
             // start, and the manager allows it.
-            if (!ShellApplication.GetActivationManager().IsMinutesTrialOnGoing() &&
+            if (!ShellApplication.GetActivationManager().IsTimeBasedTrialActive() &&
                 !ShellApplication.GetActivationManager().CanStartNewTrial() &&
                 ShellApplication.GetActivationManager().CanStartMinutesTrial())
             {
@@ -278,15 +275,15 @@ namespace BriroTix.UI.Settings.Controls
         {
             LicenseKeyIssuePanel.Visibility = Visibility.Collapsed;
 
-            if (!ShellApplication.GetActivationManager().IsTrialUnlockedForever() || !ShellApplication.GetActivationManager().KeyMatchesApp())
+            if (!ShellApplication.GetActivationManager().IsActive() || !ShellApplication.GetActivationManager().KeyMatchesApp())
                 return;
 
-            if (ShellApplication.GetActivationManager().IsActivationValidated() && ShellApplication.GetActivationManager().GetActivationIssue() == null)
+            if (ShellApplication.GetActivationManager().IsVisible() && ShellApplication.GetActivationManager().GetActivationIssue() == null)
                 return;
 
             // The three sub-panels start hidden so only the branch below decides what shows.
             ValidateActivationPanel.Visibility = ResolveLicenseIssuePanel.Visibility = ResolveLicenseByUpgradePanel.Visibility = Visibility.Collapsed;
-            LicenseIssueText.Text = LicenseStatusText.GetDescribedActivationIssue(ShellApplication.GetActivationManager());
+            LicenseIssueText.Text = fdb.edo.bdt(ShellApplication.GetActivationManager());
 
             // With an issue, resolution buttons are offered; without one (activation just not
             // validated yet), only the validate button is shown.
@@ -311,19 +308,19 @@ namespace BriroTix.UI.Settings.Controls
                 {
                     // For example, a device limit on a verified account shows reset-and-activate,
                     // upgrade, and login-to-licence with a tooltip naming the licence email.
-                    case ActivationState.DeviceLimitReached:
+                    case ActivationState.ComputerLimitReached:
                         ResetKeyUseAndActivateButton.Visibility = Visibility.Visible;
                         UpgradeLicenseKeyButton.Visibility = Visibility.Visible;
 
                         if (ShellApplication.GetActivationManager().IsAccountVerified())
                         {
                             ResolveByLoginToLicenseKeyButton.Visibility = Visibility.Visible;
-                            ResolveByLoginToLicenseKeyButton.ToolTip = string.Format(Translator.T("_ACTIVATION_NOTE_RESOLVE_DEVICE_LIMIT_BY_EMAIL_"), ShellApplication.GetActivationManager().GetLicenseUserEmail());
+                            ResolveByLoginToLicenseKeyButton.ToolTip = string.Format(Translator.T("_ACTIVATION_NOTE_RESOLVE_DEVICE_LIMIT_BY_EMAIL_"), ShellApplication.GetActivationManager().GetLoggedInUserEmail());
                         }
 
                         break;
 
-                    case ActivationState.ExceededVersion:
+                    case ActivationState.VersionTimeExpired:
                         UpgradeLicenseKeyButton.Visibility = Visibility.Visible;
                         LicenseKeySupportButton.Visibility = Visibility.Visible;
                         break;
@@ -353,7 +350,7 @@ namespace BriroTix.UI.Settings.Controls
 
                     // An exceeded version offers a retry login naming the logged-in email; other
                     // cases here offer an online activation refresh.
-                    if (ShellApplication.GetActivationManager().GetActivationIssue() == ActivationState.ExceededVersion)
+                    if (ShellApplication.GetActivationManager().GetActivationIssue() == ActivationState.VersionTimeExpired)
                     {
                         RetryLoginText.Text = string.Format(Translator.T("_ACTIVATION_ISSUE_RETRY_LOGIN_TEXT_"), ShellApplication.GetActivationManager().GetLoggedInUserEmail());
                         RetryLoginPanel.Visibility = Visibility.Visible;
@@ -384,11 +381,11 @@ namespace BriroTix.UI.Settings.Controls
             LicenseKeySuggestionsPanelLoginContent.Visibility = Visibility.Collapsed;
             PromotionCouponContent.Visibility = Visibility.Collapsed;
 
-            if (ShellApplication.GetActivationManager().IsLicensed() && ShellApplication.GetActivationManager().IsAccountVerified() && !ShellApplication.GetActivationManager().IsUsingLegacyActivation())
+            if (ShellApplication.GetActivationManager().IsPreviewing() && ShellApplication.GetActivationManager().IsAccountVerified() && !ShellApplication.GetActivationManager().IsUsingLegacyActivation())
             {
                 LicenseKeySuggestionText.Text = string.Format(Translator.T("_ACTIVATION_SUGGESTION_ASSOCIATE_ACCOUNT_"), ShellApplication.GetActivationManager().GetLoggedInUserEmail());
                 LicenseKeySuggestionsPanelLoginContent.Visibility = LicenseKeySuggestionsPanel.Visibility = Visibility.Visible;
-            } else if (!ShellApplication.GetActivationManager().IsTrialUnlockedForever() && PromotionCouponDialog.IsPromotionAvailable()) {
+            } else if (!ShellApplication.GetActivationManager().IsActive() && PromotionCouponDialog.IsPromotionAvailable()) {
                 PromotionCouponContent.Visibility = Visibility.Visible;
                 LicenseKeySuggestionsPanel.Visibility = Visibility.Visible;
             }
@@ -436,10 +433,10 @@ namespace BriroTix.UI.Settings.Controls
             if (ActivateByLicenseKeyDialog != null)
                 return;
 
-            ActivateByLicenseKeyDialog = new KeyEntryDialog { Owner = OwnerWindow };
-            ActivateByLicenseKeyDialog.SetNewKeyActivation(newKeyActivation);
-            ActivateByLicenseKeyDialog.SetSpecialKeyCheck(specialKeyCheck);
-            ActivateByLicenseKeyDialog.SetKeyActivationSuccessAction(ActivateLicense_KeyActivationSuccess);
+            ActivateByLicenseKeyDialog = new EnterKeyWindow { Owner = OwnerWindow };
+            ActivateByLicenseKeyDialog.SupportButtonVisible = newKeyActivation;
+            ActivateByLicenseKeyDialog.ApplyProductKey = specialKeyCheck;
+            ActivateByLicenseKeyDialog.KeyActivationSuccess = ActivateLicense_KeyActivationSuccess;
 
             ActivateByLicenseKeyDialog.Closed += ActivateLicense_Closed;
             this.IsEnabled = false;
@@ -459,7 +456,7 @@ namespace BriroTix.UI.Settings.Controls
         /// </summary>
         private async Task LoginAfterKeyActivation()
         {
-            if (ShellApplication.GetActivationManager().IsLicensed())
+            if (ShellApplication.GetActivationManager().IsPreviewing())
                 await LoginToLicenseForActivation(LoginToLicenseLoadingIcon);
             else
                 await LoginToLicenseForActivation(ResolveByLoginToLicenseLoadingIcon);
@@ -490,7 +487,7 @@ namespace BriroTix.UI.Settings.Controls
                 Owner = Window.GetWindow(this),
                 WindowStartupLocation = WindowStartupLocation.CenterOwner
             };
-            DeactivateKeyDialog.SetConfirmHandler(DeactivateKeyDialog_Confirmed);
+            DeactivateKeyDialog.YesButtonClicked += DeactivateKeyDialog_Confirmed;
             DeactivateKeyDialog.Closed += DeactivateKeyDialog_Closed;
             this.IsEnabled = false;
             DeactivateKeyDialog.Show();
@@ -531,14 +528,14 @@ namespace BriroTix.UI.Settings.Controls
         /// </summary>
         private async void RemoveLicenseButton_Click(object sender, RoutedEventArgs e)
         {
-            if (ShellApplication.GetActivationManager().IsLicensed())
+            if (ShellApplication.GetActivationManager().IsPreviewing())
                 await ShellApplication.GetActivationManager().DeactivateLicense();
             else
                 ShellApplication.GetActivationManager().RemoveLicenseInformation();
 
             RefreshLicenseState();
 
-            ShellApplication.GetNotifier().ShowMessage(Translator.T("License key successfully removed"), "BriroTix");
+            ShellApplication.GetNotifier().ShowInformation(Translator.T("License key successfully removed"), "BriroTix");
         }
 
         private void ResetKeyUsageButton_Click(object sender, RoutedEventArgs e)
@@ -552,7 +549,7 @@ namespace BriroTix.UI.Settings.Controls
                 Owner = Window.GetWindow(this),
                 WindowStartupLocation = WindowStartupLocation.CenterOwner
             };
-            ResetKeyUsageDialog.SetConfirmHandler(ResetKeyUsageDialog_Confirmed);
+            ResetKeyUsageDialog.YesButtonClicked += ResetKeyUsageDialog_Confirmed;
             ResetKeyUsageDialog.Closed += ResetKeyUsageDialog_Closed;
             this.IsEnabled = false;
             ResetKeyUsageDialog.Show();
@@ -588,10 +585,10 @@ namespace BriroTix.UI.Settings.Controls
         private void ResetKeyUsage(Action actionOnSuccess = null, Action actionAtEnd = null)
         {
             ShellApplication.GetActivationManager().ResetActivationKeyUsageCount(
-                BriroTix.Settings.GetSettingsCopy().Activation.LicenseKey,
+                BriroTix.Settings.Instance.Clone().Activation.LicenseKey,
             () =>
             {
-                ShellApplication.GetNotifier().ShowSuccessMessage(Translator.T("_KEY_RESET_SUCCESS_NOTIFICATION_"), "BriroTix");
+                ShellApplication.GetNotifier().ShowSuccess(Translator.T("_KEY_RESET_SUCCESS_NOTIFICATION_"), "BriroTix");
 
                 actionOnSuccess?.Invoke();
                 actionAtEnd?.Invoke();
@@ -599,7 +596,7 @@ namespace BriroTix.UI.Settings.Controls
             },
             (errorMessage) =>
             {
-                ShellApplication.GetNotifier().ShowErrorMessage(string.Format(Translator.T("Failed to reset the usage count of the activation key_ Reason_"), errorMessage));
+                ShellApplication.GetNotifier().ShowError(string.Format(Translator.T("Failed to reset the usage count of the activation key_ Reason_"), errorMessage));
                 actionAtEnd?.Invoke();
             });
         }
@@ -618,7 +615,7 @@ namespace BriroTix.UI.Settings.Controls
         private void ActivateAfterKeyReset()
         {
             // The manager calls RefreshLicenseState through the success callback passed here.
-            ShellApplication.GetActivationManager().ActivateLicenseKey(BriroTix.Settings.GetSettingsCopy().Activation.LicenseKey, true, () => RefreshLicenseState(), null);
+            ShellApplication.GetActivationManager().ActivateLicenseKey(BriroTix.Settings.Instance.Clone().Activation.LicenseKey, true, () => RefreshLicenseState(), null);
         }
 
         /// <summary>
@@ -635,14 +632,14 @@ namespace BriroTix.UI.Settings.Controls
         /// Disables the whole control for the login; the manager's callback hides the given icon,
         /// then the control is re-enabled and refreshed once the login task completes.
         /// </summary>
-        private async Task LoginToLicenseForActivation(LoadingIcon loginLoadingAnimationControl)
+        private async Task LoginToLicenseForActivation(LoadingAnimationControl loginLoadingAnimationControl)
         {
             IsEnabled = false;
 
             loginLoadingAnimationControl.Visibility = Visibility.Visible;
 
             await ShellApplication.GetActivationManager().LoginToLicense(System.Windows.Window.GetWindow(this), 
-                BriroTix.Settings.GetSettingsCopy().Activation.LicenseKey,
+                BriroTix.Settings.Instance.Clone().Activation.LicenseKey,
                 () => loginLoadingAnimationControl.Visibility = Visibility.Collapsed);
 
             IsEnabled = true;
@@ -661,15 +658,15 @@ namespace BriroTix.UI.Settings.Controls
             ValidatingKeyIcon.Visibility = Visibility.Collapsed;
             ValidateActivationButton.IsEnabled = true;
 
-            if (ShellApplication.GetActivationManager().IsActivationValidated())
+            if (ShellApplication.GetActivationManager().IsVisible())
             {
-                ShellApplication.GetNotifier().ShowSuccessMessage(Translator.T("Validation Successful"), "BriroTix");
+                ShellApplication.GetNotifier().ShowSuccess(Translator.T("Validation Successful"), "BriroTix");
             }
-            else if (ShellApplication.GetActivationManager().IsLicensed())
+            else if (ShellApplication.GetActivationManager().IsPreviewing())
             {
-                ShellApplication.GetNotifier().ShowWarningMessage(Translator.T("Could not validate the activation key with the server"));
+                ShellApplication.GetNotifier().ShowWarning(Translator.T("Could not validate the activation key with the server"));
             } else {
-                ShellApplication.GetNotifier().ShowErrorMessage(LicenseStatusText.GetDescribedActivationIssue(ShellApplication.GetActivationManager()));
+                ShellApplication.GetNotifier().ShowError(fdb.edo.bdt(ShellApplication.GetActivationManager()));
             }
             
             RefreshLicenseState();
@@ -682,9 +679,9 @@ namespace BriroTix.UI.Settings.Controls
         private void UseAnotherKeyButton_Click(object sender, RoutedEventArgs e)
         {
             OpenActivateByLicenseKeyDialog(true, (licenseKey) => {
-                if (licenseKey == BriroTix.Settings.GetSettingsCopy().Activation.LicenseKey)
+                if (licenseKey == BriroTix.Settings.Instance.Clone().Activation.LicenseKey)
                 {
-                    ShellApplication.GetNotifier().ShowErrorMessage(Translator.T("_CHANGE_LICENSE_FAILED_ALREADY_IN_USE_"));
+                    ShellApplication.GetNotifier().ShowError(Translator.T("_CHANGE_LICENSE_FAILED_ALREADY_IN_USE_"));
                     return true;
                 }
 
@@ -728,11 +725,11 @@ namespace BriroTix.UI.Settings.Controls
         /// </summary>
         private void UpgradeLicenseKeyButton_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start("https://vendor.example/upgrade-license?license-key=" + Uri.EscapeDataString(BriroTix.Settings.GetSettingsCopy().Activation.LicenseKey ?? string.Empty));
+            Process.Start("https://vendor.example/upgrade-license?license-key=" + Uri.EscapeDataString(BriroTix.Settings.Instance.Clone().Activation.LicenseKey ?? string.Empty));
         }
         private void RenewLicenseKeyButton_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start("https://vendor.example/upgrade-license?license-key=" + Uri.EscapeDataString(BriroTix.Settings.GetSettingsCopy().Activation.LicenseKey ?? string.Empty));
+            Process.Start("https://vendor.example/upgrade-license?license-key=" + Uri.EscapeDataString(BriroTix.Settings.Instance.Clone().Activation.LicenseKey ?? string.Empty));
         }
 
         /// <summary>
@@ -752,7 +749,7 @@ namespace BriroTix.UI.Settings.Controls
             {
                 RefreshActivationButton.IsEnabled = true;
                 RefreshActivationLoadingIcon.Visibility = Visibility.Collapsed;
-                ShellApplication.GetNotifier().ShowMessage(Translator.T("No license changes detected"), "BriroTix");
+                ShellApplication.GetNotifier().ShowInformation(Translator.T("No license changes detected"), "BriroTix");
             }
         }
     }

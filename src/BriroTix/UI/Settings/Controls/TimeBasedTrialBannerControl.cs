@@ -1,7 +1,7 @@
 /*
  * Shows the remaining time-limited trial time in a banner, or collapses the control when there is
- * nothing to show. OnLoaded passes OnLicenseChanged to the activation manager's FcPl and draws the
- * banner once. OnUnloaded passes the same handler method to TcPy. OnLicenseChanged queues
+ * nothing to show. OnLoaded passes OnLicenseChanged to the activation manager's AddTrialTimeChangedHandler and draws the
+ * banner once. OnUnloaded passes the same handler method to RemoveTrialTimeChangedHandler. OnLicenseChanged queues
  * UpdateBanner on the dispatcher, so every redraw runs on the control's UI thread.
  */
 using System;
@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using AppCore;
 using Unclassified.TxLib;
+using Translator = Unclassified.TxLib.Tx;
 
 namespace BriroTix.UI.Settings.Controls
 {
@@ -23,13 +24,13 @@ namespace BriroTix.UI.Settings.Controls
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
-            ShellApplication.GetActivationManager().FcPl(new Action(OnLicenseChanged));
+            ShellApplication.GetActivationManager().AddTrialTimeChangedHandler(new Action(OnLicenseChanged));
             UpdateBanner();
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
-            ShellApplication.GetActivationManager().TcPy(new Action(OnLicenseChanged));
+            ShellApplication.GetActivationManager().RemoveTrialTimeChangedHandler(new Action(OnLicenseChanged));
         }
 
         // Handle license changes
@@ -44,15 +45,15 @@ namespace BriroTix.UI.Settings.Controls
         #region Methods
         private void UpdateBanner()
         {
-            if (!ShellApplication.GetActivationManager().EcPj())
+            if (!ShellApplication.GetActivationManager().IsTimeBasedTrialActive())
             {
                 Visibility = Visibility.Collapsed;
                 return;
             }
 
-            // ccPb yields a nullable TimeSpan; a missing value, zero or a negative span all
+            // GetRemainingTrialTime yields a nullable TimeSpan; a missing value, zero or a negative span all
             // collapse the banner.
-            if (!ShellApplication.GetActivationManager().ccPb().HasValue || ShellApplication.GetActivationManager().ccPb().Value <= TimeSpan.Zero)
+            if (!ShellApplication.GetActivationManager().GetRemainingTrialTime().HasValue || ShellApplication.GetActivationManager().GetRemainingTrialTime().Value <= TimeSpan.Zero)
             {
                 Visibility = Visibility.Collapsed;
                 return;
@@ -62,7 +63,7 @@ namespace BriroTix.UI.Settings.Controls
 
             // Example: 1 h 5 min 9 s gives "01:05:09"; hh is the hours component, so any whole
             // days in the span are not shown.
-            var remainingTime = ShellApplication.GetActivationManager().ccPb().Value.ToString(@"hh\:mm\:ss");
+            var remainingTime = ShellApplication.GetActivationManager().GetRemainingTrialTime().Value.ToString(@"hh\:mm\:ss");
             // The literal "{0}" in the translated text is replaced by plain string replacement,
             // not by string.Format.
             BannerText.Text = Translator.T("_TIME_BASED_TRIAL_SETTINGS_BANNER_").Replace("{0}", remainingTime);

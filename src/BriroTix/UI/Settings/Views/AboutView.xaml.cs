@@ -7,8 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Navigation;
 using Unclassified.TxLib;
-using BriroTix.Core;
-using BriroTix.Diagnostics;
 
 namespace BriroTix.UI.Settings.Views;
 
@@ -17,7 +15,7 @@ namespace BriroTix.UI.Settings.Views;
 /// </summary>
 public partial class AboutView : Page
 {
-    private static ModuleTag _moduleTag = new ModuleTag("10E56");
+    private static Logging.AppLogger _moduleTag = new Logging.AppLogger("10E56");
 
     #region private fields
 
@@ -82,8 +80,8 @@ public partial class AboutView : Page
     private async Task CheckForUpdates(bool manualCheck)
     {
         this.CheckForUpdatesLoadingIcon.Visibility = Visibility.Visible;
-        await AppCore.CheckForUpdatesAsync(Window.GetWindow(this), true, true);
-        bool? checkResult = AppCore.GetUpdateCheckResult();
+        await AppCore.ShellApplication.CheckForUpdatesAsync(Window.GetWindow(this), true, true);
+        bool? checkResult = AppCore.ShellApplication.GetIsNewVersionAvailable();
         if (checkResult.HasValue)
         {
             if (checkResult.Value)
@@ -98,9 +96,9 @@ public partial class AboutView : Page
                 this.CheckForUpdatesLoadingIcon.Visibility = Visibility.Collapsed;
                 // Must agree with NewVersionLabel_MouseDown, which repeats the CanInstallUpdate
                 // test to choose between installing and opening the download page.
-                this.NewVersionLabel.Text = AppCore.GetInstance().CanInstallUpdate() 
+                this.NewVersionLabel.Text = AppCore.ShellApplication.GetAppManager().HasUpdateAvailable() 
                     ? Tx.T("A new version is available_ click here to update")
-                    : string.Format(Tx.T("New version available_click to download_"), AppCore.GetInstance().GetNewVersion());
+                    : string.Format(Tx.T("New version available_click to download_"), AppCore.ShellApplication.GetAppManager().GetLatestVersion());
             }
             else
             {
@@ -137,14 +135,14 @@ public partial class AboutView : Page
 
     private void NewVersionLabel_MouseDown(object sender, MouseButtonEventArgs e)
     {
-        AppCore appCore = AppCore.GetInstance();
-        if (appCore.CanInstallUpdate())
+        var appCore = AppCore.ShellApplication.GetAppManager();
+        if (appCore.HasUpdateAvailable())
         {
-            appCore.InstallUpdate(Window.GetWindow(this), false, true);
+            _ = appCore.InstallUpdateAsync(Window.GetWindow(this), false, true);
         }
         else
         {
-            appCore.OpenDownloadPage();
+            appCore.OpenReleasesPage();
         }
     }
 

@@ -14,18 +14,18 @@ namespace BriroTix.UI.Settings.Views
     /// </summary>
     public partial class ExclusionsView : Page
     {
-        private AddProcessesWindow? _addProcessesWindow;
+        private Windows.SelectProcessesWindow? _addProcessesWindow;
         private bool _isClosing;
         private bool _isLoaded;
         private SettingsWindow _settingsWindow;
         /// <summary>
         /// Hidden rather than Collapsed, so the marker keeps its space in the layout.
         /// </summary>
-        public Visibility ProVersionMarkerVisibility => !Mode.Current.HasFeature(ModeFeature.Exclusions) ? Visibility.Visible : Visibility.Hidden;
+        public Visibility ProVersionMarkerVisibility => !AppCore.ShellApplication.GetActivationManager().IsTopmost() ? Visibility.Visible : Visibility.Hidden;
         public ExclusionsView()
         {
             InitializeComponent();
-            if (!Mode.Current.HasFeature(ModeFeature.Exclusions))
+            if (!AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
                 AddProcessButton.IsEnabled = false;
             }
@@ -33,14 +33,14 @@ namespace BriroTix.UI.Settings.Views
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
-            _settingsWindow = SettingsWindow.Get(this);
+            _settingsWindow = SettingsWindow.GetSettingsWindow(this);
             _settingsWindow.Activated += SettingsWindow_Activated;
-            foreach (string item in BriroTix.Settings.Current.Exclusions.Items)
+            foreach (string item in BriroTix.Settings.Instance.Exclusions.Items)
             {
                 AddManagedProgram(item);
             }
 
-            if (BriroTix.Settings.Current.Exclusions.ExclusionMode == ExclusionsSettings.ExclusionModeType.BlackList)
+            if (BriroTix.Settings.Instance.Exclusions.ExclusionMode == ExclusionsType.ExclusionModeType.BlackList)
             {
                 BlackListCheckbox.IsChecked = true;
             }
@@ -49,7 +49,7 @@ namespace BriroTix.UI.Settings.Views
                 WhiteListCheckbox.IsChecked = true;
             }
 
-            DisableInGameModeToggleSwitch.IsOn = BriroTix.Settings.Current.Exclusions.DisableOnGameMode;
+            DisableInGameModeToggleSwitch.IsOn = BriroTix.Settings.Instance.Exclusions.DisableOnGameMode;
             UpdateControls();
 
             // Set last because setting IsChecked and IsOn above raises the Checked and Toggled
@@ -75,7 +75,7 @@ namespace BriroTix.UI.Settings.Views
             // Activating the settings window closes the add window, except while that window is
             // already closing, which avoids a second Close call from inside its own Closing, or
             // while it asks to stay open.
-            if (_isClosing || (_addProcessesWindow?.IsKeptOpen() ?? false))
+            if (_isClosing || (_addProcessesWindow?.BrowserOpened ?? false))
             {
                 return;
             }
@@ -95,8 +95,8 @@ namespace BriroTix.UI.Settings.Views
 
             // The window receives a new set built from the current items, not the settings list
             // itself.
-            _addProcessesWindow = new AddProcessesWindow(
-                BriroTix.Settings.Current.Exclusions.Items?.ToHashSet())
+            _addProcessesWindow = new Windows.SelectProcessesWindow(
+                BriroTix.Settings.Instance.Exclusions.Items?.ToHashSet())
             {
                 Owner = Window.GetWindow(this)
             };
@@ -104,7 +104,7 @@ namespace BriroTix.UI.Settings.Views
             _addProcessesWindow.Closing += AddProcessesWindow_Closing;
             _addProcessesWindow.Closed += AddProcessesWindow_Closed;
 
-            _addProcessesWindow.SubscribeProcessesAdded(AddProcessesWindow_ProcessesAdded);
+            _addProcessesWindow.SelectedProgramFileChanged += AddProcessesWindow_ProcessesAdded;
             _addProcessesWindow.Show();
         }
 
@@ -112,7 +112,7 @@ namespace BriroTix.UI.Settings.Views
         {
             // Choosing a mode needs at least one program. With an empty list the mode choice is
             // disabled and the hint is shown.
-            if (BriroTix.Settings.Current.Exclusions.Items.Any())
+            if (BriroTix.Settings.Instance.Exclusions.Items.Any())
             {
                 RequestAddProcessesNote.Visibility = Visibility.Collapsed;
                 ExclusionModes.IsEnabled = true;
@@ -126,17 +126,17 @@ namespace BriroTix.UI.Settings.Views
 
         public bool ContainsInExclusionManagedPrograms(string programName)
         {
-            return BriroTix.Settings.Current.Exclusions.Items.Any(exclusionsItem => programName == exclusionsItem);
+            return BriroTix.Settings.Instance.Exclusions.Items.Any(exclusionsItem => programName == exclusionsItem);
         }
 
         private void AddManagedProgram(string programName)
         {
-            ExclusionContainer exclusionSetting = new ExclusionContainer(programName)
+            Controls.ProcessItemControl exclusionSetting = new Controls.ProcessItemControl(programName)
             {
                 MinWidth = 460
             };
 
-            exclusionSetting.SubscribeDeleted(ExclusionSetting_Deleted);
+            exclusionSetting.AddDeleteRequested(ExclusionSetting_Deleted);
 
             ProgramsListView.Items.Add(new ListViewItem
             {
@@ -147,7 +147,7 @@ namespace BriroTix.UI.Settings.Views
         private void
             ExclusionSetting_Deleted(object? sender, EventArgs e)
         {
-            if (sender is not ExclusionContainer row)
+            if (sender is not Controls.ProcessItemControl row)
             {
                 return;
             }
@@ -155,16 +155,16 @@ namespace BriroTix.UI.Settings.Views
             // The row's parent is the ListViewItem wrapper created in AddManagedProgram, so
             // removing it takes the whole entry out of the list.
             ProgramsListView.Items.Remove(row.Parent);
-            BriroTix.Settings.Current.Exclusions.Items.Remove(row.GetProgramName());
+            BriroTix.Settings.Instance.Exclusions.Items.Remove(row.GetProcessName());
 
             UpdateControls();
             BriroTix.Settings.Save();
-            IPCSystem.Get()?.Send(new DimBehaviorConfigChangedMessage());
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.ApplyExclusionMode));
         }
 
         private void AddProcessesWindow_ProcessesAdded(object? sender, EventArgs e)
         {
-            AddProcessesWindow? allProcessesWindow = sender as AddProcessesWindow;
+            Windows.SelectProcessesWindow? allProcessesWindow = sender as Windows.SelectProcessesWindow;
             if (allProcessesWindow == null)
             {
                 return;
@@ -172,15 +172,15 @@ namespace BriroTix.UI.Settings.Views
 
             // A program already in the list is ignored, so no duplicate row or settings entry is
             // added.
-            if (ContainsInExclusionManagedPrograms(allProcessesWindow.GetSelectedProgram()))
+            if (ContainsInExclusionManagedPrograms(allProcessesWindow.SelectedProgramFile))
             {
                 return;
             }
 
-            AddManagedProgram(allProcessesWindow.GetSelectedProgram());
-            BriroTix.Settings.Current.Exclusions.Items.Add(allProcessesWindow.GetSelectedProgram());
+            AddManagedProgram(allProcessesWindow.SelectedProgramFile);
+            BriroTix.Settings.Instance.Exclusions.Items.Add(allProcessesWindow.SelectedProgramFile);
             UpdateControls();
-            DimBehaviorController.Get().CheckDimConditions();
+            Hcit.WindowManager.ApplyExclusionMode();
             BriroTix.Settings.Save();
         }
 
@@ -191,8 +191,8 @@ namespace BriroTix.UI.Settings.Views
                 return;
             }
 
-            BriroTix.Settings.Current.Exclusions.ExclusionMode = ExclusionsSettings.ExclusionModeType.BlackList;
-            DimBehaviorController.Get().CheckDimConditions();
+            BriroTix.Settings.Instance.Exclusions.ExclusionMode = ExclusionsType.ExclusionModeType.BlackList;
+            Hcit.WindowManager.ApplyExclusionMode();
         }
 
         private void WhiteListCheckbox_Checked(object sender, RoutedEventArgs e)
@@ -202,8 +202,8 @@ namespace BriroTix.UI.Settings.Views
                 return;
             }
 
-            BriroTix.Settings.Current.Exclusions.ExclusionMode = ExclusionsSettings.ExclusionModeType.WhiteList;
-            DimBehaviorController.Get().CheckDimConditions();
+            BriroTix.Settings.Instance.Exclusions.ExclusionMode = ExclusionsType.ExclusionModeType.WhiteList;
+            Hcit.WindowManager.ApplyExclusionMode();
         }
 
         private void DisableOnGameModeToggleSwitch_Toggled(object sender, RoutedEventArgs e)
@@ -213,20 +213,20 @@ namespace BriroTix.UI.Settings.Views
                 return;
             }
 
-            BriroTix.Settings.Current.Exclusions.DisableOnGameMode = DisableInGameModeToggleSwitch.IsOn;
-            if (BriroTix.Settings.Current.Exclusions.DisableOnGameMode)
+            BriroTix.Settings.Instance.Exclusions.DisableOnGameMode = DisableInGameModeToggleSwitch.IsOn;
+            if (BriroTix.Settings.Instance.Exclusions.DisableOnGameMode)
             {
-                DimBehaviorController.Get().StartOrStopGameModeMonitor();
+                Hcit.WindowManager.EnableGameModeCheck();
             }
             else
             {
-                DimBehaviorController.Get().TurnOffGameMode();
+                Hcit.WindowManager.DisableGameModeCheck();
             }
         }
 
         private void GoPro_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            _settingsWindow.SelectTab(ETab.Upgrade);
+            _settingsWindow.ShowView(global::Views.WindowView.LicenseView);
         }
 
         private void AddProcessesWindow_Closing(object? sender, CancelEventArgs e)

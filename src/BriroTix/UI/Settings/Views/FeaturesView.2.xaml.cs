@@ -15,18 +15,16 @@ using System.Windows.Input;
 using AppCore;
 using ConfirmDialogs;
 using Hcit;
-using l0S;
-using lMt;
-using LPD;
 using Logging;
 using ModernWpf.Controls;
-using OcB3;
-using Placement;
+using IpcMessages;
 using Views;
 using Wpf.Helpers;
 using BriroTix.DataUnits;
 using YcS0;
-using static BriroTix.Settings.Behaviors.Clicks;
+using ScreenSide = Locations.PreferredSide;
+using BriroTix.Ui.Settings.Views.Windows.FeaturesView;
+using static BriroTix.Settings.FeaturesType.AnchorType;
 using MessageBox = System.Windows.MessageBox;
 
 namespace BriroTix.UI.Settings.Views {
@@ -49,7 +47,7 @@ namespace BriroTix.UI.Settings.Views {
         /// alignment either way. The value is computed on every read and this class raises no
         /// change notification, so the binding shows the state from when it was evaluated.
         /// </summary>
-        public Visibility ProVersionMarkerVisibility => ShellApplication.GetActivationManager().HasUnlockedTrialOrProVersion() ? Visibility.Hidden : Visibility.Visible;
+        public Visibility ProVersionMarkerVisibility => ShellApplication.GetActivationManager().IsTopmost() ? Visibility.Hidden : Visibility.Visible;
         /// <summary>
         /// Order matters here. Premium controls are disabled first, so later checks such as
         /// ShowPreviewOnMouseHover.IsEnabled see the license state. Each slider's label helper runs
@@ -61,7 +59,7 @@ namespace BriroTix.UI.Settings.Views {
             WpfHelpers.SetLongToolTipDuration(AutomoveAlgorithmStackpanel);
 
             // 如果不是专业版/试用期，禁用某些功能
-            if (!ShellApplication.GetActivationManager().HasUnlockedTrialOrProVersion()) {
+            if (!ShellApplication.GetActivationManager().IsTopmost()) {
                 // Only IsEnabled changes here. The switches still receive their saved values
                 // below, so a free user sees the stored state greyed out rather than reset.
                 DisableTopMostWhenMaximizedSwitch.IsEnabled = false;
@@ -91,6 +89,7 @@ namespace BriroTix.UI.Settings.Views {
                 KeepResizeRatioCheckbox.IsEnabled = false;
                 AutoDisableWhenWindowDark.IsEnabled = false;
                 GlassModeFilterImages.IsEnabled = false;
+                GlassModeUseGpuAcceleration.IsEnabled = false;
                 EnableMouseInteractCheckbox.IsEnabled = false;
                 DefaultOpacityLevelSlider.IsEnabled = false;
                 DefaultOpacityLevelSliderText.IsEnabled = false;
@@ -110,30 +109,30 @@ namespace BriroTix.UI.Settings.Views {
                 AnchorMiddleClickCombo.IsEnabled = false;
             }
 
-            // Every control reads through BriroTix.Settings.Get(), and the handlers below write
+            // Every control reads through BriroTix.Settings.Instance, and the handlers below write
             // through the same call. This page and the apply methods therefore read and write one
             // set of values.
-            HighLightTopMostWinCheckbox.IsOn = BriroTix.Settings.Get().Features.SetTop.HighLight;
-            DisableTopMostWhenMaximizedSwitch.IsOn = BriroTix.Settings.Get().Features.SetTop.DisableWhenMaximized;
-            SetTopShowNotificationCheckbox.IsOn = BriroTix.Settings.Get().Features.SetTop.ShowToggledHotKeyNotification;
+            HighLightTopMostWinCheckbox.IsOn = BriroTix.Settings.Instance.Features.SetTop.HighLight;
+            DisableTopMostWhenMaximizedSwitch.IsOn = BriroTix.Settings.Instance.Features.SetTop.DisableWhenMaximized;
+            SetTopShowNotificationCheckbox.IsOn = BriroTix.Settings.Instance.Features.SetTop.ShowToggledHotKeyNotification;
             // The stored highlight color is converted to a WPF color for the picker.
             // TopModeBorderColorPicker_OnColorChanged converts it back into the settings color
             // type.
-            TopModeBorderColorPicker.SelectedColor = BriroTix.Settings.Get().Features.SetTop.HighLightColor.AsWindowsMediaColor();
-            SetTopDefaultBorderWidthSlider.Value = BriroTix.Settings.Get().Features.SetTop.BorderThickness;
+            TopModeBorderColorPicker.SelectedColor = BriroTix.Settings.Instance.Features.SetTop.HighLightColor.AsWindowsMediaColor();
+            SetTopDefaultBorderWidthSlider.Value = BriroTix.Settings.Instance.Features.SetTop.BorderThickness;
             // The label is filled here because SetTopDefaultBorderWidthSlider_OnValueChanged
             // returns before updating the text while _inited is false.
             OnSetTopBorderWidthSliderUpdated();
 
-            CropHideWhenApplyCheckbox.IsOn = BriroTix.Settings.Get().Features.Shrink.HideWindowWhenCropping;
-            EnableSmartDragCheckbox.IsOn = BriroTix.Settings.Get().Features.Shrink.EnableSmartDrag;
-            ShrinkDefaultSizeSlider.Value = BriroTix.Settings.Get().Features.Shrink.ShrinkDefaultSize;
+            CropHideWhenApplyCheckbox.IsOn = BriroTix.Settings.Instance.Features.Shrink.HideWindowWhenCropping;
+            EnableSmartDragCheckbox.IsOn = BriroTix.Settings.Instance.Features.Shrink.EnableSmartDrag;
+            ShrinkDefaultSizeSlider.Value = BriroTix.Settings.Instance.Features.Shrink.ShrinkDefaultSize;
             // Fills the dp and percentage labels. A stored 105 shows 105dp and 100%.
             OnShrinkDefaultSizeSliderUpdated();
-            EnableLivePreviewCheckbox.IsOn = BriroTix.Settings.Get().Features.Shrink.EnableLivePreview;
-            ShrinkShowOriginalWindowCheckbox.IsOn = BriroTix.Settings.Get().Features.Shrink.ShowOriginalWindow;
+            EnableLivePreviewCheckbox.IsOn = BriroTix.Settings.Instance.Features.Shrink.EnableLivePreview;
+            ShrinkShowOriginalWindowCheckbox.IsOn = BriroTix.Settings.Instance.Features.Shrink.ShowOriginalWindow;
 
-            ShowPreviewOnMouseHover.IsOn = BriroTix.Settings.Get().Features.Shrink.ShowPreviewOnMouseHover;
+            ShowPreviewOnMouseHover.IsOn = BriroTix.Settings.Instance.Features.Shrink.ShowPreviewOnMouseHover;
             // Mirrors ShowPreviewOnMouseHover_OnToggled at startup: the hover preview size slider
             // and the maximum size slider are disabled when hover previews are off. The IsEnabled
             // check leaves out the free-user case, where both sliders were already disabled above.
@@ -141,46 +140,47 @@ namespace BriroTix.UI.Settings.Views {
                 ShrinkHoverPreviewSizeSlider.IsEnabled = false;
                 ShrinkBoxSizeForPreviewSlider.IsEnabled = false;
             }
-            ShrinkEnableAutoPositionCheckbox.IsOn = BriroTix.Settings.Get().Features.Shrink.AutoPosition;
-            EnableMouseInteractReadModeCheckbox.IsOn = BriroTix.Settings.Get().Features.Shrink.EnableInteractReadMode;
-            ShrinkHoverPreviewSizeSlider.Value = BriroTix.Settings.Get().Features.Shrink.ShrinkHoverPreviewSize;
+            ShrinkEnableAutoPositionCheckbox.IsOn = BriroTix.Settings.Instance.Features.Shrink.AutoPosition;
+            EnableMouseInteractReadModeCheckbox.IsOn = BriroTix.Settings.Instance.Features.Shrink.EnableInteractReadMode;
+            ShrinkHoverPreviewSizeSlider.Value = BriroTix.Settings.Instance.Features.Shrink.ShrinkHoverPreviewSize;
             // Percentage is relative to 520, so a stored 260 shows 260dp and 50%.
             OnShrinkHoverPreviewSizeSliderUpdated();
-            ShrinkBoxSizeForPreviewSlider.Value = BriroTix.Settings.Get().Features.Shrink.MaximumSizeForHoverPreview;
+            ShrinkBoxSizeForPreviewSlider.Value = BriroTix.Settings.Instance.Features.Shrink.MaximumSizeForHoverPreview;
             // Percentage is relative to 120, so a stored 60 shows 60dp and 50%.
             OnShrinkBoxSizeForPreviewSliderUpdated();
-            KeepResizeRatioCheckbox.IsOn = BriroTix.Settings.Get().Features.Shrink.KeepResizeRatio;
-            EnableMouseInteractCheckbox.IsOn = BriroTix.Settings.Get().Features.Shrink.EnableMouseInteract;
-            AlwaysShowTitleBarCheckbox.IsOn = BriroTix.Settings.Get().Features.Shrink.AlwaysShowTitleBar;
-            EnableTitleBarCheckbox.IsOn = BriroTix.Settings.Get().Features.Shrink.ShowTitlebar;
+            KeepResizeRatioCheckbox.IsOn = BriroTix.Settings.Instance.Features.Shrink.KeepResizeRatio;
+            EnableMouseInteractCheckbox.IsOn = BriroTix.Settings.Instance.Features.Shrink.EnableMouseInteract;
+            AlwaysShowTitleBarCheckbox.IsOn = BriroTix.Settings.Instance.Features.Shrink.AlwaysShowTitleBar;
+            EnableTitleBarCheckbox.IsOn = BriroTix.Settings.Instance.Features.Shrink.ShowTitlebar;
             // The always-show switch is disabled whenever the title bar switch is off.
             // EnableTitlebarCheckbox_OnToggled applies the same rule on later toggles.
             if (!EnableTitleBarCheckbox.IsOn)
                 AlwaysShowTitleBarCheckbox.IsEnabled = false;
 
-            DarkModeAvoidInvertingImagesColors.IsOn = BriroTix.Settings.Get().Features.DarkMode.FilterImagesV2;
-            DarkModeKeepColors.IsOn = BriroTix.Settings.Get().Features.DarkMode.FixColors;
-            AutoDisableWhenWindowDark.IsOn = BriroTix.Settings.Get().Features.DarkMode.AutoDisable;
+            DarkModeAvoidInvertingImagesColors.IsOn = BriroTix.Settings.Instance.Features.DarkMode.FilterImagesV2;
+            DarkModeKeepColors.IsOn = BriroTix.Settings.Instance.Features.DarkMode.FixColors;
+            AutoDisableWhenWindowDark.IsOn = BriroTix.Settings.Instance.Features.DarkMode.AutoDisable;
 
             // OpacityLevel is stored as 0 to 255 and the slider works in 0.1 to 1, so the value is
             // divided by 255.0 as a floating value: a stored 204 becomes 0.8 and the label shows
             // 80%. Slider coerces anything below its minimum, so a stored value of 25 or less sits
             // at 0.1.
-            DefaultOpacityLevelSlider.Value = BriroTix.Settings.Get().Features.OpacityMode.OpacityLevel / 255.0;
+            DefaultOpacityLevelSlider.Value = BriroTix.Settings.Instance.Features.OpacityMode.OpacityLevel / 255.0;
             OnDefaultOpacitySliderValueUpdated();
 
-            OpacityOnMouseAwayCheckbox.IsOn = BriroTix.Settings.Get().Features.OpacityMode.DisableWhenMouseAbove;
-            OpacityShowHotKeyNotification.IsOn = BriroTix.Settings.Get().Features.OpacityMode.ShowClickThroughToggledHotKeyNotification;
+            OpacityOnMouseAwayCheckbox.IsOn = BriroTix.Settings.Instance.Features.OpacityMode.DisableWhenMouseAbove;
+            OpacityShowHotKeyNotification.IsOn = BriroTix.Settings.Instance.Features.OpacityMode.ShowClickThroughToggledHotKeyNotification;
 
-            GlassModeFilterImages.IsOn = BriroTix.Settings.Get().Features.GlassMode.FilterImages;
+            GlassModeFilterImages.IsOn = BriroTix.Settings.Instance.Features.GlassMode.FilterImages;
+            GlassModeUseGpuAcceleration.IsOn = BriroTix.Settings.Instance.Features.GlassMode.EnableGpuAcceleration;
 
-            AnchorEnableByDefault.IsOn = BriroTix.Settings.Get().Features.Anchor.Enabled;
-            AnchorsHideFromTaskbarWhenShown.IsOn = BriroTix.Settings.Get().Features.Anchor.HideInTaskbarWhenShown;
+            AnchorEnableByDefault.IsOn = BriroTix.Settings.Instance.Features.Anchor.Enabled;
+            AnchorsHideFromTaskbarWhenShown.IsOn = BriroTix.Settings.Instance.Features.Anchor.HideInTaskbarWhenShown;
 
             // Each combo item stands for a number, and 0 means Unlimited. Any value outside 0 to
             // 10, such as 15 or -1, also selects Unlimited.
             // MaximumAnchorsAmountCombobox_OnSelectionChanged maps the selection back to a number.
-            switch (BriroTix.Settings.Get().Features.Anchor.AnchorMaxCount) {
+            switch (BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount) {
                 case 0: {
                     MaximumAnchorsAmountCombobox.SelectedItem = UnlimitedAnchors;
                     break;
@@ -254,7 +254,7 @@ namespace BriroTix.UI.Settings.Views {
 
             // An AutoMoveAlgorithm value other than the three listed cases selects no item, and
             // the combo box stays empty.
-            switch (BriroTix.Settings.Get().Features.Anchor.AutoMoveAlgorithm) {
+            switch (BriroTix.Settings.Instance.Features.Anchor.AutoMoveAlgorithm) {
                 case AutoMoveAlgorithmType.Auto: {
                     AnchorAutoMoveAutoItem.IsSelected = true;
                     break;
@@ -271,7 +271,7 @@ namespace BriroTix.UI.Settings.Views {
 
             // The default case comes first in the source, but C# uses it only when neither Left
             // nor Right matches. None and any unknown value both select the None item.
-            switch (BriroTix.Settings.Get().Features.Anchor.PreferredLocation) {
+            switch (BriroTix.Settings.Instance.Features.Anchor.PreferredLocation) {
                 default: {
                     AnchorNoneScreenItem.IsSelected = true;
                     break;
@@ -289,7 +289,7 @@ namespace BriroTix.UI.Settings.Views {
             // Right click offers OpenMenu, MinimizeWindow and CloseWindow, and any other stored
             // value, such as None, selects no item. Middle click below offers None in place of
             // OpenMenu.
-            switch (BriroTix.Settings.Get().Features.Anchor.RightClickOperation) {
+            switch (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation) {
                 case ClickOperationType.OpenMenu: {
                     AnchorRightClickOpenMenuItem.IsSelected = true;
                     break;
@@ -303,7 +303,7 @@ namespace BriroTix.UI.Settings.Views {
                     break;
                 }
             }
-            switch (BriroTix.Settings.Get().Features.Anchor.MiddleClickOperation) {
+            switch (BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation) {
                 case ClickOperationType.None: {
                     AnchorMiddleClickNoneItem.IsSelected = true;
                     break;
@@ -317,8 +317,8 @@ namespace BriroTix.UI.Settings.Views {
                     break;
                 }
             }
-            AnchorShowHoverPreview.IsOn = BriroTix.Settings.Get().Features.Anchor.ShowPreviewOnMouseHover;
-            AnchorAutoMove.IsOn = BriroTix.Settings.Get().Features.Anchor.EnableAutoMove;
+            AnchorShowHoverPreview.IsOn = BriroTix.Settings.Instance.Features.Anchor.ShowPreviewOnMouseHover;
+            AnchorAutoMove.IsOn = BriroTix.Settings.Instance.Features.Anchor.EnableAutoMove;
 
             // Set last, so every guarded handler stays silent while the controls above are loaded.
             _inited = true;
@@ -361,13 +361,13 @@ namespace BriroTix.UI.Settings.Views {
         /// </summary>
         private void HighLightTopMostWinCheckbox_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.SetTop.HighLight = HighLightTopMostWinCheckbox.IsOn;
+            BriroTix.Settings.Instance.Features.SetTop.HighLight = HighLightTopMostWinCheckbox.IsOn;
             WindowManager.ApplyHighlightOption();
         }
 
         private void DisableTopMostWhenMaximizedSwitch_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.SetTop.DisableWhenMaximized = DisableTopMostWhenMaximizedSwitch.IsOn;
+            BriroTix.Settings.Instance.Features.SetTop.DisableWhenMaximized = DisableTopMostWhenMaximizedSwitch.IsOn;
             WindowManager.ApplyDisableWhenMaximized();
         }
 
@@ -377,8 +377,8 @@ namespace BriroTix.UI.Settings.Views {
         /// before highlights are refreshed.
         /// </summary>
         private void ClearTopModeBorderColorLink_OnLinkClicked(object sender, RoutedEventArgs e) {
-            BriroTix.Settings.Get().Features.SetTop.HighLightColor = new Color(255, 0, 0, 255);
-            TopModeBorderColorPicker.SelectedColor = BriroTix.Settings.Get().Features.SetTop.HighLightColor.AsWindowsMediaColor();
+            BriroTix.Settings.Instance.Features.SetTop.HighLightColor = new Color(255, 0, 0, 255);
+            TopModeBorderColorPicker.SelectedColor = BriroTix.Settings.Instance.Features.SetTop.HighLightColor.AsWindowsMediaColor();
 
             WindowManager.RefreshHighlights();
         }
@@ -387,17 +387,17 @@ namespace BriroTix.UI.Settings.Views {
             if (!_inited) return;
             // Converts the picker's WPF color into the settings color type before the highlights
             // are redrawn.
-            BriroTix.Settings.Get().Features.SetTop.HighLightColor = new Color(TopModeBorderColorPicker.SelectedColor, true);
+            BriroTix.Settings.Instance.Features.SetTop.HighLightColor = new Color(TopModeBorderColorPicker.SelectedColor, true);
             WindowManager.RefreshHighlights();
         }
 
         private void SetTopShowNotificationCheckbox_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.SetTop.ShowToggledHotKeyNotification = SetTopShowNotificationCheckbox.IsOn;
+            BriroTix.Settings.Instance.Features.SetTop.ShowToggledHotKeyNotification = SetTopShowNotificationCheckbox.IsOn;
             // After saving, sends CommandMessage(27) to the IPC server. The null-conditional call
             // skips this when GetIpcServer returns null. Several handlers below send the same
             // message after saving.
-            ShellApplication.GetIpcServer()?.OnHotKeyTriggered(new CommandMessage(27));
+            ShellApplication.GetIpcServer()?.QueueCommand(new CommandMessage(27));
         }
 
         /// <summary>
@@ -405,7 +405,7 @@ namespace BriroTix.UI.Settings.Views {
         /// slider position.
         /// </summary>
         private void OnSetTopBorderWidthSliderUpdated() {
-            SetTopDefaultBorderWidthSliderText.Text = $"{BriroTix.Settings.Get().Features.SetTop.BorderThickness}";
+            SetTopDefaultBorderWidthSliderText.Text = $"{BriroTix.Settings.Instance.Features.SetTop.BorderThickness}";
         }
 
         private void SetTopDefaultBorderWidthSlider_OnValueChanged(object sender,
@@ -415,7 +415,7 @@ namespace BriroTix.UI.Settings.Views {
 
             // Rounds to two decimals. A slider at 2.456 is saved and displayed as 2.46, while the
             // slider itself keeps 2.456.
-            BriroTix.Settings.Get().Features.SetTop.BorderThickness = Math.Round(SetTopDefaultBorderWidthSlider.Value, 2);
+            BriroTix.Settings.Instance.Features.SetTop.BorderThickness = Math.Round(SetTopDefaultBorderWidthSlider.Value, 2);
             OnSetTopBorderWidthSliderUpdated();
 
             WindowManager.RefreshHighlights();
@@ -424,20 +424,20 @@ namespace BriroTix.UI.Settings.Views {
         private void ResetSetTopDefaultBorderWidthSlider_OnLinkClicked(object sender, RoutedEventArgs e) {
             // Setting the slider afterwards raises ValueChanged when the value actually changes,
             // and that handler saves the same value again and refreshes the highlights.
-            BriroTix.Settings.Get().Features.SetTop.BorderThickness = 2;
-            SetTopDefaultBorderWidthSlider.Value = BriroTix.Settings.Get().Features.SetTop.BorderThickness;
+            BriroTix.Settings.Instance.Features.SetTop.BorderThickness = 2;
+            SetTopDefaultBorderWidthSlider.Value = BriroTix.Settings.Instance.Features.SetTop.BorderThickness;
             OnSetTopBorderWidthSliderUpdated();
         }
 
         private void CropHideWhenApplyCheckbox_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
             // Only stores the flag; no apply call follows.
-            BriroTix.Settings.Get().Features.Shrink.HideWindowWhenCropping = CropHideWhenApplyCheckbox.IsOn;
+            BriroTix.Settings.Instance.Features.Shrink.HideWindowWhenCropping = CropHideWhenApplyCheckbox.IsOn;
         }
 
         private void EnableLivePreviewCheckbox_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.Shrink.EnableLivePreview = EnableLivePreviewCheckbox.IsOn;
+            BriroTix.Settings.Instance.Features.Shrink.EnableLivePreview = EnableLivePreviewCheckbox.IsOn;
             // The argument to SetCompactMode differs between handlers: true here and for the title
             // bar, read mode and smart drag, false for hover preview, resize ratio, original
             // window and mouse interaction. Keep each handler's value when editing.
@@ -446,13 +446,13 @@ namespace BriroTix.UI.Settings.Views {
 
         private void AlwaysShowTitleBarCheckbox_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.Shrink.AlwaysShowTitleBar = AlwaysShowTitleBarCheckbox.IsOn;
+            BriroTix.Settings.Instance.Features.Shrink.AlwaysShowTitleBar = AlwaysShowTitleBarCheckbox.IsOn;
             WindowManager.SetCompactMode(true);
         }
 
         private void EnableTitlebarCheckbox_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.Shrink.ShowTitlebar = EnableTitleBarCheckbox.IsOn;
+            BriroTix.Settings.Instance.Features.Shrink.ShowTitlebar = EnableTitleBarCheckbox.IsOn;
             // Enables or disables the always-show switch to match the title bar switch, the same
             // rule the constructor applies at load.
             AlwaysShowTitleBarCheckbox.IsEnabled = EnableTitleBarCheckbox.IsOn;
@@ -460,13 +460,13 @@ namespace BriroTix.UI.Settings.Views {
         }
         private void ShrinkEnableAutoPositionCheckbox_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.Shrink.AutoPosition = ShrinkEnableAutoPositionCheckbox.IsOn;
+            BriroTix.Settings.Instance.Features.Shrink.AutoPosition = ShrinkEnableAutoPositionCheckbox.IsOn;
             WindowManager.ApplyShrinkPosition();
         }
 
         private void ShowPreviewOnMouseHover_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.Shrink.ShowPreviewOnMouseHover = ShowPreviewOnMouseHover.IsOn;
+            BriroTix.Settings.Instance.Features.Shrink.ShowPreviewOnMouseHover = ShowPreviewOnMouseHover.IsOn;
             // The chained assignment turns both hover size sliders on or off with the switch,
             // matching the startup check in the constructor.
             ShrinkHoverPreviewSizeSlider.IsEnabled = ShrinkBoxSizeForPreviewSlider.IsEnabled = ShowPreviewOnMouseHover.IsOn;
@@ -475,25 +475,25 @@ namespace BriroTix.UI.Settings.Views {
 
         private void KeepResizeRatioCheckbox_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.Shrink.KeepResizeRatio = KeepResizeRatioCheckbox.IsOn;
+            BriroTix.Settings.Instance.Features.Shrink.KeepResizeRatio = KeepResizeRatioCheckbox.IsOn;
             WindowManager.SetCompactMode(false);
         }
 
         private void ShrinkShowOriginalWindowCheckbox_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.Shrink.ShowOriginalWindow = ShrinkShowOriginalWindowCheckbox.IsOn;
+            BriroTix.Settings.Instance.Features.Shrink.ShowOriginalWindow = ShrinkShowOriginalWindowCheckbox.IsOn;
             WindowManager.SetCompactMode(false);
         }
 
         private void EnableMouseInteractCheckbox_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.Shrink.EnableMouseInteract = EnableMouseInteractCheckbox.IsOn;
+            BriroTix.Settings.Instance.Features.Shrink.EnableMouseInteract = EnableMouseInteractCheckbox.IsOn;
             WindowManager.SetCompactMode(false);
         }
 
         private void EnableMouseInteractReadModeCheckbox_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.Shrink.EnableInteractReadMode = EnableMouseInteractReadModeCheckbox.IsOn;
+            BriroTix.Settings.Instance.Features.Shrink.EnableInteractReadMode = EnableMouseInteractReadModeCheckbox.IsOn;
             WindowManager.SetCompactMode(true);
         }
 
@@ -501,17 +501,17 @@ namespace BriroTix.UI.Settings.Views {
         /// The open configure-apps window, or null. The click handler uses it to allow one window
         /// at a time, and OnMouseInteractConfigureAppsWindowClosed clears it.
         /// </summary>
-        private AppsPickerWindow? _mouseInteractConfigureAppsWindow;
+        private PipConfigureAppsWindow? _mouseInteractConfigureAppsWindow;
         private void MouseInteractConfigureAppsButton_OnLinkClicked(object sender, RoutedEventArgs e) {
             // open new window
             if (_mouseInteractConfigureAppsWindow != null) return;
             // Setting Owner keeps the picker above the settings window and closes it when the
             // settings window closes.
-            var uiHostedxWindow = new AppsPickerWindow {Owner = Window.GetWindow(this)};
+            var uiHostedxWindow = new PipConfigureAppsWindow {Owner = Window.GetWindow(this)};
             // The callback switches mouse interaction off. Because _inited is true by then, that
             // raises EnableMouseInteractCheckbox_OnToggled, which saves false and reapplies
             // compact mode.
-            uiHostedxWindow.RegisterBeingDestroyedHandler(() => { EnableMouseInteractCheckbox.IsOn = false; }); // unchecked
+            uiHostedxWindow.OnNoAppSelected = () => { EnableMouseInteractCheckbox.IsOn = false; }; // unchecked
             _mouseInteractConfigureAppsWindow = uiHostedxWindow;
             _mouseInteractConfigureAppsWindow.Closed += OnMouseInteractConfigureAppsWindowClosed;
             _mouseInteractConfigureAppsWindow.Show();
@@ -524,12 +524,12 @@ namespace BriroTix.UI.Settings.Views {
 
         private void EnableSmartDragCheckbox_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.Shrink.EnableSmartDrag = EnableSmartDragCheckbox.IsOn;
+            BriroTix.Settings.Instance.Features.Shrink.EnableSmartDrag = EnableSmartDragCheckbox.IsOn;
             // The tip dialog appears only when smart drag has just been turned on and
             // ShowMouseInteractTipDialog is still set. Turning it off never shows the tip.
-            if (BriroTix.Settings.Get().Features.Shrink.EnableSmartDrag &&
-                BriroTix.Settings.Get().Features.Shrink.ShowMouseInteractTipDialog)
-                TipDialogService.ShowSmartDragTipOpenRestoreOriginalWindowSizeAndPos();
+            if (BriroTix.Settings.Instance.Features.Shrink.EnableSmartDrag &&
+                BriroTix.Settings.Instance.Features.Shrink.ShowMouseInteractTipDialog)
+                BriroTix.UI.Features.ShrinkBox.ShrinkPIPTipDialog.ShowTipDialog();
             WindowManager.SetCompactMode(true);
         }
 
@@ -546,28 +546,28 @@ namespace BriroTix.UI.Settings.Views {
             // Labels refresh before saving. The setting keeps the truncated integer, so 390.7 is
             // stored as 390.
             OnShrinkHoverPreviewSizeSliderUpdated();
-            BriroTix.Settings.Get().Features.Shrink.ShrinkHoverPreviewSize = (int)ShrinkHoverPreviewSizeSlider.Value;
-            ShellApplication.GetIpcServer()?.OnHotKeyTriggered(new CommandMessage(27));
+            BriroTix.Settings.Instance.Features.Shrink.ShrinkHoverPreviewSize = (int)ShrinkHoverPreviewSizeSlider.Value;
+            ShellApplication.GetIpcServer()?.QueueCommand(new CommandMessage(27));
         }
 
         private void DarkModeAvoidInvertingImagesColors_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.DarkMode.FilterImagesV2 = DarkModeAvoidInvertingImagesColors.IsOn;
-            ShellApplication.GetIpcServer()?.OnHotKeyTriggered(new CommandMessage(27));
+            BriroTix.Settings.Instance.Features.DarkMode.FilterImagesV2 = DarkModeAvoidInvertingImagesColors.IsOn;
+            ShellApplication.GetIpcServer()?.QueueCommand(new CommandMessage(27));
         }
 
         private void DarkModeKeepColors_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.DarkMode.FixColors = DarkModeKeepColors.IsOn;
-            ShellApplication.GetIpcServer()?.OnHotKeyTriggered(new CommandMessage(27));
+            BriroTix.Settings.Instance.Features.DarkMode.FixColors = DarkModeKeepColors.IsOn;
+            ShellApplication.GetIpcServer()?.QueueCommand(new CommandMessage(27));
         }
 
         private void ShrinkBoxSizeForPreviewSlider_OnValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
             if (!_inited) return;
             OnShrinkBoxSizeForPreviewSliderUpdated();
             // Saves the truncated slider value, just like the hover size handler.
-            BriroTix.Settings.Get().Features.Shrink.MaximumSizeForHoverPreview = (int)ShrinkBoxSizeForPreviewSlider.Value;
-            ShellApplication.GetIpcServer()?.OnHotKeyTriggered(new CommandMessage(27));
+            BriroTix.Settings.Instance.Features.Shrink.MaximumSizeForHoverPreview = (int)ShrinkBoxSizeForPreviewSlider.Value;
+            ShellApplication.GetIpcServer()?.QueueCommand(new CommandMessage(27));
         }
 
         private void OnShrinkBoxSizeForPreviewSliderUpdated() {
@@ -580,22 +580,28 @@ namespace BriroTix.UI.Settings.Views {
 
         private void AutoDisableWhenWindowDark_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.DarkMode.AutoDisable = AutoDisableWhenWindowDark.IsOn;
-            ShellApplication.GetIpcServer()?.OnHotKeyTriggered(new CommandMessage(27));
+            BriroTix.Settings.Instance.Features.DarkMode.AutoDisable = AutoDisableWhenWindowDark.IsOn;
+            ShellApplication.GetIpcServer()?.QueueCommand(new CommandMessage(27));
         }
 
         private void GlassModeFilterImages_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.GlassMode.FilterImages = GlassModeFilterImages.IsOn;
-            ShellApplication.GetIpcServer()?.OnHotKeyTriggered(new CommandMessage(27));
+            BriroTix.Settings.Instance.Features.GlassMode.FilterImages = GlassModeFilterImages.IsOn;
+            ShellApplication.GetIpcServer()?.QueueCommand(new CommandMessage(27));
+        }
+
+        private void GlassModeGpuAccelerationOnToggle(object sender, RoutedEventArgs e) {
+            if (!_inited) return;
+            BriroTix.Settings.Instance.Features.GlassMode.EnableGpuAcceleration = GlassModeUseGpuAcceleration.IsOn;
+            ShellApplication.GetIpcServer()?.QueueCommand(new CommandMessage(27));
         }
 
         private void ShrinkDefaultSizeSlider_OnValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
             if (!_inited) return;
             OnShrinkDefaultSizeSliderUpdated();
             // Saves the truncated slider value after the labels refresh.
-            BriroTix.Settings.Get().Features.Shrink.ShrinkDefaultSize = (int)ShrinkDefaultSizeSlider.Value;
-            ShellApplication.GetIpcServer()?.OnHotKeyTriggered(new CommandMessage(27));
+            BriroTix.Settings.Instance.Features.Shrink.ShrinkDefaultSize = (int)ShrinkDefaultSizeSlider.Value;
+            ShellApplication.GetIpcServer()?.QueueCommand(new CommandMessage(27));
         }
 
         private void OnShrinkDefaultSizeSliderUpdated() {
@@ -620,14 +626,14 @@ namespace BriroTix.UI.Settings.Views {
             if (!_inited) return;
             // Converts back to 0 to 255 by truncation: 0.5 gives 127 and 1 gives 255.
             var dest = (byte)(DefaultOpacityLevelSlider.Value * 255);
-            var result = await ConfirmDialog.ChangeWindowOpacityTo(dest, _settingsWindow);
+            var result = await ConfirmDialog.ConfirmLowOpacityAsync(dest, _settingsWindow);
 
             // When the dialog is declined, the slider returns to the stored level with _inited
             // cleared, so that assignment does not re-enter this handler and open another dialog.
             // The label is refreshed afterwards because the skipped handler did not update it.
             if (!result) {
                 _inited = false;
-                DefaultOpacityLevelSlider.Value = BriroTix.Settings.Get().Features.OpacityMode.OpacityLevel / 255.0;
+                DefaultOpacityLevelSlider.Value = BriroTix.Settings.Instance.Features.OpacityMode.OpacityLevel / 255.0;
                 _inited = true;
 
                 OnDefaultOpacitySliderValueUpdated();
@@ -636,7 +642,7 @@ namespace BriroTix.UI.Settings.Views {
 
             // Saving happens only after the await and only on acceptance, so a declined change
             // leaves the stored level untouched.
-            BriroTix.Settings.Get().Features.OpacityMode.OpacityLevel = dest;
+            BriroTix.Settings.Instance.Features.OpacityMode.OpacityLevel = dest;
             OnDefaultOpacitySliderValueUpdated();
             
             WindowManager.ApplyOpacityLevel();
@@ -645,21 +651,21 @@ namespace BriroTix.UI.Settings.Views {
         private void OpacityShowHotKeyNotification_OnToggled(object sender, RoutedEventArgs e)
         {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.OpacityMode.ShowClickThroughToggledHotKeyNotification = OpacityShowHotKeyNotification.IsOn;
-            ShellApplication.GetIpcServer()?.OnHotKeyTriggered(new CommandMessage(27));
+            BriroTix.Settings.Instance.Features.OpacityMode.ShowClickThroughToggledHotKeyNotification = OpacityShowHotKeyNotification.IsOn;
+            ShellApplication.GetIpcServer()?.QueueCommand(new CommandMessage(27));
         }
 
         private void OpacityOnMouseAwayCheckbox_OnToggled(object sender, RoutedEventArgs e) {
-            BriroTix.Settings.Get().Features.OpacityMode.DisableWhenMouseAbove = OpacityOnMouseAwayCheckbox.IsOn;
+            BriroTix.Settings.Instance.Features.OpacityMode.DisableWhenMouseAbove = OpacityOnMouseAwayCheckbox.IsOn;
             WindowManager.ApplyMouseAboveOpacity();
         }
         
         private void AnchorEnableByDefault_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.Anchor.Enabled = AnchorEnableByDefault.IsOn;
+            BriroTix.Settings.Instance.Features.Anchor.Enabled = AnchorEnableByDefault.IsOn;
             // Turning anchors on calls EnableAnchors(false) and turning them off calls
             // DisableAnchors, so the running anchors follow the switch at once.
-            if (BriroTix.Settings.Get().Features.Anchor.Enabled) {
+            if (BriroTix.Settings.Instance.Features.Anchor.Enabled) {
                 WindowManager.EnableAnchors(false);
             }
             else {
@@ -669,10 +675,10 @@ namespace BriroTix.UI.Settings.Views {
 
         private void AnchorsHideFromTaskbarWhenShown_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.Anchor.HideInTaskbarWhenShown = AnchorsHideFromTaskbarWhenShown.IsOn;
+            BriroTix.Settings.Instance.Features.Anchor.HideInTaskbarWhenShown = AnchorsHideFromTaskbarWhenShown.IsOn;
             // The two states reapply differently: on calls ReregisterWindowSubscription and off
             // calls ApplyPanelChange.
-            if (BriroTix.Settings.Get().Features.Anchor.HideInTaskbarWhenShown) {
+            if (BriroTix.Settings.Instance.Features.Anchor.HideInTaskbarWhenShown) {
                 WindowManager.ReregisterWindowSubscription();
             } else {
                 WindowManager.ApplyPanelChange();
@@ -685,57 +691,57 @@ namespace BriroTix.UI.Settings.Views {
             // its number. Each branch returns once it matches, and nothing is written when no item
             // is selected. No apply call follows.
             if (UnlimitedAnchors.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.AnchorMaxCount = 0;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 0;
                 return;
             }
 
             if (OneAnchors.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.AnchorMaxCount = 1;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 1;
                 return;
             }
 
             if (TwoAnchors.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.AnchorMaxCount = 2;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 2;
                 return;
             }
 
             if (ThreeAnchors.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.AnchorMaxCount = 3;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 3;
                 return;
             }
 
             if (FourAnchors.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.AnchorMaxCount = 4;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 4;
                 return;
             }
 
             if (FiveAnchors.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.AnchorMaxCount = 5;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 5;
                 return;
             }
 
             if (SixAnchors.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.AnchorMaxCount = 6;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 6;
                 return;
             }
 
             if (SevenAnchors.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.AnchorMaxCount = 7;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 7;
                 return;
             }
 
             if (EightAnchors.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.AnchorMaxCount = 8;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 8;
                 return;
             }
 
             if (NineAnchors.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.AnchorMaxCount = 9;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 9;
                 return;
             }
 
             if (TenAnchors.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.AnchorMaxCount = 10;
+                BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount = 10;
                 return;
             }
         }
@@ -743,7 +749,7 @@ namespace BriroTix.UI.Settings.Views {
         private void AnchorShowHoverPreview_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
             // Only stored; no apply call follows.
-            BriroTix.Settings.Get().Features.Anchor.ShowPreviewOnMouseHover = AnchorShowHoverPreview.IsOn;
+            BriroTix.Settings.Instance.Features.Anchor.ShowPreviewOnMouseHover = AnchorShowHoverPreview.IsOn;
         }
 
         private void ProVersionMarker_OnMouseDown(object sender, MouseButtonEventArgs e) {
@@ -753,11 +759,11 @@ namespace BriroTix.UI.Settings.Views {
         }
         private void AnchorAutoMove_OnToggled(object sender, RoutedEventArgs e) {
             if (!_inited) return;
-            BriroTix.Settings.Get().Features.Anchor.EnableAutoMove = AnchorAutoMove.IsOn;
+            BriroTix.Settings.Instance.Features.Anchor.EnableAutoMove = AnchorAutoMove.IsOn;
             // The flag is saved even when no windows are anchored. The anchor icons are updated or
             // reset only when some windows are.
             if (!WindowManager.HasAnchoredWindows()) return;
-            if (BriroTix.Settings.Get().Features.Anchor.EnableAutoMove) {
+            if (BriroTix.Settings.Instance.Features.Anchor.EnableAutoMove) {
                 WindowManager.UpdateAnchorIcons();
             }
             else {
@@ -768,11 +774,11 @@ namespace BriroTix.UI.Settings.Views {
         private void AnchorPreferredLocationCombobox_OnSelectionChanged(object sender, SelectionChangedEventArgs e) {
             if (!_inited) return;
             if (AnchorNoneScreenItem.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.PreferredLocation = ScreenSide.None;
+                BriroTix.Settings.Instance.Features.Anchor.PreferredLocation = ScreenSide.None;
             } else if (AnchorLeftScreenItem.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.PreferredLocation = ScreenSide.Left;
+                BriroTix.Settings.Instance.Features.Anchor.PreferredLocation = ScreenSide.Left;
             } else if (AnchorRightScreenItem.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.PreferredLocation = ScreenSide.Right;
+                BriroTix.Settings.Instance.Features.Anchor.PreferredLocation = ScreenSide.Right;
             }
             // The side is saved first. Anchors are then reset only when some windows are anchored,
             // so the new side takes effect at once.
@@ -783,13 +789,13 @@ namespace BriroTix.UI.Settings.Views {
         private void AnchorAutoMoveAlgorithmCombobox_OnSelectionChanged(object sender, SelectionChangedEventArgs e) {
             if (!_inited) return;
             if (AnchorAutoMoveAutoItem.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.AutoMoveAlgorithm = AutoMoveAlgorithmType.Auto;
+                BriroTix.Settings.Instance.Features.Anchor.AutoMoveAlgorithm = AutoMoveAlgorithmType.Auto;
             }
             else if (AnchorAutoMoveIUIABasedItem.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.AutoMoveAlgorithm = AutoMoveAlgorithmType.IUIABased;
+                BriroTix.Settings.Instance.Features.Anchor.AutoMoveAlgorithm = AutoMoveAlgorithmType.IUIABased;
             }
             else if (AnchorAutoMoveCaptureBasedItem.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.AutoMoveAlgorithm = AutoMoveAlgorithmType.CaptureBased;
+                BriroTix.Settings.Instance.Features.Anchor.AutoMoveAlgorithm = AutoMoveAlgorithmType.CaptureBased;
             }
             // Rebuilds the anchor engine after every selection, whether or not any windows are
             // anchored.
@@ -799,7 +805,7 @@ namespace BriroTix.UI.Settings.Views {
         /// <summary>
         /// The single open configurations window; null means none is open.
         /// </summary>
-        private ConfigurationsWindow? _anchorConfigurationsWindow;
+        private AnchorsConfigurationsWindow? _anchorConfigurationsWindow;
         /// <summary>
         /// True between the window's Closing and Closed events, so OnSettingsWindowActivated does
         /// not call Close while a close is already in progress.
@@ -813,7 +819,7 @@ namespace BriroTix.UI.Settings.Views {
                 return;
             }
 
-            _anchorConfigurationsWindow = new ConfigurationsWindow {
+            _anchorConfigurationsWindow = new AnchorsConfigurationsWindow {
                 Owner = Window.GetWindow(this)
             };
             
@@ -837,13 +843,13 @@ namespace BriroTix.UI.Settings.Views {
             // Maps the selected item back to a ClickOperationType and only stores it; there is no
             // apply call.
             if (AnchorRightClickOpenMenuItem.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.RightClickOperation = ClickOperationType.OpenMenu;
+                BriroTix.Settings.Instance.Features.Anchor.RightClickOperation = ClickOperationType.OpenMenu;
             }
             else if (AnchorRightClickMinimizeWinItem.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.RightClickOperation = ClickOperationType.MinimizeWindow;
+                BriroTix.Settings.Instance.Features.Anchor.RightClickOperation = ClickOperationType.MinimizeWindow;
             }
             else if (AnchorRightClickCloseWinItem.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.RightClickOperation = ClickOperationType.CloseWindow;
+                BriroTix.Settings.Instance.Features.Anchor.RightClickOperation = ClickOperationType.CloseWindow;
             }
         }
 
@@ -851,13 +857,13 @@ namespace BriroTix.UI.Settings.Views {
             if (!_inited) return;
             // Same mapping for middle click, with None in place of OpenMenu.
             if (AnchorMiddleClickNoneItem.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.MiddleClickOperation = ClickOperationType.None;
+                BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation = ClickOperationType.None;
             }
             else if (AnchorMiddleClickMinimizeWinItem.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.MiddleClickOperation = ClickOperationType.MinimizeWindow;
+                BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation = ClickOperationType.MinimizeWindow;
             }
             else if (AnchorMiddleClickCloseWinItem.IsSelected) {
-                BriroTix.Settings.Get().Features.Anchor.MiddleClickOperation = ClickOperationType.CloseWindow;
+                BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation = ClickOperationType.CloseWindow;
             }
         }
     }

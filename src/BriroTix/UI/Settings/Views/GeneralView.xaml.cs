@@ -18,63 +18,63 @@ namespace BriroTix.UI.Settings.Views
         public GeneralView()
         {
             this.InitializeComponent();
-            this.StartWithWindowsCheckbox.IsOn = S3.YA.i4P().w49U();
+            this.StartWithWindowsCheckbox.IsOn = AppCore.ShellApplication.GetAppManager().StartsWithWindows();
 
             // Unless b49L holds, the admin switch stays collapsed and off. Its IsOn is still
             // passed to t498 when start with Windows is toggled.
-            if (S3.YA.i4P().b49L())
+            if (AppCore.ShellApplication.GetAppManager().SupportsAutoUpdate())
             {
                 this.RunAsAdminCheckBox.Visibility = Visibility.Visible;
-                this.RunAsAdminCheckBox.IsOn = BriroTix.Settings.mqb().General.IsRunAsAdmin;
+                this.RunAsAdminCheckBox.IsOn = BriroTix.Settings.Instance.General.IsRunAsAdmin;
             }
 
-            switch (BriroTix.Settings.mqb().General.Language)
+            switch (BriroTix.Settings.Instance.General.Language)
             {
-                case BriroTix.Settings.kqy.LanguageType.Chinese:
+                case BriroTix.Settings.GeneralType.LanguageType.Chinese:
                     this.ChineseBoxItem.IsSelected = true;
                     break;
 
-                case BriroTix.Settings.kqy.LanguageType.Japanese:
+                case BriroTix.Settings.GeneralType.LanguageType.Japanese:
                     this.JapaneseBoxItem.IsSelected = true;
                     break;
 
-                case BriroTix.Settings.kqy.LanguageType.Korean:
+                case BriroTix.Settings.GeneralType.LanguageType.Korean:
                     this.KoreanBoxItem.IsSelected = true;
                     break;
 
-                case BriroTix.Settings.kqy.LanguageType.German:
+                case BriroTix.Settings.GeneralType.LanguageType.German:
                     this.GermanBoxItem.IsSelected = true;
                     break;
 
-                case BriroTix.Settings.kqy.LanguageType.Portuguese:
+                case BriroTix.Settings.GeneralType.LanguageType.Portuguese:
                     this.PortugueseItem.IsSelected = true;
                     break;
 
-                case BriroTix.Settings.kqy.LanguageType.French:
+                case BriroTix.Settings.GeneralType.LanguageType.French:
                     this.FrenchItem.IsSelected = true;
                     break;
 
-                case BriroTix.Settings.kqy.LanguageType.Italian:
+                case BriroTix.Settings.GeneralType.LanguageType.Italian:
                     this.ItalianItem.IsSelected = true;
                     break;
 
-                case BriroTix.Settings.kqy.LanguageType.Swedish:
+                case BriroTix.Settings.GeneralType.LanguageType.Swedish:
                     this.SwedishItem.IsSelected = true;
                     break;
 
-                case BriroTix.Settings.kqy.LanguageType.Turkish:
+                case BriroTix.Settings.GeneralType.LanguageType.Turkish:
                     this.TurkishItem.IsSelected = true;
                     break;
 
-                case BriroTix.Settings.kqy.LanguageType.Polish:
+                case BriroTix.Settings.GeneralType.LanguageType.Polish:
                     this.PolishItem.IsSelected = true;
                     break;
 
-                case BriroTix.Settings.kqy.LanguageType.Russian:
+                case BriroTix.Settings.GeneralType.LanguageType.Russian:
                     this.RussianItem.IsSelected = true;
                     break;
 
-                case BriroTix.Settings.kqy.LanguageType.Ukrainian:
+                case BriroTix.Settings.GeneralType.LanguageType.Ukrainian:
                     this.UkrainianItem.IsSelected = true;
                     break;
 
@@ -96,7 +96,7 @@ namespace BriroTix.UI.Settings.Views
 
             // When t498 reports failure, the switch is flipped back. Handlers are off during the
             // flip so the revert does not call t498 a second time.
-            if (S3.YA.i4P().t498(this.StartWithWindowsCheckbox.IsOn, this.RunAsAdminCheckBox.IsOn) == false)
+            if (AppCore.ShellApplication.GetAppManager().SetStartWithWindows(this.StartWithWindowsCheckbox.IsOn, this.RunAsAdminCheckBox.IsOn) == false)
             {
                 this.handlersEnabled = false;
                 this.StartWithWindowsCheckbox.IsOn = !this.StartWithWindowsCheckbox.IsOn;
@@ -110,7 +110,7 @@ namespace BriroTix.UI.Settings.Views
 
             // t498 runs only when a49M and w49U both hold, and it gets true for start with Windows
             // plus the new admin state. If it fails, the switch reverts and nothing is saved.
-            if (S3.YA.i4P().a49M() && S3.YA.i4P().w49U() && S3.YA.i4P().t498(true, this.RunAsAdminCheckBox.IsOn) == false)
+            if (AppCore.ShellApplication.GetAppManager().IsInstalled() && AppCore.ShellApplication.GetAppManager().StartsWithWindows() && AppCore.ShellApplication.GetAppManager().SetStartWithWindows(true, this.RunAsAdminCheckBox.IsOn) == false)
             {
                 this.handlersEnabled = false;
                 this.RunAsAdminCheckBox.IsOn = !this.RunAsAdminCheckBox.IsOn;
@@ -119,11 +119,11 @@ namespace BriroTix.UI.Settings.Views
             else
             {
                 // Reached when the startup entry was not rewritten or was rewritten successfully.
-                BriroTix.Settings.mqb().General.IsRunAsAdmin = this.RunAsAdminCheckBox.IsOn;
+                BriroTix.Settings.Instance.General.IsRunAsAdmin = this.RunAsAdminCheckBox.IsOn;
                 // A choice made here turns off AskForRunAsAdmin.
-                BriroTix.Settings.mqb().General.AskForRunAsAdmin = false;
+                BriroTix.Settings.Instance.General.AskForRunAsAdmin = false;
 
-                S3.YA.K45().jWD(Unclassified.TxLib.Tx.T("Please restart BriroTix in order for the changes to take effect"),
+                AppCore.ShellApplication.GetNotifier().ShowInformation(Unclassified.TxLib.Tx.T("Please restart BriroTix in order for the changes to take effect"),
                                                       "BriroTix");
             }
         }
@@ -131,7 +131,7 @@ namespace BriroTix.UI.Settings.Views
         private void UpdateCreditsVisibility()
         {
             // Credits show for every language except English.
-            this.TranslationCreditsPanel.Visibility = (BriroTix.Settings.mqb().General.Language == BriroTix.Settings.kqy.LanguageType.English) ? Visibility.Collapsed : Visibility.Visible;
+            this.TranslationCreditsPanel.Visibility = (BriroTix.Settings.Instance.General.Language == BriroTix.Settings.GeneralType.LanguageType.English) ? Visibility.Collapsed : Visibility.Visible;
         }
 
         /// <summary>
@@ -140,95 +140,95 @@ namespace BriroTix.UI.Settings.Views
         /// </summary>
         private void ChangeLanguageToEnglish(object a, RoutedEventArgs b)
         { if (this.handlersEnabled == false) return;
-            S3.YA.J4W().Au(BriroTix.Settings.kqy.LanguageType.English, true);
+            AppCore.ShellApplication.GetAppInstance().SetLanguage(BriroTix.Settings.GeneralType.LanguageType.English, true);
             this.UpdateCreditsVisibility();
-            S3.YA.n4m()?.R4DC(new d4sM.N4s6(d4sM.k4Io.UpdateLanguage));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.UpdateLanguage));
         }
 
         private void ChangeLanguageToChinese(object a, RoutedEventArgs b)
         { if (this.handlersEnabled == false) return;
-            S3.YA.J4W().Au(BriroTix.Settings.kqy.LanguageType.Chinese, true);
+            AppCore.ShellApplication.GetAppInstance().SetLanguage(BriroTix.Settings.GeneralType.LanguageType.Chinese, true);
             this.UpdateCreditsVisibility();
-            S3.YA.n4m()?.R4DC(new d4sM.N4s6(d4sM.k4Io.UpdateLanguage));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.UpdateLanguage));
         }
 
         private void ChangeLanguageToJapanese(object a, RoutedEventArgs b)
         { if (this.handlersEnabled == false) return;
-            S3.YA.J4W().Au(BriroTix.Settings.kqy.LanguageType.Japanese, true);
+            AppCore.ShellApplication.GetAppInstance().SetLanguage(BriroTix.Settings.GeneralType.LanguageType.Japanese, true);
             this.UpdateCreditsVisibility();
-            S3.YA.n4m()?.R4DC(new d4sM.N4s6(d4sM.k4Io.UpdateLanguage));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.UpdateLanguage));
         }
 
         private void ChangeLanguageToKo(object a, RoutedEventArgs b)
         { if (this.handlersEnabled == false) return;
-            S3.YA.J4W().Au(BriroTix.Settings.kqy.LanguageType.Korean, true);
+            AppCore.ShellApplication.GetAppInstance().SetLanguage(BriroTix.Settings.GeneralType.LanguageType.Korean, true);
             this.UpdateCreditsVisibility();
-            S3.YA.n4m()?.R4DC(new d4sM.N4s6(d4sM.k4Io.UpdateLanguage));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.UpdateLanguage));
         }
 
         private void ChangeLanguageToGe(object a, RoutedEventArgs b)
         { if (this.handlersEnabled == false) return;
-            S3.YA.J4W().Au(BriroTix.Settings.kqy.LanguageType.German, true);
+            AppCore.ShellApplication.GetAppInstance().SetLanguage(BriroTix.Settings.GeneralType.LanguageType.German, true);
             this.UpdateCreditsVisibility();
-            S3.YA.n4m()?.R4DC(new d4sM.N4s6(d4sM.k4Io.UpdateLanguage));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.UpdateLanguage));
         }
 
         private void ChangeLanguageToFrench(object a, RoutedEventArgs b)
         { if (this.handlersEnabled == false) return;
-            S3.YA.J4W().Au(BriroTix.Settings.kqy.LanguageType.French, true);
+            AppCore.ShellApplication.GetAppInstance().SetLanguage(BriroTix.Settings.GeneralType.LanguageType.French, true);
             this.UpdateCreditsVisibility();
-            S3.YA.n4m()?.R4DC(new d4sM.N4s6(d4sM.k4Io.UpdateLanguage));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.UpdateLanguage));
         }
 
         private void ChangeLanguageToItalian(object a, RoutedEventArgs b)
         { if (this.handlersEnabled == false) return;
-            S3.YA.J4W().Au(BriroTix.Settings.kqy.LanguageType.Italian, true);
+            AppCore.ShellApplication.GetAppInstance().SetLanguage(BriroTix.Settings.GeneralType.LanguageType.Italian, true);
             this.UpdateCreditsVisibility();
-            S3.YA.n4m()?.R4DC(new d4sM.N4s6(d4sM.k4Io.UpdateLanguage));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.UpdateLanguage));
         }
 
         private void ChangeLanguageToSwedish(object a, RoutedEventArgs b)
         { if (this.handlersEnabled == false) return;
-            S3.YA.J4W().Au(BriroTix.Settings.kqy.LanguageType.Swedish, true);
+            AppCore.ShellApplication.GetAppInstance().SetLanguage(BriroTix.Settings.GeneralType.LanguageType.Swedish, true);
             this.UpdateCreditsVisibility();
-            S3.YA.n4m()?.R4DC(new d4sM.N4s6(d4sM.k4Io.UpdateLanguage));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.UpdateLanguage));
         }
 
         private void ChangeLanguageToPortuguese(object a, RoutedEventArgs b)
         { if (this.handlersEnabled == false) return;
-            S3.YA.J4W().Au(BriroTix.Settings.kqy.LanguageType.Portuguese, true);
+            AppCore.ShellApplication.GetAppInstance().SetLanguage(BriroTix.Settings.GeneralType.LanguageType.Portuguese, true);
             this.UpdateCreditsVisibility();
-            S3.YA.n4m()?.R4DC(new d4sM.N4s6(d4sM.k4Io.UpdateLanguage));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.UpdateLanguage));
         }
 
         private void ChangeLanguageToTurkish(object a, RoutedEventArgs b)
         { if (this.handlersEnabled == false) return;
-            S3.YA.J4W().Au(BriroTix.Settings.kqy.LanguageType.Turkish, true);
+            AppCore.ShellApplication.GetAppInstance().SetLanguage(BriroTix.Settings.GeneralType.LanguageType.Turkish, true);
             this.UpdateCreditsVisibility();
-            S3.YA.n4m()?.R4DC(new d4sM.N4s6(d4sM.k4Io.UpdateLanguage));
+            AppCore.ShellApplication.GetIpcServer()?.QueueCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.UpdateLanguage));
         }
 
         private void ChangeLanguageToPolish(object a, RoutedEventArgs b)
         { if (this.handlersEnabled == false) return;
-            S3.YA.J4W().Au(BriroTix.Settings.kqy.LanguageType.Polish, true);
+            AppCore.ShellApplication.GetAppInstance().SetLanguage(BriroTix.Settings.GeneralType.LanguageType.Polish, true);
             this.UpdateCreditsVisibility();
             // Polish, Russian and Ukrainian send the same UpdateLanguage message through I4Di with
             // false rather than through R4DC.
-            S3.YA.n4m()?.I4Di(new d4sM.N4s6(d4sM.k4Io.UpdateLanguage), false);
+            AppCore.ShellApplication.GetIpcServer()?.SendCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.UpdateLanguage), false);
         }
 
         private void ChangeLanguageToRussian(object a, RoutedEventArgs b)
         { if (this.handlersEnabled == false) return;
-            S3.YA.J4W().Au(BriroTix.Settings.kqy.LanguageType.Russian, true);
+            AppCore.ShellApplication.GetAppInstance().SetLanguage(BriroTix.Settings.GeneralType.LanguageType.Russian, true);
             this.UpdateCreditsVisibility();
-            S3.YA.n4m()?.I4Di(new d4sM.N4s6(d4sM.k4Io.UpdateLanguage), false);
+            AppCore.ShellApplication.GetIpcServer()?.SendCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.UpdateLanguage), false);
         }
 
         private void ChangeLanguageToUkrainian(object a, RoutedEventArgs b)
         { if (this.handlersEnabled == false) return;
-            S3.YA.J4W().Au(BriroTix.Settings.kqy.LanguageType.Ukrainian, true);
+            AppCore.ShellApplication.GetAppInstance().SetLanguage(BriroTix.Settings.GeneralType.LanguageType.Ukrainian, true);
             this.UpdateCreditsVisibility();
-            S3.YA.n4m()?.I4Di(new d4sM.N4s6(d4sM.k4Io.UpdateLanguage), false);
+            AppCore.ShellApplication.GetIpcServer()?.SendCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.UpdateLanguage), false);
         }
 
         private void OpenTranslationDiscussionLink(object a, RoutedEventArgs b)

@@ -18,7 +18,7 @@ namespace BriroTix.UI.Settings.Views
 
         private void _this_Loaded(object a, System.Windows.RoutedEventArgs b)
         {
-            this.settingsWindow = BriroTix.UI.Settings.SettingsWindow.laY(this);
+            this.settingsWindow = BriroTix.UI.Settings.SettingsWindow.GetSettingsWindow(this);
 
             // A failed lookup is only logged, and the field stays null.
             if (this.settingsWindow == null)
@@ -41,12 +41,12 @@ namespace BriroTix.UI.Settings.Views
 
             // Every selection builds a new page, so a tab's page state is not kept between visits.
             // An unknown tab leaves the frame as it is.
-            if (tabItem == this.SetTopTab) page = new mGx.wGP();
-            else if (tabItem == this.PipTab) page = new n06.s09();
-            else if (tabItem == this.AnchorsTab) page = new XxL.nxU();
-            else if (tabItem == this.OpacityTab) page = new D0R.b0g();
-            else if (tabItem == this.DarkModeTab) page = new XG2.UGY();
-            else if (tabItem == this.MoreTab) page = new l0T.N0l();
+            if (tabItem == this.SetTopTab) page = new GettingStartedViews.SetTopView();
+            else if (tabItem == this.PipTab) page = new BriroTix.PipView();
+            else if (tabItem == this.AnchorsTab) page = new BriroTix.Views.GettingStartedViews.AnchorsView();
+            else if (tabItem == this.OpacityTab) page = new GettingStartedViews.OpacityView();
+            else if (tabItem == this.DarkModeTab) page = new GettingStartedViews.DarkModeView();
+            else if (tabItem == this.MoreTab) page = new GettingStartedViews.MoreView();
             else return;
 
             this.ContentFrame.Navigate(page);

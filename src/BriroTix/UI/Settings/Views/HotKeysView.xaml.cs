@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Unclassified.TxLib;
 using BriroTix.UI.Settings.Controls.HotKeyControl;
-using BriroTix.Utils;
 
 namespace BriroTix.UI.Settings.Views {
     /// <content>
@@ -35,7 +34,7 @@ namespace BriroTix.UI.Settings.Views {
         /// </summary>
         private HashSet<HotKeyEditControl> assignedKeysList = new HashSet<HotKeyEditControl>();
 
-        private static readonly Logger LOG = new Logger("3S8J5");
+        private static readonly Logging.AppLogger LOG = new Logging.AppLogger("3S8J5");
 
         #endregion
 
@@ -50,24 +49,24 @@ namespace BriroTix.UI.Settings.Views {
             DefaultForeground = HotKeySetTopEditControl.Foreground;
 
             // Load the hot keys into the controls
-            HotKeySetTopEditControl.HotKey = BriroTix.Settings.Get().HotKeys.ActiveWinSetTop;
-            HotKeyDisableAllSetTopEditControl.HotKey = BriroTix.Settings.Get().HotKeys.AllWinsDisableSetTop;
-            HotKeyOpacityEditControl.HotKey = BriroTix.Settings.Get().HotKeys.ActiveWinSetOpacity;
-            HotKeyToggleAnchorsHideEditControl.HotKey = BriroTix.Settings.Get().HotKeys.ToggleAnchorsHide;
-            HotKeyToggleAnchorForWindowEditControl.HotKey = BriroTix.Settings.Get().HotKeys.ActiveWinSetAnchor;
-            HotKeyClickThroughEditControl.HotKey = BriroTix.Settings.Get().HotKeys.ActiveWinSetClickThrough;
-            HotKeyClickThroughAllEditControl.HotKey = BriroTix.Settings.Get().HotKeys.AllTransWinsSetClickThrough;
-            HotKeyDisableAllClickThroughEditControl.HotKey = BriroTix.Settings.Get().HotKeys.AllWinsDisableClickThrough;
-            HotKeyShrinkEditControl.HotKey = BriroTix.Settings.Get().HotKeys.ActiveWinShrink;
-            HotKeyShrinkAllEditControl.HotKey = BriroTix.Settings.Get().HotKeys.AllWinsShrink;
-            HotKeyShrinkInteractEditControl.HotKey = BriroTix.Settings.Get().HotKeys.ActiveShrinkMouseInteract;
-            HotKeyPipCropEditControl.HotKey = BriroTix.Settings.Get().HotKeys.ActiveWinCrop;
-            HotKeyMinimizeAllShrinkEditControl.HotKey = BriroTix.Settings.Get().HotKeys.AllWinsMinimizeShrinkWins;
-            HotKeyDisableAllShrinkEditControl.HotKey = BriroTix.Settings.Get().HotKeys.AllWinsDisableShrink;
-            HotKeyGlassEditControl.HotKey = BriroTix.Settings.Get().HotKeys.ActiveWinSetGlass;
-            HotKeySetDarkEditControl.HotKey = BriroTix.Settings.Get().HotKeys.ActiveWinSetDark;
-            HotKeyAllWinsMinimizeEditControl.HotKey = BriroTix.Settings.Get().HotKeys.AllWinsMinimize;
-            EnableDisableToolbarEditControl.HotKey = BriroTix.Settings.Get().HotKeys.EnableDisableToolbar;
+            HotKeySetTopEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetTop;
+            HotKeyDisableAllSetTopEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.AllWinsDisableSetTop;
+            HotKeyOpacityEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetOpacity;
+            HotKeyToggleAnchorsHideEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ToggleAnchorsHide;
+            HotKeyToggleAnchorForWindowEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetAnchor;
+            HotKeyClickThroughEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetClickThrough;
+            HotKeyClickThroughAllEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.AllTransWinsSetClickThrough;
+            HotKeyDisableAllClickThroughEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.AllWinsDisableClickThrough;
+            HotKeyShrinkEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinShrink;
+            HotKeyShrinkAllEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.AllWinsShrink;
+            HotKeyShrinkInteractEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveShrinkMouseInteract;
+            HotKeyPipCropEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinCrop;
+            HotKeyMinimizeAllShrinkEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.AllWinsMinimizeShrinkWins;
+            HotKeyDisableAllShrinkEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.AllWinsDisableShrink;
+            HotKeyGlassEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetGlass;
+            HotKeySetDarkEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetDark;
+            HotKeyAllWinsMinimizeEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.AllWinsMinimize;
+            EnableDisableToolbarEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.EnableDisableToolbar;
 
             // check the assigned hotkeys
             HotKeyEditControl_OnHotKeyChanged(HotKeySetTopEditControl);
@@ -176,7 +175,7 @@ namespace BriroTix.UI.Settings.Views {
             // Registration is only tested when there is no clash, so a duplicate is reported as
             // such and never enters assignedKeysList.
             if (ret == true) {
-                bool isHotkeyRegistered = HotKeyManager.Registered(sender);
+                bool isHotkeyRegistered = BriroTix.HotKeys.HotKeysManager.CheckHotKeyAvailable(sender);
                 if (isHotkeyRegistered == false) {
                     // The red brush is applied at ApplicationIdle priority, so it runs after work
                     // queued at higher priorities rather than within this call. The brush the
@@ -215,35 +214,35 @@ namespace BriroTix.UI.Settings.Views {
             if (!HotKeyEditControl_OnHotKeyChanged(HotKeyToggleAnchorsHideEditControl)) {
                 return;
             }
-            BriroTix.Settings.Get().HotKeys.ToggleAnchorsHide = HotKeyToggleAnchorsHideEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.ToggleAnchorsHide = HotKeyToggleAnchorsHideEditControl.HotKey;
         }
         private void HotKeyToggleAnchorForWindowEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
             LOG.Info("HotKey - Anchor for window");
             if (!HotKeyEditControl_OnHotKeyChanged(HotKeyToggleAnchorForWindowEditControl)) {
                 return;
             }
-            BriroTix.Settings.Get().HotKeys.ActiveWinSetAnchor = HotKeyToggleAnchorForWindowEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinSetAnchor = HotKeyToggleAnchorForWindowEditControl.HotKey;
         }
         private void HotKeySetTopEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
             LOG.Info("HotKey - Set-Top");
             if (!HotKeyEditControl_OnHotKeyChanged(HotKeySetTopEditControl)) {
                 return;
             }
-            BriroTix.Settings.Get().HotKeys.ActiveWinSetTop = HotKeySetTopEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinSetTop = HotKeySetTopEditControl.HotKey;
         }
         private void HotKeyOpacityEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
             LOG.Info("HotKey - Opacity");
             if (!HotKeyEditControl_OnHotKeyChanged(HotKeyOpacityEditControl)) {
                 return;
             }
-            BriroTix.Settings.Get().HotKeys.ActiveWinSetOpacity = HotKeyOpacityEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinSetOpacity = HotKeyOpacityEditControl.HotKey;
         }
         private void HotKeyClickThroughEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
             LOG.Info("HotKey - Click-Through");
             if (!HotKeyEditControl_OnHotKeyChanged(HotKeyClickThroughEditControl)) {
                 return;
             }
-            BriroTix.Settings.Get().HotKeys.ActiveWinSetClickThrough = HotKeyClickThroughEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinSetClickThrough = HotKeyClickThroughEditControl.HotKey;
         }
 
         private void HotKeyClickThroughAllEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
@@ -251,21 +250,21 @@ namespace BriroTix.UI.Settings.Views {
             if (!HotKeyEditControl_OnHotKeyChanged(HotKeyClickThroughAllEditControl)) {
                 return;
             }
-            BriroTix.Settings.Get().HotKeys.AllTransWinsSetClickThrough = HotKeyClickThroughAllEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.AllTransWinsSetClickThrough = HotKeyClickThroughAllEditControl.HotKey;
         }
         private void HotKeyShrinkEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
             LOG.Info("HotKey - PiP");
             if (!HotKeyEditControl_OnHotKeyChanged(HotKeyShrinkEditControl)) {
                 return;
             }
-            BriroTix.Settings.Get().HotKeys.ActiveWinShrink = HotKeyShrinkEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinShrink = HotKeyShrinkEditControl.HotKey;
         }
         private void HotKeyShrinkInteractEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
             LOG.Info("HotKey - PiP enable/disable mouse interact");
             if (!HotKeyEditControl_OnHotKeyChanged(HotKeyShrinkInteractEditControl)) {
                 return;
             }
-            BriroTix.Settings.Get().HotKeys.ActiveShrinkMouseInteract = HotKeyShrinkInteractEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.ActiveShrinkMouseInteract = HotKeyShrinkInteractEditControl.HotKey;
         }
 
         private void HotKeyPipCropEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
@@ -273,14 +272,14 @@ namespace BriroTix.UI.Settings.Views {
             if (!HotKeyEditControl_OnHotKeyChanged(HotKeyPipCropEditControl)) {
                 return;
             }
-            BriroTix.Settings.Get().HotKeys.ActiveWinCrop = HotKeyPipCropEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinCrop = HotKeyPipCropEditControl.HotKey;
         }
         private void HotKeyShrinkAllEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
             LOG.Info("HotKey - PiP All");
             if (!HotKeyEditControl_OnHotKeyChanged(HotKeyShrinkAllEditControl)) {
                 return;
             }
-            BriroTix.Settings.Get().HotKeys.AllWinsShrink = HotKeyShrinkAllEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.AllWinsShrink = HotKeyShrinkAllEditControl.HotKey;
         }
 
         private void HotKeyGlassEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
@@ -289,35 +288,35 @@ namespace BriroTix.UI.Settings.Views {
             HotKeyEditControl_OnHotKeyChanged(HotKeyGlassEditControl);
             // The check result is ignored here, so the key is saved even when it is shown in red
             // as a duplicate or unregistered.
-            BriroTix.Settings.Get().HotKeys.ActiveWinSetGlass = HotKeyGlassEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinSetGlass = HotKeyGlassEditControl.HotKey;
         }
 
         private void HotKeySetDarkEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
             LOG.Info("HotKey - Set dark");
             // This function has no dublicate check
             HotKeyEditControl_OnHotKeyChanged(HotKeySetDarkEditControl);
-            BriroTix.Settings.Get().HotKeys.ActiveWinSetDark = HotKeySetDarkEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinSetDark = HotKeySetDarkEditControl.HotKey;
         }
 
         private void HotKeyDisableAllClickThroughEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
             LOG.Info("HotKey - Disable click-through for all windows");
             // This function has no dublicate check
             HotKeyEditControl_OnHotKeyChanged(HotKeyDisableAllClickThroughEditControl);
-            BriroTix.Settings.Get().HotKeys.AllWinsDisableClickThrough = HotKeyDisableAllClickThroughEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.AllWinsDisableClickThrough = HotKeyDisableAllClickThroughEditControl.HotKey;
         }
 
         private void HotKeyDisableAllSetTopEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
             LOG.Info("HotKey - Enable set-top mode for all windows");
             // This function has no dublicate check
             HotKeyEditControl_OnHotKeyChanged(HotKeyDisableAllSetTopEditControl);
-            BriroTix.Settings.Get().HotKeys.AllWinsDisableSetTop = HotKeyDisableAllSetTopEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.AllWinsDisableSetTop = HotKeyDisableAllSetTopEditControl.HotKey;
         }
 
         private void HotKeyDisableAllShrinkEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
             LOG.Info("HotKey - Disable PiP mode for all windows");
             // This function has no dublicate check
             HotKeyEditControl_OnHotKeyChanged(HotKeyDisableAllShrinkEditControl);
-            BriroTix.Settings.Get().HotKeys.AllWinsDisableShrink = HotKeyDisableAllShrinkEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.AllWinsDisableShrink = HotKeyDisableAllShrinkEditControl.HotKey;
         }
 
 
@@ -325,21 +324,21 @@ namespace BriroTix.UI.Settings.Views {
             LOG.Info("HotKey - Minimize all PiP windows");
             // This function has no dublicate check
             HotKeyEditControl_OnHotKeyChanged(HotKeyMinimizeAllShrinkEditControl);
-            BriroTix.Settings.Get().HotKeys.AllWinsMinimizeShrinkWins = HotKeyMinimizeAllShrinkEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.AllWinsMinimizeShrinkWins = HotKeyMinimizeAllShrinkEditControl.HotKey;
         }
 
         private void HotKeyAllWinsMinimizeEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
             LOG.Info("HotKey - Minimize all windows");
             // This function has no dublicate check
             HotKeyEditControl_OnHotKeyChanged(HotKeyAllWinsMinimizeEditControl);
-            BriroTix.Settings.Get().HotKeys.AllWinsMinimize = HotKeyAllWinsMinimizeEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.AllWinsMinimize = HotKeyAllWinsMinimizeEditControl.HotKey;
         }
 
         private void EnableDisableToolbarEditControl_OnHotKeyChanged(object sender, System.EventArgs e) {
             LOG.Info("HotKey - Enable/disable toolbar");
             // This function has no dublicate check
             HotKeyEditControl_OnHotKeyChanged(EnableDisableToolbarEditControl);
-            BriroTix.Settings.Get().HotKeys.EnableDisableToolbar = EnableDisableToolbarEditControl.HotKey;
+            BriroTix.Settings.Instance.HotKeys.EnableDisableToolbar = EnableDisableToolbarEditControl.HotKey;
         }
 
         private void BtnUnsetHotKeySetTop_Click(object sender, RoutedEventArgs e) {
@@ -349,125 +348,125 @@ namespace BriroTix.UI.Settings.Views {
             // group, and a former partner left alone there returns to its default color. The
             // setting is cleared whatever the check returns.
             HotKeyEditControl_OnHotKeyChanged(HotKeySetTopEditControl);
-            BriroTix.Settings.Get().HotKeys.ActiveWinSetTop = null;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinSetTop = null;
         }
 
         private void BtnUnsetHotKeyOpacity_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Unset Opacity HotKey");
             HotKeyOpacityEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyOpacityEditControl);
-            BriroTix.Settings.Get().HotKeys.ActiveWinSetOpacity = null;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinSetOpacity = null;
         }
 
         private void BtnUnsetHotKeyClickThrough_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Unset Click-Through HotKey");
             HotKeyClickThroughEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyClickThroughEditControl);
-            BriroTix.Settings.Get().HotKeys.ActiveWinSetClickThrough = null;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinSetClickThrough = null;
         }
 
         private void BtnUnsetHotKeyClickThroughAll_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Unset Click-Through for all opacity windows HotKey");
             HotKeyClickThroughAllEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyClickThroughAllEditControl);
-            BriroTix.Settings.Get().HotKeys.AllTransWinsSetClickThrough = null;
+            BriroTix.Settings.Instance.HotKeys.AllTransWinsSetClickThrough = null;
         }
 
         private void BtnUnsetHotKeyShrink_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Unset PiP HotKey");
             HotKeyShrinkEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyShrinkEditControl);
-            BriroTix.Settings.Get().HotKeys.ActiveWinShrink = null;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinShrink = null;
         }
 
         private void BtnUnsetHotKeyShrinkInteract_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Unset PiP mouse interact HotKey");
             HotKeyShrinkInteractEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyShrinkInteractEditControl);
-            BriroTix.Settings.Get().HotKeys.ActiveShrinkMouseInteract = null;
+            BriroTix.Settings.Instance.HotKeys.ActiveShrinkMouseInteract = null;
         }
 
         private void BtnUnsetPipCropHotKey_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Unset PiP crop HotKey");
             HotKeyPipCropEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyPipCropEditControl);
-            BriroTix.Settings.Get().HotKeys.ActiveWinCrop = null;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinCrop = null;
         }
 
         private void BtnUnsetHotKeyShrinkAll_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Unset PiP for all windows HotKey");
             HotKeyShrinkAllEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyShrinkAllEditControl);
-            BriroTix.Settings.Get().HotKeys.AllWinsShrink = null;
+            BriroTix.Settings.Instance.HotKeys.AllWinsShrink = null;
         }
 
         private void BtnUnsetHotKeyGlass_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Unset Glass HotKey");
             HotKeyGlassEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyGlassEditControl);
-            BriroTix.Settings.Get().HotKeys.ActiveWinSetGlass = null;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinSetGlass = null;
         }
 
         private void BtnUnsetHotKeySetDark_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Unset Dark Mode HotKey");
             HotKeySetDarkEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeySetDarkEditControl);
-            BriroTix.Settings.Get().HotKeys.ActiveWinSetDark = null;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinSetDark = null;
         }
         private void BtnUnsetHotKeyDisableAllClickThrough_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Unset disable click through mode for all windows HotKey");
             HotKeyDisableAllClickThroughEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyDisableAllClickThroughEditControl);
-            BriroTix.Settings.Get().HotKeys.AllWinsDisableClickThrough = null;
+            BriroTix.Settings.Instance.HotKeys.AllWinsDisableClickThrough = null;
         }
 
         private void BtnUnsetDisableAllTopHotKey_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Unset untop all windows HotKey");
             HotKeyDisableAllSetTopEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyDisableAllSetTopEditControl);
-            BriroTix.Settings.Get().HotKeys.AllWinsDisableSetTop = null;
+            BriroTix.Settings.Instance.HotKeys.AllWinsDisableSetTop = null;
         }
 
         private void BtnUnsetDisableAllShrinkHotKey_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Unset unshrink all windows HotKey");
             HotKeyDisableAllShrinkEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyDisableAllShrinkEditControl);
-            BriroTix.Settings.Get().HotKeys.AllWinsDisableShrink = null;
+            BriroTix.Settings.Instance.HotKeys.AllWinsDisableShrink = null;
         }
 
         private void BtnUnsetMinimizeAllShrinkHotKey_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Unset minimize all PiP windows HotKey");
             HotKeyMinimizeAllShrinkEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyMinimizeAllShrinkEditControl);
-            BriroTix.Settings.Get().HotKeys.AllWinsMinimizeShrinkWins =null;
+            BriroTix.Settings.Instance.HotKeys.AllWinsMinimizeShrinkWins =null;
         }
 
         private void BtnUnsetMinimizeAllWinsHotKey_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Unset minimize all windows hotkey");
             HotKeyAllWinsMinimizeEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyAllWinsMinimizeEditControl);
-            BriroTix.Settings.Get().HotKeys.AllWinsMinimize = null;
+            BriroTix.Settings.Instance.HotKeys.AllWinsMinimize = null;
         }
 
         private void BtnUnsetEnableDisableToolbarHotKey_Click(object sender, RoutedEventArgs e) {
             LOG.Info("Remove hotkey for enable/disable toolbar");
             EnableDisableToolbarEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(EnableDisableToolbarEditControl);
-            BriroTix.Settings.Get().HotKeys.EnableDisableToolbar = null;
+            BriroTix.Settings.Instance.HotKeys.EnableDisableToolbar = null;
         }
 
         private void BtnUnsetToggleAnchorsHide_OnClick(object sender, RoutedEventArgs e) {
             LOG.Info("Remove hotkey for enable/disable anchors");
             HotKeyToggleAnchorsHideEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyToggleAnchorsHideEditControl);
-            BriroTix.Settings.Get().HotKeys.ToggleAnchorsHide = null;
+            BriroTix.Settings.Instance.HotKeys.ToggleAnchorsHide = null;
         }
 
         private void BtnUnsetToggleAnchorForWindow_OnClick(object sender, RoutedEventArgs e) {
             LOG.Info("Remove hotkey for toggle anchor for window");
             HotKeyToggleAnchorForWindowEditControl.HotKey = null;
             HotKeyEditControl_OnHotKeyChanged(HotKeyToggleAnchorForWindowEditControl);
-            BriroTix.Settings.Get().HotKeys.ActiveWinSetAnchor = null;
+            BriroTix.Settings.Instance.HotKeys.ActiveWinSetAnchor = null;
         }
     }
 }

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using S3;
 using Unclassified.TxLib;
 
 namespace BriroTix.UI.Settings.Views;
@@ -19,7 +18,7 @@ public partial class LicenseView
 
     private void OnLoaded(object a, RoutedEventArgs b)
     {
-        settingsWindow = BriroTix.UI.Settings.SettingsWindow.laY(this);
+        settingsWindow = BriroTix.UI.Settings.SettingsWindow.GetSettingsWindow(this);
         
         // Captured before the first update, because the warning state replaces the label's
         // Foreground and every other state restores this brush.
@@ -31,7 +30,7 @@ public partial class LicenseView
         // refresh the label.
         if (settingsWindow != null)
         {
-            LicenseButtonsControl.uGv(settingsWindow);
+            LicenseButtonsControl.AttachToWindow(settingsWindow);
             // Refreshing on activation picks up license changes made while the window was in the
             // background.
             settingsWindow.Activated += OnSettingsWindowActivated;
@@ -43,7 +42,7 @@ public partial class LicenseView
     {
         if (settingsWindow != null)
         {
-            LicenseButtonsControl.oGB();
+            LicenseButtonsControl.DetachFromWindow();
             settingsWindow.Activated -= OnSettingsWindowActivated;
         }
     }
@@ -60,11 +59,11 @@ public partial class LicenseView
 
     private void UpdateLicenseLabel()
     {
-        if (YA.v4G().h49K())
+        if (AppCore.ShellApplication.GetActivationManager().IsTopmost())
         {
-            if (YA.v4G().s49T())
+            if (AppCore.ShellApplication.GetActivationManager().IsDirty())
             {
-                LicenseTypeLabel.Text = string.Format(Tx.T("Pro _X days left_"), YA.v4G().U49Y());
+                LicenseTypeLabel.Text = string.Format(Tx.T("Pro _X days left_"), AppCore.ShellApplication.GetActivationManager().GetRetryCount());
                 LicenseTypeLabel.Foreground = defaultLabelBrush;
             }
             else
@@ -73,7 +72,7 @@ public partial class LicenseView
                 LicenseTypeLabel.Foreground = defaultLabelBrush;
             }
         }
-        else if (YA.v4G().A49q() && YA.v4G().C41k().HasValue)
+        else if (AppCore.ShellApplication.GetActivationManager().IsLicenseKeyStored() && AppCore.ShellApplication.GetActivationManager().GetActivationIssue().HasValue)
         {
             LicenseTypeLabel.Text = Tx.T("Not activated _license key issue_");
             LicenseTypeLabel.Foreground = new SolidColorBrush(Colors.OrangeRed);

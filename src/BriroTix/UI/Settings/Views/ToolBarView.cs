@@ -22,14 +22,14 @@ using AppCore;
 using Hcit;
 using Logging;
 using ModernWpf.Controls;
-using NaV;
-using OcB3;
+using IpcMessages;
 using Platform;
-using SSv;
+using telvirix;
 using Usy;
 using Views;
 using Wpf.Helpers;
 using BriroTix.ToolBar;
+using BriroTix.HotKeys;
 using BriroTix.UI.Settings.Controls.HotKeyControl;
 using Frame = ModernWpf.Controls.Frame;
 
@@ -41,25 +41,25 @@ namespace BriroTix.UI.Settings.Views {
 		private static readonly AppLogger Logger = new AppLogger("71O7A");
 
 		/// <summary>
-		/// Filled on the first GetDefaultArrowColor call, so uG0() runs at most once per page
+		/// Filled on the first GetDefaultArrowColor call, so GetDefaultColor() runs at most once per page
 		/// instance while its result is non-null.
 		/// </summary>
 		private BriroTix.DataUnits.Color defaultArrowColor;
 
 		/// <summary>
 		/// The null-coalescing assignment stores the result so later calls reuse it; it is the
-		/// colour the picker shows when ycPq() is false and the reference value in
+		/// colour the picker shows when IsTopmost() is false and the reference value in
 		/// UpdateArrowActivationErrorLabel.
 		/// </summary>
 		public BriroTix.DataUnits.Color GetDefaultArrowColor() {
-			return defaultArrowColor ?? (defaultArrowColor = BriroTix.Settings.eGU.mGM.uG0());
+			return defaultArrowColor ?? (defaultArrowColor = BriroTix.Settings.MainToolBarType.ArrowType.GetDefaultColor());
 		}
 
 		/// <summary>
-		/// Bound by the PRO markers in the XAML: they collapse while ycPq() returns true and show
+		/// Bound by the PRO markers in the XAML: they collapse while IsTopmost() returns true and show
 		/// otherwise.
 		/// </summary>
-		public Visibility ProVersionMarkerVisibility => ShellApplication.GetActivationManager().ycPq() ? Visibility.Collapsed : Visibility.Visible;
+		public Visibility ProVersionMarkerVisibility => ShellApplication.GetActivationManager().IsTopmost() ? Visibility.Collapsed : Visibility.Visible;
 
 		/// <summary>
 		/// Set only at the end of a complete OnLoaded and cleared in OnUnloaded. Every change
@@ -99,7 +99,7 @@ namespace BriroTix.UI.Settings.Views {
 		/// Null until OnFrameContentRendered creates the overlay; its own Closing handler sets this
 		/// back to null so a later render can build a new one.
 		/// </summary>
-		private pSa overlayWindow;
+		private WtToolbar overlayWindow;
 
 		/// <summary>
 		/// True between the navigation pane's PaneOpening and PaneClosing events; while true
@@ -127,7 +127,7 @@ namespace BriroTix.UI.Settings.Views {
 		/// window still processes each message normally.
 		/// </summary>
 		private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) {
-			if (this.overlayWindow == null || !BriroTix.Settings.nnm().ToolBar.Enabled) {
+			if (this.overlayWindow == null || !BriroTix.Settings.Instance.ToolBar.Enabled) {
 				return IntPtr.Zero;
 			}
 
@@ -158,13 +158,13 @@ namespace BriroTix.UI.Settings.Views {
 		// This should be triggered on initialized and also when the user goes into the Toolbar page
 		private void OnLoaded(object sender, RoutedEventArgs e) {
 			this.defaultHotKeyForeground = this.HotKeySetTopEditControl.Foreground;
-			this.HotKeySetTopEditControl.HotKey = BriroTix.Settings.nnm().HotKeys.ActiveWinSetTop;
-			this.HotKeySetAnchorEditControl.HotKey = BriroTix.Settings.nnm().HotKeys.ActiveWinSetAnchor;
-			this.HotKeyOpacityEditControl.HotKey = BriroTix.Settings.nnm().HotKeys.ActiveWinSetOpacity;
-			this.HotKeyShrinkEditControl.HotKey = BriroTix.Settings.nnm().HotKeys.ActiveWinShrink;
-			this.HotKeyPipCropEditControl.HotKey = BriroTix.Settings.nnm().HotKeys.ActiveWinCrop;
-			this.HotKeyGlassEditControl.HotKey = BriroTix.Settings.nnm().HotKeys.ActiveWinSetGlass;
-			this.HotKeySetDarkEditControl.HotKey = BriroTix.Settings.nnm().HotKeys.ActiveWinSetDark;
+			this.HotKeySetTopEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetTop;
+			this.HotKeySetAnchorEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetAnchor;
+			this.HotKeyOpacityEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetOpacity;
+			this.HotKeyShrinkEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinShrink;
+			this.HotKeyPipCropEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinCrop;
+			this.HotKeyGlassEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetGlass;
+			this.HotKeySetDarkEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetDark;
 			// Grouping the stored keys before any edit lets clashes among them be detected;
 			// editors without a key are skipped.
 			this.RegisterHotKeyControl(this.HotKeySetTopEditControl);
@@ -175,46 +175,46 @@ namespace BriroTix.UI.Settings.Views {
 			this.RegisterHotKeyControl(this.HotKeyGlassEditControl);
 			this.RegisterHotKeyControl(this.HotKeySetDarkEditControl);
 
-			// Each editor is passed to HotkeyManager.naP; its boolean result is not used here,
+			// Each editor is passed to HotKeysManager.CheckHotKeyAvailable; its boolean result is not used here,
 			// unlike in TryAssignHotKey.
-			HotkeyManager.naP(this.HotKeySetTopEditControl);
-			HotkeyManager.naP(this.HotKeySetAnchorEditControl);
-			HotkeyManager.naP(this.HotKeyOpacityEditControl);
-			HotkeyManager.naP(this.HotKeyShrinkEditControl);
-			HotkeyManager.naP(this.HotKeyPipCropEditControl);
-			HotkeyManager.naP(this.HotKeyGlassEditControl);
-			HotkeyManager.naP(this.HotKeySetDarkEditControl);
+			HotKeysManager.CheckHotKeyAvailable(this.HotKeySetTopEditControl);
+			HotKeysManager.CheckHotKeyAvailable(this.HotKeySetAnchorEditControl);
+			HotKeysManager.CheckHotKeyAvailable(this.HotKeyOpacityEditControl);
+			HotKeysManager.CheckHotKeyAvailable(this.HotKeyShrinkEditControl);
+			HotKeysManager.CheckHotKeyAvailable(this.HotKeyPipCropEditControl);
+			HotKeysManager.CheckHotKeyAvailable(this.HotKeyGlassEditControl);
+			HotKeysManager.CheckHotKeyAvailable(this.HotKeySetDarkEditControl);
 
-			this.EnableToolbarCheckbox.IsOn = BriroTix.Settings.nnm().ToolBar.Enabled;
-			this.SetTopCheckbox.IsOn = BriroTix.Settings.nnm().ToolBar.MenuButtons.Contains(BriroTix.Settings.eGU.ToolbarMenuButtons.SetTop);
-			this.AnchorCheckbox.IsOn = BriroTix.Settings.nnm().ToolBar.MenuButtons.Contains(BriroTix.Settings.eGU.ToolbarMenuButtons.Anchor);
-			this.ShrinkCheckbox.IsOn = BriroTix.Settings.nnm().ToolBar.MenuButtons.Contains(BriroTix.Settings.eGU.ToolbarMenuButtons.Shrink);
-			this.CropCheckbox.IsOn = BriroTix.Settings.nnm().ToolBar.MenuButtons.Contains(BriroTix.Settings.eGU.ToolbarMenuButtons.Crop);
-			this.SetDarkCheckbox.IsOn = BriroTix.Settings.nnm().ToolBar.MenuButtons.Contains(BriroTix.Settings.eGU.ToolbarMenuButtons.SetDark);
-			this.OpacityCheckbox.IsOn = BriroTix.Settings.nnm().ToolBar.MenuButtons.Contains(BriroTix.Settings.eGU.ToolbarMenuButtons.Opacity);
-			this.GlassCheckbox.IsOn = BriroTix.Settings.nnm().ToolBar.MenuButtons.Contains(BriroTix.Settings.eGU.ToolbarMenuButtons.Glass);
+			this.EnableToolbarCheckbox.IsOn = BriroTix.Settings.Instance.ToolBar.Enabled;
+			this.SetTopCheckbox.IsOn = BriroTix.Settings.Instance.ToolBar.MenuButtons.Contains(BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.SetTop);
+			this.AnchorCheckbox.IsOn = BriroTix.Settings.Instance.ToolBar.MenuButtons.Contains(BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.Anchor);
+			this.ShrinkCheckbox.IsOn = BriroTix.Settings.Instance.ToolBar.MenuButtons.Contains(BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.Shrink);
+			this.CropCheckbox.IsOn = BriroTix.Settings.Instance.ToolBar.MenuButtons.Contains(BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.Crop);
+			this.SetDarkCheckbox.IsOn = BriroTix.Settings.Instance.ToolBar.MenuButtons.Contains(BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.SetDark);
+			this.OpacityCheckbox.IsOn = BriroTix.Settings.Instance.ToolBar.MenuButtons.Contains(BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.Opacity);
+			this.GlassCheckbox.IsOn = BriroTix.Settings.Instance.ToolBar.MenuButtons.Contains(BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.Glass);
 
 			// Only the true case is pushed; when the setting is false the switch keeps its XAML
 			// default.
-			if (BriroTix.Settings.nnm().ToolBar.ShowOnMinimizeHover) {
+			if (BriroTix.Settings.Instance.ToolBar.ShowOnMinimizeHover) {
 				this.ShowToolbarByHoverMinButton.IsOn = true;
 			}
 
 			// DefaultTheme and any value not listed select the Default item.
-			switch (BriroTix.Settings.nnm().ToolBar.Theme) {
-				case BriroTix.Settings.eGU.ToolbarThemeType.FluentBlue:
+			switch (BriroTix.Settings.Instance.ToolBar.Theme) {
+				case BriroTix.Settings.MainToolBarType.ToolbarThemeType.FluentBlue:
 					this.ToolbarFluentBlueThemeItem.IsSelected = true;
 					break;
-				case BriroTix.Settings.eGU.ToolbarThemeType.FluentWhiteGray:
+				case BriroTix.Settings.MainToolBarType.ToolbarThemeType.FluentWhiteGray:
 					this.ToolbarFluentWhiteGrayThemeItem.IsSelected = true;
 					break;
-				case BriroTix.Settings.eGU.ToolbarThemeType.FluentGrayFull:
+				case BriroTix.Settings.MainToolBarType.ToolbarThemeType.FluentGrayFull:
 					this.ToolbarFluentGrayFullThemeItem.IsSelected = true;
 					break;
-				case BriroTix.Settings.eGU.ToolbarThemeType.FluentBluePink:
+				case BriroTix.Settings.MainToolBarType.ToolbarThemeType.FluentBluePink:
 					this.ToolbarFluentBluePinkThemeItem.IsSelected = true;
 					break;
-				case BriroTix.Settings.eGU.ToolbarThemeType.FluentDarkBorder:
+				case BriroTix.Settings.MainToolBarType.ToolbarThemeType.FluentDarkBorder:
 					this.ToolbarFluentDarkBorderThemeItem.IsSelected = true;
 					break;
 				default:
@@ -222,30 +222,30 @@ namespace BriroTix.UI.Settings.Views {
 					break;
 			}
 
-			// With ycPq() false, a stored non-default theme is flagged by the error label;
+			// With IsTopmost() false, a stored non-default theme is flagged by the error label;
 			// ToolbarThemeCombobox_OnSelectionChanged applies the same rule to later changes.
-			if (!ShellApplication.GetActivationManager().ycPq() && !this.ToolbarDefaultThemeItem.IsSelected) {
+			if (!ShellApplication.GetActivationManager().IsTopmost() && !this.ToolbarDefaultThemeItem.IsSelected) {
 				this.ToolbarThemeNotChangedErrorLabel.Visibility = Visibility.Visible;
 			}
 
-			// When ycPq() is false the picker shows the default colour instead of the stored one,
+			// When IsTopmost() is false the picker shows the default colour instead of the stored one,
 			// and the thickness slider below likewise shows 17.
-			this.ArrowColorPicker.SelectedColor = (ShellApplication.GetActivationManager().ycPq() ? BriroTix.Settings.nnm().ToolBar.Arrow.Color : this.GetDefaultArrowColor()).AsWindowsMediaColor();
-			this.DefaultArrowOffsetLevelSlider.Value = BriroTix.Settings.nnm().ToolBar.Arrow.SideOffset;
+			this.ArrowColorPicker.SelectedColor = (ShellApplication.GetActivationManager().IsTopmost() ? BriroTix.Settings.Instance.ToolBar.Arrow.Color : this.GetDefaultArrowColor()).AsWindowsMediaColor();
+			this.DefaultArrowOffsetLevelSlider.Value = BriroTix.Settings.Instance.ToolBar.Arrow.SideOffset;
 			this.UpdateArrowOffsetText();
 
-			this.ToolbarHoverTimeSlider.Value = BriroTix.Settings.nnm().ToolBar.HoverTime;
+			this.ToolbarHoverTimeSlider.Value = BriroTix.Settings.Instance.ToolBar.HoverTime;
 			this.UpdateHoverTimeText();
 			this.UpdateHoverTimeResetButton();
 
 			// Center and any unknown placement select the Center item and hide the offset panel,
 			// matching ArrowPreferredLocationCombobox_OnSelectionChanged, which shows it only for
 			// Left and Right.
-			switch (BriroTix.Settings.nnm().ToolBar.Arrow.Placement) {
-				case BriroTix.Settings.eGU.mGM.PlacementOptionType.Left:
+			switch (BriroTix.Settings.Instance.ToolBar.Arrow.Placement) {
+				case BriroTix.Settings.MainToolBarType.ArrowType.PlacementOptionType.Left:
 					this.ArrowLeftItem.IsSelected = true;
 					break;
-				case BriroTix.Settings.eGU.mGM.PlacementOptionType.Right:
+				case BriroTix.Settings.MainToolBarType.ArrowType.PlacementOptionType.Right:
 					this.ArrowRightItem.IsSelected = true;
 					break;
 				default:
@@ -256,9 +256,9 @@ namespace BriroTix.UI.Settings.Views {
 
 			// 17 is the default thickness on this page: the reset button writes it and hides at
 			// it, and the percentage text is measured against it.
-			this.ArrowThicknessSlider.Value = ShellApplication.GetActivationManager().ycPq() ? BriroTix.Settings.nnm().ToolBar.Arrow.Thickness : 17;
+			this.ArrowThicknessSlider.Value = ShellApplication.GetActivationManager().IsTopmost() ? BriroTix.Settings.Instance.ToolBar.Arrow.Thickness : 17;
 			this.UpdateArrowThicknessResetButton();
-			this.ArrowDisableDragCheckbox.IsOn = BriroTix.Settings.nnm().ToolBar.Arrow.DisableDrag;
+			this.ArrowDisableDragCheckbox.IsOn = BriroTix.Settings.Instance.ToolBar.Arrow.DisableDrag;
 
 			// Each failure below logs, notifies and returns before isInitialized is set, so edits
 			// on the page are ignored for this load.
@@ -345,7 +345,7 @@ namespace BriroTix.UI.Settings.Views {
 			new Thread(() => {
 				lock (this) {
 					Thread.Sleep(800); // Let the window resize
-					Ssl.EnsureRunInUiThread(() => {
+					Usy.QueueManager.EnsureRunInUiThread(() => {
 						// Checked again because the user may have left the page during the wait.
 						if (!Equals(this.frame.Content, this)) {
 							return;
@@ -353,7 +353,7 @@ namespace BriroTix.UI.Settings.Views {
 
 						// Owned by the settings window and first centred on it;
 						// UpdateToolBarPosition then moves it over the preview area.
-						this.overlayWindow = new pSa(true, null) {
+						this.overlayWindow = new WtToolbar(true, null) {
 							Owner = Window.GetWindow(this),
 							WindowStartupLocation = WindowStartupLocation.CenterOwner
 						};
@@ -363,7 +363,7 @@ namespace BriroTix.UI.Settings.Views {
 						this.overlayWindow.ContentRendered += (s, args) => { this.UpdateToolBarPosition(); };
 						// The overlay is created even when the toolbar is disabled but shown only
 						// when enabled; EnableToolbarCheckbox_OnToggled shows it later.
-						if (BriroTix.Settings.nnm().ToolBar.Enabled) {
+						if (BriroTix.Settings.Instance.ToolBar.Enabled) {
 							this.overlayWindow.Show();
 							this.UpdateToolBarPosition();
 						}
@@ -396,7 +396,7 @@ namespace BriroTix.UI.Settings.Views {
 		/// It reads overlayWindow's size, so the overlay must already exist.
 		/// </summary>
 		public void UpdateToolBarPosition() {
-			if (!BriroTix.Settings.nnm().ToolBar.Enabled) {
+			if (!BriroTix.Settings.Instance.ToolBar.Enabled) {
 				return;
 			}
 
@@ -453,7 +453,7 @@ namespace BriroTix.UI.Settings.Views {
 			new Thread(() => {
 				lock (this) {
 					Thread.Sleep(delayMilliseconds); // Let the window resize
-					Ssl.EnsureRunInUiThread(() => {
+					Usy.QueueManager.EnsureRunInUiThread(() => {
 						this.overlayWindow.Show();
 						this.UpdateToolBarPosition();
 					}, "DG9E0", false, DispatcherPriority.ApplicationIdle);
@@ -509,9 +509,9 @@ namespace BriroTix.UI.Settings.Views {
 
 			if (this.EnableToolbarCheckbox.IsOn) {
 				this.overlayWindow?.Show();
-				Ssl.RunInUiThreadIfAvailable(() => {
+				Usy.QueueManager.RunInUiThreadIfAvailable(() => {
 					Thread.Sleep(250); // Let the window resize and settings get saved
-					Ssl.EnsureRunInUiThread(this.UpdateToolBarPosition, "ZENRZ", true, DispatcherPriority.ApplicationIdle);
+					Usy.QueueManager.EnsureRunInUiThread(this.UpdateToolBarPosition, "ZENRZ", true, DispatcherPriority.ApplicationIdle);
 					WindowManager.EnableToolbar(true, true);
 				}, "HOI4A", true);
 			}
@@ -527,26 +527,26 @@ namespace BriroTix.UI.Settings.Views {
 		/// BGq when it is off, the overlay gets yLG, is re-placed after 250 ms, and
 		/// CommandMessage(36) goes through the IPC server when one exists.
 		/// </summary>
-		private void ToggleMenuButton(ToggleSwitch toggleSwitch, BriroTix.Settings.eGU.ToolbarMenuButtons menuButton) {
+		private void ToggleMenuButton(ToggleSwitch toggleSwitch, BriroTix.Settings.MainToolBarType.ToolbarMenuButtons menuButton) {
 			if (this.AreAllButtonsDisabled()) {
 				toggleSwitch.IsOn = true;
 				return;
 			}
 
 			if (toggleSwitch.IsOn) {
-				BriroTix.Settings.nnm().ToolBar.SG7(menuButton);
+				BriroTix.Settings.Instance.ToolBar.AddMenuButton(menuButton);
 			}
 			else {
-				BriroTix.Settings.nnm().ToolBar.BGq(menuButton);
+				BriroTix.Settings.Instance.ToolBar.RemoveMenuButton(menuButton);
 			}
 
-			this.overlayWindow?.yLG();
-			Ssl.RunInUiThreadIfAvailable(() => {
+			this.overlayWindow?.ApplyToolbarTheme();
+			Usy.QueueManager.RunInUiThreadIfAvailable(() => {
 				Thread.Sleep(250); // Let the overlay update
-				Ssl.EnsureRunInUiThread(this.UpdateToolBarPosition, "KCP08", true, DispatcherPriority.ApplicationIdle);
+				Usy.QueueManager.EnsureRunInUiThread(this.UpdateToolBarPosition, "KCP08", true, DispatcherPriority.ApplicationIdle);
 			}, "HPPGF", false);
 
-			ShellApplication.GetIpcServer()?.wcyi(new CommandMessage(36), false);
+			ShellApplication.GetIpcServer()?.SendCommand(new CommandMessage(36), false);
 		}
 
 		/// <summary>
@@ -566,7 +566,7 @@ namespace BriroTix.UI.Settings.Views {
 		}
 
 		/// <summary>
-		/// zcPm() runs before ycPq() is read. With ycPq() true the thickness is saved and applied
+		/// RefreshActivation() runs before IsTopmost() is read. With IsTopmost() true the thickness is saved and applied
 		/// through v7d; otherwise nothing is saved and only the error label reacts, and the next
 		/// load puts the slider back to 17.
 		/// </summary>
@@ -575,10 +575,10 @@ namespace BriroTix.UI.Settings.Views {
 				return;
 			}
 
-			ShellApplication.GetActivationManager().zcPm();
-			if (ShellApplication.GetActivationManager().ycPq()) {
-				BriroTix.Settings.nnm().ToolBar.Arrow.Thickness = (int) this.ArrowThicknessSlider.Value;
-				ToolBarHoverController.ToolBar().v7d((int) this.ArrowThicknessSlider.Value, true);
+			ShellApplication.GetActivationManager().RefreshActivation();
+			if (ShellApplication.GetActivationManager().IsTopmost()) {
+				BriroTix.Settings.Instance.ToolBar.Arrow.Thickness = (int) this.ArrowThicknessSlider.Value;
+				ToolBarHoverController.ToolBar().ApplyArrowSize((int) this.ArrowThicknessSlider.Value, true);
 			}
 			else {
 				this.UpdateArrowActivationErrorLabel();
@@ -605,15 +605,15 @@ namespace BriroTix.UI.Settings.Views {
 		}
 
 		/// <summary>
-		/// Writes 17 to the settings whatever ycPq() returns; setting the slider raises
+		/// Writes 17 to the settings whatever IsTopmost() returns; setting the slider raises
 		/// ValueChanged only if the value changed.
 		/// </summary>
 		private void ArrowThicknessResetButton_OnClick(object sender, RoutedEventArgs e) {
-			BriroTix.Settings.nnm().ToolBar.Arrow.Thickness = 17;
+			BriroTix.Settings.Instance.ToolBar.Arrow.Thickness = 17;
 			this.ArrowThicknessSlider.Value = 17;
 			this.UpdateArrowThicknessResetButton();
 
-			if (!ShellApplication.GetActivationManager().ycPq()) {
+			if (!ShellApplication.GetActivationManager().IsTopmost()) {
 				this.UpdateArrowActivationErrorLabel();
 			}
 		}
@@ -649,8 +649,8 @@ namespace BriroTix.UI.Settings.Views {
 		/// handler stores it again and sends the IPC message.
 		/// </summary>
 		private void ToolbarHoverTimeResetButton_OnClick(object sender, RoutedEventArgs e) {
-			BriroTix.Settings.nnm().ToolBar.HoverTime = 500;
-			this.ToolbarHoverTimeSlider.Value = BriroTix.Settings.nnm().ToolBar.HoverTime;
+			BriroTix.Settings.Instance.ToolBar.HoverTime = 500;
+			this.ToolbarHoverTimeSlider.Value = BriroTix.Settings.Instance.ToolBar.HoverTime;
 			this.UpdateHoverTimeText();
 			this.UpdateHoverTimeResetButton();
 		}
@@ -666,8 +666,8 @@ namespace BriroTix.UI.Settings.Views {
 
 			this.UpdateArrowOffsetText();
 
-			BriroTix.Settings.nnm().ToolBar.Arrow.SideOffset = (int) this.DefaultArrowOffsetLevelSlider.Value;
-			ShellApplication.GetIpcServer()?.wcyi(new CommandMessage(27), false);
+			BriroTix.Settings.Instance.ToolBar.Arrow.SideOffset = (int) this.DefaultArrowOffsetLevelSlider.Value;
+			ShellApplication.GetIpcServer()?.SendCommand(new CommandMessage(27), false);
 		}
 
 		/// <summary>
@@ -682,8 +682,8 @@ namespace BriroTix.UI.Settings.Views {
 			this.UpdateHoverTimeText();
 			this.UpdateHoverTimeResetButton();
 
-			BriroTix.Settings.nnm().ToolBar.HoverTime = (int) this.ToolbarHoverTimeSlider.Value;
-			ShellApplication.GetIpcServer()?.wcyi(new CommandMessage(27), false);
+			BriroTix.Settings.Instance.ToolBar.HoverTime = (int) this.ToolbarHoverTimeSlider.Value;
+			ShellApplication.GetIpcServer()?.SendCommand(new CommandMessage(27), false);
 		}
 
 		/// <summary>
@@ -695,7 +695,7 @@ namespace BriroTix.UI.Settings.Views {
 				return;
 			}
 
-			this.ToggleMenuButton(this.SetTopCheckbox, BriroTix.Settings.eGU.ToolbarMenuButtons.SetTop);
+			this.ToggleMenuButton(this.SetTopCheckbox, BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.SetTop);
 		}
 
 		private void AnchorCheckbox_OnToggled(object sender, RoutedEventArgs e) {
@@ -703,7 +703,7 @@ namespace BriroTix.UI.Settings.Views {
 				return;
 			}
 
-			this.ToggleMenuButton(this.AnchorCheckbox, BriroTix.Settings.eGU.ToolbarMenuButtons.Anchor);
+			this.ToggleMenuButton(this.AnchorCheckbox, BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.Anchor);
 		}
 
 		private void ShrinkCheckbox_OnToggled(object sender, RoutedEventArgs e) {
@@ -711,7 +711,7 @@ namespace BriroTix.UI.Settings.Views {
 				return;
 			}
 
-			this.ToggleMenuButton(this.ShrinkCheckbox, BriroTix.Settings.eGU.ToolbarMenuButtons.Shrink);
+			this.ToggleMenuButton(this.ShrinkCheckbox, BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.Shrink);
 		}
 
 		private void CropCheckbox_OnToggled(object sender, RoutedEventArgs e) {
@@ -719,7 +719,7 @@ namespace BriroTix.UI.Settings.Views {
 				return;
 			}
 
-			this.ToggleMenuButton(this.CropCheckbox, BriroTix.Settings.eGU.ToolbarMenuButtons.Crop);
+			this.ToggleMenuButton(this.CropCheckbox, BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.Crop);
 		}
 
 		private void SetDarkCheckbox_OnToggled(object sender, RoutedEventArgs e) {
@@ -727,7 +727,7 @@ namespace BriroTix.UI.Settings.Views {
 				return;
 			}
 
-			this.ToggleMenuButton(this.SetDarkCheckbox, BriroTix.Settings.eGU.ToolbarMenuButtons.SetDark);
+			this.ToggleMenuButton(this.SetDarkCheckbox, BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.SetDark);
 		}
 
 		private void OpacityCheckbox_OnToggled(object sender, RoutedEventArgs e) {
@@ -735,7 +735,7 @@ namespace BriroTix.UI.Settings.Views {
 				return;
 			}
 
-			this.ToggleMenuButton(this.OpacityCheckbox, BriroTix.Settings.eGU.ToolbarMenuButtons.Opacity);
+			this.ToggleMenuButton(this.OpacityCheckbox, BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.Opacity);
 		}
 
 		private void GlassCheckbox_OnToggled(object sender, RoutedEventArgs e) {
@@ -743,7 +743,7 @@ namespace BriroTix.UI.Settings.Views {
 				return;
 			}
 
-			this.ToggleMenuButton(this.GlassCheckbox, BriroTix.Settings.eGU.ToolbarMenuButtons.Glass);
+			this.ToggleMenuButton(this.GlassCheckbox, BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.Glass);
 		}
 
 		/// <summary>
@@ -753,10 +753,15 @@ namespace BriroTix.UI.Settings.Views {
 			ShellApplication.GetAppInstance().ShowSettings(WindowView.Pro);
 		}
 
+		private void Hyperlink_OnMouseDown(object sender, MouseButtonEventArgs e)
+		{
+			ShellApplication.GetAppInstance().ShowSettings(WindowView.ToolBarView);
+		}
+
 		/// <summary>
 		/// The Default item and an empty selection both map to DefaultTheme. The overlay gets the
-		/// theme through BLr and reappears 50 ms later. The theme is saved whatever ycPq() returns;
-		/// with ycPq() false the label shows for any non-default theme, with it true the label
+		/// theme through BLr and reappears 50 ms later. The theme is saved whatever IsTopmost() returns;
+		/// with IsTopmost() false the label shows for any non-default theme, with it true the label
 		/// hides and the hover popup closes.
 		/// </summary>
 		private void ToolbarThemeCombobox_OnSelectionChanged(object sender, SelectionChangedEventArgs e) {
@@ -764,45 +769,45 @@ namespace BriroTix.UI.Settings.Views {
 				return;
 			}
 
-			BriroTix.Settings.eGU.ToolbarThemeType type;
+			BriroTix.Settings.MainToolBarType.ToolbarThemeType type;
 			if (this.ToolbarFluentBlueThemeItem.IsSelected) {
-				type = BriroTix.Settings.eGU.ToolbarThemeType.FluentBlue;
+				type = BriroTix.Settings.MainToolBarType.ToolbarThemeType.FluentBlue;
 			}
 			else if (this.ToolbarFluentWhiteGrayThemeItem.IsSelected) {
-				type = BriroTix.Settings.eGU.ToolbarThemeType.FluentWhiteGray;
+				type = BriroTix.Settings.MainToolBarType.ToolbarThemeType.FluentWhiteGray;
 			}
 
 			else if (this.ToolbarFluentGrayFullThemeItem.IsSelected) {
-				type = BriroTix.Settings.eGU.ToolbarThemeType.FluentGrayFull;
+				type = BriroTix.Settings.MainToolBarType.ToolbarThemeType.FluentGrayFull;
 			}
 			else if (this.ToolbarFluentBluePinkThemeItem.IsSelected) {
-				type = BriroTix.Settings.eGU.ToolbarThemeType.FluentBluePink;
+				type = BriroTix.Settings.MainToolBarType.ToolbarThemeType.FluentBluePink;
 			}
 			else if (this.ToolbarFluentDarkBorderThemeItem.IsSelected) {
-				type = BriroTix.Settings.eGU.ToolbarThemeType.FluentDarkBorder;
+				type = BriroTix.Settings.MainToolBarType.ToolbarThemeType.FluentDarkBorder;
 			}
 			else {
-				type = BriroTix.Settings.eGU.ToolbarThemeType.DefaultTheme;
+				type = BriroTix.Settings.MainToolBarType.ToolbarThemeType.DefaultTheme;
 			}
 
-			this.overlayWindow?.BLr(type);
+			this.overlayWindow?.SetTheme(type);
 			this.ShowToolBarDelayed(50);
 
-			BriroTix.Settings.nnm().ToolBar.Theme = type;
-			ShellApplication.GetActivationManager().zcPm();
-			if (ShellApplication.GetActivationManager().ycPq()) {
+			BriroTix.Settings.Instance.ToolBar.Theme = type;
+			ShellApplication.GetActivationManager().RefreshActivation();
+			if (ShellApplication.GetActivationManager().IsTopmost()) {
 				this.ToolbarThemeNotChangedErrorLabel.Visibility = Visibility.Collapsed;
 				ToolBarHoverController.ClosePopup();
 			}
 			else {
-				this.ToolbarThemeNotChangedErrorLabel.Visibility = type == BriroTix.Settings.eGU.ToolbarThemeType.DefaultTheme ? Visibility.Collapsed : Visibility.Visible;
+				this.ToolbarThemeNotChangedErrorLabel.Visibility = type == BriroTix.Settings.MainToolBarType.ToolbarThemeType.DefaultTheme ? Visibility.Collapsed : Visibility.Visible;
 			}
 
-			ShellApplication.GetIpcServer()?.ucyN(new CommandMessage(36));
+			ShellApplication.GetIpcServer()?.QueueCommand(new CommandMessage(36));
 		}
 
 		/// <summary>
-		/// With ycPq() false the chosen colour only feeds the error label and is never saved;
+		/// With IsTopmost() false the chosen colour only feeds the error label and is never saved;
 		/// otherwise it is saved and passed to the current toolbar through H73.
 		/// </summary>
 		private void ArrowColorPicker_OnColorChanged(object sender, RoutedEventArgs e) {
@@ -810,28 +815,28 @@ namespace BriroTix.UI.Settings.Views {
 				return;
 			}
 
-			ShellApplication.GetActivationManager().zcPm();
-			if (!ShellApplication.GetActivationManager().ycPq()) {
+			ShellApplication.GetActivationManager().RefreshActivation();
+			if (!ShellApplication.GetActivationManager().IsTopmost()) {
 				this.UpdateArrowActivationErrorLabel();
 				return;
 			}
 
-			BriroTix.Settings.nnm().ToolBar.Arrow.Color = new BriroTix.DataUnits.Color(this.ArrowColorPicker.SelectedColor, true);
-			ToolBarHoverController.ToolBar()?.H73(BriroTix.Settings.nnm().ToolBar.Arrow.Color, true);
+			BriroTix.Settings.Instance.ToolBar.Arrow.Color = new BriroTix.DataUnits.Color(this.ArrowColorPicker.SelectedColor, true);
+			ToolBarHoverController.ToolBar()?.ApplyArrowColor(BriroTix.Settings.Instance.ToolBar.Arrow.Color, true);
 		}
 
 		/// <summary>
-		/// Unlike a picker change, the reset saves the default colour whatever ycPq() returns, then
+		/// Unlike a picker change, the reset saves the default colour whatever IsTopmost() returns, then
 		/// shows it in the picker and passes it to the current toolbar.
 		/// </summary>
 		private void ArrowColorResetButton_OnClick(object sender, RoutedEventArgs e) {
-			BriroTix.Settings.nnm().ToolBar.Arrow.Color = BriroTix.Settings.eGU.mGM.uG0();
-			this.ArrowColorPicker.SelectedColor = BriroTix.Settings.nnm().ToolBar.Arrow.Color.AsWindowsMediaColor();
-			if (!ShellApplication.GetActivationManager().ycPq()) {
+			BriroTix.Settings.Instance.ToolBar.Arrow.Color = BriroTix.Settings.MainToolBarType.ArrowType.GetDefaultColor();
+			this.ArrowColorPicker.SelectedColor = BriroTix.Settings.Instance.ToolBar.Arrow.Color.AsWindowsMediaColor();
+			if (!ShellApplication.GetActivationManager().IsTopmost()) {
 				this.UpdateArrowActivationErrorLabel();
 			}
 
-			ToolBarHoverController.ToolBar()?.H73(BriroTix.Settings.nnm().ToolBar.Arrow.Color, true);
+			ToolBarHoverController.ToolBar()?.ApplyArrowColor(BriroTix.Settings.Instance.ToolBar.Arrow.Color, true);
 		}
 
 		/// <summary>
@@ -844,19 +849,19 @@ namespace BriroTix.UI.Settings.Views {
 			}
 
 			if (this.ArrowLeftItem.IsSelected) {
-				BriroTix.Settings.nnm().ToolBar.Arrow.Placement = BriroTix.Settings.eGU.mGM.PlacementOptionType.Left;
+				BriroTix.Settings.Instance.ToolBar.Arrow.Placement = BriroTix.Settings.MainToolBarType.ArrowType.PlacementOptionType.Left;
 				this.ArrowOffsetDockPanel.Visibility = Visibility.Visible;
 			}
 			else if (this.ArrowRightItem.IsSelected) {
-				BriroTix.Settings.nnm().ToolBar.Arrow.Placement = BriroTix.Settings.eGU.mGM.PlacementOptionType.Right;
+				BriroTix.Settings.Instance.ToolBar.Arrow.Placement = BriroTix.Settings.MainToolBarType.ArrowType.PlacementOptionType.Right;
 				this.ArrowOffsetDockPanel.Visibility = Visibility.Visible;
 			}
 			else {
-				BriroTix.Settings.nnm().ToolBar.Arrow.Placement = BriroTix.Settings.eGU.mGM.PlacementOptionType.Center;
+				BriroTix.Settings.Instance.ToolBar.Arrow.Placement = BriroTix.Settings.MainToolBarType.ArrowType.PlacementOptionType.Center;
 				this.ArrowOffsetDockPanel.Visibility = Visibility.Collapsed;
 			}
 
-			ShellApplication.GetIpcServer()?.wcyi(new CommandMessage(27), false);
+			ShellApplication.GetIpcServer()?.SendCommand(new CommandMessage(27), false);
 		}
 
 		/// <summary>
@@ -868,8 +873,8 @@ namespace BriroTix.UI.Settings.Views {
 				return;
 			}
 
-			BriroTix.Settings.nnm().ToolBar.ShowOnMinimizeHover = this.ShowToolbarByHoverMinButton.IsOn;
-			if (BriroTix.Settings.nnm().ToolBar.ShowOnMinimizeHover) {
+			BriroTix.Settings.Instance.ToolBar.ShowOnMinimizeHover = this.ShowToolbarByHoverMinButton.IsOn;
+			if (BriroTix.Settings.Instance.ToolBar.ShowOnMinimizeHover) {
 				WindowManager.ApplyTopMostState();
 			}
 		}
@@ -879,7 +884,7 @@ namespace BriroTix.UI.Settings.Views {
 				return;
 			}
 
-			BriroTix.Settings.nnm().ToolBar.Arrow.DisableDrag = this.ArrowDisableDragCheckbox.IsOn;
+			BriroTix.Settings.Instance.ToolBar.Arrow.DisableDrag = this.ArrowDisableDragCheckbox.IsOn;
 		}
 
 		/// <summary>
@@ -898,14 +903,14 @@ namespace BriroTix.UI.Settings.Views {
 		/// is given the same one, both join a group of two, turn red and false is returned, so
 		/// Anchor's stored key stays as it was.
 		/// </summary>
-		private async Task<bool> TryAssignHotKey(HotKeyEditControl hotKeyEditControl, HotkeyManager.PaX actionId, BriroTix.DataUnits.HotKey savedHotKey) {
+		private async Task<bool> TryAssignHotKey(HotKeyEditControl hotKeyEditControl, HotKeysManager.HotKeyAction actionId, BriroTix.DataUnits.HotKey savedHotKey) {
 			if (hotKeyEditControl.HotKey == null) {
 				this.ResetHotKeyControl(hotKeyEditControl);
 				return true;
 			}
 
 			// A key rejected by naP is removed from the editor and nothing is saved.
-			if (!HotkeyManager.naP(hotKeyEditControl)) {
+			if (!HotKeysManager.CheckHotKeyAvailable(hotKeyEditControl)) {
 				hotKeyEditControl.HotKey = null;
 				this.ResetHotKeyControl(hotKeyEditControl);
 				return false;
@@ -913,8 +918,8 @@ namespace BriroTix.UI.Settings.Views {
 
 			// A false result from ra1 returns before any regrouping, so the groups and colours
 			// stay as they were.
-			if (!await HotkeyManager.ra1(this.parentWindowHwnd, hotKeyEditControl, actionId, savedHotKey, new HashSet<HotkeyManager.PaX> {
-				    HotkeyManager.PaX.Top, HotkeyManager.PaX.Opacity, HotkeyManager.PaX.Shrink, HotkeyManager.PaX.Glass, HotkeyManager.PaX.Dark, HotkeyManager.PaX.Crop
+			if (!await HotKeysManager.ResolveHotKeyConflictAsync(this.parentWindowHwnd, hotKeyEditControl, actionId, savedHotKey, new HashSet<HotKeysManager.HotKeyAction> {
+				    HotKeysManager.HotKeyAction.SetTop, HotKeysManager.HotKeyAction.Opacity, HotKeysManager.HotKeyAction.Shrink, HotKeysManager.HotKeyAction.Glass, HotKeysManager.HotKeyAction.Dark, HotKeysManager.HotKeyAction.CropInteractive
 			    })) {
 				return false;
 			}
@@ -968,13 +973,13 @@ namespace BriroTix.UI.Settings.Views {
 		/// for their own action.
 		/// </summary>
 		private async void HotKeySetTopEditControl_OnHotKeyChanged(object sender, EventArgs e) {
-			var isDuplicate = await this.TryAssignHotKey(this.HotKeySetTopEditControl, HotkeyManager.PaX.Top, BriroTix.Settings.nnm().HotKeys.ActiveWinSetTop);
+			var isDuplicate = await this.TryAssignHotKey(this.HotKeySetTopEditControl, HotKeysManager.HotKeyAction.SetTop, BriroTix.Settings.Instance.HotKeys.ActiveWinSetTop);
 			if (!isDuplicate) {
 				return;
 			}
 
-			BriroTix.Settings.nnm().HotKeys.ActiveWinSetTop = this.HotKeySetTopEditControl.HotKey;
-			this.overlayWindow?.hLO();
+			BriroTix.Settings.Instance.HotKeys.ActiveWinSetTop = this.HotKeySetTopEditControl.HotKey;
+			this.overlayWindow?.UpdateTooltips();
 		}
 
 		/// <summary>
@@ -983,100 +988,100 @@ namespace BriroTix.UI.Settings.Views {
 		/// </summary>
 		private void ClearSetTopHotKey_OnClick(object sender, RoutedEventArgs e) {
 			this.HotKeySetTopEditControl.HotKey = null;
-			BriroTix.Settings.nnm().HotKeys.ActiveWinSetTop = null;
+			BriroTix.Settings.Instance.HotKeys.ActiveWinSetTop = null;
 
 			this.ResetHotKeyControl(this.HotKeySetTopEditControl);
-			this.overlayWindow?.hLO();
+			this.overlayWindow?.UpdateTooltips();
 		}
 
 		private async void HotKeyOpacityEditControl_OnHotKeyChanged(object sender, EventArgs e) {
-			var isDuplicate = await this.TryAssignHotKey(this.HotKeyOpacityEditControl, HotkeyManager.PaX.Opacity, BriroTix.Settings.nnm().HotKeys.ActiveWinSetOpacity);
+			var isDuplicate = await this.TryAssignHotKey(this.HotKeyOpacityEditControl, HotKeysManager.HotKeyAction.Opacity, BriroTix.Settings.Instance.HotKeys.ActiveWinSetOpacity);
 			if (!isDuplicate) {
 				return;
 			}
 
-			BriroTix.Settings.nnm().HotKeys.ActiveWinSetOpacity = this.HotKeyOpacityEditControl.HotKey;
-			this.overlayWindow?.hLO();
+			BriroTix.Settings.Instance.HotKeys.ActiveWinSetOpacity = this.HotKeyOpacityEditControl.HotKey;
+			this.overlayWindow?.UpdateTooltips();
 		}
 
 		private async void HotKeySetAnchorEditControl_OnHotKeyChanged(object sender, EventArgs e) {
-			var isDuplicate = await this.TryAssignHotKey(this.HotKeySetAnchorEditControl, HotkeyManager.PaX.Anchor, BriroTix.Settings.nnm().HotKeys.ActiveWinSetAnchor);
+			var isDuplicate = await this.TryAssignHotKey(this.HotKeySetAnchorEditControl, HotKeysManager.HotKeyAction.Anchor, BriroTix.Settings.Instance.HotKeys.ActiveWinSetAnchor);
 			if (!isDuplicate) {
 				return;
 			}
 
-			BriroTix.Settings.nnm().HotKeys.ActiveWinSetAnchor = this.HotKeySetAnchorEditControl.HotKey;
-			this.overlayWindow?.hLO();
+			BriroTix.Settings.Instance.HotKeys.ActiveWinSetAnchor = this.HotKeySetAnchorEditControl.HotKey;
+			this.overlayWindow?.UpdateTooltips();
 		}
 
 		private void ClearSetAnchorHotKey_OnClick(object sender, RoutedEventArgs e) {
 			this.HotKeySetAnchorEditControl.HotKey = null;
-			BriroTix.Settings.nnm().HotKeys.ActiveWinSetAnchor = null;
+			BriroTix.Settings.Instance.HotKeys.ActiveWinSetAnchor = null;
 
 			this.ResetHotKeyControl(this.HotKeySetAnchorEditControl);
-			this.overlayWindow?.hLO();
+			this.overlayWindow?.UpdateTooltips();
 		}
 
 		private void ClearOpacityHotKey_OnClick(object sender, RoutedEventArgs e) {
 			this.HotKeyOpacityEditControl.HotKey = null;
-			BriroTix.Settings.nnm().HotKeys.ActiveWinSetOpacity = null;
+			BriroTix.Settings.Instance.HotKeys.ActiveWinSetOpacity = null;
 
 			this.ResetHotKeyControl(this.HotKeyOpacityEditControl);
-			this.overlayWindow?.hLO();
+			this.overlayWindow?.UpdateTooltips();
 		}
 
 		private async void HotKeyGlassEditControl_OnHotKeyChanged(object sender, EventArgs e) {
-			var isDuplicate = await this.TryAssignHotKey(this.HotKeyGlassEditControl, HotkeyManager.PaX.Glass, BriroTix.Settings.nnm().HotKeys.ActiveWinSetGlass);
+			var isDuplicate = await this.TryAssignHotKey(this.HotKeyGlassEditControl, HotKeysManager.HotKeyAction.Glass, BriroTix.Settings.Instance.HotKeys.ActiveWinSetGlass);
 			if (!isDuplicate) {
 				return;
 			}
 
-			BriroTix.Settings.nnm().HotKeys.ActiveWinSetGlass = this.HotKeyGlassEditControl.HotKey;
-			this.overlayWindow?.hLO();
+			BriroTix.Settings.Instance.HotKeys.ActiveWinSetGlass = this.HotKeyGlassEditControl.HotKey;
+			this.overlayWindow?.UpdateTooltips();
 		}
 
 		private void ClearGlassHotKey_OnClick(object sender, RoutedEventArgs e) {
 			this.HotKeyGlassEditControl.HotKey = null;
-			BriroTix.Settings.nnm().HotKeys.ActiveWinSetGlass = null;
+			BriroTix.Settings.Instance.HotKeys.ActiveWinSetGlass = null;
 
 			this.ResetHotKeyControl(this.HotKeyGlassEditControl);
-			this.overlayWindow?.hLO();
+			this.overlayWindow?.UpdateTooltips();
 		}
 
 		private async void HotKeyShrinkEditControl_OnHotKeyChanged(object sender, EventArgs e) {
-			var isDuplicate = await this.TryAssignHotKey(this.HotKeyShrinkEditControl, HotkeyManager.PaX.Shrink, BriroTix.Settings.nnm().HotKeys.ActiveWinShrink);
+			var isDuplicate = await this.TryAssignHotKey(this.HotKeyShrinkEditControl, HotKeysManager.HotKeyAction.Shrink, BriroTix.Settings.Instance.HotKeys.ActiveWinShrink);
 			if (!isDuplicate) {
 				return;
 			}
 
-			BriroTix.Settings.nnm().HotKeys.ActiveWinShrink = this.HotKeyShrinkEditControl.HotKey;
-			this.overlayWindow?.hLO();
+			BriroTix.Settings.Instance.HotKeys.ActiveWinShrink = this.HotKeyShrinkEditControl.HotKey;
+			this.overlayWindow?.UpdateTooltips();
 		}
 
 		private void ClearShrinkHotKey_OnClick(object sender, RoutedEventArgs e) {
 			this.HotKeyShrinkEditControl.HotKey = null;
-			BriroTix.Settings.nnm().HotKeys.ActiveWinShrink = null;
+			BriroTix.Settings.Instance.HotKeys.ActiveWinShrink = null;
 
 			this.ResetHotKeyControl(this.HotKeyShrinkEditControl);
-			this.overlayWindow?.hLO();
+			this.overlayWindow?.UpdateTooltips();
 		}
 
 		private async void HotKeyPipCropEditControl_OnHotKeyChanged(object sender, EventArgs e) {
-			var isDuplicate = await this.TryAssignHotKey(this.HotKeyPipCropEditControl, HotkeyManager.PaX.Crop, BriroTix.Settings.nnm().HotKeys.ActiveWinCrop);
+			var isDuplicate = await this.TryAssignHotKey(this.HotKeyPipCropEditControl, HotKeysManager.HotKeyAction.CropInteractive, BriroTix.Settings.Instance.HotKeys.ActiveWinCrop);
 			if (!isDuplicate) {
 				return;
 			}
 
-			BriroTix.Settings.nnm().HotKeys.ActiveWinCrop = this.HotKeyPipCropEditControl.HotKey;
-			this.overlayWindow?.hLO();
+			BriroTix.Settings.Instance.HotKeys.ActiveWinCrop = this.HotKeyPipCropEditControl.HotKey;
+			this.overlayWindow?.UpdateTooltips();
 		}
 
 		private void ClearPipCropHotKey_OnClick(object sender, RoutedEventArgs e) {
 			this.HotKeyPipCropEditControl.HotKey = null;
-			BriroTix.Settings.nnm().HotKeys.ActiveWinCrop = null;
+			BriroTix.Settings.Instance.HotKeys.ActiveWinCrop = null;
 
 			this.ResetHotKeyControl(this.HotKeyPipCropEditControl);
-			this.overlayWindow?.hLO();
+			this.overlayWindow?.UpdateTooltips();
 		}
 
 		/// <summary>
@@ -1084,21 +1089,21 @@ namespace BriroTix.UI.Settings.Views {
 		/// both clashing editors show red.
 		/// </summary>
 		private async void HotKeySetDarkEditControl_OnHotKeyChanged(object sender, EventArgs e) {
-			var isDuplicate = await this.TryAssignHotKey(this.HotKeySetDarkEditControl, HotkeyManager.PaX.Dark, BriroTix.Settings.nnm().HotKeys.ActiveWinSetDark);
+			var isDuplicate = await this.TryAssignHotKey(this.HotKeySetDarkEditControl, HotKeysManager.HotKeyAction.Dark, BriroTix.Settings.Instance.HotKeys.ActiveWinSetDark);
 			if (!isDuplicate) {
 				return;
 			}
 
-			BriroTix.Settings.nnm().HotKeys.ActiveWinSetDark = this.HotKeySetDarkEditControl.HotKey;
-			this.overlayWindow?.hLO();
+			BriroTix.Settings.Instance.HotKeys.ActiveWinSetDark = this.HotKeySetDarkEditControl.HotKey;
+			this.overlayWindow?.UpdateTooltips();
 		}
 
 		private void ClearSetDarkHotKey_OnClick(object sender, RoutedEventArgs e) {
 			this.HotKeySetDarkEditControl.HotKey = null;
-			BriroTix.Settings.nnm().HotKeys.ActiveWinSetDark = null;
+			BriroTix.Settings.Instance.HotKeys.ActiveWinSetDark = null;
 
 			this.ResetHotKeyControl(this.HotKeySetDarkEditControl);
-			this.overlayWindow?.hLO();
+			this.overlayWindow?.UpdateTooltips();
 		}
 	}
 }

@@ -1,6 +1,6 @@
 /*
- * Holds the export and import buttons. In code it only adds the ButtonsCursor property and loads
- * the markup.
+ * Holds the export and import buttons: export writes the settings to a chosen file (with the
+ * licence key only when asked), import is ImportSettingsButtonControl.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -33,6 +33,21 @@ namespace BriroTix.UI.Settings.Controls.ExportImportControls
         public ExportImportButtonsControl()
         {
             InitializeComponent();
+        }
+
+        private void ExportButton_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new Microsoft.Win32.SaveFileDialog { FileName = "BriroTix_settings.json", Filter = "(*.json)|*.json" };
+            if (dialog.ShowDialog(Window.GetWindow(this)) != true)
+                return;
+            try
+            {
+                AppCore.ShellApplication.ExportSettings(dialog.FileName, IncludeLicenseKeyCheckBox.IsChecked == true);
+            }
+            catch (System.Exception)
+            {
+                // ExportSettings has already logged and shown the failure.
+            }
         }
     }
 }

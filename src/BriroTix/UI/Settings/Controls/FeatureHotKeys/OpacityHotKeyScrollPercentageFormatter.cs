@@ -5,6 +5,7 @@
 using ModernWpf.Controls;
 using System.Text.RegularExpressions;
 using Unclassified.TxLib;
+using Translator = Unclassified.TxLib.Tx;
 
 namespace BriroTix.UI.Settings.Controls.FeatureHotKeys
 {

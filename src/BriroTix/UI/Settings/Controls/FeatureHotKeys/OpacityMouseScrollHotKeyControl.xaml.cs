@@ -50,10 +50,10 @@ namespace BriroTix.UI.Settings.Controls.FeatureHotKeys
         /// </summary>
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
-            MouseHotKey hotKey = BriroTix.Settings.nnm().HotKeys.OpacityMouseScrollHotKey;
+            MouseHotKey hotKey = BriroTix.Settings.Instance.HotKeys.OpacityMouseScrollHotKey;
             // These selections happen while _IsLoaded is still false, so the Selected handlers
             // return early and the stored hotkey is not rewritten.
-            if (hotKey == null || hotKey.Key != MouseKeys.None)
+            if (hotKey == null || hotKey.Key == MouseKeys.None)
             {
                 NoneBoxItem.IsSelected = true;
             }
@@ -114,7 +114,7 @@ namespace BriroTix.UI.Settings.Controls.FeatureHotKeys
         {
             // The null-conditional makes a missing hotkey compare unequal, so the box is disabled
             // when there is no hotkey.
-            OpacitySensitivityNumberBox.IsEnabled = BriroTix.Settings.nnm().HotKeys.OpacityMouseScrollHotKey?.Key == MouseKeys.ScrollWheel;
+            OpacitySensitivityNumberBox.IsEnabled = BriroTix.Settings.Instance.HotKeys.OpacityMouseScrollHotKey?.Key == MouseKeys.ScrollWheel;
         }
 
         /// <summary>
@@ -130,10 +130,10 @@ namespace BriroTix.UI.Settings.Controls.FeatureHotKeys
             // Zero, negative values and NaN (NaN > 0 is false) leave the setting unchanged.
             if (args.NewValue > 0)
             {
-                MouseHotKey hotKey = BriroTix.Settings.nnm().HotKeys.OpacityMouseScrollHotKey;
+                MouseHotKey hotKey = BriroTix.Settings.Instance.HotKeys.OpacityMouseScrollHotKey;
                 // The cast truncates: 7.9 is stored as 7.
                 hotKey.ScrollSensitivity = (int)args.NewValue;
-                BriroTix.Settings.nnm().HotKeys.OpacityMouseScrollHotKey = hotKey;
+                BriroTix.Settings.Instance.HotKeys.OpacityMouseScrollHotKey = hotKey;
             }
         }
 
@@ -147,7 +147,7 @@ namespace BriroTix.UI.Settings.Controls.FeatureHotKeys
 
             if (modifier != null)
             {
-                hotKey = BriroTix.Settings.nnm().HotKeys.OpacityMouseScrollHotKey;
+                hotKey = BriroTix.Settings.Instance.HotKeys.OpacityMouseScrollHotKey;
                 // With no stored hotkey, a new wheel hotkey takes the number box's current value
                 // as its sensitivity; an existing one keeps its key and sensitivity.
                 if (hotKey == null)
@@ -163,7 +163,7 @@ namespace BriroTix.UI.Settings.Controls.FeatureHotKeys
             }
 
             //No modifier keys, clear shortcut keys
-            BriroTix.Settings.nnm().HotKeys.OpacityMouseScrollHotKey = hotKey;
+            BriroTix.Settings.Instance.HotKeys.OpacityMouseScrollHotKey = hotKey;
             // Refreshed after every change so the number box is enabled only while a wheel hotkey
             // exists.
             UpdateUI();

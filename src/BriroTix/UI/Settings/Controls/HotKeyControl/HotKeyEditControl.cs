@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Unclassified.TxLib;
+using Translator = Unclassified.TxLib.Tx;
 using BriroTix.DataUnits;
 
 namespace BriroTix.UI.Settings.Controls.HotKeyControl

@@ -12,25 +12,25 @@ public partial class MoreView
 
     /// <summary>
     /// Several text blocks in the XAML share each handler, so clicking any of them passes the same
-    /// gal view value as the others in its group.
+    /// page as the others in its group.
     /// </summary>
     private void ToolBarText_OnMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
-        S3.YA.J4W().lF(uaT.gal.ToolBarView);
+        AppCore.ShellApplication.GetAppInstance().ShowSettings(global::Views.WindowView.ToolBarView);
     }
 
     private void HideInactiveText_OnMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
-        S3.YA.J4W().lF(uaT.gal.HideInactiveView);
+        AppCore.ShellApplication.GetAppInstance().ShowSettings(global::Views.WindowView.FeaturesView);
     }
 
     private void FeaturesText_OnMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
-        S3.YA.J4W().lF(uaT.gal.FeaturesView);
+        AppCore.ShellApplication.GetAppInstance().ShowSettings(global::Views.WindowView.FeaturesView);
     }
 
     private void ExclusionsText_OnMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
-        S3.YA.J4W().lF(uaT.gal.ExclusionsView);
+        AppCore.ShellApplication.GetAppInstance().ShowSettings(global::Views.WindowView.ExclusionsView);
     }
 }

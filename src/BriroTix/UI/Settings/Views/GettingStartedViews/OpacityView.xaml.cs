@@ -8,15 +8,13 @@ using System.Windows.Threading;
 using FontAwesome.WPF;
 using ModernWpf.Controls;
 using NLog;
-using syp;
-using d4sM;
-using uaT;
-using wrq;
+using Views;
+using BriroTix.HotKeys;
 using Unclassified.TxLib;
 using BriroTix;
 using BriroTix.UI.Settings.Controls.HotKeyControl;
 using BriroTix.UI.Settings.Views;
-using y4eq;
+using Hcit;
 
 namespace BriroTix.UI.Settings.Views.GettingStartedViews;
 
@@ -27,7 +25,7 @@ public partial class OpacityView
     private Window parentWindow;
     private nint parentWindowHandle;
 
-    public Visibility ProVersionMarkerVisibility => S3.YA.v4G().h49K() ? Visibility.Hidden : Visibility.Visible;
+    public Visibility ProVersionMarkerVisibility => AppCore.ShellApplication.GetActivationManager().IsTopmost() ? Visibility.Hidden : Visibility.Visible;
     
     private bool isFirstLoad = true;
     
@@ -40,20 +38,20 @@ public partial class OpacityView
     {
         // The stored level is a byte from 0 to 255, while the slider runs from 0 to 1. For
         // example, 191 / 255.0 ≈ 0.749, which shows as 75%.
-        DefaultOpacityLevelSlider.Value = BriroTix.Settings.mqb().Features.OpacityMode.OpacityLevel / 255.0;
+        DefaultOpacityLevelSlider.Value = BriroTix.Settings.Instance.Features.OpacityMode.OpacityLevel / 255.0;
         this.UpdateOpacityPreview();
 
         // `??=` keeps the foreground from the first load. If a reload happens while a rejected key
         // is shown in red, red is not captured as the default.
         defaultHotKeyForeground ??= HotKeyOpacityEditControl.Foreground;
         
-        HotKeyOpacityEditControl.HotKey = BriroTix.Settings.mqb().HotKeys.ActiveWinSetOpacity;
-        HotKeyClickThroughEditControl.HotKey = BriroTix.Settings.mqb().HotKeys.ActiveWinSetClickThrough;
+        HotKeyOpacityEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetOpacity;
+        HotKeyClickThroughEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetClickThrough;
 
-        Ure.irO(HotKeyOpacityEditControl);
-        Ure.irO(HotKeyClickThroughEditControl);
-        ShowInToolbarCheckbox.IsOn = BriroTix.Settings.mqb().ToolBar.MenuButtons.Contains(BriroTix.Settings.Xqz.ToolbarMenuButtons.Opacity);
-        OpacityOnMouseAwayCheckbox.IsOn = BriroTix.Settings.mqb().Features.OpacityMode.DisableWhenMouseAbove;
+        HotKeysManager.CheckHotKeyAvailable(HotKeyOpacityEditControl);
+        HotKeysManager.CheckHotKeyAvailable(HotKeyClickThroughEditControl);
+        ShowInToolbarCheckbox.IsOn = BriroTix.Settings.Instance.ToolBar.MenuButtons.Contains(BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.Opacity);
+        OpacityOnMouseAwayCheckbox.IsOn = BriroTix.Settings.Instance.Features.OpacityMode.DisableWhenMouseAbove;
         
         // If no window is found, parentWindowHandle keeps its zero default, and that zero is
         // passed to the hot key check.
@@ -84,26 +82,26 @@ public partial class OpacityView
 
         this.UpdateOpacityPreview();
 
-        if (S3.YA.J4W().sw(true))
+        if (AppCore.ShellApplication.GetAppInstance().CanLeaveUnsavedConfig(true))
         {
             // The cast truncates. For example, 0.5 * 255 = 127.5, which becomes 127.
             var newOpacityLevel = (byte)(DefaultOpacityLevelSlider.Value * 255);
 
             // Any result other than true, including null, rolls the slider back to the stored
             // level and saves nothing.
-            if (await Ry5.Fy9(newOpacityLevel, Window.GetWindow(this)) != true)
+            if (await ConfirmDialogs.ConfirmDialog.ConfirmLowOpacityAsync(newOpacityLevel, Window.GetWindow(this)) != true)
             {
                 // Clearing isLoaded stops the rollback assignment from re-entering this handler
                 // and running the check again.
                 isLoaded = false;
-                DefaultOpacityLevelSlider.Value = BriroTix.Settings.mqb().Features.OpacityMode.OpacityLevel / 255.0;
+                DefaultOpacityLevelSlider.Value = BriroTix.Settings.Instance.Features.OpacityMode.OpacityLevel / 255.0;
                 isLoaded = true;
                 this.UpdateOpacityPreview();
                 return;
             }
 
-            BriroTix.Settings.mqb().Features.OpacityMode.OpacityLevel = newOpacityLevel;
-            d4ee.K4eB();
+            BriroTix.Settings.Instance.Features.OpacityMode.OpacityLevel = newOpacityLevel;
+            WindowManager.ApplyOpacityLevel();
         }
     }
 
@@ -136,37 +134,37 @@ public partial class OpacityView
         NotesWindowObject.Opacity = DefaultOpacityLevelSlider.Value;
     }
     
-    private async Task<bool> CheckHotKeyAsync(HotKeyEditControl hotKeyEditControl, Ure.or5 actionId, DataUnits.HotKey savedHotKey)
+    private async Task<bool> CheckHotKeyAsync(HotKeyEditControl hotKeyEditControl, HotKeysManager.HotKeyAction actionId, DataUnits.HotKey savedHotKey)
     {
         // The action being checked is passed along with both actions this page edits.
-        return await Ure.irg(parentWindowHandle, hotKeyEditControl, actionId, savedHotKey, new()
+        return await HotKeysManager.ResolveHotKeyConflictAsync(parentWindowHandle, hotKeyEditControl, actionId, savedHotKey, new()
         {
-            Ure.or5.Opacity,
-            Ure.or5.ClickThrough,
+            HotKeysManager.HotKeyAction.Opacity,
+            HotKeysManager.HotKeyAction.ClickThrough,
         });
     }
     
     private async void HotKeyOpacityEditControl_OnHotKeyChanged(object sender, EventArgs e)
     {        
         // On failure, nothing is saved and the foreground is left as it is.
-        if (!await CheckHotKeyAsync(HotKeyOpacityEditControl, Ure.or5.Opacity, BriroTix.Settings.mqb().HotKeys.ActiveWinSetOpacity))
+        if (!await CheckHotKeyAsync(HotKeyOpacityEditControl, HotKeysManager.HotKeyAction.Opacity, BriroTix.Settings.Instance.HotKeys.ActiveWinSetOpacity))
         {
             return;
         }
 
         var hotKeySetting = HotKeyOpacityEditControl.HotKey;
 
-        if (!Ure.NrZ(Ure.or5.Opacity, hotKeySetting))
+        if (!HotKeysManager.IsHotKeyFreeForAction(HotKeysManager.HotKeyAction.Opacity, hotKeySetting))
         {
             // Red marks a rejected key, and the stored setting keeps its previous value. Only
             // clearing or a later accepted key restores the default colour.
             HotKeyOpacityEditControl.Foreground = Brushes.Red;
-            S3.YA.K45().TWG(Tx.T("HotKey is not available"));
+            AppCore.ShellApplication.GetNotifier().ShowWarning(Tx.T("HotKey is not available"));
             return;
         }
 
         HotKeyOpacityEditControl.Foreground = defaultHotKeyForeground;
-        BriroTix.Settings.mqb().HotKeys.ActiveWinSetOpacity = hotKeySetting;
+        BriroTix.Settings.Instance.HotKeys.ActiveWinSetOpacity = hotKeySetting;
     }
     
     private void ClearOpacityHotKeyButton_OnClick(object sender, RoutedEventArgs e)
@@ -174,34 +172,34 @@ public partial class OpacityView
         HotKeyOpacityEditControl.HotKey = null;
         // Clearing also drops any red left from a rejected key and stores null.
         HotKeyOpacityEditControl.Foreground = defaultHotKeyForeground;
-        BriroTix.Settings.mqb().HotKeys.ActiveWinSetOpacity = null;
+        BriroTix.Settings.Instance.HotKeys.ActiveWinSetOpacity = null;
     }
 
     private async void HotKeyClickThroughEditControl_OnHotKeyChanged(object sender, EventArgs e)
     {        
-        if (!await CheckHotKeyAsync(HotKeyClickThroughEditControl, Ure.or5.ClickThrough, BriroTix.Settings.mqb().HotKeys.ActiveWinSetClickThrough))
+        if (!await CheckHotKeyAsync(HotKeyClickThroughEditControl, HotKeysManager.HotKeyAction.ClickThrough, BriroTix.Settings.Instance.HotKeys.ActiveWinSetClickThrough))
         {
             return;
         }
 
         var hotKeySetting = HotKeyClickThroughEditControl.HotKey;
 
-        if (!Ure.NrZ(Ure.or5.ClickThrough, hotKeySetting))
+        if (!HotKeysManager.IsHotKeyFreeForAction(HotKeysManager.HotKeyAction.ClickThrough, hotKeySetting))
         {
             HotKeyClickThroughEditControl.Foreground = Brushes.Red;
-            S3.YA.K45().TWG(Tx.T("HotKey is not available"));
+            AppCore.ShellApplication.GetNotifier().ShowWarning(Tx.T("HotKey is not available"));
             return;
         }
 
         HotKeyClickThroughEditControl.Foreground = defaultHotKeyForeground;
-        BriroTix.Settings.mqb().HotKeys.ActiveWinSetClickThrough = hotKeySetting;
+        BriroTix.Settings.Instance.HotKeys.ActiveWinSetClickThrough = hotKeySetting;
     }
 
     private void ClearClickThroughHotKeyButton_OnClick(object sender, RoutedEventArgs e)
     {
         HotKeyClickThroughEditControl.HotKey = null;
         HotKeyClickThroughEditControl.Foreground = defaultHotKeyForeground;
-        BriroTix.Settings.mqb().HotKeys.ActiveWinSetClickThrough = null;
+        BriroTix.Settings.Instance.HotKeys.ActiveWinSetClickThrough = null;
     }
 
     private void ShowInToolbarCheckbox_OnToggled(object sender, RoutedEventArgs e)
@@ -214,35 +212,35 @@ public partial class OpacityView
         
         if (ShowInToolbarCheckbox.IsOn)
         {
-            BriroTix.Settings.mqb().ToolBar.AlX(BriroTix.Settings.Xqz.ToolbarMenuButtons.Opacity);
+            BriroTix.Settings.Instance.ToolBar.AddMenuButton(BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.Opacity);
         }
         else
         {
-            BriroTix.Settings.mqb().ToolBar.el4(BriroTix.Settings.Xqz.ToolbarMenuButtons.Opacity);
+            BriroTix.Settings.Instance.ToolBar.RemoveMenuButton(BriroTix.Settings.MainToolBarType.ToolbarMenuButtons.Opacity);
         }
 
         // If n4m() returns null, no SettingChanged message is sent.
-        S3.YA.n4m()?.I4Di(new N4s6(EventMessageCode.SettingChanged));
+        AppCore.ShellApplication.GetIpcServer()?.SendCommand(new IpcMessages.CommandMessage(IpcMessages.CommandType.ReloadSettings));
     }
 
     private void ToolBarSettingsButton_OnClick(object sender, RoutedEventArgs e)
     {
-        S3.YA.J4W().lF(gal.ToolBarView);
+        AppCore.ShellApplication.GetAppInstance().ShowSettings(WindowView.ToolBarView);
     }
     
     private void FeaturesText_OnMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
-        S3.YA.J4W().lF(gal.FeaturesView);
+        AppCore.ShellApplication.GetAppInstance().ShowSettings(WindowView.FeaturesView);
     }
     
     private void ProVersionMarker_OnMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
-        S3.YA.J4W().lF(gal.ProVersionView);
+        AppCore.ShellApplication.GetAppInstance().ShowSettings(WindowView.LicenseView);
     }
 
     private void OpacityOnMouseAwayCheckbox_OnToggled(object sender, RoutedEventArgs e)
     {
-        BriroTix.Settings.mqb().Features.OpacityMode.DisableWhenMouseAbove = OpacityOnMouseAwayCheckbox.IsOn;
-        d4ee.I4qO();
+        BriroTix.Settings.Instance.Features.OpacityMode.DisableWhenMouseAbove = OpacityOnMouseAwayCheckbox.IsOn;
+        WindowManager.ApplyMouseAboveOpacity();
     }
 }

@@ -4,9 +4,9 @@ using System.Windows;
 using System.Windows.Input;
 using Notifications.Wpf;
 using Unclassified.TxLib;
-using BriroTix.API;
-using BriroTix.API.Dto;
-using BriroTix.Client;
+using AppCore;
+using LicenseModels;
+using App.TrialDialogs;
 using SourceChord.FluentWPF;
 
 namespace BriroTix.UI.Settings.Views.Windows
@@ -22,11 +22,13 @@ namespace BriroTix.UI.Settings.Views.Windows
 
         public Func<string, bool> ApplyProductKey { get; set; }
 
+        public Action KeyActivationSuccess { get; set; }
+
         private LicenseExpiredWindow _expiredWindow;
 
         public EnterKeyWindow()
         {
-            App.GetInstance().SetActive(false);
+            ShellApplication.DisableInputHooks();
 
             InitializeComponent();
         }
@@ -52,7 +54,7 @@ namespace BriroTix.UI.Settings.Views.Windows
 
             if (key == string.Empty)
             {
-                App.GetDialog().ShowNotification(NotificationType.Error, Tx.T("No product key provided"), Tx.T("Please enter a product key and try again"));
+                ShellApplication.GetNotifier().ShowNotification(NotificationType.Error, Tx.T("No product key provided"), Tx.T("Please enter a product key and try again"));
                 return;
             }
 
@@ -80,7 +82,7 @@ namespace BriroTix.UI.Settings.Views.Windows
             // one is pending.
             ApplyButton.IsEnabled = ProductKeyInput.IsEnabled = CloseButton.IsEnabled = false;
 
-            App.GetLicensing().VerifyLicense(key, SupportButtonVisible, Close, ResetApplyButton);
+            ShellApplication.GetActivationManager().ActivateLicenseKey(key, SupportButtonVisible, () => { Close(); KeyActivationSuccess?.Invoke(); }, ResetApplyButton);
         }
 
 
@@ -90,32 +92,29 @@ namespace BriroTix.UI.Settings.Views.Windows
         }
 
 
-        private void ResetApplyButton(LicenseStatus? keyMessage)
+        private void ResetApplyButton(ActivationState? keyMessage)
         {
             LoadingIcon.Visibility = Visibility.Collapsed;
             ApplyButton.IsEnabled = ProductKeyInput.IsEnabled = CloseButton.IsEnabled = true;
 
-            // A null status, or any status not listed below, falls through and shows the support
-            // button.
+            // A null issue, or any issue not listed below, falls through and shows the support
+            // button. A valid key never arrives here: it closes the window through the success
+            // action.
             if (keyMessage != null)
             {
                 switch (keyMessage)
                 {
                     // invalid license
-                    case LicenseStatus.Invalid:
+                    case ActivationState.InvalidProductKey:
                         SupportButton.Visibility = Visibility.Visible;
                         return;
 
-                    case LicenseStatus.Valid:
-                        Close();
-                        return;
-
-                    case LicenseStatus.ConflictingLicense:
+                    case ActivationState.ComputerLimitReached:
                         Close();
                         return;
 
                     // license has expired
-                    case LicenseStatus.Expired:
+                    case ActivationState.VersionTimeExpired:
                         _expiredWindow = LicenseExpiredWindow.Create();
                         _expiredWindow.Show();
                         // The handler reads _expiredWindow after this window has closed, so the

@@ -79,7 +79,7 @@ namespace BriroTix.UI.Settings.Views.Windows
             var programs = new HashSet<string>();
 
             var windowList = new BriroTix.DataUnits.Windows();
-            Calc.GetXWindow(ref windowList, out _, out _, false, false, true, null);
+            Hcit.WindowManager.EnumerateWindows(ref windowList, out _, out _, false, false, true, null);
             windowList.Refresh();
 
             var currentProc = Process.GetCurrentProcess();
@@ -89,20 +89,20 @@ namespace BriroTix.UI.Settings.Views.Windows
             {
                 // Owned windows are skipped, so programs are listed only from their unowned
                 // windows.
-                if (window.GetOwner() != null)
+                if (window.ParentWindow() != null)
                 {
                     continue;
                 }
 
                 // Exclude windows of this program
-                if (window.GetProcessFileName().ToLower() == currentProc.ProcessName.ToLower() + ".exe")
+                if (window.AppKey().ToLower() == currentProc.ProcessName.ToLower() + ".exe")
                 {
                     continue;
                 }
 
 
                 // Programs already in the caller's set are left out, compared ignoring case.
-                var programExist = _programFiles.Any(p => string.Equals(p, window.GetProcessFileName(), StringComparison.CurrentCultureIgnoreCase));
+                var programExist = _programFiles.Any(p => string.Equals(p, window.AppKey(), StringComparison.CurrentCultureIgnoreCase));
 
                 if (programExist)
                 {
@@ -111,18 +111,18 @@ namespace BriroTix.UI.Settings.Views.Windows
 
                 // Names are stored lowercased, so a program with several windows appears only
                 // once.
-                var programExists = programs.Contains(window.GetProcessFileName().ToLower());
+                var programExists = programs.Contains(window.AppKey().ToLower());
 
                 if (programExists)
                 {
                     continue;
                 }
 
-                programs.Add(window.GetProcessFileName().ToLower());
+                programs.Add(window.AppKey().ToLower());
 
                 var listItem = new ListViewItem
                 {
-                    Content = new ProgramListItem(window.GetProcessFileName()) { ShowDeleteButton = false }
+                    Content = new Controls.ProcessItemControl(window.AppKey()) { ShowDeleteButton = false }
                 };
                 ProgramsListView.Items.Add(listItem);
             }
@@ -139,7 +139,7 @@ namespace BriroTix.UI.Settings.Views.Windows
         {
             var listView = sender as ListView;
             var listItem = listView?.SelectedItem as ListViewItem;
-            var panel = listItem?.Content as ProgramListItem;
+            var panel = listItem?.Content as Controls.ProcessItemControl;
 
             // If the selection clears, SelectedProgramFile keeps its last value and the Add button
             // stays enabled.
@@ -148,7 +148,7 @@ namespace BriroTix.UI.Settings.Views.Windows
                 return;
             }
 
-            SelectedProgramFile = panel.GetFile();
+            SelectedProgramFile = panel.GetProcessName();
 
             AddSelectedButton.IsEnabled = true;
         }

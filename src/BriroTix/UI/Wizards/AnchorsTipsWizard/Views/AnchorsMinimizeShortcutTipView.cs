@@ -22,11 +22,11 @@ namespace BriroTix.UI.Wizards.AnchorsTipsWizard.Views
         /// </summary>
         private void OnLoaded(object a, System.Windows.RoutedEventArgs b)
         {
-            if (BriroTix.Settings.Get().Features.Anchor.RightClickOperation == BriroTix.Settings.SettingsData.AnchorSettings.ClickOperationType.MinimizeWindow)
+            if (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow)
             {
                 ((System.Windows.Controls.ListBoxItem)RightClickOption).IsSelected = true;
             }
-            else if (BriroTix.Settings.Get().Features.Anchor.MiddleClickOperation == BriroTix.Settings.SettingsData.AnchorSettings.ClickOperationType.MinimizeWindow)
+            else if (BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow)
             {
                 ((System.Windows.Controls.ListBoxItem)MiddleClickOption).IsSelected = true;
             }
@@ -49,15 +49,15 @@ namespace BriroTix.UI.Wizards.AnchorsTipsWizard.Views
             // also minimized.
             if (((System.Windows.Controls.ListBoxItem)RightClickOption).IsSelected)
             {
-                BriroTix.Settings.Get().Features.Anchor.RightClickOperation = BriroTix.Settings.SettingsData.AnchorSettings.ClickOperationType.MinimizeWindow;
-                if (BriroTix.Settings.Get().Features.Anchor.MiddleClickOperation == BriroTix.Settings.SettingsData.AnchorSettings.ClickOperationType.MinimizeWindow)
-                    BriroTix.Settings.Get().Features.Anchor.MiddleClickOperation = BriroTix.Settings.SettingsData.AnchorSettings.ClickOperationType.CloseWindow;
+                BriroTix.Settings.Instance.Features.Anchor.RightClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow;
+                if (BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow)
+                    BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow;
             }
             else if (((System.Windows.Controls.ListBoxItem)MiddleClickOption).IsSelected)
             {
-                BriroTix.Settings.Get().Features.Anchor.MiddleClickOperation = BriroTix.Settings.SettingsData.AnchorSettings.ClickOperationType.MinimizeWindow;
-                if (BriroTix.Settings.Get().Features.Anchor.RightClickOperation == BriroTix.Settings.SettingsData.AnchorSettings.ClickOperationType.MinimizeWindow)
-                    BriroTix.Settings.Get().Features.Anchor.RightClickOperation = BriroTix.Settings.SettingsData.AnchorSettings.ClickOperationType.CloseWindow;
+                BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow;
+                if (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow)
+                    BriroTix.Settings.Instance.Features.Anchor.RightClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow;
             }
         }
     }

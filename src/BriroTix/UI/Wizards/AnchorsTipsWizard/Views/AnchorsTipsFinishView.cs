@@ -16,13 +16,13 @@ namespace BriroTix.UI.Wizards.AnchorsTipsWizard.Views
         /// </summary>
         private void OnLoaded(object a, System.Windows.RoutedEventArgs b)
         {
-            if (BriroTix.Settings.Get().Features.Anchor.ShowAnchorsTips)
-                BriroTix.Settings.Get().Features.Anchor.ShowAnchorsTips = false;
+            if (BriroTix.Settings.Instance.Features.Anchor.ShowAnchorsTips)
+                BriroTix.Settings.Instance.Features.Anchor.ShowAnchorsTips = false;
         }
 
         private void OnDontShowAgainChecked(object a, System.Windows.RoutedEventArgs b)
         {
-            BriroTix.Settings.Get().Features.Anchor.ShowAnchorsTips = false;
+            BriroTix.Settings.Instance.Features.Anchor.ShowAnchorsTips = false;
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace BriroTix.UI.Wizards.AnchorsTipsWizard.Views
         /// </summary>
         private void OnDontShowAgainUnchecked(object a, System.Windows.RoutedEventArgs b)
         {
-            BriroTix.Settings.Get().Features.Anchor.ShowAnchorsTips = true;
+            BriroTix.Settings.Instance.Features.Anchor.ShowAnchorsTips = true;
         }
     }
 }

@@ -19,9 +19,9 @@ namespace BriroTix.UI.Controls.Wizards.AnchorsTipsWizard.Views {
 
     void OnLoaded(object sender,RoutedEventArgs args) {
       // If neither button closes windows, no item is preselected.
-      if (Settings.mqb().Features.Anchor.RightClickOperation==Settings.plA.Qlz.ClickOperationType.CloseWindow) {
+      if (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation==BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow) {
         RightClickOption.IsSelected = true;
-      } else if (Settings.mqb().Features.Anchor.MiddleClickOperation==Settings.plA.Qlz.ClickOperationType.CloseWindow) {
+      } else if (BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation==BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow) {
         MiddleClickOption.IsSelected = true;
       }
 
@@ -43,15 +43,15 @@ namespace BriroTix.UI.Controls.Wizards.AnchorsTipsWizard.Views {
       // had close, it takes minimize instead.
       if (RightClickOption.IsSelected) {
         // Swap middle => right
-        Settings.mqb().Features.Anchor.RightClickOperation = Settings.plA.Qlz.ClickOperationType.CloseWindow;
-        if (Settings.mqb().Features.Anchor.MiddleClickOperation == Settings.plA.Qlz.ClickOperationType.CloseWindow) {
-          Settings.mqb().Features.Anchor.MiddleClickOperation = Settings.plA.Qlz.ClickOperationType.MinimizeWindow;
+        BriroTix.Settings.Instance.Features.Anchor.RightClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow;
+        if (BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow) {
+          BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow;
         }
       } else if (MiddleClickOption.IsSelected) {
         // Swap right => middle
-        Settings.mqb().Features.Anchor.MiddleClickOperation = Settings.plA.Qlz.ClickOperationType.CloseWindow;
-        if (Settings.mqb().Features.Anchor.RightClickOperation == Settings.plA.Qlz.ClickOperationType.CloseWindow) {
-          Settings.mqb().Features.Anchor.RightClickOperation = Settings.plA.Qlz.ClickOperationType.MinimizeWindow;
+        BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow;
+        if (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow) {
+          BriroTix.Settings.Instance.Features.Anchor.RightClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow;
         }
       }
     }

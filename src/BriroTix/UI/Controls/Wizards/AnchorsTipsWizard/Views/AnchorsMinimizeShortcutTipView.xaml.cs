@@ -19,9 +19,9 @@ namespace BriroTix.UI.Controls.Wizards.AnchorsTipsWizard.Views {
 
     void OnLoaded(object sender,RoutedEventArgs args) {
       // If neither button minimizes, no item is preselected.
-      if (Settings.mqb().Features.Anchor.RightClickOperation==Settings.plA.Qlz.ClickOperationType.MinimizeWindow) {
+      if (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation==BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow) {
         RightClickOption.IsSelected = true;
-      } else if (Settings.mqb().Features.Anchor.MiddleClickOperation==Settings.plA.Qlz.ClickOperationType.MinimizeWindow) {
+      } else if (BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation==BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow) {
         MiddleClickOption.IsSelected = true;
       }
 
@@ -43,15 +43,15 @@ namespace BriroTix.UI.Controls.Wizards.AnchorsTipsWizard.Views {
       // button had minimize, it takes close instead.
       if (RightClickOption.IsSelected) {
         // Swap middle => right
-        Settings.mqb().Features.Anchor.RightClickOperation = Settings.plA.Qlz.ClickOperationType.MinimizeWindow;
-        if (Settings.mqb().Features.Anchor.MiddleClickOperation == Settings.plA.Qlz.ClickOperationType.MinimizeWindow) {
-          Settings.mqb().Features.Anchor.MiddleClickOperation = Settings.plA.Qlz.ClickOperationType.CloseWindow;
+        BriroTix.Settings.Instance.Features.Anchor.RightClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow;
+        if (BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow) {
+          BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow;
         }
       } else if (MiddleClickOption.IsSelected) {
         // Swap right => middle
-        Settings.mqb().Features.Anchor.MiddleClickOperation = Settings.plA.Qlz.ClickOperationType.MinimizeWindow;
-        if (Settings.mqb().Features.Anchor.RightClickOperation == Settings.plA.Qlz.ClickOperationType.MinimizeWindow) {
-          Settings.mqb().Features.Anchor.RightClickOperation = Settings.plA.Qlz.ClickOperationType.CloseWindow;
+        BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow;
+        if (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation == BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow) {
+          BriroTix.Settings.Instance.Features.Anchor.RightClickOperation = BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow;
         }
       }
     }

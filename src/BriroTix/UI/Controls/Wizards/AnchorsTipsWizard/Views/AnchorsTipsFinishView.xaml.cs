@@ -15,17 +15,17 @@ namespace BriroTix.UI.Controls.Wizards.AnchorsTipsWizard.Views {
     /// box turns them back on.
     /// </summary>
     private void OnLoaded(object sender,RoutedEventArgs args) {
-      if (Settings.mqb().Features.Anchor.ShowAnchorsTips) {
-        Settings.mqb().Features.Anchor.ShowAnchorsTips = false;
+      if (BriroTix.Settings.Instance.Features.Anchor.ShowAnchorsTips) {
+        BriroTix.Settings.Instance.Features.Anchor.ShowAnchorsTips = false;
       }
     }
 
     private void OnDontShowAgainChecked(object sender,RoutedEventArgs args) {
-      Settings.mqb().Features.Anchor.ShowAnchorsTips = false;
+      BriroTix.Settings.Instance.Features.Anchor.ShowAnchorsTips = false;
     }
 
     private void OnDontShowAgainUnchecked(object sender,RoutedEventArgs args) {
-      Settings.mqb().Features.Anchor.ShowAnchorsTips = true;
+      BriroTix.Settings.Instance.Features.Anchor.ShowAnchorsTips = true;
     }
   }
 }

@@ -4,10 +4,9 @@ using System.Windows;
 using System.Windows.Controls;
 using SourceChord.FluentWPF;
 using Unclassified.TxLib;
-using BriroTix.Features.Pip.MouseInteract.ProcessSelector;
-using BriroTix.Ui.Settings.Views.Windows.FeaturesView.MouseControl;
-using BriroTix.Ui.Settings.Windows;
-using static BriroTix.ConstH;
+using BriroTix.UI.Settings.Controls;
+using ProcessSelectorWindow = BriroTix.UI.Settings.Views.Windows.SelectProcessesWindow;
+using ContentDialog = CloseDialog.CloseDialogWindow;
 
 namespace BriroTix.Ui.Settings.Views.Windows.FeaturesView
 {
@@ -28,7 +27,7 @@ namespace BriroTix.Ui.Settings.Views.Windows.FeaturesView
 
     private void OnWindowLoaded(object sender, RoutedEventArgs e)
     {
-      if (Settings.Gb().Features.Shrink.EnableInteractForSpecificApps)
+      if (BriroTix.Settings.Instance.Features.Shrink.EnableInteractForSpecificApps)
       {
         EnableForSpecificCheckbox.IsChecked = true;
       }
@@ -43,7 +42,7 @@ namespace BriroTix.Ui.Settings.Views.Windows.FeaturesView
     {
       // Clear first so reloading after a restore does not append to the existing rows.
       ProgramsListView.Items.Clear();
-      foreach (var process in Settings.Gb().Features.Shrink.MouseInteractApps)
+      foreach (var process in BriroTix.Settings.Instance.Features.Shrink.MouseInteractApps)
       {
         AddToListView(process);
       }
@@ -57,12 +56,12 @@ namespace BriroTix.Ui.Settings.Views.Windows.FeaturesView
       {
         return;
       }
-      _processSelectorWindow = new ProcessSelectorWindow(Settings.Gb().Features.Shrink.MouseInteractApps)
+      _processSelectorWindow = new ProcessSelectorWindow(BriroTix.Settings.Instance.Features.Shrink.MouseInteractApps)
       {
         Owner = Window.GetWindow(this)
       };
       _processSelectorWindow.Closed += OnProcessSelectorWindowClose;
-      _processSelectorWindow.ProcessSelected += OnProcessSelected;
+      _processSelectorWindow.SelectedProgramFileChanged += OnProcessSelected;
       _processSelectorWindow.Show();
     }
 
@@ -74,65 +73,64 @@ namespace BriroTix.Ui.Settings.Views.Windows.FeaturesView
         return;
       }
       // Skip names already in the set so the list shows no duplicate rows.
-      if (Settings.Gb().Features.Shrink.MouseInteractApps.Contains(window.ProcessName))
+      if (BriroTix.Settings.Instance.Features.Shrink.MouseInteractApps.Contains(window.SelectedProgramFile))
       {
         return;
       }
-      AddToListView(window.ProcessName);
-      Settings.Gb().Features.Shrink.MouseInteractApps.Add(window.ProcessName);
-      Settings.Save();
+      AddToListView(window.SelectedProgramFile);
+      BriroTix.Settings.Instance.Features.Shrink.MouseInteractApps.Add(window.SelectedProgramFile);
+      BriroTix.Settings.Save();
     }
 
     private void OnRemoveConfigurationButtonClick(object? sender, EventArgs e)
     {
-      if (sender is not AccountButton button)
+      if (sender is not ProcessItemControl button)
       {
         return;
       }
       // button.Parent is the ListViewItem that wraps it in AddToListView, so this removes the
       // whole row.
       ProgramsListView.Items.Remove(button.Parent);
-      Settings.Gb().Features.Shrink.MouseInteractApps.Remove(button.ProcessName);
-      Settings.Save();
-      App? app = App.GetApp();
-      // Only removal asks for a PiP restart; adding an app does not.
-      app?.DispatchRequest(new Request(eRequest.kRestartPip));
+      BriroTix.Settings.Instance.Features.Shrink.MouseInteractApps.Remove(button.GetProcessName());
+      BriroTix.Settings.Save();
+      // Only removal reapplies mouse interaction to the windows; adding an app does not.
+      Hcit.WindowManager.SetCompactMode();
     }
 
     private void AddToListView(string processName)
     {
-      AccountButton accountButton = new(processName)
+      ProcessItemControl accountButton = new(processName)
       {
         MinWidth = 350
       };
-      accountButton.RemoveButtonClick += OnRemoveConfigurationButtonClick;
+      accountButton.AddDeleteRequested(OnRemoveConfigurationButtonClick);
       ProgramsListView.Items.Add(new ListViewItem { Content = accountButton });
     }
 
     private void OnShrinkSpecificAppsChecked(object sender, RoutedEventArgs e)
     {
-      Settings.Gb().Features.Shrink.EnableInteractForSpecificApps = true;
+      BriroTix.Settings.Instance.Features.Shrink.EnableInteractForSpecificApps = true;
     }
 
     private void OnShrinkAllAppsChecked(object sender, RoutedEventArgs e)
     {
-      Settings.Gb().Features.Shrink.EnableInteractForSpecificApps = false;
+      BriroTix.Settings.Instance.Features.Shrink.EnableInteractForSpecificApps = false;
     }
 
     private void OnRestoreDefaultButtonClick(object sender, RoutedEventArgs e)
     {
       // ToHashSet builds a new set, so later edits leave the predefined list untouched.
-      Settings.Gb().Features.Shrink.MouseInteractApps = Settings.Hc.Predefined.MouseInteractApps.ToHashSet();
+      BriroTix.Settings.Instance.Features.Shrink.MouseInteractApps = BriroTix.Settings.FeaturesType.ShrinkType.DefaultMouseInteractApps.ToHashSet();
       LoadConfiguration();
-      Settings.Save();
+      BriroTix.Settings.Save();
     }
 
     private void OnCloseButtonClick(object sender, RoutedEventArgs e)
     {
       // Closing is allowed in all-apps mode or with a non-empty list; specific mode with no apps
       // shows the warning instead.
-      if (!Settings.Gb().Features.Shrink.EnableInteractForSpecificApps
-          || Settings.Gb().Features.Shrink.MouseInteractApps.Count > 0)
+      if (!BriroTix.Settings.Instance.Features.Shrink.EnableInteractForSpecificApps
+          || BriroTix.Settings.Instance.Features.Shrink.MouseInteractApps.Count > 0)
       {
         Close();
         return;
@@ -162,7 +160,7 @@ namespace BriroTix.Ui.Settings.Views.Windows.FeaturesView
       Close();
       // Confirming the warning closes the window and turns mouse interaction off before notifying
       // the owner.
-      Settings.Gb().Features.Shrink.EnableMouseInteract = false; // Disable interact when user close the config window
+      BriroTix.Settings.Instance.Features.Shrink.EnableMouseInteract = false; // Disable interact when user close the config window
       OnNoAppSelected?.Invoke();
     }
 

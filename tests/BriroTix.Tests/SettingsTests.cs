@@ -1,0 +1,155 @@
+using System.IO;
+using System.Text.Json;
+using Xunit;
+
+namespace BriroTix.Tests;
+
+/// <summary>
+/// settings.json and cache.json are kept in a temp folder through Settings.FolderPath. The
+/// settings are static, so every test class that touches them belongs to the "Settings" collection.
+/// </summary>
+[Collection("Settings")]
+public class SettingsTests : IDisposable
+{
+    readonly string folder = Path.Combine(Path.GetTempPath(), "BriroTixSettingsTests_" + Guid.NewGuid().ToString("N"));
+    string SettingsFile => Path.Combine(folder, "settings.json");
+
+    public SettingsTests()
+    {
+        Directory.CreateDirectory(folder);
+        Settings.FolderPath = folder;
+        Settings.ReadOnlyMode = false;
+        Settings.Save(new Settings());
+    }
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    [Fact]
+    public void ExportWithLicenceKeyKeepsItAndExportWithoutDropsItButNotFromTheLiveSettings()
+    {
+        Settings.Instance.Activation.LicenseKey = "KEY-1";
+        string withKey = Path.Combine(folder, "with.json"), withoutKey = Path.Combine(folder, "without.json");
+
+        SettingsFileWriter.Write(withKey, Settings.Instance.ToStringValue());
+        var copy = Settings.Instance.Clone();
+        copy.Activation = new Settings.ActivationType();
+        SettingsFileWriter.Write(withoutKey, copy.ToStringValue());
+
+        Assert.Equal("KEY-1", Settings.FromFile(withKey).Activation.LicenseKey);
+        Assert.Null(Settings.FromFile(withoutKey).Activation.LicenseKey);
+        Assert.Equal("KEY-1", Settings.Instance.Activation.LicenseKey);
+    }
+
+    [Fact]
+    public void ImportReadsAValidFileAndRefusesAFileThatIsNotSettings()
+    {
+        Settings.Instance.Features.Anchor.IconSize = 44;
+        Assert.Equal(44, Settings.FromFile(SettingsFile).Features.Anchor.IconSize);
+
+        string notSettings = Path.Combine(folder, "notes.txt");
+        File.WriteAllText(notSettings, "these are not settings");
+        Assert.ThrowsAny<JsonException>(() => Settings.FromFile(notSettings));
+    }
+
+    [Fact]
+    public void RestoreBackupBringsBackTheFileSavedBeforeAFailedImport()
+    {
+        Settings.Instance.ToolBar.HoverTime = 700;
+        Settings.Backup();
+        Settings.Instance.ToolBar.HoverTime = 900;
+
+        Settings.RestoreBackup();
+        Settings.Load();
+
+        Assert.Equal(700, Settings.Instance.ToolBar.HoverTime);
+    }
+
+    [Fact]
+    public void ResetDropsUnsavedChanges()
+    {
+        Settings.DisableSaving();
+        Settings.Instance.General.AllowMultiInstances = true;
+        Settings.EnableSaving();
+
+        Settings.Load();
+
+        Assert.False(Settings.Instance.General.AllowMultiInstances);
+    }
+
+    [Fact]
+    public void AChangeSavedByAnotherInstanceIsSeenAfterReload()
+    {
+        var other = Settings.Instance.Clone();
+        other.General.AskOpacityTooLow = false;
+        SettingsFileWriter.Write(SettingsFile, other.ToStringValue());
+
+        Assert.True(Settings.Instance.General.AskOpacityTooLow);
+        Settings.Load();
+        Assert.False(Settings.Instance.General.AskOpacityTooLow);
+    }
+
+    [Fact]
+    public void AnUnreadableFileIsRewrittenFromTheLiveSettingsOnLoad()
+    {
+        Settings.Instance.ToolBar.HoverTime = 650;
+        File.WriteAllText(SettingsFile, "{ broken");
+
+        Settings.Load();
+
+        Assert.Equal(650, Settings.Instance.ToolBar.HoverTime);
+        Assert.Equal(650, Settings.FromFile(SettingsFile).ToolBar.HoverTime);
+    }
+
+    [Fact]
+    public void PerAppWindowSettingIsSavedReadBackAndRemoved()
+    {
+        var ws = new Settings.WindowSettingsType("notepad.exe");
+        ws.FeaturesSettings.Opacity.OpacityLevel = 99;
+        Settings.Instance.AddWindowSettings(ws);
+
+        Settings.Load();
+        Assert.Equal((byte)99, Settings.Instance.GetWindowSettings("notepad.exe").FeaturesSettings.Opacity.OpacityLevel);
+        Assert.Null(Settings.Instance.GetWindowSettings("NOTEPAD.EXE"));
+
+        Settings.Instance.RemoveWindowSettings("notepad.exe");
+        Settings.Load();
+        Assert.Null(Settings.Instance.GetWindowSettings("notepad.exe"));
+    }
+
+    [Fact]
+    public void SectionSavesOnARealChangeOnly()
+    {
+        File.Delete(SettingsFile);
+        Settings.Instance.Features.Shrink.ShrinkDefaultSize = Settings.Instance.Features.Shrink.ShrinkDefaultSize;
+        Assert.False(File.Exists(SettingsFile));
+
+        Settings.Instance.Features.Shrink.ShrinkDefaultSize = 150;
+        Assert.Equal(150, Settings.FromFile(SettingsFile).Features.Shrink.ShrinkDefaultSize);
+    }
+
+    [Fact]
+    public void ReadOnlyModeLeavesTheFileAlone()
+    {
+        Settings.ReadOnlyMode = true;
+        Settings.Instance.Features.Shrink.ShrinkDefaultSize = 150;
+        Settings.ReadOnlyMode = false;
+
+        Assert.NotEqual(150, Settings.FromFile(SettingsFile).Features.Shrink.ShrinkDefaultSize);
+    }
+
+    [Fact]
+    public void CacheIsSavedBesideTheSettingsAndNotWrittenInSyncMode()
+    {
+        Cache.SyncMode = false;
+        Cache.Load();
+        Cache.Values.Other.DontAskRateAgain = true;
+        Cache.Load();
+        Assert.True(Cache.Values.Other.DontAskRateAgain);
+
+        Cache.SyncMode = true;
+        Cache.Values.Other.DontAskRateAgain = false;
+        Cache.Load();
+        Cache.SyncMode = false;
+        Assert.True(Cache.Values.Other.DontAskRateAgain);
+    }
+}
