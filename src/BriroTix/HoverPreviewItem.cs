@@ -563,7 +563,7 @@ namespace BriroTix
             Top = Wpf.Helpers.WpfHelpers.ToDipY(y);
 
             // Update mouse crop too, in case it changed because the window resized
-            CropPreview?.UpdateCropBorderPositions();
+            CropPreview?.UpdateLocation();
 
             if (RefPreviewItemSettings.ShowMousePreview)
                 MousePreview.FollowOwner();
@@ -574,7 +574,7 @@ namespace BriroTix
             // While the left button is held, the preview stays open even after the pointer leaves
             // the target window.
             if (!MouseIsDown
-                && !WindowHelper.IsPointInWindow(RefPreviewItemSettings.PreviewItemHwnd, CurrentMousePosition))
+                && !Platform.WindowNative.IsWindowAtPoint(RefPreviewItemSettings.PreviewItemHwnd, new Interop2.NativeMethods.NativePoint(CurrentMousePosition.x, CurrentMousePosition.y)))
             {
                 DwmPreviewClose();
                 return;
@@ -588,7 +588,7 @@ namespace BriroTix
                 {
                     DwmThumbnailProps.opacity = 255;
 
-                    CropPreview?.RecenterMouseCropIfNeeded();
+                    CropPreview?.PaintRect();
 
                     DwmPreviewOpenStopwatch.Stop();
                     // The preview is raised to the top again once it is fully opaque.

@@ -1198,7 +1198,7 @@ namespace ShrinkBox {
         /// </summary>
         private void UseDynamicCursor() {
             if (this.elementMapper == null) {
-                this.elementMapper = this.GetState().CreateElementMapper();
+                this.elementMapper = this.GetState().GetElementMapper();
             }
             this.Cursor = Cursors.Arrow;
         }
@@ -1506,7 +1506,7 @@ namespace ShrinkBox {
         /// </summary>
         private void OnBoxSizeChanged(object sender, SizeChangedEventArgs e) {
             this.UpdateThumbnail(false, false);
-            this.GetState().OnBoxResized();
+            this.GetState().UpdatePipGeometry();
             if (this.GetState().IsCropped()) {
                 this.WindowItem.UpdateAnchorPosition();
             }

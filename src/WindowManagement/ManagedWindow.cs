@@ -1609,7 +1609,7 @@ namespace WindowManagement
                 wasCreated = true;
             }
 
-            MainWindow().MainControl.A1R(index, false);
+            MainWindow().MainControl.ApplyEmphasis(index, false);
             if (MainWindow().Visibility != System.Windows.Visibility.Visible)
             {
                 needsLayout = true;
@@ -1917,7 +1917,7 @@ namespace WindowManagement
             {
                 if (ShrinkSession().IsOriginalHidden() && ShrinkSession().IsLivePreview() && ShrinkSession().IsInteractive() && ShrinkSession().ly1())
                     ShrinkSession().HyP();
-                ShrinkSession().Uyd();
+                ShrinkSession().OnMouseLeft();
             }
         }
 

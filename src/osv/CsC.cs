@@ -184,7 +184,7 @@ namespace LyG
             topmost = value;
         }
 
-        public bool g9L()
+        public bool IsOpacitySynced()
         {
             return restoreOpacity;
         }
@@ -244,12 +244,12 @@ namespace LyG
             isMouseInteract = value;
         }
 
-        public int x9w()
+        public int GetDwmCropLeftOffsetFix()
         {
             return GetWindowItem().AkP();
         }
 
-        public int o9j()
+        public int GetDwmCropTopOffsetFix()
         {
             return GetWindowItem().GkG();
         }
@@ -395,7 +395,7 @@ namespace LyG
             smartDrag = value;
         }
 
-        public bool z6F()
+        public bool HasHoverHandlers()
         {
             return isHookInstalled;
         }
@@ -451,7 +451,7 @@ namespace LyG
         /// Stores the hidden state on the window handle under the PROP_BRIROTIX_SHRINK_* names, so
         /// a later session can restore it. Skipped while restoring or while the original is shown.
         /// </summary>
-        public void asQ()
+        public void OnAppActivated()
         {
             if (c9A())
             {
@@ -578,7 +578,7 @@ namespace LyG
 
         private void RefreshCropProps()
         {
-            if (!AppCore.ShellApplication.HasIpcServer() || GetWindowItem().BVh())
+            if (!AppCore.ShellApplication.HasIpcServer() || GetWindowItem().HasElevatedAccess())
             {
                 return;
             }
@@ -774,11 +774,11 @@ namespace LyG
                     SetCropEnabled(false);
                     if (pipWidth > pipHeight)
                     {
-                        pipHeight = (int)(pipWidth * ((double)GetWindowItem().VwC() / GetWindowItem().vwy()));
+                        pipHeight = (int)(pipWidth * ((double)GetWindowItem().RawHeight() / GetWindowItem().RawWidth()));
                     }
                     else
                     {
-                        pipWidth = (int)(pipHeight * ((double)GetWindowItem().vwy() / GetWindowItem().VwC()));
+                        pipWidth = (int)(pipHeight * ((double)GetWindowItem().RawWidth() / GetWindowItem().RawHeight()));
                     }
                     cropLeft = cropRight = cropTop = cropBottom = 0;
                     SaveCropProps();
@@ -787,7 +787,7 @@ namespace LyG
                 {
                     LoadWindowProps();
                     P1i();
-                    GetWindowItem().NQM();
+                    GetWindowItem().CaptureMonitorLayout();
                     ResetInvalidCrop();
                     SetOriginalHidden(true);
                 }
@@ -797,12 +797,12 @@ namespace LyG
                     // by the monitor's yCv() and offset from Bwo()/iwE().
                     pipWidth = Wpf.Helpers.WpfHelpers.ToDipX((cropRight - cropLeft) * GetWindowItem().MonitorItem().GetInverseWidthScale());
                     pipHeight = Wpf.Helpers.WpfHelpers.ToDipY((cropBottom - cropTop) * GetWindowItem().MonitorItem().GetInverseWidthScale());
-                    pipLeft = Wpf.Helpers.WpfHelpers.ToDipX(GetWindowItem().Bwo() + cropLeft * GetWindowItem().MonitorItem().GetInverseWidthScale());
-                    pipTop = Wpf.Helpers.WpfHelpers.ToDipY(GetWindowItem().iwE() + cropTop * GetWindowItem().MonitorItem().GetInverseWidthScale());
-                    SetOriginalLeft(GetWindowItem().GwN());
-                    SetOriginalTop(GetWindowItem().SwS());
-                    SetOriginalWidth(GetWindowItem().ow7());
-                    SetOriginalHeight(GetWindowItem().zw0());
+                    pipLeft = Wpf.Helpers.WpfHelpers.ToDipX(GetWindowItem().RelativeLeft() + cropLeft * GetWindowItem().MonitorItem().GetInverseWidthScale());
+                    pipTop = Wpf.Helpers.WpfHelpers.ToDipY(GetWindowItem().RelativeTop() + cropTop * GetWindowItem().MonitorItem().GetInverseWidthScale());
+                    SetOriginalLeft(GetWindowItem().X);
+                    SetOriginalTop(GetWindowItem().Top());
+                    SetOriginalWidth(GetWindowItem().Width());
+                    SetOriginalHeight(GetWindowItem().Height());
                     hasPipPosition = true;
                 }
                 else if (placeAtDefault)
@@ -825,10 +825,10 @@ namespace LyG
                         CenterOnOriginalWindow();
                         hasPipPosition = true;
                     }
-                    SetOriginalLeft(GetWindowItem().GwN());
-                    SetOriginalTop(GetWindowItem().SwS());
-                    SetOriginalWidth(GetWindowItem().ow7());
-                    SetOriginalHeight(GetWindowItem().zw0());
+                    SetOriginalLeft(GetWindowItem().X);
+                    SetOriginalTop(GetWindowItem().Top());
+                    SetOriginalWidth(GetWindowItem().Width());
+                    SetOriginalHeight(GetWindowItem().Height());
                 }
                 UpdateMinimumSize();
                 // When the two monitor origins differ, the PiP is shifted by their difference and
@@ -1009,25 +1009,25 @@ namespace LyG
         public void H1T()
         {
             W61(true);
-            GetShrinkBox().dUY();
+            GetShrinkBox().ShowTitleBarIfEnabled();
         }
 
         public void F1Y()
         {
             W61(false);
-            GetShrinkBox().xU2();
+            GetShrinkBox().OnTitleBarExit();
         }
 
         public void u12()
         {
             SetAlwaysShowTitleBar(true);
-            GetShrinkBox().PUZ();
+            GetShrinkBox().TryShowTitleBar();
         }
 
         public void o1Z()
         {
             SetAlwaysShowTitleBar(false);
-            GetShrinkBox().qUO();
+            GetShrinkBox().OnPreviewExit();
         }
 
         /// <summary>
@@ -1069,11 +1069,11 @@ namespace LyG
         /// pipMoved tells the crop layout code to keep the position the user dragged to instead of
         /// the saved one.
         /// </summary>
-        public void B1n()
+        public void OnBoundsChanged()
         {
             if (IsCropped())
             {
-                GetWindowItem().aQc();
+                GetWindowItem().UpdateAnchorPosition();
                 SaveCropLayout();
             }
             if (GetShrinkBox() != null)
@@ -1087,7 +1087,7 @@ namespace LyG
             }
         }
 
-        public void M1A()
+        public void NotifyUserActivity()
         {
             if (AutoMover == null)
             {
@@ -1112,7 +1112,7 @@ namespace LyG
             }
             if (isCropEnabled)
             {
-                if (cropRight > GetWindowItem().vwy() || cropBottom > GetWindowItem().VwC())
+                if (cropRight > GetWindowItem().RawWidth() || cropBottom > GetWindowItem().RawHeight())
                 {
                     return new CropOriginRef();
                 }
@@ -1183,7 +1183,7 @@ namespace LyG
                 {
                     trackedShrinkBoxes.Remove(GetShrinkBox());
                 }
-                if (g9L())
+                if (IsOpacitySynced())
                 {
                     // The PiP's current opacity is carried over to the original only when
                     // restoreOpacity is set.
@@ -1194,13 +1194,13 @@ namespace LyG
             }
             // The hook is removed even when no PiP window exists, so a failed build does not leave
             // it installed.
-            if (z6F())
+            if (HasHoverHandlers())
             {
                 Nbn.gbN(windowThreadId);
                 SetHookInstalled(false);
             }
             // Nothing is done to the original or its stored properties unless BVh() is true.
-            if (GetWindowItem().BVh())
+            if (GetWindowItem().HasElevatedAccess())
             {
                 // A hidden original has to be un-hidden. Otherwise only the opacity and the window
                 // state are applied.
@@ -1216,14 +1216,14 @@ namespace LyG
                     }
                     if (opacity.HasValue)
                     {
-                        GetWindowItem().QV3(opacity.Value, null, null);
+                        GetWindowItem().RequestOpacityLevel(opacity.Value, null, null);
                     }
                 }
                 else
                 {
                     if (opacity.HasValue)
                     {
-                        GetWindowItem().QV3(opacity.Value, null, null);
+                        GetWindowItem().RequestOpacityLevel(opacity.Value, null, null);
                     }
                     if (minimizeOriginal)
                     {
@@ -1274,8 +1274,8 @@ namespace LyG
                     GetShrinkBox().MinHeight = minHeight;
                     return;
                 }
-                GetWindowItem().NQM();
-                UpdateMinimumSizeFromReference(GetWindowItem().vwy(), GetWindowItem().VwC());
+                GetWindowItem().CaptureMonitorLayout();
+                UpdateMinimumSizeFromReference(GetWindowItem().RawWidth(), GetWindowItem().RawHeight());
                 return;
             }
             GetShrinkBox().MinHeight = GetShrinkBox().MinWidth = minimumSize;
@@ -1361,13 +1361,13 @@ namespace LyG
         /// </summary>
         public void OnSourceWindowResized()
         {
-            log.Info(string.Format("Handling HandleSourceWindowSizeChanged. IsMinimizedStyle: {0}, KeepResizeRatio: {1}, IsCropEnabled: {2}, XS+YS: {3},{4}", GetWindowItem().IsMinimized(), IsAspectRatioLocked(), IsCropped(), GetWindowItem().ow7(), GetWindowItem().zw0()));
+            log.Info(string.Format("Handling HandleSourceWindowSizeChanged. IsMinimizedStyle: {0}, KeepResizeRatio: {1}, IsCropEnabled: {2}, XS+YS: {3},{4}", GetWindowItem().IsMinimized(), IsAspectRatioLocked(), IsCropped(), GetWindowItem().Width(), GetWindowItem().Height()));
             if (GetWindowItem().IsMinimized())
             {
                 return;
             }
-            SetOriginalWidth(GetWindowItem().ow7());
-            SetOriginalHeight(GetWindowItem().zw0());
+            SetOriginalWidth(GetWindowItem().Width());
+            SetOriginalHeight(GetWindowItem().Height());
             if (IsAspectRatioLocked())
             {
                 if (IsCropped())
@@ -1382,7 +1382,7 @@ namespace LyG
             }
             else
             {
-                GetWindowItem().NQM();
+                GetWindowItem().CaptureMonitorLayout();
                 ResetInvalidCrop();
             }
             GetShrinkBox()?.UpdateThumbnail(false, false);
@@ -1395,8 +1395,8 @@ namespace LyG
         /// </summary>
         private void CenterOnOriginalWindow()
         {
-            pipLeft = Wpf.Helpers.WpfHelpers.ToDipX(GetWindowItem().GwN() + GetWindowItem().ow7() / 2) - pipWidth / 2d;
-            pipTop = Wpf.Helpers.WpfHelpers.ToDipX(GetWindowItem().SwS() + GetWindowItem().zw0() / 2) - pipHeight / 2d;
+            pipLeft = Wpf.Helpers.WpfHelpers.ToDipX(GetWindowItem().X + GetWindowItem().Width() / 2) - pipWidth / 2d;
+            pipTop = Wpf.Helpers.WpfHelpers.ToDipX(GetWindowItem().Top() + GetWindowItem().Height() / 2) - pipHeight / 2d;
             bool moved;
             do
             {
@@ -1486,7 +1486,7 @@ namespace LyG
                 }
                 // Uses full opacity unless the item has its own opacity (Uhk()), in which case
                 // Fj4() is used.
-                byte opacity = (byte)(!GetWindowItem().Uhk() ? 255 : GetWindowItem().Fj4());
+                byte opacity = (byte)(!GetWindowItem().IsOpacityEnabled() ? 255 : GetWindowItem().OpacityLevel());
                 WindowNative.SetWindowOpacity(GetWindowItem().Handle(), opacity);
                 SetOriginalTransparent(false);
                 if (GetWindowItem().njz())
@@ -1535,7 +1535,7 @@ namespace LyG
                 {
                     WindowNative.SetTaskbarButtonVisible(GetWindowItem().Handle(), true);
                 }
-                byte opacity = (byte)(!GetWindowItem().Uhk() ? 255 : GetWindowItem().Fj4());
+                byte opacity = (byte)(!GetWindowItem().IsOpacityEnabled() ? 255 : GetWindowItem().OpacityLevel());
                 WindowNative.SetWindowOpacity(GetWindowItem().Handle(), opacity);
                 NativeMethods.SetForegroundWindow(GetWindowItem().Handle());
             }
@@ -1568,7 +1568,7 @@ namespace LyG
         /// Both values used here are at or under the threshold of 2 in e1D. Skipped when the
         /// original is shown or already in the asked state.
         /// </summary>
-        public void o1o(bool transparent)
+        public void SetOverlayVisible(bool transparent)
         {
             if (!IsOriginalHidden())
             {
@@ -1626,7 +1626,7 @@ namespace LyG
                     lastOriginalRect.Top = rect.Top;
                     lastOriginalRect.Right = rect.Right;
                     lastOriginalRect.Bottom = rect.Bottom;
-                    Usy.QueueManager.EnsureRunInUiThread(new Action(() => GetShrinkBox()?.lUS(rect)), "8O5LF", false, DispatcherPriority.ApplicationIdle);
+                    Usy.QueueManager.EnsureRunInUiThread(new Action(() => GetShrinkBox()?.OnMonitorRectChanged(rect)), "8O5LF", false, DispatcherPriority.ApplicationIdle);
                     return;
                 }
                 X9e(rect);
@@ -1696,15 +1696,15 @@ namespace LyG
             // Computes the hidden spot from this window's monitor, then r9K moves the original
             // there.
             P1i();
-            r9K();
-            asQ();
+            OnMouseLeft();
+            OnAppActivated();
             return true;
         }
 
         private void HideOriginalWindowMinimized()
         {
             // wasMaximized is read again only when mhF() is false.
-            if (!GetWindowItem().mhF())
+            if (!GetWindowItem().IsShrunk())
             {
                 wasMaximized = (GetWindowItem().WindowStyle & WS_MAXIMIZE) != 0u;
             }
@@ -1716,7 +1716,7 @@ namespace LyG
             NativeMethods.ShowWindow(GetWindowItem().Handle(), 0);
             SetLivePreview(false);
             SetOriginalHidden(true);
-            asQ();
+            OnAppActivated();
         }
 
         private void RestoreOriginalPlacement()
@@ -1783,7 +1783,7 @@ namespace LyG
                 WindowNative.SetWindowVisibilityState(GetWindowItem().Handle(), 9u, true);
             }
             WindowNative.SetWindowVisibilityState(GetWindowItem().Handle(), 6u, true);
-            WindowNative.SetWindowOpacity(GetWindowItem().Handle(), GetWindowItem().Uhk() ? GetWindowItem().Fj4() : (byte)255);
+            WindowNative.SetWindowOpacity(GetWindowItem().Handle(), GetWindowItem().IsOpacityEnabled() ? GetWindowItem().OpacityLevel() : (byte)255);
             SetOriginalTransparent(false);
         }
 
@@ -1823,7 +1823,7 @@ namespace LyG
             RestoreOriginalWindow();
             NativeMethods.ShowWindow(GetWindowItem().Handle(), 0);
             SetLivePreview(false);
-            GetShrinkBox().sUa();
+            GetShrinkBox().SetHandCursor();
         }
 
         public void N1F()
@@ -1870,7 +1870,7 @@ namespace LyG
 
         /// <summary>
         /// Runs at idle priority. Without IsTopmost() only ConfirmDialog.ShowProOnlyDialog() is called. The hook is installed
-        /// once per window thread, and a failure leaves z6F() false.
+        /// once per window thread, and a failure leaves HasHoverHandlers() false.
         /// </summary>
         public void EnableMouseInteract(Action onDone = null, Action onFailed = null)
         {
@@ -1886,13 +1886,13 @@ namespace LyG
                 {
                     BriroTix.UI.Features.ShrinkBox.ShrinkPIPTipDialog.ShowTipDialog();
                 }
-                GetShrinkBox()?.GUW();
-                if (!z6F())
+                GetShrinkBox()?.RefreshCursor();
+                if (!HasHoverHandlers())
                 {
-                    int processId = GetWindowItem().uwT();
+                    int processId = GetWindowItem().ProcessId();
                     windowThreadId = NativeMethods.lcMX(GetWindowItem().Handle(), ref processId);
                     SetHookInstalled(Nbn.Mb3(windowThreadId));
-                    if (!z6F())
+                    if (!HasHoverHandlers())
                     {
                         log.WarnMessage(string.Format("Failed InstallHookIfNeeded(windowThreadId). for window thread id {0}", windowThreadId));
                     }
@@ -1904,7 +1904,7 @@ namespace LyG
         /// <summary>
         /// Does nothing until both a window thread id and a nonzero Nbn.bbW() exist.
         /// </summary>
-        public void i1d()
+        public void OnHoverStarted()
         {
             if (windowThreadId == 0u)
             {
@@ -1917,7 +1917,7 @@ namespace LyG
             NativeMethods.Mc0u(windowThreadId, Nbn.bbW(), UIntPtr.Zero, GetWindowItem().Handle());
         }
 
-        public void Q18()
+        public void OnHoverEnded()
         {
             if (windowThreadId == 0u)
             {
@@ -1951,7 +1951,7 @@ namespace LyG
         /// </summary>
         public void DisableMouseInteract(Action onDone = null)
         {
-            if (z6F())
+            if (HasHoverHandlers())
             {
                 Nbn.gbN(windowThreadId);
                 SetHookInstalled(false);
@@ -1959,7 +1959,7 @@ namespace LyG
             Usy.QueueManager.EnsureRunInUiThread(new Action(() =>
             {
                 SetMouseInteract(false);
-                GetShrinkBox()?.sUa();
+                GetShrinkBox()?.SetHandCursor();
                 onDone?.Invoke();
             }), "TG95M", false, DispatcherPriority.ApplicationIdle);
         }
@@ -1983,7 +1983,7 @@ namespace LyG
             {
                 return;
             }
-            GetWindowItem().aQc();
+            GetWindowItem().UpdateAnchorPosition();
             SaveCropLayout();
             // The non-short-circuit & works the same here, since both operands are plain bools.
             if (cropState == null & useCurrentCrop)
@@ -2004,7 +2004,7 @@ namespace LyG
             SetCropWindow(window);
             GetCropWindow().Owner = GetShrinkBox();
             GetCropWindow().Closing += OnAttachedCropWindowClosing;
-            WindowNative.SetWindowAlwaysOnTop(window.jtB(), true, 0);
+            WindowNative.SetWindowAlwaysOnTop(window.GetWindowHandle(), true, 0);
         }
 
         public void EndCropEditing(bool apply)
@@ -2013,7 +2013,7 @@ namespace LyG
             {
                 return;
             }
-            GetCropWindow().YE2(apply);
+            GetCropWindow().SetRestoreOnClose(apply);
             GetCropWindow().Close();
         }
 
@@ -2031,11 +2031,11 @@ namespace LyG
                     FitToSourceRatio();
                 }
                 int errorCode = 0;
-                if (GetShrinkBox()?.OUG(out errorCode, true, false) != true)
+                if (GetShrinkBox()?.UpdateThumbnailProperties(out errorCode, true, false) != true)
                 {
                     log.ErrorAndNotify(string.Format("DisableCropZoom: ShrinkBoxItem.DwmResizeThumbnail failed ({0}, {1}). Aborting", GetShrinkBox() == null, errorCode), false);
                     AppCore.ShellApplication.GetNotifier().ShowError(string.Format("There was un unexpected error while updating the PiP thumbnail view ({0}, {1}). PiP was disabled", GetShrinkBox() == null, errorCode), null, null, null);
-                    GetWindowItem().gQ8(null, true, true);
+                    GetWindowItem().UnshrinkWindow(null, true, true);
                 }
             }
             if (resetCrop)
@@ -2066,9 +2066,9 @@ namespace LyG
             bool wasDisabled = !isCropEnabled;
             isCropEnabled = true;
             cropLeft = left >= 0 ? left : 0;
-            cropRight = right <= GetWindowItem().vwy() ? right : GetWindowItem().vwy();
+            cropRight = right <= GetWindowItem().RawWidth() ? right : GetWindowItem().RawWidth();
             cropTop = top >= 0 ? top : 0;
-            cropBottom = bottom <= GetWindowItem().VwC() ? bottom : GetWindowItem().VwC();
+            cropBottom = bottom <= GetWindowItem().RawHeight() ? bottom : GetWindowItem().RawHeight();
             // Records the monitor, so T1q and p13 can drop the crop once the scale changes.
             cropMonitor = GetWindowItem().MonitorItem();
             if (applyLayout)
@@ -2077,7 +2077,7 @@ namespace LyG
             }
             if (refresh)
             {
-                GetWindowItem().aQc();
+                GetWindowItem().UpdateAnchorPosition();
             }
             if (GetShrinkBox()?.UpdateThumbnail(false, false) == false)
             {
@@ -2127,11 +2127,11 @@ namespace LyG
                 UpdatePipGeometry();
                 if (IsCropped())
                 {
-                    GetWindowItem().aQc();
+                    GetWindowItem().UpdateAnchorPosition();
                 }
             }
             SetCropState(cropState.Left, cropState.Right, cropState.Top, cropState.Bottom, true, true, false);
-            GetShrinkBox()?.VU5();
+            GetShrinkBox()?.OnSizeChanged();
         }
 
         /// <summary>
@@ -2147,47 +2147,47 @@ namespace LyG
             UpdatePipGeometry();
             if (IsCropped())
             {
-                GetWindowItem().aQc();
+                GetWindowItem().UpdateAnchorPosition();
             }
             else
             {
-                GetWindowItem().NQM();
+                GetWindowItem().CaptureMonitorLayout();
             }
-            if (GetWindowItem().vwy() <= 0 || GetWindowItem().VwC() <= 0)
+            if (GetWindowItem().RawWidth() <= 0 || GetWindowItem().RawHeight() <= 0)
             {
-                log.WarnMessage(string.Format("Invalid WindowItem.DwmXSize and/or WindowItem.DwmYSiz: {0},{1}", GetWindowItem().vwy(), GetWindowItem().VwC()));
+                log.WarnMessage(string.Format("Invalid WindowItem.DwmXSize and/or WindowItem.DwmYSiz: {0},{1}", GetWindowItem().RawWidth(), GetWindowItem().RawHeight()));
                 return;
             }
-            UpdateMinimumSizeFromReference(GetWindowItem().vwy(), GetWindowItem().VwC());
+            UpdateMinimumSizeFromReference(GetWindowItem().RawWidth(), GetWindowItem().RawHeight());
             double width = pipWidth;
             double height = pipHeight;
             // Q6I() is true only until the first successful T1q.
             bool fitByPip = !Q6I();
             // First layout: 300x300 with vwy 1600 and VwC 900 gives width 533.3, height 300.
             // Later: 400x300 gives height 225.
-            if (Q6I() ? GetWindowItem().vwy() >= GetWindowItem().VwC() : pipWidth >= pipHeight)
+            if (Q6I() ? GetWindowItem().RawWidth() >= GetWindowItem().RawHeight() : pipWidth >= pipHeight)
             {
                 if (fitByPip)
                 {
-                    height = pipWidth * GetWindowItem().VwC() / GetWindowItem().vwy();
+                    height = pipWidth * GetWindowItem().RawHeight() / GetWindowItem().RawWidth();
                 }
                 else
                 {
-                    width = pipHeight * GetWindowItem().vwy() / GetWindowItem().VwC();
+                    width = pipHeight * GetWindowItem().RawWidth() / GetWindowItem().RawHeight();
                 }
             }
             else if (fitByPip)
             {
-                width = pipHeight * GetWindowItem().vwy() / GetWindowItem().VwC();
+                width = pipHeight * GetWindowItem().RawWidth() / GetWindowItem().RawHeight();
             }
             else
             {
-                height = pipWidth * GetWindowItem().VwC() / GetWindowItem().vwy();
+                height = pipWidth * GetWindowItem().RawHeight() / GetWindowItem().RawWidth();
             }
-            GetShrinkBox().XUo(width, height);
+            GetShrinkBox().SetSizeLimits(width, height);
             pipWidth = width;
             pipHeight = height;
-            GetShrinkBox().pUp(width, height);
+            GetShrinkBox().SetRatios(width, height);
             // The new size is the PiP's own choice, so a later crop layout falls back to
             // savedLeft/savedTop instead of the current spot.
             pipMoved = false;
@@ -2199,7 +2199,7 @@ namespace LyG
         /// </summary>
         private bool ResetInvalidCrop()
         {
-            if (cropLeft > GetWindowItem().vwy() || cropTop > GetWindowItem().VwC())
+            if (cropLeft > GetWindowItem().RawWidth() || cropTop > GetWindowItem().RawHeight())
             {
                 log.Info("Invalid crop state");
                 ResetCropView(true, true);
@@ -2223,7 +2223,7 @@ namespace LyG
             UpdatePipGeometry();
             if (IsCropped())
             {
-                GetWindowItem().aQc();
+                GetWindowItem().UpdateAnchorPosition();
                 // A crop that starts beyond the source size has already been reset to the full
                 // window by ResetInvalidCrop, so no layout is applied.
                 if (ResetInvalidCrop())
@@ -2262,16 +2262,16 @@ namespace LyG
             }
             else
             {
-                left = Wpf.Helpers.WpfHelpers.ToDipX(GetWindowItem().Bwo() + cropLeft * GetWindowItem().MonitorItem().GetInverseWidthScale());
-                top = Wpf.Helpers.WpfHelpers.ToDipY(GetWindowItem().iwE() + cropTop * GetWindowItem().MonitorItem().GetInverseWidthScale());
+                left = Wpf.Helpers.WpfHelpers.ToDipX(GetWindowItem().RelativeLeft() + cropLeft * GetWindowItem().MonitorItem().GetInverseWidthScale());
+                top = Wpf.Helpers.WpfHelpers.ToDipY(GetWindowItem().RelativeTop() + cropTop * GetWindowItem().MonitorItem().GetInverseWidthScale());
                 width = Wpf.Helpers.WpfHelpers.ToDipX((cropRight - cropLeft) * GetWindowItem().MonitorItem().GetInverseWidthScale());
                 height = Wpf.Helpers.WpfHelpers.ToDipY((cropBottom - cropTop) * GetWindowItem().MonitorItem().GetInverseWidthScale());
             }
             GetShrinkBox().ClampBounds(left, top, width, height);
-            GetShrinkBox().VU5();
+            GetShrinkBox().OnSizeChanged();
         }
 
-        public void r9K()
+        public void OnMouseLeft()
         {
             if (!IsOriginalHidden())
             {
@@ -2365,7 +2365,7 @@ namespace LyG
 
         private void RefreshShrinkBox()
         {
-            GetShrinkBox()?.HUd();
+            GetShrinkBox()?.UpdateThumbnail();
         }
 
         private void OnReshrinkSucceeded()
