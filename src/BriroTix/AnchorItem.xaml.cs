@@ -51,7 +51,6 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
 
     private readonly WindowManagement.ManagedWindow? ti;
 
-    private bool WasFullscreen;
     private int virtualX;
 
     private int virtualXSize;
@@ -68,22 +67,23 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
         // and WpfHandle work from construction on.
         mainAnchorWindowHandle = new WindowInteropHelper(this).EnsureHandle();
         HwndSource.FromHwnd(WpfHandle)?.AddHook(ProcessWindowMessage);
-        RegistryHelper.EnableBlur(WpfHandle);
-        MainControl.SetBackgroundColor(RefreshAfterContainerChange);
-        MainControl.SetTimeUpdateAction(UpdateVirtualContainer);
+        // The control reports the end of its collapse and expand animations, when the anchor's
+        // size has settled.
+        MainControl.SetCollapsedAction(RefreshAfterContainerChange);
+        MainControl.SetExtraAction(UpdateVirtualContainer);
     }
 
 
     /// <summary>
-    /// With an OriginalWindowInfo, the original becomes WindowItem and wi is kept as the associated
+    /// With a ParentWindow, the original becomes WindowItem and wi is kept as the associated
     /// item, which enables crop preview and the mode icon. Otherwise wi is used directly.
     /// </summary>
     public AnchorItem(WindowManagement.ManagedWindow wi)
         : this()
     {
-        if (wi.OriginalWindowInfo != null)
+        if (wi.ParentWindow() != null)
         {
-            ti = wi.OriginalWindowInfo;
+            ti = wi.ParentWindow();
             _assocWindowItem = wi;
             SetModeIcon();
         }
@@ -92,8 +92,9 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
             ti = wi;
         }
 
-        MainControl.SetIcon(WindowItem!.WindowIcon);
-        MainControl.SetMouseUpAction(MainControl_MouseUp);
+        MainControl.SetWindowIcon(WindowItem!.WindowIcon);
+        MainControl.ApplySettings();
+        MainControl.SetMouseEnterAction(MainControl_MouseEnter);
         RefreshPositionUI();
     }
     #endregion
@@ -129,7 +130,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
                 throw new NotImplementedException("This property (CropLeft) should not be used here");
             }
 
-            return ShowCropPreview ? WindowItem!.Snapshot.overlapOffsetX : 0;
+            return ShowCropPreview ? WindowItem!.ShrinkSession().GetCropLeft() : 0;
         }
     }
 
@@ -142,7 +143,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
                 throw new NotImplementedException("This property (CropTop) should not be used here");
             }
 
-            return ShowCropPreview ? WindowItem!.Snapshot.overlapOffsetY : 0;
+            return ShowCropPreview ? WindowItem!.ShrinkSession().GetCropTop() : 0;
         }
     }
 
@@ -155,8 +156,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
                 throw new NotImplementedException("This property (CropRight) should not be used here");
             }
 
-            // Example: windowWidth 800 and overlapWidth 600 give 200.
-            return ShowCropPreview ? WindowItem!.Snapshot.windowWidth - WindowItem.Snapshot.overlapWidth : 0;
+            return ShowCropPreview ? WindowItem!.ShrinkSession().GetCropRight() : 0;
         }
     }
 
@@ -169,7 +169,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
                 throw new NotImplementedException("This property (CropBottom) should not be used here");
             }
 
-            return ShowCropPreview ? WindowItem!.Snapshot.windowHeight - WindowItem.Snapshot.overlapHeight : 0;
+            return ShowCropPreview ? WindowItem!.ShrinkSession().GetCropBottom() : 0;
         }
     }
 
@@ -182,7 +182,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
                 throw new NotImplementedException("This property (DwmCropLeftOffsetFix) should not be used here");
             }
 
-            return ShowCropPreview ? WindowItem!.Snapshot.dwmOffsetX : 0;
+            return ShowCropPreview ? WindowItem!.ShrinkSession().GetDwmCropLeftOffsetFix() : 0;
         }
     }
 
@@ -195,15 +195,15 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
                 throw new NotImplementedException("This property (DwmCropTopOffsetFix) should not be used here");
             }
 
-            return ShowCropPreview ? WindowItem!.Snapshot.dwmOffsetY : 0;
+            return ShowCropPreview ? WindowItem!.ShrinkSession().GetDwmCropTopOffsetFix() : 0;
         }
     }
 
     /// <summary>
-    /// Needs an associated item and a snapshot marked cropped. A null snapshot counts as not
+    /// Needs an associated item and a shrink session marked cropped. No session counts as not
     /// cropped.
     /// </summary>
-    public bool ShowCropPreview => _assocWindowItem != null && (WindowItem!.Snapshot?.IsCropped ?? false);
+    public bool ShowCropPreview => _assocWindowItem != null && (WindowItem!.ShrinkSession()?.IsCropped() ?? false);
 
     public int VirtualX {
         get => virtualX;
@@ -225,24 +225,21 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
         private set => virtualYSize = value;
     }
 
-    public int OriginalWindowXSize => WindowItem!.windowPosition.Size.Width;
+    public int OriginalWindowXSize => WindowItem!.Width();
 
-    public int OriginalWindowYSize => WindowItem!.windowPosition.Size.Height;
+    public int OriginalWindowYSize => WindowItem!.Height();
 
     public IntPtr WpfHandle => mainAnchorWindowHandle;
 
-    public bool PreviewWithBigOffset => MainControl.PreviewWithBigOffset;
+    public bool PreviewWithBigOffset => false;
 
     public bool ShowMousePreview => false;
 
     public bool TrackWithMouse => true;
 
-    public IntPtr TargetMonitorHandle => WindowItem!.TargetMonitorHandle;
+    public IntPtr TargetMonitorHandle => WindowItem!.MonitorHandle();
 
-    /// <summary>
-    /// Prefers CharacteristicMonitor and falls back to DisplayMonitor.
-    /// </summary>
-    public NativeMethods.MonitorInfo TargetMonitorInfoEx => WindowItem!.CharacteristicMonitor != null ? WindowItem.CharacteristicMonitor!.Info : WindowItem.DisplayMonitor!.Info;
+    public NativeMethods.MonitorInfo TargetMonitorInfoEx => WindowItem!.MonitorItem().Info;
 
     public IntPtr CurrentMonitorHandle { get; set; }
 
@@ -332,19 +329,9 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
                 {
                     if (TwoClicksStopwatch.Elapsed.TotalMilliseconds <= 500)
                     {
-                        // Acts on the associated item when there is one, otherwise on the original
-                        // window.
-                        Task(() =>
-                        {
-                            if (_assocWindowItem != null)
-                            {
-                                _assocWindowItem.AutoHandle();
-                            }
-                            else
-                            {
-                                ti!.AutoHandle();
-                            }
-                        });
+                        // Brings the associated item to the front when there is one, otherwise the
+                        // original window.
+                        Task(() => NativeMethods.SetForegroundWindow((_assocWindowItem ?? ti)!.Handle()));
                     }
                 }
                 else
@@ -403,13 +390,13 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
                 MLog.Info("WM_RBUTTONUP");
                 switch (BriroTix.Settings.Instance.Features.Anchor.RightClickOperation)
                 {
-                    case Defines.ClickOperationType.OpenMenu:
+                    case BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.OpenMenu:
                         CallMenu();
                         break;
-                    case Defines.ClickOperationType.MinimizeWindow:
+                    case BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow:
                         Minimize();
                         break;
-                    case Defines.ClickOperationType.CloseWindow:
+                    case BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow:
                         CloseWindow();
                         break;
                 }
@@ -420,10 +407,10 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
                 MLog.Info("WM_MBUTTONUP");
                 switch (BriroTix.Settings.Instance.Features.Anchor.MiddleClickOperation)
                 {
-                    case Defines.ClickOperationType.MinimizeWindow:
+                    case BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.MinimizeWindow:
                         Minimize();
                         break;
-                    case Defines.ClickOperationType.CloseWindow:
+                    case BriroTix.Settings.FeaturesType.AnchorType.ClickOperationType.CloseWindow:
                         CloseWindow();
                         break;
                 }
@@ -438,7 +425,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
     public void SetModeIcon()
     {
         MainControl.ModificationIconWrapper.Visibility = Visibility.Visible;
-        var CropHighlight = (WindowItem!.HasLinkedWindow || _assocWindowItem != null) && (WindowItem!.Snapshot?.HasCrop ?? false);
+        var CropHighlight = (WindowItem!.IsShrunk() || _assocWindowItem != null) && (WindowItem!.ShrinkSession()?.HasCropState() ?? false);
         MainControl.ModificationIcon.Source = CropHighlight
             ? new BitmapImage(new Uri("pack://application:,,,/Resources/toolbar_ui/default/crop.png"))
             : new BitmapImage(new Uri("pack://application:,,,/Resources/toolbar_ui/default/pip.png"));
@@ -477,14 +464,6 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
     public void HideAnchor()
     {
         AnchorVisible = false;
-        MainControl.CloseToolTip();
-
-        if (MainControl.PreviewWithBigOffset && MainControl.PreviewIsAFloatingWindow)
-        {
-            MainControl.HidePreviewMethod(Visibility.Collapsed);
-            ActualPreviewVisible = false;
-        }
-
         Hide();
     }
 
@@ -519,32 +498,12 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
 
     public void Minimize()
     {
-        Task(() =>
-        {
-            if (WindowItem!.OriginalWindowInfo != null)
-            {
-                WindowItem.OriginalWindowInfo.SendWindowToTaskbar(true);
-            }
-            else
-            {
-                WindowItem.SendWindowToTaskbar(true);
-            }
-        });
+        Task(() => WindowItem!.MinimizeWindow(true));
     }
 
     public void CloseWindow()
     {
-        Task(() =>
-        {
-            if (WindowItem!.OriginalWindowInfo != null)
-            {
-                WindowItem.OriginalWindowInfo.CloseLinkedOrOriginalWindow(true);
-            }
-            else
-            {
-                WindowItem.CloseLinkedOrOriginalWindow(true);
-            }
-        });
+        Task(() => WindowItem!.CloseWindow(true));
     }
 
     private void AnchorMenu_Closed(object? sender, EventArgs e)
@@ -554,12 +513,12 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
 
     private void RefreshContainerCachedXY()
     {
-        // The container goes on the left only if it fits before the monitor's right edge. Only the
-        // width part is DPI-scaled. Example: Left 1800, margin 10, width 40 + 20 at factor 1.5
-        // gives 1800 + 10 + 90 = 1900, which fits on a monitor ending at 1920.
-        MainControl.SetShowContainerInLeft(
-            CachedPosition.Left + MainControl.GetMarginLeftForContainerLeft() + (MainControl.IconContainer.ActualWidth + MainControl.GetContainerCalcAdd())
-            * DpiHelper.ConversionFactor() <= CurrentMonitorInfoEx.Monitor.Right);
+        // The label expands to the right only if icon and text fit before the monitor's right edge.
+        // Only the width part is DPI-scaled. Example: Left 1800, offset 10, width 40 + 20 at
+        // factor 1.5 gives 1800 + 10 + 90 = 1900, which fits on a monitor ending at 1920.
+        MainControl.SetExpandToRight(
+            CachedPosition.Left + MainControl.GetIconOffset() + (MainControl.IconContainer.ActualWidth + MainControl.GetTextWidth())
+            * Wpf.Helpers.WpfHelpers.GetScaleFactor() <= CurrentMonitorInfoEx.Monitor.Right);
     }
 
     public void IndicateMovement()
@@ -570,7 +529,12 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
         }
 
         RefreshContainerCachedXY();
-        MainControl.UpdateVisual();
+        // Shows the label of an icon-only anchor while something is dragged over it.
+        if (MainControl.GetIconOnlyMode())
+        {
+            MainControl.Expand();
+        }
+
         ActualPreviewVisible = true;
     }
 
@@ -587,18 +551,19 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
 
         UpdateVirtualContainer();
         RefreshContainerCachedXY();
-        MainControl.RefreshAnchorVisibility(false);
+        MainControl.Collapse(false);
         ActualPreviewVisible = false;
     }
 
     public void RefreshPositionUI()
     {
-        MainControl.RefreshTitle();
+        MainControl.SetText(WindowItem!.GetTitle());
     }
 
     public void UpdateVirtualContainer()
     {
-        if (MainControl.TempForceShowDragging || MainControl.SuspendPositionUpdating())
+        // The size is transient while the label animates; the animation end measures again.
+        if (MainControl.GetIsExpanding() || MainControl.GetIsCollapsing())
         {
             return;
         }
@@ -613,10 +578,10 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
         NativeMethods.GetWindowLocRect(WpfHandle, ref CachedPosition);
         if (NextLoadDone)
         {
-            // Virtual coordinates start at the container, past the left margin. Example: a window
-            // rect with Left 100 and Right 300 and a margin of 20 gives VirtualX 120 and
+            // Virtual coordinates start at the icon, past the left side. Example: a window
+            // rect with Left 100 and Right 300 and an icon offset of 20 gives VirtualX 120 and
             // VirtualXSize 180. The pre-load branch yields the same 180.
-            VirtualX = CachedPosition.Left + MainControl.GetMarginLeftForContainerLeft();
+            VirtualX = CachedPosition.Left + MainControl.GetIconOffset();
             VirtualY = CachedPosition.Top;
             VirtualXSize = CachedPosition.Right - VirtualX;
             VirtualYSize = CachedPosition.Bottom - VirtualY;
@@ -629,7 +594,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
         }
         else
         {
-            VirtualXSize = CachedPosition.Right - CachedPosition.Left - MainControl.GetMarginLeftForContainerLeft();
+            VirtualXSize = CachedPosition.Right - CachedPosition.Left - MainControl.GetIconOffset();
             VirtualYSize = CachedPosition.Bottom - CachedPosition.Top;
         }
     }
@@ -643,21 +608,28 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
         NativeMethods.GetMonitorInfo(CurrentMonitorHandle, CurrentMonitorInfoEx);
     }
 
+    /// <summary>
+    /// Reapplies the icon and the anchor settings. A label kept expanded (a window sharing its icon
+    /// with others) is shown.
+    /// </summary>
     public void ReloadIcon()
     {
-        var originalProcess = WindowItem!.OriginalWindowInfo != null ? WindowItem.OriginalWindowInfo.ProcessName : WindowItem.ProcessName;
-        MainControl.SetDefaultIconForProcess(originalProcess);
+        MainControl.SetWindowIcon(WindowItem!.WindowIcon);
+        MainControl.ApplySettings();
+        if (MainControl.GetIconOnlyMode() && MainControl.GetKeepExpanded())
+        {
+            MainControl.Expand();
+        }
     }
 
     /// <summary>
-    /// Restores the stored opacity before the work is queued. The work runs through ThreadTasks
-    /// inside WindowItem.ExecuteAction.
+    /// Restores the stored opacity before the work is queued on the thread queue.
     /// </summary>
     private void Task(Action work)
     {
         Opacity = AnchorOpacity;
 
-        ThreadTasks.Task(() => WindowItem!.ExecuteAction(work), "0ELY4", true);
+        Usy.QueueManager.RunQueuedActionWithOptionalWait(work, "0ELY4", true);
     }
 
     public void MoveAnchorTo(int x, int y)
@@ -678,17 +650,17 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
     {
         if (VirtualX != x || VirtualY != y)
         {
-            // Callers pass container coordinates, so the window goes the margin further left.
-            // Example: x 500 with margin 20 places the window at 480. VirtualX and VirtualY are
+            // Callers pass icon coordinates, so the window goes the icon offset further left.
+            // Example: x 500 with offset 20 places the window at 480. VirtualX and VirtualY are
             // taken from the arguments, not remeasured.
-            NativeMethods.SetWindowLocation(WpfHandle, x - MainControl.GetMarginLeftForContainerLeft(), y);
+            NativeMethods.SetWindowLocation(WpfHandle, x - MainControl.GetIconOffset(), y);
             VirtualX = x;
             VirtualY = y;
         }
 
         if (!NextLoadDone)
         {
-            ThreadTasks.RunOnUiThread(NextWindowInitialized, "B1O24", false, DispatcherPriority.ApplicationIdle);
+            Usy.QueueManager.EnsureRunInUiThread(NextWindowInitialized, "B1O24", false, DispatcherPriority.ApplicationIdle);
         }
     }
 
@@ -742,7 +714,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
         AnchorOpacity = value;
     }
 
-    private void MainControl_MouseUp(AnchorItemControl control)
+    private void MainControl_MouseEnter(AnchorItemControl control)
     {
         RefreshContainerCachedXY();
     }
@@ -767,9 +739,9 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
         // No preview while the left button is held, so entering during a drag does not open it.
         if (BriroTix.Settings.Instance.Features.Anchor.ShowPreviewOnMouseHover && Mouse.LeftButton != MouseButtonState.Pressed)
         {
-            if (WindowItem!.HasMousePreview)
+            if (BriroTix.HoverPreviewItem.Instance.MousePreview?.AreaPreviewShown ?? false)
             {
-                MousePreview.Destroy();
+                BriroTix.HoverPreviewItem.Instance.MousePreview.HideAreaPreview();
             }
 
             BriroTix.HoverPreviewItem.Instance.DwmPreviewShow(this, 520);
@@ -779,7 +751,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
     private void AnchorItem_MouseLeave(object sender, MouseEventArgs e)
     {
         AnchorDragging = false;
-        if (PreviewableUpdate != null && !MainControl.TempForceShowDragging)
+        if (PreviewableUpdate != null && !MainControl.GetIsExpanding())
         {
             PreviewableUpdate.SetAllTheTimeVisibility(true);
         }
@@ -800,18 +772,13 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
     /// </summary>
     public void ActivateTargetWindow()
     {
-        if (NativeMethods.GetForegroundWindow() == WindowItem!.Hwnd)
+        if (NativeMethods.GetForegroundWindow() == WindowItem!.Handle())
         {
             return;
         }
 
         HideAnchor();
-        NativeMethods.SetForegroundWindow(WindowItem.Hwnd);
-    }
-
-    public void DebounceAnchorToAutoHandle(int position)
-    {
-        MainControl.DebounceAnchorBack(position, false);
+        NativeMethods.SetForegroundWindow(WindowItem.Handle());
     }
 
     public void Debounce()
@@ -834,26 +801,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
 
     private void AnchorContainer_SizeChanged(object sender, SizeChangedEventArgs e)
     {
-        MainControl.SizeChanged(sender, e);
-    }
-
-    /// <summary>
-    /// WasFullscreen stays true after the minimize icon is removed, so every later location change
-    /// runs this again.
-    /// </summary>
-    private void SetNewVisibilityAndCachePosition()
-    {
-        RefreshContainerCachedXY();
-        if (MainControl.InvertMinimizeIconState())
-        {
-            MainControl.ShowMinimizeIcon();
-            WasFullscreen = false;
-        }
-        else
-        {
-            MainControl.RemoveMinimizeIcon();
-            WasFullscreen = true;
-        }
+        MainControl.OnSizeChanged(sender, e);
     }
 
     private void Window_LocationChanged(object sender, EventArgs e)
@@ -875,10 +823,10 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
 
         UpdateVirtualContainer();
 
-        // Runs after a drag, while WasFullscreen holds, or when forced on the first load.
-        if ((ProgrammaticMove || WasFullscreen) | forceHideOptionMenu)
+        // Runs after a drag, or when forced on the first load.
+        if (ProgrammaticMove | forceHideOptionMenu)
         {
-            SetNewVisibilityAndCachePosition();
+            RefreshContainerCachedXY();
         }
 
         if (PreviewableUpdate != null)

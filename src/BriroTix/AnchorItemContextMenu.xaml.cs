@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Interop;
-using SharpDxHelperMethods = Interop2.NativeMethods;
 
 namespace BriroTix
 {
@@ -19,7 +18,8 @@ namespace BriroTix
 
         public AnchorItemContextMenu(AnchorItem menu)
         {
-            Settings.Default.CheckIfResetSettingsAndReset(false);
+            // Rereads the settings file, so the menu acts on settings another process changed.
+            AppCore.ShellApplication.ResetSettings();
             this.InitializeComponent();
 
             // Private framework field read by reflection; the result is null if it is absent,

@@ -37,7 +37,7 @@ namespace DispatcherQueue
             {
                 // The wrapper holds its own reference, so the reference returned by the native
                 // call is released once the object is wrapped.
-                controller = Marshal.GetObjectForIUnknown(ptr) as Windows.System.DispatcherQueueController;
+                controller = Windows.System.DispatcherQueueController.FromAbi(ptr);
                 Marshal.Release(ptr);
             }
             return controller;

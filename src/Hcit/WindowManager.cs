@@ -45,7 +45,7 @@ namespace Hcit
 
         /// <summary>
         /// Groups of windows keyed by string. ApplyIconTitles and DisableAnchors clear it; when
-        /// ShowOnlyWindowIcon is set, ApplyIconTitles first calls Am8(false) on each member's
+        /// ShowOnlyWindowIcon is set, ApplyIconTitles first collapses the label of each member's
         /// MainWindow.
         /// </summary>
         public static Dictionary<string, ICollection<WindowManagement.ManagedWindow>> GroupedWindows = new Dictionary<string, ICollection<WindowManagement.ManagedWindow>>();
@@ -2105,8 +2105,8 @@ namespace Hcit
 
         /// <summary>
         /// With ShowTitleForDuplicateIcons on, every item recomputes its duplicate-icon state.
-        /// Otherwise, and only when ShowOnlyWindowIcon is set, Am8(false) is called on each grouped
-        /// window first; the grouping is then dropped.
+        /// Otherwise, and only when ShowOnlyWindowIcon is set, the label of each grouped
+        /// window is collapsed first; the grouping is then dropped.
         /// </summary>
         public static void ApplyIconTitles()
         {
@@ -2125,7 +2125,7 @@ namespace Hcit
                     {
                         foreach (var window in group.Value)
                         {
-                            window?.MainWindow().Am8(false);
+                            window?.MainWindow().MainControl.Collapse(false);
                         }
                     }
                 }
@@ -2155,13 +2155,13 @@ namespace Hcit
         }
 
         /// <summary>
-        /// Calls xm9() on every item's MainWindow, skipping items without one.
+        /// Reapplies the anchor settings on every item's MainWindow, skipping items without one.
         /// </summary>
         public static void ReapplyAnchorStyles()
         {
             foreach (var window in Windows.GetItems())
             {
-                window.MainWindow()?.xm9();
+                window.MainWindow()?.MainControl.ApplySettings();
             }
         }
 

@@ -227,7 +227,7 @@ namespace WindowManagement
         private readonly ProcessTracking.ProcessItem processItem;
         private NativeMethods.NativeRect currentBounds;
         /// <summary>
-        /// Counts the Iyg calls TryRecoverShrink makes while the window is not shrunk; only two are
+        /// Counts the ShowHiddenOriginal calls TryRecoverShrink makes while the window is not shrunk; only two are
         /// allowed until UnshrinkWindow or SetShrunkState(false) resets the count.
         /// </summary>
         private int recoverAttempts;
@@ -849,7 +849,7 @@ namespace WindowManagement
 
         public bool IsHiddenFromTaskbar() => isHiddenFromTaskbar;
 
-        private void SetIsHiddenFromTaskbar(bool value)
+        public void SetIsHiddenFromTaskbar(bool value)
         {
             isHiddenFromTaskbar = value;
         }
@@ -1470,9 +1470,9 @@ namespace WindowManagement
         /// <summary>
         /// Does nothing unless both anchor icon settings are on. The work is queued and then run on
         /// the UI thread at idle priority. If this window's anchor entry IsVisibleExact is true, it joins
-        /// the GroupedWindows list under its GroupKey; joining an existing group calls o1s(true)
-        /// and jmi() on every member's entry. Otherwise it calls o1s(false), leaves the group,
-        /// calls Am8(false) on a sole remaining member and drops an empty group.
+        /// the GroupedWindows list under its GroupKey; joining an existing group calls SetKeepExpanded(true)
+        /// and ReloadIcon() on every member's entry. Otherwise it calls SetKeepExpanded(false), leaves the group,
+        /// collapses the label of a sole remaining member and drops an empty group.
         /// </summary>
         public void RefreshDuplicateIconState()
         {
@@ -1501,7 +1501,7 @@ namespace WindowManagement
                         {
                             if (window.MainWindow() != null)
                             {
-                                window.MainWindow().MainControl.o1s(true);
+                                window.MainWindow().MainControl.SetKeepExpanded(true);
                                 window.MainWindow().ReloadIcon();
                             }
                         }
@@ -1509,7 +1509,7 @@ namespace WindowManagement
                     else
                     {
                         if (MainWindow() != null)
-                            MainWindow().MainControl.o1s(false);
+                            MainWindow().MainControl.SetKeepExpanded(false);
 
                         if (!Hcit.WindowManager.GroupedWindows.TryGetValue(GroupKey(), out var remaining))
                             return;
@@ -1521,7 +1521,7 @@ namespace WindowManagement
                         // group entry stays in the map holding that one window.
                         if (remaining.Count == 1)
                         {
-                            remaining.FirstOrDefault()?.MainWindow().Am8(false);
+                            remaining.FirstOrDefault()?.MainWindow().MainControl.Collapse(false);
                             return;
                         }
 
@@ -1893,9 +1893,9 @@ namespace WindowManagement
 
         /// <summary>
         /// Does nothing during a transition or without a session. When not shrunk, with no dark or
-        /// glass mode, no mouse button held, not minimized and ly1() false, it calls Iyg at most
-        /// twice until the counter is reset. When shrunk, it calls HyP if IsOriginalHidden, IsLivePreview, IsInteractive and ly1 are
-        /// all true, and then always calls Uyd.
+        /// glass mode, no mouse button held, not minimized and IsOriginalVisible() false, it calls ShowHiddenOriginal at most
+        /// twice until the counter is reset. When shrunk, it calls HideOriginalWindow if IsOriginalHidden, IsLivePreview, IsInteractive and IsOriginalVisible are
+        /// all true, and then always calls OnMouseLeft.
         /// </summary>
         public void TryRecoverShrink()
         {
@@ -1904,19 +1904,19 @@ namespace WindowManagement
 
             if (!IsShrunk())
             {
-                if (!IsGlassMode() && !IsDarkModeActive() && System.Windows.Forms.Control.MouseButtons == System.Windows.Forms.MouseButtons.None && !IsMinimized() && !ShrinkSession().ly1())
+                if (!IsGlassMode() && !IsDarkModeActive() && System.Windows.Forms.Control.MouseButtons == System.Windows.Forms.MouseButtons.None && !IsMinimized() && !ShrinkSession().IsOriginalVisible())
                 {
                     if (++recoverAttempts <= 2)
                     {
-                        ShrinkSession().Iyg();
+                        ShrinkSession().ShowHiddenOriginal();
                         return;
                     }
                 }
             }
             else
             {
-                if (ShrinkSession().IsOriginalHidden() && ShrinkSession().IsLivePreview() && ShrinkSession().IsInteractive() && ShrinkSession().ly1())
-                    ShrinkSession().HyP();
+                if (ShrinkSession().IsOriginalHidden() && ShrinkSession().IsLivePreview() && ShrinkSession().IsInteractive() && ShrinkSession().IsOriginalVisible())
+                    ShrinkSession().HideOriginalWindow();
                 ShrinkSession().OnMouseLeft();
             }
         }
@@ -1972,8 +1972,8 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// Without a session nothing happens. When not shrunk, Eyw() is called whatever interact
-        /// is; when shrunk, only interact true does anything (EyK()).
+        /// Without a session nothing happens. When not shrunk, InvalidateSettings() is called whatever interact
+        /// is; when shrunk, only interact true does anything (ApplyGlobalSettings()).
         /// </summary>
         public void SetMouseInteract(bool interact)
         {
@@ -1982,12 +1982,12 @@ namespace WindowManagement
 
             if (!IsShrunk())
             {
-                ShrinkSession().Eyw();
+                ShrinkSession().InvalidateSettings();
                 return;
             }
 
             if (interact)
-                ShrinkSession().EyK();
+                ShrinkSession().ApplyGlobalSettings();
         }
 
         /// <summary>
@@ -2088,10 +2088,10 @@ namespace WindowManagement
 
                 Usy.QueueManager.EnsureRunInUiThread(() =>
                 {
-                    // When the session's jVR() is true, opacity is reset to off with the global
+                    // When the session's IsRestoring() is true, opacity is reset to off with the global
                     // level, shrink is restarted through Shrink, and the window is marked shrunk; a
                     // failure only shows a notification.
-                    if (ShrinkSession()?.jVR() ?? false)
+                    if (ShrinkSession()?.IsRestoring() ?? false)
                     {
                         SetOpacityLevel(BriroTix.Settings.Instance.Features.OpacityMode.OpacityLevel);
                         SetIsOpacityEnabled(false);
@@ -3024,7 +3024,7 @@ namespace WindowManagement
         /// <summary>
         /// Sets the transition flag at once, which makes ApplyWindowState stand aside, and captures
         /// the layout on the calling thread. On the UI thread it ensures a session, suspends
-        /// effects unless OV5() is true, and starts Shrink. Success marks the window shrunk, calls
+        /// effects unless KeepsOriginalVisible() is true, and starts Shrink. Success marks the window shrunk, calls
         /// R8h, refreshes the window list unless this is an IPC client, calls onShrunk and clears
         /// the flag at idle priority. Failure restores effects, notifies, calls onError and clears
         /// the flag.
@@ -3052,7 +3052,7 @@ namespace WindowManagement
                 Logger.InfoCodeString("NRGIK", string.Format("{0},{1},{2},{3}", ShrinkSession() == null, highlighter == null, IsDarkModeActive(), IsGlassMode()));
                 if (ShrinkSession() == null)
                     SetShrinkSession(new LyG.PipSession(this, false));
-                if (!ShrinkSession().OV5())
+                if (!ShrinkSession().KeepsOriginalVisible())
                     SuspendEffects();
 
                 ShrinkSession().Shrink(() =>

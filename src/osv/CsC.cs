@@ -26,7 +26,7 @@ namespace LyG
         /// </summary>
         private static readonly List<ShrinkBox.ShrinkBoxWindow> shrinkBoxes = new List<ShrinkBox.ShrinkBoxWindow>();
         /// <summary>
-        /// Only views whose item reports OjD(). B9q does nothing while this list is empty.
+        /// Only views whose item reports IsBrowserWindow(). RefreshTrackedShrinkBoxes does nothing while this list is empty.
         /// </summary>
         private static readonly List<ShrinkBox.ShrinkBoxWindow> trackedShrinkBoxes = new List<ShrinkBox.ShrinkBoxWindow>();
         /// <summary>
@@ -101,7 +101,7 @@ namespace LyG
             return windowItem;
         }
 
-        public bool c9A()
+        public bool IsRestoring()
         {
             return isRestoring;
         }
@@ -189,7 +189,7 @@ namespace LyG
             return restoreOpacity;
         }
 
-        public void b9J(bool value)
+        public void SetCropInProgress(bool value)
         {
             restoreOpacity = value;
         }
@@ -246,12 +246,12 @@ namespace LyG
 
         public int GetDwmCropLeftOffsetFix()
         {
-            return GetWindowItem().AkP();
+            return GetWindowItem().OffsetX();
         }
 
         public int GetDwmCropTopOffsetFix()
         {
-            return GetWindowItem().GkG();
+            return GetWindowItem().OffsetY();
         }
 
         public double GetPipLeft()
@@ -320,7 +320,7 @@ namespace LyG
         {
             if (!value)
             {
-                b9J(false);
+                SetCropInProgress(false);
             }
             isCropEnabled = value;
         }
@@ -453,7 +453,7 @@ namespace LyG
         /// </summary>
         public void OnAppActivated()
         {
-            if (c9A())
+            if (IsRestoring())
             {
                 return;
             }
@@ -464,7 +464,7 @@ namespace LyG
             NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_ENABLED", new IntPtr(1));
             // Boolean flags are written only when true. A missing property reads back as zero,
             // which LoadWindowProps treats as false.
-            if (GetWindowItem().njz())
+            if (GetWindowItem().IsHiddenFromTaskbar())
             {
                 NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_TASKBAR_BUTTON", new IntPtr(1));
             }
@@ -495,7 +495,7 @@ namespace LyG
         private void LoadWindowProps()
         {
             SetLivePreview(NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_IS_LIVE_PREVIEW") != IntPtr.Zero);
-            GetWindowItem().lkX(NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_TASKBAR_BUTTON") != IntPtr.Zero);
+            GetWindowItem().SetIsHiddenFromTaskbar(NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_TASKBAR_BUTTON") != IntPtr.Zero);
             SetOriginalLeft(NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_X_POS").ToInt32());
             SetOriginalTop(NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_Y_POS").ToInt32());
             SetOriginalWidth(NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_X_SIZE").ToInt32());
@@ -706,7 +706,7 @@ namespace LyG
             }
         }
 
-        public void t1e()
+        public void InvalidateSettings()
         {
             settingsLoaded = false;
         }
@@ -721,19 +721,19 @@ namespace LyG
             try
             {
                 log.Info("Start shrinking WindowItem");
-                // Taken before anything moves, so the code below and w1G can compare the source
+                // Taken before anything moves, so the code below and ShowHiddenOriginal can compare the source
                 // monitor with the monitor the PiP lands on.
                 sourceMonitorInfo = GetWindowItem().MonitorItem().Info.ucJ6();
                 string error;
                 // On restore the placement comes from the values stored on the window
                 // (LoadWindowProps), not from the window's current placement.
-                if (!c9A())
+                if (!IsRestoring())
                 {
                     NativeMethods.WindowAttributeData placement = default(NativeMethods.WindowAttributeData);
                     NativeMethods.GetWindowPlacement(GetWindowItem().Handle(), ref placement);
                     originalRect = placement.NormalPosition;
                 }
-                // The constructor loads settings once. After t1e clears the flag they are read
+                // The constructor loads settings once. After InvalidateSettings clears the flag they are read
                 // again here.
                 if (!settingsLoaded)
                 {
@@ -783,7 +783,7 @@ namespace LyG
                     cropLeft = cropRight = cropTop = cropBottom = 0;
                     SaveCropProps();
                 }
-                if (c9A())
+                if (IsRestoring())
                 {
                     LoadWindowProps();
                     P1i();
@@ -876,7 +876,7 @@ namespace LyG
                     // A restored window was already hidden in an earlier session. A live hide can
                     // fail (transparency not applied), and then it falls back to the minimized
                     // hide.
-                    if (!c9A())
+                    if (!IsRestoring())
                     {
                         if (livePreview)
                         {
@@ -914,7 +914,7 @@ namespace LyG
                 // The box is registered only after every step succeeded, so shrinkBoxes never
                 // holds a view that failed to build.
                 shrinkBoxes.Add(GetShrinkBox());
-                if (GetWindowItem().OjD())
+                if (GetWindowItem().IsBrowserWindow())
                 {
                     trackedShrinkBoxes.Add(GetShrinkBox());
                 }
@@ -932,7 +932,7 @@ namespace LyG
                 log.ErrorAndNotify(string.Format("Got error while trying to enable shrink mode. Reverting. Exception: {0}", ex), false);
                 // The original is shown before the teardown so it is not left hidden or
                 // transparent.
-                w1G();
+                ShowHiddenOriginal();
                 Unshrink(false, false, true);
                 if (onError != null)
                 {
@@ -946,7 +946,7 @@ namespace LyG
         /// Applies each global setting that differs from this view's current state. Every step
         /// except the last needs an open PiP.
         /// </summary>
-        public void H1l()
+        public void ApplyGlobalSettings()
         {
             if (IsTitleBarEnabled() != BriroTix.Settings.Instance.Features.Shrink.ShowTitlebar)
             {
@@ -996,11 +996,11 @@ namespace LyG
             {
                 if (BriroTix.Settings.Instance.Features.Shrink.ShowOriginalWindow)
                 {
-                    w1G();
+                    ShowHiddenOriginal();
                 }
                 else
                 {
-                    j10();
+                    HideOriginalWindow();
                 }
             }
             B6x(BriroTix.Settings.Instance.Features.Shrink.EnableInteractReadMode);
@@ -1051,7 +1051,7 @@ namespace LyG
             {
                 return;
             }
-            w1G();
+            ShowHiddenOriginal();
             SetShowWindowWhileCropping(true);
         }
 
@@ -1061,7 +1061,7 @@ namespace LyG
             {
                 return;
             }
-            j10();
+            HideOriginalWindow();
             SetShowWindowWhileCropping(false);
         }
 
@@ -1179,7 +1179,7 @@ namespace LyG
                 pipMonitorInfo = GetShrinkBox().CurrentMonitorInfoEx.ucJ6();
                 lastMonitorHandle = GetShrinkBox().CurrentMonitorHandle;
                 shrinkBoxes.Remove(GetShrinkBox());
-                if (GetWindowItem().OjD())
+                if (GetWindowItem().IsBrowserWindow())
                 {
                     trackedShrinkBoxes.Remove(GetShrinkBox());
                 }
@@ -1196,7 +1196,7 @@ namespace LyG
             // it installed.
             if (HasHoverHandlers())
             {
-                Nbn.gbN(windowThreadId);
+                ShrinkInteractHook.UninstallHook(windowThreadId);
                 SetHookInstalled(false);
             }
             // Nothing is done to the original or its stored properties unless BVh() is true.
@@ -1212,7 +1212,7 @@ namespace LyG
                     }
                     else
                     {
-                        w1G();
+                        ShowHiddenOriginal();
                     }
                     if (opacity.HasValue)
                     {
@@ -1231,7 +1231,7 @@ namespace LyG
                     }
                     else if (restoreOriginal)
                     {
-                        GetWindowItem().lQa();
+                        GetWindowItem().ForceRefresh();
                     }
                 }
                 // The stored values are removed only once the original is restored, so a session
@@ -1240,7 +1240,7 @@ namespace LyG
             }
             if (closeWindowItem)
             {
-                GetWindowItem().YQQ(false, false);
+                GetWindowItem().SetShrunkState(false, false);
             }
         }
 
@@ -1414,7 +1414,7 @@ namespace LyG
             } while (moved);
         }
 
-        public void j10()
+        public void HideOriginalWindow()
         {
             if (IsLivePreview())
             {
@@ -1428,7 +1428,7 @@ namespace LyG
         /// Shows the hidden original again. If the PiP sits on another monitor than the source, the
         /// original is moved to the PiP's monitor first.
         /// </summary>
-        public void w1G()
+        public void ShowHiddenOriginal()
         {
             bool monitorChanged = false;
             if (sourceMonitorInfo.MonitorArea.Left != pipMonitorInfo.MonitorArea.Left || sourceMonitorInfo.MonitorArea.Top != pipMonitorInfo.MonitorArea.Top)
@@ -1489,7 +1489,7 @@ namespace LyG
                 byte opacity = (byte)(!GetWindowItem().IsOpacityEnabled() ? 255 : GetWindowItem().OpacityLevel());
                 WindowNative.SetWindowOpacity(GetWindowItem().Handle(), opacity);
                 SetOriginalTransparent(false);
-                if (GetWindowItem().njz())
+                if (GetWindowItem().IsHiddenFromTaskbar())
                 {
                     WindowNative.SetTaskbarButtonVisible(GetWindowItem().Handle(), true);
                 }
@@ -1531,7 +1531,7 @@ namespace LyG
                 {
                     NativeMethods.ShowWindow(GetWindowItem().Handle(), 9);
                 }
-                if (GetWindowItem().njz())
+                if (GetWindowItem().IsHiddenFromTaskbar())
                 {
                     WindowNative.SetTaskbarButtonVisible(GetWindowItem().Handle(), true);
                 }
@@ -1547,13 +1547,13 @@ namespace LyG
         /// False when the original's opacity is 2 or less, when it should have a taskbar button but
         /// IsInteractiveWindow says no, or when S1I holds.
         /// </summary>
-        public bool e1D()
+        public bool IsOriginalVisible()
         {
             if (WindowNative.GetWindowOpacity(GetWindowItem().Handle()) <= 2)
             {
                 return false;
             }
-            if (GetWindowItem().njz() && !WindowNative.IsInteractiveWindow(GetWindowItem().Handle()))
+            if (GetWindowItem().IsHiddenFromTaskbar() && !WindowNative.IsInteractiveWindow(GetWindowItem().Handle()))
             {
                 return false;
             }
@@ -1565,7 +1565,7 @@ namespace LyG
         }
 
         /// <summary>
-        /// Both values used here are at or under the threshold of 2 in e1D. Skipped when the
+        /// Both values used here are at or under the threshold of 2 in IsOriginalVisible. Skipped when the
         /// original is shown or already in the asked state.
         /// </summary>
         public void SetOverlayVisible(bool transparent)
@@ -1753,7 +1753,7 @@ namespace LyG
                 NativeMethods.GetWindowRect(GetWindowItem().Handle(), ref originalPosition);
             }
             RestoreOriginalPlacement();
-            NativeMethods.PostMessage(GetWindowItem().Handle(), 16, IntPtr.Zero, IntPtr.Zero);
+            NativeMethods.mc07(GetWindowItem().Handle(), 16, IntPtr.Zero, IntPtr.Zero);
             Thread thread = new Thread(() =>
             {
                 Thread.Sleep(1000);
@@ -1774,7 +1774,7 @@ namespace LyG
         private void RestoreOriginalWindow()
         {
             RestoreOriginalPlacement();
-            if (GetWindowItem().njz())
+            if (GetWindowItem().IsHiddenFromTaskbar())
             {
                 WindowNative.SetTaskbarButtonVisible(GetWindowItem().Handle(), true);
             }
@@ -1801,7 +1801,7 @@ namespace LyG
         {
             log.Info("Enable live preview event");
             Unshrink(false, false, true);
-            GetWindowItem().YQQ(false, true);
+            GetWindowItem().SetShrunkState(false, true);
             SetLivePreview(true);
             Shrink(new Action(OnReshrinkSucceeded), new Action<string>(OnReshrinkFailed), false, false);
         }
@@ -1891,7 +1891,7 @@ namespace LyG
                 {
                     int processId = GetWindowItem().ProcessId();
                     windowThreadId = NativeMethods.lcMX(GetWindowItem().Handle(), ref processId);
-                    SetHookInstalled(Nbn.Mb3(windowThreadId));
+                    SetHookInstalled(ShrinkInteractHook.InstallHookIfNeeded(windowThreadId));
                     if (!HasHoverHandlers())
                     {
                         log.WarnMessage(string.Format("Failed InstallHookIfNeeded(windowThreadId). for window thread id {0}", windowThreadId));
@@ -1902,7 +1902,7 @@ namespace LyG
         }
 
         /// <summary>
-        /// Does nothing until both a window thread id and a nonzero Nbn.bbW() exist.
+        /// Does nothing until both a window thread id and a nonzero ShrinkInteractHook.GetHookMessageId() exist.
         /// </summary>
         public void OnHoverStarted()
         {
@@ -1910,11 +1910,11 @@ namespace LyG
             {
                 return;
             }
-            if (Nbn.bbW() == 0u)
+            if (ShrinkInteractHook.GetHookMessageId() == 0u)
             {
                 return;
             }
-            NativeMethods.Mc0u(windowThreadId, Nbn.bbW(), UIntPtr.Zero, GetWindowItem().Handle());
+            NativeMethods.Mc0u(windowThreadId, ShrinkInteractHook.GetHookMessageId(), UIntPtr.Zero, GetWindowItem().Handle());
         }
 
         public void OnHoverEnded()
@@ -1923,11 +1923,11 @@ namespace LyG
             {
                 return;
             }
-            if (Nbn.bbW() == 0u)
+            if (ShrinkInteractHook.GetHookMessageId() == 0u)
             {
                 return;
             }
-            NativeMethods.Mc0u(windowThreadId, Nbn.bbW(), UIntPtr.Zero, IntPtr.Zero);
+            NativeMethods.Mc0u(windowThreadId, ShrinkInteractHook.GetHookMessageId(), UIntPtr.Zero, IntPtr.Zero);
         }
 
         public void r1C()
@@ -1953,7 +1953,7 @@ namespace LyG
         {
             if (HasHoverHandlers())
             {
-                Nbn.gbN(windowThreadId);
+                ShrinkInteractHook.UninstallHook(windowThreadId);
                 SetHookInstalled(false);
             }
             Usy.QueueManager.EnsureRunInUiThread(new Action(() =>
@@ -2313,7 +2313,7 @@ namespace LyG
             {
                 return;
             }
-            Hcit.WindowManager.X4eJ();
+            Hcit.WindowManager.ShowFakeThumbnailWindow();
         }
 
         private bool IsCurrentApp(string appName)
@@ -2370,7 +2370,7 @@ namespace LyG
 
         private void OnReshrinkSucceeded()
         {
-            GetWindowItem().YQQ(true, true);
+            GetWindowItem().SetShrunkState(true, true);
         }
 
         /// <summary>
@@ -2379,7 +2379,7 @@ namespace LyG
         private void OnReshrinkFailed(string error)
         {
             AppCore.ShellApplication.GetNotifier().ShowError("Failed to re-shrink window due to error: " + error, null, null, null, false);
-            GetWindowItem().YQQ(false, false);
+            GetWindowItem().SetShrunkState(false, false);
         }
 
         private void OnCropWindowClosing(object sender, CancelEventArgs e)

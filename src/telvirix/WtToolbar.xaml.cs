@@ -475,7 +475,7 @@ namespace telvirix
             {
                 WindowExtensions.SetVisible(setDarkButton, false);
                 WindowExtensions.SetVisible(glassButton, false);
-                if (CurrentWindowItem.ParentWindow().ShrinkSession()?.SupportsMouseInteraction ?? false)
+                if (CurrentWindowItem.ParentWindow().ShrinkSession()?.IsLivePreview() ?? false)
                 {
                     WindowExtensions.SetVisible(shrinkMouseInteractButton, true);
                     UpdateMouseInteractButtonToggleState();
@@ -1182,7 +1182,7 @@ namespace telvirix
                 UpdateToolbarButtonTheme(shrinkCropButton, _shrinkCropPressed);
             }
             
-            if (_currentWindowItem.ShrinkSession().HideToolbarAfterShrink)
+            if (_currentWindowItem.ShrinkSession().IsOriginalHidden())
             {
                 QueueManager.EnsureRunInUiThread(() =>
                 {

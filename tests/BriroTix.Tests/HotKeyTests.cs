@@ -9,6 +9,7 @@ namespace BriroTix.Tests;
 /// The conflict check reads the saved bindings, so the settings live in a temp folder. The keys
 /// are taken from the default bindings, so no WPF key type is named here.
 /// </summary>
+[Collection("Settings")]
 public class HotKeyTests : IDisposable
 {
     readonly string folder = Path.Combine(Path.GetTempPath(), "BriroTixHotKeyTests_" + Guid.NewGuid().ToString("N"));

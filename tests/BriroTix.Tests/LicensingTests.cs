@@ -43,7 +43,7 @@ public class LicensingTests : IDisposable
 
         var result = await manager.LoadSettingsAsync();
 
-        Assert.True(result.IsSuccessful());
+        Assert.True(result.IsSuccessful(), result.GetErrorMessage());
         Assert.False(manager.IsActive());
         Assert.False(manager.IsTopmost());
         Assert.True(manager.CanStartNewTrial());

@@ -6,6 +6,7 @@ using Xunit;
 namespace BriroTix.Tests;
 
 /// <summary>The update check against the feed stand-in on 127.0.0.1.</summary>
+[Collection("Settings")]
 public class UpdateCheckTests : IDisposable
 {
     private readonly string releases = Directory.CreateTempSubdirectory().FullName;
@@ -14,9 +15,26 @@ public class UpdateCheckTests : IDisposable
 
     public UpdateCheckTests()
     {
+        Settings.FolderPath = releases + "-settings";
+        Directory.CreateDirectory(Settings.FolderPath);
+        Settings.Save(new Settings());
         server = new ReleaseFeedServer(releases);
         AppController.UpdateFeedAddress = server.BaseAddress + "category/stable_versions_win10_2004/feed/";
     }
+
+    // AppController's constructor and check name WPF types (StartupEventArgs, Window) that the tests
+    // can't compile against; both are called with null, as the program does for a silent check.
+    // As ShellApplication.LoadAppManager does on a desktop start, the controller becomes the app
+    // manager, whose version text goes into the check's user agent.
+    private static AppController NewController()
+    {
+        var controller = (AppController)typeof(AppController).GetConstructors()[0].Invoke(new object[] { null });
+        typeof(AppCore.ShellApplication).GetMethod("SetAppManager", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { controller });
+        return controller;
+    }
+
+    private static Task<bool?> Check(AppController controller) =>
+        (Task<bool?>)typeof(AppController).GetMethod(nameof(AppController.CheckForUpdatesAsync)).Invoke(controller, new object[] { null, false });
 
     private void Release(string title, string link) =>
         File.WriteAllText(Path.Combine(releases, title), "download_link=" + link);
@@ -27,9 +45,9 @@ public class UpdateCheckTests : IDisposable
         var newer = $"{running.Major + 1}.0.0";
         Release(newer, "https://downloads.example/setup.exe");
         Release("0.0.1", "https://downloads.example/old.exe");
-        var controller = new AppController(null);
+        var controller = NewController();
 
-        Assert.True(await controller.CheckForUpdatesAsync(null, false));
+        Assert.True(await Check(controller));
         Assert.Equal(newer, controller.GetLatestVersion());
     }
 
@@ -38,9 +56,9 @@ public class UpdateCheckTests : IDisposable
     {
         Release("0.0.1", "https://downloads.example/old.exe");
         Release($"{running.Major + 1}.0.0-beta", "https://downloads.example/beta.exe");
-        var controller = new AppController(null);
+        var controller = NewController();
 
-        Assert.False(await controller.CheckForUpdatesAsync(null, false));
+        Assert.False(await Check(controller));
         Assert.Null(controller.GetLatestVersion());
     }
 
@@ -48,12 +66,13 @@ public class UpdateCheckTests : IDisposable
     public async Task UnreachableFeedGivesNoAnswer()
     {
         AppController.UpdateFeedAddress = "http://127.0.0.1:9/feed/";
-        Assert.Null(await new AppController(null).CheckForUpdatesAsync(null, false));
+        Assert.Null(await Check(NewController()));
     }
 
     public void Dispose()
     {
         server.Dispose();
         Directory.Delete(releases, true);
+        Directory.Delete(Settings.FolderPath, true);
     }
 }

@@ -222,3 +222,8 @@ namespace System.Windows.Input
         DeadCharProcessed = 172,
     }
 }
+namespace System.Windows.Threading
+{
+    // Names the timer type that ShellApplication's static fields hold; these tests never start one.
+    public class DispatcherTimer { }
+}

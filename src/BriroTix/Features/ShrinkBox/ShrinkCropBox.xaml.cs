@@ -222,7 +222,7 @@ namespace BriroTix.Features.ShrinkBox
             windowItem = pipSession.GetWindowItem();
             isCropFromNativeState = fromNativeState;
             isNativeParent = false;
-            isStandaloneCrop = fromNativeState && !pipSession.IsDetached();
+            isStandaloneCrop = fromNativeState && !pipSession.IsOriginalHidden();
             cropOrigin = origin;
             Initialize();
         }
@@ -239,7 +239,7 @@ namespace BriroTix.Features.ShrinkBox
             session = window.ShrinkSession();
             isCropFromNativeState = true;
             isNativeParent = true;
-            isStandaloneCrop = window.IsShrunk() && !window.ShrinkSession().IsDetached();
+            isStandaloneCrop = window.IsShrunk() && !window.ShrinkSession().IsOriginalHidden();
             cropOrigin = origin;
             Initialize();
         }
@@ -521,7 +521,7 @@ namespace BriroTix.Features.ShrinkBox
             PreviewButtonGrid.Visibility = Visibility.Collapsed;
             RestartButton.Visibility = Visibility.Collapsed;
             EnableClientAreaButton();
-            if (isNativeParent || session.IsElementMappingEnabled())
+            if (isNativeParent || session.IsLivePreview())
                 StartElementMapping();
             isCropSelectorShown = false;
         }
@@ -659,7 +659,7 @@ namespace BriroTix.Features.ShrinkBox
         /// </summary>
         public void ForceReloadElements()
         {
-            if (session.IsDetached()) return;
+            if (session.IsOriginalHidden()) return;
             if (!elementsReloadTimer.IsEnabled) return;
             Log.Info("Forcing reload elements now");
             elementReloadingNowForce = true;
@@ -1124,7 +1124,7 @@ namespace BriroTix.Features.ShrinkBox
             }
             if (elementMapper.GetIsMapped() && !isCropSelectorShown)
             {
-                if (isNativeParent || session.IsElementMappingEnabled())
+                if (isNativeParent || session.IsLivePreview())
                     HighlightElementUnderCursor();
             }
         }
@@ -1786,7 +1786,7 @@ namespace BriroTix.Features.ShrinkBox
                     // A window that is already shrunk only needs its crop updated.
                     if (windowItem.IsShrunk())
                     {
-                        windowItem.ShrinkSession().PrepareCropUpdate();
+                        windowItem.ShrinkSession().UpdatePipGeometry();
                         windowItem.ShrinkSession().SetCropState(left, right, top, bottom, true, true, false);
                         session.GetShrinkBox()?.RefreshIcon();
                         onComplete?.Invoke();

@@ -485,6 +485,7 @@ public partial class AnchorItemControl : UserControl
 	{
 		SetIsExpanding(value: false);
 		AnchorTextElement.Visibility = Visibility.Visible;
+		GetExtraAction()?.Invoke();
 	}
 
 	/// <summary>
