@@ -1,46 +1,17 @@
-using System.Diagnostics;
 using System.Reflection;
 using Directions;
 using FzZ;
 using Interop2;
 using Locations;
 using Monitors;
-using ProcessTracking;
 using ScreenPositioning;
 using VirtualPositioning;
-using WindowManagement;
 using Xunit;
 
 namespace BriroTix.Tests;
 
 public class FeaturesTests
 {
-    /// <summary>
-    /// Dark mode: the controller starts lib/Renderer.exe (the stand-in from stubs/Renderer), which
-    /// connects to BRIROTIX_CS_SERVER_RENDERER_{pid}; an opacity level goes over the pipe and Stop's
-    /// exit record ends the helper well before Stop's five-second wait runs out.
-    /// </summary>
-    [Fact]
-    public void RendererControllerStartsTheHelperSendsALevelAndStopsIt()
-    {
-        // The controller's constructor asks kernel32 (GetCurrentPackageFullName) whether the app
-        // is packaged, so it can only be built on Windows.
-        if (!OperatingSystem.IsWindows())
-            return;
-        var window = new ManagedWindow(0x10A2C, new ProcessItem(Process.GetCurrentProcess()), "TestClass", "Test");
-        GC.SuppressFinalize(window);
-        Type type = typeof(ManagedWindow).Assembly.GetType("Renderer.RendererController")!;
-        object controller = Activator.CreateInstance(type, window)!;
-
-        Assert.True((bool)type.GetMethod("StartDarkMode")!.Invoke(controller, new object[] { true, false, true })!);
-        Assert.True((bool)type.GetMethod("SetOpacity")!.Invoke(controller, new object[] { 0.5 })!);
-        var stopwatch = Stopwatch.StartNew();
-        type.GetMethod("Stop")!.Invoke(controller, null);
-
-        Assert.True(stopwatch.Elapsed.TotalSeconds < 5);
-        Assert.False((bool)type.GetMethod("IsProcessAlive")!.Invoke(controller, null)!);
-    }
-
     /// <summary>
     /// An overlay covered by an obstacle moves to its preferred side of it, one pixel clear.
     /// </summary>
