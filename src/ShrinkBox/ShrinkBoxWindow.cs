@@ -188,11 +188,11 @@ namespace ShrinkBox {
         private bool CanDrag() => !this.isTextSelecting && (!this.GetState().IsLivePreview() || !this.GetState().IsInteractive() || this.isOverTitleBar || (this.GetState().IsDragOnNonTextEnabled() && !((object)this.Cursor == (object)Cursors.IBeam)));
 
         /// <summary>
-        /// A live capture of the original is used unless the original is kept visible in
-        /// non-interactive mode, or the original is minimized; in those cases the stored snapshot
+        /// A live capture of the original is used unless the original is hidden in
+        /// non-live-preview mode, or the original is minimized; in those cases the stored snapshot
         /// is used instead.
         /// </summary>
-        private bool CanCaptureLive() => (!this.GetState().KeepsOriginalVisible() || this.GetState().IsLivePreview()) && !this.WindowItem.IsMinimized();
+        private bool CanCaptureLive() => (!this.GetState().IsOriginalHidden() || this.GetState().IsLivePreview()) && !this.WindowItem.IsMinimized();
 
         public PipSession GetState() {
             return this.session;
@@ -484,7 +484,7 @@ namespace ShrinkBox {
                             // A release at the same position as the press is a click. In
                             // interactive big-offset mode that click is sent to the original
                             // window. Otherwise, a click within 500 ms that is not on the title
-                            // bar unshrinks the original when it is kept visible, or forces a
+                            // bar unshrinks the original when it is hidden, or forces a
                             // refresh when it is not.
                             if (this.CanDrag()) {
                                 base.ResizeMode = ResizeMode.CanResize;
@@ -493,7 +493,7 @@ namespace ShrinkBox {
                                         sendClick = true;
                                     }
                                     else if (!this.isOverTitleBar && this.clickStopwatch.Elapsed.TotalMilliseconds <= 500.0) {
-                                        if (this.GetState().KeepsOriginalVisible()) {
+                                        if (this.GetState().IsOriginalHidden()) {
                                             this.WindowItem.UnshrinkWindow(null, true, true);
                                         }
                                         else {
@@ -511,9 +511,9 @@ namespace ShrinkBox {
                             else if (this.isTextSelecting) {
                                 this.isTextSelecting = false;
                             }
-                            // In interactive mode with the original kept visible, focus goes back
+                            // In interactive mode with the original hidden, focus goes back
                             // to the original window after every release.
-                            if (this.GetState().IsLivePreview() && this.GetState().KeepsOriginalVisible() && this.GetState().IsInteractive()) {
+                            if (this.GetState().IsLivePreview() && this.GetState().IsOriginalHidden() && this.GetState().IsInteractive()) {
                                 NativeMethods.FocusWindow(this.WindowItem.Handle());
                             }
                             break;
@@ -701,10 +701,10 @@ namespace ShrinkBox {
                                 }
                                 nint targetHandle = this.GetState().GetWindowItem().Handle();
                                 // Windows that cover the target point are made to let input
-                                // through only when the original window is not kept visible, and
+                                // through only when the original window is not hidden, and
                                 // only for press, release, 522 messages or synthesized clicks.
                                 bool hideCoveringWindows = false;
-                                if (!this.GetState().KeepsOriginalVisible()) {
+                                if (!this.GetState().IsOriginalHidden()) {
                                     hideCoveringWindows = sendClick || msg == 513 || msg == 514 || msg == 522;
                                 }
                                 Dictionary<nint, uint> changedExStyles = new Dictionary<nint, uint>();
@@ -734,7 +734,7 @@ namespace ShrinkBox {
                                         // have been changed.
                                         hitWindow = NativeMethods.WindowFromPoint(targetPoint);
                                     }
-                                    else if (this.GetState().KeepsOriginalVisible()) {
+                                    else if (this.GetState().IsOriginalHidden()) {
                                         hitWindow = NativeMethods.WindowFromPoint(targetPoint);
                                     }
                                     else {

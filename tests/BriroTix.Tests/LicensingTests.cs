@@ -1,8 +1,12 @@
 using System.IO;
+using System.Reflection;
+using AppLifecycle;
 using BriroTix.Licensing;
 using BriroTix.Managers.ActivationManagers;
+using BriroTix.Trial;
 using LicenseServer;
 using TrialLicensing;
+using TrialServer;
 using TrialTiming;
 using Xunit;
 
@@ -11,8 +15,8 @@ namespace BriroTix.Tests;
 /// <summary>
 /// Licence and trial state lives in statics (Settings, Cache.Values, BriroTixAccountHelper), so
 /// this class joins the "Settings" collection and keeps settings.json and cache.json in a temp
-/// folder. Only paths that never run ShellApplication can be tested here: its static timers need a
-/// dispatcher, which these machines can't create.
+/// folder. Paths that reach ShellApplication's notifier or app instance (toasts, windows) can't be
+/// tested here: both need the WPF runtime, which these machines can't load.
 /// </summary>
 [Collection("Settings")]
 public class LicensingTests : IDisposable
@@ -29,6 +33,7 @@ public class LicensingTests : IDisposable
         BriroTixAccountHelper.IsLicenseKeyStored = false;
         Cache.Values.Activation.IsTrialMode = false;
         Cache.Values.TrialActivation.CachedTrialStartDate = null;
+        Cache.Values.TrialActivation.TrialLastCheckTime = null;
         Cache.Values.TrialActivation.MinutesAllowed = 0;
         Cache.Values.TrialActivation.TrialTimerExpireTime = null;
         Cache.Values.TrialActivation.TrialTimerExpireDay = null;
@@ -59,6 +64,34 @@ public class LicensingTests : IDisposable
 
         Assert.False(response.IsSuccess);
         Assert.False(string.IsNullOrEmpty(response.ErrorMessage));
+    }
+
+    // The steps of DesktopActivationManager.StartThirtyDaysTrial up to its closing notification,
+    // which needs the WPF application instance. The requests' user agent reads the app manager,
+    // set as ShellApplication.LoadAppManager does on a desktop start (see UpdateCheckTests).
+    [Fact]
+    public async Task TrialStartRecordsItsDateWithTheTrialServerAndCountsDaysDown()
+    {
+        using var server = new TrialServerStandIn();
+        TrialApi.BaseAddress = server.BaseAddress;
+        var controller = typeof(AppController).GetConstructors()[0].Invoke(new object[] { null });
+        typeof(AppCore.ShellApplication).GetMethod("SetAppManager", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { controller });
+        var manager = new DesktopActivationManager();
+
+        TrialModeManager.EnableTrialModeIfUnset();
+        var registration = await TrialModeManager.GetTrialRegisterTimeAsync();
+        manager.GetStatus(out _, out bool trialExpired);
+
+        Assert.True(registration.GetIsNewRegistration());
+        Assert.NotNull(Cache.Values.TrialActivation.TrialLastCheckTime); // set only from a server answer
+        Assert.Equal(registration.GetRegisterTime(), Cache.Values.TrialActivation.CachedTrialStartDate);
+        Assert.False(trialExpired);
+        Assert.True(manager.IsDirty());
+        Assert.Equal(30, manager.GetRetryCount());
+
+        Cache.Values.TrialActivation.CachedTrialStartDate = registration.GetRegisterTime().AddDays(-3);
+        manager.RefreshActivation();
+        Assert.Equal(27, manager.GetRetryCount());
     }
 
     [Fact]

@@ -10,5 +10,8 @@ namespace System.Windows
 
     public class Window { }
 
-    public class StartupEventArgs : EventArgs { }
+    public class StartupEventArgs : EventArgs
+    {
+        public string[] Args { get; set; }
+    }
 }

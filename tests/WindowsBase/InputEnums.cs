@@ -226,4 +226,21 @@ namespace System.Windows.Threading
 {
     // Names the timer type that ShellApplication's static fields hold; these tests never start one.
     public class DispatcherTimer { }
+
+    // Named by Usy.QueueManager.EnsureRunInUiThread's signature, with the values of the real one.
+    public enum DispatcherPriority
+    {
+        Invalid = -1,
+        Inactive = 0,
+        SystemIdle = 1,
+        ApplicationIdle = 2,
+        ContextIdle = 3,
+        Background = 4,
+        Input = 5,
+        Loaded = 6,
+        Render = 7,
+        DataBind = 8,
+        Normal = 9,
+        Send = 10,
+    }
 }
