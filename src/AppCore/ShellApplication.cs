@@ -1575,9 +1575,10 @@ namespace AppCore
 
             try
             {
-                Usy.QueueManager.SetQueueEnabled(false);
                 backgroundThread?.Suspend();
-                // Set only after Suspend returns, so a failed suspend is not followed by a Resume.
+                // Only after Suspend returns (.NET 10 doesn't support it), so a failed suspend
+                // leaves the queue running and is not followed by a Resume.
+                Usy.QueueManager.SetQueueEnabled(false);
                 resumeOnRunningThread = true;
             }
             catch (Exception ex)
