@@ -1569,7 +1569,7 @@ namespace AppCore
 
             // Captured before anything is paused, so only positioning that was actually running
             // gets suspended and later resumed.
-            var supense = WindowManager.GetAnchorEngine()?.IsThreadAlive() ?? false;
+            var supense = WindowManager.GetAnchorEngine()?.IsRunning() ?? false;
             var resumeElementsManagerThread = false;
             var resumeOnRunningThread = false;
 

@@ -529,7 +529,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
         }
 
         RefreshContainerCachedXY();
-        // Shows the label of an icon-only anchor while something is dragged over it.
+        // Shows the label of an icon-only anchor.
         if (MainControl.GetIconOnlyMode())
         {
             MainControl.Expand();

@@ -1782,14 +1782,14 @@ namespace Hcit
 
         /// <summary>
         /// A drag is assumed when CursorTracker's current handle equals its cached handle and the
-        /// resolved handle has a drag entry. QmY then runs on the UI thread.
+        /// resolved handle has a drag entry. ActivateTargetWindow then runs on the UI thread.
         /// </summary>
         private static void ManuallyProcessAnchorsDragEvents()
         {
             if (CursorTracker.GetWindowHandle() == CursorTracker.GetCachedHandle() && anchorDragEntries.TryGetValue(CursorTracker.GetResolvedHandle(), out BriroTix.AnchorItem PiP))
             {
                 Logger.Info("ManuallyProcessAnchorsDragEvents - Drag event detected");
-                Usy.QueueManager.EnsureRunInUiThread(PiP.IndicateMovement, "T0DI0", true, DispatcherPriority.ApplicationIdle);
+                Usy.QueueManager.EnsureRunInUiThread(PiP.ActivateTargetWindow, "T0DI0", true, DispatcherPriority.ApplicationIdle);
             }
         }
 

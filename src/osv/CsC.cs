@@ -1764,7 +1764,7 @@ namespace LyG
                         WindowNative.SetWindowPosition(GetWindowItem().Handle(), originalPosition.Left, originalPosition.Top);
                     }
                     log.Info(string.Format("Window {0} refused to close", GetWindowItem()));
-                    AppCore.ShellApplication.GetNotifier().ShowError(Tx.Text("Window refused to close"), null, null, null);
+                    AppCore.ShellApplication.GetNotifier().ShowWarning(Tx.Text("Window refused to close"), null, null, null);
                 }
             }) { Name = string.Format("Close window thread for {0}", GetWindowItem()) };
             thread.Start();
@@ -2034,7 +2034,7 @@ namespace LyG
                 if (GetShrinkBox()?.UpdateThumbnailProperties(out errorCode, true, false) != true)
                 {
                     log.ErrorAndNotify(string.Format("DisableCropZoom: ShrinkBoxItem.DwmResizeThumbnail failed ({0}, {1}). Aborting", GetShrinkBox() == null, errorCode), false);
-                    AppCore.ShellApplication.GetNotifier().ShowError(string.Format("There was un unexpected error while updating the PiP thumbnail view ({0}, {1}). PiP was disabled", GetShrinkBox() == null, errorCode), null, null, null);
+                    AppCore.ShellApplication.GetNotifier().ShowWarning(string.Format("There was un unexpected error while updating the PiP thumbnail view ({0}, {1}). PiP was disabled", GetShrinkBox() == null, errorCode), null, null, null);
                     GetWindowItem().UnshrinkWindow(null, true, true);
                 }
             }
