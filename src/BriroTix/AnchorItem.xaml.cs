@@ -42,7 +42,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
 
     private static readonly NLog.Logger MLog = LogManager.GetLogger("970CT");
 
-    private NativeMethods.RECT CachedPosition;
+    private NativeMethods.NativeRect CachedPosition;
 
 
     private Window? OptionMenu;
@@ -575,7 +575,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
             return;
         }
 
-        NativeMethods.GetWindowLocRect(WpfHandle, ref CachedPosition);
+        NativeMethods.GetWindowRect(WpfHandle, ref CachedPosition);
         if (NextLoadDone)
         {
             // Virtual coordinates start at the icon, past the left side. Example: a window
@@ -602,9 +602,9 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
 
     private void UpdateCurrentMonitorInfo()
     {
-        var finalRect = new NativeMethods.RECT(VirtualX, VirtualY, VirtualX + VirtualXSize, VirtualY + VirtualYSize);
+        var finalRect = new NativeMethods.NativeRect(VirtualX, VirtualY, VirtualX + VirtualXSize, VirtualY + VirtualYSize);
         // MONITOR_DEFAULTTONEAREST returns a monitor even when the rect lies off every screen.
-        CurrentMonitorHandle = NativeMethods.MonitorFromRect(ref finalRect, NativeMethods.MonitorOptions.MONITOR_DEFAULTTONEAREST);
+        CurrentMonitorHandle = NativeMethods.MonitorFromRect(ref finalRect, NativeMethods.MonitorDefault.MONITOR_DEFAULTTONEAREST);
         NativeMethods.GetMonitorInfo(CurrentMonitorHandle, CurrentMonitorInfoEx);
     }
 

@@ -259,7 +259,7 @@ namespace BriroTix
         /// </summary>
         private bool IsPreviewNotOnCurrentMonitor(int x, int y)
         {
-            return Interop2.NativeMethods.MonitorFromPoint(new Interop2.NativeMethods.POINT(x, y), Interop2.NativeMethods.MonitorOptions.MONITOR_DEFAULTTONULL)
+            return Interop2.NativeMethods.MonitorFromPoint(new Interop2.NativeMethods.POINT(x, y), Interop2.NativeMethods.MonitorDefault.MONITOR_DEFAULTTONULL)
                 != RefPreviewItemSettings.CurrentMonitorHandle;
         }
 
@@ -270,8 +270,8 @@ namespace BriroTix
 
             // The crop is measured against the target window's current rectangle rather than the
             // size stored in the settings.
-            Interop2.NativeMethods.RECT pos = default(Interop2.NativeMethods.RECT);
-            Interop2.NativeMethods.GetWindowLocRect(RefPreviewItemSettings.WindowItem.Handle(), ref pos);
+            Interop2.NativeMethods.NativeRect pos = default(Interop2.NativeMethods.NativeRect);
+            Interop2.NativeMethods.GetWindowRect(RefPreviewItemSettings.WindowItem.Handle(), ref pos);
 
             DwmCropRectWidth = pos.Right - pos.Left;
             DwmCropRectHeight = pos.Bottom - pos.Top;
@@ -379,7 +379,7 @@ namespace BriroTix
             this.Height = Height;
 
             // Prepare thumbnail properties
-            DwmThumbnailProps.rcDestination = new Interop2.NativeMethods.RECT(0, 0, Width, Height);
+            DwmThumbnailProps.rcDestination = new Interop2.NativeMethods.NativeRect(0, 0, Width, Height);
 
             // The thumbnail starts fully transparent, and the tick thread fades it in.
             DwmThumbnailProps.opacity = 0;
@@ -409,7 +409,7 @@ namespace BriroTix
 
                 DwmThumbnailProps.dwFlags |= DWM_TNP_RECTSOURCE;
 
-                DwmThumbnailProps.rcSource = new Interop2.NativeMethods.RECT(
+                DwmThumbnailProps.rcSource = new Interop2.NativeMethods.NativeRect(
                     previewSettings.DwmCropLeftOffsetFix,
                     previewSettings.DwmCropTopOffsetFix,
                     previewSettings.DwmCropLeftOffsetFix + DwmCropRectWidth,

@@ -12,7 +12,7 @@ using System.Windows.Interop;
 using Interop2;
 using Logging;
 using Monitoring2;
-using Rectangle = BriroTix.DataUnits.Rect;
+using Rectangle = Interop2.NativeMethods.NativeRect;
 
 namespace ECL
 {

@@ -22,10 +22,6 @@ namespace Interop2
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool UcMM(IntPtr hWnd, ref NativeRect rect);
 
-        [DllImport(User32, EntryPoint = "GetWindowRect", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool GetWindowLocRect(IntPtr hWnd, ref RECT rect);
-
         [DllImport(User32, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool GetClientRect(IntPtr hWnd, ref NativeRect rect);
@@ -315,13 +311,10 @@ namespace Interop2
         public static extern IntPtr MonitorFromPoint(NativePoint point, MonitorDefault flags);
 
         [DllImport(User32)]
-        public static extern IntPtr MonitorFromPoint(POINT point, MonitorOptions flags);
+        public static extern IntPtr MonitorFromPoint(POINT point, MonitorDefault flags);
 
         [DllImport(User32)]
         public static extern IntPtr MonitorFromRect(ref NativeRect rect, MonitorDefault flags);
-
-        [DllImport(User32)]
-        public static extern IntPtr MonitorFromRect(ref RECT rect, MonitorOptions flags);
 
         [DllImport(User32)]
         public static extern IntPtr MonitorFromWindow(IntPtr hWnd, MonitorDefault flags);

@@ -33,24 +33,6 @@ namespace Interop2
             }
         }
 
-        /// <summary>RECT under the name the anchor and hover-preview code use.</summary>
-        [StructLayout(LayoutKind.Sequential)]
-        public struct RECT
-        {
-            public int Left;
-            public int Top;
-            public int Right;
-            public int Bottom;
-
-            public RECT(int left, int top, int right, int bottom)
-            {
-                Left = left;
-                Top = top;
-                Right = right;
-                Bottom = bottom;
-            }
-        }
-
         /// <summary>POINT; QcJX is the name some callers use for Y.</summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct NativePoint
@@ -103,13 +85,6 @@ namespace Interop2
             MONITOR_DEFAULTTOPRIMARY = DefaultToPrimary,
             MONITOR_DEFAULTTONEAREST = DefaultToNearest,
             Nearest = DefaultToNearest
-        }
-
-        public enum MonitorOptions : uint
-        {
-            MONITOR_DEFAULTTONULL = 0,
-            MONITOR_DEFAULTTOPRIMARY = 1,
-            MONITOR_DEFAULTTONEAREST = 2
         }
 
         /// <summary>
@@ -182,7 +157,7 @@ namespace Interop2
             public int WcFG => PositionY;
         }
 
-        public delegate bool MonitorEnumProc(IntPtr hMonitor, IntPtr hdcMonitor, ref BriroTix.DataUnits.Rect monitorRect, IntPtr data);
+        public delegate bool MonitorEnumProc(IntPtr hMonitor, IntPtr hdcMonitor, ref NativeRect monitorRect, IntPtr data);
 
         #endregion Monitors
 
@@ -364,8 +339,8 @@ namespace Interop2
         public struct DwmThumbnailProperties
         {
             public int dwFlags;
-            public RECT rcDestination;
-            public RECT rcSource;
+            public NativeRect rcDestination;
+            public NativeRect rcSource;
             public byte opacity;
             public bool fVisible;
             public bool fSourceClientAreaOnly;

@@ -165,7 +165,7 @@ namespace Platform
     /// </summary>
     public static bool GetExtendedFrameBounds(IntPtr hWnd, ref Interop2.NativeMethods.NativeRect rect)
     {
-      int size = Marshal.SizeOf(typeof(BriroTix.DataUnits.Rect));
+      int size = Marshal.SizeOf(typeof(Interop2.NativeMethods.NativeRect));
       // Success means DwmGetWindowAttribute returned 0; callers should not rely on rect when false
       // is returned.
       return Interop2.NativeMethods.DwmGetWindowAttribute(hWnd, 9u, ref rect, size) == 0; // DWMWA_EXTENDED_FRAME_BOUNDS
@@ -176,7 +176,7 @@ namespace Platform
     /// </summary>
     public static bool TryGetCaptionBoundsOfWindow(IntPtr hWnd, ref Interop2.NativeMethods.NativeRect rect)
     {
-      int size = Marshal.SizeOf(typeof(BriroTix.DataUnits.Rect));
+      int size = Marshal.SizeOf(typeof(Interop2.NativeMethods.NativeRect));
       // True only on a zero result; IsOverlappingTaskbar uses this as its fallback when title bar
       // info is unavailable.
       return Interop2.NativeMethods.DwmGetWindowAttribute(hWnd, 5u, ref rect, size) == 0; // DWMWA_CAPTION_BUTTON_BOUNDS
@@ -958,7 +958,7 @@ namespace Platform
       var monitors = new List<Interop2.NativeMethods.MonitorInfo>();
       // EnumDisplayMonitors calls this synchronously, once per monitor, and each call appends one
       // MonitorInfo to the captured list.
-      var callback = new Interop2.NativeMethods.MonitorEnumProc((IntPtr hMonitor, IntPtr hdc, ref BriroTix.DataUnits.Rect rect, IntPtr data) =>
+      var callback = new Interop2.NativeMethods.MonitorEnumProc((IntPtr hMonitor, IntPtr hdc, ref Interop2.NativeMethods.NativeRect rect, IntPtr data) =>
       {
         Interop2.NativeMethods.MonitorInfo info = new Interop2.NativeMethods.MonitorInfo();
         Interop2.NativeMethods.GetMonitorInfo(hMonitor, info);
