@@ -9,33 +9,19 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading.Tasks;
 using System.Xml.Linq;
+using LoopbackServer;
 
 namespace FeedServer
 {
-    public sealed class ReleaseFeedServer : IDisposable
+    public sealed class ReleaseFeedServer : LoopbackHttpServer
     {
-        private readonly HttpListener listener = new HttpListener();
         private readonly string releasesFolder;
 
         public ReleaseFeedServer(string releasesFolder)
         {
             this.releasesFolder = releasesFolder;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
-            listener.Start();
-            Task.Run(ServeAsync);
         }
-
-        public int Port { get; }
-
-        public string BaseAddress => $"http://127.0.0.1:{Port}/";
 
         public string BuildFeed()
         {
@@ -48,20 +34,7 @@ namespace FeedServer
             return new XDocument(new XElement("rss", new XElement("channel", items))).ToString();
         }
 
-        private async Task ServeAsync()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                var body = Encoding.UTF8.GetBytes(BuildFeed());
-                context.Response.ContentType = "application/rss+xml";
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
-        }
-
-        public void Dispose() => listener.Close();
+        protected override (int Status, string ContentType, string Body) Answer(HttpListenerRequest request) =>
+            (200, "application/rss+xml", BuildFeed());
     }
 }

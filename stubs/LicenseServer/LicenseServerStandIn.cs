@@ -7,53 +7,18 @@
  * login session can be started. It listens on 127.0.0.1 only; point LicenseServerClient.BaseAddress
  * at RestBaseAddress and ActivationCalls.BaseAddress at BaseAddress.
  */
-using System;
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading.Tasks;
+using LoopbackServer;
 
 namespace LicenseServer
 {
-    public sealed class LicenseServerStandIn : IDisposable
+    public sealed class LicenseServerStandIn : LoopbackHttpServer
     {
-        private readonly HttpListener listener = new HttpListener();
-
-        public LicenseServerStandIn()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
-            listener.Start();
-            Task.Run(ServeAsync);
-        }
-
-        public int Port { get; }
-
-        public string BaseAddress => $"http://127.0.0.1:{Port}";
-
         public string RestBaseAddress => BaseAddress + "/wp-json/app/v1";
 
-        private async Task ServeAsync()
+        protected override (int Status, string ContentType, string Body) Answer(HttpListenerRequest request)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                var (status, contentType, body) = Answer(context.Request.HttpMethod, context.Request.Url.AbsolutePath);
-                var bytes = Encoding.UTF8.GetBytes(body);
-                context.Response.StatusCode = status;
-                context.Response.ContentType = contentType;
-                await context.Response.OutputStream.WriteAsync(bytes);
-                context.Response.Close();
-            }
-        }
-
-        private static (int, string, string) Answer(string method, string path)
-        {
+            string method = request.HttpMethod, path = request.Url.AbsolutePath;
             const string json = "application/json";
             if (path.EndsWith("/admin-ajax.php"))
                 return (200, "text/plain", "(BriroTixActivationFailed)License key not found");
@@ -67,7 +32,5 @@ namespace LicenseServer
                 return (403, json, "{\"code\":\"login_not_available\",\"message\":\"No login session can be started\"}");
             return (404, json, "{\"code\":\"not_found\",\"message\":\"Not found\"}");
         }
-
-        public void Dispose() => listener.Close();
     }
 }

@@ -9,64 +9,31 @@ using System;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
+using LoopbackServer;
 
 namespace TrialServer
 {
-    public sealed class TrialServerStandIn : IDisposable
+    public sealed class TrialServerStandIn : LoopbackHttpServer
     {
         private static readonly Regex RegisterTimePath = new Regex("^/trial/computer/([^/]+)/register-time$");
-        private readonly HttpListener listener = new HttpListener();
         private readonly ConcurrentDictionary<string, DateTime> registrations = new ConcurrentDictionary<string, DateTime>();
 
         public TrialServerStandIn(int minutesAllowed = 0)
         {
             MinutesAllowed = minutesAllowed;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
-            listener.Start();
-            Task.Run(ServeAsync);
         }
-
-        public int Port { get; }
 
         public int MinutesAllowed { get; }
 
-        public string BaseAddress => $"http://127.0.0.1:{Port}";
-
-        private async Task ServeAsync()
+        protected override (int Status, string ContentType, string Body) Answer(HttpListenerRequest request)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                var match = RegisterTimePath.Match(context.Request.Url.AbsolutePath);
-                string body;
-                if (match.Success)
-                {
-                    var registered = registrations.GetOrAdd(match.Groups[1].Value, _ => DateTime.UtcNow);
-                    body = "{\"register_time\":\"" + registered.ToString("o", CultureInfo.InvariantCulture) +
-                           "\",\"promotion_available\":false,\"promotion_discount\":0,\"product_id\":0,\"minutes_allowed\":" + MinutesAllowed + "}";
-                }
-                else
-                {
-                    context.Response.StatusCode = 404;
-                    body = "{\"code\":\"not_found\",\"message\":\"Not found\"}";
-                }
-                var bytes = Encoding.UTF8.GetBytes(body);
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(bytes);
-                context.Response.Close();
-            }
+            var match = RegisterTimePath.Match(request.Url.AbsolutePath);
+            if (!match.Success)
+                return (404, "application/json", "{\"code\":\"not_found\",\"message\":\"Not found\"}");
+            var registered = registrations.GetOrAdd(match.Groups[1].Value, _ => DateTime.UtcNow);
+            return (200, "application/json", "{\"register_time\":\"" + registered.ToString("o", CultureInfo.InvariantCulture) +
+                "\",\"promotion_available\":false,\"promotion_discount\":0,\"product_id\":0,\"minutes_allowed\":" + MinutesAllowed + "}");
         }
-
-        public void Dispose() => listener.Close();
     }
 }

@@ -19,7 +19,7 @@ public class UpdateCheckTests : IDisposable
         Directory.CreateDirectory(Settings.FolderPath);
         Settings.Save(new Settings());
         server = new ReleaseFeedServer(releases);
-        AppController.UpdateFeedAddress = server.BaseAddress + "category/stable_versions_win10_2004/feed/";
+        AppController.UpdateFeedAddress = server.BaseAddress + "/category/stable_versions_win10_2004/feed/";
     }
 
     // AppController's constructor and check name WPF types (StartupEventArgs, Window) that the tests
