@@ -10,20 +10,8 @@ namespace BriroTix.Tests;
 /// are taken from the default bindings, so no WPF key type is named here.
 /// </summary>
 [Collection("Settings")]
-public class HotKeyTests : IDisposable
+public class HotKeyTests : TempSettingsFolder
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "BriroTixHotKeyTests_" + Guid.NewGuid().ToString("N"));
-
-    public HotKeyTests()
-    {
-        Directory.CreateDirectory(folder);
-        Settings.FolderPath = folder;
-        Settings.ReadOnlyMode = false;
-        Settings.Save(new Settings());
-    }
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     [Fact]
     public void KeyTakenByAnotherActionIsAConflictAndAFreeKeyIsAccepted()
     {

@@ -1,6 +1,4 @@
 using System.IO;
-using System.Reflection;
-using AppLifecycle;
 using BriroTix.Licensing;
 using BriroTix.Managers.ActivationManagers;
 using BriroTix.Trial;
@@ -19,16 +17,10 @@ namespace BriroTix.Tests;
 /// tested here: both need the WPF runtime, which these machines can't load.
 /// </summary>
 [Collection("Settings")]
-public class LicensingTests : IDisposable
+public class LicensingTests : TempSettingsFolder
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "BriroTixLicensingTests_" + Guid.NewGuid().ToString("N"));
-
     public LicensingTests()
     {
-        Directory.CreateDirectory(folder);
-        Settings.FolderPath = folder;
-        Settings.ReadOnlyMode = false;
-        Settings.Save(new Settings());
         BriroTixAccountHelper.IsActivated = false;
         BriroTixAccountHelper.IsLicenseKeyStored = false;
         Cache.Values.Activation.IsTrialMode = false;
@@ -38,8 +30,6 @@ public class LicensingTests : IDisposable
         Cache.Values.TrialActivation.TrialTimerExpireTime = null;
         Cache.Values.TrialActivation.TrialTimerExpireDay = null;
     }
-
-    public void Dispose() => Directory.Delete(folder, true);
 
     [Fact]
     public async Task LoadWithNoLicenceLeavesItInactiveAndOffersTheTrial()
@@ -68,14 +58,13 @@ public class LicensingTests : IDisposable
 
     // The steps of DesktopActivationManager.StartThirtyDaysTrial up to its closing notification,
     // which needs the WPF application instance. The requests' user agent reads the app manager,
-    // set as ShellApplication.LoadAppManager does on a desktop start (see UpdateCheckTests).
+    // set as ShellApplication.LoadAppManager does on a desktop start (UpdateCheckTests.NewController).
     [Fact]
     public async Task TrialStartRecordsItsDateWithTheTrialServerAndCountsDaysDown()
     {
         using var server = new TrialServerStandIn();
         TrialApi.BaseAddress = server.BaseAddress;
-        var controller = typeof(AppController).GetConstructors()[0].Invoke(new object[] { null });
-        typeof(AppCore.ShellApplication).GetMethod("SetAppManager", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { controller });
+        UpdateCheckTests.NewController();
         var manager = new DesktopActivationManager();
 
         TrialModeManager.EnableTrialModeIfUnset();

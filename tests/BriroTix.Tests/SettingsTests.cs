@@ -9,20 +9,9 @@ namespace BriroTix.Tests;
 /// settings are static, so every test class that touches them belongs to the "Settings" collection.
 /// </summary>
 [Collection("Settings")]
-public class SettingsTests : IDisposable
+public class SettingsTests : TempSettingsFolder
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "BriroTixSettingsTests_" + Guid.NewGuid().ToString("N"));
     string SettingsFile => Path.Combine(folder, "settings.json");
-
-    public SettingsTests()
-    {
-        Directory.CreateDirectory(folder);
-        Settings.FolderPath = folder;
-        Settings.ReadOnlyMode = false;
-        Settings.Save(new Settings());
-    }
-
-    public void Dispose() => Directory.Delete(folder, true);
 
     [Fact]
     public void ExportWithLicenceKeyKeepsItAndExportWithoutDropsItButNotFromTheLiveSettings()

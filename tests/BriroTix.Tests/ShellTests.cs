@@ -15,17 +15,9 @@ namespace BriroTix.Tests;
 /// StartupEventArgs, so it is called by reflection with the test stand-in carrying the arguments.
 /// </summary>
 [Collection("Settings")]
-public class ShellTests : IDisposable
+public class ShellTests : TempSettingsFolder
 {
-    private readonly string folder = Directory.CreateTempSubdirectory().FullName;
     private readonly List<Process> started = new();
-
-    public ShellTests()
-    {
-        Settings.FolderPath = folder;
-        Settings.ReadOnlyMode = false;
-        Settings.Save(new Settings());
-    }
 
     private static AppController Launch(params string[] args) =>
         (AppController)typeof(AppController).GetConstructors()[0].Invoke(new object[] { new System.Windows.StartupEventArgs { Args = args } });
@@ -102,13 +94,13 @@ public class ShellTests : IDisposable
         Assert.Equal("Processing command id 999", log.GetLastMessage());
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         foreach (var p in started)
         {
             p.Kill();
             p.WaitForExit();
         }
-        Directory.Delete(folder, true);
+        base.Dispose();
     }
 }

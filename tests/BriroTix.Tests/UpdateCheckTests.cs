@@ -7,7 +7,7 @@ namespace BriroTix.Tests;
 
 /// <summary>The update check against the feed stand-in on 127.0.0.1.</summary>
 [Collection("Settings")]
-public class UpdateCheckTests : IDisposable
+public class UpdateCheckTests : TempSettingsFolder
 {
     private readonly string releases = Directory.CreateTempSubdirectory().FullName;
     private readonly ReleaseFeedServer server;
@@ -15,9 +15,6 @@ public class UpdateCheckTests : IDisposable
 
     public UpdateCheckTests()
     {
-        Settings.FolderPath = releases + "-settings";
-        Directory.CreateDirectory(Settings.FolderPath);
-        Settings.Save(new Settings());
         server = new ReleaseFeedServer(releases);
         AppController.UpdateFeedAddress = server.BaseAddress + "/category/stable_versions_win10_2004/feed/";
     }
@@ -26,7 +23,7 @@ public class UpdateCheckTests : IDisposable
     // can't compile against; both are called with null, as the program does for a silent check.
     // As ShellApplication.LoadAppManager does on a desktop start, the controller becomes the app
     // manager, whose version text goes into the check's user agent.
-    private static AppController NewController()
+    internal static AppController NewController()
     {
         var controller = (AppController)typeof(AppController).GetConstructors()[0].Invoke(new object[] { null });
         typeof(AppCore.ShellApplication).GetMethod("SetAppManager", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { controller });
@@ -69,10 +66,10 @@ public class UpdateCheckTests : IDisposable
         Assert.Null(await Check(NewController()));
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         server.Dispose();
         Directory.Delete(releases, true);
-        Directory.Delete(Settings.FolderPath, true);
+        base.Dispose();
     }
 }
