@@ -35,8 +35,8 @@ namespace AppLifecycle {
 
     static readonly AppLogger _Log = new AppLogger("C57YX");
 
-    /// <summary>The release feed the update check reads; tests point it at a local stand-in.</summary>
-    public static string UpdateFeedAddress { get; set; } = "https://updates.example/category/stable_versions_win10_2004/feed/";
+    /// <summary>The release feed the update check reads; BRIROTIX_UPDATE_FEED or a test points it at a local stand-in.</summary>
+    public static string UpdateFeedAddress { get; set; } = Environment.GetEnvironmentVariable("BRIROTIX_UPDATE_FEED") ?? "https://updates.example/category/stable_versions_win10_2004/feed/";
 
     public AppController(StartupEventArgs StartupEventArgs) {
       _StartupEventArgs = StartupEventArgs;

@@ -16,8 +16,8 @@ namespace BriroTix.Licensing
     {
         private static readonly AppLogger Log = new AppLogger("FXSMB");
 
-        /// <summary>Base address of the licence server; tests point it at a local stand-in.</summary>
-        public static string BaseAddress { get; set; } = "https://licensing.example/wp-json/app/v1";
+        /// <summary>Base address of the licence server; BRIROTIX_LICENSE_SERVER or a test points it at a local stand-in.</summary>
+        public static string BaseAddress { get; set; } = Environment.GetEnvironmentVariable("BRIROTIX_LICENSE_SERVER") ?? "https://licensing.example/wp-json/app/v1";
 
         /// <summary>
         /// The computer id goes in the URL path. license_key, version_time and login_email go in
