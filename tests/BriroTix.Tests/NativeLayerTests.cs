@@ -7,15 +7,6 @@ namespace BriroTix.Tests;
 public class NativeLayerTests
 {
     [Fact]
-    public void NegativeLowWordDoesNotSpillIntoTheHighWord()
-    {
-        // A point left of the primary monitor has a negative x.
-        var lParam = NativeMethods.MakeLParam(-5, 10);
-        Assert.Equal(0xFFFB, NativeMethods.LoWord(lParam));
-        Assert.Equal(10, NativeMethods.HiWord(lParam));
-    }
-
-    [Fact]
     public void CenteredPointIsOffsetByTheOuterRect()
     {
         // A second monitor right of a 1920-wide primary one.

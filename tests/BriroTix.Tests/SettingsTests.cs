@@ -13,16 +13,20 @@ public class SettingsTests : TempSettingsFolder
 {
     string SettingsFile => Path.Combine(folder, "settings.json");
 
+    // ShellApplication's own methods, called by reflection: its base class is WPF's Application,
+    // whose test stand-in the compiler won't take for the real one.
+    private static void Shell(string method, params object[] args) =>
+        typeof(AppCore.ShellApplication).GetMethod(method).Invoke(null, args);
+
+    // The export writes the file, then shows a toast, which needs WPF here: the toast's failure is rethrown.
     [Fact]
     public void ExportWithLicenceKeyKeepsItAndExportWithoutDropsItButNotFromTheLiveSettings()
     {
         Settings.Instance.Activation.LicenseKey = "KEY-1";
         string withKey = Path.Combine(folder, "with.json"), withoutKey = Path.Combine(folder, "without.json");
 
-        SettingsFileWriter.Write(withKey, Settings.Instance.ToStringValue());
-        var copy = Settings.Instance.Clone();
-        copy.Activation = new Settings.ActivationType();
-        SettingsFileWriter.Write(withoutKey, copy.ToStringValue());
+        Assert.ThrowsAny<Exception>(() => Shell("ExportSettings", withKey, true));
+        Assert.ThrowsAny<Exception>(() => Shell("ExportSettings", withoutKey, false));
 
         Assert.Equal("KEY-1", Settings.FromFile(withKey).Activation.LicenseKey);
         Assert.Null(Settings.FromFile(withoutKey).Activation.LicenseKey);
@@ -53,27 +57,21 @@ public class SettingsTests : TempSettingsFolder
         Assert.Equal(700, Settings.Instance.ToolBar.HoverTime);
     }
 
+    // Reset (ShellApplication.ResetSettings) and reload after another instance saved both are Settings.Load.
     [Fact]
-    public void ResetDropsUnsavedChanges()
+    public void LoadDropsUnsavedChangesAndTakesWhatAnotherInstanceSaved()
     {
         Settings.DisableSaving();
         Settings.Instance.General.AllowMultiInstances = true;
         Settings.EnableSaving();
-
-        Settings.Load();
-
-        Assert.False(Settings.Instance.General.AllowMultiInstances);
-    }
-
-    [Fact]
-    public void AChangeSavedByAnotherInstanceIsSeenAfterReload()
-    {
         var other = Settings.Instance.Clone();
+        other.General.AllowMultiInstances = false;
         other.General.AskOpacityTooLow = false;
         SettingsFileWriter.Write(SettingsFile, other.ToStringValue());
 
-        Assert.True(Settings.Instance.General.AskOpacityTooLow);
-        Settings.Load();
+        Shell("ResetSettings");
+
+        Assert.False(Settings.Instance.General.AllowMultiInstances);
         Assert.False(Settings.Instance.General.AskOpacityTooLow);
     }
 

@@ -46,6 +46,7 @@ public class UpdateCheckTests : TempSettingsFolder
 
         Assert.True(await Check(controller));
         Assert.Equal(newer, controller.GetLatestVersion());
+        Assert.Equal("https://downloads.example/setup.exe", typeof(AppController).GetField("_UpdateLink", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller));
     }
 
     [Fact]
@@ -62,7 +63,9 @@ public class UpdateCheckTests : TempSettingsFolder
     [Fact]
     public async Task UnreachableFeedGivesNoAnswer()
     {
-        AppController.UpdateFeedAddress = "http://127.0.0.1:9/feed/";
+        var stopped = new ReleaseFeedServer(releases);
+        stopped.Dispose();
+        AppController.UpdateFeedAddress = stopped.BaseAddress + "/feed/";
         Assert.Null(await Check(NewController()));
     }
 
