@@ -1797,7 +1797,7 @@ namespace AppCore
                     await WpfHelpers.ShowPopupAsync(f);
                     if (f.IsConfirmed())
                     {
-                        Process.Start("https://support.example/contact/");
+                        Process.Start(new ProcessStartInfo("https://support.example/contact/") { UseShellExecute = true });
                     }
                 }
             }

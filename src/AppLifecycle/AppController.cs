@@ -372,7 +372,7 @@ namespace AppLifecycle {
     }
 
     public void OpenReleasesPage() {
-      Process.Start("https://downloads.example/releases");
+      Process.Start(new ProcessStartInfo("https://downloads.example/releases") { UseShellExecute = true });
     }
 
     public void LoadNativeLibraries() {

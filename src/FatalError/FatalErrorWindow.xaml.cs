@@ -203,7 +203,7 @@ namespace FatalError
         {
             try
             {
-                System.Diagnostics.Process.Start("https://vendor.example/contact/");
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://vendor.example/contact/") { UseShellExecute = true });
             }
             catch (Exception ex)
             {

@@ -554,7 +554,7 @@ namespace K4Ao
 
         public void OpenReleasesPage()
         {
-            Process.Start("ms-windows-store://pdp/?ProductId=9PG6GHB4CT57");
+            Process.Start(new ProcessStartInfo("ms-windows-store://pdp/?ProductId=9PG6GHB4CT57") { UseShellExecute = true });
         }
 
     }

@@ -47,7 +47,7 @@ namespace SuggestProDialog
 
         private void PurchaseLink_Click(object sender, MouseButtonEventArgs e)
         {
-            System.Diagnostics.Process.Start("https://vendor.example/purchase/");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://vendor.example/purchase/") { UseShellExecute = true });
         }
 
         /// <summary>

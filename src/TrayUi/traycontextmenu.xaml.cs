@@ -407,7 +407,7 @@ namespace TrayUi
             RoutedEventArgs e)
         {
             // Opens the translation discussion page through the shell's default handler.
-            System.Diagnostics.Process.Start("https://community.example/discussions/323");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://community.example/discussions/323") { UseShellExecute = true });
         }
         /// <summary>
         /// Assigned in OnLoaded.

@@ -89,7 +89,7 @@ namespace App.PromotionUi
 			// the cache, whereas GetCouponUrl uses the stored fields.
 			string escapedCoupon = Uri.EscapeDataString(CouponCodeTextBox.Text ?? string.Empty);
 			int promotionProductId = BriroTix.Cache.Values.TrialActivation.PromotionProductId;
-			_=System.Diagnostics.Process.Start($"https://shop.example/cart/?add-to-cart={promotionProductId}&coupon_code={escapedCoupon}");
+			_=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo($"https://shop.example/cart/?add-to-cart={promotionProductId}&coupon_code={escapedCoupon}") { UseShellExecute = true });
 		}
 
 		private void CopyButton_Click(object sender, RoutedEventArgs e)
@@ -120,32 +120,32 @@ namespace App.PromotionUi
 			// pasting, and a translated message is passed to the notifier.
 			SetClipboardText(GetShareText());
 			AppCore.ShellApplication.GetNotifier().ShowInformation(Translator.T("_PROMOTION_CONTROL_SHARE_CLIPBOARD_INSTAGRAM_TOAST_"), "BriroTix");
-			_=System.Diagnostics.Process.Start(GetInstagramUrl());
+			_=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(GetInstagramUrl()) { UseShellExecute = true });
 		}
 
 		private void ShareX_Click(object sender, RoutedEventArgs e)
 		{
 			SetClipboardText(GetShareText());
 			AppCore.ShellApplication.GetNotifier().ShowInformation(Translator.T("_PROMOTION_CONTROL_SHARE_CLIPBOARD_X_TOAST_"), "BriroTix");
-			_=System.Diagnostics.Process.Start(GetXUrl());
+			_=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(GetXUrl()) { UseShellExecute = true });
 		}
 
 		private void ShareFacebook_Click(object sender, RoutedEventArgs e)
 		{
 			SetClipboardText(GetShareText());
 			AppCore.ShellApplication.GetNotifier().ShowInformation(Translator.T("_PROMOTION_CONTROL_SHARE_CLIPBOARD_FACEBOOK_TOAST_"), "BriroTix");
-			_=System.Diagnostics.Process.Start(GetFacebookShareUrl());
+			_=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(GetFacebookShareUrl()) { UseShellExecute = true });
 		}
 
 		private void ShareWhatsApp_Click(object sender, RoutedEventArgs e)
 		{
 			// WhatsApp and Telegram carry the text in the URL, so nothing is copied.
-			_=System.Diagnostics.Process.Start(GetWhatsAppShareUrl());
+			_=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(GetWhatsAppShareUrl()) { UseShellExecute = true });
 		}
 
 		private void ShareTelegram_Click(object sender, RoutedEventArgs e)
 		{
-			_=System.Diagnostics.Process.Start(GetTelegramShareUrl());
+			_=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(GetTelegramShareUrl()) { UseShellExecute = true });
 		}
 
 		private static void SetClipboardText(string text)

@@ -412,7 +412,7 @@ namespace BriroTix.Licensing
 				url.Append("&key=" + licenseKey);
 			}
 
-			Process.Start(url.ToString());
+			Process.Start(new ProcessStartInfo(url.ToString()) { UseShellExecute = true });
 
 			AppCore.ShellApplication.GetNotifier().ShowInformation(Tx.T("_NOTIFICATION_LICENSE_LOGIN_ON_BROWSER_"), "BriroTix", null, null, TimeSpan.FromSeconds(15));
 

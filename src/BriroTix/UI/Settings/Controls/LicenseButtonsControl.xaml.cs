@@ -416,7 +416,7 @@ namespace BriroTix.UI.Settings.Controls
 
         private void PurchaseKeyButton_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start("https://vendor.example/purchase/");
+            Process.Start(new ProcessStartInfo("https://vendor.example/purchase/") { UseShellExecute = true });
         }
 
         private void ActivateByLicenseKeyButton_Click(object sender, RoutedEventArgs e)
@@ -698,12 +698,12 @@ namespace BriroTix.UI.Settings.Controls
 
         private void LicenseKeySupportButton_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start("https://vendor.example/contact/");
+            Process.Start(new ProcessStartInfo("https://vendor.example/contact/") { UseShellExecute = true });
         }
 
         private void DownloadOlderVersion_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start("https://github.com/example-org/example-app/releases");
+            Process.Start(new ProcessStartInfo("https://github.com/example-org/example-app/releases") { UseShellExecute = true });
         }
 
         private async void ResolveByLoginToLicenseKeyButton_Click(object sender, RoutedEventArgs e)
@@ -725,11 +725,11 @@ namespace BriroTix.UI.Settings.Controls
         /// </summary>
         private void UpgradeLicenseKeyButton_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start("https://vendor.example/upgrade-license?license-key=" + Uri.EscapeDataString(BriroTix.Settings.Instance.Clone().Activation.LicenseKey ?? string.Empty));
+            Process.Start(new ProcessStartInfo("https://vendor.example/upgrade-license?license-key=" + Uri.EscapeDataString(BriroTix.Settings.Instance.Clone().Activation.LicenseKey ?? string.Empty)) { UseShellExecute = true });
         }
         private void RenewLicenseKeyButton_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start("https://vendor.example/upgrade-license?license-key=" + Uri.EscapeDataString(BriroTix.Settings.Instance.Clone().Activation.LicenseKey ?? string.Empty));
+            Process.Start(new ProcessStartInfo("https://vendor.example/upgrade-license?license-key=" + Uri.EscapeDataString(BriroTix.Settings.Instance.Clone().Activation.LicenseKey ?? string.Empty)) { UseShellExecute = true });
         }
 
         /// <summary>

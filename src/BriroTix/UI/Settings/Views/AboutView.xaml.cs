@@ -60,17 +60,17 @@ public partial class AboutView : Page
 
     private void GitHubSite_MouseButtonDown(object sender, MouseButtonEventArgs e)
     {
-        Process.Start("https://github.com/example-developer");
+        Process.Start(new ProcessStartInfo("https://github.com/example-developer") { UseShellExecute = true });
     }
 
     private void BriroTix_MouseButtonDown(object sender, MouseButtonEventArgs e)
     {
-        Process.Start("https://vendor.example/");
+        Process.Start(new ProcessStartInfo("https://vendor.example/") { UseShellExecute = true });
     }
 
     private void MyWebSite_MouseButtonDown(object sender, MouseButtonEventArgs e)
     {
-        Process.Start("https://vendor.example/contact/");
+        Process.Start(new ProcessStartInfo("https://vendor.example/contact/") { UseShellExecute = true });
     }
 
     /// <summary>

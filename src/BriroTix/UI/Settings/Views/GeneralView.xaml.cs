@@ -233,7 +233,7 @@ namespace BriroTix.UI.Settings.Views
 
         private void OpenTranslationDiscussionLink(object a, RoutedEventArgs b)
         {
-            Process.Start("https://discussions.example/translations");
+            Process.Start(new ProcessStartInfo("https://discussions.example/translations") { UseShellExecute = true });
         }
     }
 }

@@ -86,6 +86,6 @@ public partial class LicenseView
 
     private void OnPurchaseLinkClick(object a, MouseButtonEventArgs b)
     {
-        Process.Start(@"https://product.example/purchase/");
+        Process.Start(new ProcessStartInfo(@"https://product.example/purchase/") { UseShellExecute = true });
     }
 }

@@ -140,7 +140,7 @@ namespace BriroTix.UI.Settings.Views.Windows
 
         private void SupportButton_OnClick(object sender, RoutedEventArgs e)
         {
-            Process.Start("https://vendor.example/contact/");
+            Process.Start(new ProcessStartInfo("https://vendor.example/contact/") { UseShellExecute = true });
         }
     }
 }
