@@ -1066,7 +1066,7 @@ namespace AppCore
         {
             try
             {
-                var appFile = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                var appFile = Environment.ProcessPath;
                 var p = new Process
                 {
                     StartInfo = { FileName = appFile, Arguments = "app_admin", UseShellExecute = true, Verb = "runas" }
@@ -1182,9 +1182,11 @@ namespace AppCore
                     throw e;
                 }
 
-                // After the helper exits, HasIpcServer turns false, so the next ExecuteCommands
+                // After the helper exits, its pipe is closed (unless the app is exiting, whose
+                // teardown closes it) and HasIpcServer turns false, so the next ExecuteCommands
                 // starts a new helper.
-                adminHelperProcess.Exited += (s, e) => SetIpcServer(null);
+                adminHelperProcess.Exited += (s, e) => { if (!IsExiting()) GetIpcServer()?.Close(); SetIpcServer(null); };
+                adminHelperProcess.EnableRaisingEvents = true;
 
                 WindowManager.RefreshToolbar();
                 SetIpcServer(new PipeCommandServer<CommandMessage>("WINTOP_ADMINHELPER", command => string.Format("{0}{1}{2}", command.CommandId, command.Handle, command.Parameter)));

@@ -390,7 +390,7 @@ namespace AppLifecycle {
     public Process CreateElevatedProcess(string Args) => new Process {
       StartInfo =
       {
-        FileName = Assembly.GetExecutingAssembly().Location,
+        FileName = Environment.ProcessPath,
         Arguments = Args,
         UseShellExecute = true,
         Verb = "runas",

@@ -48,6 +48,11 @@ public class ShellTests : TempSettingsFolder
         Assert.False(app.IsScheduledLaunch());
     }
 
+    // The admin helper runs the program itself; the assembly's Location would be BriroTix.dll.
+    [Fact]
+    public void ElevatedProcessStartsTheRunningProgram() =>
+        Assert.Equal(Environment.ProcessPath, Launch().CreateElevatedProcess("app_admin_helper").StartInfo.FileName);
+
     // Processes under the program's name (ShellApplication.GetAppName); the running instance is one of them.
     private void StartInstances(int count)
     {
