@@ -977,6 +977,10 @@ namespace AppCore
 
         private Thread backgroundThread;
         /// <summary>
+        /// Reset while the crash window is open; BackgroundLoop waits on it before each pass.
+        /// </summary>
+        private readonly ManualResetEvent backgroundResumed = new ManualResetEvent(true);
+        /// <summary>
         /// Body of the STA worker thread. Each pass sleeps 10 ms, calls RunNextQueuedAction, runs
         /// the hourly trial check, and ticks the window manager. Exceptions from the check and tick
         /// are logged and the loop continues. After the exit flag is set, it disables the queue,
@@ -990,6 +994,7 @@ namespace AppCore
             while (!IsExiting())
             {
                 Thread.Sleep(10);
+                backgroundResumed.WaitOne();
                 Usy.QueueManager.RunNextQueuedAction();
                 try
                 {
@@ -1577,9 +1582,8 @@ namespace AppCore
 
             try
             {
-                backgroundThread?.Suspend();
-                // Only after Suspend returns (.NET 10 doesn't support it), so a failed suspend
-                // leaves the queue running and is not followed by a Resume.
+                // BackgroundLoop pauses before its next pass until the crash window is closed.
+                backgroundResumed.Reset();
                 Usy.QueueManager.SetQueueEnabled(false);
                 resumeOnRunningThread = true;
             }
@@ -1623,7 +1627,7 @@ namespace AppCore
                 if (resumeOnRunningThread)
                 {
                     Usy.QueueManager.SetQueueEnabled(true);
-                    backgroundThread?.Resume();
+                    backgroundResumed.Set();
                 }
             }
             catch (Exception ex)

@@ -432,7 +432,8 @@ namespace BriroTix
             // Start fade animation
             DwmPreviewOpenStopwatch = Stopwatch.StartNew();
 
-            // The loop never exits on its own; only the Abort in DwmPreviewClose stops it.
+            // The loop runs while this is the current preview thread; DwmPreviewClose clears the
+            // reference, which stops it.
             PreviewOpenTickThread = new Thread(DwmFadeAnimationThread)
             {
                 Name = $"Hover preview thread for window {RefPreviewItemSettings?.WindowItem}"
@@ -454,7 +455,7 @@ namespace BriroTix
 
         private void DwmFadeAnimationThread()
         {
-            while (true)
+            while (PreviewOpenTickThread == Thread.CurrentThread)
             {
                 Usy.QueueManager.EnsureRunInUiThread(
                 new Action(DwmAnimationTick),
@@ -493,12 +494,9 @@ namespace BriroTix
                 CropPreview = null;
             }
 
-            // Main preview thread
+            // Main preview thread, which ends its loop once the reference is cleared
             if (PreviewOpenTickThread != null)
             {
-                if (PreviewOpenTickThread.IsAlive)
-                    PreviewOpenTickThread.Abort();
-
                 PreviewOpenTickThread = null;
             }
 

@@ -53,9 +53,9 @@ namespace ElementMapping
 
         /// <summary>
         /// If a scan is running and restart is false, this returns without calling either callback.
-        /// With restart, the old thread is aborted. If the abort throws, onFailure runs and a new
-        /// scan still starts. An aborted scan also runs its own catch block before the abort
-        /// exception is rethrown, so it clears the flag and calls the onFailure it was given.
+        /// With restart, the old thread is told to stop by clearing mapperThread, and a new scan
+        /// starts. The stopped scan throws at its next element into its own catch block, so it
+        /// clears the flag and calls the onFailure it was given.
         /// </summary>
         public void ReloadElements(System.Action onSuccess = null, bool restart = false, System.Action onFailure = null)
         {
@@ -65,7 +65,6 @@ namespace ElementMapping
                 {
                     try
                     {
-                        mapperThread.Abort();
                         mapperThread = null;
                     }
                     catch (Exception ex)
@@ -194,6 +193,8 @@ namespace ElementMapping
             int offScreen = 0;
             while (automationElement != null)
             {
+                if (mapperThread != System.Threading.Thread.CurrentThread)
+                    throw new OperationCanceledException();
                 if (automationElement.CurrentIsOffscreen != 0)
                 {
                     if (++offScreen >= 200)

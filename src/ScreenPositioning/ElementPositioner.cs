@@ -41,9 +41,14 @@ namespace ScreenPositioning
     private CUIAutomation automation;
     private IUIAutomationTreeWalker treeWalker;
     /// <summary>
-    /// StartMoverThread aborts any live thread before replacing it, so at most one loop runs.
+    /// A loop whose thread is no longer this one ends before its next pass, so replacing or
+    /// clearing it stops the old loop and at most one loop runs.
     /// </summary>
     private Thread moverThread;
+    /// <summary>
+    /// Reset by Suspend and set by Resume; the loop waits on it before each pass.
+    /// </summary>
+    private readonly ManualResetEvent resumed = new ManualResetEvent(true);
 
     [System.Runtime.CompilerServices.SpecialName]
     public override bool IsRunning()
@@ -76,7 +81,7 @@ namespace ScreenPositioning
 
     public override void Dispose()
     {
-      // With no overlays the loop ends by itself, so only a running loop is aborted.
+      // With no overlays the loop ends by itself, so only a running loop is stopped.
       if (!this.IsRunning())
         return;
       this.StopThread();
@@ -135,7 +140,6 @@ namespace ScreenPositioning
       this.EnsureAutomation();
       if (this.moverThread != null && this.moverThread.IsAlive)
       {
-        this.moverThread.Abort();
         this.moverThread = (Thread) null;
       }
       this.moverThread = new Thread(new ThreadStart(this.MoverLoop))
@@ -159,29 +163,18 @@ namespace ScreenPositioning
 
     public override void Suspend()
     {
-      this.moverThread?.Suspend();
+      this.resumed.Reset();
     }
 
     public override void Resume()
     {
-      this.moverThread?.Resume();
+      this.resumed.Set();
     }
 
     public void StopThread()
     {
-      if (this.moverThread != null && this.moverThread.IsAlive)
-      {
-        try
-        {
-          this.moverThread?.Abort();
-        }
-        catch (Exception ex)
-        {
-          this.logger.WarnException(ex);
-        }
-      }
-      // The field is cleared even when Abort throws, so the next add into an empty list starts a
-      // fresh thread.
+      // Clearing the field ends the loop before its next pass, and the next add into an empty
+      // list starts a fresh thread.
       this.ClearThread();
     }
 
@@ -238,6 +231,9 @@ namespace ScreenPositioning
       while (this.elements.Count > 0)
       {
         Thread.Sleep(1000);
+        this.resumed.WaitOne();
+        if (this.moverThread != Thread.CurrentThread)
+          break;
         try
         {
           if (this.pendingActions.Count > 0)

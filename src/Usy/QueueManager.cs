@@ -368,7 +368,7 @@ namespace Usy
 				if (Interlocked.Exchange(ref state, 1) == 0)
 				{
 					// This runs on every finish, not only on timeout: normal completion, failure,
-					// abort and a failed start all reach finishStep.
+					// timeout and a failed start all reach finishStep.
 					timeOutAction?.Invoke();
 				}
 			});
@@ -387,13 +387,6 @@ namespace Usy
 							try
 							{
 								action();
-							}
-							catch (ThreadAbortException)
-							{
-								// ResetAbort stops the abort from being raised again at the end of
-								// this catch, so the worker leaves through its finally and ends
-								// normally.
-								Thread.ResetAbort();
 							}
 							catch (Exception e)
 							{
@@ -442,7 +435,7 @@ namespace Usy
 							{
 								// The worker can finish between Join timing out and this lock. It
 								// has then already claimed completion and run finishStep, so the
-								// watcher neither aborts nor finishes again.
+								// watcher does not finish again.
 								if (completed)
 								{
 									return;
@@ -451,8 +444,8 @@ namespace Usy
 								completed = true;
 							}
 
-							worker.Abort();
-
+							// The worker is left to end on its own; completed is already
+							// claimed, so its finally does not finish again.
 							finishStep();
 						}
 					}

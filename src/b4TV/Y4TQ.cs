@@ -23,6 +23,10 @@ namespace YcS0
         #region Private variables (Work)
         private readonly Logging.AppLogger _logger = new Logging.AppLogger("Z7NDY");
         private Thread _autoMoveThread;
+        /// <summary>
+        /// Reset by Suspend and set by Resume; the loop waits on it at the start of each tick.
+        /// </summary>
+        private readonly ManualResetEvent _resumed = new ManualResetEvent(true);
         private int _captureCheckCounter;
         #endregion
 
@@ -159,13 +163,11 @@ namespace YcS0
         }
 
         /// <summary>
-        /// Any live loop thread is aborted first, so only one loop runs at a time.
+        /// A live loop thread ends at its next tick once the reference no longer names it, so only
+        /// one loop runs at a time.
         /// </summary>
         public void StartMoverThread()
         {
-            if (_autoMoveThread != null && _autoMoveThread.IsAlive)
-                _autoMoveThread.Abort();
-
             _autoMoveThread = new Thread(AutoMoveLoop)
             {
                 Name = "Main auto-move thread (GCImpl)"
@@ -248,32 +250,19 @@ namespace YcS0
 
         public override void Suspend()
         {
-            _autoMoveThread?.Suspend();
+            _resumed.Reset();
         }
 
         public override void Resume()
         {
-            _autoMoveThread?.Resume();
+            _resumed.Set();
         }
 
         /// <summary>
-        /// Exceptions thrown by Abort are logged and not rethrown, so the reference is always
-        /// cleared.
+        /// Clearing the reference ends the loop at its next tick.
         /// </summary>
         public void StopThread()
         {
-            if (_autoMoveThread != null && _autoMoveThread.IsAlive)
-            {
-                try
-                {
-                    _autoMoveThread?.Abort();
-                }
-                catch (Exception e)
-                {
-                    _logger.WarnException(e);
-                }
-            }
-
             ClearThread();
         }
 
@@ -423,6 +412,8 @@ namespace YcS0
                 try
                 {
                     Thread.Sleep(1000);
+                    _resumed.WaitOne();
+                    if (_autoMoveThread != Thread.CurrentThread) break;
                     // Queued actions run under the same lock as the producers, so none are added
                     // during the run and lost by the Clear.
                     lock (_windowsActions)
