@@ -977,6 +977,10 @@ namespace AppCore
 
         private Thread backgroundThread;
         /// <summary>
+        /// Reset while the crash window is open; BackgroundLoop waits on it before each pass.
+        /// </summary>
+        private readonly ManualResetEvent backgroundResumed = new ManualResetEvent(true);
+        /// <summary>
         /// Body of the STA worker thread. Each pass sleeps 10 ms, calls RunNextQueuedAction, runs
         /// the hourly trial check, and ticks the window manager. Exceptions from the check and tick
         /// are logged and the loop continues. After the exit flag is set, it disables the queue,
@@ -990,6 +994,7 @@ namespace AppCore
             while (!IsExiting())
             {
                 Thread.Sleep(10);
+                backgroundResumed.WaitOne();
                 Usy.QueueManager.RunNextQueuedAction();
                 try
                 {
@@ -1066,7 +1071,7 @@ namespace AppCore
         {
             try
             {
-                var appFile = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                var appFile = Environment.ProcessPath;
                 var p = new Process
                 {
                     StartInfo = { FileName = appFile, Arguments = "app_admin", UseShellExecute = true, Verb = "runas" }
@@ -1182,9 +1187,11 @@ namespace AppCore
                     throw e;
                 }
 
-                // After the helper exits, HasIpcServer turns false, so the next ExecuteCommands
+                // After the helper exits, its pipe is closed (unless the app is exiting, whose
+                // teardown closes it) and HasIpcServer turns false, so the next ExecuteCommands
                 // starts a new helper.
-                adminHelperProcess.Exited += (s, e) => SetIpcServer(null);
+                adminHelperProcess.Exited += (s, e) => { if (!IsExiting()) GetIpcServer()?.Close(); SetIpcServer(null); };
+                adminHelperProcess.EnableRaisingEvents = true;
 
                 WindowManager.RefreshToolbar();
                 SetIpcServer(new PipeCommandServer<CommandMessage>("WINTOP_ADMINHELPER", command => string.Format("{0}{1}{2}", command.CommandId, command.Handle, command.Parameter)));
@@ -1575,9 +1582,8 @@ namespace AppCore
 
             try
             {
-                backgroundThread?.Suspend();
-                // Only after Suspend returns (.NET 10 doesn't support it), so a failed suspend
-                // leaves the queue running and is not followed by a Resume.
+                // BackgroundLoop pauses before its next pass until the crash window is closed.
+                backgroundResumed.Reset();
                 Usy.QueueManager.SetQueueEnabled(false);
                 resumeOnRunningThread = true;
             }
@@ -1621,7 +1627,7 @@ namespace AppCore
                 if (resumeOnRunningThread)
                 {
                     Usy.QueueManager.SetQueueEnabled(true);
-                    backgroundThread?.Resume();
+                    backgroundResumed.Set();
                 }
             }
             catch (Exception ex)
@@ -1797,7 +1803,7 @@ namespace AppCore
                     await WpfHelpers.ShowPopupAsync(f);
                     if (f.IsConfirmed())
                     {
-                        Process.Start("https://support.example/contact/");
+                        Process.Start(new ProcessStartInfo("https://support.example/contact/") { UseShellExecute = true });
                     }
                 }
             }

@@ -372,7 +372,7 @@ namespace AppLifecycle {
     }
 
     public void OpenReleasesPage() {
-      Process.Start("https://downloads.example/releases");
+      Process.Start(new ProcessStartInfo("https://downloads.example/releases") { UseShellExecute = true });
     }
 
     public void LoadNativeLibraries() {
@@ -390,7 +390,7 @@ namespace AppLifecycle {
     public Process CreateElevatedProcess(string Args) => new Process {
       StartInfo =
       {
-        FileName = Assembly.GetExecutingAssembly().Location,
+        FileName = Environment.ProcessPath,
         Arguments = Args,
         UseShellExecute = true,
         Verb = "runas",
