@@ -2512,15 +2512,18 @@ namespace AppCore
         }
 
         /// <summary>
-        /// If the worker loop has already ended, this only checks for leftover threads. Otherwise a
-        /// new thread polls up to 30 times, one second apart, for the loop to finish, then kills
-        /// the process if anything is still running. Threads created with new Thread are foreground
-        /// by default, so this one keeps the process alive until it finishes.
+        /// If the worker loop is not running (it ended, or the exit came before it started), this
+        /// ends the dispatcher as the loop does at its end, since the app shuts down only when told
+        /// (app.xaml), and checks for leftover threads. Otherwise a new thread polls up to 30
+        /// times, one second apart, for the loop to finish, then kills the process if anything is
+        /// still running. Threads created with new Thread are foreground by default, so this one
+        /// keeps the process alive until it finishes.
         /// </summary>
         private void EnsureExit()
         {
             if (!IsQueueRunning())
             {
+                Dispatcher.BeginInvokeShutdown(DispatcherPriority.Render);
                 KillIfStillRunning();
                 return;
             }
