@@ -797,14 +797,14 @@ namespace BriroTix
             }
 
             /// <summary>
-            /// Nothing is excluded unless the licence is activated. A null path or an empty Items list also
+            /// Nothing is excluded without the Pro features (IsTopmost, as on the Exclusions page). A null path or an empty Items list also
             /// excludes nothing, even in WhiteList mode. The match is exact and case-sensitive on
             /// the whole path. Example: Items holds one path P; BlackList excludes only P, while
             /// WhiteList excludes every path except P.
             /// </summary>
             public bool IsExcluded(string exeFilePath)
             {
-                if (!AppCore.ShellApplication.GetActivationManager().IsActivated())
+                if (!AppCore.ShellApplication.GetActivationManager().IsTopmost())
                     return false;
 
                 if (exeFilePath == null)
