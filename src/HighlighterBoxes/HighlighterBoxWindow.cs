@@ -1,7 +1,8 @@
 /*
  * The coloured frame drawn around a window that is set on top. ManagedWindow creates, places,
- * sizes and closes it; the frame itself is a transparent, click-through tool window that never
- * takes focus, with a border in the set-on-top highlight colour and thickness.
+ * sizes and closes it; the frame itself is a topmost, transparent, click-through tool window that
+ * never takes focus, with a border in the set-on-top highlight colour and thickness. Its handle is
+ * made in the constructor, as ManagedWindow may place it before it is shown.
  */
 using System;
 using System.Windows;
@@ -27,6 +28,7 @@ namespace HighlighterBoxes
             ResizeMode = ResizeMode.NoResize;
             ShowInTaskbar = false;
             ShowActivated = false;
+            Topmost = true;
             Focusable = false;
             IsHitTestVisible = false;
             Content = border;
@@ -34,6 +36,7 @@ namespace HighlighterBoxes
             // WS_EX_TRANSPARENT | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE: clicks pass through to the
             // window underneath and the frame stays out of Alt+Tab.
             SourceInitialized += (s, e) => Platform.WindowNative.AddWindowExStyle(GetWindowHandle(), 0x20u | 0x80u | 0x8000000u);
+            new WindowInteropHelper(this).EnsureHandle();
         }
 
         public IntPtr GetWindowHandle() => new WindowInteropHelper(this).Handle;
