@@ -18,7 +18,7 @@ using Licensing.MachineIdentity;
 using Logging;
 using TrialModels;
 using TrialRegistration;
-using BriroTix.Trial;
+using TrialRegistration2;
 using Usy;
 using BriroTix;
 
@@ -114,7 +114,7 @@ namespace TrialLicensing
             DateTime registerTime;
             try
             {
-                RegisterTimeResponse registerTimeTaskResult = await TrialApi.GetRegisterTimeAsync(computerId);
+                RegisterTimeResponse registerTimeTaskResult = await TrialRegistrationClient.GetRegisterTimeAsync(computerId);
 
                 // Every failure, whether a warning, a non-success status or a missing time, is
                 // thrown so it reaches the single fallback in the catch block.

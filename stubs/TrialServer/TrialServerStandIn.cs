@@ -1,9 +1,10 @@
 /*
  * Stand-in for the maker's trial server, which can't be had here. It answers the register-time
- * call that BriroTix.Trial.TrialApi makes: the first call for a computer id records the current
- * time as that computer's registration time, and every call returns the recorded time, so a trial
- * can't be restarted by asking again. MinutesAllowed is the length of the minutes trial it grants;
- * it offers no promotion. It listens on 127.0.0.1 only; point TrialApi.BaseAddress at BaseAddress.
+ * call that TrialRegistration2.TrialRegistrationClient makes: the first call for a computer id
+ * records the current time as that computer's registration time, and every call returns the
+ * recorded time, so a trial can't be restarted by asking again. MinutesAllowed is the length of
+ * the minutes trial it grants; it offers no promotion. It listens on 127.0.0.1 only; point
+ * TrialRegistrationClient.BaseAddress at BaseAddress.
  */
 using System;
 using System.Collections.Concurrent;

@@ -1,9 +1,9 @@
 using System.IO;
 using BriroTix.Licensing;
 using BriroTix.Managers.ActivationManagers;
-using BriroTix.Trial;
 using LicenseServer;
 using TrialLicensing;
+using TrialRegistration2;
 using TrialServer;
 using TrialTiming;
 using Xunit;
@@ -63,7 +63,7 @@ public class LicensingTests : TempSettingsFolder
     public async Task TrialStartRecordsItsDateWithTheTrialServerAndCountsDaysDown()
     {
         using var server = new TrialServerStandIn();
-        TrialApi.BaseAddress = server.BaseAddress;
+        TrialRegistrationClient.BaseAddress = server.BaseAddress;
         UpdateCheckTests.NewController();
         var manager = new DesktopActivationManager();
 
