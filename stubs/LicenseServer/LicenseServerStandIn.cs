@@ -1,11 +1,10 @@
 /*
  * Stand-in for the maker's licence servers, which can't be had here: the licence REST API that
  * BriroTix.Licensing.LicenseServerClient calls (computer register/state/unregister/reset-computers,
- * login sessions) and the older key API that BriroTix.Licensing.ActivationCalls calls
- * (admin-ajax.php lskey_* actions). It knows no licence key, so it refuses every request in the
- * form each client reads as a refusal: the computer is not registered, the key is not found, no
- * login session can be started. It listens on 127.0.0.1 only; point LicenseServerClient.BaseAddress
- * at RestBaseAddress and ActivationCalls.BaseAddress at BaseAddress.
+ * login sessions). It knows no licence key, so it refuses every request in the form the client
+ * reads as a refusal: the computer is not registered, the key is not found, no login session can
+ * be started. It listens on 127.0.0.1 only; point LicenseServerClient.BaseAddress at
+ * RestBaseAddress.
  */
 using System.Net;
 using LoopbackServer;
@@ -20,8 +19,6 @@ namespace LicenseServer
         {
             string method = request.HttpMethod, path = request.Url.AbsolutePath;
             const string json = "application/json";
-            if (path.EndsWith("/admin-ajax.php"))
-                return (200, "text/plain", "(BriroTixActivationFailed)License key not found");
             if (path.Contains("/license/computer/") && path.EndsWith("/register") && method == "POST")
                 return (200, json, "{\"registered\":false,\"validation_error_code\":\"license_key_not_found\"}");
             if (path.Contains("/license/computer/") && path.EndsWith("/state") && method == "GET")

@@ -1,6 +1,8 @@
 using System.IO;
+using System.Reflection;
 using BriroTix.Licensing;
 using BriroTix.Managers.ActivationManagers;
+using LicenseModels;
 using LicenseServer;
 using TrialLicensing;
 using TrialRegistration2;
@@ -19,6 +21,8 @@ namespace BriroTix.Tests;
 [Collection("Settings")]
 public class LicensingTests : TempSettingsFolder
 {
+    private readonly DesktopActivationManager manager = new DesktopActivationManager();
+
     public LicensingTests()
     {
         BriroTixAccountHelper.IsActivated = false;
@@ -29,6 +33,12 @@ public class LicensingTests : TempSettingsFolder
         Cache.Values.TrialActivation.MinutesAllowed = 0;
         Cache.Values.TrialActivation.TrialTimerExpireTime = null;
         Cache.Values.TrialActivation.TrialTimerExpireDay = null;
+        // As a desktop start of BriroTix.exe: its build's release date is the version time the key
+        // check sends; the app manager (user agent, version time) and the activation manager are
+        // loaded as ShellApplication.LoadAppManager and LoadActivationManager do.
+        Assembly.SetEntryAssembly(typeof(AppCore.ShellApplication).Assembly);
+        UpdateCheckTests.NewController();
+        typeof(AppCore.ShellApplication).GetMethod("SetActivationManager", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { manager });
     }
 
     [Fact]
@@ -44,16 +54,22 @@ public class LicensingTests : TempSettingsFolder
         Assert.True(manager.CanStartNewTrial());
     }
 
+    // ActivateLicenseKey checks the key's format, which only a real key passes, and then takes the
+    // step that the licence page's online check of the stored key (LicenseButtonsControl) takes
+    // too: BriroTixAccountHelper.VerifyLicenseKeyAsync, the licence server's register call.
     [Fact]
     public async Task KeyIsRefusedByTheLicenceServer()
     {
         using var server = new LicenseServerStandIn();
-        ActivationCalls.BaseAddress = server.BaseAddress;
+        LicenseServerClient.BaseAddress = server.RestBaseAddress;
+        Settings.Instance.Activation.LicenseKey = "ANY-KEY";
+        Settings.Instance.Activation.ComputerIdV2 = "computer-1";
 
-        var response = await ActivationCalls.CheckKey("ANY-KEY", "computer-1");
+        await manager.PerformOnlineCheckIfOfflineActivationAllowed();
 
-        Assert.False(response.IsSuccess);
-        Assert.False(string.IsNullOrEmpty(response.ErrorMessage));
+        Assert.False(manager.IsActive());
+        Assert.False(manager.IsTopmost());
+        Assert.Equal(ActivationState.LicenseKeyNotFound, manager.GetActivationIssue());
     }
 
     // The steps of DesktopActivationManager.StartThirtyDaysTrial up to its closing notification,

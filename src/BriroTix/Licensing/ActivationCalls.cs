@@ -12,13 +12,10 @@ namespace BriroTix.Licensing
 	{
 		private static readonly Logging.AppLogger logger = new Logging.AppLogger ("2GHEV");
 
-		/// <summary>Base address of the licence-key server; tests point it at a local stand-in.</summary>
-		public static string BaseAddress { get; set; } = "https://license-server.example";
-
 		public static async Task<BriroTixActivationResponse> CheckKey (string productKey, string computerId)
 		{
 			// The null fallback is needed because Uri.EscapeDataString throws on null.
-			string url = BaseAddress + "/wp-admin/admin-ajax.php?action=lskey_check_key&key=" + Uri.EscapeDataString (productKey ?? string.Empty) + "&computer_id=" + Uri.EscapeDataString (computerId ?? string.Empty);
+			string url = "https://license-server.example/wp-admin/admin-ajax.php?action=lskey_check_key&key=" + Uri.EscapeDataString (productKey ?? string.Empty) + "&computer_id=" + Uri.EscapeDataString (computerId ?? string.Empty);
 			var request = (HttpWebRequest) WebRequest.Create (url);
 			// HttpWebRequest throws WebException for HTTP error statuses. That exception is not
 			// caught here and reaches the caller.
@@ -53,7 +50,7 @@ namespace BriroTix.Licensing
 		public static void UnregisterKey (Action onSuccess, Action<string> onFailure, Action<string> onError)
 		{
 			// Key and computer id are read from settings when this is called.
-			var request = (HttpWebRequest) WebRequest.Create (BaseAddress + "/wp-admin/admin-ajax.php?action=lskey_unregister_key&key=" + Uri.EscapeDataString (BriroTix.Settings.Instance.Activation.LicenseKey ?? string.Empty) + "&computer_id=" + Uri.EscapeDataString (BriroTix.Settings.Instance.Activation.ComputerId ?? string.Empty));
+			var request = (HttpWebRequest) WebRequest.Create ("https://license-server.example/wp-admin/admin-ajax.php?action=lskey_unregister_key&key=" + Uri.EscapeDataString (BriroTix.Settings.Instance.Activation.LicenseKey ?? string.Empty) + "&computer_id=" + Uri.EscapeDataString (BriroTix.Settings.Instance.Activation.ComputerId ?? string.Empty));
 			request.Method = "POST";
 			request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
@@ -99,7 +96,7 @@ namespace BriroTix.Licensing
 		/// </summary>
 		public static void ResetKey (string licenseKey, string computerId, Action onSuccess, Action<string> onFailure, Action<string> onError)
 		{
-			var request = (HttpWebRequest) WebRequest.Create (BaseAddress + "/wp-admin/admin-ajax.php?action=lskey_reset_key&key=" + Uri.EscapeDataString (licenseKey ?? string.Empty) + "&computer_id=" + Uri.EscapeDataString (computerId ?? string.Empty));
+			var request = (HttpWebRequest) WebRequest.Create ("https://license-server.example/wp-admin/admin-ajax.php?action=lskey_reset_key&key=" + Uri.EscapeDataString (licenseKey ?? string.Empty) + "&computer_id=" + Uri.EscapeDataString (computerId ?? string.Empty));
 			request.Method = "POST";
 			request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
