@@ -2,6 +2,7 @@ using System.IO;
 using System.Reflection;
 using BriroTix.Licensing;
 using BriroTix.Managers.ActivationManagers;
+using BriroTix.Managers.ActivationManagers.UwpActivationManager;
 using LicenseModels;
 using LicenseServer;
 using TrialLicensing;
@@ -27,6 +28,7 @@ public class LicensingTests : TempSettingsFolder
     {
         BriroTixAccountHelper.IsActivated = false;
         BriroTixAccountHelper.IsLicenseKeyStored = false;
+        BriroTixAccountHelper.IsSubscriptionLicenseKey = false;
         Cache.Values.Activation.IsTrialMode = false;
         Cache.Values.TrialActivation.CachedTrialStartDate = null;
         Cache.Values.TrialActivation.TrialLastCheckTime = null;
@@ -41,17 +43,37 @@ public class LicensingTests : TempSettingsFolder
         typeof(AppCore.ShellApplication).GetMethod("SetActivationManager", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { manager });
     }
 
+    // A first start: no key, nothing cached.
     [Fact]
-    public async Task LoadWithNoLicenceLeavesItInactiveAndOffersTheTrial()
+    public async Task FirstLoadStartsTheTrialFromTheTrialServerAndCountsDaysDown()
     {
-        var manager = new DesktopActivationManager();
+        using var server = new TrialServerStandIn();
+        TrialRegistrationClient.BaseAddress = server.BaseAddress;
 
         var result = await manager.LoadSettingsAsync();
 
         Assert.True(result.IsSuccessful(), result.GetErrorMessage());
+        Assert.True(result.IsChanged());
+        Assert.NotNull(Cache.Values.TrialActivation.TrialLastCheckTime); // set only from a server answer
+        Assert.True(manager.IsDirty());
+        Assert.True(manager.IsTopmost());
         Assert.False(manager.IsActive());
+        Assert.Equal(30, manager.GetRetryCount());
+
+        Cache.Values.TrialActivation.CachedTrialStartDate = DateTime.Now.AddDays(-3);
+        manager.RefreshActivation();
+        Assert.Equal(27, manager.GetRetryCount());
+    }
+
+    // Trial mode on in cache.json but no start time, which only a trial server's answer (or the
+    // load's fallback) gives.
+    [Fact]
+    public void TrialModeWithoutAStartTimeGivesNoProFeatures()
+    {
+        Cache.Values.Activation.IsTrialMode = true;
+
+        Assert.False(manager.IsActivated());
         Assert.False(manager.IsTopmost());
-        Assert.True(manager.CanStartNewTrial());
     }
 
     // ActivateLicenseKey checks the key's format, which only a real key passes, and then takes the
@@ -72,31 +94,17 @@ public class LicensingTests : TempSettingsFolder
         Assert.Equal(ActivationState.LicenseKeyNotFound, manager.GetActivationIssue());
     }
 
-    // The steps of DesktopActivationManager.StartThirtyDaysTrial up to its closing notification,
-    // which needs the WPF application instance. The requests' user agent reads the app manager,
-    // set as ShellApplication.LoadAppManager does on a desktop start (UpdateCheckTests.NewController).
+    // The key's kind is stored even for a key that the licence server refused.
     [Fact]
-    public async Task TrialStartRecordsItsDateWithTheTrialServerAndCountsDaysDown()
+    public void SubscriptionIsActiveOnlyWithAnActivatedKey()
     {
-        using var server = new TrialServerStandIn();
-        TrialRegistrationClient.BaseAddress = server.BaseAddress;
-        UpdateCheckTests.NewController();
-        var manager = new DesktopActivationManager();
+        BriroTixAccountHelper.IsSubscriptionLicenseKey = true;
+        var store = new UwpActivationManager();
 
-        TrialModeManager.EnableTrialModeIfUnset();
-        var registration = await TrialModeManager.GetTrialRegisterTimeAsync();
-        manager.GetStatus(out _, out bool trialExpired);
-
-        Assert.True(registration.GetIsNewRegistration());
-        Assert.NotNull(Cache.Values.TrialActivation.TrialLastCheckTime); // set only from a server answer
-        Assert.Equal(registration.GetRegisterTime(), Cache.Values.TrialActivation.CachedTrialStartDate);
-        Assert.False(trialExpired);
-        Assert.True(manager.IsDirty());
-        Assert.Equal(30, manager.GetRetryCount());
-
-        Cache.Values.TrialActivation.CachedTrialStartDate = registration.GetRegisterTime().AddDays(-3);
-        manager.RefreshActivation();
-        Assert.Equal(27, manager.GetRetryCount());
+        Assert.False(store.IsSubscriptionActive());
+        Assert.False(store.IsActive());
+        BriroTixAccountHelper.IsActivated = true;
+        Assert.True(store.IsSubscriptionActive());
     }
 
     [Fact]

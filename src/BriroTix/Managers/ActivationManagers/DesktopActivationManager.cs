@@ -28,7 +28,7 @@ namespace BriroTix.Managers.ActivationManagers
         public bool IsActive() => BriroTixAccountHelper.IsActivated;
         public bool IsActivated() => BriroTixAccountHelper.IsActivated || IsDirty();
         public bool IsTopmost() => IsActivated() || IsTimeBasedTrialActive();
-        public bool IsDirty() => TrialModeManager.ReadTrialMode() && !BriroTixAccountHelper.IsActivated;
+        public bool IsDirty() => TrialModeManager.ReadTrialMode() && !TrialModeManager.IsTrialStartUnknown() && !BriroTixAccountHelper.IsActivated;
         public bool IsCollapsed() => TrialModeManager.IsTrialStartUnknown();
         public bool IsLicenseKeyStored() => BriroTixAccountHelper.IsLicenseKeyStored;
         public bool IsPreviewing() => BriroTixAccountHelper.IsActivated;
@@ -53,8 +53,9 @@ namespace BriroTix.Managers.ActivationManagers
         }
 
         /// <summary>
-        /// Checks a stored key with the licence server, then, if a 30-day trial was started
-        /// before, its start time with the trial server. No trial is started here.
+        /// Checks a stored key with the licence server; without an activated key, loads the
+        /// 30-day trial as UwpActivationManager does: trial mode on if unset, the start time from
+        /// the trial server (or its fallback), then the trial state.
         /// </summary>
         public async Task<ActivationLoadResult> LoadSettingsAsync()
         {
@@ -69,8 +70,9 @@ namespace BriroTix.Managers.ActivationManagers
                     return result;
                 }
 
-                if (!BriroTixAccountHelper.IsActivated && !TrialModeManager.IsTrialStartUnknown())
+                if (!BriroTixAccountHelper.IsActivated)
                 {
+                    TrialModeManager.EnableTrialModeIfUnset();
                     var registerInfo = await TrialModeManager.GetTrialRegisterTimeAsync();
                     TrialModeManager.UpdateTrialMode(out bool changed, out bool trialExpired);
                     result.SetChanged(registerInfo.GetIsNewRegistration() || changed);

@@ -54,7 +54,7 @@ namespace BriroTix.Managers.ActivationManagers.UwpActivationManager
 		/// </summary>
 		public bool HasPremiumFeatures => IsTrialActive || IsLicenseKeyActivated || isFullVersion && !IsSubscriptionActive();
 		public bool IsLicenseKeyActivated => BriroTixAccountHelper.IsActivated;
-		public bool IsSubscriptionActive() => BriroTixAccountHelper.IsSubscriptionLicenseKey;
+		public bool IsSubscriptionActive() => BriroTixAccountHelper.IsSubscriptionLicenseKey && IsLicenseKeyActivated;
 		public bool IsTrialActive => TrialModeManager.ReadTrialMode() && !IsFullVersion;
 		public int DaysLeft => TrialModeManager.GetRemainingDays();
 		public int TrialDays => 30;
