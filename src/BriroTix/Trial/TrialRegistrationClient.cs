@@ -10,8 +10,8 @@ namespace TrialRegistration2
 {
     public static class TrialRegistrationClient
     {
-        /// <summary>Base address of the trial server; tests point it at a local stand-in.</summary>
-        public static string BaseAddress { get; set; } = "https://service.example/wp-json/brirotix/v1";
+        /// <summary>Base address of the trial server; BRIROTIX_TRIAL_SERVER or a test points it at a local stand-in.</summary>
+        public static string BaseAddress { get; set; } = System.Environment.GetEnvironmentVariable("BRIROTIX_TRIAL_SERVER") ?? "https://service.example/wp-json/brirotix/v1";
 
         /// <summary>
         /// HTTP error statuses and connection failures come back in the response (StatusCode,
