@@ -53,30 +53,14 @@ namespace ElementMapping
 
         /// <summary>
         /// If a scan is running and restart is false, this returns without calling either callback.
-        /// With restart, the old thread is told to stop by clearing mapperThread, and a new scan
-        /// starts. The stopped scan throws at its next element into its own catch block, so it
-        /// clears the flag and calls the onFailure it was given.
+        /// With restart, a new scan starts and replaces mapperThread. The old scan then throws at its
+        /// next element into its own catch block, so it clears the flag and calls the onFailure it
+        /// was given.
         /// </summary>
         public void ReloadElements(System.Action onSuccess = null, bool restart = false, System.Action onFailure = null)
         {
-            if (mapperThread != null && mapperThread.IsAlive)
-            {
-                if (restart)
-                {
-                    try
-                    {
-                        mapperThread = null;
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.WarnMessage("Exception in aborting thread for ReloadElements. Error: " + ex.Message);
-                        SetIsMapped(false);
-                        onFailure?.Invoke();
-                    }
-                }
-                else
-                    return;
-            }
+            if (mapperThread != null && mapperThread.IsAlive && !restart)
+                return;
 
             mapperThread = new System.Threading.Thread(() =>
             {

@@ -138,10 +138,6 @@ namespace ScreenPositioning
     public void StartMoverThread()
     {
       this.EnsureAutomation();
-      if (this.moverThread != null && this.moverThread.IsAlive)
-      {
-        this.moverThread = (Thread) null;
-      }
       this.moverThread = new Thread(new ThreadStart(this.MoverLoop))
       {
         Name = "Main auto-move thread (UIAutImpl)",
