@@ -29,8 +29,9 @@ namespace BriroTix
             EnsureStandardPopupAlignment();
 
             // Watch for SystemParameters property changes
+            SystemParameters.StaticPropertyChanged -= SystemParameters_StaticPropertyChanged;
             SystemParameters.StaticPropertyChanged += SystemParameters_StaticPropertyChanged;
-            // The handler is static, so each new instance adds another subscription.
+            // The handler is static, so it is removed first and stays subscribed only once.
             _menu = menu;
         }
 
