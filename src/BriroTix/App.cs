@@ -898,11 +898,15 @@ namespace BriroTix
 		public static void ScheduleProcessCheckForUpdates(bool enable)
 		{
 			App.Logger.Info(string.Format("ScheduleProcessCheckForUpdates(): enable = {0}", enable));
-			// A call that matches the current state does nothing. Enabling is refused while
+			// A call that matches the current state leaves the timer as it is. Enabling is refused while
 			// suspended, so SuspendTimers cannot be bypassed. Disabling clears the suspension so
 			// ResumeTimers will not turn the timer back on.
 			if (App.checkUpdatesDispatcher.IsEnabled == enable)
 			{
+				if (!enable)
+				{
+					App.checkUpdatesScheduledSuspended = false;
+				}
 				return;
 			}
 			if (enable)
