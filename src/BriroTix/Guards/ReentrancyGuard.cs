@@ -28,8 +28,14 @@ namespace BriroTix.Guards
 			}
 
 			_isRunning = true;
-			action();
-			_isRunning = false;
+			try
+			{
+				action();
+			}
+			finally
+			{
+				_isRunning = false;
+			}
 		}
 	}
 }
