@@ -236,14 +236,14 @@ namespace BriroTix.Logging
 		public void WarnCode(string code)
 		{
 			string message = $"Code: {code}";
-			_logger.Error(message);
+			_logger.Warn(message);
 			AddLogMessageToMemory(LogLevel.Warn, ref message);
 		}
 
 		public void WarnCode(string code, string data)
 		{
 			string message = $"Code {code}. Data: {data}";
-			_logger.Error(message);
+			_logger.Warn(message);
 			AddLogMessageToMemory(LogLevel.Warn, ref message);
 		}
 
