@@ -38,7 +38,10 @@ namespace BriroTix.Managers.ActivationManagers.Common.Core
             // Cached per instance; a new AppUtils queries the current token again.
             if (!isAdmin.HasValue)
             {
-                isAdmin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+                using (var identity = WindowsIdentity.GetCurrent())
+                {
+                    isAdmin = new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+                }
             }
 
             return isAdmin.Value;
