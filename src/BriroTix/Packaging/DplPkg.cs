@@ -20,6 +20,9 @@ namespace BriroTix.Packaging
 		// https://learn.microsoft.com/en-us/windows/win32/appxpkg/how-to-determine-if-a-win32-app-is-running-in-a-container
 		[DllImport("kernel32.dll", EntryPoint = "GetCurrentPackageFullName", CharSet = CharSet.Unicode, SetLastError = true)]
 		static extern int GetCurrentPackageFullName(ref int packageFullNameLength, System.Text.StringBuilder? packageFullName);
+
+		[DllImport("user32.dll", SetLastError = true)]
+		private static extern bool DestroyIcon(IntPtr hIcon);
 		
 		/// <summary>
 		/// The first call with zero length reports the required length, and the second fills the
@@ -161,8 +164,21 @@ namespace BriroTix.Packaging
 					return null;
 				}
 				
-				Bitmap image = new Bitmap(iconPath);
-				return Icon.FromHandle(image.GetHicon());
+				using (Bitmap image = new Bitmap(iconPath))
+				{
+					IntPtr hIcon = image.GetHicon();
+					try
+					{
+						using (Icon temp = Icon.FromHandle(hIcon))
+						{
+							return (Icon)temp.Clone();
+						}
+					}
+					finally
+					{
+						DestroyIcon(hIcon);
+					}
+				}
 			}
 			catch (Exception)
 			{
