@@ -66,7 +66,7 @@ namespace BriroTix.Rendering
                 {
                     if (!IsRunning())
                     {
-                        return;
+                        break;
                     }
                 }
             }
@@ -249,11 +249,13 @@ namespace BriroTix.Rendering
             Marshal.StructureToPtr(message, nativeBuffer, true);
             Marshal.Copy(nativeBuffer, messageBytes, 0, messageSize);
             write.CompletedEvent = new System.Threading.AutoResetEvent(false);
+            System.Threading.Tasks.Task writeTask;
             try
             {
                 // The continuation runs whether the write finishes or faults, and in both cases it
                 // only signals the event.
-                pipe.WriteAsync(messageBytes, 0, messageSize).GetAwaiter().OnCompleted(new Action(write.OnWriteCompleted));
+                writeTask = pipe.WriteAsync(messageBytes, 0, messageSize);
+                writeTask.GetAwaiter().OnCompleted(new Action(write.OnWriteCompleted));
             }
             catch (Exception ex)
             {
@@ -274,6 +276,12 @@ namespace BriroTix.Rendering
                     Log.yrgq(ex2);
                 }
                 System.Threading.Thread.Sleep(500);
+                return false;
+            }
+            if (writeTask.IsFaulted || writeTask.IsCanceled)
+            {
+                Log.Krgk("Failed to send message to the RendererManager process. Error: {0}", writeTask.Exception != null ? writeTask.Exception.GetBaseException().Message : "canceled");
+                return false;
             }
             return true;
         }
