@@ -452,7 +452,7 @@ namespace BriroTix.Taskbar
                     {
                         WindowNative.SetWindowExStyle(window.Handle(), exStyle | WS_EX_APPWINDOW);
 
-                        NativeMethods.Kc0k(window.Handle(), "PROP_BRIROTIX_TBM_FORCEHIDE");
+                        NativeMethods.Kc0k(window.Handle(), "PROP_BRIROTIX_TBM_EXSTTLECHANGED");
                         state.SetExStyleChanged(false);
                     }
                     else
@@ -484,6 +484,7 @@ namespace BriroTix.Taskbar
                 }
 
                 NativeMethods.Kc0k(window.Handle(), "PROP_BRIROTIX_TBM_HIDEENABLE");
+                NativeMethods.Kc0k(window.Handle(), "PROP_BRIROTIX_TBM_FORCEHIDE");
                 state.SetManaged(false);
                 state.SetForceHidden(false);
                 state.SetOwnerCleared(false);
@@ -496,11 +497,16 @@ namespace BriroTix.Taskbar
         }
 
         /// <summary>
-        /// Releases only the COM object; tracked windows and notifier callbacks are left as they
-        /// are.
+        /// Removes the notifier callbacks and releases the COM object; tracked windows are left as
+        /// they are.
         /// </summary>
         public void Dispose()
         {
+            if (switcherWindows.Any())
+            {
+                UnsubscribeShellEvents();
+            }
+
             if (taskbarInitialized)
             {
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(taskbarList);
