@@ -30,6 +30,7 @@ namespace BriroTix.Timers
 
 		public PausableDispatcherTimer(TimeSpan interval, DispatcherPriority priority, EventHandler callback, Dispatcher dispatcher) : base(interval, priority, callback, dispatcher)
 		{
+			_interval = interval;
 			this.Tick += OnTicked;
 		}
 
@@ -110,6 +111,7 @@ namespace BriroTix.Timers
 				// Example: with a 10 s interval, last tick at 0 s and a pause at 4 s, the next
 				// tick comes 6 s after Resume.
 				base.Interval = _interval - (_stopTime - _resumeTime);
+				_resumeTime = DateTime.Now - (_stopTime - _resumeTime);
 				_stopTime = DateTime.MinValue;
 			}
 			
