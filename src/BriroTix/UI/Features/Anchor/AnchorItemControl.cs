@@ -363,6 +363,9 @@ public partial class AnchorItemControl : UserControl
 			MoveTextToLeft();
 			AnchorScaleToTextEnd();
 		}
+		// Stops a running collapse so its completion does not hide the label again.
+		mouseLeaveStoryboard.Stop();
+		SetIsCollapsing(value: false);
 		// Cleared in MouseEnterStoryboard_Completed or ResetAnimationState.
 		SetIsExpanding(value: true);
 		mouseEnterStoryboard.Begin();
