@@ -939,6 +939,8 @@ public partial class FeaturesView : Page
 
     void OpacityOnMouseAwayCheckboxOnToggle(object sender, RoutedEventArgs e)
     {
+        if(!this._AllowUserInteractions) return;
+
         Settings.Get().Features.OpacityMode.DisableWhenMouseAbove = this.OpacityOnMouseAwayCheckbox.IsOn;
         FeatureHelpers.Instance.SetAllOpacityWindowsDisableWhenMouseAbove();
     }
