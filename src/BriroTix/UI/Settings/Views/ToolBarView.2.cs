@@ -417,7 +417,7 @@ namespace BriroTix.UI.Settings.Views
 					Thread.Sleep(delay);
 					cBa.xBP(delegate
 					{
-						toolbarPreview.Show();
+						toolbarPreview?.Show();
 						UpdateToolbarPreviewPosition();
 					}, "DG9E0", false, DispatcherPriority.ApplicationIdle);
 				}
