@@ -264,7 +264,7 @@ namespace BriroTix.UI.WTToolBar {
           if (BriroTix.Settings.mqb().ToolBar.Arrow.Placement == PlacementOptionType.Left) {
             GetTargetWindow().qwA().ToolBar.SideOffset = d4ee.O4lA.JB4().C457 - GetTargetWindow().GwN() - dragOffset.C457;
           } else {
-            GetTargetWindow().qwA().ToolBar.SideOffset = GetTargetWindow().GwN() + GetTargetWindow().ow7() - d4ee.O4lA.JB4().C457 + dragOffset.C457;
+            GetTargetWindow().qwA().ToolBar.SideOffset = GetTargetWindow().GwN() + GetTargetWindow().ow7() - (int) GetArrowWidth() - d4ee.O4lA.JB4().C457 + dragOffset.C457;
           }
 
           GetTargetWindow().qwA().ToolBar.HaveOffset = true;
