@@ -6,6 +6,7 @@ using s9Y;
 using SourceChord.FluentWPF;
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -2089,11 +2090,11 @@ namespace BriroTix.UI
         }
 
         /// <summary>
-        /// Sleeps 500 ms on whichever thread runs this before hiding.
+        /// Waits 500 ms without blocking the calling thread before hiding.
         /// </summary>
-        private void HideAfterDelay()
+        private async void HideAfterDelay()
         {
-            Thread.Sleep(500);
+            await Task.Delay(500);
             HideToolbar();
         }
 
