@@ -139,8 +139,11 @@ namespace BriroTix.Utils
 			
 			try
 			{
-				RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
-				string version = (string)registryKey.GetValue("CurrentBuild");
+				string version;
+				using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+				{
+					version = (string)registryKey.GetValue("CurrentBuild");
+				}
 				int build = int.Parse(version);
 				
 				// https://geekrewind.ca/windows-10-vs-windows-11-build-numbers/
