@@ -31,6 +31,7 @@ namespace BriroTix.Web.Errors {
         }
 
         public RequestException(WebException webException) : base("Request fatal error", webException) {
+            SetWebException(webException);
         }
     }
 }
