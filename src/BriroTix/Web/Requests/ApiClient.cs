@@ -107,7 +107,10 @@ namespace BriroTix.Web.Requests {
         private static System.Net.WebRequest CreateRequest(string url) {
             // Next returns a value from 1 to 99999. For example, "/a" becomes "/a?nocache=4821"
             // and "/a?x=1" becomes "/a?x=1&nocache=4821".
-            var noCacheValue = NoCacheRandom.Next(1, 100000);
+            int noCacheValue;
+            lock (NoCacheRandom) {
+                noCacheValue = NoCacheRandom.Next(1, 100000);
+            }
 
             var sb = new StringBuilder(url);
             sb.Append(!url.Contains("?") ? "?" : "&");
