@@ -88,14 +88,18 @@ namespace BriroTixWu.Lib
 			// An error from EndWaitForConnection is caught on the callback thread and rethrown
 			// here on the caller's thread.
 			if (connectEx != null)
+			{
+				pipeServer.Close ();
 				throw connectEx;
+			}
 
 			// Allocated once and reused for every request until Close frees them.
 			this.requestSize = Marshal.SizeOf<TRequest> ();
 			this.requestBuffer = new byte[requestSize];
 			this.requestPtr = Marshal.AllocHGlobal (requestSize);
+			Marshal.Copy (requestBuffer, 0, requestPtr, requestSize);
 
-			this.responseSize = Marshal.SizeOf<TRequest> ();
+			this.responseSize = Marshal.SizeOf<BriroTixAdminHelper.AdminHelperResponse> ();
 			this.responseBuffer = new byte[responseSize];
 			this.responsePtr = Marshal.AllocHGlobal (responseSize);
 			logger.Info ("StartAndInitConnection() finished successfully");
