@@ -930,15 +930,19 @@ namespace DU4
         {
             error = null;
 
+            if (thumbHandle != IntPtr.Zero)
+            {
+                p4aC(thumbHandle); thumbHandle = IntPtr.Zero;
+            }
             var hr = y4a8(GetHwnd(), ShrinkData().R9R().XVV(), out thumbHandle);
             if (hr != 0)
             {
                 error = "DwmRegisterThumbnail failed with error " + hr; return false;
             }
             if (ShrinkData().K6N()) ShrinkData().R9R().aQc();
-            if (!UpdateThumbnail(false, false))
+            if (!TryUpdateThumbnail(out var updateHr, false, false))
             {
-                error = "DwmUpdateThumbnailProperties failed with error " + hr;
+                error = "DwmUpdateThumbnailProperties failed with error " + updateHr;
                 return false;
             }
             return true;
