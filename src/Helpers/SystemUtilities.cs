@@ -26,12 +26,13 @@ namespace Helpers
             // waitMillis plus 50 ms. With waitMillis 100, the condition is checked at 0, 50, 100
             // and 150 ms. If it is still false at 150, the result is false.
             int waitTimer = 0;
-            while (!condition() && waitTimer <= waitMillis)
+            bool fulfilled;
+            while (!(fulfilled = condition()) && waitTimer <= waitMillis)
             {
                 Thread.Sleep(50);
                 waitTimer += 50;
             }
-            return waitTimer <= waitMillis;
+            return fulfilled;
         }
         /// <summary>
         /// Appends the given paths to the PATH environment variable of this process
