@@ -67,8 +67,8 @@ namespace HotKeyHooks {
             Log.Info("Mouse hotkey thread started");
             // The id is recorded so Unload can post message 18 to this thread; the hook is set and
             // removed on this same thread.
-            hookThreadId = aP3x.EP31();
             hookHandle = aP3x.XPfq(14, hookProc, aP3x.wPfS(IntPtr.Zero), 0);
+            hookThreadId = aP3x.EP31();
             while (!oE.jPE()) {
                 // A non-positive result ends the loop, as does message 18 posted by Unload.
                 if (aP3x.wP33(out var msg, IntPtr.Zero, 0, 0) <= 0) break;
@@ -86,6 +86,9 @@ namespace HotKeyHooks {
 
         public static void Unload() {
             // Stays zero until the hook thread has recorded its id.
+            var thread = hookThread;
+            if (hookThreadId == 0 && thread != null)
+                SpinWait.SpinUntil(() => hookThreadId != 0 || !thread.IsAlive);
             if (hookThreadId == 0) {
                 Log.Info("Already unloaded");
                 return;
