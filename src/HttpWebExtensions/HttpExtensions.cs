@@ -70,8 +70,10 @@ namespace HttpWebExtensions
 			// ASCII is one byte per character.
 			request.ContentType = "application/json";
 			request.ContentLength = (long)bytes.Length;
-			Stream requestStream = request.GetRequestStream();
-			requestStream.Write(bytes, 0, bytes.Length);
+			using (Stream requestStream = request.GetRequestStream())
+			{
+				requestStream.Write(bytes, 0, bytes.Length);
+			}
 		}
 
 		public static string DescribeRequest(this HttpWebRequest request)
