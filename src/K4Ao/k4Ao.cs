@@ -306,6 +306,7 @@ namespace K4Ao
                 {
                     log.Info("Trying again to update using non silent mode");
                     operation = storeContext.RequestDownloadAndInstallStorePackageUpdatesAsync(pendingUpdates);
+                    firstProgress = true;
                     operation.Progress = (AsyncOperationProgressHandler<StorePackageUpdateResult, StorePackageUpdateStatus>)Delegate.Combine(operation.Progress, new AsyncOperationProgressHandler<StorePackageUpdateResult, StorePackageUpdateStatus>(delegate (IAsyncOperationWithProgress<StorePackageUpdateResult, StorePackageUpdateStatus> info, StorePackageUpdateStatus progressInfo)
                     {
                         if (firstProgress)
@@ -321,7 +322,6 @@ namespace K4Ao
                             firstProgress = false;
                         }
                     }));
-                    firstProgress = false;
                     try
                     {
                         updateResult = await operation.AsTask();
