@@ -59,18 +59,20 @@ namespace Logging
         }
 
         /// <summary>
-        /// Adds a message to the in-memory history and drops the oldest entry once it is older than an hour
+        /// Adds a message to the in-memory history and drops the entries that are older than an hour
         /// </summary>
         private static void AddToHistory(string source, LogLevel level, string message)
         {
             // Timestamps are whole Unix seconds taken from the current clock.
             long now = DateTimeOffset.Now.ToUnixTimeSeconds();
-            var oldest = history.FirstOrDefault();
-            // At most one entry is removed per call, and only from the front. With the oldest
+            // Expired entries are removed from the front, one thread at a time. With the oldest
             // entry at 1000 and now at 4601, the difference of 3601 exceeds 3600, so that entry is
             // dequeued before the new one is added.
-            if (oldest != null && now - oldest.GetTimestamp() > 3600)
-                history.TryDequeue(out _);
+            lock (history)
+            {
+                while (history.TryPeek(out var oldest) && now - oldest.GetTimestamp() > 3600)
+                    history.TryDequeue(out _);
+            }
             // The ConcurrentQueue lets several threads enqueue at once without a lock.
             history.Enqueue(new LogEntry(source, now, level, message));
         }
@@ -235,14 +237,14 @@ namespace Logging
         public void WarnCode(string code)
         {
             string message = "Code: " + code;
-            logger.Error(message);
+            logger.Warn(message);
             Record(LogLevel.Warn, message);
         }
 
         public void WarnCodeData(string code, string data)
         {
             string message = "Code " + code + ". Data: " + data;
-            logger.Error(message);
+            logger.Warn(message);
             Record(LogLevel.Warn, message);
         }
 
