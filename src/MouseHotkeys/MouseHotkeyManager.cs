@@ -2,9 +2,9 @@
  * Runs a background STA thread that installs a native mouse hook and pumps messages. Wheel events
  * matching the opacity mouse-scroll hotkey go to Hcit.WindowManager.ScrollActiveWindow, and
  * handled events are marked with 1. Start creates the thread after several guards. The thread
- * records its id and hookHandle, loops until it receives message 18 or the app exits, then unhooks
- * and clears its fields. Stop posts 18 to the recorded thread id, so it does nothing until the
- * thread has stored that id.
+ * records its id and hookHandle, loops until it receives message 18, Stop is requested or the app
+ * exits, then unhooks and clears its fields. Stop posts 18 to the recorded thread id; before the
+ * thread has stored that id, the request alone makes the thread stop.
  */
 using Interop2;
 using System;
@@ -84,9 +84,10 @@ namespace MouseHotkeys
 			Logger.Info("Mouse hotkey thread started");
 			hotkeyThreadId = (int)NativeMethods.rcMZ();
 			hookHandle = NativeMethods.ic0V(14, HookProc, NativeMethods.Lc0d(IntPtr.Zero), 0u);
+			Thread.MemoryBarrier();
 			while (true)
 			{
-				if (ShellApplication.IsExiting())
+				if (ShellApplication.IsExiting() || unloadRequested)
 				{
 					break;
 				}
@@ -110,7 +111,7 @@ namespace MouseHotkeys
 
 		public static void Stop()
 		{
-			if (hotkeyThreadId == 0)
+			if (hotkeyThreadId == 0 && hotkeyThread == null)
 			{
 				Logger.Info("Already unloaded");
 				return;
@@ -121,6 +122,12 @@ namespace MouseHotkeys
 				return;
 			}
 			unloadRequested = true;
+			Thread.MemoryBarrier();
+			if (hotkeyThreadId == 0)
+			{
+				Logger.Info("Unload requested before hotkey thread was ready");
+				return;
+			}
 			if (!NativeMethods.Mc0u((uint)hotkeyThreadId, 18u, UIntPtr.Zero, IntPtr.Zero))
 			{
 				Logger.ErrorAndNotify("Post thread message failed", false);
