@@ -185,6 +185,11 @@ namespace OBS
                 Log.X43K($"RunInUiThread: There was timeout (more than {15000}ms) in RunInUiThread() for action: {actionFn.Method?.Name}, action status: {operation?.Status}, priority: {operation?.Priority}, interrupting the dispatcher UI thread to avoid UI freeze", false);
                 S3.YA.J4W().Dispatcher.Thread.Interrupt();
             }
+            else
+            {
+                // Disposed only when set; after a timeout the action may still set it.
+                taskDispatcherOperationCompleted.Dispose();
+            }
         }
 
         /// <summary>
@@ -251,6 +256,7 @@ namespace OBS
             {
                 // This wait has no time limit, unlike the 15000 ms waits elsewhere.
                 taskOperationCompleted.WaitOne();
+                taskOperationCompleted.Dispose();
             }
             finally
             {
@@ -317,6 +323,11 @@ namespace OBS
             {
                 Log.X43K($"There was timeout (more than {15000}ms) in RunActionInThreadQueue() for action: {actionFn.Method?.Name}", false);
                 S3.YA.J4W().Dispatcher.Thread.Interrupt();
+            }
+            else
+            {
+                // Disposed only when set; after a timeout the action may still set it.
+                taskDispatcherOperationCompleted.Dispose();
             }
         }
         
