@@ -217,6 +217,7 @@ namespace OJP
             if (briroTix.D2W() is Vgy window)
             {
                 window.LocationChanged -= Wma;
+                window.Closing -= OwnerWindow_Closing;
             }
         }
 
