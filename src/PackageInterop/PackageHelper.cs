@@ -28,6 +28,9 @@ namespace PackageInterop
         [DllImport("kernel32.dll", EntryPoint = "GetCurrentPackageFullName", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern int GetCurrentPackageFullName(ref int pPackageFullNameLength, System.Text.StringBuilder pPackageFullName);
 
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         /// <summary>
         /// Determines whether the application is running in a packaged environment.
         /// </summary>
@@ -156,10 +159,19 @@ namespace PackageInterop
                 if (path == null)
                     return null;
 
-                var img = new Bitmap(path);
+                using var img = new Bitmap(path);
                 // The icon is built from the bitmap's HICON handle, at the size at which the file
                 // was loaded.
-                return Icon.FromHandle(img.GetHicon());
+                var hIcon = img.GetHicon();
+                try
+                {
+                    using var tmp = Icon.FromHandle(hIcon);
+                    return (Icon)tmp.Clone();
+                }
+                finally
+                {
+                    DestroyIcon(hIcon);
+                }
 
             }
             catch (Exception)
