@@ -665,7 +665,9 @@ namespace Platform
         // The token is opened for query only; any exception while opening it or reading the
         // identity returns null, and finally closes the token whenever one was obtained.
         Interop2.NativeMethods.OpenProcessToken(process.Handle, 8u, out token); // TOKEN_QUERY
-        string name = new WindowsIdentity(token).Name;
+        string name;
+        using (WindowsIdentity identity = new WindowsIdentity(token))
+          name = identity.Name;
         // Drops the domain part, so "DOMAIN\name" becomes "name".
         return name.Contains("\\") ? name.Substring(name.IndexOf("\\") + 1) : name;
       }
@@ -687,7 +689,8 @@ namespace Platform
         // Reading Handle throws for a process that exists but can't be opened, so it also reports
         // false; an id with no running process throws ArgumentException and is reported false as
         // well.
-        return System.Diagnostics.Process.GetProcessById(processId).Handle != IntPtr.Zero;
+        using (System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(processId))
+          return process.Handle != IntPtr.Zero;
       }
       catch (System.ComponentModel.Win32Exception)
       {
@@ -710,7 +713,9 @@ namespace Platform
       searcher.Query.QueryString = "SELECT * FROM Win32_Process WHERE Name = \"" + escapedName + "\"";
 
       int count = 0;
-      foreach (ManagementObject process in searcher.Get())
+      using (searcher)
+      using (ManagementObjectCollection results = searcher.Get())
+      foreach (ManagementObject process in results)
       {
         try
         {
@@ -725,6 +730,10 @@ namespace Platform
         {
           // A process whose owner can't be read is logged and skipped, not counted.
           logger.WarnMessage("Failed to get the username for process via managementObject. Exception: " + ex.Message);
+        }
+        finally
+        {
+          process.Dispose();
         }
       }
       return count;
@@ -878,7 +887,14 @@ namespace Platform
       nint region = Interop2.NativeMethods.CreateRectRgn(0, 0, 0, 0);
       // An empty region is created for GetWindowRgn to fill, and the result is true unless that
       // call returns 2.
-      return Interop2.NativeMethods.GetWindowRgn(hWnd, region) != 2;
+      try
+      {
+        return Interop2.NativeMethods.GetWindowRgn(hWnd, region) != 2;
+      }
+      finally
+      {
+        Interop2.NativeMethods.DeleteObject(region);
+      }
     }
 
     public static bool RemoveWindowExStyle(nint hWnd, uint styles)
