@@ -76,7 +76,10 @@ namespace R8e
             byte[] bytes = new System.Text.ASCIIEncoding().GetBytes(json);
             request.ContentType = "application/json";
             request.ContentLength = bytes.Length;
-            request.GetRequestStream().Write(bytes, 0, bytes.Length);
+            using (Stream requestStream = request.GetRequestStream())
+            {
+                requestStream.Write(bytes, 0, bytes.Length);
+            }
         }
 
         public static string T8T(this HttpWebRequest request)
