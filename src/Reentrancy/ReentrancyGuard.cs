@@ -34,8 +34,14 @@ namespace Reentrancy
                     // The flag is set before the action starts, so a Run reached from within the
                     // action finds running true and returns without doing anything.
                     running = true;
-                    action();
-                    running = false;
+                    try
+                    {
+                        action();
+                    }
+                    finally
+                    {
+                        running = false;
+                    }
                 }
             }
         }
