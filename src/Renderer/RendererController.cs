@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Renderer
 {
@@ -135,12 +136,11 @@ namespace Renderer
 
                 Stopwatch stopwatch = Stopwatch.StartNew();
                 // This polls in a tight loop. If the helper is gone within five seconds, the
-                // method returns here, so the pipe close and the suspended reset below are not run
-                // on that path.
+                // loop ends early, and the pipe close and the suspended reset below still run.
                 while (stopwatch.Elapsed.TotalSeconds <= 5)
                 {
                     if (!IsProcessAlive())
-                        return;
+                        break;
                 }
             }
             // The pipe is null if no connection was ever made or if an earlier Stop already
@@ -158,8 +158,8 @@ namespace Renderer
                 pipe = null;
             }
 
-            // Reached when the helper did not exit within the wait, or when it was never alive, in
-            // which case the check fails again and nothing is killed.
+            // The helper is killed only if it is still running after the wait; if it exited or
+            // was never alive, the check fails and nothing is killed.
             if (IsProcessAlive())
             {
                 try
@@ -261,6 +261,11 @@ namespace Renderer
                     pipe.Close();
                     return false;
                 }
+                if (!connected)
+                {
+                    pipe.Close();
+                    pipe = null;
+                }
                 return connected;
             }
             catch (Exception e)
@@ -357,7 +362,17 @@ namespace Renderer
                         scale,
                         refreshTimeMS);
 
-                if (!StartProcess())
+                bool started;
+                try
+                {
+                    started = StartProcess();
+                }
+                catch (Exception e)
+                {
+                    log.FatalException(e);
+                    return false;
+                }
+                if (!started)
                     return false;
 
                 if (!ConnectPipe())
@@ -434,13 +449,15 @@ namespace Renderer
             // a byte array.
             Marshal.Copy(messagePointer, messageBuffer, 0, messageSize);
 
+            Task writeTask;
             AutoResetEvent completedEvent = new AutoResetEvent(false);
             try
             {
                 // The continuation sets the event once the write finishes, whether it succeeded or
                 // faulted. Exceptions raised when the write begins, including a null pipe, are
                 // caught below and return false.
-                pipe.WriteAsync(messageBuffer, 0, messageSize).GetAwaiter().OnCompleted(() => completedEvent.Set() );
+                writeTask = pipe.WriteAsync(messageBuffer, 0, messageSize);
+                writeTask.GetAwaiter().OnCompleted(() => completedEvent.Set() );
             }
             catch (Exception e)
             {
@@ -465,6 +482,12 @@ namespace Renderer
                     log.ErrorException(e);
                 }
                 Thread.Sleep(500);
+                return false;
+            }
+            if (writeTask.IsFaulted || writeTask.IsCanceled)
+            {
+                log.WarnFormatted("Failed to send message to the RendererManager process. Error: {0}", writeTask.Exception?.GetBaseException().Message);
+                return false;
             }
             return true;
         }
