@@ -72,8 +72,9 @@ namespace SettingsWizard
                     TipsWindow.ShowIfEnabled();
 
                     // Use only once after Settings wizard closes
-                    messageTimer!.Stop();
-                    messageTimer = null;
+                    ((DispatcherTimer)o!).Stop();
+                    if (ReferenceEquals(messageTimer, o))
+                        messageTimer = null;
                 };
                 messageTimer.Start();
             };
