@@ -65,9 +65,10 @@ namespace SettingsWizard
                 return;
             }
 
-            delayTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
-            delayTimer.Tick += (o, args) => { LNe.kNY(); delayTimer.Stop(); delayTimer = null; };
-            delayTimer.Start();
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
+            delayTimer = timer;
+            timer.Tick += (o, args) => { LNe.kNY(); timer.Stop(); if (delayTimer == timer) { delayTimer = null; } };
+            timer.Start();
         }
 
 
