@@ -687,7 +687,10 @@ namespace ShrinkBox {
                                         this.UpdateCursorAt(targetPoint.X, targetPoint.Y);
                                         // Other messages update the cursor right away, and start a
                                         // non-forced element reload at most once every 500 ms.
-                                        if (!this.mapperRefreshStopwatch.IsRunning || this.mapperRefreshStopwatch.Elapsed.Milliseconds >= 500) {
+                                        if (this.mapperRefreshStopwatch == null) {
+                                            this.mapperRefreshStopwatch = new System.Diagnostics.Stopwatch();
+                                        }
+                                        if (!this.mapperRefreshStopwatch.IsRunning || this.mapperRefreshStopwatch.Elapsed.TotalMilliseconds >= 500) {
                                             this.elementMapper?.ReloadElements(() => {
                                                 base.Dispatcher.BeginInvoke(new Action(() => {
                                                     if (this.GetState().IsLivePreview() && this.GetState().IsInteractive()) {
@@ -1336,6 +1339,10 @@ namespace ShrinkBox {
         /// </summary>
         private bool RegisterThumbnail(out string errorMessage) {
             errorMessage = null;
+            if (this.thumbnailHandle != IntPtr.Zero) {
+                NativeMethods.DwmUnregisterThumbnail(this.thumbnailHandle);
+                this.thumbnailHandle = IntPtr.Zero;
+            }
             int result = NativeMethods.DwmRegisterThumbnail(this.GetWindowHandle(), this.GetState().GetWindowItem().Handle(), out this.thumbnailHandle);
             if (result != 0) {
                 errorMessage = "DwmRegisterThumbnail failed with error " + result.ToString();
