@@ -40,7 +40,11 @@ namespace Timers
         /// <summary>
         /// Creates a pausable timer with the specified interval and priority.
         /// </summary>
-        public ResettableDispatcherTimer(TimeSpan interval, DispatcherPriority priority, EventHandler callback, Dispatcher dispatcher) : base(interval, priority, callback, dispatcher) => Tick += UpdateLastCallTime;
+        public ResettableDispatcherTimer(TimeSpan interval, DispatcherPriority priority, EventHandler callback, Dispatcher dispatcher) : base(interval, priority, callback, dispatcher)
+        {
+            userDefinedInvl = interval;
+            Tick += UpdateLastCallTime;
+        }
 
         /// <summary>
         /// Starts the timer and resets the recorded call and pause times.
@@ -103,6 +107,7 @@ namespace Timers
                 // 6 s. The pause stamp is then cleared, so a second Resume without a new Pause
                 // uses the full 10 s.
                 Interval = userDefinedInvl - (pauseTimeStamp - lastCallTimeStamp);
+                lastCallTimeStamp = DateTime.Now - (pauseTimeStamp - lastCallTimeStamp);
                 pauseTimeStamp = DateTime.MinValue;
             }
             Start();
