@@ -164,7 +164,7 @@ namespace TrayMenu
             // t498 returns true.
             if (S3.YA.i4P().t498(!S3.YA.i4P().w49U(), BriroTix.Settings.mqb().General.IsRunAsAdmin))
             {
-                StartWithWindowsItem.IsChecked = !S3.YA.i4P().w49U();
+                StartWithWindowsItem.IsChecked = S3.YA.i4P().w49U();
             }
         }
 
