@@ -159,9 +159,9 @@ public static class R8B
     public static void x8w()
     {
         TC2().Close();
-        // The replacement is created without the close callback that z8u passes, so
-        // OnToolbarClosed is not wired to it.
-        SetToolbar(new BgE(false, null));
+        // The replacement is created with the same close callback that z8u passes, so
+        // OnToolbarClosed stays wired to it.
+        SetToolbar(new BgE(false, OnToolbarClosed));
     }
 
     /// <summary>
@@ -246,8 +246,8 @@ public static class R8B
         // Unless jjq holds, the cursor must also be over the window itself or over the mini bar,
         // so moving onto the bar keeps the hover.
         if (!window.jjq() & hovered)
-            hovered = GetCursorWindowHandle() == window.XVV()
-                      || GetCursorWindowHandle() == KCl().W38();
+            hovered = d4ee.O4lA.EvV() == window.XVV()
+                      || d4ee.O4lA.EvV() == KCl().W38();
         return hovered;
     }
 
