@@ -55,7 +55,7 @@ namespace UserNotifications
                     };
                 }
 
-                base.Show(new NotificationContent { Title = title, Message = content, Type = type }, "", expirationTime, onClick, onClose);
+                base.Show(new NotificationContent { Title = title, Message = content, Type = type }, area, expirationTime, onClick, onClose);
             }
 
             cBa.xBP(show, "UR7TP", false, DispatcherPriority.ApplicationIdle);
