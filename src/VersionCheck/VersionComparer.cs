@@ -38,7 +38,7 @@ namespace VersionCheck
                     return false;
                 if (!int.TryParse(candidateParts[i], out int candidateNumber))
                     return false;
-                string currentPart = currentParts[i];
+                string currentPart = i < currentParts.Length ? currentParts[i] : "0";
                 if (!int.TryParse(currentPart, out int currentNumber))
                 {
                     logger.ErrorAndNotify("Failed to parse sub version from " + currentPart + ". Sub version: " + currentPart, false);
