@@ -98,6 +98,9 @@ namespace W4T3
 
             void AddElement()
             {
+                // Another queued add for the same owner may already have run in this cycle. It is
+                // replaced, so the element returned last is the one that is tracked.
+                elements.Remove(FindElement(owner));
                 elements.Add(returnControl);
                 returnControl.w4Zf();
             }
@@ -105,19 +108,20 @@ namespace W4T3
 
             // With no tracked elements the loop thread has exited or is about to, so a queued
             // action would never run. The element is added directly and the loop restarted.
-            if (elements.Count == 0)
-            {
-                AddElement();
-                s41U();
-                return returnControl;
-            }
-
-
-            //Adding to our elements list might not be thread-safe, since the update thread's foreach may 
-            //be iterating over all these windows at the same time that iteration occurs.  
-            //We'll do the list.Add within the update thread
+            // The check runs under the same lock as the loop's queued actions.
             lock (pendingActions)
             {
+                if (elements.Count == 0)
+                {
+                    AddElement();
+                    s41U();
+                    return returnControl;
+                }
+
+
+                //Adding to our elements list might not be thread-safe, since the update thread's foreach may 
+                //be iterating over all these windows at the same time that iteration occurs.  
+                //We'll do the list.Add within the update thread
                 pendingActions.Add(AddElement);
             }
 
@@ -258,29 +262,35 @@ namespace W4T3
 
         public void W41I(IntPtr windowHandle)
         {
-            // Static windows are kept once per handle.
-            if (FindStaticElement(windowHandle) != null)
+            lock (staticElements)
             {
-                return;
+                // Static windows are kept once per handle.
+                if (FindStaticElement(windowHandle) != null)
+                {
+                    return;
+                }
+
+
+                staticElements.Add(new Q4Zt.M4Zb(windowHandle));
             }
-
-
-            staticElements.Add(new Q4Zt.M4Zb(windowHandle));
         }
 
 
         public void q41i(IntPtr windowHandle)
         {
-            var staticElement = FindStaticElement(windowHandle);
-
-
-            if (staticElement == null)
+            lock (staticElements)
             {
-                return;
+                var staticElement = FindStaticElement(windowHandle);
+
+
+                if (staticElement == null)
+                {
+                    return;
+                }
+
+
+                staticElements.Remove(staticElement);
             }
-
-
-            staticElements.Remove(staticElement);
         }
 
 
@@ -336,12 +346,16 @@ namespace W4T3
                         obstacles.AddRange(elements);
 
 
-                        foreach (var staticElement in staticElements)
+                        // Locked like W41I and q41i, which change the list from other threads.
+                        lock (staticElements)
                         {
-                            staticElement.v41V();
+                            foreach (var staticElement in staticElements)
+                            {
+                                staticElement.v41V();
 
 
-                            obstacles.Add(staticElement);
+                                obstacles.Add(staticElement);
+                            }
                         }
 
 
@@ -448,7 +462,19 @@ namespace W4T3
                     var acceptedForAutoMove = false;
 
 
-                    switch (current.CurrentControlType)
+                    int controlType;
+                    try
+                    {
+                        controlType = current.CurrentControlType;
+                    }
+                    catch (COMException ex)
+                    {
+                        log.f43Y("Failed to get the control type of the current element. Exception: " + ex.Message);
+                        controlType = 0;
+                    }
+
+
+                    switch (controlType)
                     {
                         case GroupControlTypeId:
                         {
@@ -590,6 +616,8 @@ namespace W4T3
             foreach (var tracked in trackedElements)
             {
                 var bestDistance = -1;
+                var bestX = newX;
+                var bestY = newY;
 
 
                 for (var choice = 1; choice <= 8; choice++)
@@ -842,15 +870,18 @@ namespace W4T3
                         }
 
 
-                        // Later directions start from this spot, which is already free, so they
-                        // keep it.
-                        newX = candidateX;
-                        newY = candidateY;
+                        // Later directions start from the same position, so the nearest free
+                        // spot is kept until all directions are tried.
+                        bestX = candidateX;
+                        bestY = candidateY;
 
 
-                        // A zero distance ends the search at once.
-                        if (bestDistance == 0)
+                        // A zero distance, or any free spot for a preference other than Auto,
+                        // ends the search at once.
+                        if ((bestDistance == 0) || (element.Y4OK().PreferredLocation != toh.Oow.Auto))
                         {
+                            newX = bestX;
+                            newY = bestY;
                             return true;
                         }
                     }
@@ -859,6 +890,8 @@ namespace W4T3
 
                 if (foundPosition)
                 {
+                    newX = bestX;
+                    newY = bestY;
                     return true;
                 }
 
@@ -981,8 +1014,8 @@ namespace W4T3
                         }
 
 
-                        if (((left >= windows[above].GwN()) && (width <= windows[above].lwj()) &&
-                             (top >= windows[above].SwS())) && (height <= windows[above].FhX()))
+                        if (((left >= windows[above].GwN()) && (left + width <= windows[above].GwN() + windows[above].lwj()) &&
+                             (top >= windows[above].SwS())) && (top + height <= windows[above].SwS() + windows[above].FhX()))
                         {
                             covered = true;
                             break;
