@@ -50,8 +50,9 @@ namespace WebTools {
             // one byte per character, so the length equals the character count.
             req.ContentType = "application/json";
             req.ContentLength = buf.Length;
-            var stream = req.GetRequestStream();
-            stream.Write(buf, 0, buf.Length);
+            using (var stream = req.GetRequestStream()) {
+                stream.Write(buf, 0, buf.Length);
+            }
         }
 
         public static string Describe(this HttpWebRequest a) => $"{a.Method}: {a.Address}";
