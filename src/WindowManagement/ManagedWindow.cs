@@ -1440,7 +1440,7 @@ namespace WindowManagement
                 SetRendererCrashCount(RendererCrashCount() + 1);
                 if (RendererCrashCount() < 5)
                 {
-                    EnableGlassMode(null, null, false, false);
+                    EnableGlassMode(null, null, true, false);
                     return;
                 }
 
@@ -3934,13 +3934,14 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// Writes the saved style back and clears the saved value; on failure the flag stays set
-        /// and the saved style is kept.
+        /// Writes the saved style back, or the current style without 0x20 when none is saved, and
+        /// clears the saved value; on failure the flag stays set and the saved style is kept.
         /// </summary>
         private bool DisableClickThrough()
         {
             Logger.Info("Disabling click through mode");
-            if (WindowNative.SetWindowExStyle(Handle(), savedExtendedStyle) == 0)
+            var restoreStyle = savedExtendedStyle != 0u ? savedExtendedStyle : WindowNative.GetWindowExStyle(Handle()) & ~0x20u;
+            if (WindowNative.SetWindowExStyle(Handle(), restoreStyle) == 0)
             {
                 ShellApplication.GetNotifier().ShowError(Tx.T("Failed to enable click-through") + " Error: Win32Wrapper.SetWindowExStyle(...) failed", null, null, null, false);
                 return false;
