@@ -20,8 +20,8 @@ namespace WpfExtensions
 
 		/// <summary>
 		/// Returns IntPtr.Zero when the popup is closed or no presentation source is found. This
-		/// reads the source of the popup element itself, while GetPopupChildHandle and MovePopup
-		/// use its Child.
+		/// reads the source of the popup's Child, as GetPopupChildHandle and MovePopup
+		/// also do.
 		/// </summary>
 		public static IntPtr GetPopupHandle(this Popup popup)
 		{
@@ -29,7 +29,7 @@ namespace WpfExtensions
 			{
 				return IntPtr.Zero;
 			}
-			return ((System.Windows.Interop.HwndSource)PresentationSource.FromVisual(popup))?.Handle ?? IntPtr.Zero;
+			return ((System.Windows.Interop.HwndSource)PresentationSource.FromVisual(popup.Child))?.Handle ?? IntPtr.Zero;
 		}
 
 		public static IntPtr GetPopupChildHandle(this Popup popup)
