@@ -231,7 +231,7 @@ namespace a4nQ
             try
             {
                 string runKeyPath = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
-                RegistryKey runKey = Registry.CurrentUser.OpenSubKey(runKeyPath, false);
+                using RegistryKey runKey = Registry.CurrentUser.OpenSubKey(runKeyPath, false);
                 if (runKey == null)
                 {
                     throw new Exception("Failed in OpenSubKey for \"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run\"");
@@ -251,7 +251,7 @@ namespace a4nQ
             try
             {
                 string runKeyPath = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
-                RegistryKey runKey = Registry.CurrentUser.OpenSubKey(runKeyPath, true);
+                using RegistryKey runKey = Registry.CurrentUser.OpenSubKey(runKeyPath, true);
                 if (runKey == null)
                 {
                     throw new Exception("Failed in OpenSubKey for \"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run\"");
@@ -413,6 +413,7 @@ namespace a4nQ
             {
                 Log.f43Y(
                     $"The request to download installation file was failed due to HttpRequestException. Exception: {exception}");
+                TryDeleteFile(targetSetupPath);
                 if (!silentInstall)
                 {
                     S3.YA.K45().vW0(string.Format(Tx.T("_BRIROTIX_UPDATE_FAILED_DOWNLOAD_UNEXPECTED_NOTIFICATION_"),
@@ -425,7 +426,20 @@ namespace a4nQ
             {
                 Log.r43X(
                     $"There was unexpected error while installing updates. Exception: {exception2}", false);
+                TryDeleteFile(targetSetupPath);
                 throw;
+            }
+        }
+
+        private static void TryDeleteFile(string path)
+        {
+            try
+            {
+                File.Delete(path);
+            }
+            catch (Exception exception)
+            {
+                Log.f43Y($"Failed to delete file \"{path}\". Exception: {exception}");
             }
         }
 
@@ -445,7 +459,7 @@ namespace a4nQ
                                 $"$sp='{escapedSetupPath}';" +
                                 "$p=Start-Process -FilePath $sp -ArgumentList '/verysilent /noautostart' -Wait -PassThru;" +
                                 "$a=if($p.ExitCode -eq 0){'app_update_complete'}else{'app_update_failed'};" +
-                                "Start-Process 'C:\\Program Files\\BriroTix\\BriroTix.exe' -ArgumentList $a -WindowStyle Hidden;" +
+                                $"Start-Process '{Environment.ProcessPath.Replace("'", "''")}' -ArgumentList $a -WindowStyle Hidden;" +
                                 "Remove-Item -Path $sp -Force",
                     UseShellExecute = false,
                     CreateNoWindow = true,
@@ -566,7 +580,7 @@ namespace a4nQ
 
         private bool RunSchtasks(string arguments, string operationName)
         {
-            Process process = new Process()
+            using Process process = new Process()
             {
                 StartInfo = new ProcessStartInfo()
                 {
@@ -581,6 +595,14 @@ namespace a4nQ
             try
             {
                 if (!process.Start())
+                {
+                    S3.YA.K45().vW0("Operation \"" + operationName + "\" Failed", null, null, null, false);
+                    return false;
+                }
+
+                // Deleting a task that was never created exits non-zero as well, so only a create is judged by its exit code.
+                process.WaitForExit();
+                if (process.ExitCode != 0 && arguments.StartsWith("/create"))
                 {
                     S3.YA.K45().vW0("Operation \"" + operationName + "\" Failed", null, null, null, false);
                     return false;
