@@ -488,7 +488,7 @@ namespace sO4
 			{
 				frVs.TrVZ.RrI3(this.mUu().JBX(), "PROP_BRIROTIX_SHRINK_TASKBAR_BUTTON", new IntPtr(1));
 			}
-			frVs.TrVZ.RrI3(this.mUu().JBX(), "PROP_BRIROTIX_SHRINK_IS_LIVE_PREVIEW", new IntPtr(1));
+			frVs.TrVZ.RrI3(this.mUu().JBX(), "PROP_BRIROTIX_SHRINK_IS_LIVE_PREVIEW", new IntPtr(this.IUj() ? 1 : 0));
 			if (this.wasMaximized)
 			{
 				frVs.TrVZ.RrI3(this.mUu().JBX(), "PROP_BRIROTIX_SHRINK_WIN_MAXIMIZED", new IntPtr(1));
@@ -1391,7 +1391,7 @@ namespace sO4
 				return;
 			}
 			BOS.Log.Info(string.Format("Moving the original window to non-offscreen position on the monitor where the shrink is: {0}, {1}", this.lastMonitor.gryT.Left, this.lastMonitor.gryT.Top));
-			frVs.TrVZ.MrVd(this.mUu().JBX(), IntPtr.Zero, 0, 0, 0, 0, 1045);
+			frVs.TrVZ.MrVd(this.mUu().JBX(), IntPtr.Zero, this.lastMonitor.gryT.Left, this.lastMonitor.gryT.Top, 0, 0, 1045);
 		}
 
 		public void hOF()
@@ -1614,7 +1614,7 @@ namespace sO4
 			}
 			if (this.pQI())
 			{
-				this.iUR();
+				this.fUZ(null);
 			}
 			this.RestoreOriginalMinimized();
 			frVs.TrVZ.rrVz(this.mUu().JBX(), 0);
