@@ -1486,7 +1486,7 @@ namespace y4eq
 
             // A focused active shrink window is mapped to the window it stands for. The result is
             // null if that target is not listed.
-            if (windowItem.mhF() && windowItem.kjs().u9G() && windowItem.kjs().K9W() != null)
+            if (windowItem.mhF() && (windowItem.kjs()?.u9G() ?? false) && windowItem.kjs().K9W() != null)
             {
                 // Shrink window in focus, get actual target hwnd
                 windowItem = O4eI(windowItem.kjs().K9W().yLe());
