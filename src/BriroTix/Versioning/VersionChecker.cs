@@ -32,9 +32,7 @@ namespace BriroTix.Versioning
 					return false;
 				}
 
-				// currentVersion must have at least as many parts as latestVersion, or indexing
-				// throws.
-				string currentPart = currentParts[i];
+				string currentPart = i < currentParts.Length ? currentParts[i] : "0";
 				if (!int.TryParse(currentPart, out int current))
 				{
 					LOG.Error("Failed to parse sub version from " + currentVersion + ". Sub version: " + currentPart);
