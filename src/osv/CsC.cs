@@ -462,13 +462,13 @@ namespace LyG
                 return;
             }
             NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_ENABLED", new IntPtr(1));
-            // Boolean flags are written only when true. A missing property reads back as zero,
+            // Boolean flags other than live preview are written only when true. A missing property reads back as zero,
             // which LoadWindowProps treats as false.
             if (GetWindowItem().IsHiddenFromTaskbar())
             {
                 NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_TASKBAR_BUTTON", new IntPtr(1));
             }
-            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_IS_LIVE_PREVIEW", new IntPtr(1));
+            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_IS_LIVE_PREVIEW", new IntPtr(IsLivePreview() ? 1 : 0));
             if (wasMaximized)
             {
                 NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_MAXIMIZED", new IntPtr(1));
