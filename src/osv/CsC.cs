@@ -1594,7 +1594,7 @@ namespace LyG
                 return;
             }
             log.Info(string.Format("Moving the original window to non-offscreen position on the monitor where the shrink is: {0}, {1}", pipMonitorInfo.WorkArea.Left, pipMonitorInfo.WorkArea.Top));
-            NativeMethods.SetWindowPos(GetWindowItem().Handle(), IntPtr.Zero, 0, 0, 0, 0, 1045);
+            NativeMethods.SetWindowPos(GetWindowItem().Handle(), IntPtr.Zero, pipMonitorInfo.WorkArea.Left, pipMonitorInfo.WorkArea.Top, 0, 0, 1045);
         }
 
         public void Minimize()
