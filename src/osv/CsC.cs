@@ -1818,7 +1818,7 @@ namespace LyG
             }
             if (IsInteractive())
             {
-                u1v();
+                DisableMouseInteract(null);
             }
             RestoreOriginalWindow();
             NativeMethods.ShowWindow(GetWindowItem().Handle(), 0);
