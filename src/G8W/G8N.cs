@@ -11,8 +11,8 @@ namespace G8W
     public static class G8N
     {
         /// <summary>
-        /// Returns the handle of the window that hosts the popup element itself, not its content. A
-        /// closed popup gives IntPtr.Zero.
+        /// Returns the handle of the popup's own window, read from its Child as P8S does. A closed
+        /// popup gives IntPtr.Zero.
         /// </summary>
         public static IntPtr P8a(this Popup popup)
         {
@@ -20,7 +20,7 @@ namespace G8W
             {
                 return IntPtr.Zero;
             }
-            IntPtr? hWnd = (PresentationSource.FromVisual(popup) as HwndSource)?.Handle;
+            IntPtr? hWnd = (PresentationSource.FromVisual(popup.Child) as HwndSource)?.Handle;
             if (!hWnd.HasValue)
             {
                 return IntPtr.Zero;
