@@ -16,12 +16,12 @@ namespace WindowTools {
         public static IntPtr GetHandle(this Popup p) {
             if (!p.IsOpen)
                 return IntPtr.Zero;
-            var hwnd = (HwndSource) PresentationSource.FromVisual(p);
+            var hwnd = (HwndSource) PresentationSource.FromVisual(p.Child);
             return hwnd?.Handle ?? IntPtr.Zero;
         }
 
         /// <summary>
-        /// Looks up the source of the popup's Child rather than of the Popup element itself.
+        /// Looks up the source of the popup's Child, as GetHandle does.
         /// </summary>
         public static IntPtr GetChildHandle(this Popup p) {
             if (!p.IsOpen)
