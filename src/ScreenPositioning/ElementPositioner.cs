@@ -90,13 +90,15 @@ namespace ScreenPositioning
     public override WpfScreenElement AddElement(Monitors.IMonitorPreference target, VirtualPositioning.IVirtualPosition screen, IntPtr handle, int x, int y)
     {
       // Only wrappers already in elements are found; one still waiting in pendingActions is not,
-      // so two calls for one target before the next pass build two wrappers.
+      // so two calls for one target before the next pass build two wrappers. The later queued add
+      // replaces the earlier one, so the target is tracked once, by the wrapper returned last.
       WpfScreenElement wpfScreenElement = this.FindElement(target);
       if (wpfScreenElement != null)
         return wpfScreenElement;
       wpfScreenElement = new WpfScreenElement(target, screen, handle, x, y, false);
       Action action = (Action) (() =>
       {
+        this.elements.Remove(this.FindElement(target));
         this.elements.Add(wpfScreenElement);
         wpfScreenElement.FcUS();
       });
@@ -122,6 +124,7 @@ namespace ScreenPositioning
         return;
       Action action = (Action) (() =>
       {
+        this.elements.Remove(this.FindElement(element.NcUb()));
         this.elements.Add(element);
         element.FcUS();
       });
