@@ -104,15 +104,18 @@ namespace ScreenPositioning
       });
       // An empty list means no pass is iterating, so the add runs here and a new thread starts;
       // otherwise the returned wrapper joins the list only when the next pass runs the queued
-      // action.
-      if (this.elements.Count == 0)
-      {
-        action();
-        this.StartMoverThread();
-        return wpfScreenElement;
-      }
+      // action. The check holds the lock the pass runs queued actions under, so a queued removal
+      // of the last overlay cannot empty the list between the check and the queuing.
       lock (this.pendingActions)
+      {
+        if (this.elements.Count == 0)
+        {
+          action();
+          this.StartMoverThread();
+          return wpfScreenElement;
+        }
         this.pendingActions.Add(action);
+      }
       return wpfScreenElement;
     }
 
@@ -128,14 +131,16 @@ namespace ScreenPositioning
         this.elements.Add(element);
         element.FcUS();
       });
-      if (this.elements.Count == 0)
-      {
-        action();
-        this.StartMoverThread();
-        return;
-      }
       lock (this.pendingActions)
+      {
+        if (this.elements.Count == 0)
+        {
+          action();
+          this.StartMoverThread();
+          return;
+        }
         this.pendingActions.Add(action);
+      }
     }
 
     public void StartMoverThread()
