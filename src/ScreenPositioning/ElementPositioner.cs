@@ -31,7 +31,8 @@ namespace ScreenPositioning
     /// </summary>
     private readonly List<Action> pendingActions = new List<Action>();
     /// <summary>
-    /// Windows keyed by handle that count as obstacles but are never moved.
+    /// Windows keyed by handle that count as obstacles but are never moved; changed and read
+    /// under a lock on this list.
     /// </summary>
     private readonly List<FzZ.WindowBounds> staticElements = new List<FzZ.WindowBounds>();
     /// <summary>
@@ -206,17 +207,23 @@ namespace ScreenPositioning
     public override void AddStaticElement(IntPtr handle)
     {
       // A handle already registered is ignored, so each window is an obstacle once.
-      if (this.FindStaticElement(handle) != null)
-        return;
-      this.staticElements.Add(new FzZ.WindowBounds(handle));
+      lock (this.staticElements)
+      {
+        if (this.FindStaticElement(handle) != null)
+          return;
+        this.staticElements.Add(new FzZ.WindowBounds(handle));
+      }
     }
 
     public override void RemoveStaticElement(IntPtr handle)
     {
-      FzZ.WindowBounds staticElement = this.FindStaticElement(handle);
-      if (staticElement == null)
-        return;
-      this.staticElements.Remove(staticElement);
+      lock (this.staticElements)
+      {
+        FzZ.WindowBounds staticElement = this.FindStaticElement(handle);
+        if (staticElement == null)
+          return;
+        this.staticElements.Remove(staticElement);
+      }
     }
 
     public override void HandleWindow(WindowManagement.ManagedWindow window)
@@ -260,10 +267,13 @@ namespace ScreenPositioning
             // by later ones.
             List<IAnchorPosition> positions = new List<IAnchorPosition>((IEnumerable<IAnchorPosition>) this.GetAutomationElements(out listChanged));
             positions.AddRange((IEnumerable<IAnchorPosition>) this.elements);
-            foreach (FzZ.WindowBounds staticElement in this.staticElements)
+            lock (this.staticElements)
             {
-              staticElement.UpdateBounds();
-              positions.Add((IAnchorPosition) staticElement);
+              foreach (FzZ.WindowBounds staticElement in this.staticElements)
+              {
+                staticElement.UpdateBounds();
+                positions.Add((IAnchorPosition) staticElement);
+              }
             }
             // The copy gives TryFindFreePosition its fallback start points, the positions of the
             // other overlays.
