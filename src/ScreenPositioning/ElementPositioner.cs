@@ -344,7 +344,17 @@ namespace ScreenPositioning
         if (inaDomElement.CurrentIsOffscreen == 0)
         {
           bool isTarget = false;
-          switch (inaDomElement.CurrentControlType)
+          int controlType;
+          try
+          {
+            controlType = inaDomElement.CurrentControlType;
+          }
+          catch (COMException ex)
+          {
+            this.logger.WarnMessage("Failed to get the control type of the current element. Exception: " + ex.Message);
+            controlType = 0;
+          }
+          switch (controlType)
           {
             // Type 50026 counts only with a non-empty name; without one, its children are searched
             // instead.
