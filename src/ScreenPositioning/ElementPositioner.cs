@@ -461,11 +461,12 @@ namespace ScreenPositioning
       // sets the next start to another overlay's position.
       foreach (WpfScreenElement allWpfScreenElement in allWpfScreenElements)
       {
-        // Stays -1 for non-Default sides, so every free attempt overwrites newLeft and newTop.
-        // Later attempts start from that free spot and meet no collision, so the first attempt
-        // that ends free decides the result. For Default, that repeat measures distance 0 and
-        // returns at once.
+        // Stays -1 for non-Default sides, where the first attempt that ends free decides the
+        // result. For Default, every attempt starts from the same place and the nearest free spot
+        // is kept until all attempts are tried.
         int bestDistance = -1;
+        int bestLeft = newLeft;
+        int bestTop = newTop;
         for (int attempt = 1; attempt <= 8; ++attempt)
         {
           bool outOfBounds = false;
@@ -608,15 +609,23 @@ namespace ScreenPositioning
             {
               if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
                 bestDistance = distance;
-              newLeft = left;
-              newTop = top;
-              if (bestDistance == 0)
+              bestLeft = left;
+              bestTop = top;
+              if (bestDistance == 0 || wpfScreenElement.NcUb().PreferredLocation != Locations.PreferredSide.Default)
+              {
+                newLeft = bestLeft;
+                newTop = bestTop;
                 return true;
+              }
             }
           }
         }
         if (foundPosition)
+        {
+          newLeft = bestLeft;
+          newTop = bestTop;
           return true;
+        }
         // When the entry is the overlay itself, the start stays unchanged for the next round.
         if (wpfScreenElement != allWpfScreenElement)
         {
