@@ -40,6 +40,20 @@ public class FeaturesTests
         Assert.Equal((1599, 500), (x, y));
     }
 
+    /// <summary>
+    /// With no preferred side the overlay takes the nearest free spot: left by 151 beats right by
+    /// 251, which is tried first.
+    /// </summary>
+    [Fact]
+    public void DefaultSideTakesTheNearestFreeSpot()
+    {
+        var overlay = new Overlay(PreferredSide.Default, x: 500, y: 500);
+        var obstacle = Obstacle(x: 450, y: 300, width: 300, height: 500);
+
+        Assert.True(TryFindFreePosition(overlay, obstacle, out int x, out int y));
+        Assert.Equal((349, 500), (x, y));
+    }
+
     private static WindowBounds Obstacle(int x, int y, int width, int height)
     {
         var obstacle = new WindowBounds(new IntPtr(2));
