@@ -708,13 +708,13 @@ namespace ScreenPositioning
                 otherWindowsListChanged = true;
                 return (IEnumerable<ScreenElements.AutomationScreenElement>) result;
               }
-              // Dropped when an earlier, non-minimized window has X and Top() at or before its
-              // left and top and a stored size at least its own. Example: at 100,100 with size
-              // 50x20, against a window at 0,0 sized 800x600, all four checks hold, so the control
-              // is dropped.
+              // Dropped when an earlier, non-minimized window contains it: X and Top() at or
+              // before its left and top, and the window's right and bottom edges at or past its
+              // own. Example: at 100,100 with size 50x20, against a window at 0,0 sized 800x600,
+              // all four checks hold, so the control is dropped.
               for (int otherIndex = windowIndex - 1; otherIndex >= 0; --otherIndex)
               {
-                if (!windows[otherIndex].IsMinimized() && left >= windows[otherIndex].X && width <= windows[otherIndex].StoredWidth() && top >= windows[otherIndex].Top() && height <= windows[otherIndex].StoredHeight())
+                if (!windows[otherIndex].IsMinimized() && left >= windows[otherIndex].X && left + width <= windows[otherIndex].X + windows[otherIndex].StoredWidth() && top >= windows[otherIndex].Top() && top + height <= windows[otherIndex].Top() + windows[otherIndex].StoredHeight())
                 {
                   covered = true;
                   break;
