@@ -69,29 +69,33 @@ namespace BriroTix.ToolBar
         public static void Initialize()
         {
             SetToolBar(new ToolBarArrowWindow());
-            // Callback given to the popup. It is ignored during an arrow hover. During a caption
-            // hover it clears the hovered window so the next tick stops the timer, and otherwise
-            // it resets the whole hover.
-            SetToolBarPopup(new WtToolbar(false, () =>
-            {
-                if (currentState is ImmediateHoverState)
-                {
-                    return;
-                }
-
-                if (currentState is TimerHoverState)
-                {
-                    SetHoveredWindow(null);
-                }
-                else
-                {
-                    ResetHover();
-                }
-            }));
+            SetToolBarPopup(new WtToolbar(false, OnPopupClosed));
 
             cursorPoint = new NativeMethods.NativePoint();
             timerState = new TimerHoverState();
             immediateState = new ImmediateHoverState();
+        }
+
+        /// <summary>
+        /// Callback given to the popup. It is ignored during an arrow hover. During a caption
+        /// hover it clears the hovered window so the next tick stops the timer, and otherwise it
+        /// resets the whole hover.
+        /// </summary>
+        private static void OnPopupClosed()
+        {
+            if (currentState is ImmediateHoverState)
+            {
+                return;
+            }
+
+            if (currentState is TimerHoverState)
+            {
+                SetHoveredWindow(null);
+            }
+            else
+            {
+                ResetHover();
+            }
         }
 
         /// <summary>
@@ -118,10 +122,9 @@ namespace BriroTix.ToolBar
 
         public static void ClosePopup()
         {
-            // The replacement popup is built with a null callback, not the one Initialize
-            // installs.
+            // The replacement popup gets the same callback that Initialize installs.
             ToolBarPopup().Close();
-            SetToolBarPopup(new WtToolbar(false, null));
+            SetToolBarPopup(new WtToolbar(false, OnPopupClosed));
         }
 
         public static void DismissToolBar()
