@@ -39,7 +39,7 @@ namespace BriroTix.ToolBar
 
         /// <summary>
         /// Computed once and cached. Refresh clears the cache only when no window is hovered and no
-        /// mode runs, so an active hover keeps comparing against the same ancestor.
+        /// mode runs.
         /// </summary>
         private static IntPtr ResolvedAncestor()
         {
@@ -218,10 +218,11 @@ namespace BriroTix.ToolBar
                         (cursorPoint.X >= window.StoredLeft() && !(cursorPoint.X > window.StoredLeft() + window.Width())));
 
             // Unless the window is click-through, the cursor must also resolve to the window itself or to the
-            // arrow window, so another window overlapping the strip does not count.
+            // arrow window, so another window overlapping the strip does not count. The ancestor is
+            // read afresh, since the ticks of a running hover call this too.
             if (!window.IsClickThroughEnabled() & isOver)
             {
-                isOver = ((ResolvedAncestor() == window.Handle()) || (ResolvedAncestor() == ToolBar().GetWindowHandle()));
+                isOver = ((WindowManager.CursorTracker.GetResolvedAncestor() == window.Handle()) || (WindowManager.CursorTracker.GetResolvedAncestor() == ToolBar().GetWindowHandle()));
             }
 
             return isOver;
