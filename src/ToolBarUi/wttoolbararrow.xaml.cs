@@ -379,9 +379,10 @@ namespace ToolBarUi
                     }
                     else 
                     {
-                        // Target right edge minus the arrow's left edge (cursor X minus offset);
-                        // target X 100, width 800, cursor 600 and offset 31 give 331.
-                        GetTargetWindow().Settings().ToolBar.SideOffset = GetTargetWindow().X + GetTargetWindow().Width() - Hcit.WindowManager.CursorTracker.GetPoint().X + dragOffset.X;
+                        // Target right edge minus the arrow's right edge (cursor X minus offset
+                        // plus arrow width), as PositionArrow reads it back; target X 100, width
+                        // 800, arrow width 61, cursor 600 and offset 31 give 270.
+                        GetTargetWindow().Settings().ToolBar.SideOffset = GetTargetWindow().X + GetTargetWindow().Width() - (int)GetOriginalWidth() - Hcit.WindowManager.CursorTracker.GetPoint().X + dragOffset.X;
                     }
                     GetTargetWindow().Settings().ToolBar.HaveOffset = true;
                 }
