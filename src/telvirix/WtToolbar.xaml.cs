@@ -1,6 +1,6 @@
 using System;
 using System.Text;
-using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -1184,12 +1184,10 @@ namespace telvirix
             
             if (_currentWindowItem.ShrinkSession().IsOriginalHidden())
             {
-                QueueManager.EnsureRunInUiThread(() =>
+                QueueManager.EnsureRunInUiThread(async () =>
                 {
-                    // Force Toolbar to hide
-                    Thread.Sleep(500);
-                    // The sleep above runs inside the dispatched action, so the UI thread is
-                    // blocked for 500 ms before the toolbar hides.
+                    // Force Toolbar to hide, 500 ms later without blocking the UI thread
+                    await Task.Delay(500);
                     HideToolbar();
                 }, "KXFBH", false, DispatcherPriority.ApplicationIdle);
             }
