@@ -454,6 +454,11 @@ namespace BriroTix.UI.Settings.Views {
 				lock (this) {
 					Thread.Sleep(delayMilliseconds); // Let the window resize
 					Usy.QueueManager.EnsureRunInUiThread(() => {
+						// The overlay may have been closed during the delay, which clears the field.
+						if (this.overlayWindow == null) {
+							return;
+						}
+
 						this.overlayWindow.Show();
 						this.UpdateToolBarPosition();
 					}, "DG9E0", false, DispatcherPriority.ApplicationIdle);
