@@ -656,6 +656,7 @@ namespace BriroTix.UI.Settings.Views {
         }
 
         private void OpacityOnMouseAwayCheckbox_OnToggled(object sender, RoutedEventArgs e) {
+            if (!_inited) return;
             BriroTix.Settings.Instance.Features.OpacityMode.DisableWhenMouseAbove = OpacityOnMouseAwayCheckbox.IsOn;
             WindowManager.ApplyMouseAboveOpacity();
         }
