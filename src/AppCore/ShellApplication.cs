@@ -1355,9 +1355,9 @@ namespace AppCore
         }
 
         /// <summary>
-        /// No-op when the timer is already in the requested state. Enabling is skipped while the
-        /// timer is marked suspended, leaving ResumeTimers to turn it back on. Disabling a running
-        /// timer also clears the suspended mark.
+        /// Leaves the timer as it is when it is already in the requested state. Enabling is skipped
+        /// while the timer is marked suspended, leaving ResumeTimers to turn it back on. Disabling
+        /// also clears the suspended mark, so ResumeTimers does not turn the timer back on.
         /// </summary>
         public static void SetUpdateCheckEnabled(bool enable)
         {
@@ -1366,6 +1366,8 @@ namespace AppCore
             if (checkUpdatesTimer.IsEnabled == enable)
             {
                 // Already set
+                if (!enable)
+                    checkUpdatesSuspended = false;
                 return;
             }
 
