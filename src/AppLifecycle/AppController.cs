@@ -355,6 +355,7 @@ namespace AppLifecycle {
       }
       catch(System.Net.Http.HttpRequestException HttpRequestException) {
         _Log.WarnMessage($"The request to download installation file was failed due to HttpRequestException. Exception: {HttpRequestException}");
+        _TryDeleteFile(TargetSetupPath);
         if(!SilentInstall) {
           ShellApplication.GetNotifier().ShowError(
             string.Format(
@@ -367,7 +368,17 @@ namespace AppLifecycle {
       }
       catch(Exception UnknownException) {
         _Log.ErrorAndNotify($"There was unexpected error while installing updates. Exception: {UnknownException}", false);
+        _TryDeleteFile(TargetSetupPath);
         throw;
+      }
+    }
+
+    static void _TryDeleteFile(string FilePath) {
+      try {
+        File.Delete(FilePath);
+      }
+      catch(Exception ex) {
+        _Log.WarnMessage($"Failed to delete file \"{FilePath}\". Exception: {ex}");
       }
     }
 
