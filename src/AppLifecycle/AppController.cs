@@ -485,6 +485,13 @@ namespace AppLifecycle {
           ShellApplication.GetNotifier().ShowError("Operation \"" + Operation + "\" Failed", null, null, null, false);
           return false;
         }
+
+        // Deleting a task that was never created exits non-zero as well, so only a create is judged by its exit code.
+        process.WaitForExit();
+        if(process.ExitCode != 0 && vArgs.StartsWith("/create")) {
+          ShellApplication.GetNotifier().ShowError("Operation \"" + Operation + "\" Failed", null, null, null, false);
+          return false;
+        }
       }
       catch(Exception ex) {
         ShellApplication.GetNotifier().ShowException(ex, Operation);
