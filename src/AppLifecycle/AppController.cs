@@ -470,7 +470,7 @@ namespace AppLifecycle {
     }
 
     bool _RunSchTasks(string vArgs, string Operation) {
-      var process = new Process {
+      using var process = new Process {
         StartInfo = new ProcessStartInfo {
           WindowStyle = ProcessWindowStyle.Hidden,
           FileName = "schtasks",
@@ -504,7 +504,7 @@ namespace AppLifecycle {
     static bool _IsRegStartWithWindows() {
       try {
         string WindowsRunStartupPlacepath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
-        Microsoft.Win32.RegistryKey WindowsRunStartupKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(WindowsRunStartupPlacepath, false);
+        using Microsoft.Win32.RegistryKey WindowsRunStartupKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(WindowsRunStartupPlacepath, false);
         if(WindowsRunStartupKey == null)
           throw new Exception("Failed in OpenSubKey for \"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run\"");
 
@@ -521,7 +521,7 @@ namespace AppLifecycle {
       try {
         //NOTE: the name of the following path should not be changed because some of the installer sections wants to check this path to see if the is already setted up to start with windows.
         string WindowsRunStartupPlacepath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
-        Microsoft.Win32.RegistryKey WindowsRunStartupKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(WindowsRunStartupPlacepath, true);
+        using Microsoft.Win32.RegistryKey WindowsRunStartupKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(WindowsRunStartupPlacepath, true);
         if(WindowsRunStartupKey == null)
           throw new Exception("Failed in OpenSubKey for \"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run\"");
 
