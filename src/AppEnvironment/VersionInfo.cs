@@ -54,7 +54,8 @@ namespace AppEnvironment
             {
                 // Checks the current process token; under UAC, a non-elevated administrator
                 // account reports false.
-                WindowsPrincipal principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
+                using WindowsIdentity identity = WindowsIdentity.GetCurrent();
+                WindowsPrincipal principal = new WindowsPrincipal(identity);
                 _cachedIsRunningAsAdmin = principal.IsInRole(WindowsBuiltInRole.Administrator);
             }
 
