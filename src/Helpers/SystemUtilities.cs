@@ -135,8 +135,8 @@ namespace Helpers
             {
                 // Build numbers of 22000 and above count as Windows 11, so 19045 gives false and
                 // 22631 gives true.
-                int major = int.Parse((string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion")
-                    .GetValue("CurrentBuild"));
+                using var versionKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
+                int major = int.Parse((string)versionKey.GetValue("CurrentBuild"));
                 isWin11 = major >= 22000;
             }
             catch (Exception e)
