@@ -180,6 +180,11 @@ namespace Usy
 
 					ShellApplication.GetAppInstance().Dispatcher.Thread.Interrupt();
 				}
+				else
+				{
+					// Disposed only when set; after a timeout the action may still set it.
+					@event.Dispose();
+				}
 			}
 		}
 
@@ -274,6 +279,11 @@ namespace Usy
 				_log.FatalAndNotify($"There was timeout (more than {_UI_THREAD_WAIT_LIMIT_IN_MS}ms) in RunActionInThreadQueue() for action: {action.Method?.Name}", false);
 				ShellApplication.GetAppInstance().Dispatcher.Thread.Interrupt();
 			}
+			else
+			{
+				// Disposed only when set; after a timeout the action may still set it.
+				@event.Dispose();
+			}
 		}
 
 		public static void QueueOrRunAction(Action action, string actionName)
@@ -336,6 +346,7 @@ namespace Usy
 					// This wait has no time limit, unlike the other waiting paths; the finally
 					// clears _blockingWait even if the wait is interrupted.
 					@event.WaitOne();
+					@event.Dispose();
 				}
 				finally
 				{
