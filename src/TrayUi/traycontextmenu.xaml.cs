@@ -223,7 +223,7 @@ namespace TrayUi
             // the check is changed only when that call returns true.
             if (ShellApplication.GetAppManager().SetStartWithWindows(!ShellApplication.GetAppManager().StartsWithWindows(), Settings.Instance.General.IsRunAsAdmin))
             {
-                StartWithWindowsItem.IsChecked = !ShellApplication.GetAppManager().StartsWithWindows();
+                StartWithWindowsItem.IsChecked = ShellApplication.GetAppManager().StartsWithWindows();
             }
         }
 
