@@ -48,7 +48,7 @@ namespace NotificationService
                     Title = title,
                     Message = message,
                     Type = type
-                }, expirationTime: expirationTime, onClick: onClick, onClose: onClose);
+                }, areaName: areaName, expirationTime: expirationTime, onClick: onClick, onClose: onClose);
             }, "UR7TP", false, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         }
 
