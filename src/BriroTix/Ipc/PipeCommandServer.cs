@@ -77,6 +77,7 @@ namespace BriroTix.Ipc {
             }
 
             if (e != null) {
+                _pipeServer.Close();
                 throw e;
             }
 
