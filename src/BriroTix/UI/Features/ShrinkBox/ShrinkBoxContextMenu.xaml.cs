@@ -202,7 +202,7 @@ namespace BriroTix.UI.Features.ShrinkBox
         }
 
         /// <summary>
-        /// The SystemParameters subscription is static, so it outlives this instance.
+        /// The SystemParameters subscription is static, so it is removed first and stays subscribed only once.
         /// </summary>
         public ShrinkBoxContextMenu(LyG.PipSession shrinkBoxWindow)
         {
@@ -216,6 +216,7 @@ namespace BriroTix.UI.Features.ShrinkBox
 
             // Try and keep _menuDropAlignment disabled in case the effect is overwritten
             // during Windows display setting changes.
+            SystemParameters.StaticPropertyChanged -= SystemParameters_StaticPropertyChanged;
             SystemParameters.StaticPropertyChanged += SystemParameters_StaticPropertyChanged;
 
             this.shrinkBoxWindow = shrinkBoxWindow;
