@@ -34,14 +34,12 @@ using Notifications.Wpf;
 using NotificationService;
 using PackageInterop;
 using BriroTix.Ipc;
-using K4Ao;
-using Hcit;
-using ECL;
+using WindowManagement;
 using SettingsWizard;
 using SuggestProDialog;
 using TrayApp;
 using Unclassified.TxLib;
-using Usy;
+using ActionQueue;
 using Views;
 using BriroTix;
 using BriroTix.ToolBar;
@@ -470,7 +468,7 @@ namespace AppCore
                     // Parameter 1 marks it as previously unregistered. A null result from
                     // CreateWindowItem adds nothing. Initialize runs before the add and
                     // InitializeWindowItem after it.
-                    Usy.QueueManager.RunActionInThreadQueue2(() =>
+                    ActionQueue.QueueManager.RunActionInThreadQueue2(() =>
                     {
                         var windows = WindowManager.Windows;
                         if (windows.Contains(command.Handle))
@@ -498,18 +496,18 @@ namespace AppCore
                     }, "VJ29R", true);
                     break;
                 case CommandType.UnlistUnmanagedWindows:
-                    Usy.QueueManager.RunActionInThreadQueue2(WindowManager.UnlistUnmanagedWindows, "W1GCJ", true);
+                    ActionQueue.QueueManager.RunActionInThreadQueue2(WindowManager.UnlistUnmanagedWindows, "W1GCJ", true);
                     break;
                 case CommandType.SetOnTop:
                     // Parameter 1 sets the window on top and any other value clears it. The ?.
                     // skips handles the helper does not track.
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.SetOnTop(command.Parameter == 1, true, true), "DL05L", true, null);
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.SetOnTop(command.Parameter == 1, true, true), "DL05L", true, null);
                     break;
                 case CommandType.ToggleOnTop:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleOnTop(), "IOORW", true, null);
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleOnTop(), "IOORW", true, null);
                     break;
                 case CommandType.Shrink:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         var f = WindowManager.FindWindowItem(command.Handle);
                         if (f == null)
@@ -523,10 +521,10 @@ namespace AppCore
                     }, "EP6K6", true, null);
                     break;
                 case CommandType.ShrinkMinimizeToTaskbar:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ShrinkMinimizeToTaskbar(true), "MP7K1", true, null);
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ShrinkMinimizeToTaskbar(true), "MP7K1", true, null);
                     break;
                 case CommandType.ShowCropSelector:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         var f = WindowManager.FindWindowItem(command.Handle);
                         if (f == null)
@@ -536,16 +534,16 @@ namespace AppCore
                     }, "NXZLI", true, null);
                     break;
                 case CommandType.ToggleShrink:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleShrink(), "4CMY0", true, null);
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleShrink(), "4CMY0", true, null);
                     break;
                 case CommandType.ToggleShrinkMouseInteract:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleShrinkMouseInteract(), "74R9T", true, null);
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleShrinkMouseInteract(), "74R9T", true, null);
                     break;
                 case CommandType.ToggleShrinkCropEditor:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleShrinkCropEditor(), "IFF65", true, null);
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleShrinkCropEditor(), "IFF65", true, null);
                     break;
                 case CommandType.DarkMode:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         var f = WindowManager.FindWindowItem(command.Handle);
                         if (f == null)
@@ -559,10 +557,10 @@ namespace AppCore
                     }, "OPFVV", true, null);
                     break;
                 case CommandType.ToggleDarkMode:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleDarkMode(), "6T8SK", true, null);
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleDarkMode(), "6T8SK", true, null);
                     break;
                 case CommandType.Opacity:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         var f = WindowManager.FindWindowItem(command.Handle);
                         if (f == null)
@@ -577,26 +575,26 @@ namespace AppCore
                     }, "6G12F", true, null);
                     break;
                 case CommandType.ToggleOpacity:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleOpacity(), "8AOJS", true, null);
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleOpacity(), "8AOJS", true, null);
                     break;
                 case CommandType.ToggleClickThrough:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleClickThrough(), "0VHQP", true, null);
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleClickThrough(), "0VHQP", true, null);
                     break;
                 case CommandType.RequestOpacityLevel:
                     // The byte cast keeps only the low 8 bits of Parameter. Example: 300 becomes
                     // 44, and 255 passes through unchanged.
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.RequestOpacityLevel((byte)command.Parameter, null, null), "MEBJV", true, null);
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.RequestOpacityLevel((byte)command.Parameter, null, null), "MEBJV", true, null);
                     break;
                 case CommandType.AdjustOpacity:
                     // Unlike RequestOpacityLevel, the int Parameter is passed through without
                     // truncation.
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.AdjustOpacity(command.Parameter), "YLQYH", true, null);
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.AdjustOpacity(command.Parameter), "YLQYH", true, null);
                     break;
                 case CommandType.ClickThroughOpacity:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.SetClickThroughOpacity(command.Parameter == 1, null, null), "39GEU", true, null);
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.SetClickThroughOpacity(command.Parameter == 1, null, null), "39GEU", true, null);
                     break;
                 case CommandType.GlassMode:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         var f = WindowManager.FindWindowItem(command.Handle);
                         if (f == null)
@@ -610,21 +608,21 @@ namespace AppCore
                     }, "BAXF8", true, null);
                     break;
                 case CommandType.ToggleGlassMode:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleGlassMode(), "YZ0TV", true, null);
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() => WindowManager.FindWindowItem(command.Handle)?.ToggleGlassMode(), "YZ0TV", true, null);
                     break;
                 case CommandType.MinimizeWindow:
                     // Minimize and close go to the UI-thread helper at ApplicationIdle priority
                     // instead of the action queue, with the wait flag false.
-                    Usy.QueueManager.EnsureRunInUiThread(() => WindowManager.FindWindowItem(command.Handle)?.MinimizeWindow(true), "LCW6V", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => WindowManager.FindWindowItem(command.Handle)?.MinimizeWindow(true), "LCW6V", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.CloseWindow:
-                    Usy.QueueManager.EnsureRunInUiThread(() => WindowManager.FindWindowItem(command.Handle)?.CloseWindow(true), "O6QAX", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => WindowManager.FindWindowItem(command.Handle)?.CloseWindow(true), "O6QAX", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.MinimizeAllShrunkWindows:
                     // The bulk commands are request and response. Every path sends exactly one
                     // reply: Status carries the handle returned by WindowManager, and a null reply
                     // is sent when the call throws.
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         try
                         {
@@ -642,7 +640,7 @@ namespace AppCore
                     }, "DCGE0", true, null);
                     break;
                 case CommandType.MinimizePipWindows:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         try
                         {
@@ -660,7 +658,7 @@ namespace AppCore
                     }, "KP3M3", true, null);
                     break;
                 case CommandType.MinimizeAllWindows:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         try
                         {
@@ -678,7 +676,7 @@ namespace AppCore
                     }, "CF9XE", true, null);
                     break;
                 case CommandType.UntopAllWindows:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         try
                         {
@@ -696,7 +694,7 @@ namespace AppCore
                     }, "55R2L", true, null);
                     break;
                 case CommandType.UnshrinkAllWindows:
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         try
                         {
@@ -716,57 +714,57 @@ namespace AppCore
                 case CommandType.ReloadSettings:
                     // Reloads settings from storage so the helper picks up values the normal
                     // instance has saved.
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(ResetSettings, "WDOTF", true, null);
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(ResetSettings, "WDOTF", true, null);
                     break;
                 case CommandType.ApplyHighlightOption:
                     // Each apply, enable or refresh command reloads settings first. The message
                     // carries only an id, a handle and one number, so the helper must read the
                     // actual values from the saved settings.
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyHighlightOption(); }, "D615X", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyHighlightOption(); }, "D615X", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.ApplyDisableWhenMaximized:
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyDisableWhenMaximized(); }, "VSCGO", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyDisableWhenMaximized(); }, "VSCGO", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.RefreshHighlights:
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.RefreshHighlights(); }, "I5IFY", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.RefreshHighlights(); }, "I5IFY", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.SetCompactMode:
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.SetCompactMode(command.Parameter == 1); }, "HV4B8", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.SetCompactMode(command.Parameter == 1); }, "HV4B8", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.ApplyOpacityLevel:
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyOpacityLevel(); }, "K4U0P", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyOpacityLevel(); }, "K4U0P", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.ApplyMouseAboveOpacity:
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyMouseAboveOpacity(); }, "E775O", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyMouseAboveOpacity(); }, "E775O", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.EnableToolbar:
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.EnableToolbar(false, false); }, "7DP33", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.EnableToolbar(false, false); }, "7DP33", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.DisableToolbar:
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.DisableToolbar(false, false); }, "JLW9R", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.DisableToolbar(false, false); }, "JLW9R", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.RefreshToolbarPopup:
                     // The toolbar popup may not exist in the helper; ?. makes the refresh a no-op
                     // then.
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); ToolBarHoverController.ToolBarPopup()?.ApplyToolbarTheme(); }, "FCCYS", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); ToolBarHoverController.ToolBarPopup()?.ApplyToolbarTheme(); }, "FCCYS", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.ApplyTopMostState:
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyTopMostState(); }, "6E2HJ", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyTopMostState(); }, "6E2HJ", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.ClearToolbarState:
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); ToolBarHoverController.ToolBar()?.ApplyDefaultColor(); }, "XQKAO", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); ToolBarHoverController.ToolBar()?.ApplyDefaultColor(); }, "XQKAO", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.ResetToolbarPosition:
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); ToolBarHoverController.ToolBar()?.ApplyArrowThickness(); }, "IEOWV", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); ToolBarHoverController.ToolBar()?.ApplyArrowThickness(); }, "IEOWV", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.ApplyExclusionMode:
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyExclusionMode(); }, "R8XTL", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.ApplyExclusionMode(); }, "R8XTL", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.EnableGameModeCheck:
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.EnableGameModeCheck(); }, "N9G7F", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.EnableGameModeCheck(); }, "N9G7F", false, DispatcherPriority.ApplicationIdle);
                     break;
                 case CommandType.DisableGameModeCheck:
-                    Usy.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.DisableGameModeCheck(); }, "SCJBQ", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => { ResetSettings(); WindowManager.DisableGameModeCheck(); }, "SCJBQ", false, DispatcherPriority.ApplicationIdle);
                     break;
             }
         }
@@ -989,13 +987,13 @@ namespace AppCore
         /// </summary>
         public void BackgroundLoop()
         {
-            Usy.QueueManager.SetQueueEnabled(true);
+            ActionQueue.QueueManager.SetQueueEnabled(true);
             SetIsQueueRunning(true);
             while (!IsExiting())
             {
                 Thread.Sleep(10);
                 backgroundResumed.WaitOne();
-                Usy.QueueManager.RunNextQueuedAction();
+                ActionQueue.QueueManager.RunNextQueuedAction();
                 try
                 {
                     // The hourly trial check runs only in the normal instance and only while
@@ -1029,7 +1027,7 @@ namespace AppCore
 
             // The queue is switched off before window items are cleared, so no further queued
             // actions are run by this loop.
-            Usy.QueueManager.SetQueueEnabled(false);
+            ActionQueue.QueueManager.SetQueueEnabled(false);
             WindowManager.ClearWindowItems();
 
             // Shutdown even for the background process
@@ -1055,7 +1053,7 @@ namespace AppCore
                 };
                 backgroundThread.SetApartmentState(ApartmentState.STA);
 
-                Usy.QueueManager.SetUiThreadId(backgroundThread.ManagedThreadId);
+                ActionQueue.QueueManager.SetUiThreadId(backgroundThread.ManagedThreadId);
                 backgroundThread.Start();
             }
         }
@@ -1113,7 +1111,7 @@ namespace AppCore
                 return;
             }
 
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (adminAccessDialog != null)
                 {
@@ -1586,7 +1584,7 @@ namespace AppCore
             {
                 // BackgroundLoop pauses before its next pass until the crash window is closed.
                 backgroundResumed.Reset();
-                Usy.QueueManager.SetQueueEnabled(false);
+                ActionQueue.QueueManager.SetQueueEnabled(false);
                 resumeOnRunningThread = true;
             }
             catch (Exception ex)
@@ -1628,7 +1626,7 @@ namespace AppCore
             {
                 if (resumeOnRunningThread)
                 {
-                    Usy.QueueManager.SetQueueEnabled(true);
+                    ActionQueue.QueueManager.SetQueueEnabled(true);
                     backgroundResumed.Set();
                 }
             }
@@ -2258,7 +2256,7 @@ namespace AppCore
             if (HasIpcClient())
                 return;
 
-            Usy.QueueManager.EnsureRunInUiThread(ShowActivationLoadFailure, "HCQ4A", false, DispatcherPriority.ApplicationIdle);
+            ActionQueue.QueueManager.EnsureRunInUiThread(ShowActivationLoadFailure, "HCQ4A", false, DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>
@@ -2305,7 +2303,7 @@ namespace AppCore
         /// </summary>
         public void ShowActivationNotification(bool changed, bool deactivated = false, bool trialExpired = false, bool timeTrialExpired = false, bool forceShow = false)
         {
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (!GetActivationManager().IsTopmost())
                 {
@@ -2453,7 +2451,7 @@ namespace AppCore
 
             // Stop the background thread
             SetIsExiting(true);
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (WindowManager.GetAnchorHost().HasTrackedWindows())
                 {

@@ -54,7 +54,7 @@ namespace AppLifecycle {
 
     public bool IsScheduledLaunch() => _CheckScheduledLaunch();
 
-    public bool IsRestartProcessRunning() => Odd.qdy.Td8(_RestartAppProcess);
+    public bool IsRestartProcessRunning() => Helpers.ProcessExtensions.IsRunning(_RestartAppProcess);
 
     public string GetVersionText() => _GetAppVersion();
 

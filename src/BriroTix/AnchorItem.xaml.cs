@@ -629,7 +629,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
     {
         Opacity = AnchorOpacity;
 
-        Usy.QueueManager.RunQueuedActionWithOptionalWait(work, "0ELY4", true);
+        ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(work, "0ELY4", true);
     }
 
     public void MoveAnchorTo(int x, int y)
@@ -660,7 +660,7 @@ public partial class AnchorItem : Window, VirtualPositioning.IVirtualPosition, M
 
         if (!NextLoadDone)
         {
-            Usy.QueueManager.EnsureRunInUiThread(NextWindowInitialized, "B1O24", false, DispatcherPriority.ApplicationIdle);
+            ActionQueue.QueueManager.EnsureRunInUiThread(NextWindowInitialized, "B1O24", false, DispatcherPriority.ApplicationIdle);
         }
     }
 

@@ -22,7 +22,7 @@ using gyc;
 using I4Ox;
 using J4Ot;
 using j89;
-using K4Ao;
+using AppLifecycle;
 using KiY;
 using lih;
 using M4DF;

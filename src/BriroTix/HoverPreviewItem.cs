@@ -457,7 +457,7 @@ namespace BriroTix
         {
             while (PreviewOpenTickThread == Thread.CurrentThread)
             {
-                Usy.QueueManager.EnsureRunInUiThread(
+                ActionQueue.QueueManager.EnsureRunInUiThread(
                 new Action(DwmAnimationTick),
                 "W2OHA",
                 true,

@@ -201,7 +201,7 @@ namespace BriroTix
             Settings.Instance.Features.Shrink.EnableLivePreview = EnableLivePreviewCheckbox.IsOn;
             // The flag passed to UpdateShrinkPreviewMode differs per setting. Keep each handler's
             // value when copying one.
-            Hcit.WindowManager.SetCompactMode(true);
+            WindowManagement.WindowManager.SetCompactMode(true);
         }
 
 
@@ -350,7 +350,7 @@ namespace BriroTix
             }
 
             Settings.Instance.Features.Shrink.EnableMouseInteract = EnableMouseInteractCheckbox.IsOn;
-            Hcit.WindowManager.SetCompactMode(false);
+            WindowManagement.WindowManager.SetCompactMode(false);
         }
 
         private void MouseInteractConfigureAppsButton_OnClick(object sender, RoutedEventArgs e)
@@ -394,7 +394,7 @@ namespace BriroTix
             }
 
             Settings.Instance.Features.Shrink.EnableInteractReadMode = EnableMouseInteractReadModeCheckbox.IsOn;
-            Hcit.WindowManager.SetCompactMode(true);
+            WindowManagement.WindowManager.SetCompactMode(true);
         }
 
         private void EnableAutoMoveCheckbox_OnToggled(object sender, RoutedEventArgs e)
@@ -415,7 +415,7 @@ namespace BriroTix
             }
 
             Settings.Instance.Features.Shrink.AutoPosition = EnableAutoMoveCheckbox.IsOn;
-            Hcit.WindowManager.SetCompactMode(true);
+            WindowManagement.WindowManager.SetCompactMode(true);
         }
 
         private void EnableTitleBarCheckbox_OnToggled(object sender, RoutedEventArgs e)
@@ -437,7 +437,7 @@ namespace BriroTix
             }
 
             Settings.Instance.Features.Shrink.ShowTitlebar = EnableTitleBarCheckbox.IsOn;
-            Hcit.WindowManager.SetCompactMode(true);
+            WindowManagement.WindowManager.SetCompactMode(true);
         }
 
         private void ShowPreviewOnMouseHoverCheckbox_Checked(object sender, RoutedEventArgs e)
@@ -459,7 +459,7 @@ namespace BriroTix
             }
 
             Settings.Instance.Features.Shrink.ShowPreviewOnMouseHover = ShowPreviewOnMouseHoverCheckbox.IsOn;
-            Hcit.WindowManager.SetCompactMode(false);
+            WindowManagement.WindowManager.SetCompactMode(false);
         }
 
         private void UpdateShowOriginalWindowCheckboxImage()
@@ -493,7 +493,7 @@ namespace BriroTix
             }
 
             Settings.Instance.Features.Shrink.ShowOriginalWindow = ShowOriginalWindowCheckbox.IsOn;
-            Hcit.WindowManager.SetCompactMode(false);
+            WindowManagement.WindowManager.SetCompactMode(false);
         }
 
         private void TextBlock_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -4,7 +4,7 @@
  * the first and unregistering after the last. All instances share one static handler delegate. The
  * hook handle returned at registration is the key into a static dictionary, which HandleWinEvent
  * uses to find the notifier and pass it the window handle. Registration and unregistration both
- * run through Usy.QueueManager.EnsureRunInUiThread at ApplicationIdle priority.
+ * run through ActionQueue.QueueManager.EnsureRunInUiThread at ApplicationIdle priority.
  */
 using System;
 using System.Collections.Concurrent;
@@ -16,7 +16,7 @@ using System.Windows.Threading;
 using AppCore;
 using Logging;
 using Platform;
-using Usy;
+using ActionQueue;
 
 namespace EventHooks
 {
@@ -114,7 +114,7 @@ namespace EventHooks
         /// </summary>
         private void RegisterHook()
         {
-            Usy.QueueManager.EnsureRunInUiThread(() => 
+            ActionQueue.QueueManager.EnsureRunInUiThread(() => 
             {
                 // EventId and the dictionary entry are both set inside this action, not directly
                 // in AddCallback.
@@ -139,7 +139,7 @@ namespace EventHooks
         /// </summary>
         private void UnregisterHook()
         {
-            Usy.QueueManager.EnsureRunInUiThread(() => 
+            ActionQueue.QueueManager.EnsureRunInUiThread(() => 
             {
                 // DcJG receives the current hook handle, and a result of 0 is treated as failure.
                 // On failure the dictionary entry and EventId are kept and an exception is thrown.

@@ -1,6 +1,6 @@
 /*
  * Runs a background STA thread that installs a native mouse hook and pumps messages. Wheel events
- * matching the opacity mouse-scroll hotkey go to Hcit.WindowManager.ScrollActiveWindow, and
+ * matching the opacity mouse-scroll hotkey go to WindowManagement.WindowManager.ScrollActiveWindow, and
  * handled events are marked with 1. Start creates the thread after several guards. The thread
  * records its id and hookHandle, loops until it receives message 18, Stop is requested or the app
  * exits, then unhooks and clears its fields. Stop posts 18 to the recorded thread id; before the
@@ -52,7 +52,7 @@ namespace MouseHotkeys
 				Logger.Info("Avoid loading mouse hotkeys in admin helper instance");
 				return;
 			}
-			if (Hcit.WindowManager.IsGameMode())
+			if (WindowManagement.WindowManager.IsGameMode())
 			{
 				Logger.Info("Loading mouse hotkeys is blocked because game mode detected");
 				return;
@@ -147,7 +147,7 @@ namespace MouseHotkeys
 			{
 				return NativeMethods.qc0f(hookHandle, code, message, data);
 			}
-			if (TryHandleMouseHotKey(message, data, BriroTix.Settings.Instance.HotKeys.OpacityMouseScrollHotKey, Hcit.WindowManager.ScrollActiveWindow))
+			if (TryHandleMouseHotKey(message, data, BriroTix.Settings.Instance.HotKeys.OpacityMouseScrollHotKey, WindowManagement.WindowManager.ScrollActiveWindow))
 			{
 				return (IntPtr)1;
 			}
@@ -205,7 +205,7 @@ namespace MouseHotkeys
 			catch (Exception ex)
 			{
 				Logger.ErrorAndNotify($"There was a fatal error by the mouse hotkey handler. Exception: {ex}", false);
-				Usy.QueueManager.EnsureRunInUiThread(delegate
+				ActionQueue.QueueManager.EnsureRunInUiThread(delegate
 				{
 					ShellApplication.GetAppInstance()?.HandleExceptionAsync(ex);
 				}, "XVK9N", false, System.Windows.Threading.DispatcherPriority.ApplicationIdle);

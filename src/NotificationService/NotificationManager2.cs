@@ -1,6 +1,6 @@
 /*
  * Wraps the Notifications.Wpf manager so that every toast goes through ShowNotification, which
- * runs inside the callback given to Usy.QueueManager.EnsureRunInUiThread and can drop a repeat of a message
+ * runs inside the callback given to ActionQueue.QueueManager.EnsureRunInUiThread and can drop a repeat of a message
  * still on screen. The typed helpers only choose the type and title, and for errors and warnings a
  * ten-second default lifetime, then delegate. The fatal-error helpers build a two-line message and
  * set no lifetime.
@@ -23,7 +23,7 @@ namespace NotificationService
         public void ShowNotification(Notifications.Wpf.NotificationType type, string title, string message, System.TimeSpan? expirationTime = null, string areaName = "",
             System.Action onClick = null, System.Action onClose = null, bool unique = false)
         {
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (unique && message != null)  // Prevent multiple notifications with the same message
                 {

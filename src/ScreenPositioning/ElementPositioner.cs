@@ -34,7 +34,7 @@ namespace ScreenPositioning
     /// Windows keyed by handle that count as obstacles but are never moved; changed and read
     /// under a lock on this list.
     /// </summary>
-    private readonly List<FzZ.WindowBounds> staticElements = new List<FzZ.WindowBounds>();
+    private readonly List<ScreenPositioning.WindowBounds> staticElements = new List<ScreenPositioning.WindowBounds>();
     /// <summary>
     /// Created once and reused by every later thread; the walker's condition matches every element,
     /// so the walk visits all children.
@@ -199,9 +199,9 @@ namespace ScreenPositioning
         this.pendingActions.Add((Action) (() => this.elements.Remove(wpfScreenElement)));
     }
 
-    private FzZ.WindowBounds FindStaticElement(IntPtr handle)
+    private ScreenPositioning.WindowBounds FindStaticElement(IntPtr handle)
     {
-      return this.staticElements.FirstOrDefault<FzZ.WindowBounds>((Func<FzZ.WindowBounds, bool>) (staticScreenElementsHwnd => handle == staticScreenElementsHwnd.GetHandle()));
+      return this.staticElements.FirstOrDefault<ScreenPositioning.WindowBounds>((Func<ScreenPositioning.WindowBounds, bool>) (staticScreenElementsHwnd => handle == staticScreenElementsHwnd.GetHandle()));
     }
 
     public override void AddStaticElement(IntPtr handle)
@@ -211,7 +211,7 @@ namespace ScreenPositioning
       {
         if (this.FindStaticElement(handle) != null)
           return;
-        this.staticElements.Add(new FzZ.WindowBounds(handle));
+        this.staticElements.Add(new ScreenPositioning.WindowBounds(handle));
       }
     }
 
@@ -219,7 +219,7 @@ namespace ScreenPositioning
     {
       lock (this.staticElements)
       {
-        FzZ.WindowBounds staticElement = this.FindStaticElement(handle);
+        ScreenPositioning.WindowBounds staticElement = this.FindStaticElement(handle);
         if (staticElement == null)
           return;
         this.staticElements.Remove(staticElement);
@@ -269,7 +269,7 @@ namespace ScreenPositioning
             positions.AddRange((IEnumerable<IAnchorPosition>) this.elements);
             lock (this.staticElements)
             {
-              foreach (FzZ.WindowBounds staticElement in this.staticElements)
+              foreach (ScreenPositioning.WindowBounds staticElement in this.staticElements)
               {
                 staticElement.UpdateBounds();
                 positions.Add((IAnchorPosition) staticElement);
@@ -487,7 +487,7 @@ namespace ScreenPositioning
               // block each other.
               if ((object) allScreenElement != (object) wpfScreenElement)
               {
-                if (allScreenElement is FzZ.WindowBounds staticElement)
+                if (allScreenElement is ScreenPositioning.WindowBounds staticElement)
                 {
                   if (wpfScreenElement.xcUj() == staticElement.GetHandle())
                     continue;
@@ -646,7 +646,7 @@ namespace ScreenPositioning
     private IEnumerable<ScreenElements.AutomationScreenElement> GetAutomationElements(out bool otherWindowsListChanged)
     {
       otherWindowsListChanged = false;
-      List<WindowManagement.ManagedWindow> windows = Hcit.WindowManager.Windows.GetItems();
+      List<WindowManagement.ManagedWindow> windows = WindowManagement.WindowManager.Windows.GetItems();
       List<ScreenElements.AutomationScreenElement> result = new List<ScreenElements.AutomationScreenElement>();
       for (int windowIndex = 0; windowIndex < windows.Count; ++windowIndex)
       {

@@ -11,7 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using AppCore;
-using Hcit;
+using WindowManagement;
 using TipsWindows;
 using BriroTix;
 using BriroTix.UI.Settings.Views;

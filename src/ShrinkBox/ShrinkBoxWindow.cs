@@ -13,17 +13,16 @@ using AutoMove;
 using Capture;
 using ElementMapping;
 using ElementRegions;
-using Hcit;
+using WindowManagement;
 using Interop2;
 using Logging;
 using Directions;
-using LyG;
+using PictureInPicture;
 using Locations;
 using Platform;
 using Preview;
 using BriroTix.UI.Features.ShrinkBox;
-using Usy;
-using WindowManagement;
+using ActionQueue;
 using BriroTix.ToolBar;
 using Wpf.Helpers;
 
@@ -779,7 +778,7 @@ namespace ShrinkBox {
                                         // instead restored by the watcher-thread helper, through
                                         // the delegate passed to it.
                                         changedExStyles.Clear();
-                                        Usy.QueueManager.StartWatcherThread(() => {
+                                        ActionQueue.QueueManager.StartWatcherThread(() => {
                                             if (sendClick) {
                                                 // Delivery here is synchronous with a 2000 ms
                                                 // timeout, so it runs on a watcher thread and not on
@@ -797,7 +796,7 @@ namespace ShrinkBox {
                                     else if (sendClick) {
                                         // A synthesized click also runs on a watcher thread,
                                         // because SendClick sleeps between press and release.
-                                        Usy.QueueManager.StartWatcherThread(() => ShrinkBoxWindow.SendClick(targetHandle, wParam, lParam), "5SV7L", null, 4000, true);
+                                        ActionQueue.QueueManager.StartWatcherThread(() => ShrinkBoxWindow.SendClick(targetHandle, wParam, lParam), "5SV7L", null, 4000, true);
                                     }
                                     else {
                                         // Plain forwarding posts the message and returns at once.
@@ -1102,7 +1101,7 @@ namespace ShrinkBox {
             if (!double.IsNaN(this.TitleBarPopup.Width)) {
                 return;
             }
-            Usy.QueueManager.EnsureRunInUiThread(delegate {
+            ActionQueue.QueueManager.EnsureRunInUiThread(delegate {
                 if (this.titleBarHandle == IntPtr.Zero) {
                     return;
                 }

@@ -7,7 +7,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Windows;
-using Hcit;
+using WindowManagement;
 using Interop2;
 using Platform;
 

@@ -204,9 +204,9 @@ namespace TipsPages
             // Unlike the anchor handlers below, this one saves and applies without asking
             // CanLeaveUnsavedConfig.
             if (BriroTix.Settings.Instance.Features.Anchor.HideInTaskbarWhenShown)
-                Hcit.WindowManager.ReregisterWindowSubscription();
+                WindowManagement.WindowManager.ReregisterWindowSubscription();
             else
-                Hcit.WindowManager.ApplyPanelChange();
+                WindowManagement.WindowManager.ApplyPanelChange();
         }
 
         private void LoadAnchorOptions()
@@ -343,16 +343,16 @@ namespace TipsPages
 
             // With no anchored windows only the setting changes; otherwise the anchor icons are
             // updated or reset to match it.
-            if (!Hcit.WindowManager.HasAnchoredWindows())
+            if (!WindowManagement.WindowManager.HasAnchoredWindows())
                 return;
 
             if (BriroTix.Settings.Instance.Features.Anchor.EnableAutoMove)
             {
-                Hcit.WindowManager.UpdateAnchorIcons();
+                WindowManagement.WindowManager.UpdateAnchorIcons();
             }
             else
             {
-                Hcit.WindowManager.ResetAnchorIcons();
+                WindowManagement.WindowManager.ResetAnchorIcons();
             }
         }
 
@@ -399,10 +399,10 @@ namespace TipsPages
 
             // Existing anchors are reset only when some window is anchored, and only after the new
             // side is stored.
-            if (!Hcit.WindowManager.HasAnchoredWindows())
+            if (!WindowManagement.WindowManager.HasAnchoredWindows())
                 return;
 
-            Hcit.WindowManager.ResetAnchors();
+            WindowManagement.WindowManager.ResetAnchors();
         }
 
         /// <summary>

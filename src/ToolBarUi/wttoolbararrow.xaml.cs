@@ -340,13 +340,13 @@ namespace ToolBarUi
                 return;
             }
             // With no tracker or point available, this logs, notifies and starts no drag.
-            if (Hcit.WindowManager.CursorTracker?.GetPoint() == null)
+            if (WindowManagement.WindowManager.CursorTracker?.GetPoint() == null)
             {
                 ToolBarArrowWindow.Log.ErrorAndNotify("OnMouseDown: indowManager.Mouse?.Pos is null for unknown reason", false);
                 return;
             }
-            dragOffset.X = Hcit.WindowManager.CursorTracker.GetPoint().X;
-            dragOffset.Y = Hcit.WindowManager.CursorTracker.GetPoint().Y;
+            dragOffset.X = WindowManagement.WindowManager.CursorTracker.GetPoint().X;
+            dragOffset.Y = WindowManagement.WindowManager.CursorTracker.GetPoint().Y;
             // Converts the screen cursor into client coordinates, so dragOffset is how far into
             // the arrow the user grabbed; cursor X 500 over an arrow at 469 gives 31.
             Interop2.NativeMethods.ScreenToClient(GetWindowHandle(), ref dragOffset);
@@ -366,7 +366,7 @@ namespace ToolBarUi
                     // The new left edge is cursor X minus offset; its centre is expressed as a
                     // fraction of the target width. Cursor 600, offset 31, target X 100, arrow
                     // width 61 and target width 800 give (600 − 100 − 31 + 30.5) / 800 ≈ 0.624.
-                    GetTargetWindow().Settings().ToolBar.ArrowCenterRatio = (Hcit.WindowManager.CursorTracker.GetPoint().X - GetTargetWindow().X - dragOffset.X + GetOriginalWidth() / 2.0) / GetTargetWindow().Width();
+                    GetTargetWindow().Settings().ToolBar.ArrowCenterRatio = (WindowManagement.WindowManager.CursorTracker.GetPoint().X - GetTargetWindow().X - dragOffset.X + GetOriginalWidth() / 2.0) / GetTargetWindow().Width();
                     GetTargetWindow().Settings().ToolBar.HaveArrowCenterRatio = true;
                 }
                 else
@@ -375,14 +375,14 @@ namespace ToolBarUi
                     {
                         // Distance from the target's left edge to the arrow's left edge, which
                         // matches the left value used while dragging.
-                        GetTargetWindow().Settings().ToolBar.SideOffset = Hcit.WindowManager.CursorTracker.GetPoint().X - GetTargetWindow().X - dragOffset.X;
+                        GetTargetWindow().Settings().ToolBar.SideOffset = WindowManagement.WindowManager.CursorTracker.GetPoint().X - GetTargetWindow().X - dragOffset.X;
                     }
                     else 
                     {
                         // Target right edge minus the arrow's right edge (cursor X minus offset
                         // plus arrow width), as PositionArrow reads it back; target X 100, width
                         // 800, arrow width 61, cursor 600 and offset 31 give 270.
-                        GetTargetWindow().Settings().ToolBar.SideOffset = GetTargetWindow().X + GetTargetWindow().Width() - (int)GetOriginalWidth() - Hcit.WindowManager.CursorTracker.GetPoint().X + dragOffset.X;
+                        GetTargetWindow().Settings().ToolBar.SideOffset = GetTargetWindow().X + GetTargetWindow().Width() - (int)GetOriginalWidth() - WindowManagement.WindowManager.CursorTracker.GetPoint().X + dragOffset.X;
                     }
                     GetTargetWindow().Settings().ToolBar.HaveOffset = true;
                 }
@@ -394,7 +394,7 @@ namespace ToolBarUi
             {
                 // Logs which links of the chains were null instead of rethrowing.
                 Log.WarnMessage(
-                    $"OnMouseUp: NullReferenceException - null variables: ${GetTargetWindow() == null},{Hcit.WindowManager.CursorTracker?.GetPoint() == null},{Settings.Instance?.ToolBar?.Arrow == null},{GetTargetWindow()?.Settings()?.ToolBar == null}, exception: ${ex}");
+                    $"OnMouseUp: NullReferenceException - null variables: ${GetTargetWindow() == null},{WindowManagement.WindowManager.CursorTracker?.GetPoint() == null},{Settings.Instance?.ToolBar?.Arrow == null},{GetTargetWindow()?.Settings()?.ToolBar == null}, exception: ${ex}");
             }
             finally
             {
@@ -413,14 +413,14 @@ namespace ToolBarUi
             {
                 return;
             }
-            if (Hcit.WindowManager.CursorTracker?.GetPoint() == null)
+            if (WindowManagement.WindowManager.CursorTracker?.GetPoint() == null)
             {
                 ToolBarArrowWindow.Log.ErrorAndNotify("OnMouseMove.Mouse?.Pos is null for unknown reason", false);
                 return;
             }
             // Only X follows the cursor; Y stays at arrowTop, so the arrow slides along the top
             // edge.
-            SetArrowLeft(Hcit.WindowManager.CursorTracker.GetPoint().X - dragOffset.X);
+            SetArrowLeft(WindowManagement.WindowManager.CursorTracker.GetPoint().X - dragOffset.X);
             if (GetArrowLeft() < GetTargetWindow().X)
             {
                 SetArrowLeft(GetTargetWindow().X);

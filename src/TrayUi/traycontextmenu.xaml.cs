@@ -16,7 +16,7 @@ using AppCore;
 using Views;
 using BriroTix;
 using Platform;
-using Hcit;
+using WindowManagement;
 
 namespace TrayUi
 {
@@ -162,35 +162,35 @@ namespace TrayUi
             RoutedEventArgs e)
         {
             // The five bulk commands each call one window-manager method and keep no state here.
-            Hcit.WindowManager.UntopAllWindows();
+            WindowManagement.WindowManager.UntopAllWindows();
         }
 
         private void OnUnshrinkAllClick(
             object sender,
             RoutedEventArgs e)
         {
-            Hcit.WindowManager.UnshrinkAllWindows();
+            WindowManagement.WindowManager.UnshrinkAllWindows();
         }
 
         private void OnMinimizeAllClick(
             object sender,
             RoutedEventArgs e)
         {
-            Hcit.WindowManager.MinimizeAllWindows();
+            WindowManagement.WindowManager.MinimizeAllWindows();
         }
 
         private void OnMinimizeShrunkClick(
             object sender,
             RoutedEventArgs e)
         {
-            Hcit.WindowManager.MinimizeAllShrunkWindows();
+            WindowManagement.WindowManager.MinimizeAllShrunkWindows();
         }
 
         private void OnMinimizePipClick(
             object sender,
             RoutedEventArgs e)
         {
-            Hcit.WindowManager.MinimizePipWindows();
+            WindowManagement.WindowManager.MinimizePipWindows();
         }
 
         private void OnExclusionsClick(

@@ -19,7 +19,7 @@ using Logging;
 using TrialModels;
 using TrialRegistration;
 using TrialRegistration2;
-using Usy;
+using ActionQueue;
 using BriroTix;
 
 namespace TrialLicensing
@@ -151,7 +151,7 @@ namespace TrialLicensing
                 // the license window opens only if it still holds when the callback runs.
                 if (PromotionCouponDialog.ShouldSuggestPromotion())
                 {
-                    Usy.QueueManager.EnsureRunInUiThread(() =>
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() =>
                     {
                         if (PromotionCouponDialog.ShouldSuggestPromotion())
                         {

@@ -122,7 +122,7 @@ namespace WindowManagement
         private bool isBrowserWindow;
         /// <summary>
         /// Non-null for a window tracked on behalf of another ManagedWindow. Such a window takes
-        /// its AppKey from LyG.PipSession.GetAppKey(parent), is never closed or minimized here, gets no
+        /// its AppKey from PictureInPicture.PipSession.GetAppKey(parent), is never closed or minimized here, gets no
         /// highlight frame, and passes crop editor toggles to the parent.
         /// </summary>
         private readonly ManagedWindow parentWindow;
@@ -131,7 +131,7 @@ namespace WindowManagement
         /// ShrinkWindow2. Most callers go through the null-conditional operator; UnshrinkWindow and
         /// the crop and shrink toggles call it directly.
         /// </summary>
-        private LyG.PipSession shrinkSession;
+        private PictureInPicture.PipSession shrinkSession;
         /// <summary>
         /// Anchor overlay entry for this window. ShowAnchorOverlay creates it, and the Closed
         /// handler it installs sets this field back to null, so RemoveOverlay only needs to close
@@ -147,7 +147,7 @@ namespace WindowManagement
         /// </summary>
         private uint storedExtendedStyle;
         private nint monitorHandle;
-        private Monitoring2.MonitorItem monitorItem;
+        private Monitoring.MonitorItem monitorItem;
         private SystemHandles.DisplayState displayState;
         /// <summary>
         /// Counts renderer restarts in HandleRendererCrash. The fifth crash turns glass mode off;
@@ -296,7 +296,7 @@ namespace WindowManagement
         /// <summary>
         /// Adds itself to processItem.Windows at once; Dispose with isClosing takes it out again. A
         /// window without a parent takes AppKey from the executable name and ProcessName from the
-        /// process; a window with a parent takes AppKey from LyG.PipSession.GetAppKey(parent) and leaves
+        /// process; a window with a parent takes AppKey from PictureInPicture.PipSession.GetAppKey(parent) and leaves
         /// ProcessName null. Settings and features are not loaded until Initialize runs.
         /// </summary>
         public ManagedWindow(nint handle, ProcessTracking.ProcessItem processItem, string windowClass, string title, ManagedWindow parent = null)
@@ -315,7 +315,7 @@ namespace WindowManagement
                 return;
             }
 
-            SetAppKey(LyG.PipSession.GetAppKey(parent));
+            SetAppKey(PictureInPicture.PipSession.GetAppKey(parent));
         }
 
         /// <summary>
@@ -759,19 +759,19 @@ namespace WindowManagement
 
         public ManagedWindow ParentWindow() => parentWindow;
 
-        public LyG.PipSession ShrinkSession() => shrinkSession;
+        public PictureInPicture.PipSession ShrinkSession() => shrinkSession;
 
-        private void SetShrinkSession(LyG.PipSession value)
+        private void SetShrinkSession(PictureInPicture.PipSession value)
         {
             shrinkSession = value;
         }
 
         /// <summary>Set by the capture-based auto-move on first use and reused after.</summary>
-        private YcS0.WindowCapture windowCapture;
+        private Capture.WindowCapture windowCapture;
 
-        public YcS0.WindowCapture WindowCapture() => windowCapture;
+        public Capture.WindowCapture WindowCapture() => windowCapture;
 
-        public void SetWindowCapture(YcS0.WindowCapture value) => windowCapture = value;
+        public void SetWindowCapture(Capture.WindowCapture value) => windowCapture = value;
 
         public BriroTix.AnchorItem MainWindow() => mainWindow;
 
@@ -870,9 +870,9 @@ namespace WindowManagement
             monitorHandle = value;
         }
 
-        public Monitoring2.MonitorItem MonitorItem() => monitorItem;
+        public Monitoring.MonitorItem MonitorItem() => monitorItem;
 
-        private void SetMonitorItem(Monitoring2.MonitorItem value)
+        private void SetMonitorItem(Monitoring.MonitorItem value)
         {
             monitorItem = value;
         }
@@ -1231,7 +1231,7 @@ namespace WindowManagement
                 }
             }
 
-            SetCaptionHeight((int)Hcit.WindowManager.GetScaledBorderWidth());
+            SetCaptionHeight((int)WindowManagement.WindowManager.GetScaledBorderWidth());
         }
 
         /// <summary>
@@ -1348,7 +1348,7 @@ namespace WindowManagement
                 // 33 band can mean up to 1815 hit tests.
                 if (isForeTitleWindow)
                 {
-                    Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
+                    ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() =>
                     {
                         for (int y = bounds.Top; y <= bounds.Bottom; y++)
                         {
@@ -1376,7 +1376,7 @@ namespace WindowManagement
         private bool ComputeCanCapture()
         {
             if (!canCapture.HasValue)
-                canCapture = Hcit.WindowManager.IsEventHookActive() && WindowNative.IsNotHung(Handle());
+                canCapture = WindowManagement.WindowManager.IsEventHookActive() && WindowNative.IsNotHung(Handle());
             return canCapture.Value;
         }
 
@@ -1479,17 +1479,17 @@ namespace WindowManagement
             if (!BriroTix.Settings.Instance.Features.Anchor.ShowOnlyWindowIcon || !BriroTix.Settings.Instance.Features.Anchor.ShowTitleForDuplicateIcons)
                 return;
 
-            Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
+            ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() =>
             {
-                Usy.QueueManager.EnsureRunInUiThread(() =>
+                ActionQueue.QueueManager.EnsureRunInUiThread(() =>
                 {
                     if (MainWindow()?.IsVisibleExact ?? false)
                     {
-                        if (!Hcit.WindowManager.GroupedWindows.TryGetValue(GroupKey(), out var group))
+                        if (!WindowManagement.WindowManager.GroupedWindows.TryGetValue(GroupKey(), out var group))
                         {
                             // The first window of a group only creates the list; duplicate marking
                             // starts when a second window joins.
-                            Hcit.WindowManager.GroupedWindows[GroupKey()] = new List<ManagedWindow> { this };
+                            WindowManagement.WindowManager.GroupedWindows[GroupKey()] = new List<ManagedWindow> { this };
                             return;
                         }
 
@@ -1511,7 +1511,7 @@ namespace WindowManagement
                         if (MainWindow() != null)
                             MainWindow().MainControl.SetKeepExpanded(false);
 
-                        if (!Hcit.WindowManager.GroupedWindows.TryGetValue(GroupKey(), out var remaining))
+                        if (!WindowManagement.WindowManager.GroupedWindows.TryGetValue(GroupKey(), out var remaining))
                             return;
 
                         if (remaining.Contains(this))
@@ -1526,7 +1526,7 @@ namespace WindowManagement
                         }
 
                         if (remaining.Count <= 0)
-                            Hcit.WindowManager.GroupedWindows.Remove(GroupKey());
+                            WindowManagement.WindowManager.GroupedWindows.Remove(GroupKey());
                     }
                 }, "1BMTN", false, DispatcherPriority.ApplicationIdle);
             }, "5E46E", false, null);
@@ -1541,7 +1541,7 @@ namespace WindowManagement
         /// </summary>
         public void ArrangeInAnchorGroup(List<ManagedWindow> windows, ref int count, Action<BriroTix.AnchorItem> onCreated, Action<BriroTix.AnchorItem> onRemoved)
         {
-            var shouldShow = IsVisible() && IsAnchored() && IsCovered() && !Hcit.WindowManager.IsSuspended()
+            var shouldShow = IsVisible() && IsAnchored() && IsCovered() && !WindowManagement.WindowManager.IsSuspended()
                 && (!IsShrunk() || ShrinkSession()?.IsOriginalHidden() == false)
                 && (IsAnchorPinned() || BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount == 0 || count + 1 <= BriroTix.Settings.Instance.Features.Anchor.AnchorMaxCount)
                 && !WindowNative.HasMinimizeStyle(Handle());
@@ -1556,17 +1556,17 @@ namespace WindowManagement
                 // because state may change before the UI thread runs it.
                 if (MainWindow() != null && MainWindow().IsVisibleExact)
                 {
-                    if (Hcit.WindowManager.GetAnchorEngine() != null)
+                    if (WindowManagement.WindowManager.GetAnchorEngine() != null)
                     {
-                        Hcit.WindowManager.GetAnchorEngine().RemoveElement(MainWindow());
-                        Hcit.WindowManager.GetAnchorEngine().RemoveStaticElement(MainWindow().WpfHandle);
+                        WindowManagement.WindowManager.GetAnchorEngine().RemoveElement(MainWindow());
+                        WindowManagement.WindowManager.GetAnchorEngine().RemoveStaticElement(MainWindow().WpfHandle);
                     }
 
-                    Usy.QueueManager.EnsureRunInUiThread(() =>
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() =>
                     {
                         if (MainWindow() != null && MainWindow().IsVisibleExact)
                         {
-                            if (!Hcit.WindowManager.IsSuspended())
+                            if (!WindowManagement.WindowManager.IsSuspended())
                                 MainWindow().SetAutoMoveElement(null);
                             MainWindow().HideAnchor();
                         }
@@ -1579,7 +1579,7 @@ namespace WindowManagement
             // The slot number is copied before the increment, so each shown overlay gets its own
             // index even though the UI work runs later.
             var index = count;
-            Usy.QueueManager.EnsureRunInUiThread(() => ShowAnchorOverlay(windows, index, onCreated, onRemoved), "WO6GE", false, DispatcherPriority.ApplicationIdle);
+            ActionQueue.QueueManager.EnsureRunInUiThread(() => ShowAnchorOverlay(windows, index, onCreated, onRemoved), "WO6GE", false, DispatcherPriority.ApplicationIdle);
             count = count + 1;
         }
 
@@ -1632,7 +1632,7 @@ namespace WindowManagement
 
             ShellApplication.GetAppInstance().Dispatcher.BeginInvoke(new Action(() =>
             {
-                Usy.QueueManager.RunQueuedActionWithOptionalWait(() => ApplyAnchorLayout(windows, wasCreated), "JJRLI", false, null);
+                ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() => ApplyAnchorLayout(windows, wasCreated), "JJRLI", false, null);
             }), DispatcherPriority.ApplicationIdle);
         }
 
@@ -1706,7 +1706,7 @@ namespace WindowManagement
                 y = MonitorItem().Info.EcJB.Bottom - sizeY;
 
             entry.VirtualEnsurePositionThreadSafe(x, y);
-            Hcit.WindowManager.InitializeAnchorEngine();
+            WindowManagement.WindowManager.InitializeAnchorEngine();
             // With auto-move on, a missing auto-move target is created through AddElement and stored
             // with SetAutoMoveElement, while an existing one is passed to AddElement again; without it, the entry is
             // registered through AddStaticElement.
@@ -1714,15 +1714,15 @@ namespace WindowManagement
             {
                 if (entry.AutoMoveElement() == null)
                 {
-                    entry.SetAutoMoveElement(Hcit.WindowManager.GetAnchorEngine().AddElement((Monitors.IMonitorPreference)entry, (VirtualPositioning.IVirtualPosition)entry, entry.WpfHandle, x, y));
+                    entry.SetAutoMoveElement(WindowManagement.WindowManager.GetAnchorEngine().AddElement((Monitors.IMonitorPreference)entry, (VirtualPositioning.IVirtualPosition)entry, entry.WpfHandle, x, y));
                     return;
                 }
 
-                Hcit.WindowManager.GetAnchorEngine().AddElement(entry.AutoMoveElement());
+                WindowManagement.WindowManager.GetAnchorEngine().AddElement(entry.AutoMoveElement());
                 return;
             }
 
-            Hcit.WindowManager.GetAnchorEngine().AddStaticElement(entry.WpfHandle);
+            WindowManagement.WindowManager.GetAnchorEngine().AddStaticElement(entry.WpfHandle);
         }
 
         /// <summary>
@@ -1741,11 +1741,11 @@ namespace WindowManagement
 
             if (hide)
             {
-                Hcit.WindowManager.GetAnchorHost().ApplyVisibility(this, true, false);
+                WindowManagement.WindowManager.GetAnchorHost().ApplyVisibility(this, true, false);
                 return;
             }
 
-            Hcit.WindowManager.GetAnchorHost().UnhideWindow(this);
+            WindowManagement.WindowManager.GetAnchorHost().UnhideWindow(this);
         }
 
         /// <summary>
@@ -1809,7 +1809,7 @@ namespace WindowManagement
         /// the style lacks the maximize bit and has the 0x40000 bit, takes a snapshot from the
         /// session unless options were given, and makes the window topmost while editing.
         /// </summary>
-        public void ShowCropSelector2(bool askAdmin = false, LyG.CropOriginRef cropOptions = null, bool useSnapshot = true, bool askRunAsAdmin = true)
+        public void ShowCropSelector2(bool askAdmin = false, PictureInPicture.CropOriginRef cropOptions = null, bool useSnapshot = true, bool askRunAsAdmin = true)
         {
             Logger.Info(string.Format("ShowCropSelector(): askRunAsAdmin={0}", askRunAsAdmin));
             ShellApplication.GetActivationManager().RefreshActivation();
@@ -1831,7 +1831,7 @@ namespace WindowManagement
             // Set before the UI hop, so shrink refreshes are already blocked while the crop window
             // is being built.
             isCropSelectorOpen = true;
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 SuspendEffects();
                 var style = WindowNative.GetWindowStyle(Handle());
@@ -1888,7 +1888,7 @@ namespace WindowManagement
                 return;
             }
 
-            Usy.QueueManager.EnsureRunInUiThread(() => CropWindow().Close(), "2DYC7", false, DispatcherPriority.ApplicationIdle);
+            ActionQueue.QueueManager.EnsureRunInUiThread(() => CropWindow().Close(), "2DYC7", false, DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>
@@ -1932,7 +1932,7 @@ namespace WindowManagement
                 CropWindow().OnForegroundChanged();
 
             if (IsOpacityEnabled() && DisableOpacityWhenMouseAbove())
-                SetOpacityForced((IntPtr)Hcit.WindowManager.CursorTracker.vs9() == Handle());
+                SetOpacityForced((IntPtr)WindowManagement.WindowManager.CursorTracker.vs9() == Handle());
         }
 
         public void ApplySettingsChange()
@@ -2007,19 +2007,19 @@ namespace WindowManagement
 
             // The first window of an AppKey creates and registers the shared state; later windows
             // of the same AppKey reuse it.
-            if (Hcit.WindowManager.GetOpacityStates().ContainsKey(AppKey()))
+            if (WindowManagement.WindowManager.GetOpacityStates().ContainsKey(AppKey()))
             {
-                opacityState = Hcit.WindowManager.GetOpacityStates()[AppKey()];
+                opacityState = WindowManagement.WindowManager.GetOpacityStates()[AppKey()];
             }
             else
             {
                 opacityState = new OpacityState();
-                Hcit.WindowManager.GetOpacityStates()[AppKey()] = opacityState;
+                WindowManagement.WindowManager.GetOpacityStates()[AppKey()] = opacityState;
             }
 
             refreshTimer.Interval = TimeSpan.FromMilliseconds(500d);
             refreshTimer.Tick += OnRefreshTimerTick;
-            Hcit.WindowManager.GetAnchorHost().ReapplyHide(this);
+            WindowManagement.WindowManager.GetAnchorHost().ReapplyHide(this);
             SetIsHiddenFromTaskbar(TaskbarState().IsManaged() || WindowNative.IsInteractiveWindow(Handle()));
             SetIsSetTop(WindowNative.IsBriroTixMost(Handle()));
 
@@ -2044,7 +2044,7 @@ namespace WindowManagement
             // Taken after ApplyWindowState has stored the first nonzero extended style.
             initialExtendedStyle = StoredExtendedStyle();
             if (createSession)
-                SetShrinkSession(new LyG.PipSession(this, true));
+                SetShrinkSession(new PictureInPicture.PipSession(this, true));
 
             LoadFeatureSettings();
             // Only windows without a parent: the lower-cased process name is matched against a
@@ -2086,7 +2086,7 @@ namespace WindowManagement
                         break;
                 }
 
-                Usy.QueueManager.EnsureRunInUiThread(() =>
+                ActionQueue.QueueManager.EnsureRunInUiThread(() =>
                 {
                     // When the session's IsRestoring() is true, opacity is reset to off with the global
                     // level, shrink is restarted through Shrink, and the window is marked shrunk; a
@@ -2108,14 +2108,14 @@ namespace WindowManagement
                     // the AppKey.
                     if (!IsShrunk() && !IsMinimized())
                     {
-                        if (LyG.PipSession.HasShrinkBoxForApp(AppKey()))
+                        if (PictureInPicture.PipSession.HasShrinkBoxForApp(AppKey()))
                         {
-                            if (LyG.PipSession.IsNearlyTransparent(this))
+                            if (PictureInPicture.PipSession.IsNearlyTransparent(this))
                                 WindowNative.CenterWindowOnWindow(Handle(), NativeMethods.Oc0r());
                         }
                         else if (BriroTix.Cache.Values.ShrinkFeature.Processes.Contains(AppKey()))
                         {
-                            if (LyG.PipSession.IsNearlyTransparent(this))
+                            if (PictureInPicture.PipSession.IsNearlyTransparent(this))
                                 WindowNative.CenterWindowOnWindow(Handle(), NativeMethods.Oc0r());
                             BriroTix.Cache.Values.ShrinkFeature.U8c(AppKey());
                         }
@@ -2173,7 +2173,7 @@ namespace WindowManagement
         /// </summary>
         public void RefreshZOrder(List<ManagedWindow> windows = null)
         {
-            if (!Hcit.WindowManager.IsActive())
+            if (!WindowManagement.WindowManager.IsActive())
                 return;
 
             var covered = false;
@@ -2182,7 +2182,7 @@ namespace WindowManagement
             var visibleHeight = bottom - top;
             var visibleArea = visibleWidth * visibleHeight;
             if (windows == null)
-                windows = Hcit.WindowManager.Windows.GetItems();
+                windows = WindowManagement.WindowManager.Windows.GetItems();
 
             int otherLeft = 0, otherTop = 0, otherRight = 0, otherBottom = 0;
 
@@ -2267,19 +2267,19 @@ namespace WindowManagement
             if (MainWindow() == null)
                 return;
 
-            if (Hcit.WindowManager.GroupedWindows.ContainsKey(GroupKey()))
+            if (WindowManagement.WindowManager.GroupedWindows.ContainsKey(GroupKey()))
             {
-                var group = Hcit.WindowManager.GroupedWindows[GroupKey()];
+                var group = WindowManagement.WindowManager.GroupedWindows[GroupKey()];
                 if (group.Contains(this))
                     group.Remove(this);
                 if (!group.Any())
-                    Hcit.WindowManager.GroupedWindows.Remove(GroupKey());
+                    WindowManagement.WindowManager.GroupedWindows.Remove(GroupKey());
             }
 
-            if (Hcit.WindowManager.GetAnchorEngine() != null)
-                Hcit.WindowManager.GetAnchorEngine().RemoveElement(MainWindow());
+            if (WindowManagement.WindowManager.GetAnchorEngine() != null)
+                WindowManagement.WindowManager.GetAnchorEngine().RemoveElement(MainWindow());
 
-            Usy.QueueManager.EnsureRunInUiThread(() => MainWindow()?.Close(), "06HHE", true, DispatcherPriority.ApplicationIdle);
+            ActionQueue.QueueManager.EnsureRunInUiThread(() => MainWindow()?.Close(), "06HHE", true, DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>
@@ -2291,11 +2291,11 @@ namespace WindowManagement
             if (MainWindow() == null)
                 return;
 
-            if (Hcit.WindowManager.GetAnchorEngine() != null)
-                Hcit.WindowManager.GetAnchorEngine().RemoveElement(MainWindow());
+            if (WindowManagement.WindowManager.GetAnchorEngine() != null)
+                WindowManagement.WindowManager.GetAnchorEngine().RemoveElement(MainWindow());
 
             if (MainWindow().IsVisibleExact)
-                Usy.QueueManager.EnsureRunInUiThread(MainWindow().HideAnchor, "YZ4S7", false, DispatcherPriority.ApplicationIdle);
+                ActionQueue.QueueManager.EnsureRunInUiThread(MainWindow().HideAnchor, "YZ4S7", false, DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>
@@ -2306,8 +2306,8 @@ namespace WindowManagement
             if (MainWindow() == null)
                 return;
 
-            Hcit.WindowManager.GetAnchorEngine().RemoveElement(MainWindow());
-            Hcit.WindowManager.GetAnchorEngine().AddStaticElement(MainWindow().WpfHandle);
+            WindowManagement.WindowManager.GetAnchorEngine().RemoveElement(MainWindow());
+            WindowManagement.WindowManager.GetAnchorEngine().AddStaticElement(MainWindow().WpfHandle);
         }
 
         /// <summary>
@@ -2320,17 +2320,17 @@ namespace WindowManagement
             if (MainWindow() == null)
                 return;
 
-            Hcit.WindowManager.InitializeAnchorEngine();
-            Hcit.WindowManager.GetAnchorEngine().RemoveStaticElement(MainWindow().WpfHandle);
+            WindowManagement.WindowManager.InitializeAnchorEngine();
+            WindowManagement.WindowManager.GetAnchorEngine().RemoveStaticElement(MainWindow().WpfHandle);
             var targetX = (int)(X + Width() / 2 - MainWindow().ActualWidth / 2d);
             var targetY = (int)(Top() + Height() / 2 - MainWindow().ActualHeight / 2d);
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (MainWindow() == null)
                     return;
 
                 if (BriroTix.Settings.Instance.Features.Anchor.EnableAutoMove)
-                    MainWindow().SetAutoMoveElement(Hcit.WindowManager.GetAnchorEngine().AddElement((Monitors.IMonitorPreference)MainWindow(), (VirtualPositioning.IVirtualPosition)MainWindow(), MainWindow().WpfHandle, targetX, targetY));
+                    MainWindow().SetAutoMoveElement(WindowManagement.WindowManager.GetAnchorEngine().AddElement((Monitors.IMonitorPreference)MainWindow(), (VirtualPositioning.IVirtualPosition)MainWindow(), MainWindow().WpfHandle, targetX, targetY));
             }, "VSYXF", false, DispatcherPriority.ApplicationIdle);
         }
 
@@ -2363,7 +2363,7 @@ namespace WindowManagement
             }
 
             SetMonitorHandle(newMonitorHandle);
-            var item = ECL.MonitorRegistry.GetMonitorItem(MonitorHandle());
+            var item = Monitoring.MonitorRegistry.GetMonitorItem(MonitorHandle());
             if (item != null)
             {
                 SetMonitorItem(item);
@@ -2371,14 +2371,14 @@ namespace WindowManagement
             }
 
             Logger.WarnMessage(string.Format("RefreshMonitor: No monitor item for {0}, using primary monitor item", MonitorHandle()));
-            item = ECL.MonitorRegistry.GetPrimaryMonitor();
+            item = Monitoring.MonitorRegistry.GetPrimaryMonitor();
             if (item == null)
             {
                 Logger.ErrorAndNotify("RefreshMonitor: Monitor still null. Should not happen", false);
                 return;
             }
 
-            SetMonitorHandle(ECL.MonitorRegistry.GetPrimaryMonitorHandle());
+            SetMonitorHandle(Monitoring.MonitorRegistry.GetPrimaryMonitorHandle());
             SetMonitorItem(item);
             Logger.WarnMessage(string.Format("RefreshMonitor: Fallback to use primary monitor ({0})", MonitorHandle()));
         }
@@ -2412,10 +2412,10 @@ namespace WindowManagement
                         ProcessItems.ProcessItemCache.RemoveProcessItem(processItem);
                 }
 
-                Hcit.WindowManager.GetAnchorHost().ForgetWindow(this);
+                WindowManagement.WindowManager.GetAnchorHost().ForgetWindow(this);
             }
 
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (BriroTix.ToolBar.ToolBarHoverController.HoveredWindow() != null)
                     BriroTix.ToolBar.ToolBarHoverController.ResetHover();
@@ -2443,7 +2443,7 @@ namespace WindowManagement
                 {
                     var playbackActive = ShrinkSession().IsOriginalHidden();
                     ShrinkSession()?.Unshrink(false, false, true);
-                    if (!playbackActive && !LyG.PipSession.HasShrinkBoxForApp(AppKey()))
+                    if (!playbackActive && !PictureInPicture.PipSession.HasShrinkBoxForApp(AppKey()))
                         BriroTix.Cache.Values.ShrinkFeature.U8c(AppKey());
                 }
 
@@ -2479,7 +2479,7 @@ namespace WindowManagement
             }, "M7CGV", wait, DispatcherPriority.ApplicationIdle);
 
             // Runs on the calling thread right after the UI work is queued or finished.
-            Hcit.WindowManager.GetAnchorEngine()?.HandleWindow(this);
+            WindowManagement.WindowManager.GetAnchorEngine()?.HandleWindow(this);
         }
 
         /// <summary>
@@ -2517,7 +2517,7 @@ namespace WindowManagement
 
             if (renderer.Resume())
             {
-                Hcit.WindowManager.ShowFakeThumbnailWindow();
+                WindowManagement.WindowManager.ShowFakeThumbnailWindow();
                 return;
             }
 
@@ -2655,7 +2655,7 @@ namespace WindowManagement
                 lastBounds.Top = currentBounds.Top;
                 lastBounds.Right = currentBounds.Right;
                 lastBounds.Bottom = currentBounds.Bottom;
-                Hcit.WindowManager.RefreshIfActive();
+                WindowManagement.WindowManager.RefreshIfActive();
             }
 
             if (styleChanged || exStyleChanged)
@@ -2663,12 +2663,12 @@ namespace WindowManagement
 
             // Visibility comes from the exclusion store's IsVisibleOnCurrentDesktop(handle); a change also refreshes
             // the frame through ApplyVisibility.
-            var visible = Hcit.WindowManager.GetExclusionStore().IsVisibleOnCurrentDesktop(Handle());
+            var visible = WindowManagement.WindowManager.GetExclusionStore().IsVisibleOnCurrentDesktop(Handle());
             if (visible != IsVisible())
                 ApplyVisibility(visible);
 
             if (moved || resized || styleChanged || exStyleChanged)
-                Hcit.WindowManager.RefreshIfActive();
+                WindowManagement.WindowManager.RefreshIfActive();
         }
 
         /// <summary>
@@ -2726,7 +2726,7 @@ namespace WindowManagement
         /// </summary>
         private void OnStyleStateChanged()
         {
-            Hcit.WindowManager.RefreshIfActive();
+            WindowManagement.WindowManager.RefreshIfActive();
         }
 
         /// <summary>
@@ -2754,22 +2754,22 @@ namespace WindowManagement
             {
                 if (!IsMinimized())
                     ApplyHighlight();
-                Usy.QueueManager.EnsureRunInUiThread(() => CropWindow().SyncBoundsToTarget(null, null), "3WDRI", false, DispatcherPriority.ApplicationIdle);
+                ActionQueue.QueueManager.EnsureRunInUiThread(() => CropWindow().SyncBoundsToTarget(null, null), "3WDRI", false, DispatcherPriority.ApplicationIdle);
             }
             else if (ShrinkSession()?.GetCropWindow() != null)
             {
-                Usy.QueueManager.EnsureRunInUiThread(() => ShrinkSession()?.GetCropWindow()?.ForceReloadElements(), "VHE3K", false, DispatcherPriority.ApplicationIdle);
+                ActionQueue.QueueManager.EnsureRunInUiThread(() => ShrinkSession()?.GetCropWindow()?.ForceReloadElements(), "VHE3K", false, DispatcherPriority.ApplicationIdle);
             }
 
             if (IsShrunk() && IsShrinkRefreshAllowed())
-                Usy.QueueManager.EnsureRunInUiThread(ShrinkSession().OnSourceWindowResized, "YU2T9", false, DispatcherPriority.ApplicationIdle);
+                ActionQueue.QueueManager.EnsureRunInUiThread(ShrinkSession().OnSourceWindowResized, "YU2T9", false, DispatcherPriority.ApplicationIdle);
 
             if (IsSetTop() && IsTopmostEnabled() && BriroTix.Settings.Instance.Features.SetTop.HighLight)
             {
                 ApplyHighlight();
                 // With the event hook active, a debounced CheckPosition runs later and calls
                 // RefreshHighlighter again if it finds a mismatch.
-                if (Hcit.WindowManager.IsEventHookActive())
+                if (WindowManagement.WindowManager.IsEventHookActive())
                     CheckPosition(RefreshHighlighter, true);
                 RefreshHighlighter();
             }
@@ -2795,7 +2795,7 @@ namespace WindowManagement
                     CropWindow().Dispatcher.InvokeAsync(new Action(CropWindow().Close));
 
                 if (IsShrunk() && IsShrinkRefreshAllowed())
-                    Usy.QueueManager.EnsureRunInUiThread(ShrinkSession().OnSourceWindowResized, "QZV2K", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(ShrinkSession().OnSourceWindowResized, "QZV2K", false, DispatcherPriority.ApplicationIdle);
             }
         }
 
@@ -2838,10 +2838,10 @@ namespace WindowManagement
                 if (IsAnchored())
                 {
                     SetIsAnchorPinned(true);
-                    if (!Hcit.WindowManager.IsAnchorEnabled())
+                    if (!WindowManagement.WindowManager.IsAnchorEnabled())
                     {
-                        Hcit.WindowManager.SetAnchorEnabled(true);
-                        Usy.QueueManager.RunActionInThreadQueue2(() => Hcit.WindowManager.RegisterAnchorHandle(this), "YH41Z", false);
+                        WindowManagement.WindowManager.SetAnchorEnabled(true);
+                        ActionQueue.QueueManager.RunActionInThreadQueue2(() => WindowManagement.WindowManager.RegisterAnchorHandle(this), "YH41Z", false);
                     }
                 }
             }
@@ -2863,7 +2863,7 @@ namespace WindowManagement
             // disappears after 15 seconds; with an IPC server, nothing is done here.
             if (HasElevatedAccess())
             {
-                Usy.QueueManager.RunInUiThreadIfAvailable(() =>
+                ActionQueue.QueueManager.RunInUiThreadIfAvailable(() =>
                 {
                     if (Settings().FeaturesSettings.SetTop.Enable)
                         SetOnTop(true, true, true);
@@ -2922,9 +2922,9 @@ namespace WindowManagement
         /// </summary>
         public bool IsCursorOverTitle()
         {
-            if ((IntPtr)Hcit.WindowManager.CursorTracker.gsi() != Handle())
+            if ((IntPtr)WindowManagement.WindowManager.CursorTracker.gsi() != Handle())
                 return false;
-            return IsPointInTitleBar(Hcit.WindowManager.CursorTracker.js7());
+            return IsPointInTitleBar(WindowManagement.WindowManager.CursorTracker.js7());
         }
 
         /// <summary>
@@ -2940,8 +2940,8 @@ namespace WindowManagement
 
             if ((WindowStyle & 0xA0000u) != 0u && point.QcJX <= Top() + CaptionHeight())
             {
-                double start = X + Width() - Hcit.WindowManager.GetScaledIconSize() * 3d;
-                double end = start + Hcit.WindowManager.GetScaledIconSize();
+                double start = X + Width() - WindowManagement.WindowManager.GetScaledIconSize() * 3d;
+                double end = start + WindowManagement.WindowManager.GetScaledIconSize();
                 return point.X >= start && point.X <= end;
             }
 
@@ -2994,7 +2994,7 @@ namespace WindowManagement
         public void EnsureDynamicState()
         {
             if (ShrinkSession() == null)
-                SetShrinkSession(new LyG.PipSession(this, false));
+                SetShrinkSession(new PictureInPicture.PipSession(this, false));
         }
 
         /// <summary>
@@ -3018,7 +3018,7 @@ namespace WindowManagement
             }
 
             if (IsShrunk() && ShrinkSession() != null)
-                Usy.QueueManager.EnsureRunInUiThread(() => ShrinkSession().Minimize(), "7IUWA", false, DispatcherPriority.ApplicationIdle);
+                ActionQueue.QueueManager.EnsureRunInUiThread(() => ShrinkSession().Minimize(), "7IUWA", false, DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>
@@ -3047,11 +3047,11 @@ namespace WindowManagement
 
             SetIsShrinkTransitioning(true);
             CaptureMonitorLayout();
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 Logger.InfoCodeString("NRGIK", string.Format("{0},{1},{2},{3}", ShrinkSession() == null, highlighter == null, IsDarkModeActive(), IsGlassMode()));
                 if (ShrinkSession() == null)
-                    SetShrinkSession(new LyG.PipSession(this, false));
+                    SetShrinkSession(new PictureInPicture.PipSession(this, false));
                 if (!ShrinkSession().KeepsOriginalVisible())
                     SuspendEffects();
 
@@ -3060,9 +3060,9 @@ namespace WindowManagement
                     SetIsShrunk(true);
                     BriroTix.Cache.Values.ShrinkFeature.R8h(AppKey());
                     if (!ShellApplication.HasIpcClient())
-                        Usy.QueueManager.RunActionInThreadQueue2(() => Hcit.WindowManager.RefreshWindowItems(false), "KOZ4A", false);
+                        ActionQueue.QueueManager.RunActionInThreadQueue2(() => WindowManagement.WindowManager.RefreshWindowItems(false), "KOZ4A", false);
                     onShrunk?.Invoke();
-                    Usy.QueueManager.EnsureRunInUiThread(() => SetIsShrinkTransitioning(false), "EX4DX", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() => SetIsShrinkTransitioning(false), "EX4DX", false, DispatcherPriority.ApplicationIdle);
                 }, errorMessage =>
                 {
                     Logger.InfoCodeString("A65JR", string.Format("{0},{1}", restoreDarkMode, restoreGlassMode));
@@ -3092,18 +3092,18 @@ namespace WindowManagement
                 return;
             }
 
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 SetIsShrinkTransitioning(true);
                 ShrinkSession().Unshrink(false, false, keepSession);
                 if (!ShellApplication.HasIpcClient())
-                    Usy.QueueManager.RunActionInThreadQueue2(() => Hcit.WindowManager.RefreshWindowItems(true), "CTQG2", false);
+                    ActionQueue.QueueManager.RunActionInThreadQueue2(() => WindowManagement.WindowManager.RefreshWindowItems(true), "CTQG2", false);
                 SetIsShrunk(false);
                 if (restoreOverlay)
                     RestoreEffects();
                 recoverAttempts = 0;
                 SetIsShrinkTransitioning(false);
-                if (!LyG.PipSession.HasShrinkBoxForApp(AppKey()))
+                if (!PictureInPicture.PipSession.HasShrinkBoxForApp(AppKey()))
                     BriroTix.Cache.Values.ShrinkFeature.U8c(AppKey());
                 onComplete?.Invoke();
             }, "2ZWPU", false, DispatcherPriority.ApplicationIdle);
@@ -3179,7 +3179,7 @@ namespace WindowManagement
 
             if (IsShrunk())
             {
-                Usy.QueueManager.EnsureRunInUiThread(() =>
+                ActionQueue.QueueManager.EnsureRunInUiThread(() =>
                 {
                     if (ShrinkSession().IsCropWindowOpen())
                     {
@@ -3192,7 +3192,7 @@ namespace WindowManagement
                 return;
             }
 
-            Usy.QueueManager.EnsureRunInUiThread(() => ShowCropSelector2(false, null, true, true), "4YN6H", false, DispatcherPriority.ApplicationIdle);
+            ActionQueue.QueueManager.EnsureRunInUiThread(() => ShowCropSelector2(false, null, true, true), "4YN6H", false, DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>
@@ -3277,7 +3277,7 @@ namespace WindowManagement
                 return;
             }
 
-            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
+            ActionQueue.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (resetCrashes)
                     SetRendererCrashCount(0);
@@ -3297,15 +3297,15 @@ namespace WindowManagement
                     SetIsDarkModeActive(true);
                     if (highlighter != null)
                     {
-                        Usy.QueueManager.EnsureRunInUiThread(() =>
+                        ActionQueue.QueueManager.EnsureRunInUiThread(() =>
                         {
                             if (highlighter != null)
                                 RefreshHighlighter();
                         }, "34ENI", false, DispatcherPriority.ApplicationIdle);
                     }
 
-                    if (!Hcit.WindowManager.GetHandleMap().ContainsKey(Handle()))
-                        Hcit.WindowManager.GetHandleMap().Add(Handle(), this);
+                    if (!WindowManagement.WindowManager.GetHandleMap().ContainsKey(Handle()))
+                        WindowManagement.WindowManager.GetHandleMap().Add(Handle(), this);
                     onSuccess?.Invoke();
                     return;
                 }
@@ -3328,7 +3328,7 @@ namespace WindowManagement
                 return;
             }
 
-            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
+            ActionQueue.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (renderer == null)
                     return;
@@ -3338,15 +3338,15 @@ namespace WindowManagement
                 SetIsDarkModeActive(false);
                 if (highlighter != null)
                 {
-                    Usy.QueueManager.EnsureRunInUiThread(() =>
+                    ActionQueue.QueueManager.EnsureRunInUiThread(() =>
                     {
                         if (highlighter != null)
                             RefreshHighlighter();
                     }, "UE7EH", false, DispatcherPriority.ApplicationIdle);
                 }
 
-                if (Hcit.WindowManager.GetHandleMap().ContainsKey(Handle()))
-                    Hcit.WindowManager.GetHandleMap().Remove(Handle());
+                if (WindowManagement.WindowManager.GetHandleMap().ContainsKey(Handle()))
+                    WindowManagement.WindowManager.GetHandleMap().Remove(Handle());
                 onDone?.Invoke();
             }, "6R53L", true);
         }
@@ -3379,7 +3379,7 @@ namespace WindowManagement
         /// </summary>
         public void RequestFilterImages(bool filter)
         {
-            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
+            ActionQueue.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 SetFilterImages(filter);
                 if (!IsDarkModeActive())
@@ -3399,7 +3399,7 @@ namespace WindowManagement
         /// </summary>
         public void RequestFixColors(bool fix)
         {
-            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
+            ActionQueue.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 SetFixColors(fix);
                 if (!IsDarkModeActive())
@@ -3438,7 +3438,7 @@ namespace WindowManagement
             if (!BriroTix.Settings.Instance.Features.SetTop.HighLight)
                 return true;
 
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (onTop)
                 {
@@ -3569,7 +3569,7 @@ namespace WindowManagement
         /// </summary>
         private void RefreshHighlighter()
         {
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (IsVisible() && IsSetTop() && IsTopmostEnabled() && ParentWindow() == null
                     && (!IsShrunk() || ShrinkSession()?.IsOriginalHidden() == false)
@@ -3579,7 +3579,7 @@ namespace WindowManagement
                     {
                         highlighter = new HighlighterBoxes.HighlighterBoxWindow();
                         UpdateHighlighterOpacity();
-                        if (Hcit.WindowManager.IsEventHookActive())
+                        if (WindowManagement.WindowManager.IsEventHookActive())
                         {
                             CheckPosition(null, true);
                             UpdateHighlighterCorners();
@@ -3590,7 +3590,7 @@ namespace WindowManagement
                             highlighter.Show();
                         }
                     }
-                    else if (Hcit.WindowManager.IsEventHookActive())
+                    else if (WindowManagement.WindowManager.IsEventHookActive())
                     {
                         UpdateHighlighterCorners();
                     }
@@ -3653,37 +3653,37 @@ namespace WindowManagement
         public void SetAnchorEnabled(bool enable, bool pin = false)
         {
             if (enable && pin && BriroTix.Settings.Instance.Features.Anchor.ShowAnchorsTips)
-                Usy.QueueManager.EnsureRunInUiThread(TipsWindows.TipsWindow.OpenTips, "XTRZ2", false, DispatcherPriority.ApplicationIdle);
+                ActionQueue.QueueManager.EnsureRunInUiThread(TipsWindows.TipsWindow.OpenTips, "XTRZ2", false, DispatcherPriority.ApplicationIdle);
 
-            Usy.QueueManager.RunActionInThreadQueue2(() =>
+            ActionQueue.QueueManager.RunActionInThreadQueue2(() =>
             {
                 SetIsAnchored(enable);
                 if (enable)
                 {
-                    Hcit.WindowManager.RegisterAnchorHandle(this);
-                    Hcit.WindowManager.SetAnchorEnabled(true);
+                    WindowManagement.WindowManager.RegisterAnchorHandle(this);
+                    WindowManagement.WindowManager.SetAnchorEnabled(true);
                     if (pin)
                     {
                         SetIsAnchorPinned(true);
-                        if (Hcit.WindowManager.IsSuspended())
+                        if (WindowManagement.WindowManager.IsSuspended())
                         {
-                            foreach (var window in Hcit.WindowManager.Windows.GetList())
+                            foreach (var window in WindowManagement.WindowManager.Windows.GetList())
                             {
                                 if (window != this)
                                 {
                                     window.SetIsAnchored(false);
-                                    Hcit.WindowManager.UnregisterAnchorHandle(window);
+                                    WindowManagement.WindowManager.UnregisterAnchorHandle(window);
                                 }
                             }
 
-                            Hcit.WindowManager.SetSuspended(false);
+                            WindowManagement.WindowManager.SetSuspended(false);
                         }
                     }
                 }
                 else
                 {
                     SetIsAnchorPinned(false);
-                    Hcit.WindowManager.UnregisterAnchorHandle(this);
+                    WindowManagement.WindowManager.UnregisterAnchorHandle(this);
                     UpdateTaskbarVisibility(false);
                 }
             }, "6SIBP", false);
@@ -3717,7 +3717,7 @@ namespace WindowManagement
                 return;
             }
 
-            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
+            ActionQueue.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 var level = OpacityLevel();
                 if (level == 255)
@@ -3771,7 +3771,7 @@ namespace WindowManagement
                 return;
             }
 
-            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
+            ActionQueue.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (!WindowNative.SetWindowOpacity(Handle(), 255))
                 {
@@ -3857,7 +3857,7 @@ namespace WindowManagement
             }
 
             opacityRequested = true;
-            Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
+            ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() =>
             {
                 if (IsGlassMode())
                     DisableGlassMode(null, true);
@@ -3886,7 +3886,7 @@ namespace WindowManagement
         /// </summary>
         public void SetMouseAwayOpacity(bool enable)
         {
-            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
+            ActionQueue.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (enable)
                 {
@@ -3969,7 +3969,7 @@ namespace WindowManagement
 
             if (enable)
             {
-                Usy.QueueManager.RunInUiThreadIfAvailable(() =>
+                ActionQueue.QueueManager.RunInUiThreadIfAvailable(() =>
                 {
                     if (!IsOpacityEnabled())
                     {
@@ -4057,7 +4057,7 @@ namespace WindowManagement
                 return;
             }
 
-            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
+            ActionQueue.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (resetCrashes)
                     SetRendererCrashCount(0);
@@ -4080,8 +4080,8 @@ namespace WindowManagement
                 if (renderer.StartGlassMode(GlassModeFilterImages, BackgroundLevel(), ImagesLevel(), TextsLevel(), BlurLevel()))
                 {
                     SetIsGlassMode(true);
-                    if (!Hcit.WindowManager.GetHandleMap().ContainsKey(Handle()))
-                        Hcit.WindowManager.GetHandleMap().Add(Handle(), this);
+                    if (!WindowManagement.WindowManager.GetHandleMap().ContainsKey(Handle()))
+                        WindowManagement.WindowManager.GetHandleMap().Add(Handle(), this);
                     onSuccess?.Invoke();
                     return;
                 }
@@ -4111,7 +4111,7 @@ namespace WindowManagement
                 return;
             }
 
-            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
+            ActionQueue.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (!IsGlassMode())
                     return;
@@ -4125,8 +4125,8 @@ namespace WindowManagement
 
                 SetIsGlassMode(false);
                 onDone?.Invoke();
-                if (Hcit.WindowManager.GetHandleMap().ContainsKey(Handle()))
-                    Hcit.WindowManager.GetHandleMap().Remove(Handle());
+                if (WindowManagement.WindowManager.GetHandleMap().ContainsKey(Handle()))
+                    WindowManagement.WindowManager.GetHandleMap().Remove(Handle());
             }, "5RDR4", true);
         }
 
@@ -4157,7 +4157,7 @@ namespace WindowManagement
         /// </summary>
         public void SetGlassFilterImages(bool filter)
         {
-            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
+            ActionQueue.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (IsGlassRendererAlive())
                     DisableGlassMode(null, true);
@@ -4181,7 +4181,7 @@ namespace WindowManagement
         /// </summary>
         private void ShowOperationError(string error)
         {
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().ToolbarShown && (IntPtr)BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().Handle == Handle())
                     BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().HideToolbar();
@@ -4197,7 +4197,7 @@ namespace WindowManagement
         /// </summary>
         public void RequestBlurLevel(int level)
         {
-            Usy.QueueManager.RunInUiThreadIfAvailable(() =>
+            ActionQueue.QueueManager.RunInUiThreadIfAvailable(() =>
             {
                 if (!IsGlassRendererAlive())
                 {
@@ -4221,7 +4221,7 @@ namespace WindowManagement
         /// </summary>
         public void RequestBackgroundLevel(double level)
         {
-            Usy.QueueManager.StartTemporaryThread(() =>
+            ActionQueue.QueueManager.StartTemporaryThread(() =>
             {
                 if (!IsGlassRendererAlive())
                 {
@@ -4245,7 +4245,7 @@ namespace WindowManagement
         /// </summary>
         public void RequestImagesLevel(double level)
         {
-            Usy.QueueManager.StartTemporaryThread(() =>
+            ActionQueue.QueueManager.StartTemporaryThread(() =>
             {
                 if (!IsGlassRendererAlive())
                 {
@@ -4269,7 +4269,7 @@ namespace WindowManagement
         /// </summary>
         public void RequestTextsLevel(double level)
         {
-            Usy.QueueManager.StartTemporaryThread(() =>
+            ActionQueue.QueueManager.StartTemporaryThread(() =>
             {
                 if (!IsGlassRendererAlive())
                 {
@@ -4307,15 +4307,15 @@ namespace WindowManagement
                     return;
                 }
 
-                if (Hcit.WindowManager.IsWindowEligible(this) && !WindowNative.HasMinimizeStyle(Handle()))
+                if (WindowManagement.WindowManager.IsWindowEligible(this) && !WindowNative.HasMinimizeStyle(Handle()))
                     SuspendRenderer();
             }
-            else if (Hcit.WindowManager.GetHandleMap().ContainsKey(Handle()))
+            else if (WindowManagement.WindowManager.GetHandleMap().ContainsKey(Handle()))
             {
-                Usy.QueueManager.RunInUiThreadIfAvailable(() =>
+                ActionQueue.QueueManager.RunInUiThreadIfAvailable(() =>
                 {
-                    if (Hcit.WindowManager.GetHandleMap().ContainsKey(Handle()))
-                        Hcit.WindowManager.GetHandleMap().Remove(Handle());
+                    if (WindowManagement.WindowManager.GetHandleMap().ContainsKey(Handle()))
+                        WindowManagement.WindowManager.GetHandleMap().Remove(Handle());
                 }, "Y9VTL", true);
             }
         }
@@ -4340,7 +4340,7 @@ namespace WindowManagement
             else
                 NativeMethods.zc0W(Handle(), 16, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE
 
-            Hcit.WindowManager.RefreshIfActive();
+            WindowManagement.WindowManager.RefreshIfActive();
         }
 
         /// <summary>
@@ -4363,7 +4363,7 @@ namespace WindowManagement
             else
                 NativeMethods.RcM1(Handle(), 6);
 
-            Hcit.WindowManager.RefreshIfActive();
+            WindowManagement.WindowManager.RefreshIfActive();
         }
 
         /// <summary>
@@ -4446,13 +4446,13 @@ namespace WindowManagement
                 BriroTix.Settings.Save();
 
             SetHasSavedSettings(true);
-            if (Hcit.WindowManager.GetToolbarHelper() == null)
+            if (WindowManagement.WindowManager.GetToolbarHelper() == null)
             {
                 ShellApplication.GetNotifier().ShowSuccess(string.Format(Tx.T("Configuration saved for window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
                 return;
             }
 
-            var args = new WcR4.ToolbarEventArgs
+            var args = new BriroTix.ToolBar.ToolbarEventArgs
             {
                 NcBh = Handle(),
                 OcBx = IsSetTop(),
@@ -4479,7 +4479,7 @@ namespace WindowManagement
                 args.GcBq = ShrinkSession().IsLivePreview();
             }
 
-            Hcit.WindowManager.GetToolbarHelper().SendCommand(args, false);
+            WindowManagement.WindowManager.GetToolbarHelper().SendCommand(args, false);
         }
 
         /// <summary>
@@ -4496,13 +4496,13 @@ namespace WindowManagement
             BriroTix.Settings.Instance.RemoveWindowSettings(AppKey());
             SetHasSavedSettings(false);
             LoadFeatureSettings();
-            if (Hcit.WindowManager.GetToolbarHelper() == null)
+            if (WindowManagement.WindowManager.GetToolbarHelper() == null)
             {
                 ShellApplication.GetNotifier().ShowInformation(string.Format(Tx.T("Configuration deleted for window X"), QuotedTitleAndKey()), "BriroTix", null, null, null);
                 return;
             }
 
-            Hcit.WindowManager.GetToolbarHelper().SendCommand(new WcR4.ToolbarEventArgs { NcBh = Handle(), mcBc = true }, false);
+            WindowManagement.WindowManager.GetToolbarHelper().SendCommand(new BriroTix.ToolBar.ToolbarEventArgs { NcBh = Handle(), mcBc = true }, false);
         }
 
         /// <summary>

@@ -66,7 +66,7 @@ namespace a4nQ
 
         public bool f49F()
         {
-            return Odd.qdy.Td8(restartProcess);
+            return Helpers.ProcessExtensions.IsRunning(restartProcess);
         }
 
         public string g49m()

@@ -8,9 +8,9 @@ using System.Windows.Threading;
 using Unclassified.TxLib;
 using SourceChord.FluentWPF;
 using AppCore;
-using Hcit;
+using WindowManagement;
 using Platform;
-using Usy;
+using ActionQueue;
 using Views;
 using Wpf.Helpers;
 using WpfExtensions;
@@ -733,7 +733,7 @@ namespace telvirix
             }
             else
             {
-                WindowManager.GetToolbarHelper().SendCommand(new WcR4.ToolbarEventArgs { tcRz = true }, false);
+                WindowManager.GetToolbarHelper().SendCommand(new BriroTix.ToolBar.ToolbarEventArgs { tcRz = true }, false);
             }
         }
 
@@ -2396,7 +2396,7 @@ namespace telvirix
             }
         }
 
-        private void ToggleCropState(LyG.PipSession cropState)
+        private void ToggleCropState(PictureInPicture.PipSession cropState)
         {
             // An ongoing selection is cancelled first. A pressed button then removes the crop.
             // Otherwise an existing crop is reapplied, or a new selection begins, and the button

@@ -2,7 +2,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using ScreenPositioning;
 using Xunit;
-using YcS0;
+using Capture;
 
 namespace BriroTix.Tests;
 

@@ -1,10 +1,9 @@
 using System.Reflection;
 using Directions;
-using FzZ;
+using ScreenPositioning;
 using Interop2;
 using Locations;
 using Monitors;
-using ScreenPositioning;
 using VirtualPositioning;
 using Xunit;
 

@@ -227,7 +227,7 @@ namespace System.Windows.Threading
     // Names the timer type that ShellApplication's static fields hold; these tests never start one.
     public class DispatcherTimer { }
 
-    // Named by Usy.QueueManager.EnsureRunInUiThread's signature, with the values of the real one.
+    // Named by ActionQueue.QueueManager.EnsureRunInUiThread's signature, with the values of the real one.
     public enum DispatcherPriority
     {
         Invalid = -1,

@@ -264,7 +264,7 @@ namespace BriroTix.HotKeys
                 Log.Info("Avoid loading hotkeys in admin helper instance");
                 return;
             }
-            if (Hcit.WindowManager.IsGameMode())
+            if (WindowManagement.WindowManager.IsGameMode())
             {
                 Log.Info("Loading hotkeys is blocked because game mode detected");
                 return;
@@ -298,7 +298,7 @@ namespace BriroTix.HotKeys
             RegisterActionHotKey(HotKeyAction.EnableDisableToolbar, Settings.Instance.HotKeys.EnableDisableToolbar, showErrors);
             // Queued at ApplicationIdle, so it runs after pending dispatcher work instead of
             // inside this call.
-            Usy.QueueManager.EnsureRunInUiThread(() => { BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().UpdateTooltips(); }, "T2P5Q", false, DispatcherPriority.ApplicationIdle);
+            ActionQueue.QueueManager.EnsureRunInUiThread(() => { BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().UpdateTooltips(); }, "T2P5Q", false, DispatcherPriority.ApplicationIdle);
             hotKeysLoaded = true;
         }
 
@@ -377,58 +377,58 @@ namespace BriroTix.HotKeys
             switch ((HotKeyAction)(int)wParam.ToInt64())
             {
                 case HotKeyAction.SetTop:
-                    Hcit.WindowManager.ToggleActiveBriroTix();
+                    WindowManagement.WindowManager.ToggleActiveBriroTix();
                     break;
                 case HotKeyAction.Anchor:
-                    Hcit.WindowManager.ToggleActiveWindowAnchor();
+                    WindowManagement.WindowManager.ToggleActiveWindowAnchor();
                     break;
                 case HotKeyAction.ClickThrough:
-                    Hcit.WindowManager.ApplyToActiveWindow();
+                    WindowManagement.WindowManager.ApplyToActiveWindow();
                     break;
                 case HotKeyAction.AllTransWinsClickThrough:
-                    Hcit.WindowManager.EnableClickThroughAll();
+                    WindowManagement.WindowManager.EnableClickThroughAll();
                     break;
                 case HotKeyAction.Glass:
-                    Hcit.WindowManager.ToggleActiveWindowOpacity();
+                    WindowManagement.WindowManager.ToggleActiveWindowOpacity();
                     break;
                 case HotKeyAction.Opacity:
-                    Hcit.WindowManager.ToggleActiveWindowShrink();
+                    WindowManagement.WindowManager.ToggleActiveWindowShrink();
                     break;
                 case HotKeyAction.ToggleAnchorsHide:
-                    Hcit.WindowManager.ToggleAnchorMode();
+                    WindowManagement.WindowManager.ToggleAnchorMode();
                     break;
                 case HotKeyAction.Dark:
-                    Hcit.WindowManager.ToggleActiveWindowLock();
+                    WindowManagement.WindowManager.ToggleActiveWindowLock();
                     break;
                 case HotKeyAction.Shrink:
-                    Hcit.WindowManager.DockActiveWindow();
+                    WindowManagement.WindowManager.DockActiveWindow();
                     break;
                 case HotKeyAction.ShrinkLeaveCursor:
-                    Hcit.WindowManager.ToggleForegroundTop();
+                    WindowManagement.WindowManager.ToggleForegroundTop();
                     break;
                 case HotKeyAction.CropInteractive:
-                    Hcit.WindowManager.ToggleForegroundLock();
+                    WindowManagement.WindowManager.ToggleForegroundLock();
                     break;
                 case HotKeyAction.AllWinsShrink:
-                    Hcit.WindowManager.EnableShrinkAll();
+                    WindowManagement.WindowManager.EnableShrinkAll();
                     break;
                 case HotKeyAction.AllWinsDisableClickThrough:
-                    Hcit.WindowManager.DisableClickThroughAll();
+                    WindowManagement.WindowManager.DisableClickThroughAll();
                     break;
                 case HotKeyAction.AllWinsDisableSetTop:
-                    Hcit.WindowManager.UntopAllWindows();
+                    WindowManagement.WindowManager.UntopAllWindows();
                     break;
                 case HotKeyAction.AllWinsDisableShrink:
-                    Hcit.WindowManager.UnshrinkAllWindows();
+                    WindowManagement.WindowManager.UnshrinkAllWindows();
                     break;
                 case HotKeyAction.AllWinsMinimizeShrinkWins:
-                    Hcit.WindowManager.MinimizeAllShrunkWindows();
+                    WindowManagement.WindowManager.MinimizeAllShrunkWindows();
                     break;
                 case HotKeyAction.AllWinsMinimize:
-                    Hcit.WindowManager.MinimizeAllWindows();
+                    WindowManagement.WindowManager.MinimizeAllWindows();
                     break;
                 case HotKeyAction.EnableDisableToolbar:
-                    Hcit.WindowManager.ToggleToolbar();
+                    WindowManagement.WindowManager.ToggleToolbar();
                     break;
             }
 

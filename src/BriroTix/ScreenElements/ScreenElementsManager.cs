@@ -1,4 +1,4 @@
-using FzZ;
+using ScreenPositioning;
 using h0n;
 using Interop.UIAutomationClient;
 using lZz;

@@ -5,7 +5,7 @@
  * that window hides. The owner route makes a hidden STATIC popup the window's owner and can clear
  * WS_EX_APPWINDOW. Both routes record per-window flags in the WindowTaskbarState returned by
  * TaskbarState(), and record window properties named PROP_BRIROTIX_TBM_* that ReapplyHide reads back to
- * repeat a hide. Every change to the tracking dictionaries runs inside Usy.QueueManager.EnsureRunInUiThread
+ * repeat a hide. Every change to the tracking dictionaries runs inside ActionQueue.QueueManager.EnsureRunInUiThread
  * at ApplicationIdle priority.
  */
 using System;
@@ -110,7 +110,7 @@ namespace BriroTix.Taskbar
 
         public void RefreshAll()
         {
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (!trackedWindows.Any())
                 {
@@ -133,7 +133,7 @@ namespace BriroTix.Taskbar
         /// </summary>
         public void ForgetWindow(ManagedWindow window)
         {
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 trackedWindows.Remove(window.Handle());
 
@@ -199,7 +199,7 @@ namespace BriroTix.Taskbar
         /// </summary>
         private void AddWindow(ManagedWindow window, bool forced = true, bool restoring = false)
         {
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (trackedWindows.ContainsKey(window.Handle()))
                 {
@@ -237,7 +237,7 @@ namespace BriroTix.Taskbar
         /// </summary>
         private void RemoveWindow(ManagedWindow window)
         {
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (!trackedWindows.ContainsKey(window.Handle()))
                 {
@@ -319,7 +319,7 @@ namespace BriroTix.Taskbar
         /// </summary>
         private void TaskbarHide(ManagedWindow window, IntPtr oldParent = default, bool exStyleChanged = false, bool useDummyOwner = false, bool applyExStyle = true)
         {
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (trackedWindows.ContainsKey(window.Handle()))
                 {
@@ -435,7 +435,7 @@ namespace BriroTix.Taskbar
         /// </summary>
         private void TaskbarRestore(ManagedWindow window)
         {
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 if (!trackedWindows.ContainsKey(window.Handle()))
                 {

@@ -11,7 +11,6 @@ using WindowManagement;
 using Interop2;
 using ToolBarUi;
 using Logging;
-using Hcit;
 using AppCore;
 using telvirix;
 using System;

@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace WcR4
+namespace BriroTix.ToolBar
 {
     /// <summary>
     /// The per-window toolbar message sent over the "WINTOP_ADMINHELPER_TB" pipe by the elevated

@@ -26,15 +26,14 @@ using Logging;
 using Interop2;
 using NativePoint = Interop2.NativeMethods.NativePoint;
 using AppCore;
-using LyG;
-using Hcit;
+using PictureInPicture;
 using WindowManagement;
 using ElementMapping;
 using ElementRegions;
 using WpfExtensions;
 using Wpf.Helpers;
 using Platform;
-using Usy;
+using ActionQueue;
 using UnclassifiedSharedLibrary.Win32;
 
 namespace BriroTix.Features.ShrinkBox
@@ -1675,7 +1674,7 @@ namespace BriroTix.Features.ShrinkBox
         /// </summary>
         private void FocusTargetWindowAsync()
         {
-            Usy.QueueManager.StartTemporaryThread(() =>
+            ActionQueue.QueueManager.StartTemporaryThread(() =>
             {
                 FocusTargetWindow();
             }, "H67ZK");
@@ -2004,7 +2003,7 @@ namespace BriroTix.Features.ShrinkBox
 
             if (foreground == windowItem.Handle())
                 NativeMethods.SetForegroundWindow(GetWindowHandle());
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 UpdateTopMost();
             }, "J23SN", false, DispatcherPriority.ApplicationIdle);

@@ -7,7 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Unclassified.TxLib;
 using BriroTix;
-using Hcit;
+using WindowManagement;
 using ScreenSide = Locations.PreferredSide;
 using BriroTix.UI.Settings.Controls.HotKeyControl;
 using static BriroTix.HotKeys.HotKeysManager;

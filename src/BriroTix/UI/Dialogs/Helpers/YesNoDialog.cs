@@ -160,7 +160,7 @@ namespace ConfirmDialogs
             // Only one pro-only dialog at a time; the field is cleared on Closed.
             if (proOnlyDialog != null) return;
 
-            Usy.QueueManager.EnsureRunInUiThread(delegate
+            ActionQueue.QueueManager.EnsureRunInUiThread(delegate
             {
                 proOnlyDialog = new ConfirmDialog { Message = { Text = Tx.T("_THIS_OPTION_IS_ONLY_IN_PRO_VER__ASK_ACTIVATE_OR_30_DAYS_TRIAL_") } };
                 proOnlyDialog.YesButtonClicked += delegate

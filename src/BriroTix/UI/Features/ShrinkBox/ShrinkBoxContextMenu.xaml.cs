@@ -16,7 +16,7 @@ namespace BriroTix.UI.Features.ShrinkBox
         /// </summary>
         private static readonly Logging.AppLogger Logger = new Logging.AppLogger("WH5SM");
 
-        private readonly LyG.PipSession shrinkBoxWindow;
+        private readonly PictureInPicture.PipSession shrinkBoxWindow;
 
         /// <summary>
         /// This stays zero until the first ShowContextMenu call. WPF has no handle for the window
@@ -204,7 +204,7 @@ namespace BriroTix.UI.Features.ShrinkBox
         /// <summary>
         /// The SystemParameters subscription is static, so it is removed first and stays subscribed only once.
         /// </summary>
-        public ShrinkBoxContextMenu(LyG.PipSession shrinkBoxWindow)
+        public ShrinkBoxContextMenu(PictureInPicture.PipSession shrinkBoxWindow)
         {
             InitializeComponent();
 

@@ -180,7 +180,7 @@ namespace BriroTix.UI.Settings.Views
             AddManagedProgram(allProcessesWindow.SelectedProgramFile);
             BriroTix.Settings.Instance.Exclusions.Items.Add(allProcessesWindow.SelectedProgramFile);
             UpdateControls();
-            Hcit.WindowManager.ApplyExclusionMode();
+            WindowManagement.WindowManager.ApplyExclusionMode();
             BriroTix.Settings.Save();
         }
 
@@ -192,7 +192,7 @@ namespace BriroTix.UI.Settings.Views
             }
 
             BriroTix.Settings.Instance.Exclusions.ExclusionMode = ExclusionsType.ExclusionModeType.BlackList;
-            Hcit.WindowManager.ApplyExclusionMode();
+            WindowManagement.WindowManager.ApplyExclusionMode();
         }
 
         private void WhiteListCheckbox_Checked(object sender, RoutedEventArgs e)
@@ -203,7 +203,7 @@ namespace BriroTix.UI.Settings.Views
             }
 
             BriroTix.Settings.Instance.Exclusions.ExclusionMode = ExclusionsType.ExclusionModeType.WhiteList;
-            Hcit.WindowManager.ApplyExclusionMode();
+            WindowManagement.WindowManager.ApplyExclusionMode();
         }
 
         private void DisableOnGameModeToggleSwitch_Toggled(object sender, RoutedEventArgs e)
@@ -216,11 +216,11 @@ namespace BriroTix.UI.Settings.Views
             BriroTix.Settings.Instance.Exclusions.DisableOnGameMode = DisableInGameModeToggleSwitch.IsOn;
             if (BriroTix.Settings.Instance.Exclusions.DisableOnGameMode)
             {
-                Hcit.WindowManager.EnableGameModeCheck();
+                WindowManagement.WindowManager.EnableGameModeCheck();
             }
             else
             {
-                Hcit.WindowManager.DisableGameModeCheck();
+                WindowManagement.WindowManager.DisableGameModeCheck();
             }
         }
 

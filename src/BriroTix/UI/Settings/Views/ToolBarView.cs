@@ -19,13 +19,13 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using AppCore;
-using Hcit;
+using WindowManagement;
 using Logging;
 using ModernWpf.Controls;
 using IpcMessages;
 using Platform;
 using telvirix;
-using Usy;
+using ActionQueue;
 using Views;
 using Wpf.Helpers;
 using BriroTix.ToolBar;
@@ -345,7 +345,7 @@ namespace BriroTix.UI.Settings.Views {
 			new Thread(() => {
 				lock (this) {
 					Thread.Sleep(800); // Let the window resize
-					Usy.QueueManager.EnsureRunInUiThread(() => {
+					ActionQueue.QueueManager.EnsureRunInUiThread(() => {
 						// Checked again because the user may have left the page during the wait.
 						if (!Equals(this.frame.Content, this)) {
 							return;
@@ -453,7 +453,7 @@ namespace BriroTix.UI.Settings.Views {
 			new Thread(() => {
 				lock (this) {
 					Thread.Sleep(delayMilliseconds); // Let the window resize
-					Usy.QueueManager.EnsureRunInUiThread(() => {
+					ActionQueue.QueueManager.EnsureRunInUiThread(() => {
 						// The overlay may have been closed during the delay, which clears the field.
 						if (this.overlayWindow == null) {
 							return;
@@ -514,9 +514,9 @@ namespace BriroTix.UI.Settings.Views {
 
 			if (this.EnableToolbarCheckbox.IsOn) {
 				this.overlayWindow?.Show();
-				Usy.QueueManager.RunInUiThreadIfAvailable(() => {
+				ActionQueue.QueueManager.RunInUiThreadIfAvailable(() => {
 					Thread.Sleep(250); // Let the window resize and settings get saved
-					Usy.QueueManager.EnsureRunInUiThread(this.UpdateToolBarPosition, "ZENRZ", true, DispatcherPriority.ApplicationIdle);
+					ActionQueue.QueueManager.EnsureRunInUiThread(this.UpdateToolBarPosition, "ZENRZ", true, DispatcherPriority.ApplicationIdle);
 					WindowManager.EnableToolbar(true, true);
 				}, "HOI4A", true);
 			}
@@ -546,9 +546,9 @@ namespace BriroTix.UI.Settings.Views {
 			}
 
 			this.overlayWindow?.ApplyToolbarTheme();
-			Usy.QueueManager.RunInUiThreadIfAvailable(() => {
+			ActionQueue.QueueManager.RunInUiThreadIfAvailable(() => {
 				Thread.Sleep(250); // Let the overlay update
-				Usy.QueueManager.EnsureRunInUiThread(this.UpdateToolBarPosition, "KCP08", true, DispatcherPriority.ApplicationIdle);
+				ActionQueue.QueueManager.EnsureRunInUiThread(this.UpdateToolBarPosition, "KCP08", true, DispatcherPriority.ApplicationIdle);
 			}, "HPPGF", false);
 
 			ShellApplication.GetIpcServer()?.SendCommand(new CommandMessage(36), false);

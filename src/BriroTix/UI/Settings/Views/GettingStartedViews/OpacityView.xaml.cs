@@ -14,7 +14,7 @@ using Unclassified.TxLib;
 using BriroTix;
 using BriroTix.UI.Settings.Controls.HotKeyControl;
 using BriroTix.UI.Settings.Views;
-using Hcit;
+using WindowManagement;
 
 namespace BriroTix.UI.Settings.Views.GettingStartedViews;
 

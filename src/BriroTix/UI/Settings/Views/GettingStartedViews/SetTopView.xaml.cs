@@ -112,7 +112,7 @@ namespace BriroTix.UI.Settings.Views.GettingStartedViews {
                 .IsOn;
 
             UpdateBorderSimulator();
-            Hcit.WindowManager.ApplyHighlightOption();
+            WindowManagement.WindowManager.ApplyHighlightOption();
         }
 
         private void DisableTopMostWhenMaximizedSwitch_Toggled(object sender, RoutedEventArgs e)
@@ -128,7 +128,7 @@ namespace BriroTix.UI.Settings.Views.GettingStartedViews {
 
             BriroTix.Settings.Instance.Features.SetTop.DisableWhenMaximized = ((ToggleSwitch)sender).IsOn;
 
-            Hcit.WindowManager.ApplyDisableWhenMaximized();
+            WindowManagement.WindowManager.ApplyDisableWhenMaximized();
         }
 
         private async void HotKeySetTopEditControl_OnHotKeyChanged(object sender, System.EventArgs e)
@@ -166,7 +166,7 @@ namespace BriroTix.UI.Settings.Views.GettingStartedViews {
                 new BriroTix.DataUnits.Color(TopModeBorderColorPicker.SelectedColor, true);
 
             UpdateBorderSimulator();
-            Hcit.WindowManager.RefreshHighlights();
+            WindowManagement.WindowManager.RefreshHighlights();
         }
         
         
@@ -216,7 +216,7 @@ namespace BriroTix.UI.Settings.Views.GettingStartedViews {
             TopModeBorderColorPicker.SelectedColor = BriroTix.Settings.Instance.Features.SetTop.HighLightColor.AsWindowsMediaColor();
 
             UpdateBorderSimulator();
-            Hcit.WindowManager.RefreshHighlights();
+            WindowManagement.WindowManager.RefreshHighlights();
         }
 
         private void SetTopDefaultBorderWidthSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
@@ -232,7 +232,7 @@ namespace BriroTix.UI.Settings.Views.GettingStartedViews {
             UpdateBorderWidthText();
 
             UpdateBorderSimulator();
-            Hcit.WindowManager.RefreshHighlights();
+            WindowManagement.WindowManager.RefreshHighlights();
         }
 
         private void UpdateBorderWidthText()

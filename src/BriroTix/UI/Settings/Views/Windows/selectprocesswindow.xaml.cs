@@ -79,7 +79,7 @@ namespace BriroTix.UI.Settings.Views.Windows
             var programs = new HashSet<string>();
 
             var windowList = new BriroTix.DataUnits.Windows();
-            Hcit.WindowManager.EnumerateWindows(ref windowList, out _, out _, false, false, true, null);
+            WindowManagement.WindowManager.EnumerateWindows(ref windowList, out _, out _, false, false, true, null);
             windowList.Refresh();
 
             var currentProc = Process.GetCurrentProcess();

@@ -94,7 +94,7 @@ namespace BriroTix.Ui.Settings.Views.Windows.FeaturesView
       BriroTix.Settings.Instance.Features.Shrink.MouseInteractApps.Remove(button.GetProcessName());
       BriroTix.Settings.Save();
       // Only removal reapplies mouse interaction to the windows; adding an app does not.
-      Hcit.WindowManager.SetCompactMode();
+      WindowManagement.WindowManager.SetCompactMode();
     }
 
     private void AddToListView(string processName)

@@ -1,6 +1,6 @@
 using System;
 
-namespace FzZ
+namespace ScreenPositioning
 {
 	public class WindowBounds : ScreenPositioning.IAnchorPosition
 	{

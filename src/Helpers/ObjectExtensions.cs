@@ -2,16 +2,16 @@ using System;
 using System.Linq;
 using System.Reflection;
 
-namespace bdv
+namespace Helpers
 {
-    public static class MdC
+    public static class ObjectExtensions
     {
         /// <summary>
         /// Copies each readable, non-indexed property to a destination property with the same name, a
         /// non-private instance setter and an assignable type. All other properties are skipped.
         /// Values are assigned directly, so reference-type properties end up shared.
         /// </summary>
-        public static void TdB(this object source, object destination)
+        public static void CopyPropertiesTo(this object source, object destination)
         {
             if (source == null || destination == null)
             {

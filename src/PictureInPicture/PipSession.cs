@@ -9,7 +9,7 @@ using System.Windows.Threading;
 using Unclassified.TxLib;
 using Logging;
 
-namespace LyG
+namespace PictureInPicture
 {
     /// <summary>
     /// Handle enabling, disabling and managing Picture-in-Picture mode
@@ -72,7 +72,7 @@ namespace LyG
         private double minWidth;
         private double minHeight;
         private IntPtr lastMonitorHandle;
-        private Monitoring2.MonitorItem cropMonitor;
+        private Monitoring.MonitorItem cropMonitor;
         private double minimumSize;
         private NativeMethods.NativeRect originalRect;
         private NativeMethods.MonitorInfo sourceMonitorInfo;
@@ -1036,13 +1036,13 @@ namespace LyG
         /// </summary>
         public void EnableAutoPosition()
         {
-            Hcit.WindowManager.InitializeAnchorEngine();
-            Usy.QueueManager.RunQueuedActionWithOptionalWait(new Action(AttachAutoPosition), "UHBLB", true, null);
+            WindowManagement.WindowManager.InitializeAnchorEngine();
+            ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(new Action(AttachAutoPosition), "UHBLB", true, null);
         }
 
         public void DisableAutoPosition()
         {
-            Usy.QueueManager.RunQueuedActionWithOptionalWait(new Action(DetachAutoPosition), "BJ42N", true, null);
+            ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(new Action(DetachAutoPosition), "BJ42N", true, null);
         }
 
         public void X1g()
@@ -1170,9 +1170,9 @@ namespace LyG
             byte? opacity = null;
             if (GetShrinkBox() != null)
             {
-                if (Hcit.WindowManager.GetAnchorEngine() != null)
+                if (WindowManagement.WindowManager.GetAnchorEngine() != null)
                 {
-                    Hcit.WindowManager.GetAnchorEngine().RemoveElement(GetShrinkBox());
+                    WindowManagement.WindowManager.GetAnchorEngine().RemoveElement(GetShrinkBox());
                 }
                 AutoMover = null;
                 UpdatePipGeometry();
@@ -1626,7 +1626,7 @@ namespace LyG
                     lastOriginalRect.Top = rect.Top;
                     lastOriginalRect.Right = rect.Right;
                     lastOriginalRect.Bottom = rect.Bottom;
-                    Usy.QueueManager.EnsureRunInUiThread(new Action(() => GetShrinkBox()?.OnMonitorRectChanged(rect)), "8O5LF", false, DispatcherPriority.ApplicationIdle);
+                    ActionQueue.QueueManager.EnsureRunInUiThread(new Action(() => GetShrinkBox()?.OnMonitorRectChanged(rect)), "8O5LF", false, DispatcherPriority.ApplicationIdle);
                     return;
                 }
                 X9e(rect);
@@ -1638,7 +1638,7 @@ namespace LyG
             SyncOriginalPosition();
             if (GetShrinkBox() != null)
             {
-                Usy.QueueManager.EnsureRunInUiThread(new Action(RefreshShrinkBox), "Z7OKX", false, DispatcherPriority.ApplicationIdle);
+                ActionQueue.QueueManager.EnsureRunInUiThread(new Action(RefreshShrinkBox), "Z7OKX", false, DispatcherPriority.ApplicationIdle);
             }
         }
 
@@ -1790,7 +1790,7 @@ namespace LyG
         public void v1L()
         {
             log.Info("Minimize other windows event");
-            Hcit.WindowManager.MinimizeOtherWindows(GetWindowItem());
+            WindowManagement.WindowManager.MinimizeOtherWindows(GetWindowItem());
         }
 
         /// <summary>
@@ -1874,7 +1874,7 @@ namespace LyG
         /// </summary>
         public void EnableMouseInteract(Action onDone = null, Action onFailed = null)
         {
-            Usy.QueueManager.EnsureRunInUiThread(new Action(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(new Action(() =>
             {
                 if (!AppCore.ShellApplication.GetActivationManager().IsTopmost())
                 {
@@ -1956,7 +1956,7 @@ namespace LyG
                 ShrinkInteractHook.UninstallHook(windowThreadId);
                 SetHookInstalled(false);
             }
-            Usy.QueueManager.EnsureRunInUiThread(new Action(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(new Action(() =>
             {
                 SetMouseInteract(false);
                 GetShrinkBox()?.SetHandCursor();
@@ -2313,7 +2313,7 @@ namespace LyG
             {
                 return;
             }
-            Hcit.WindowManager.ShowFakeThumbnailWindow();
+            WindowManagement.WindowManager.ShowFakeThumbnailWindow();
         }
 
         private bool IsCurrentApp(string appName)
@@ -2341,7 +2341,7 @@ namespace LyG
             {
                 return;
             }
-            AutoMover = Hcit.WindowManager.GetAnchorEngine()?.AddElement((Monitors.IMonitorPreference)GetShrinkBox(), (VirtualPositioning.IVirtualPosition)null, GetShrinkBox().GetWindowHandle(), (int)Wpf.Helpers.WpfHelpers.DipsToPixelsX(pipLeft), (int)Wpf.Helpers.WpfHelpers.DipsToPixelsY(pipTop));
+            AutoMover = WindowManagement.WindowManager.GetAnchorEngine()?.AddElement((Monitors.IMonitorPreference)GetShrinkBox(), (VirtualPositioning.IVirtualPosition)null, GetShrinkBox().GetWindowHandle(), (int)Wpf.Helpers.WpfHelpers.DipsToPixelsX(pipLeft), (int)Wpf.Helpers.WpfHelpers.DipsToPixelsY(pipTop));
         }
 
         private void DetachAutoPosition()
@@ -2356,9 +2356,9 @@ namespace LyG
             {
                 return;
             }
-            if (Hcit.WindowManager.GetAnchorEngine() != null)
+            if (WindowManagement.WindowManager.GetAnchorEngine() != null)
             {
-                Hcit.WindowManager.GetAnchorEngine().RemoveElement(GetShrinkBox());
+                WindowManagement.WindowManager.GetAnchorEngine().RemoveElement(GetShrinkBox());
             }
             AutoMover = null;
         }

@@ -3,7 +3,7 @@
  * can put it back (PipSession.RestoreCropOrigin) or start from it (PipSession.EnterShrinkMode).
  * Edges are in source-window pixels; an empty instance means no crop.
  */
-namespace LyG
+namespace PictureInPicture
 {
     public class CropOriginRef
     {

@@ -2,7 +2,7 @@
  * Marks one window as captured for the capture-based auto-move: while capturing, the monitor
  * mapper draws the window's own image (taken even when covered) over its monitor's screenshot.
  */
-namespace YcS0
+namespace Capture
 {
     public class WindowCapture
     {

@@ -10,7 +10,7 @@ using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using Interop2;
 
-namespace YcS0
+namespace Capture
 {
     public class MonitorMapper : IDisposable
     {

@@ -9,7 +9,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace LyG
+namespace PictureInPicture
 {
     internal static class ShrinkInteractHook
     {

@@ -1,43 +1,43 @@
-namespace v4YC
+namespace Capture
 {
     /// <summary>
     /// One candidate move. Only the target coordinate for its axis is set, and the other stays null
     /// so the caller leaves it unchanged.
     /// </summary>
-    public class B4Y8
+    public class CandidateMove
     {
         private Directions.Direction _direction;
         private int? _targetX;
         private int? _targetY;
 
-        public Directions.Direction D4Yv()
+        public Directions.Direction GetDirection()
         {
             return _direction;
         }
 
-        public void M4YB(Directions.Direction direction)
+        public void SetDirection(Directions.Direction direction)
         {
             _direction = direction;
         }
 
         public int Offset { get; set; }
 
-        public int? L4YV()
+        public int? GetTargetX()
         {
             return _targetX;
         }
 
-        public void I4Yw(int? targetX)
+        public void SetTargetX(int? targetX)
         {
             _targetX = targetX;
         }
 
-        public int? t4Yj()
+        public int? GetTargetY()
         {
             return _targetY;
         }
 
-        public void I4Yk(int? targetY)
+        public void SetTargetY(int? targetY)
         {
             _targetY = targetY;
         }

@@ -12,10 +12,10 @@ using BriroTix;
 using Windows.ApplicationModel;
 using Windows.Services.Store;
 using Windows.Foundation;
-using Odd;
+using Helpers;
 using Logging;
 
-namespace K4Ao
+namespace AppLifecycle
 {
     /// <summary>
     /// Store-packaged edition: start at sign-in uses the package StartupTask, and updates use
@@ -57,7 +57,7 @@ namespace K4Ao
 
         public bool IsRestartProcessRunning()
         {
-            return qdy.Td8(restartProcess);
+            return ProcessExtensions.IsRunning(restartProcess);
         }
 
         public string GetVersionText()

@@ -1,13 +1,13 @@
 using System.Diagnostics;
 
-namespace Odd
+namespace Helpers
 {
-    public static class qdy
+    public static class ProcessExtensions
     {
         /// <summary>
         /// Any exception from the lookup, such as no process with that id, counts as not running.
         /// </summary>
-        public static bool Td8(this Process process)
+        public static bool IsRunning(this Process process)
         {
             if (process == null)
             {

@@ -11,10 +11,9 @@ using System.Windows;
 using System.Windows.Interop;
 using Interop2;
 using Logging;
-using Monitoring2;
 using Rectangle = Interop2.NativeMethods.NativeRect;
 
-namespace ECL
+namespace Monitoring
 {
 	public static class MonitorRegistry
 	{
@@ -116,7 +115,7 @@ namespace ECL
 		{
 			_LoadAllMonitors();
 
-			Hcit.WindowManager.OnMonitorsChanged();
+			WindowManagement.WindowManager.OnMonitorsChanged();
 		}
 
 		#endregion Detect Windows display dpi change

@@ -10,7 +10,7 @@ using System.Runtime.InteropServices;
 using Interop2;
 using Logging;
 
-namespace Monitoring2
+namespace Monitoring
 {
 	public class MonitorItem
 	{

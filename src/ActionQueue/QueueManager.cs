@@ -11,7 +11,7 @@ using AppCore;
 using Logging;
 using Wpf.Helpers;
 
-namespace Usy
+namespace ActionQueue
 {
 	public class QueueManager
 	{

@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using v4YC;
 using Windows.Foundation.Metadata;
 
-namespace YcS0
+namespace Capture
 {
     /// <summary>
     /// Keeps the registered floating elements placed in free screen space. A background thread
@@ -36,7 +35,7 @@ namespace YcS0
         /// never sees it change mid-iteration. The loop also ends as soon as this list is empty.
         /// </summary>
         private readonly List<ScreenPositioning.WpfScreenElement> _autoMoveElements = new List<ScreenPositioning.WpfScreenElement>();
-        private readonly List<FzZ.WindowBounds> _hwndElements = new List<FzZ.WindowBounds>();
+        private readonly List<ScreenPositioning.WindowBounds> _hwndElements = new List<ScreenPositioning.WindowBounds>();
         /// <summary>
         /// Pending changes that run on the loop thread at the start of its next tick. Always lock
         /// this list when adding to it.
@@ -188,7 +187,7 @@ namespace YcS0
         /// </summary>
         private void ManageCaptures()
         {
-            var allWindows = Hcit.WindowManager.Windows.GetItems();
+            var allWindows = WindowManagement.WindowManager.Windows.GetItems();
             if (allWindows == null)
             {
                 _logger.WarnMessage("ManageCaptures: windows is null");
@@ -288,7 +287,7 @@ namespace YcS0
         public override void AddStaticElement(IntPtr hWnd)
         {
             if (Hwnd(hWnd) != null) return;
-            _hwndElements.Add(new FzZ.WindowBounds(hWnd));
+            _hwndElements.Add(new ScreenPositioning.WindowBounds(hWnd));
         }
 
         public override void RemoveStaticElement(IntPtr hWnd)
@@ -337,7 +336,7 @@ namespace YcS0
         /// </summary>
         /// <param name="hWnd"></param>
         /// <returns></returns>
-        private FzZ.WindowBounds Hwnd(IntPtr hWnd)
+        private ScreenPositioning.WindowBounds Hwnd(IntPtr hWnd)
         {
             return _hwndElements.FirstOrDefault(hwndElement => hwndElement.GetHandle() == hWnd);
         }
@@ -386,7 +385,7 @@ namespace YcS0
         private void StopAllCaptures()
         {
             _logger.Info("StopAllCaptures()");
-            var allWindows = Hcit.WindowManager.Windows.GetItems();
+            var allWindows = WindowManagement.WindowManager.Windows.GetItems();
             foreach (var w in allWindows)
             {
                 if (w.WindowCapture()?.IsCapturing() == true)
@@ -575,7 +574,7 @@ namespace YcS0
             if (!this._monitorMappers.TryGetValue(element.NcUb().TargetMonitorHandle, out var targetMonitor))
                 return false;
             element.NcUb().EnsureInitMoveMode();
-            var moves = new List<B4Y8>();
+            var moves = new List<CandidateMove>();
             for (var i = 0; i < element.NcUb().DirectionPriorities.Count; ++i)
             {
                 var direction = element.NcUb().DirectionPriorities[i];
@@ -642,9 +641,9 @@ namespace YcS0
                                     // The candidate targets one column left of the run start.
                                     // Offset is its distance from newLeft.
                                     var r = t - 1;
-                                    var move = new B4Y8 { Offset = r - newLeft };
-                                    move.M4YB(direction);
-                                    move.I4Yw(r);
+                                    var move = new CandidateMove { Offset = r - newLeft };
+                                    move.SetDirection(direction);
+                                    move.SetTargetX(r);
                                     moves.Add(move);
                                 }
                                 else
@@ -715,9 +714,9 @@ namespace YcS0
                                 {
                                     if (element.NcUb().MinMoveMode && element.NcUb().PreferredLocation != Locations.PreferredSide.Left)
                                     {
-                                        var move = new B4Y8 { Offset = newLeft - v };
-                                        move.M4YB(direction);
-                                        move.I4Yw(v);
+                                        var move = new CandidateMove { Offset = newLeft - v };
+                                        move.SetDirection(direction);
+                                        move.SetTargetX(v);
                                         moves.Add(move);
                                     }
                                     else
@@ -789,9 +788,9 @@ namespace YcS0
                                 {
                                     if (element.NcUb().MinMoveMode)
                                     {
-                                        var move = new B4Y8 { Offset = top - newTop };
-                                        move.M4YB(direction);
-                                        move.I4Yk(top);
+                                        var move = new CandidateMove { Offset = top - newTop };
+                                        move.SetDirection(direction);
+                                        move.SetTargetY(top);
                                         moves.Add(move);
                                     }
                                     else
@@ -861,9 +860,9 @@ namespace YcS0
                             {
                                 if (element.NcUb().MinMoveMode)
                                 {
-                                    var move = new B4Y8 { Offset = newTop - y };
-                                    move.M4YB(direction);
-                                    move.I4Yk(y);
+                                    var move = new CandidateMove { Offset = newTop - y };
+                                    move.SetDirection(direction);
+                                    move.SetTargetY(y);
                                     moves.Add(move);
                                 }
                                 else
@@ -887,13 +886,13 @@ namespace YcS0
             // MinMoveMode.
             if (moves.Count == 0)
                 return false;
-            B4Y8 horizontalMove = null;
-            B4Y8 verticalMove = null;
+            CandidateMove horizontalMove = null;
+            CandidateMove verticalMove = null;
             // Every Offset is the distance to the candidate. Strict < keeps the earliest direction
             // in priority order on ties.
             foreach (var move in moves)
             {
-                switch (move.D4Yv())
+                switch (move.GetDirection())
                 {
                     case Directions.Direction.Right:
                     case Directions.Direction.Left:
@@ -916,17 +915,17 @@ namespace YcS0
             // coordinate a move leaves unset keeps its current value.
             if (horizontalMove != null)
             {
-                if (horizontalMove.L4YV() != null)
-                    newLeft = horizontalMove.L4YV().Value;
-                if (horizontalMove.t4Yj() != null)
-                    newTop = horizontalMove.t4Yj().Value;
+                if (horizontalMove.GetTargetX() != null)
+                    newLeft = horizontalMove.GetTargetX().Value;
+                if (horizontalMove.GetTargetY() != null)
+                    newTop = horizontalMove.GetTargetY().Value;
             }
             else
             {
-                if (verticalMove.L4YV() != null)
-                    newLeft = verticalMove.L4YV().Value;
-                if (verticalMove.t4Yj() != null)
-                    newTop = verticalMove.t4Yj().Value;
+                if (verticalMove.GetTargetX() != null)
+                    newLeft = verticalMove.GetTargetX().Value;
+                if (verticalMove.GetTargetY() != null)
+                    newTop = verticalMove.GetTargetY().Value;
             }
 
             return true;

@@ -16,7 +16,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Threading;
 using Unclassified.TxLib;
 
-namespace Hcit
+namespace WindowManagement
 {
     public static class WindowManager
     {
@@ -113,8 +113,8 @@ namespace Hcit
         private static Stopwatch gameModeTimer = new Stopwatch();
         private static bool isEventHookActive;
 
-        private static BriroTix.Ipc.PipeCommandServer<WcR4.ToolbarEventArgs> toolbarPipeServer;
-        private static BriroTix.Ipc.PipeClient<WcR4.ToolbarEventArgs> toolbarPipeClient;
+        private static BriroTix.Ipc.PipeCommandServer<BriroTix.ToolBar.ToolbarEventArgs> toolbarPipeServer;
+        private static BriroTix.Ipc.PipeClient<BriroTix.ToolBar.ToolbarEventArgs> toolbarPipeClient;
 
         /// <summary>
         /// Holds the window-procedure delegate in a static field.
@@ -314,17 +314,17 @@ namespace Hcit
             return ComputeScaledBorderWidth();
         }
 
-        public static BriroTix.Ipc.PipeCommandServer<WcR4.ToolbarEventArgs> GetToolbarHelper()
+        public static BriroTix.Ipc.PipeCommandServer<BriroTix.ToolBar.ToolbarEventArgs> GetToolbarHelper()
         {
             return toolbarPipeServer;
         }
 
-        private static void SetToolbarHelper(BriroTix.Ipc.PipeCommandServer<WcR4.ToolbarEventArgs> value)
+        private static void SetToolbarHelper(BriroTix.Ipc.PipeCommandServer<BriroTix.ToolBar.ToolbarEventArgs> value)
         {
             toolbarPipeServer = value;
         }
 
-        private static BriroTix.Ipc.PipeClient<WcR4.ToolbarEventArgs> AdminElevatedProcessToolbar
+        private static BriroTix.Ipc.PipeClient<BriroTix.ToolBar.ToolbarEventArgs> AdminElevatedProcessToolbar
         {
             get
             {
@@ -412,7 +412,7 @@ namespace Hcit
                 return;
             }
 
-            Usy.QueueManager.EnsureRunInUiThread(() => foregroundNotifier.AddCallback(OnForeground), "4LV9O", false, DispatcherPriority.ApplicationIdle);
+            ActionQueue.QueueManager.EnsureRunInUiThread(() => foregroundNotifier.AddCallback(OnForeground), "4LV9O", false, DispatcherPriority.ApplicationIdle);
             isForegroundHookConnected = true;
         }
         /// <summary>
@@ -426,7 +426,7 @@ namespace Hcit
                 return;
             }
 
-            Usy.QueueManager.EnsureRunInUiThread(() => foregroundNotifier.RemoveCallback(OnForeground), "THW1E", false, DispatcherPriority.ApplicationIdle);
+            ActionQueue.QueueManager.EnsureRunInUiThread(() => foregroundNotifier.RemoveCallback(OnForeground), "THW1E", false, DispatcherPriority.ApplicationIdle);
             isForegroundHookConnected = false;
         }
         /// <summary>
@@ -475,7 +475,7 @@ namespace Hcit
         /// </summary>
         private static void ScheduleFocusedWindowPinnedStateCheck()
         {
-            Usy.QueueManager.QueueOrRunAction(RefreshWindowsAndAnchors, "WNDRF");
+            ActionQueue.QueueManager.QueueOrRunAction(RefreshWindowsAndAnchors, "WNDRF");
         }
 
         /// <summary>
@@ -514,7 +514,7 @@ namespace Hcit
                 return;
             }
 
-            AdminElevatedProcessToolbar = new BriroTix.Ipc.PipeClient<WcR4.ToolbarEventArgs>("WINTOP_ADMINHELPER_TB", OnAdminHelperMessage, null);
+            AdminElevatedProcessToolbar = new BriroTix.Ipc.PipeClient<BriroTix.ToolBar.ToolbarEventArgs>("WINTOP_ADMINHELPER_TB", OnAdminHelperMessage, null);
             AdminElevatedProcessToolbar.Connect();
             AdminElevatedProcessToolbar.StartListening();
         }
@@ -530,7 +530,7 @@ namespace Hcit
                 return;
             }
 
-            SetToolbarHelper(new BriroTix.Ipc.PipeCommandServer<WcR4.ToolbarEventArgs>("WINTOP_ADMINHELPER_TB", null));
+            SetToolbarHelper(new BriroTix.Ipc.PipeCommandServer<BriroTix.ToolBar.ToolbarEventArgs>("WINTOP_ADMINHELPER_TB", null));
             GetToolbarHelper().StartAndInitConnection();
         }
 
@@ -568,11 +568,11 @@ namespace Hcit
         /// NcBh: mcBc deletes that app's configuration, and any other message overwrites every
         /// listed setting. Each message therefore carries the full state, not a delta.
         /// </summary>
-        private static void OnAdminHelperMessage(WcR4.ToolbarEventArgs msg)
+        private static void OnAdminHelperMessage(BriroTix.ToolBar.ToolbarEventArgs msg)
         {
             if (msg.tcRz)
             {
-                Usy.QueueManager.EnsureRunInUiThread(() => AppCore.ShellApplication.GetAppInstance().ShowSettings(Views.WindowView.ToolBarView), "OH3UK", false, DispatcherPriority.ApplicationIdle);
+                ActionQueue.QueueManager.EnsureRunInUiThread(() => AppCore.ShellApplication.GetAppInstance().ShowSettings(Views.WindowView.ToolBarView), "OH3UK", false, DispatcherPriority.ApplicationIdle);
                 return;
             }
 
@@ -697,7 +697,7 @@ namespace Hcit
             // algorithm for the rest of the process.
             if (defaultMoveAlgorithm == null)
             {
-                if (YcS0.CaptureAnchorEngine.IsSupportedWindows11())
+                if (Capture.CaptureAnchorEngine.IsSupportedWindows11())
                 {
                     defaultMoveAlgorithm = BriroTix.Settings.FeaturesType.AnchorType.AutoMoveAlgorithmType.CaptureBased;
                 }
@@ -741,7 +741,7 @@ namespace Hcit
                 case BriroTix.Settings.FeaturesType.AnchorType.AutoMoveAlgorithmType.CaptureBased:
                 default:
                     {
-                        SetAnchorEngine(new YcS0.CaptureAnchorEngine());
+                        SetAnchorEngine(new Capture.CaptureAnchorEngine());
                         break;
                     }
             }
@@ -778,7 +778,7 @@ namespace Hcit
         /// </summary>
         public static void ClearAllWindows()
         {
-            Usy.QueueManager.RunActionInThreadQueue2(() =>
+            ActionQueue.QueueManager.RunActionInThreadQueue2(() =>
             {
                 foreach (var window in Windows.GetItems())
                 {
@@ -985,7 +985,7 @@ namespace Hcit
 
                 // Windows that dy8 recognises bypass the manageable-handle check below, so they
                 // are accepted even when IsManageableHandle would reject them.
-                bool isBriroTixShrinkBox = LyG.PipSession.IsShrinkBoxHandle(hwnd);
+                bool isBriroTixShrinkBox = PictureInPicture.PipSession.IsShrinkBoxHandle(hwnd);
 
                 string internalClassName = null;
                 // A window titled BRIROTIX_SHRINK_GUI skips every filter below; only
@@ -1663,7 +1663,7 @@ namespace Hcit
             }
             else if (mode == BriroTix.Settings.ExclusionsType.ExclusionModeType.BlackList)
             {
-                Usy.QueueManager.RunActionInThreadQueue2(() =>
+                ActionQueue.QueueManager.RunActionInThreadQueue2(() =>
                 {
                     foreach (string key in BriroTix.Settings.Instance.Exclusions.Items)
                     {
@@ -1789,7 +1789,7 @@ namespace Hcit
             if (CursorTracker.GetWindowHandle() == CursorTracker.GetCachedHandle() && anchorDragEntries.TryGetValue(CursorTracker.GetResolvedHandle(), out BriroTix.AnchorItem PiP))
             {
                 Logger.Info("ManuallyProcessAnchorsDragEvents - Drag event detected");
-                Usy.QueueManager.EnsureRunInUiThread(PiP.ActivateTargetWindow, "T0DI0", true, DispatcherPriority.ApplicationIdle);
+                ActionQueue.QueueManager.EnsureRunInUiThread(PiP.ActivateTargetWindow, "T0DI0", true, DispatcherPriority.ApplicationIdle);
             }
         }
 
@@ -1815,7 +1815,7 @@ namespace Hcit
                     }
                 }
 
-                LyG.PipSession.RefreshTrackedShrinkBoxes();
+                PictureInPicture.PipSession.RefreshTrackedShrinkBoxes();
 
                 overlayRefreshTimer.Restart();
             }
@@ -1933,7 +1933,7 @@ namespace Hcit
         {
             Logger.Info("HandleMonitorsChangedEvent()");
 
-            Usy.QueueManager.RunQueuedActionWithOptionalWait(() =>
+            ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(() =>
             {
                 foreach (var window in Windows.GetItems())
                 {
@@ -1963,7 +1963,7 @@ namespace Hcit
         /// </summary>
         public static void ResetAnchors()
         {
-            Usy.QueueManager.RunActionInThreadQueue2(() =>
+            ActionQueue.QueueManager.RunActionInThreadQueue2(() =>
             {
                 DisableAnchors();
                 EnableAnchors(true);
@@ -1977,7 +1977,7 @@ namespace Hcit
         /// </summary>
         public static void DisableAnchors()
         {
-            Usy.QueueManager.RunActionInThreadQueue2(() =>
+            ActionQueue.QueueManager.RunActionInThreadQueue2(() =>
             {
                 foreach (var window in Windows.GetItems())
                 {
@@ -2032,7 +2032,7 @@ namespace Hcit
             {
                 return;
             }
-            Usy.QueueManager.EnsureRunInUiThread(() =>
+            ActionQueue.QueueManager.EnsureRunInUiThread(() =>
             {
                 foreach (var window in GetAnchorHost().TrackedWindows().Where(x => x.MainWindow()?.IsVisibleExact ?? false))
                 {
@@ -2048,7 +2048,7 @@ namespace Hcit
         /// </summary>
         public static void RebuildAnchorEngine()
         {
-            Usy.QueueManager.RunActionInThreadQueue2(() =>
+            ActionQueue.QueueManager.RunActionInThreadQueue2(() =>
             {
                 bool wasAnchored = HasAnchoredWindows();
                 if (wasAnchored)
@@ -2076,7 +2076,7 @@ namespace Hcit
             {
                 TipsWindows.TipsWindow.ShowIfEnabled();
             }
-            Usy.QueueManager.RunActionInThreadQueue2(() =>
+            ActionQueue.QueueManager.RunActionInThreadQueue2(() =>
             {
                 SetSuspended(false);
                 foreach (var window in Windows.GetItems())
@@ -2233,7 +2233,7 @@ namespace Hcit
             }
             if (HasAnchoredWindows())
             {
-                Usy.QueueManager.RunActionInThreadQueue2(() =>
+                ActionQueue.QueueManager.RunActionInThreadQueue2(() =>
                 {
                     SetSuspended(true);
                     SetAnchorEnabled(false);
@@ -2244,7 +2244,7 @@ namespace Hcit
             }
             if (AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
-                Usy.QueueManager.RunActionInThreadQueue2(() =>
+                ActionQueue.QueueManager.RunActionInThreadQueue2(() =>
                 {
                     SetSuspended(false);
                     SetAnchorEnabled(true);
@@ -2592,7 +2592,7 @@ namespace Hcit
 
             // The returned count is the local variable captured by the action, so it holds the
             // total only once the action has run.
-            Usy.QueueManager.EnsureRunInUiThread(action, "WRHW0", true, DispatcherPriority.ApplicationIdle);
+            ActionQueue.QueueManager.EnsureRunInUiThread(action, "WRHW0", true, DispatcherPriority.ApplicationIdle);
 
             return counter;
         }
@@ -2748,7 +2748,7 @@ namespace Hcit
                     }
                 }
             };
-            Usy.QueueManager.EnsureRunInUiThread(action, "LH799", true, DispatcherPriority.ApplicationIdle);
+            ActionQueue.QueueManager.EnsureRunInUiThread(action, "LH799", true, DispatcherPriority.ApplicationIdle);
             return counter;
         }
 
@@ -2821,7 +2821,7 @@ namespace Hcit
                 }
             };
 
-            Usy.QueueManager.EnsureRunInUiThread(action, "KP3M2", true, DispatcherPriority.ApplicationIdle);
+            ActionQueue.QueueManager.EnsureRunInUiThread(action, "KP3M2", true, DispatcherPriority.ApplicationIdle);
 
             return counter;
         }
@@ -2843,7 +2843,7 @@ namespace Hcit
             {
                 DisableAnchors();
             }
-            Usy.QueueManager.RunActionInThreadQueue2(() =>
+            ActionQueue.QueueManager.RunActionInThreadQueue2(() =>
             {
                 foreach (var window in Windows.GetList())
                 {
