@@ -174,7 +174,7 @@ namespace PictureInPicture
             isLivePreview = value;
         }
 
-        public bool B96()
+        public bool IsTopmost()
         {
             return topmost;
         }
@@ -194,7 +194,7 @@ namespace PictureInPicture
             restoreOpacity = value;
         }
 
-        public int a9F()
+        public int GetOriginalLeft()
         {
             return originalLeft;
         }
@@ -204,7 +204,7 @@ namespace PictureInPicture
             originalLeft = value;
         }
 
-        public int L9I()
+        public int GetOriginalTop()
         {
             return originalTop;
         }
@@ -340,12 +340,12 @@ namespace PictureInPicture
             return isInteractReadMode;
         }
 
-        public void B6x(bool value)
+        public void SetInteractReadMode(bool value)
         {
             isInteractReadMode = value;
         }
 
-        public bool P6G()
+        public bool IsOriginalTransparent()
         {
             return isOriginalTransparent;
         }
@@ -370,7 +370,7 @@ namespace PictureInPicture
             return showTitlebar;
         }
 
-        public void W61(bool value)
+        public void SetTitleBarEnabled(bool value)
         {
             showTitlebar = value;
         }
@@ -390,7 +390,7 @@ namespace PictureInPicture
             return smartDrag;
         }
 
-        public void S6J(bool value)
+        public void SetDragOnNonTextEnabled(bool value)
         {
             smartDrag = value;
         }
@@ -405,7 +405,7 @@ namespace PictureInPicture
             isHookInstalled = value;
         }
 
-        public bool Q6I()
+        public bool IsFirstLayout()
         {
             return isFirstLayout;
         }
@@ -480,8 +480,8 @@ namespace PictureInPicture
                 NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_X_SIZE", new IntPtr((int)Wpf.Helpers.WpfHelpers.ToDipX(GetShrinkBox().GetWindowWidth())));
                 NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_Y_SIZE", new IntPtr((int)Wpf.Helpers.WpfHelpers.ToDipY(GetShrinkBox().GetWindowHeight())));
             }
-            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_X_POS", new IntPtr(a9F()));
-            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_Y_POS", new IntPtr(L9I()));
+            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_X_POS", new IntPtr(GetOriginalLeft()));
+            NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_Y_POS", new IntPtr(GetOriginalTop()));
             NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_X_SIZE", new IntPtr(GetOriginalWidth()));
             NativeMethods.SetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_Y_SIZE", new IntPtr(GetOriginalHeight()));
             SaveCropProps();
@@ -508,7 +508,7 @@ namespace PictureInPicture
             {
                 SetOriginalHeight(400);
             }
-            originalRect = new NativeMethods.NativeRect(a9F(), L9I(), a9F() + GetOriginalWidth(), L9I() + GetOriginalHeight());
+            originalRect = new NativeMethods.NativeRect(GetOriginalLeft(), GetOriginalTop(), GetOriginalLeft() + GetOriginalWidth(), GetOriginalTop() + GetOriginalHeight());
             wasMaximized = NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_WIN_MAXIMIZED") != IntPtr.Zero;
             pipLeft = NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_X_POS").ToInt32();
             pipTop = NativeMethods.GetProp(GetWindowItem().Handle(), "PROP_BRIROTIX_SHRINK_GUI_Y_POS").ToInt32();
@@ -610,8 +610,8 @@ namespace PictureInPicture
                     SetKeepResizeRatio(windowSettings.FeaturesSettings.ShrinkMode.KeepResizeRatio);
                     SetLivePreview(windowSettings.FeaturesSettings.ShrinkMode.EnableLivePreview);
                     SetMouseInteract(windowSettings.FeaturesSettings.ShrinkMode.EnableMouseInteract);
-                    S6J(windowSettings.FeaturesSettings.ShrinkMode.EnableSmartDrag);
-                    B6x(windowSettings.FeaturesSettings.ShrinkMode.EnableInteractReadMode);
+                    SetDragOnNonTextEnabled(windowSettings.FeaturesSettings.ShrinkMode.EnableSmartDrag);
+                    SetInteractReadMode(windowSettings.FeaturesSettings.ShrinkMode.EnableInteractReadMode);
                     pipLeft = windowSettings.FeaturesSettings.ShrinkMode.PipLeft;
                     pipTop = windowSettings.FeaturesSettings.ShrinkMode.PipTop;
                     hasPipPosition = true;
@@ -632,8 +632,8 @@ namespace PictureInPicture
                 {
                     SetLivePreview(BriroTix.Settings.Instance.Features.Shrink.EnableLivePreview);
                     SetKeepResizeRatio(BriroTix.Settings.Instance.Features.Shrink.KeepResizeRatio);
-                    S6J(BriroTix.Settings.Instance.Features.Shrink.EnableSmartDrag);
-                    B6x(BriroTix.Settings.Instance.Features.Shrink.EnableInteractReadMode);
+                    SetDragOnNonTextEnabled(BriroTix.Settings.Instance.Features.Shrink.EnableSmartDrag);
+                    SetInteractReadMode(BriroTix.Settings.Instance.Features.Shrink.EnableInteractReadMode);
                     if (BriroTix.Settings.Instance.Features.Shrink.EnableMouseInteract)
                     {
                         // With the app restriction on, interaction is enabled only when this app's
@@ -648,7 +648,7 @@ namespace PictureInPicture
                 }
                 // These three always follow the global settings, even when a profile exists.
                 SetAutoPosition(BriroTix.Settings.Instance.Features.Shrink.AutoPosition);
-                W61(BriroTix.Settings.Instance.Features.Shrink.ShowTitlebar);
+                SetTitleBarEnabled(BriroTix.Settings.Instance.Features.Shrink.ShowTitlebar);
                 SetAlwaysShowTitleBar(BriroTix.Settings.Instance.Features.Shrink.AlwaysShowTitleBar);
             }
         }
@@ -743,7 +743,7 @@ namespace PictureInPicture
                 {
                     return;
                 }
-                SetShrinkBoxItem(new ShrinkBox.ShrinkBoxWindow(this) { Topmost = B96() });
+                SetShrinkBoxItem(new ShrinkBox.ShrinkBoxWindow(this) { Topmost = IsTopmost() });
                 // A minimumSize of 0 means no view has been built yet, so the default size seeds
                 // the square minimum. Later rebuilds reuse the last pipWidth.
                 if (minimumSize == 0d)
@@ -1003,18 +1003,18 @@ namespace PictureInPicture
                     HideOriginalWindow();
                 }
             }
-            B6x(BriroTix.Settings.Instance.Features.Shrink.EnableInteractReadMode);
+            SetInteractReadMode(BriroTix.Settings.Instance.Features.Shrink.EnableInteractReadMode);
         }
 
         public void H1T()
         {
-            W61(true);
+            SetTitleBarEnabled(true);
             GetShrinkBox().ShowTitleBarIfEnabled();
         }
 
         public void F1Y()
         {
-            W61(false);
+            SetTitleBarEnabled(false);
             GetShrinkBox().OnTitleBarExit();
         }
 
@@ -1441,8 +1441,8 @@ namespace PictureInPicture
                 {
                     // For a maximized window only the origin moves, by the offset between the two
                     // monitors.
-                    SetOriginalLeft(a9F() + (pipMonitorInfo.MonitorArea.Left - sourceMonitorInfo.MonitorArea.Left));
-                    SetOriginalTop(L9I() + (pipMonitorInfo.MonitorArea.Top - sourceMonitorInfo.MonitorArea.Top));
+                    SetOriginalLeft(GetOriginalLeft() + (pipMonitorInfo.MonitorArea.Left - sourceMonitorInfo.MonitorArea.Left));
+                    SetOriginalTop(GetOriginalTop() + (pipMonitorInfo.MonitorArea.Top - sourceMonitorInfo.MonitorArea.Top));
                 }
                 else
                 {
@@ -1450,21 +1450,21 @@ namespace PictureInPicture
                     SetOriginalTop(position.Y);
                     // Clamped to the U45O bounds of the PiP's monitor. An overflow on the right or
                     // bottom shrinks the size instead of moving the window.
-                    if (a9F() < pipMonitorInfo.WorkArea.Left)
+                    if (GetOriginalLeft() < pipMonitorInfo.WorkArea.Left)
                     {
                         SetOriginalLeft(pipMonitorInfo.WorkArea.Left);
                     }
-                    if (L9I() < pipMonitorInfo.WorkArea.Top)
+                    if (GetOriginalTop() < pipMonitorInfo.WorkArea.Top)
                     {
                         SetOriginalTop(pipMonitorInfo.WorkArea.Top);
                     }
-                    if (a9F() + GetOriginalWidth() > pipMonitorInfo.WorkArea.Right)
+                    if (GetOriginalLeft() + GetOriginalWidth() > pipMonitorInfo.WorkArea.Right)
                     {
-                        SetOriginalWidth(pipMonitorInfo.WorkArea.Right - a9F());
+                        SetOriginalWidth(pipMonitorInfo.WorkArea.Right - GetOriginalLeft());
                     }
-                    if (L9I() + GetOriginalHeight() > pipMonitorInfo.WorkArea.Bottom)
+                    if (GetOriginalTop() + GetOriginalHeight() > pipMonitorInfo.WorkArea.Bottom)
                     {
-                        SetOriginalHeight(pipMonitorInfo.WorkArea.Bottom - L9I());
+                        SetOriginalHeight(pipMonitorInfo.WorkArea.Bottom - GetOriginalTop());
                     }
                 }
                 monitorChanged = true;
@@ -1473,7 +1473,7 @@ namespace PictureInPicture
             // made opaque again.
             if (IsLivePreview())
             {
-                WindowNative.SetWindowPosition(GetWindowItem().Handle(), a9F(), L9I());
+                WindowNative.SetWindowPosition(GetWindowItem().Handle(), GetOriginalLeft(), GetOriginalTop());
                 WindowNative.SetWindowVisibilityState(GetWindowItem().Handle(), 4u, true);
                 if (wasMaximized)
                 {
@@ -1482,7 +1482,7 @@ namespace PictureInPicture
                 }
                 else if ((WindowNative.GetWindowStyle(GetWindowItem().Handle()) & WS_MINIMIZE) != 0u)
                 {
-                    WindowNative.SetWindowPosition(GetWindowItem().Handle(), a9F(), L9I());
+                    WindowNative.SetWindowPosition(GetWindowItem().Handle(), GetOriginalLeft(), GetOriginalTop());
                 }
                 // Uses full opacity unless the item has its own opacity (Uhk()), in which case
                 // Fj4() is used.
@@ -1506,8 +1506,8 @@ namespace PictureInPicture
                     placement.NormalPosition = originalRect;
                     if (wasMaximized)
                     {
-                        placement.MaxPosition.X = a9F();
-                        placement.MaxPosition.Y = L9I();
+                        placement.MaxPosition.X = GetOriginalLeft();
+                        placement.MaxPosition.Y = GetOriginalTop();
                     }
                     else
                     {
@@ -1574,7 +1574,7 @@ namespace PictureInPicture
             {
                 return;
             }
-            if (transparent == P6G())
+            if (transparent == IsOriginalTransparent())
             {
                 return;
             }
@@ -1729,11 +1729,11 @@ namespace PictureInPicture
                     NativeMethods.ShowWindow(GetWindowItem().Handle(), 3);
                     return;
                 }
-                NativeMethods.SetWindowPos(GetWindowItem().Handle(), IntPtr.Zero, a9F(), L9I(), GetOriginalWidth(), GetOriginalHeight(), 0);
+                NativeMethods.SetWindowPos(GetWindowItem().Handle(), IntPtr.Zero, GetOriginalLeft(), GetOriginalTop(), GetOriginalWidth(), GetOriginalHeight(), 0);
                 NativeMethods.ShowWindow(GetWindowItem().Handle(), 6);
                 return;
             }
-            WindowNative.SetWindowPosition(GetWindowItem().Handle(), a9F(), L9I());
+            WindowNative.SetWindowPosition(GetWindowItem().Handle(), GetOriginalLeft(), GetOriginalTop());
             NativeMethods.ShowWindow(GetWindowItem().Handle(), wasMaximized ? 3 : 6);
         }
 
@@ -1933,7 +1933,7 @@ namespace PictureInPicture
         public void r1C()
         {
             log.Info("Enable smart drag event");
-            S6J(true);
+            SetDragOnNonTextEnabled(true);
             if (IsInteractive() && BriroTix.Settings.Instance.Features.Shrink.ShowMouseInteractTipDialog)
             {
                 BriroTix.UI.Features.ShrinkBox.ShrinkPIPTipDialog.ShowTipDialog();
@@ -1943,7 +1943,7 @@ namespace PictureInPicture
         public void u1v()
         {
             log.Info("Disable smart drag event");
-            S6J(false);
+            SetDragOnNonTextEnabled(false);
         }
 
         /// <summary>
@@ -2161,11 +2161,11 @@ namespace PictureInPicture
             UpdateMinimumSizeFromReference(GetWindowItem().RawWidth(), GetWindowItem().RawHeight());
             double width = pipWidth;
             double height = pipHeight;
-            // Q6I() is true only until the first successful T1q.
-            bool fitByPip = !Q6I();
+            // IsFirstLayout() is true only until the first successful T1q.
+            bool fitByPip = !IsFirstLayout();
             // First layout: 300x300 with vwy 1600 and VwC 900 gives width 533.3, height 300.
             // Later: 400x300 gives height 225.
-            if (Q6I() ? GetWindowItem().RawWidth() >= GetWindowItem().RawHeight() : pipWidth >= pipHeight)
+            if (IsFirstLayout() ? GetWindowItem().RawWidth() >= GetWindowItem().RawHeight() : pipWidth >= pipHeight)
             {
                 if (fitByPip)
                 {

@@ -2259,7 +2259,7 @@ namespace telvirix
             }
 
             var cropState = _currentWindowItem.ParentWindow().ShrinkSession();
-            cropState.B6x(shrinkInteractReadModeCheckbox.IsChecked == true);
+            cropState.SetInteractReadMode(shrinkInteractReadModeCheckbox.IsChecked == true);
         }
         
         private void SmartDragEnableSwitch(object sender, RoutedEventArgs e)
