@@ -667,7 +667,7 @@ namespace PictureInPicture
         /// Brings the ratio and live-preview state in line with the global settings. While h49K()
         /// holds, an open PiP only has features turned on. Otherwise features are turned off.
         /// </summary>
-        public void y1K()
+        public void SyncLivePreviewAndRatio()
         {
             if (AppCore.ShellApplication.GetActivationManager().IsTopmost())
             {
@@ -675,11 +675,11 @@ namespace PictureInPicture
                 {
                     if (!IsLivePreview() && BriroTix.Settings.Instance.Features.Shrink.EnableLivePreview)
                     {
-                        u1J();
+                        EnableLivePreview();
                     }
                     if (!IsAspectRatioLocked() && BriroTix.Settings.Instance.Features.Shrink.KeepResizeRatio)
                     {
-                        N1F();
+                        LockAspectRatio();
                     }
                 }
                 else
@@ -692,11 +692,11 @@ namespace PictureInPicture
             {
                 if (IsLivePreview())
                 {
-                    Q1H();
+                    DisableLivePreview();
                 }
                 if (IsAspectRatioLocked())
                 {
-                    D1m();
+                    UnlockAspectRatio();
                 }
             }
             else
@@ -901,10 +901,10 @@ namespace PictureInPicture
                 }
                 if (IsTitleBarEnabled())
                 {
-                    H1T();
+                    EnableTitleBar();
                     if (IsTitleBarPinned())
                     {
-                        u12();
+                        PinTitleBar();
                     }
                 }
                 if (IsLivePreview() && IsInteractive())
@@ -952,44 +952,44 @@ namespace PictureInPicture
             {
                 if (BriroTix.Settings.Instance.Features.Shrink.ShowTitlebar)
                 {
-                    H1T();
+                    EnableTitleBar();
                 }
                 else
                 {
-                    F1Y();
+                    DisableTitleBar();
                 }
             }
             if (IsTitleBarPinned() != BriroTix.Settings.Instance.Features.Shrink.AlwaysShowTitleBar)
             {
                 if (BriroTix.Settings.Instance.Features.Shrink.AlwaysShowTitleBar)
                 {
-                    u12();
+                    PinTitleBar();
                 }
                 else
                 {
-                    o1Z();
+                    UnpinTitleBar();
                 }
             }
             if (IsDragOnNonTextEnabled() != BriroTix.Settings.Instance.Features.Shrink.EnableSmartDrag)
             {
                 if (BriroTix.Settings.Instance.Features.Shrink.EnableSmartDrag)
                 {
-                    r1C();
+                    EnableSmartDrag();
                 }
                 else
                 {
-                    u1v();
+                    DisableSmartDrag();
                 }
             }
             if (IsLivePreview() != BriroTix.Settings.Instance.Features.Shrink.EnableLivePreview)
             {
                 if (BriroTix.Settings.Instance.Features.Shrink.EnableLivePreview)
                 {
-                    u1J();
+                    EnableLivePreview();
                 }
                 else
                 {
-                    Q1H();
+                    DisableLivePreview();
                 }
             }
             if (KeepsOriginalVisible() != BriroTix.Settings.Instance.Features.Shrink.ShowOriginalWindow)
@@ -1006,25 +1006,25 @@ namespace PictureInPicture
             SetInteractReadMode(BriroTix.Settings.Instance.Features.Shrink.EnableInteractReadMode);
         }
 
-        public void H1T()
+        public void EnableTitleBar()
         {
             SetTitleBarEnabled(true);
             GetShrinkBox().ShowTitleBarIfEnabled();
         }
 
-        public void F1Y()
+        public void DisableTitleBar()
         {
             SetTitleBarEnabled(false);
             GetShrinkBox().OnTitleBarExit();
         }
 
-        public void u12()
+        public void PinTitleBar()
         {
             SetAlwaysShowTitleBar(true);
             GetShrinkBox().TryShowTitleBar();
         }
 
-        public void o1Z()
+        public void UnpinTitleBar()
         {
             SetAlwaysShowTitleBar(false);
             GetShrinkBox().OnPreviewExit();
@@ -1045,7 +1045,7 @@ namespace PictureInPicture
             ActionQueue.QueueManager.RunQueuedActionWithOptionalWait(new Action(DetachAutoPosition), "BJ42N", true, null);
         }
 
-        public void X1g()
+        public void EnableShowOriginalWindow()
         {
             if (!IsOriginalHidden())
             {
@@ -1055,7 +1055,7 @@ namespace PictureInPicture
             SetShowWindowWhileCropping(true);
         }
 
-        public void E1R()
+        public void DisableShowOriginalWindow()
         {
             if (IsOriginalHidden())
             {
@@ -1797,7 +1797,7 @@ namespace PictureInPicture
         /// Rebuilds the PiP in live mode. placeAtDefault is false so T1q keeps the geometry
         /// captured during teardown.
         /// </summary>
-        public void u1J()
+        public void EnableLivePreview()
         {
             log.Info("Enable live preview event");
             Unshrink(false, false, true);
@@ -1809,12 +1809,12 @@ namespace PictureInPicture
         /// <summary>
         /// Needs an open PiP, since GetShrinkBox() is used without a null check.
         /// </summary>
-        public void Q1H()
+        public void DisableLivePreview()
         {
             log.Info("Disable live preview event");
             if (IsDragOnNonTextEnabled())
             {
-                u1v();
+                DisableSmartDrag();
             }
             if (IsInteractive())
             {
@@ -1826,7 +1826,7 @@ namespace PictureInPicture
             GetShrinkBox().SetHandCursor();
         }
 
-        public void N1F()
+        public void LockAspectRatio()
         {
             SetKeepResizeRatio(true);
             if (IsCropped())
@@ -1841,7 +1841,7 @@ namespace PictureInPicture
             GetShrinkBox()?.UpdateThumbnail(false, false);
         }
 
-        public void D1m()
+        public void UnlockAspectRatio()
         {
             SetKeepResizeRatio(false);
             UpdateMinimumSize();
@@ -1930,7 +1930,7 @@ namespace PictureInPicture
             NativeMethods.Mc0u(windowThreadId, ShrinkInteractHook.GetHookMessageId(), UIntPtr.Zero, IntPtr.Zero);
         }
 
-        public void r1C()
+        public void EnableSmartDrag()
         {
             log.Info("Enable smart drag event");
             SetDragOnNonTextEnabled(true);
@@ -1940,7 +1940,7 @@ namespace PictureInPicture
             }
         }
 
-        public void u1v()
+        public void DisableSmartDrag()
         {
             log.Info("Disable smart drag event");
             SetDragOnNonTextEnabled(false);

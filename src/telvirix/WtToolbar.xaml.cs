@@ -1303,11 +1303,11 @@ namespace telvirix
 
             if (shrinkShowOriginalWindow.IsChecked == true)
             {
-                CurrentWindowItem.ParentWindow().ShrinkSession().X1g();
+                CurrentWindowItem.ParentWindow().ShrinkSession().EnableShowOriginalWindow();
             }
             else
             {
-                CurrentWindowItem.ParentWindow().ShrinkSession().E1R();
+                CurrentWindowItem.ParentWindow().ShrinkSession().DisableShowOriginalWindow();
             }
         }
 
@@ -2272,11 +2272,11 @@ namespace telvirix
             var cropState = _currentWindowItem.ParentWindow().ShrinkSession();
             if (shrinkSmartDragCheckbox.IsChecked == true)
             {
-                cropState.r1C();
+                cropState.EnableSmartDrag();
             }
             else
             {
-                cropState.u1v();
+                cropState.DisableSmartDrag();
             }
         }
 

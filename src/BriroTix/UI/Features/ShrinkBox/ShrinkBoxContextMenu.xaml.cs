@@ -162,12 +162,12 @@ namespace BriroTix.UI.Features.ShrinkBox
             // then set explicitly, so it always ends up matching the new state.
             if (shrinkBoxWindow.IsLivePreview())
             {
-                shrinkBoxWindow.Q1H();
+                shrinkBoxWindow.DisableLivePreview();
                 LivePreviewCheckbox.IsChecked = false;
             }
             else
             {
-                shrinkBoxWindow.u1J();
+                shrinkBoxWindow.EnableLivePreview();
                 LivePreviewCheckbox.IsChecked = true;
             }
         }
@@ -191,12 +191,12 @@ namespace BriroTix.UI.Features.ShrinkBox
             // the checkbox is set to the opposite of it.
             if (shrinkBoxWindow.IsAspectRatioLocked())
             {
-                shrinkBoxWindow.D1m();
+                shrinkBoxWindow.UnlockAspectRatio();
                 KeepScaleRatioCheckbox.IsChecked = false;
             }
             else
             {
-                shrinkBoxWindow.N1F();
+                shrinkBoxWindow.LockAspectRatio();
                 KeepScaleRatioCheckbox.IsChecked = true;
             }
         }
