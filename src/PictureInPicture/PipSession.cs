@@ -30,7 +30,7 @@ namespace PictureInPicture
         /// </summary>
         private static readonly List<ShrinkBox.ShrinkBoxWindow> trackedShrinkBoxes = new List<ShrinkBox.ShrinkBoxWindow>();
         /// <summary>
-        /// Shared by all instances and set by P1i. See X9e for how they are used.
+        /// Shared by all instances and set by UpdateHiddenPosition. See MoveOriginalToHiddenPosition for how they are used.
         /// </summary>
         private static int hiddenLeft;
         private static int hiddenBottom;
@@ -786,7 +786,7 @@ namespace PictureInPicture
                 if (IsRestoring())
                 {
                     LoadWindowProps();
-                    P1i();
+                    UpdateHiddenPosition();
                     GetWindowItem().CaptureMonitorLayout();
                     ResetInvalidCrop();
                     SetOriginalHidden(true);
@@ -1585,7 +1585,7 @@ namespace PictureInPicture
         /// <summary>
         /// Does nothing when the original already sits at (0, 0).
         /// </summary>
-        public void C1b()
+        public void MoveOriginalOnScreen()
         {
             NativeMethods.NativeRect rect = default(NativeMethods.NativeRect);
             NativeMethods.GetWindowRect(GetWindowItem().Handle(), ref rect);
@@ -1629,7 +1629,7 @@ namespace PictureInPicture
                     ActionQueue.QueueManager.EnsureRunInUiThread(new Action(() => GetShrinkBox()?.OnMonitorRectChanged(rect)), "8O5LF", false, DispatcherPriority.ApplicationIdle);
                     return;
                 }
-                X9e(rect);
+                MoveOriginalToHiddenPosition(rect);
             }
         }
 
@@ -1695,7 +1695,7 @@ namespace PictureInPicture
             SetOriginalHidden(true);
             // Computes the hidden spot from this window's monitor, then r9K moves the original
             // there.
-            P1i();
+            UpdateHiddenPosition();
             OnMouseLeft();
             OnAppActivated();
             return true;
@@ -1787,7 +1787,7 @@ namespace PictureInPicture
             SetOriginalTransparent(false);
         }
 
-        public void v1L()
+        public void MinimizeOtherWindows()
         {
             log.Info("Minimize other windows event");
             WindowManagement.WindowManager.MinimizeOtherWindows(GetWindowItem());
@@ -1860,9 +1860,9 @@ namespace PictureInPicture
             return WindowNative.GetVisibleAreaRatio(windowItem.Handle()) <= 0.15;
         }
 
-        public void P1i()
+        public void UpdateHiddenPosition()
         {
-            // These fields are static, so the last window to call P1i decides the hidden spot for
+            // These fields are static, so the last window to call UpdateHiddenPosition decides the hidden spot for
             // every instance.
             hiddenLeft = GetWindowItem().MonitorItem().Info.MonitorArea.Left - 1;
             hiddenBottom = GetWindowItem().MonitorItem().Info.MonitorArea.Bottom - 1;
@@ -1999,7 +1999,7 @@ namespace PictureInPicture
             GetCropWindow().Show();
         }
 
-        public void f1u(BriroTix.Features.ShrinkBox.ShrinkCropBox window)
+        public void AttachCropWindow(BriroTix.Features.ShrinkBox.ShrinkCropBox window)
         {
             SetCropWindow(window);
             GetCropWindow().Owner = GetShrinkBox();
@@ -2279,15 +2279,15 @@ namespace PictureInPicture
             }
             NativeMethods.NativeRect rect = default(NativeMethods.NativeRect);
             NativeMethods.GetWindowRect(GetWindowItem().Handle(), ref rect);
-            X9e(rect);
+            MoveOriginalToHiddenPosition(rect);
         }
 
         /// <summary>
-        /// Parks the original one pixel inside the left and bottom edge recorded by P1i. For
+        /// Parks the original one pixel inside the left and bottom edge recorded by UpdateHiddenPosition. For
         /// example, a monitor edge of 0 and a bottom of 1080 give hiddenLeft -1 and hiddenBottom
         /// 1079, so the window goes to (0, 1078).
         /// </summary>
-        public void X9e(NativeMethods.NativeRect rect)
+        public void MoveOriginalToHiddenPosition(NativeMethods.NativeRect rect)
         {
             if (!IsOriginalHidden())
             {

@@ -142,7 +142,7 @@ namespace BriroTix.UI.Features.ShrinkBox
                 return;
             }
 
-            shrinkBoxWindow.v1L();
+            shrinkBoxWindow.MinimizeOtherWindows();
         }
 
         /// <summary>
