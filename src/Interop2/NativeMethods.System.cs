@@ -120,10 +120,6 @@ namespace Interop2
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool EmptyWorkingSet(IntPtr process);
 
-        [DllImport("psapi.dll", EntryPoint = "EmptyWorkingSet", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool AcJq(IntPtr process);
-
         [DllImport("advapi32.dll", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool OpenProcessToken(IntPtr process, uint desiredAccess, out IntPtr token);

@@ -18,10 +18,6 @@ namespace Interop2
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool GetWindowRect(IntPtr hWnd, ref NativeRect rect);
 
-        [DllImport(User32, EntryPoint = "GetWindowRect", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool UcMM(IntPtr hWnd, ref NativeRect rect);
-
         [DllImport(User32, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool GetClientRect(IntPtr hWnd, ref NativeRect rect);
@@ -30,20 +26,12 @@ namespace Interop2
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int x, int y, int cx, int cy, uint flags);
 
-        [DllImport(User32, EntryPoint = "SetWindowPos", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool AcMD(IntPtr hWnd, IntPtr hWndInsertAfter, int x, int y, int cx, int cy, uint flags);
-
         /// <summary>Moves a window without sizing, reordering or activating it.</summary>
         public static bool SetWindowLocation(IntPtr hWnd, int x, int y) => SetWindowPos(hWnd, IntPtr.Zero, x, y, 0, 0, SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_NOZORDER | SetWindowPosFlags.SWP_NOACTIVATE);
 
         [DllImport(User32, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool GetWindowPlacement(IntPtr hWnd, ref WindowAttributeData placement);
-
-        [DllImport(User32, EntryPoint = "GetWindowPlacement", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool dc0D(IntPtr hWnd, ref WindowAttributeData placement);
 
         [DllImport(User32, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
@@ -52,10 +40,6 @@ namespace Interop2
         [DllImport(User32, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool GetTitleBarInfo(IntPtr hWnd, ref WindowPlacementInfo info);
-
-        [DllImport(User32, EntryPoint = "GetTitleBarInfo", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool fcJQ(IntPtr hWnd, ref WindowPlacementInfo info);
 
         [DllImport(User32, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
@@ -81,17 +65,11 @@ namespace Interop2
         [DllImport(User32, EntryPoint = "GetWindowLongW", SetLastError = true)]
         public static extern uint GetWindowLong(IntPtr hWnd, int index);
 
-        [DllImport(User32, EntryPoint = "GetWindowLongW", SetLastError = true)]
-        public static extern uint PcMg(IntPtr hWnd, int index);
-
         [DllImport(User32, EntryPoint = "SetWindowLongW", SetLastError = true)]
         public static extern int SetWindowLong(IntPtr hWnd, int index, uint newLong);
 
         [DllImport(User32, EntryPoint = "SetWindowLongPtrW", SetLastError = true)]
         public static extern IntPtr SetWindowLongPtr(IntPtr hWnd, int index, IntPtr newLong);
-
-        [DllImport(User32, EntryPoint = "SetWindowLongPtrW", SetLastError = true)]
-        public static extern IntPtr qc0N(IntPtr hWnd, int index, IntPtr newLong);
 
         [DllImport(User32, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
@@ -104,10 +82,6 @@ namespace Interop2
         [DllImport(User32)]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool ShowWindow(IntPtr hWnd, int command);
-
-        [DllImport(User32, EntryPoint = "ShowWindow")]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool RcM1(IntPtr hWnd, int command);
 
         [DllImport(User32)]
         public static extern int IsIconic(IntPtr hWnd);
@@ -137,23 +111,14 @@ namespace Interop2
         [DllImport(User32)]
         public static extern IntPtr WindowFromPoint(NativePoint point);
 
-        [DllImport(User32, EntryPoint = "WindowFromPoint")]
-        public static extern IntPtr RcM6(NativePoint point);
-
         [DllImport(User32)]
         public static extern IntPtr ChildWindowFromPointEx(IntPtr parent, NativePoint point, uint flags);
 
         [DllImport(User32)]
         public static extern IntPtr GetAncestor(IntPtr hWnd, uint flags);
 
-        [DllImport(User32, EntryPoint = "GetAncestor")]
-        public static extern IntPtr ScMf(IntPtr hWnd, uint flags);
-
         [DllImport(User32, SetLastError = true)]
         public static extern IntPtr GetWindow(IntPtr hWnd, uint command);
-
-        [DllImport(User32, EntryPoint = "GetWindow", SetLastError = true)]
-        public static extern IntPtr lcMH(IntPtr hWnd, uint command);
 
         [DllImport(User32, EntryPoint = "GetTopWindow", SetLastError = true)]
         public static extern IntPtr QcMq(IntPtr hWnd);
@@ -167,16 +132,9 @@ namespace Interop2
         [DllImport(User32)]
         public static extern IntPtr GetForegroundWindow();
 
-        [DllImport(User32, EntryPoint = "GetForegroundWindow")]
-        public static extern IntPtr tc0J();
-
         [DllImport(User32)]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool SetForegroundWindow(IntPtr hWnd);
-
-        [DllImport(User32, EntryPoint = "SetForegroundWindow")]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool oc0U(IntPtr hWnd);
 
         [DllImport(User32, EntryPoint = "SetForegroundWindow")]
         [return: MarshalAs(UnmanagedType.Bool)]
@@ -206,9 +164,6 @@ namespace Interop2
         public static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
 
         [DllImport(User32, EntryPoint = "GetWindowThreadProcessId", SetLastError = true)]
-        public static extern uint XcMt(IntPtr hWnd, out uint processId);
-
-        [DllImport(User32, EntryPoint = "GetWindowThreadProcessId", SetLastError = true)]
         public static extern uint lcMX(IntPtr hWnd, ref int processId);
 
         #endregion Window relations and lookup
@@ -218,22 +173,12 @@ namespace Interop2
         [DllImport(User32, CharSet = CharSet.Unicode)]
         public static extern IntPtr GetProp(IntPtr hWnd, string name);
 
-        [DllImport(User32, EntryPoint = "GetPropW", CharSet = CharSet.Unicode)]
-        public static extern IntPtr Vc0b(IntPtr hWnd, string name);
-
         [DllImport(User32, CharSet = CharSet.Unicode, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool SetProp(IntPtr hWnd, string name, IntPtr data);
 
-        [DllImport(User32, EntryPoint = "SetPropW", CharSet = CharSet.Unicode, SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool Lc0o(IntPtr hWnd, string name, IntPtr data);
-
         [DllImport(User32, CharSet = CharSet.Unicode)]
         public static extern IntPtr RemoveProp(IntPtr hWnd, string name);
-
-        [DllImport(User32, EntryPoint = "RemovePropW", CharSet = CharSet.Unicode)]
-        public static extern IntPtr Kc0k(IntPtr hWnd, string name);
 
         #endregion Window properties
 
@@ -262,10 +207,6 @@ namespace Interop2
         [DllImport(User32, CharSet = CharSet.Unicode, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool PostMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-
-        [DllImport(User32, EntryPoint = "PostMessageW", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool zc0W(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
         [DllImport(User32, EntryPoint = "PostThreadMessageW", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
@@ -318,9 +259,6 @@ namespace Interop2
 
         [DllImport(User32)]
         public static extern IntPtr MonitorFromWindow(IntPtr hWnd, MonitorDefault flags);
-
-        [DllImport(User32, EntryPoint = "MonitorFromWindow")]
-        public static extern IntPtr ccM7(IntPtr hWnd, MonitorDefault flags);
 
         [DllImport(User32, CharSet = CharSet.Unicode)]
         [return: MarshalAs(UnmanagedType.Bool)]

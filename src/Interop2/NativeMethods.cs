@@ -3,7 +3,7 @@
  * shell32 with the structs, enums and callbacks they take, split over NativeMethods*.cs.
  * Platform.WindowNative derives from this class and wraps the calls in plain helpers. Several
  * entry points are declared twice, once under the clean name and once under the obfuscated name
- * some callers still use (mc07 = SendMessage, UcMM = GetWindowRect, ...); both bind the same
+ * some callers still use (mc07 = SendMessage, ...); both bind the same
  * export. Layouts follow the Win32 headers, so fields must not be reordered or retyped.
  */
 using System;

@@ -92,9 +92,9 @@ namespace PackageInterop
         {
             var context = new EnumWindowState();
             context.foundProcessId = 0;
-            // XcMt writes the process ID of hwnd into targetProcessId, which the callback compares
+            // GetWindowThreadProcessId writes the process ID of hwnd into targetProcessId, which the callback compares
             // each child against.
-            XcMt(hwnd, out context.targetProcessId);
+            GetWindowThreadProcessId(hwnd, out context.targetProcessId);
             // rcJi receives a callback bound to context, so the result is read from
             // context.foundProcessId afterwards. It stays 0 if no child belongs to another
             // process.
@@ -229,7 +229,7 @@ namespace PackageInterop
             {
                 // Children in the parent's process are skipped by returning true. The first child
                 // in another process is stored in foundProcessId, and false is returned.
-                XcMt(childHwnd, out uint childProcessId);
+                GetWindowThreadProcessId(childHwnd, out uint childProcessId);
                 if (targetProcessId == childProcessId)
                     return true;
                 foundProcessId = childProcessId;

@@ -90,7 +90,7 @@ namespace WindowManagement
         /// </summary>
         private int captionHeight;
         /// <summary>
-        /// Set by CheckPosition when the rect from UcMM and the tcrN rect from dc0D disagree; a
+        /// Set by CheckPosition when the rect from GetWindowRect and the tcrN rect from GetWindowPlacement disagree; a
         /// mismatch keeps the highlight frame square in UpdateHighlighterCorners.
         /// </summary>
         private bool isPositionMismatched;
@@ -1116,7 +1116,7 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// Decides whether the window's reported rect disagrees with the rect from dc0D. Maximized
+        /// Decides whether the window's reported rect disagrees with the rect from GetWindowPlacement. Maximized
         /// windows, and windows lying strictly inside the monitor's EcJB rect, count as matching.
         /// With schedule true, a match schedules a debounced recheck carrying onChecked; with
         /// schedule false, onChecked runs only on a mismatch. If either native call fails, the flag
@@ -1159,11 +1159,11 @@ namespace WindowManagement
             }
 
             var rect = default(NativeMethods.NativeRect);
-            if (!NativeMethods.UcMM(Handle(), ref rect))
+            if (!NativeMethods.GetWindowRect(Handle(), ref rect))
                 return;
 
             var windowInfo = default(NativeMethods.WindowAttributeData);
-            if (!NativeMethods.dc0D(Handle(), ref windowInfo))
+            if (!NativeMethods.GetWindowPlacement(Handle(), ref windowInfo))
                 return;
 
             // A mismatch is any difference in left, top, width or height. For example, a rect of
@@ -1194,7 +1194,7 @@ namespace WindowManagement
         /// <summary>
         /// Takes the caption height from the first source that gives a positive height: the Acrv
         /// rect scaled by the monitor's inverse width scale, then entry 2 of the ScJy rects from
-        /// GetAppBarData, then the Qcr3 rect from fcJQ, and finally the scaled border width.
+        /// GetAppBarData, then the Qcr3 rect from GetTitleBarInfo, and finally the scaled border width.
         /// Example: an Acrv height of 40 with an inverse scale of 0.8 gives Math.Round(32.0) = 32.
         /// </summary>
         public void SyncSizeWithMonitor()
@@ -1221,7 +1221,7 @@ namespace WindowManagement
             }
 
             var windowPlacement = default(NativeMethods.WindowPlacementInfo);
-            if (NativeMethods.fcJQ(Handle(), ref windowPlacement))
+            if (NativeMethods.GetTitleBarInfo(Handle(), ref windowPlacement))
             {
                 size = windowPlacement.Qcr3.Bottom - windowPlacement.Qcr3.Top;
                 if (size > 0)
@@ -1272,12 +1272,12 @@ namespace WindowManagement
             if (probedHandles.Contains(targetHandle))
                 return;
 
-            // Extended frame bounds are tried first and the plain rect from UcMM is the fallback;
+            // Extended frame bounds are tried first and the plain rect from GetWindowRect is the fallback;
             // if both fail, nothing is probed but the handle is still recorded.
             var bounds = default(NativeMethods.NativeRect);
             var found = WindowNative.GetExtendedFrameBounds(targetHandle, ref bounds);
             if (!found)
-                found = NativeMethods.UcMM(targetHandle, ref bounds);
+                found = NativeMethods.GetWindowRect(targetHandle, ref bounds);
 
             if (found)
             {
@@ -1290,12 +1290,12 @@ namespace WindowManagement
                 var point = new NativeMethods.NativePoint((int)(bounds.Right - buttonWidth), bounds.Top + this.CaptionHeight());
 
                 var actualWindow = targetHandle;
-                // If the window found at the point is a different window whose ScMf(…, 2) result
+                // If the window found at the point is a different window whose GetAncestor(…, 2) result
                 // is this window's handle, that window is hit-tested instead of the target.
-                var pointHwnd = NativeMethods.RcM6(point);
+                var pointHwnd = NativeMethods.WindowFromPoint(point);
 
                 if (pointHwnd != IntPtr.Zero && pointHwnd != targetHandle
-                    && (IntPtr)NativeMethods.ScMf(pointHwnd, 2u) == Handle())
+                    && (IntPtr)NativeMethods.GetAncestor(pointHwnd, 2u) == Handle())
                     actualWindow = pointHwnd;
 
                 if ((actualWindow == targetHandle && isForeTitleWindow) || WindowNative.IsTaskbarAutoHidden(actualWindow))
@@ -1316,10 +1316,10 @@ namespace WindowManagement
                 point.X = (int)(bounds.Left + buttonWidth);
                 point.QcJX = bounds.Top + this.CaptionHeight();
 
-                pointHwnd = NativeMethods.RcM6(point);
+                pointHwnd = NativeMethods.WindowFromPoint(point);
 
                 if (pointHwnd != IntPtr.Zero && pointHwnd != targetHandle
-                    && (IntPtr)NativeMethods.ScMf(pointHwnd, 2u) == Handle())
+                    && (IntPtr)NativeMethods.GetAncestor(pointHwnd, 2u) == Handle())
                     actualWindow = pointHwnd;
 
                 if ((actualWindow == targetHandle && isForeTitleWindow) || WindowNative.IsTaskbarAutoHidden(actualWindow))
@@ -1768,7 +1768,7 @@ namespace WindowManagement
             {
                 CaptureMonitorLayout();
                 var rect = default(NativeMethods.NativeRect);
-                NativeMethods.UcMM(Handle(), ref rect);
+                NativeMethods.GetWindowRect(Handle(), ref rect);
                 windowWidth = rect.Right - rect.Left;
             }
 
@@ -2130,15 +2130,15 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// Calls RcM1 with 9 for a minimized window and oc0U otherwise, then sets topmost on and,
+        /// Calls ShowWindow with 9 for a minimized window and SetForegroundWindow otherwise, then sets topmost on and,
         /// unless the window is set on top, off again, and finally sends message 6 with wParam 1.
         /// </summary>
         public void ForceRefresh()
         {
             if (WindowNative.HasMinimizeStyle(Handle()))
-                NativeMethods.RcM1(Handle(), 9);
+                NativeMethods.ShowWindow(Handle(), 9);
             else
-                NativeMethods.oc0U(Handle());
+                NativeMethods.SetForegroundWindow(Handle());
 
             WindowNative.SetWindowAlwaysOnTop(Handle(), true, 0);
             if (!IsSetTop())
@@ -2355,7 +2355,7 @@ namespace WindowManagement
             if (IsShrunk() && (ShrinkSession()?.IsOriginalHidden() ?? false))
                 return;
 
-            var newMonitorHandle = NativeMethods.ccM7(Handle(), NativeMethods.MonitorDefault.Nearest);
+            var newMonitorHandle = NativeMethods.MonitorFromWindow(Handle(), NativeMethods.MonitorDefault.Nearest);
             if (newMonitorHandle == IntPtr.Zero)
             {
                 Logger.ErrorAndNotify(string.Format("RefreshMonitor: MonitorHwnd is null. using existing value: {0}", MonitorHandle()), false);
@@ -2549,7 +2549,7 @@ namespace WindowManagement
 
             // lastBounds starts at all zeros, so the first call reports moved or resized for any
             // window not at 0,0 with zero size.
-            NativeMethods.UcMM(Handle(), ref currentBounds);
+            NativeMethods.GetWindowRect(Handle(), ref currentBounds);
             moved = currentBounds.Left != lastBounds.Left || currentBounds.Top != lastBounds.Top;
             resized = currentBounds.Right - currentBounds.Left != lastBounds.Right - lastBounds.Left
                 || currentBounds.Bottom - currentBounds.Top != lastBounds.Bottom - lastBounds.Top;
@@ -2911,7 +2911,7 @@ namespace WindowManagement
             {
                 if ((!IsDisabledWhenMaximized() || !IsMaximized()) && !WindowNative.IsBriroTixMost(Handle()))
                 {
-                    NativeMethods.oc0U(Handle());
+                    NativeMethods.SetForegroundWindow(Handle());
                     WindowNative.SetWindowAlwaysOnTop(Handle(), true, 0);
                 }
             }
@@ -2936,7 +2936,7 @@ namespace WindowManagement
         public bool IsPointInTitleBar(NativeMethods.NativePoint point)
         {
             if (IsTopLevelWindow())
-                return NativeMethods.mc07(NativeMethods.RcM6(point), 0x84, IntPtr.Zero, NativeMethods.LcMh(point.X, point.QcJX)) == 8;
+                return NativeMethods.mc07(NativeMethods.WindowFromPoint(point), 0x84, IntPtr.Zero, NativeMethods.LcMh(point.X, point.QcJX)) == 8;
 
             if ((WindowStyle & 0xA0000u) != 0u && point.QcJX <= Top() + CaptionHeight())
             {
@@ -3481,11 +3481,11 @@ namespace WindowManagement
 
         /// <summary>
         /// Places the frame just after this window in z-order, or after the window returned by
-        /// lcMH(handle, 3u) while dark mode is on.
+        /// GetWindow(handle, 3u) while dark mode is on.
         /// </summary>
         private void PlaceHighlighter()
         {
-            WindowNative.PlaceAfter(highlighter.GetWindowHandle(), IsDarkModeActive() ? NativeMethods.lcMH(Handle(), 3u) : Handle());
+            WindowNative.PlaceAfter(highlighter.GetWindowHandle(), IsDarkModeActive() ? NativeMethods.GetWindow(Handle(), 3u) : Handle());
         }
 
         /// <summary>
@@ -4289,7 +4289,7 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// With a live renderer, it resumes when the window is uncovered or is the tc0J() window,
+        /// With a live renderer, it resumes when the window is uncovered or is the GetForegroundWindow() window,
         /// and suspends when the window is eligible and not minimized. With a dead renderer, the
         /// handle is removed from the handle map on the UI thread, checking again there.
         /// </summary>
@@ -4301,7 +4301,7 @@ namespace WindowManagement
             if (renderer.IsProcessAlive())
             {
                 Logger.Info(string.Format("Covered property of window \"{0}\" was changed to {1}", QuotedTitleAndKey(), IsCovered()));
-                if (!IsCovered() || (IntPtr)Handle() == NativeMethods.tc0J())
+                if (!IsCovered() || (IntPtr)Handle() == NativeMethods.GetForegroundWindow())
                 {
                     ResumeRenderer();
                     return;
@@ -4338,14 +4338,14 @@ namespace WindowManagement
             if (IsShrunk())
                 ShrinkSession()?.CloseWindow();
             else
-                NativeMethods.zc0W(Handle(), 16, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE
+                NativeMethods.PostMessage(Handle(), 16, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE
 
             WindowManagement.WindowManager.RefreshIfActive();
         }
 
         /// <summary>
         /// Ignored for windows with a parent. A shrunk window goes through its session's Unshrink(true,
-        /// true, true); any other window gets RcM1 with 6, then the manager refreshes.
+        /// true, true); any other window gets ShowWindow with 6, then the manager refreshes.
         /// </summary>
         public void MinimizeWindow(bool askRunAsAdmin = true)
         {
@@ -4361,19 +4361,19 @@ namespace WindowManagement
             if (IsShrunk() && ShrinkSession() != null)
                 ShrinkSession()?.Unshrink(true, true, true);
             else
-                NativeMethods.RcM1(Handle(), 6);
+                NativeMethods.ShowWindow(Handle(), 6);
 
             WindowManagement.WindowManager.RefreshIfActive();
         }
 
         /// <summary>
-        /// For windows with a parent, calls oc0U on the handle that the toolbar popup's RUj()
+        /// For windows with a parent, calls SetForegroundWindow on the handle that the toolbar popup's RUj()
         /// returns.
         /// </summary>
         public void ActivateParentWindow()
         {
             if (ParentWindow() != null)
-                NativeMethods.oc0U(BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().Handle);
+                NativeMethods.SetForegroundWindow(BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().Handle);
         }
 
         /// <summary>

@@ -950,7 +950,7 @@ namespace WindowManagement
 
         /// <summary>
         /// Walks top-level windows front to back, starting from the handle QcMq returns and moving
-        /// with lcMH. Accepted windows are numbered by Z-order, and the ones not yet tracked are
+        /// with GetWindow. Accepted windows are numbered by Z-order, and the ones not yet tracked are
         /// created and appended. windowsAdded reports new items and windowsRemoved is set only on
         /// reordering; this method removes nothing.
         /// </summary>
@@ -971,7 +971,7 @@ namespace WindowManagement
             // and so on.
             int zOrder = 0;
 
-            for (var hwnd = Interop2.NativeMethods.QcMq(IntPtr.Zero); hwnd != IntPtr.Zero; hwnd = Interop2.NativeMethods.lcMH(hwnd, 2)) // GW_HWNDNEXT
+            for (var hwnd = Interop2.NativeMethods.QcMq(IntPtr.Zero); hwnd != IntPtr.Zero; hwnd = Interop2.NativeMethods.GetWindow(hwnd, 2)) // GW_HWNDNEXT
             {
                 // ignoring our own hwnd
                 if (hwnd == BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().Handle || hwnd == BriroTix.ToolBar.ToolBarHoverController.ToolBar().GetWindowHandle())
@@ -1078,7 +1078,7 @@ namespace WindowManagement
 
                     // The window is kept only when at least one of the frame or menu style bits is
                     // set.
-                    uint dwStyles = Interop2.NativeMethods.PcMg(hwnd, GwlStyle);
+                    uint dwStyles = Interop2.NativeMethods.GetWindowLong(hwnd, GwlStyle);
 
                     if (!((dwStyles & WsBorder) != 0 ||
                         (dwStyles & WsCaption) != 0 ||
@@ -1580,7 +1580,7 @@ namespace WindowManagement
         /// <summary>
         /// First tries the window under the cursor, via CursorTracker's computed ancestor. That
         /// item is returned directly only when it has a parent window, or always when
-        /// requireLogicalRetrieval is set. Otherwise the item for tc0J()'s handle is used.
+        /// requireLogicalRetrieval is set. Otherwise the item for GetForegroundWindow()'s handle is used.
         /// </summary>
         public static WindowManagement.ManagedWindow GetActiveWindowItem(bool requireLogicalRetrieval = false)
         {
@@ -1590,14 +1590,14 @@ namespace WindowManagement
             {
                 ai = FindWindowItem(hwnd);
                 // With requireLogicalRetrieval set, a null lookup is returned as null, without
-                // falling back to tc0J.
+                // falling back to GetForegroundWindow.
                 if (ai?.ParentWindow() != null || requireLogicalRetrieval)
                 {
                     return ai;
                 }
             }
 
-            ai = FindWindowItem(Interop2.NativeMethods.tc0J());
+            ai = FindWindowItem(Interop2.NativeMethods.GetForegroundWindow());
 
             if (ai == null)
             {

@@ -61,7 +61,7 @@ namespace WpfExtensions
 			NativeMethods.scM5(relativeTo, ref point);
 			if (topMost)
 			{
-				NativeMethods.AcMD(handle.Value, new IntPtr(-1), point.X, point.QcJX, 0, 0, 17u);
+				NativeMethods.SetWindowPos(handle.Value, new IntPtr(-1), point.X, point.QcJX, 0, 0, 17u);
 			}
 			else
 			{

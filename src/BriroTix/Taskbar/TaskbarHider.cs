@@ -30,7 +30,7 @@ namespace BriroTix.Taskbar
         private const uint WS_EX_APPWINDOW = 0x00040000;
         private const uint WS_POPUP = 0x80000000;
         /// <summary>
-        /// Window-long index for the owner handle. It is passed to qc0N both to install the dummy
+        /// Window-long index for the owner handle. It is passed to SetWindowLongPtr both to install the dummy
         /// owner and to put the old owner back.
         /// </summary>
         private const int GWL_HWNDPARENT = -8;
@@ -151,14 +151,14 @@ namespace BriroTix.Taskbar
 
         public void ReapplyHide(ManagedWindow window)
         {
-            // Acts only on windows whose PROP_BRIROTIX_TBM_HIDEENABLE value from Vc0b equals 1;
+            // Acts only on windows whose PROP_BRIROTIX_TBM_HIDEENABLE value from GetProp equals 1;
             // TaskbarHide writes that value on a first hide.
-            if (NativeMethods.Vc0b(window.Handle(), "PROP_BRIROTIX_TBM_HIDEENABLE") != new IntPtr(1))
+            if (NativeMethods.GetProp(window.Handle(), "PROP_BRIROTIX_TBM_HIDEENABLE") != new IntPtr(1))
             {
                 return;
             }
 
-            bool forceSwitcher = NativeMethods.Vc0b(window.Handle(), "PROP_BRIROTIX_TBM_FORCESWITCHER") == new IntPtr(1);
+            bool forceSwitcher = NativeMethods.GetProp(window.Handle(), "PROP_BRIROTIX_TBM_FORCESWITCHER") == new IntPtr(1);
 
             // The owner route is repeated with the stored old owner, the style-change flag and the
             // FORCEHIDE value as useDummyOwner, and with applyExStyle false so the stored
@@ -166,7 +166,7 @@ namespace BriroTix.Taskbar
             // restoring true, so FORCESWITCHER is not rewritten.
             if (window.HasElevatedAccess() && !forceSwitcher)
             {
-                TaskbarHide(window, NativeMethods.Vc0b(window.Handle(), "PROP_BRIROTIX_TBM_OLDPARENT"), NativeMethods.Vc0b(window.Handle(), "PROP_BRIROTIX_TBM_EXSTTLECHANGED") == new IntPtr(1), NativeMethods.Vc0b(window.Handle(), "PROP_BRIROTIX_TBM_FORCEHIDE") == new IntPtr(1), false);
+                TaskbarHide(window, NativeMethods.GetProp(window.Handle(), "PROP_BRIROTIX_TBM_OLDPARENT"), NativeMethods.GetProp(window.Handle(), "PROP_BRIROTIX_TBM_EXSTTLECHANGED") == new IntPtr(1), NativeMethods.GetProp(window.Handle(), "PROP_BRIROTIX_TBM_FORCEHIDE") == new IntPtr(1), false);
             }
             else
             {
@@ -218,7 +218,7 @@ namespace BriroTix.Taskbar
                 {
                     if (!restoring)
                     {
-                        NativeMethods.Lc0o(window.Handle(), "PROP_BRIROTIX_TBM_FORCESWITCHER", new IntPtr(1));
+                        NativeMethods.SetProp(window.Handle(), "PROP_BRIROTIX_TBM_FORCESWITCHER", new IntPtr(1));
                     }
 
                     switcherWindows.Add(window.Handle(), window);
@@ -255,7 +255,7 @@ namespace BriroTix.Taskbar
                 if (switcherWindows.ContainsKey(window.Handle()))
                 {
                     switcherWindows.Remove(window.Handle());
-                    NativeMethods.Kc0k(window.Handle(), "PROP_BRIROTIX_TBM_FORCESWITCHER");
+                    NativeMethods.RemoveProp(window.Handle(), "PROP_BRIROTIX_TBM_FORCESWITCHER");
 
                     if (!switcherWindows.Any())
                     {
@@ -355,10 +355,10 @@ namespace BriroTix.Taskbar
 
                         exStyleChanged = true;
 
-                        NativeMethods.Lc0o(window.Handle(), "PROP_BRIROTIX_TBM_EXSTTLECHANGED", new IntPtr(1));
+                        NativeMethods.SetProp(window.Handle(), "PROP_BRIROTIX_TBM_EXSTTLECHANGED", new IntPtr(1));
                     }
 
-                    NativeMethods.Lc0o(window.Handle(), "PROP_BRIROTIX_TBM_FORCEHIDE", new IntPtr(1));
+                    NativeMethods.SetProp(window.Handle(), "PROP_BRIROTIX_TBM_FORCEHIDE", new IntPtr(1));
                 }
 
                 WindowTaskbarState state = window.TaskbarState();
@@ -384,12 +384,12 @@ namespace BriroTix.Taskbar
 
                 if (applyExStyle)
                 {
-                    NativeMethods.Lc0o(window.Handle(), "PROP_BRIROTIX_TBM_HIDEENABLE", new IntPtr(1));
+                    NativeMethods.SetProp(window.Handle(), "PROP_BRIROTIX_TBM_HIDEENABLE", new IntPtr(1));
                 }
 
                 // The value returned here is the owner the window had before the dummy was
                 // installed.
-                IntPtr originalOwner = NativeMethods.qc0N(window.Handle(), GWL_HWNDPARENT, dummyOwner);
+                IntPtr originalOwner = NativeMethods.SetWindowLongPtr(window.Handle(), GWL_HWNDPARENT, dummyOwner);
 
                 state.SetManaged(true);
                 state.SetForceHidden(true);
@@ -403,7 +403,7 @@ namespace BriroTix.Taskbar
 
                     if (originalOwner != IntPtr.Zero)
                     {
-                        NativeMethods.Lc0o(window.Handle(), "PROP_BRIROTIX_TBM_OLDPARENT", originalOwner);
+                        NativeMethods.SetProp(window.Handle(), "PROP_BRIROTIX_TBM_OLDPARENT", originalOwner);
                     }
                 }
 
@@ -452,7 +452,7 @@ namespace BriroTix.Taskbar
                     {
                         WindowNative.SetWindowExStyle(window.Handle(), exStyle | WS_EX_APPWINDOW);
 
-                        NativeMethods.Kc0k(window.Handle(), "PROP_BRIROTIX_TBM_EXSTTLECHANGED");
+                        NativeMethods.RemoveProp(window.Handle(), "PROP_BRIROTIX_TBM_EXSTTLECHANGED");
                         state.SetExStyleChanged(false);
                     }
                     else
@@ -463,11 +463,11 @@ namespace BriroTix.Taskbar
 
                 // Runs even when OldParentHandle is zero, which leaves the window without an
                 // owner.
-                NativeMethods.qc0N(window.Handle(), GWL_HWNDPARENT, state.OldParentHandle());
+                NativeMethods.SetWindowLongPtr(window.Handle(), GWL_HWNDPARENT, state.OldParentHandle());
 
                 if (state.OldParentHandle() != IntPtr.Zero)
                 {
-                    NativeMethods.Kc0k(window.Handle(), "PROP_BRIROTIX_TBM_OLDPARENT");
+                    NativeMethods.RemoveProp(window.Handle(), "PROP_BRIROTIX_TBM_OLDPARENT");
                 }
 
                 if (state.DummyOwnerHandle() != IntPtr.Zero)
@@ -483,8 +483,8 @@ namespace BriroTix.Taskbar
                     state.SetDummyOwnerHandle(IntPtr.Zero);
                 }
 
-                NativeMethods.Kc0k(window.Handle(), "PROP_BRIROTIX_TBM_HIDEENABLE");
-                NativeMethods.Kc0k(window.Handle(), "PROP_BRIROTIX_TBM_FORCEHIDE");
+                NativeMethods.RemoveProp(window.Handle(), "PROP_BRIROTIX_TBM_HIDEENABLE");
+                NativeMethods.RemoveProp(window.Handle(), "PROP_BRIROTIX_TBM_FORCEHIDE");
                 state.SetManaged(false);
                 state.SetForceHidden(false);
                 state.SetOwnerCleared(false);

@@ -189,12 +189,12 @@ namespace BriroTix.ToolBar
                     return false;
                 }
 
-                // If the window is not yet suppressed, the window found by RcM6 at the cursor goes
+                // If the window is not yet suppressed, the window found by WindowFromPoint at the cursor goes
                 // to HandleEdgeWindow. The hover counts only if the window is suppressed
                 // afterwards.
                 if (!window.IsSuppressed())
                 {
-                    IntPtr edgeWindow = NativeMethods.RcM6(cursorPoint);
+                    IntPtr edgeWindow = NativeMethods.WindowFromPoint(cursorPoint);
                     window.HandleEdgeWindow(edgeWindow);
                 }
 

@@ -60,7 +60,7 @@ namespace Wpf.Helpers
             try
             {
                 var proc = System.Diagnostics.Process.GetCurrentProcess();
-                Interop2.NativeMethods.AcJq(proc.Handle);
+                Interop2.NativeMethods.EmptyWorkingSet(proc.Handle);
             }
             catch (Exception e)
             {
