@@ -141,9 +141,9 @@ namespace EventHooks
         {
             ActionQueue.QueueManager.EnsureRunInUiThread(() => 
             {
-                // DcJG receives the current hook handle, and a result of 0 is treated as failure.
+                // UnhookWinEvent receives the current hook handle, and a result of 0 is treated as failure.
                 // On failure the dictionary entry and EventId are kept and an exception is thrown.
-                int ok = Interop2.NativeMethods.DcJG(EventId);
+                int ok = Interop2.NativeMethods.UnhookWinEvent(EventId);
                 Logger.DebugMessage($"Event unhook: {ok}");
                 if (ok == 0)
                 {

@@ -87,10 +87,10 @@ namespace Interop2
         public static extern IntPtr GetCurrentProcess();
 
         [DllImport("kernel32.dll", EntryPoint = "GetCurrentThreadId")]
-        public static extern uint rcMZ();
+        public static extern uint GetCurrentThreadId();
 
         [DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", SetLastError = true)]
-        public static extern IntPtr Lc0d(IntPtr moduleName);
+        public static extern IntPtr GetModuleHandle(IntPtr moduleName);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         public static extern IntPtr OpenProcess(uint access, [MarshalAs(UnmanagedType.Bool)] bool inheritHandle, int processId);

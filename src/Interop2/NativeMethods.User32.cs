@@ -1,6 +1,6 @@
 /*
- * user32 entry points of NativeMethods (see NativeMethods.cs). Obfuscated names bind the same
- * export as their clean counterparts through EntryPoint.
+ * user32 entry points of NativeMethods (see NativeMethods.cs). A second declaration of an entry
+ * point binds the same export as the first through EntryPoint.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -47,16 +47,16 @@ namespace Interop2
 
         [DllImport(User32, EntryPoint = "ClientToScreen", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool scM5(IntPtr hWnd, ref NativePoint point);
+        public static extern bool ClientToScreen(IntPtr hWnd, ref NativePoint point);
 
         [DllImport(User32)]
         public static extern int GetDpiForWindow(IntPtr hWnd);
 
         [DllImport(User32, EntryPoint = "GetDpiForWindow")]
-        public static extern uint tcMF(IntPtr hWnd);
+        public static extern uint GetDpiForWindowUInt(IntPtr hWnd);
 
         [DllImport(User32, EntryPoint = "GetSystemMetricsForDpi")]
-        public static extern int xcJ7(int index, uint dpi);
+        public static extern int GetSystemMetricsForDpi(int index, uint dpi);
 
         #endregion Window rectangles and placement
 
@@ -92,7 +92,7 @@ namespace Interop2
 
         [DllImport(User32, EntryPoint = "IsWindowVisible")]
         [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool lcMw(IntPtr hWnd);
+        public static extern bool IsWindowVisible(IntPtr hWnd);
 
         [DllImport(User32)]
         [return: MarshalAs(UnmanagedType.Bool)]
@@ -121,13 +121,13 @@ namespace Interop2
         public static extern IntPtr GetWindow(IntPtr hWnd, uint command);
 
         [DllImport(User32, EntryPoint = "GetTopWindow", SetLastError = true)]
-        public static extern IntPtr QcMq(IntPtr hWnd);
+        public static extern IntPtr GetTopWindow(IntPtr hWnd);
 
         [DllImport(User32)]
         public static extern IntPtr GetShellWindow();
 
         [DllImport(User32, EntryPoint = "GetDesktopWindow")]
-        public static extern IntPtr Oc0r();
+        public static extern IntPtr GetDesktopWindow();
 
         [DllImport(User32)]
         public static extern IntPtr GetForegroundWindow();
@@ -149,7 +149,7 @@ namespace Interop2
 
         [DllImport(User32, EntryPoint = "EnumChildWindows")]
         [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool rcJi(IntPtr parent, EnumWindowsProc callback, IntPtr lParam);
+        public static extern bool EnumChildWindows(IntPtr parent, EnumWindowsProc callback, IntPtr lParam);
 
         [DllImport(User32, CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern int GetWindowTextLength(IntPtr hWnd);
@@ -164,7 +164,7 @@ namespace Interop2
         public static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
 
         [DllImport(User32, EntryPoint = "GetWindowThreadProcessId", SetLastError = true)]
-        public static extern uint lcMX(IntPtr hWnd, ref int processId);
+        public static extern uint GetWindowThreadProcessId(IntPtr hWnd, ref int processId);
 
         #endregion Window relations and lookup
 
@@ -185,24 +185,24 @@ namespace Interop2
         #region Window creation
 
         [DllImport(User32, EntryPoint = "RegisterClassExW", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern ushort Dc0E(ref WcrF windowClass);
+        public static extern ushort RegisterClassEx(ref WcrF windowClass);
 
         [DllImport(User32, EntryPoint = "CreateWindowExW", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern IntPtr Uc0m(uint exStyle, string className, string windowName, uint style, int x, int y, int width, int height, IntPtr parent, IntPtr menu, IntPtr instance, IntPtr param);
+        public static extern IntPtr CreateWindowEx(uint exStyle, string className, string windowName, uint style, int x, int y, int width, int height, IntPtr parent, IntPtr menu, IntPtr instance, IntPtr param);
 
         [DllImport(User32, EntryPoint = "DestroyWindow", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool vcMp(IntPtr hWnd);
+        public static extern bool DestroyWindow(IntPtr hWnd);
 
         [DllImport(User32, EntryPoint = "DefWindowProcW")]
-        public static extern IntPtr ec0p(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+        public static extern IntPtr DefWindowProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
         #endregion Window creation
 
         #region Messages
 
         [DllImport(User32, EntryPoint = "SendMessageW")]
-        public static extern IntPtr mc07(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+        public static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
         [DllImport(User32, CharSet = CharSet.Unicode, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
@@ -210,10 +210,10 @@ namespace Interop2
 
         [DllImport(User32, EntryPoint = "PostThreadMessageW", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool Mc0u(uint threadId, uint msg, UIntPtr wParam, IntPtr lParam);
+        public static extern bool PostThreadMessage(uint threadId, uint msg, UIntPtr wParam, IntPtr lParam);
 
         [DllImport(User32, EntryPoint = "GetMessageW")]
-        public static extern int ucMT(out NativeMessage msg, IntPtr hWnd, uint filterMin, uint filterMax);
+        public static extern int GetMessage(out NativeMessage msg, IntPtr hWnd, uint filterMin, uint filterMax);
 
         [DllImport(User32, CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern IntPtr SendMessageTimeout(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam, SendMessageFlags flags, uint timeout, IntPtr result);
@@ -226,23 +226,23 @@ namespace Interop2
         #region Hooks and events
 
         [DllImport(User32, EntryPoint = "SetWindowsHookExW", SetLastError = true)]
-        public static extern IntPtr ic0V(int hookType, fcrJ callback, IntPtr module, uint threadId);
+        public static extern IntPtr SetWindowsHookEx(int hookType, fcrJ callback, IntPtr module, uint threadId);
 
         [DllImport(User32, EntryPoint = "UnhookWindowsHookEx", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool gc06(IntPtr hook);
+        public static extern bool UnhookWindowsHookEx(IntPtr hook);
 
         [DllImport(User32, EntryPoint = "CallNextHookEx")]
-        public static extern IntPtr qc0f(IntPtr hook, int code, IntPtr wParam, IntPtr lParam);
+        public static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr wParam, IntPtr lParam);
 
         [DllImport(User32)]
         public static extern IntPtr SetWinEventHook(WinEventType eventMin, WinEventType eventMax, IntPtr module, WinEventProc callback, uint processId, uint threadId, WinEventFlags flags);
 
         [DllImport(User32, EntryPoint = "UnhookWinEvent")]
-        public static extern int DcJG(IntPtr hook);
+        public static extern int UnhookWinEvent(IntPtr hook);
 
         [DllImport(User32, EntryPoint = "NotifyWinEvent")]
-        public static extern void pc0Z(uint eventType, IntPtr hWnd, int objectId, int childId);
+        public static extern void NotifyWinEvent(uint eventType, IntPtr hWnd, int objectId, int childId);
 
         #endregion Hooks and events
 

@@ -1,10 +1,10 @@
 /*
  * The Win32 layer: P/Invoke declarations of user32, dwmapi, gdi32, kernel32, psapi, advapi32 and
  * shell32 with the structs, enums and callbacks they take, split over NativeMethods*.cs.
- * Platform.WindowNative derives from this class and wraps the calls in plain helpers. Several
- * entry points are declared twice, once under the clean name and once under the obfuscated name
- * some callers still use (mc07 = SendMessage, ...); both bind the same
- * export. Layouts follow the Win32 headers, so fields must not be reordered or retyped.
+ * Platform.WindowNative derives from this class and wraps the calls in plain helpers. Some
+ * entry points are declared twice, with other parameter or return types or under a second name
+ * (GetDpiForWindow and GetDpiForWindowUInt, SetForegroundWindow and FocusWindow, ...); both bind
+ * the same export. Layouts follow the Win32 headers, so fields must not be reordered or retyped.
  */
 using System;
 using System.Runtime.InteropServices;

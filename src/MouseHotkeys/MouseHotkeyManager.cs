@@ -82,8 +82,8 @@ namespace MouseHotkeys
 		public static void RunHotkeyThread()
 		{
 			Logger.Info("Mouse hotkey thread started");
-			hotkeyThreadId = (int)NativeMethods.rcMZ();
-			hookHandle = NativeMethods.ic0V(14, HookProc, NativeMethods.Lc0d(IntPtr.Zero), 0u);
+			hotkeyThreadId = (int)NativeMethods.GetCurrentThreadId();
+			hookHandle = NativeMethods.SetWindowsHookEx(14, HookProc, NativeMethods.GetModuleHandle(IntPtr.Zero), 0u);
 			Thread.MemoryBarrier();
 			while (true)
 			{
@@ -93,7 +93,7 @@ namespace MouseHotkeys
 				}
 				// A result of zero or below also ends the loop, while any message other than 18 is
 				// skipped.
-				if (NativeMethods.ucMT(out var msg, IntPtr.Zero, 0u, 0u) > 0)
+				if (NativeMethods.GetMessage(out var msg, IntPtr.Zero, 0u, 0u) > 0)
 				{
 					if (msg.AcJp != 18)
 					{
@@ -103,7 +103,7 @@ namespace MouseHotkeys
 				}
 				break;
 			}
-			bool unhooked = NativeMethods.gc06(hookHandle);
+			bool unhooked = NativeMethods.UnhookWindowsHookEx(hookHandle);
 			Logger.Info($"Hotkey thread stopped, unhook result: {unhooked}");
 			hotkeyThreadId = 0;
 			hotkeyThread = null;
@@ -128,7 +128,7 @@ namespace MouseHotkeys
 				Logger.Info("Unload requested before hotkey thread was ready");
 				return;
 			}
-			if (!NativeMethods.Mc0u((uint)hotkeyThreadId, 18u, UIntPtr.Zero, IntPtr.Zero))
+			if (!NativeMethods.PostThreadMessage((uint)hotkeyThreadId, 18u, UIntPtr.Zero, IntPtr.Zero))
 			{
 				Logger.ErrorAndNotify("Post thread message failed", false);
 			}
@@ -141,17 +141,17 @@ namespace MouseHotkeys
 
 		private static IntPtr HookCallback(int code, IntPtr message, IntPtr data)
 		{
-			// Negative codes go straight on to qc0f. A handled event returns 1 instead of qc0f's
+			// Negative codes go straight on to CallNextHookEx. A handled event returns 1 instead of CallNextHookEx's
 			// result.
 			if (code < 0)
 			{
-				return NativeMethods.qc0f(hookHandle, code, message, data);
+				return NativeMethods.CallNextHookEx(hookHandle, code, message, data);
 			}
 			if (TryHandleMouseHotKey(message, data, BriroTix.Settings.Instance.HotKeys.OpacityMouseScrollHotKey, WindowManagement.WindowManager.ScrollActiveWindow))
 			{
 				return (IntPtr)1;
 			}
-			return NativeMethods.qc0f(hookHandle, code, message, data);
+			return NativeMethods.CallNextHookEx(hookHandle, code, message, data);
 		}
 
 		private static bool TryHandleMouseHotKey(IntPtr message, IntPtr data, BriroTix.DataUnits.MouseHotKey hotKey, Func<BriroTix.DataUnits.MouseHotKey, bool, bool> handler)

@@ -95,10 +95,10 @@ namespace PackageInterop
             // GetWindowThreadProcessId writes the process ID of hwnd into targetProcessId, which the callback compares
             // each child against.
             GetWindowThreadProcessId(hwnd, out context.targetProcessId);
-            // rcJi receives a callback bound to context, so the result is read from
+            // EnumChildWindows receives a callback bound to context, so the result is read from
             // context.foundProcessId afterwards. It stays 0 if no child belongs to another
             // process.
-            rcJi(hwnd, new EnumWindowsProc(context.EnumChildWindowCallback), IntPtr.Zero);
+            EnumChildWindows(hwnd, new EnumWindowsProc(context.EnumChildWindowCallback), IntPtr.Zero);
             return (int)context.foundProcessId;
         }
 

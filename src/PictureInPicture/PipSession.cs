@@ -1753,7 +1753,7 @@ namespace PictureInPicture
                 NativeMethods.GetWindowRect(GetWindowItem().Handle(), ref originalPosition);
             }
             RestoreOriginalPlacement();
-            NativeMethods.mc07(GetWindowItem().Handle(), 16, IntPtr.Zero, IntPtr.Zero);
+            NativeMethods.SendMessage(GetWindowItem().Handle(), 16, IntPtr.Zero, IntPtr.Zero);
             Thread thread = new Thread(() =>
             {
                 Thread.Sleep(1000);
@@ -1890,7 +1890,7 @@ namespace PictureInPicture
                 if (!HasHoverHandlers())
                 {
                     int processId = GetWindowItem().ProcessId();
-                    windowThreadId = NativeMethods.lcMX(GetWindowItem().Handle(), ref processId);
+                    windowThreadId = NativeMethods.GetWindowThreadProcessId(GetWindowItem().Handle(), ref processId);
                     SetHookInstalled(ShrinkInteractHook.InstallHookIfNeeded(windowThreadId));
                     if (!HasHoverHandlers())
                     {
@@ -1914,7 +1914,7 @@ namespace PictureInPicture
             {
                 return;
             }
-            NativeMethods.Mc0u(windowThreadId, ShrinkInteractHook.GetHookMessageId(), UIntPtr.Zero, GetWindowItem().Handle());
+            NativeMethods.PostThreadMessage(windowThreadId, ShrinkInteractHook.GetHookMessageId(), UIntPtr.Zero, GetWindowItem().Handle());
         }
 
         public void OnHoverEnded()
@@ -1927,7 +1927,7 @@ namespace PictureInPicture
             {
                 return;
             }
-            NativeMethods.Mc0u(windowThreadId, ShrinkInteractHook.GetHookMessageId(), UIntPtr.Zero, IntPtr.Zero);
+            NativeMethods.PostThreadMessage(windowThreadId, ShrinkInteractHook.GetHookMessageId(), UIntPtr.Zero, IntPtr.Zero);
         }
 
         public void EnableSmartDrag()

@@ -43,7 +43,7 @@ namespace ShellWrappers
         /// <summary>Visible and on the current virtual desktop.</summary>
         public bool IsVisibleOnCurrentDesktop(IntPtr hwnd)
         {
-            return Interop2.NativeMethods.lcMw(hwnd) && TryIsHandleValid(hwnd);
+            return Interop2.NativeMethods.IsWindowVisible(hwnd) && TryIsHandleValid(hwnd);
         }
     }
 }

@@ -1281,12 +1281,12 @@ namespace WindowManagement
 
             if (found)
             {
-                var ownerProcessId = NativeMethods.tcMF(Handle());
+                var ownerProcessId = NativeMethods.GetDpiForWindowUInt(Handle());
 
-                // The probe distance from the edge is xcJ7(30, process id) times 3.4. For example,
+                // The probe distance from the edge is GetSystemMetricsForDpi(30, process id) times 3.4. For example,
                 // a result of 16 gives 54.4, so with bounds.Right 1000 the first probe point is at
                 // x = (int)945.6 = 945, CaptionHeight pixels below the top edge.
-                var buttonWidth = NativeMethods.xcJ7(30, (uint)ownerProcessId) * 3.4;
+                var buttonWidth = NativeMethods.GetSystemMetricsForDpi(30, (uint)ownerProcessId) * 3.4;
                 var point = new NativeMethods.NativePoint((int)(bounds.Right - buttonWidth), bounds.Top + this.CaptionHeight());
 
                 var actualWindow = targetHandle;
@@ -1302,7 +1302,7 @@ namespace WindowManagement
                 {
                     // A hit test answer of 8 (HTCLOSE) near the right edge latches the suppression
                     // and ends the probe.
-                    var hitTest = NativeMethods.mc07(actualWindow, 0x84, IntPtr.Zero, NativeMethods.LcMh((long)(bounds.Right - buttonWidth), bounds.Top + this.CaptionHeight()));
+                    var hitTest = NativeMethods.SendMessage(actualWindow, 0x84, IntPtr.Zero, NativeMethods.LcMh((long)(bounds.Right - buttonWidth), bounds.Top + this.CaptionHeight()));
                     if (hitTest == 8) // HTCLOSE
                     {
                         SetIsSuppressed(true);
@@ -1324,7 +1324,7 @@ namespace WindowManagement
 
                 if ((actualWindow == targetHandle && isForeTitleWindow) || WindowNative.IsTaskbarAutoHidden(actualWindow))
                 {
-                    var hitTest = NativeMethods.mc07(actualWindow, 0x84, IntPtr.Zero, NativeMethods.LcMh(point.X, point.QcJX));
+                    var hitTest = NativeMethods.SendMessage(actualWindow, 0x84, IntPtr.Zero, NativeMethods.LcMh(point.X, point.QcJX));
                     if (hitTest == 8) // HTCLOSE
                     {
                         SetIsSuppressed(true);
@@ -1354,7 +1354,7 @@ namespace WindowManagement
                         {
                             for (int x = minX; x <= bounds.Right; x++)
                             {
-                                if (NativeMethods.mc07(targetHandle, 0x0084, IntPtr.Zero, NativeMethods.LcMh(x, y)) == 8) //HTCLOSE
+                                if (NativeMethods.SendMessage(targetHandle, 0x0084, IntPtr.Zero, NativeMethods.LcMh(x, y)) == 8) //HTCLOSE
                                 {
                                     SetIsSuppressed(true);
                                     return;
@@ -2102,7 +2102,7 @@ namespace WindowManagement
                         SetIsShrunk(true);
                     }
 
-                    // A window that is neither shrunk nor minimized is centered on the Oc0r()
+                    // A window that is neither shrunk nor minimized is centered on the GetDesktopWindow()
                     // window when zyz(this) is true, either if Oy4(AppKey) is true or if the
                     // cached process list holds the AppKey; the second path also calls U8c with
                     // the AppKey.
@@ -2111,12 +2111,12 @@ namespace WindowManagement
                         if (PictureInPicture.PipSession.HasShrinkBoxForApp(AppKey()))
                         {
                             if (PictureInPicture.PipSession.IsNearlyTransparent(this))
-                                WindowNative.CenterWindowOnWindow(Handle(), NativeMethods.Oc0r());
+                                WindowNative.CenterWindowOnWindow(Handle(), NativeMethods.GetDesktopWindow());
                         }
                         else if (BriroTix.Cache.Values.ShrinkFeature.Processes.Contains(AppKey()))
                         {
                             if (PictureInPicture.PipSession.IsNearlyTransparent(this))
-                                WindowNative.CenterWindowOnWindow(Handle(), NativeMethods.Oc0r());
+                                WindowNative.CenterWindowOnWindow(Handle(), NativeMethods.GetDesktopWindow());
                             BriroTix.Cache.Values.ShrinkFeature.U8c(AppKey());
                         }
                     }
@@ -2144,7 +2144,7 @@ namespace WindowManagement
             if (!IsSetTop())
                 WindowNative.SetWindowAlwaysOnTop(Handle(), false, 0);
 
-            NativeMethods.mc07(Handle(), 6, new IntPtr(1L), IntPtr.Zero);
+            NativeMethods.SendMessage(Handle(), 6, new IntPtr(1L), IntPtr.Zero);
         }
 
         /// <summary>
@@ -2936,7 +2936,7 @@ namespace WindowManagement
         public bool IsPointInTitleBar(NativeMethods.NativePoint point)
         {
             if (IsTopLevelWindow())
-                return NativeMethods.mc07(NativeMethods.WindowFromPoint(point), 0x84, IntPtr.Zero, NativeMethods.LcMh(point.X, point.QcJX)) == 8;
+                return NativeMethods.SendMessage(NativeMethods.WindowFromPoint(point), 0x84, IntPtr.Zero, NativeMethods.LcMh(point.X, point.QcJX)) == 8;
 
             if ((WindowStyle & 0xA0000u) != 0u && point.QcJX <= Top() + CaptionHeight())
             {
@@ -3563,7 +3563,7 @@ namespace WindowManagement
 
         /// <summary>
         /// Runs on the UI thread at Render priority. The frame is kept only for a visible, topmost
-        /// window without a parent, not in shrunk playback, not minimized and with lcMw(handle)
+        /// window without a parent, not in shrunk playback, not minimized and with IsWindowVisible(handle)
         /// true; otherwise it is closed. A new frame gets its opacity and, with the event hook
         /// active, a position check and corner update before being shown at idle priority.
         /// </summary>
@@ -3573,7 +3573,7 @@ namespace WindowManagement
             {
                 if (IsVisible() && IsSetTop() && IsTopmostEnabled() && ParentWindow() == null
                     && (!IsShrunk() || ShrinkSession()?.IsOriginalHidden() == false)
-                    && !IsMinimized() && NativeMethods.lcMw(Handle()))
+                    && !IsMinimized() && NativeMethods.IsWindowVisible(Handle()))
                 {
                     if (highlighter == null)
                     {

@@ -479,14 +479,14 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// Passes the base value 30 and the horizontal DPI through xcJ7 and multiplies the result
-        /// by 1.26. Example: if xcJ7 returned 40, the cached size would be 50.4.
+        /// Passes the base value 30 and the horizontal DPI through GetSystemMetricsForDpi and multiplies the result
+        /// by 1.26. Example: if GetSystemMetricsForDpi returned 40, the cached size would be 50.4.
         /// </summary>
         private static double ComputeScaledIconSize()
         {
             if (scaledIconSize == null)
             {
-                scaledIconSize = Interop2.NativeMethods.xcJ7(30, (uint)Wpf.Helpers.WpfHelpers.DpiX) * 1.26;
+                scaledIconSize = Interop2.NativeMethods.GetSystemMetricsForDpi(30, (uint)Wpf.Helpers.WpfHelpers.DpiX) * 1.26;
             }
             return (double)scaledIconSize;
         }
@@ -497,7 +497,7 @@ namespace WindowManagement
         {
             if (scaledBorderWidth == null)
             {
-                scaledBorderWidth = Interop2.NativeMethods.xcJ7(4, (uint)Wpf.Helpers.WpfHelpers.Dpi);
+                scaledBorderWidth = Interop2.NativeMethods.GetSystemMetricsForDpi(4, (uint)Wpf.Helpers.WpfHelpers.Dpi);
             }
             return (int)scaledBorderWidth;
         }
@@ -800,11 +800,11 @@ namespace WindowManagement
 
         /// <summary>
         /// All three checks must pass, and they short-circuit in order, so the exclusion store is
-        /// consulted only for handles that pass lcMw and are not cloaked.
+        /// consulted only for handles that pass IsWindowVisible and are not cloaked.
         /// </summary>
         public static bool IsManageableHandle(nint hwnd)
         {
-            return Interop2.NativeMethods.lcMw(hwnd) && !Platform.WindowNative.IsWindowCloaked(hwnd) && GetExclusionStore().TryIsHandleValid(hwnd);
+            return Interop2.NativeMethods.IsWindowVisible(hwnd) && !Platform.WindowNative.IsWindowCloaked(hwnd) && GetExclusionStore().TryIsHandleValid(hwnd);
         }
         /// <summary>
         /// Unlists stale items first (by default), then merges newly enumerated windows into the
@@ -949,7 +949,7 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// Walks top-level windows front to back, starting from the handle QcMq returns and moving
+        /// Walks top-level windows front to back, starting from the handle GetTopWindow returns and moving
         /// with GetWindow. Accepted windows are numbered by Z-order, and the ones not yet tracked are
         /// created and appended. windowsAdded reports new items and windowsRemoved is set only on
         /// reordering; this method removes nothing.
@@ -971,7 +971,7 @@ namespace WindowManagement
             // and so on.
             int zOrder = 0;
 
-            for (var hwnd = Interop2.NativeMethods.QcMq(IntPtr.Zero); hwnd != IntPtr.Zero; hwnd = Interop2.NativeMethods.GetWindow(hwnd, 2)) // GW_HWNDNEXT
+            for (var hwnd = Interop2.NativeMethods.GetTopWindow(IntPtr.Zero); hwnd != IntPtr.Zero; hwnd = Interop2.NativeMethods.GetWindow(hwnd, 2)) // GW_HWNDNEXT
             {
                 // ignoring our own hwnd
                 if (hwnd == BriroTix.ToolBar.ToolBarHoverController.ToolBarPopup().Handle || hwnd == BriroTix.ToolBar.ToolBarHoverController.ToolBar().GetWindowHandle())
@@ -1415,17 +1415,17 @@ namespace WindowManagement
             }
             if (fakeThumbnailHandle == IntPtr.Zero)
             {
-                fakeWindowProc = Interop2.NativeMethods.ec0p;
+                fakeWindowProc = Interop2.NativeMethods.DefWindowProc;
                 var wc = default(Interop2.NativeMethods.WcrF);
                 // ycrr receives the marshaled size of the struct, and Vcro the native pointer of
                 // the delegate kept in fakeWindowProc.
                 wc.ycrr = Marshal.SizeOf(typeof(Interop2.NativeMethods.WcrF));
                 wc.Vcro = Marshal.GetFunctionPointerForDelegate(fakeWindowProc);
-                wc.mcrl = Interop2.NativeMethods.Lc0d(IntPtr.Zero);
+                wc.mcrl = Interop2.NativeMethods.GetModuleHandle(IntPtr.Zero);
                 wc.GcrR = "TaskListThumbnailWnd";
-                // A zero result from Dc0E counts as a failure and is latched in
+                // A zero result from RegisterClassEx counts as a failure and is latched in
                 // fakeThumbnailClassFailed.
-                if (Interop2.NativeMethods.Dc0E(ref wc) == 0)
+                if (Interop2.NativeMethods.RegisterClassEx(ref wc) == 0)
                 {
                     Logger.ErrorAndNotify("Failed to register class for fake TaskListThumbnailWnd", false);
                     fakeThumbnailClassFailed = true;
@@ -1434,14 +1434,14 @@ namespace WindowManagement
 
                 // Created at -9999, -9999 with zero size, with the tool-window extended style and
                 // the popup style.
-                fakeThumbnailHandle = Interop2.NativeMethods.Uc0m(WsExToolWindow, "TaskListThumbnailWnd",
+                fakeThumbnailHandle = Interop2.NativeMethods.CreateWindowEx(WsExToolWindow, "TaskListThumbnailWnd",
                     "TaskListThumbnailWnd_Fake", WsPopup, -9999, -9999, 0, 0,
                     IntPtr.Zero, IntPtr.Zero, wc.mcrl, IntPtr.Zero);
             }
         }
 
         /// <summary>
-        /// Ensures the fake window exists, then raises EventObjectShow for it through pc0Z. Nothing
+        /// Ensures the fake window exists, then raises EventObjectShow for it through NotifyWinEvent. Nothing
         /// is raised when creation failed.
         /// </summary>
         public static void ShowFakeThumbnailWindow()
@@ -1453,7 +1453,7 @@ namespace WindowManagement
                 return;
             }
 
-            Interop2.NativeMethods.pc0Z(EventObjectShow, fakeThumbnailHandle, 0, 0);
+            Interop2.NativeMethods.NotifyWinEvent(EventObjectShow, fakeThumbnailHandle, 0, 0);
         }
 
         /// <summary>
@@ -1645,7 +1645,7 @@ namespace WindowManagement
             int GetOwnerProcessId()
             {
                 int processId = 0;
-                Interop2.NativeMethods.lcMX(handle, ref processId);
+                Interop2.NativeMethods.GetWindowThreadProcessId(handle, ref processId);
                 return processId;
             }
         }

@@ -52,13 +52,13 @@ namespace WpfExtensions
 			{
 				throw new Exception("Unable to move popup");
 			}
-			// left and top are device-independent units and are converted to pixels. scM5 then
+			// left and top are device-independent units and are converted to pixels. ClientToScreen then
 			// updates point using relativeTo before the move. A closed popup is ignored, but an
 			// open one whose Child has no source throws.
 			int x = (int)Wpf.Helpers.WpfHelpers.DipsToPixelsX(left);
 			int y = (int)Wpf.Helpers.WpfHelpers.DipsToPixelsY(top);
 			NativeMethods.NativePoint point = new NativeMethods.NativePoint(x, y);
-			NativeMethods.scM5(relativeTo, ref point);
+			NativeMethods.ClientToScreen(relativeTo, ref point);
 			if (topMost)
 			{
 				NativeMethods.SetWindowPos(handle.Value, new IntPtr(-1), point.X, point.QcJX, 0, 0, 17u);

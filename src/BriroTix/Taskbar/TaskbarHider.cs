@@ -375,7 +375,7 @@ namespace BriroTix.Taskbar
 
                 // Width and height come from the bounds; for example, Left 100 and Right 900 give
                 // a width of 800. No WS_VISIBLE bit is passed, so the owner window is not shown.
-                IntPtr dummyOwner = NativeMethods.Uc0m(0, "STATIC", string.Empty, WS_POPUP, rect.Left, rect.Top, (rect.Right - rect.Left), (rect.Bottom - rect.Top), IntPtr.Zero, IntPtr.Zero, NativeMethods.Lc0d(IntPtr.Zero), IntPtr.Zero);
+                IntPtr dummyOwner = NativeMethods.CreateWindowEx(0, "STATIC", string.Empty, WS_POPUP, rect.Left, rect.Top, (rect.Right - rect.Left), (rect.Bottom - rect.Top), IntPtr.Zero, IntPtr.Zero, NativeMethods.GetModuleHandle(IntPtr.Zero), IntPtr.Zero);
 
                 if (dummyOwner == IntPtr.Zero)
                 {
@@ -409,12 +409,12 @@ namespace BriroTix.Taskbar
 
                 state.SetOldParentHandle(oldParent);
 
-                // Without useDummyOwner, the dummy window goes to vcMp right after the owner
+                // Without useDummyOwner, the dummy window goes to DestroyWindow right after the owner
                 // change and its handle is not kept, so TaskbarRestore has nothing to release.
                 // With useDummyOwner, the handle is stored for TaskbarRestore.
                 if (!useDummyOwner)
                 {
-                    NativeMethods.vcMp(dummyOwner);
+                    NativeMethods.DestroyWindow(dummyOwner);
 
                     state.SetOwnerCleared(true);
                     state.SetDummyOwnerHandle(IntPtr.Zero);
@@ -475,7 +475,7 @@ namespace BriroTix.Taskbar
                     // A false result throws before the flags are reset and before the handle
                     // leaves trackedWindows, so the window still counts as managed and
                     // force-hidden.
-                    if (!NativeMethods.vcMp(state.DummyOwnerHandle()))
+                    if (!NativeMethods.DestroyWindow(state.DummyOwnerHandle()))
                     {
                         throw new Exception("Failed to destroy dummy owner for taskbar hide window for " + window.Title);
                     }
