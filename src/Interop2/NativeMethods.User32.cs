@@ -185,7 +185,7 @@ namespace Interop2
         #region Window creation
 
         [DllImport(User32, EntryPoint = "RegisterClassExW", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern ushort RegisterClassEx(ref WcrF windowClass);
+        public static extern ushort RegisterClassEx(ref WindowClassEx windowClass);
 
         [DllImport(User32, EntryPoint = "CreateWindowExW", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern IntPtr CreateWindowEx(uint exStyle, string className, string windowName, uint style, int x, int y, int width, int height, IntPtr parent, IntPtr menu, IntPtr instance, IntPtr param);
@@ -226,7 +226,7 @@ namespace Interop2
         #region Hooks and events
 
         [DllImport(User32, EntryPoint = "SetWindowsHookExW", SetLastError = true)]
-        public static extern IntPtr SetWindowsHookEx(int hookType, fcrJ callback, IntPtr module, uint threadId);
+        public static extern IntPtr SetWindowsHookEx(int hookType, HookProc callback, IntPtr module, uint threadId);
 
         [DllImport(User32, EntryPoint = "UnhookWindowsHookEx", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]

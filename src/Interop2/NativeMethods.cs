@@ -65,8 +65,8 @@ namespace Interop2
 
         public static IntPtr MakeLParam(int low, int high) => (IntPtr)((high << 16) | (low & 0xFFFF));
 
-        /// <summary>MakeLParam under the name the title-bar hit tests use.</summary>
-        public static IntPtr LcMh(long low, long high) => MakeLParam((int)low, (int)high);
+        /// <summary>MakeLParam taking the long coordinates the title-bar hit tests pass.</summary>
+        public static IntPtr MakeLParam(long low, long high) => MakeLParam((int)low, (int)high);
 
         public static int LoWord(IntPtr value) => (int)((long)value & 0xFFFF);
 
@@ -109,7 +109,7 @@ namespace Interop2
             public string Device => DeviceName;
 
             /// <summary>A copy, so the receiver can't change this monitor's data.</summary>
-            public MonitorInfo ucJ6() => (MonitorInfo)MemberwiseClone();
+            public MonitorInfo Clone() => (MonitorInfo)MemberwiseClone();
         }
 
         /// <summary>
@@ -214,7 +214,7 @@ namespace Interop2
             public NativeRect Qcr3 => TitleBar;
         }
 
-        /// <summary>TITLEBARINFOEX (WM_GETTITLEBARINFOEX): Values are rgstate, ScJy are rgrect.</summary>
+        /// <summary>TITLEBARINFOEX (WM_GETTITLEBARINFOEX): Values are rgstate, ElementRects are rgrect.</summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct AppBarInfo
         {
@@ -223,45 +223,45 @@ namespace Interop2
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6)]
             public uint[] Values;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6)]
-            public NativeRect[] ScJy;
+            public NativeRect[] ElementRects;
         }
 
-        /// <summary>WNDCLASSEX: ycrr cbSize, Vcro lpfnWndProc, mcrl hInstance, GcrR lpszClassName.</summary>
+        /// <summary>WNDCLASSEX: Size cbSize, WindowProc lpfnWndProc, Instance hInstance, ClassName lpszClassName.</summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        public struct WcrF
+        public struct WindowClassEx
         {
-            public int ycrr;
+            public int Size;
             public uint Style;
-            public IntPtr Vcro;
+            public IntPtr WindowProc;
             public int ClassExtra;
             public int WindowExtra;
-            public IntPtr mcrl;
+            public IntPtr Instance;
             public IntPtr Icon;
             public IntPtr Cursor;
             public IntPtr Background;
             public string MenuName;
-            public string GcrR;
+            public string ClassName;
             public IntPtr SmallIcon;
         }
 
-        /// <summary>MSG; AcJp is message.</summary>
+        /// <summary>MSG.</summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct NativeMessage
         {
             public IntPtr Window;
-            public uint AcJp;
+            public uint Message;
             public IntPtr WParam;
             public IntPtr LParam;
             public uint Time;
             public NativePoint Point;
         }
 
-        /// <summary>MSLLHOOKSTRUCT; scrA is mouseData (wheel delta in the high word).</summary>
+        /// <summary>MSLLHOOKSTRUCT; MouseData is mouseData, the wheel delta in the high word.</summary>
         [StructLayout(LayoutKind.Sequential)]
-        public struct BcrK
+        public struct LowLevelMouseHookInfo
         {
             public NativePoint Point;
-            public uint scrA;
+            public uint MouseData;
             public uint Flags;
             public uint Time;
             public UIntPtr ExtraInfo;
@@ -290,10 +290,10 @@ namespace Interop2
         }
 
         /// <summary>WndProc.</summary>
-        public delegate IntPtr dcre(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+        public delegate IntPtr WndProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
         /// <summary>LowLevelMouseProc.</summary>
-        public delegate IntPtr fcrJ(int code, IntPtr wParam, IntPtr lParam);
+        public delegate IntPtr HookProc(int code, IntPtr wParam, IntPtr lParam);
 
         public delegate bool WindowEnumProc(IntPtr hWnd, IntPtr lParam);
 

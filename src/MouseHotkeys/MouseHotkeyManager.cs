@@ -25,7 +25,7 @@ namespace MouseHotkeys
 		/// Held in a static field so the delegate handed to native code stays reachable while the
 		/// hook is installed.
 		/// </summary>
-		private static NativeMethods.fcrJ HookProc = HookCallback;
+		private static NativeMethods.HookProc HookProc = HookCallback;
 
 		private static Thread hotkeyThread;
 
@@ -95,7 +95,7 @@ namespace MouseHotkeys
 				// skipped.
 				if (NativeMethods.GetMessage(out var msg, IntPtr.Zero, 0u, 0u) > 0)
 				{
-					if (msg.AcJp != 18)
+					if (msg.Message != 18)
 					{
 						continue;
 					}
@@ -162,15 +162,15 @@ namespace MouseHotkeys
 			}
 			bool isUp;
 			// Only scroll-wheel hotkeys are handled, and only for message 522. The sign of the
-			// high 16 bits of scrA gives the direction: a positive value sets isUp.
+			// high 16 bits of MouseData gives the direction: a positive value sets isUp.
 			if (hotKey.Key == BriroTix.DataUnits.MouseKeys.ScrollWheel)
 			{
 				if (message.ToInt32() != 522)
 				{
 					return false;
 				}
-				NativeMethods.BcrK hookData = (NativeMethods.BcrK)Marshal.PtrToStructure(data, typeof(NativeMethods.BcrK));
-				isUp = (short)(hookData.scrA >> 16) > 0;
+				NativeMethods.LowLevelMouseHookInfo hookData = (NativeMethods.LowLevelMouseHookInfo)Marshal.PtrToStructure(data, typeof(NativeMethods.LowLevelMouseHookInfo));
+				isUp = (short)(hookData.MouseData >> 16) > 0;
 			}
 			else
 			{

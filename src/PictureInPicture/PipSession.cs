@@ -723,7 +723,7 @@ namespace PictureInPicture
                 log.Info("Start shrinking WindowItem");
                 // Taken before anything moves, so the code below and ShowHiddenOriginal can compare the source
                 // monitor with the monitor the PiP lands on.
-                sourceMonitorInfo = GetWindowItem().MonitorItem().Info.ucJ6();
+                sourceMonitorInfo = GetWindowItem().MonitorItem().Info.Clone();
                 string error;
                 // On restore the placement comes from the values stored on the window
                 // (LoadWindowProps), not from the window's current placement.
@@ -756,7 +756,7 @@ namespace PictureInPicture
                 {
                     GetShrinkBox().Width = GetShrinkBox().Height = pipWidth;
                 }
-                pipMonitorInfo = GetWindowItem().MonitorItem().Info.ucJ6();
+                pipMonitorInfo = GetWindowItem().MonitorItem().Info.Clone();
                 // The stored PiP position only holds for the monitor it was saved on. A different
                 // monitor handle drops it, so the view is centred again.
                 if (lastMonitorHandle != IntPtr.Zero && lastMonitorHandle != GetWindowItem().MonitorHandle())
@@ -1176,7 +1176,7 @@ namespace PictureInPicture
                 }
                 AutoMover = null;
                 UpdatePipGeometry();
-                pipMonitorInfo = GetShrinkBox().CurrentMonitorInfoEx.ucJ6();
+                pipMonitorInfo = GetShrinkBox().CurrentMonitorInfoEx.Clone();
                 lastMonitorHandle = GetShrinkBox().CurrentMonitorHandle;
                 shrinkBoxes.Remove(GetShrinkBox());
                 if (GetWindowItem().IsBrowserWindow())

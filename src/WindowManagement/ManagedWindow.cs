@@ -1193,7 +1193,7 @@ namespace WindowManagement
 
         /// <summary>
         /// Takes the caption height from the first source that gives a positive height: the Acrv
-        /// rect scaled by the monitor's inverse width scale, then entry 2 of the ScJy rects from
+        /// rect scaled by the monitor's inverse width scale, then entry 2 of the ElementRects from
         /// GetAppBarData, then the Qcr3 rect from GetTitleBarInfo, and finally the scaled border width.
         /// Example: an Acrv height of 40 with an inverse scale of 0.8 gives Math.Round(32.0) = 32.
         /// </summary>
@@ -1212,7 +1212,7 @@ namespace WindowManagement
             }
 
             // Used unscaled, unlike the Acrv height above.
-            var appBarRect = WindowNative.GetAppBarData(Handle()).ScJy[2];
+            var appBarRect = WindowNative.GetAppBarData(Handle()).ElementRects[2];
             size = appBarRect.Bottom - appBarRect.Top;
             if (size > 0)
             {
@@ -1302,7 +1302,7 @@ namespace WindowManagement
                 {
                     // A hit test answer of 8 (HTCLOSE) near the right edge latches the suppression
                     // and ends the probe.
-                    var hitTest = NativeMethods.SendMessage(actualWindow, 0x84, IntPtr.Zero, NativeMethods.LcMh((long)(bounds.Right - buttonWidth), bounds.Top + this.CaptionHeight()));
+                    var hitTest = NativeMethods.SendMessage(actualWindow, 0x84, IntPtr.Zero, NativeMethods.MakeLParam((long)(bounds.Right - buttonWidth), bounds.Top + this.CaptionHeight()));
                     if (hitTest == 8) // HTCLOSE
                     {
                         SetIsSuppressed(true);
@@ -1324,7 +1324,7 @@ namespace WindowManagement
 
                 if ((actualWindow == targetHandle && isForeTitleWindow) || WindowNative.IsTaskbarAutoHidden(actualWindow))
                 {
-                    var hitTest = NativeMethods.SendMessage(actualWindow, 0x84, IntPtr.Zero, NativeMethods.LcMh(point.X, point.QcJX));
+                    var hitTest = NativeMethods.SendMessage(actualWindow, 0x84, IntPtr.Zero, NativeMethods.MakeLParam(point.X, point.QcJX));
                     if (hitTest == 8) // HTCLOSE
                     {
                         SetIsSuppressed(true);
@@ -1354,7 +1354,7 @@ namespace WindowManagement
                         {
                             for (int x = minX; x <= bounds.Right; x++)
                             {
-                                if (NativeMethods.SendMessage(targetHandle, 0x0084, IntPtr.Zero, NativeMethods.LcMh(x, y)) == 8) //HTCLOSE
+                                if (NativeMethods.SendMessage(targetHandle, 0x0084, IntPtr.Zero, NativeMethods.MakeLParam(x, y)) == 8) //HTCLOSE
                                 {
                                     SetIsSuppressed(true);
                                     return;
@@ -1619,7 +1619,7 @@ namespace WindowManagement
                 if (!wasCreated && (IntPtr)MainWindow().CurrentMonitorHandle != MonitorHandle())
                 {
                     MainWindow().CurrentMonitorHandle = MonitorHandle();
-                    MainWindow().CurrentMonitorInfoEx = MonitorItem().Info.ucJ6();
+                    MainWindow().CurrentMonitorInfoEx = MonitorItem().Info.Clone();
                     wasCreated = true;
                 }
 
@@ -2936,7 +2936,7 @@ namespace WindowManagement
         public bool IsPointInTitleBar(NativeMethods.NativePoint point)
         {
             if (IsTopLevelWindow())
-                return NativeMethods.SendMessage(NativeMethods.WindowFromPoint(point), 0x84, IntPtr.Zero, NativeMethods.LcMh(point.X, point.QcJX)) == 8;
+                return NativeMethods.SendMessage(NativeMethods.WindowFromPoint(point), 0x84, IntPtr.Zero, NativeMethods.MakeLParam(point.X, point.QcJX)) == 8;
 
             if ((WindowStyle & 0xA0000u) != 0u && point.QcJX <= Top() + CaptionHeight())
             {

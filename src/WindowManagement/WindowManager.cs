@@ -122,7 +122,7 @@ namespace WindowManagement
         /// reference the GC could collect it while the registered class still points native code at
         /// it.
         /// </summary>
-        private static Interop2.NativeMethods.dcre fakeWindowProc;
+        private static Interop2.NativeMethods.WndProc fakeWindowProc;
 
         /// <summary>
         /// Null until ApplyWindowStatesToAll sets it. RefreshWindowItems passes it to
@@ -1416,13 +1416,13 @@ namespace WindowManagement
             if (fakeThumbnailHandle == IntPtr.Zero)
             {
                 fakeWindowProc = Interop2.NativeMethods.DefWindowProc;
-                var wc = default(Interop2.NativeMethods.WcrF);
-                // ycrr receives the marshaled size of the struct, and Vcro the native pointer of
+                var wc = default(Interop2.NativeMethods.WindowClassEx);
+                // Size receives the marshaled size of the struct, and WindowProc the native pointer of
                 // the delegate kept in fakeWindowProc.
-                wc.ycrr = Marshal.SizeOf(typeof(Interop2.NativeMethods.WcrF));
-                wc.Vcro = Marshal.GetFunctionPointerForDelegate(fakeWindowProc);
-                wc.mcrl = Interop2.NativeMethods.GetModuleHandle(IntPtr.Zero);
-                wc.GcrR = "TaskListThumbnailWnd";
+                wc.Size = Marshal.SizeOf(typeof(Interop2.NativeMethods.WindowClassEx));
+                wc.WindowProc = Marshal.GetFunctionPointerForDelegate(fakeWindowProc);
+                wc.Instance = Interop2.NativeMethods.GetModuleHandle(IntPtr.Zero);
+                wc.ClassName = "TaskListThumbnailWnd";
                 // A zero result from RegisterClassEx counts as a failure and is latched in
                 // fakeThumbnailClassFailed.
                 if (Interop2.NativeMethods.RegisterClassEx(ref wc) == 0)
@@ -1436,7 +1436,7 @@ namespace WindowManagement
                 // the popup style.
                 fakeThumbnailHandle = Interop2.NativeMethods.CreateWindowEx(WsExToolWindow, "TaskListThumbnailWnd",
                     "TaskListThumbnailWnd_Fake", WsPopup, -9999, -9999, 0, 0,
-                    IntPtr.Zero, IntPtr.Zero, wc.mcrl, IntPtr.Zero);
+                    IntPtr.Zero, IntPtr.Zero, wc.Instance, IntPtr.Zero);
             }
         }
 
