@@ -518,14 +518,14 @@ namespace Capture
                                         // Keeps the element inside the target monitor. The left
                                         // edge is kept one pixel inside, while the right edge may
                                         // sit at Right - GetTop().
-                                        if (newLeft <= wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Left)
-                                            newLeft = wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Left + 1;
-                                        else if (newLeft + wpfScreenElement.GetTop() + 1 > wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Right)
-                                            newLeft = wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Right - wpfScreenElement.GetTop();
-                                        if (newTop < wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Top)
-                                            newTop = wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Top;
-                                        else if (newTop + wpfScreenElement.GetRight() > wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Bottom)
-                                            newTop = wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Bottom - wpfScreenElement.GetRight();
+                                        if (newLeft <= wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Left)
+                                            newLeft = wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Left + 1;
+                                        else if (newLeft + wpfScreenElement.GetTop() + 1 > wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Right)
+                                            newLeft = wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Right - wpfScreenElement.GetTop();
+                                        if (newTop < wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Top)
+                                            newTop = wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Top;
+                                        else if (newTop + wpfScreenElement.GetRight() > wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Bottom)
+                                            newTop = wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Bottom - wpfScreenElement.GetRight();
                                         wpfScreenElement.Anchor = newLeft;
                                         wpfScreenElement.SetLeft(newTop);
                                         // The S4Zd/m4Zv pair is updated only while b4Zr() is
@@ -587,7 +587,7 @@ namespace Capture
                         var found = false;
                         // Scans columns rightwards until GetTop() consecutive free columns are
                         // found. The loop's x++ runs once more after the run is found.
-                        for (; !found && x < element.NcUb().TargetMonitorInfoEx.EcJB.Right; x++)
+                        for (; !found && x < element.NcUb().TargetMonitorInfoEx.WorkArea.Right; x++)
                         {
                             var isFree = true;
                             var other = GetElementAt(element, x, newTop);
@@ -606,7 +606,7 @@ namespace Capture
                                 {
                                     // Monitor mapper coordinates are relative to the monitor's
                                     // top-left corner.
-                                    var result = targetMonitor.GetFreeRun(x - element.NcUb().TargetMonitorInfoEx.EcJB.Left, y - element.NcUb().TargetMonitorInfoEx.EcJB.Top);
+                                    var result = targetMonitor.GetFreeRun(x - element.NcUb().TargetMonitorInfoEx.WorkArea.Left, y - element.NcUb().TargetMonitorInfoEx.WorkArea.Top);
                                     // A row counts as free only if the mapper has a result and
                                     // Length() - Offset() is at least the element width.
                                     if (result != null && result.Length() - result.Offset() >= element.GetTop()) continue;
@@ -667,7 +667,7 @@ namespace Capture
                         var x = newLeft + element.GetTop();
                         var freeCount = 0;
                         var found = false;
-                        for (; !found && x > element.NcUb().TargetMonitorInfoEx.EcJB.Left; x--)
+                        for (; !found && x > element.NcUb().TargetMonitorInfoEx.WorkArea.Left; x--)
                         {
                             var isFree = true;
                             var other = GetElementAt(element, x, newTop);
@@ -684,7 +684,7 @@ namespace Capture
                             {
                                 for (var y = element.GetLeft(); y <= element.GetLeft() + element.GetRight(); y++)
                                 {
-                                    var result = targetMonitor.GetFreeRun(x + element.GetTop() - element.NcUb().TargetMonitorInfoEx.EcJB.Left, y - element.NcUb().TargetMonitorInfoEx.EcJB.Top);
+                                    var result = targetMonitor.GetFreeRun(x + element.GetTop() - element.NcUb().TargetMonitorInfoEx.WorkArea.Left, y - element.NcUb().TargetMonitorInfoEx.WorkArea.Top);
                                     if (result != null && result.Length() - result.Offset() >= element.GetTop()) continue;
                                     isFree = false;
                                     break;
@@ -741,7 +741,7 @@ namespace Capture
                         int? minFreeWidth = null;
                         // Scans rows downward from newTop, probing only column newLeft, until
                         // GetRight() consecutive free rows are found.
-                        while (freeCount < element.GetRight() && y < element.NcUb().TargetMonitorInfoEx.EcJB.Bottom)
+                        while (freeCount < element.GetRight() && y < element.NcUb().TargetMonitorInfoEx.WorkArea.Bottom)
                         {
                             var other = GetElementAt(element, newLeft, y);
                             if (other != null)
@@ -757,7 +757,7 @@ namespace Capture
                             }
                             else
                             {
-                                var result = targetMonitor.GetFreeRun(newLeft - element.NcUb().TargetMonitorInfoEx.EcJB.Left, y - element.NcUb().TargetMonitorInfoEx.EcJB.Top);
+                                var result = targetMonitor.GetFreeRun(newLeft - element.NcUb().TargetMonitorInfoEx.WorkArea.Left, y - element.NcUb().TargetMonitorInfoEx.WorkArea.Top);
                                 if (result != null && (minFreeWidth == null || result.Length() < minFreeWidth))
                                     minFreeWidth = result.Length();
 
@@ -814,7 +814,7 @@ namespace Capture
                         var freeCount = 0;
                         var y = newTop + element.GetRight();
                         int? minFreeWidth = null;
-                        while (freeCount < element.GetRight() && y > element.NcUb().TargetMonitorInfoEx.EcJB.Top)
+                        while (freeCount < element.GetRight() && y > element.NcUb().TargetMonitorInfoEx.WorkArea.Top)
                         {
                             var other = GetElementAt(element, newLeft, y);
                             if (other != null)
@@ -833,7 +833,7 @@ namespace Capture
                             }
                             else
                             {
-                                var result = targetMonitor.GetFreeRun(newLeft - element.NcUb().TargetMonitorInfoEx.EcJB.Left, y - element.NcUb().TargetMonitorInfoEx.EcJB.Top);
+                                var result = targetMonitor.GetFreeRun(newLeft - element.NcUb().TargetMonitorInfoEx.WorkArea.Left, y - element.NcUb().TargetMonitorInfoEx.WorkArea.Top);
                                 if (result != null && (minFreeWidth == null || result.Length() < minFreeWidth))
                                     minFreeWidth = result.Length();
 

@@ -33,7 +33,7 @@ namespace Interop2
             }
         }
 
-        /// <summary>POINT; QcJX is the name some callers use for Y.</summary>
+        /// <summary>POINT.</summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct NativePoint
         {
@@ -45,8 +45,6 @@ namespace Interop2
                 X = x;
                 Y = y;
             }
-
-            public int QcJX { get => Y; set => Y = value; }
         }
 
         /// <summary>POINT with the lower-case fields the hover-preview code reads.</summary>
@@ -88,9 +86,8 @@ namespace Interop2
         }
 
         /// <summary>
-        /// MONITORINFOEX, a class so it is passed by reference without ref. Monitor, ucJR and
-        /// rcMonitor are the other names of MonitorArea, EcJB of WorkArea (rcWork), Device of
-        /// DeviceName.
+        /// MONITORINFOEX, a class so it is passed by reference without ref. Monitor and rcMonitor
+        /// are the other names of MonitorArea, Device of DeviceName; WorkArea is rcWork.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public class MonitorInfo
@@ -103,9 +100,7 @@ namespace Interop2
             public string DeviceName;
 
             public NativeRect Monitor => MonitorArea;
-            public NativeRect ucJR => MonitorArea;
             public NativeRect rcMonitor => MonitorArea;
-            public NativeRect EcJB => WorkArea;
             public string Device => DeviceName;
 
             /// <summary>A copy, so the receiver can't change this monitor's data.</summary>
@@ -113,8 +108,8 @@ namespace Interop2
         }
 
         /// <summary>
-        /// DEVMODE (display fields), filled by EnumDisplaySettings. PositionX/HcFn and
-        /// PositionY/WcFG are dmPosition, Width/PixelWidth is dmPelsWidth.
+        /// DEVMODE (display fields), filled by EnumDisplaySettings. PositionX and PositionY are
+        /// dmPosition, Width/PixelWidth is dmPelsWidth.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct MonitorInfoEx
@@ -153,8 +148,6 @@ namespace Interop2
             public int PanningHeight;
 
             public int PixelWidth => Width;
-            public int HcFn => PositionX;
-            public int WcFG => PositionY;
         }
 
         public delegate bool MonitorEnumProc(IntPtr hMonitor, IntPtr hdcMonitor, ref NativeRect monitorRect, IntPtr data);
@@ -163,7 +156,7 @@ namespace Interop2
 
         #region Windows
 
-        /// <summary>WINDOWPLACEMENT; tcrN is the other name of NormalPosition.</summary>
+        /// <summary>WINDOWPLACEMENT.</summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct WindowAttributeData
         {
@@ -173,8 +166,6 @@ namespace Interop2
             public NativePoint MinPosition;
             public NativePoint MaxPosition;
             public NativeRect NormalPosition;
-
-            public NativeRect tcrN => NormalPosition;
 
             public static WindowAttributeData Create() => new WindowAttributeData { Length = Marshal.SizeOf(typeof(WindowAttributeData)) };
         }
@@ -202,7 +193,7 @@ namespace Interop2
             public NativePoint Position;
         }
 
-        /// <summary>TITLEBARINFO; Qcr3 is the other name of TitleBar.</summary>
+        /// <summary>TITLEBARINFO.</summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct WindowPlacementInfo
         {
@@ -210,8 +201,6 @@ namespace Interop2
             public NativeRect TitleBar;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6)]
             public uint[] State;
-
-            public NativeRect Qcr3 => TitleBar;
         }
 
         /// <summary>TITLEBARINFOEX (WM_GETTITLEBARINFOEX): Values are rgstate, ElementRects are rgrect.</summary>

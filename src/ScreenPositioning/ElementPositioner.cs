@@ -282,17 +282,17 @@ namespace ScreenPositioning
             {
               if (element.DcUD() && ElementPositioner.TryFindFreePosition(element, (IEnumerable<WpfScreenElement>) elementsSnapshot, (IReadOnlyCollection<IAnchorPosition>) positions, out int newLeft, out int newTop))
               {
-                // Keeps the whole overlay inside the monitor's EcJB rectangle, with GetTop() as
+                // Keeps the whole overlay inside the monitor's WorkArea rectangle, with GetTop() as
                 // width and GetRight() as height. Example: Right 1920, width 200 and newLeft 1800
                 // give 2000 > 1920, so newLeft becomes 1720.
-                if (newLeft < element.NcUb().TargetMonitorInfoEx.EcJB.Left)
-                  newLeft = element.NcUb().TargetMonitorInfoEx.EcJB.Left;
-                else if (newLeft + element.GetTop() > element.NcUb().TargetMonitorInfoEx.EcJB.Right)
-                  newLeft = element.NcUb().TargetMonitorInfoEx.EcJB.Right - element.GetTop();
-                if (newTop < element.NcUb().TargetMonitorInfoEx.EcJB.Top)
-                  newTop = element.NcUb().TargetMonitorInfoEx.EcJB.Top;
-                else if (newTop + element.GetRight() > element.NcUb().TargetMonitorInfoEx.EcJB.Bottom)
-                  newTop = element.NcUb().TargetMonitorInfoEx.EcJB.Bottom - element.GetRight();
+                if (newLeft < element.NcUb().TargetMonitorInfoEx.WorkArea.Left)
+                  newLeft = element.NcUb().TargetMonitorInfoEx.WorkArea.Left;
+                else if (newLeft + element.GetTop() > element.NcUb().TargetMonitorInfoEx.WorkArea.Right)
+                  newLeft = element.NcUb().TargetMonitorInfoEx.WorkArea.Right - element.GetTop();
+                if (newTop < element.NcUb().TargetMonitorInfoEx.WorkArea.Top)
+                  newTop = element.NcUb().TargetMonitorInfoEx.WorkArea.Top;
+                else if (newTop + element.GetRight() > element.NcUb().TargetMonitorInfoEx.WorkArea.Bottom)
+                  newTop = element.NcUb().TargetMonitorInfoEx.WorkArea.Bottom - element.GetRight();
                 // Anchor and SetLeft hold x and y, the slots TryFindFreePosition reads as the
                 // starting place on the next pass.
                 element.Anchor = newLeft;
@@ -546,7 +546,7 @@ namespace ScreenPositioning
                   else if (attempt == rightAboveStep)
                   {
                     left = allScreenElement.Anchor + allScreenElement.GetTop() + 1;
-                    if (left + wpfScreenElement.GetTop() >= wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Right)
+                    if (left + wpfScreenElement.GetTop() >= wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Right)
                       outOfBounds = true;
                     top = allScreenElement.GetLeft() - wpfScreenElement.GetRight() - 1;
                     if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
@@ -580,13 +580,13 @@ namespace ScreenPositioning
                       candidateDistance = top - newTop;
                   }
                   // The left, top and right edges may not be touched, but the bottom edge may.
-                  if (left + wpfScreenElement.GetTop() >= wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Right)
+                  if (left + wpfScreenElement.GetTop() >= wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Right)
                     outOfBounds = true;
-                  if (left <= wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Left)
+                  if (left <= wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Left)
                     outOfBounds = true;
-                  if (top + wpfScreenElement.GetRight() > wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Bottom)
+                  if (top + wpfScreenElement.GetRight() > wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Bottom)
                     outOfBounds = true;
-                  if (top <= wpfScreenElement.NcUb().TargetMonitorInfoEx.EcJB.Top)
+                  if (top <= wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Top)
                     outOfBounds = true;
                   collided = true;
                   // Because && binds tighter than ||, distance is set by the first in-bounds

@@ -58,8 +58,8 @@ namespace WindowManagement
         private int rawWidth;
         private int rawHeight;
         /// <summary>
-        /// Window rect from ApplyWindowState clamped to the monitor's EcJB rect, or to its ucJR
-        /// rect when the window exactly fills ucJR; all four are set to zero while the window is
+        /// Window rect from ApplyWindowState clamped to the monitor's WorkArea rect, or to its MonitorArea
+        /// rect when the window exactly fills MonitorArea; all four are set to zero while the window is
         /// minimized.
         /// </summary>
         private int storedLeft;
@@ -67,7 +67,7 @@ namespace WindowManagement
         private int storedWidth;
         private int storedHeight;
         /// <summary>
-        /// True only when the window rect equals the monitor's ucJR rect on all four edges; it
+        /// True only when the window rect equals the monitor's MonitorArea rect on all four edges; it
         /// picks which rect ApplyWindowState clamps the stored bounds to and whether
         /// RefreshHighlighter clamps a maximized frame.
         /// </summary>
@@ -90,7 +90,7 @@ namespace WindowManagement
         /// </summary>
         private int captionHeight;
         /// <summary>
-        /// Set by CheckPosition when the rect from GetWindowRect and the tcrN rect from GetWindowPlacement disagree; a
+        /// Set by CheckPosition when the rect from GetWindowRect and the NormalPosition rect from GetWindowPlacement disagree; a
         /// mismatch keeps the highlight frame square in UpdateHighlighterCorners.
         /// </summary>
         private bool isPositionMismatched;
@@ -1117,7 +1117,7 @@ namespace WindowManagement
 
         /// <summary>
         /// Decides whether the window's reported rect disagrees with the rect from GetWindowPlacement. Maximized
-        /// windows, and windows lying strictly inside the monitor's EcJB rect, count as matching.
+        /// windows, and windows lying strictly inside the monitor's WorkArea rect, count as matching.
         /// With schedule true, a match schedules a debounced recheck carrying onChecked; with
         /// schedule false, onChecked runs only on a mismatch. If either native call fails, the flag
         /// keeps its previous value and nothing is scheduled.
@@ -1133,11 +1133,11 @@ namespace WindowManagement
             }
 
             // At 96 DPI the cached X, Top, Width and Height are used. The tests are strict, so a
-            // window touching an edge falls through to the native comparison: with EcJB.Left 0 and
+            // window touching an edge falls through to the native comparison: with WorkArea.Left 0 and
             // X 0, X > 0 fails.
             if (Wpf.Helpers.WpfHelpers.Dpi == 96)
             {
-                if (X > MonitorItem().Info.EcJB.Left && Top() > MonitorItem().Info.EcJB.Top && X + Width() < MonitorItem().Info.EcJB.Right && Top() + Height() < MonitorItem().Info.EcJB.Bottom)
+                if (X > MonitorItem().Info.WorkArea.Left && Top() > MonitorItem().Info.WorkArea.Top && X + Width() < MonitorItem().Info.WorkArea.Right && Top() + Height() < MonitorItem().Info.WorkArea.Bottom)
                 {
                     SetIsPositionMismatched(false);
                     if (schedule) ScheduleRefresh(onChecked);
@@ -1149,8 +1149,8 @@ namespace WindowManagement
                 // At any other DPI the extended frame bounds are read fresh instead of using the
                 // cached rect, with the same strict inside test.
                 var frameBounds = default(NativeMethods.NativeRect);
-                if (WindowNative.GetExtendedFrameBounds(Handle(), ref frameBounds) && frameBounds.Left > MonitorItem().Info.EcJB.Left && frameBounds.Top > MonitorItem().Info.EcJB.Top
-                    && frameBounds.Right < MonitorItem().Info.EcJB.Right && frameBounds.Bottom < MonitorItem().Info.EcJB.Bottom)
+                if (WindowNative.GetExtendedFrameBounds(Handle(), ref frameBounds) && frameBounds.Left > MonitorItem().Info.WorkArea.Left && frameBounds.Top > MonitorItem().Info.WorkArea.Top
+                    && frameBounds.Right < MonitorItem().Info.WorkArea.Right && frameBounds.Bottom < MonitorItem().Info.WorkArea.Bottom)
                 {
                     SetIsPositionMismatched(false);
                     if (schedule) ScheduleRefresh(onChecked);
@@ -1167,11 +1167,11 @@ namespace WindowManagement
                 return;
 
             // A mismatch is any difference in left, top, width or height. For example, a rect of
-            // 100,100,900,700 against a tcrN of 92,100,908,708 differs in left and width, so the
+            // 100,100,900,700 against a NormalPosition of 92,100,908,708 differs in left and width, so the
             // flag is set.
-            SetIsPositionMismatched(windowInfo.tcrN.Left != rect.Left || windowInfo.tcrN.Top != rect.Top
-                || windowInfo.tcrN.Right - windowInfo.tcrN.Left != rect.Right - rect.Left
-                || windowInfo.tcrN.Bottom - windowInfo.tcrN.Top != rect.Bottom - rect.Top);
+            SetIsPositionMismatched(windowInfo.NormalPosition.Left != rect.Left || windowInfo.NormalPosition.Top != rect.Top
+                || windowInfo.NormalPosition.Right - windowInfo.NormalPosition.Left != rect.Right - rect.Left
+                || windowInfo.NormalPosition.Bottom - windowInfo.NormalPosition.Top != rect.Bottom - rect.Top);
 
             if (!IsPositionMismatched())
             {
@@ -1194,7 +1194,7 @@ namespace WindowManagement
         /// <summary>
         /// Takes the caption height from the first source that gives a positive height: the Acrv
         /// rect scaled by the monitor's inverse width scale, then entry 2 of the ElementRects from
-        /// GetAppBarData, then the Qcr3 rect from GetTitleBarInfo, and finally the scaled border width.
+        /// GetAppBarData, then the TitleBar rect from GetTitleBarInfo, and finally the scaled border width.
         /// Example: an Acrv height of 40 with an inverse scale of 0.8 gives Math.Round(32.0) = 32.
         /// </summary>
         public void SyncSizeWithMonitor()
@@ -1223,7 +1223,7 @@ namespace WindowManagement
             var windowPlacement = default(NativeMethods.WindowPlacementInfo);
             if (NativeMethods.GetTitleBarInfo(Handle(), ref windowPlacement))
             {
-                size = windowPlacement.Qcr3.Bottom - windowPlacement.Qcr3.Top;
+                size = windowPlacement.TitleBar.Bottom - windowPlacement.TitleBar.Top;
                 if (size > 0)
                 {
                     SetCaptionHeight(size);
@@ -1314,7 +1314,7 @@ namespace WindowManagement
                 // plus the probe distance, with the same redirection and hit test.
                 actualWindow = targetHandle;
                 point.X = (int)(bounds.Left + buttonWidth);
-                point.QcJX = bounds.Top + this.CaptionHeight();
+                point.Y = bounds.Top + this.CaptionHeight();
 
                 pointHwnd = NativeMethods.WindowFromPoint(point);
 
@@ -1324,7 +1324,7 @@ namespace WindowManagement
 
                 if ((actualWindow == targetHandle && isForeTitleWindow) || WindowNative.IsTaskbarAutoHidden(actualWindow))
                 {
-                    var hitTest = NativeMethods.SendMessage(actualWindow, 0x84, IntPtr.Zero, NativeMethods.MakeLParam(point.X, point.QcJX));
+                    var hitTest = NativeMethods.SendMessage(actualWindow, 0x84, IntPtr.Zero, NativeMethods.MakeLParam(point.X, point.Y));
                     if (hitTest == 8) // HTCLOSE
                     {
                         SetIsSuppressed(true);
@@ -1637,7 +1637,7 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// New entries are placed by the PreferredLocation setting: the left edge of the EcJB rect,
+        /// New entries are placed by the PreferredLocation setting: the left edge of the WorkArea rect,
         /// its right edge minus the entry width, or otherwise centered on the window horizontally;
         /// vertically they are centered on the window. Existing entries keep their virtual
         /// position. The entry is then pushed down past other visible entries, clamped at the
@@ -1658,10 +1658,10 @@ namespace WindowManagement
                 switch (BriroTix.Settings.Instance.Features.Anchor.PreferredLocation)
                 {
                     case Locations.PreferredSide.Left:
-                        x = MonitorItem().Info.EcJB.Left;
+                        x = MonitorItem().Info.WorkArea.Left;
                         break;
                     case Locations.PreferredSide.Right:
-                        x = MonitorItem().Info.EcJB.Right - sizeX;
+                        x = MonitorItem().Info.WorkArea.Right - sizeX;
                         break;
                     default:
                         x = X + Width() / 2 - sizeX / 2;
@@ -1700,10 +1700,10 @@ namespace WindowManagement
                 }
             } while (moved);
 
-            // Only the top edge is tested; an entry whose top is still above EcJB.Bottom may reach
+            // Only the top edge is tested; an entry whose top is still above WorkArea.Bottom may reach
             // below it.
-            if (y > MonitorItem().Info.EcJB.Bottom)
-                y = MonitorItem().Info.EcJB.Bottom - sizeY;
+            if (y > MonitorItem().Info.WorkArea.Bottom)
+                y = MonitorItem().Info.WorkArea.Bottom - sizeY;
 
             entry.VirtualEnsurePositionThreadSafe(x, y);
             WindowManagement.WindowManager.InitializeAnchorEngine();
@@ -2148,20 +2148,20 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// Clamps the cached window rect to the monitor's EcJB rect. Left and top are only raised
-        /// and right and bottom only lowered: X = -50 and width 500 with EcJB.Left 0 gives left 0
+        /// Clamps the cached window rect to the monitor's WorkArea rect. Left and top are only raised
+        /// and right and bottom only lowered: X = -50 and width 500 with WorkArea.Left 0 gives left 0
         /// and right 450.
         /// </summary>
         public void GetVisibleBounds(out int left, out int top, out int right, out int bottom)
         {
-            left = X >= MonitorItem().Info.EcJB.Left ? X : MonitorItem().Info.EcJB.Left;
-            top = Top() >= MonitorItem().Info.EcJB.Top ? Top() : MonitorItem().Info.EcJB.Top;
+            left = X >= MonitorItem().Info.WorkArea.Left ? X : MonitorItem().Info.WorkArea.Left;
+            top = Top() >= MonitorItem().Info.WorkArea.Top ? Top() : MonitorItem().Info.WorkArea.Top;
             right = X + Width();
-            if (right > MonitorItem().Info.EcJB.Right)
-                right = MonitorItem().Info.EcJB.Right;
+            if (right > MonitorItem().Info.WorkArea.Right)
+                right = MonitorItem().Info.WorkArea.Right;
             bottom = Top() + Height();
-            if (bottom > MonitorItem().Info.EcJB.Bottom)
-                bottom = MonitorItem().Info.EcJB.Bottom;
+            if (bottom > MonitorItem().Info.WorkArea.Bottom)
+                bottom = MonitorItem().Info.WorkArea.Bottom;
         }
 
         /// <summary>
@@ -2600,37 +2600,37 @@ namespace WindowManagement
                     SetWidth(currentBounds.Right - currentBounds.Left);
                     SetStoredHeight(currentBounds.Bottom - currentBounds.Top);
                     SetHeight(currentBounds.Bottom - currentBounds.Top);
-                    // Full monitor means exact equality on all four edges of the ucJR rect.
-                    SetIsFullMonitor(currentBounds.Left == MonitorItem().Info.ucJR.Left && currentBounds.Top == MonitorItem().Info.ucJR.Top
-                        && currentBounds.Right == MonitorItem().Info.ucJR.Right && currentBounds.Bottom == MonitorItem().Info.ucJR.Bottom);
+                    // Full monitor means exact equality on all four edges of the MonitorArea rect.
+                    SetIsFullMonitor(currentBounds.Left == MonitorItem().Info.MonitorArea.Left && currentBounds.Top == MonitorItem().Info.MonitorArea.Top
+                        && currentBounds.Right == MonitorItem().Info.MonitorArea.Right && currentBounds.Bottom == MonitorItem().Info.MonitorArea.Bottom);
 
                     // Top and left are raised first, then height and width are cut using the new
-                    // top and left. Example with EcJB 0,0,1920,1040: top 100 and height 1000 reach
+                    // top and left. Example with WorkArea 0,0,1920,1040: top 100 and height 1000 reach
                     // 1100, so StoredHeight becomes 940.
                     if (!IsFullMonitor())
                     {
-                        if (StoredTop() < MonitorItem().Info.EcJB.Top)
-                            SetStoredTop(MonitorItem().Info.EcJB.Top);
-                        if (StoredTop() + StoredHeight() > MonitorItem().Info.EcJB.Bottom)
-                            SetStoredHeight(MonitorItem().Info.EcJB.Bottom - StoredTop());
-                        if (StoredLeft() < MonitorItem().Info.EcJB.Left)
-                            SetStoredLeft(MonitorItem().Info.EcJB.Left);
-                        if (StoredLeft() + StoredWidth() > MonitorItem().Info.EcJB.Right)
-                            SetStoredWidth(MonitorItem().Info.EcJB.Right - StoredLeft());
+                        if (StoredTop() < MonitorItem().Info.WorkArea.Top)
+                            SetStoredTop(MonitorItem().Info.WorkArea.Top);
+                        if (StoredTop() + StoredHeight() > MonitorItem().Info.WorkArea.Bottom)
+                            SetStoredHeight(MonitorItem().Info.WorkArea.Bottom - StoredTop());
+                        if (StoredLeft() < MonitorItem().Info.WorkArea.Left)
+                            SetStoredLeft(MonitorItem().Info.WorkArea.Left);
+                        if (StoredLeft() + StoredWidth() > MonitorItem().Info.WorkArea.Right)
+                            SetStoredWidth(MonitorItem().Info.WorkArea.Right - StoredLeft());
                     }
                     else
                     {
                         // For a full-monitor window an overflowing height or width is set to the
-                        // whole ucJR height or width rather than to the space left below or right
+                        // whole MonitorArea height or width rather than to the space left below or right
                         // of the stored edge.
-                        if (StoredTop() < MonitorItem().Info.ucJR.Top)
-                            SetStoredTop(MonitorItem().Info.ucJR.Top);
-                        if (StoredTop() + StoredHeight() > MonitorItem().Info.ucJR.Bottom)
-                            SetStoredHeight(MonitorItem().Info.ucJR.Bottom - MonitorItem().Info.ucJR.Top);
-                        if (StoredLeft() < MonitorItem().Info.ucJR.Left)
-                            SetStoredLeft(MonitorItem().Info.ucJR.Left);
-                        if (StoredLeft() + StoredWidth() > MonitorItem().Info.ucJR.Right)
-                            SetStoredWidth(MonitorItem().Info.ucJR.Right - MonitorItem().Info.ucJR.Left);
+                        if (StoredTop() < MonitorItem().Info.MonitorArea.Top)
+                            SetStoredTop(MonitorItem().Info.MonitorArea.Top);
+                        if (StoredTop() + StoredHeight() > MonitorItem().Info.MonitorArea.Bottom)
+                            SetStoredHeight(MonitorItem().Info.MonitorArea.Bottom - MonitorItem().Info.MonitorArea.Top);
+                        if (StoredLeft() < MonitorItem().Info.MonitorArea.Left)
+                            SetStoredLeft(MonitorItem().Info.MonitorArea.Left);
+                        if (StoredLeft() + StoredWidth() > MonitorItem().Info.MonitorArea.Right)
+                            SetStoredWidth(MonitorItem().Info.MonitorArea.Right - MonitorItem().Info.MonitorArea.Left);
                     }
                 }
                 else
@@ -2693,8 +2693,8 @@ namespace WindowManagement
 
         /// <summary>
         /// Raw values are the extended frame bounds in pixels. Relative values are computed as (raw
-        /// - HcFn or WcFG) * inverse width scale + the ucJR left or top, with both axes using the
-        /// width scale. Example: HcFn 1920, scale 0.8, ucJR.Left 1920 and raw left 2420 give 500 *
+        /// - PositionX or PositionY) * inverse width scale + the MonitorArea left or top, with both axes using the
+        /// width scale. Example: PositionX 1920, scale 0.8, MonitorArea.Left 1920 and raw left 2420 give 500 *
         /// 0.8 + 1920 = 2320. If the native call fails, the zero rect is used.
         /// </summary>
         public void CaptureMonitorLayout()
@@ -2705,10 +2705,10 @@ namespace WindowManagement
             SetRawTop(rect.Top);
             SetRawWidth(rect.Right - rect.Left);
             SetRawHeight(rect.Bottom - rect.Top);
-            double left = (rect.Left - MonitorItem().GetMonitorInfoEx().HcFn) * MonitorItem().GetInverseWidthScale() + MonitorItem().Info.ucJR.Left;
-            double right = (rect.Right - MonitorItem().GetMonitorInfoEx().HcFn) * MonitorItem().GetInverseWidthScale() + MonitorItem().Info.ucJR.Left;
-            double top = (rect.Top - MonitorItem().GetMonitorInfoEx().WcFG) * MonitorItem().GetInverseWidthScale() + MonitorItem().Info.ucJR.Top;
-            double bottom = (rect.Bottom - MonitorItem().GetMonitorInfoEx().WcFG) * MonitorItem().GetInverseWidthScale() + MonitorItem().Info.ucJR.Top;
+            double left = (rect.Left - MonitorItem().GetMonitorInfoEx().PositionX) * MonitorItem().GetInverseWidthScale() + MonitorItem().Info.MonitorArea.Left;
+            double right = (rect.Right - MonitorItem().GetMonitorInfoEx().PositionX) * MonitorItem().GetInverseWidthScale() + MonitorItem().Info.MonitorArea.Left;
+            double top = (rect.Top - MonitorItem().GetMonitorInfoEx().PositionY) * MonitorItem().GetInverseWidthScale() + MonitorItem().Info.MonitorArea.Top;
+            double bottom = (rect.Bottom - MonitorItem().GetMonitorInfoEx().PositionY) * MonitorItem().GetInverseWidthScale() + MonitorItem().Info.MonitorArea.Top;
             SetRelativeLeft((int)left);
             SetRelativeTop((int)top);
             SetRelativeWidth((int)(right - left));
@@ -2936,9 +2936,9 @@ namespace WindowManagement
         public bool IsPointInTitleBar(NativeMethods.NativePoint point)
         {
             if (IsTopLevelWindow())
-                return NativeMethods.SendMessage(NativeMethods.WindowFromPoint(point), 0x84, IntPtr.Zero, NativeMethods.MakeLParam(point.X, point.QcJX)) == 8;
+                return NativeMethods.SendMessage(NativeMethods.WindowFromPoint(point), 0x84, IntPtr.Zero, NativeMethods.MakeLParam(point.X, point.Y)) == 8;
 
-            if ((WindowStyle & 0xA0000u) != 0u && point.QcJX <= Top() + CaptionHeight())
+            if ((WindowStyle & 0xA0000u) != 0u && point.Y <= Top() + CaptionHeight())
             {
                 double start = X + Width() - WindowManagement.WindowManager.GetScaledIconSize() * 3d;
                 double end = start + WindowManagement.WindowManager.GetScaledIconSize();
@@ -3601,17 +3601,17 @@ namespace WindowManagement
                     var right = RelativeLeft() + RelativeWidth();
                     var bottom = RelativeTop() + RelativeHeight();
                     // A maximized window that does not fill the monitor has its frame clamped to
-                    // the EcJB rect, since its bounds reach past the visible area.
+                    // the WorkArea rect, since its bounds reach past the visible area.
                     if (IsMaximized() && !IsFullMonitor())
                     {
-                        if (left < MonitorItem().Info.EcJB.Left)
-                            left = MonitorItem().Info.EcJB.Left;
-                        if (right > MonitorItem().Info.EcJB.Right)
-                            right = MonitorItem().Info.EcJB.Right;
-                        if (top < MonitorItem().Info.EcJB.Top)
-                            top = MonitorItem().Info.EcJB.Top;
-                        if (bottom > MonitorItem().Info.EcJB.Bottom)
-                            bottom = MonitorItem().Info.EcJB.Bottom;
+                        if (left < MonitorItem().Info.WorkArea.Left)
+                            left = MonitorItem().Info.WorkArea.Left;
+                        if (right > MonitorItem().Info.WorkArea.Right)
+                            right = MonitorItem().Info.WorkArea.Right;
+                        if (top < MonitorItem().Info.WorkArea.Top)
+                            top = MonitorItem().Info.WorkArea.Top;
+                        if (bottom > MonitorItem().Info.WorkArea.Bottom)
+                            bottom = MonitorItem().Info.WorkArea.Bottom;
                     }
 
                     // The +1 makes right and bottom inclusive: left 0 and right 1919 give a 1920

@@ -2377,7 +2377,7 @@ namespace WindowManagement
                 if (window.IsClickThroughEnabled() || !window.HasElevatedAccess())
                 {
                     if (CursorTracker.GetPoint().X >= window.X && CursorTracker.GetPoint().X <= window.X + window.Width()
-                        && CursorTracker.GetPoint().QcJX >= window.Top() && CursorTracker.GetPoint().QcJX <= window.Top() + window.Height())
+                        && CursorTracker.GetPoint().Y >= window.Top() && CursorTracker.GetPoint().Y <= window.Top() + window.Height())
                     {
                         target = window;
                         break;

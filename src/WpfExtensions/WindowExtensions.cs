@@ -61,11 +61,11 @@ namespace WpfExtensions
 			NativeMethods.ClientToScreen(relativeTo, ref point);
 			if (topMost)
 			{
-				NativeMethods.SetWindowPos(handle.Value, new IntPtr(-1), point.X, point.QcJX, 0, 0, 17u);
+				NativeMethods.SetWindowPos(handle.Value, new IntPtr(-1), point.X, point.Y, 0, 0, 17u);
 			}
 			else
 			{
-				Platform.WindowNative.SetWindowPosition(handle.Value, point.X, point.QcJX);
+				Platform.WindowNative.SetWindowPosition(handle.Value, point.X, point.Y);
 			}
 		}
 

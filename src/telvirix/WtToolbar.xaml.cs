@@ -768,7 +768,7 @@ namespace telvirix
             // Baseline for MouseLeaveTimerTick. If the window's position differs from these values
             // on a later tick, the toolbar hides.
             _lastMouseX = WindowManager.CursorTracker.GetPoint().X;
-            _lastMouseY = WindowManager.CursorTracker.GetPoint().QcJX;
+            _lastMouseY = WindowManager.CursorTracker.GetPoint().Y;
             _lastWindowX = _currentWindowItem.X;
             _lastWindowY = _currentWindowItem.Top();
 
@@ -810,9 +810,9 @@ namespace telvirix
                 // this means "moved during the last interval", not "moved since the toolbar was
                 // shown".
                 var mouseMoved = _lastMouseX != WindowManager.CursorTracker.GetPoint().X ||
-                                 _lastMouseY != WindowManager.CursorTracker.GetPoint().QcJX;
+                                 _lastMouseY != WindowManager.CursorTracker.GetPoint().Y;
                 _lastMouseX = WindowManager.CursorTracker.GetPoint().X;
-                _lastMouseY = WindowManager.CursorTracker.GetPoint().QcJX;
+                _lastMouseY = WindowManager.CursorTracker.GetPoint().Y;
 
                 // While one of these four popups is open, the tick returns without hiding the
                 // toolbar or restarting the timer. The timer keeps running, so the check repeats
@@ -831,8 +831,8 @@ namespace telvirix
                     // either have moved during the last interval or lie within the window's
                     // horizontal span. A pointer resting still outside that span hides the toolbar
                     // on the next tick.
-                    if (WindowManager.CursorTracker.GetPoint().QcJX >= CurrentWindowItemTop &&
-                        WindowManager.CursorTracker.GetPoint().QcJX <= ToolbarTop + 4 &&
+                    if (WindowManager.CursorTracker.GetPoint().Y >= CurrentWindowItemTop &&
+                        WindowManager.CursorTracker.GetPoint().Y <= ToolbarTop + 4 &&
                         (mouseMoved ||
                          (WindowManager.CursorTracker.GetPoint().X >= CurrentWindowItemLeft &&
                           WindowManager.CursorTracker.GetPoint().X <= CurrentWindowItemRight)))
@@ -846,8 +846,8 @@ namespace telvirix
                 else if (CurrentWindowItem.IsCursorOverTitle() ||
                          (WindowManager.CursorTracker.GetPoint().X >= CurrentWindowItemLeft - WindowManager.GetScaledBorderWidth() / 2.0 &&
                           WindowManager.CursorTracker.GetPoint().X <= CurrentWindowItemRight + WindowManager.GetScaledBorderWidth() / 2.0 &&
-                          WindowManager.CursorTracker.GetPoint().QcJX >= _currentWindowItem.Top() &&
-                          WindowManager.CursorTracker.GetPoint().QcJX <= Top * (WpfHelpers.Dpi / 96.0) + Height * 0.1 * (WpfHelpers.Dpi / 96.0)))
+                          WindowManager.CursorTracker.GetPoint().Y >= _currentWindowItem.Top() &&
+                          WindowManager.CursorTracker.GetPoint().Y <= Top * (WpfHelpers.Dpi / 96.0) + Height * 0.1 * (WpfHelpers.Dpi / 96.0)))
                 {
                     MouseLeaveTimer.Stop();
                     MouseLeaveTimer.Start();

@@ -54,7 +54,7 @@ namespace BriroTix.ToolBar
         private static readonly AppLogger Log = new AppLogger("MDCYG");
 
         /// <summary>
-        /// Last cursor sample copied in by UpdateCursorPosition; QcJX is the coordinate compared
+        /// Last cursor sample copied in by UpdateCursorPosition; Y is the coordinate compared
         /// against top edges.
         /// </summary>
         private static NativeMethods.NativePoint cursorPoint;
@@ -140,9 +140,9 @@ namespace BriroTix.ToolBar
         {
             // cursorMoved is true when either coordinate differs from the previous sample; for
             // example, 300,120 followed by 300,121 counts as a move.
-            cursorMoved = (cursorPoint.X != WindowManager.CursorTracker.GetPoint().X || cursorPoint.QcJX != WindowManager.CursorTracker.GetPoint().QcJX);
+            cursorMoved = (cursorPoint.X != WindowManager.CursorTracker.GetPoint().X || cursorPoint.Y != WindowManager.CursorTracker.GetPoint().Y);
             cursorPoint.X = WindowManager.CursorTracker.GetPoint().X;
-            cursorPoint.QcJX = WindowManager.CursorTracker.GetPoint().QcJX;
+            cursorPoint.Y = WindowManager.CursorTracker.GetPoint().Y;
         }
 
         public static void Refresh()
@@ -184,7 +184,7 @@ namespace BriroTix.ToolBar
 
                 // The cursor must be no lower than the caption bottom; with StoredTop 200 and
                 // CaptionHeight 30, y 230 passes and y 231 fails.
-                if (cursorPoint.QcJX > window.StoredTop() + window.CaptionHeight())
+                if (cursorPoint.Y > window.StoredTop() + window.CaptionHeight())
                 {
                     return false;
                 }
@@ -213,7 +213,7 @@ namespace BriroTix.ToolBar
         {
             // Inclusive box along the window's top with the arrow's height. With left 100, width
             // 800, top 50 and height 12, the point 900,62 is inside and 901,62 is not.
-            bool isOver = ((cursorPoint.QcJX >= window.StoredTop() & cursorPoint.QcJX <= window.StoredTop() + ToolBar().GetOriginalHeight()) &
+            bool isOver = ((cursorPoint.Y >= window.StoredTop() & cursorPoint.Y <= window.StoredTop() + ToolBar().GetOriginalHeight()) &
                         (cursorPoint.X >= window.StoredLeft() && !(cursorPoint.X > window.StoredLeft() + window.Width())));
 
             // Unless the window is click-through, the cursor must also resolve to the window itself or to the
@@ -265,7 +265,7 @@ namespace BriroTix.ToolBar
 
             // This test uses the live X, Top, Width and Height with inclusive edges, while the
             // caption and arrow tests use the stored top and left.
-            if (cursorPoint.X < window.X || cursorPoint.QcJX < window.Top() || cursorPoint.X > window.X + window.Width() || cursorPoint.QcJX > window.Top() + window.Height())
+            if (cursorPoint.X < window.X || cursorPoint.Y < window.Top() || cursorPoint.X > window.X + window.Width() || cursorPoint.Y > window.Top() + window.Height())
             {
                 return;
             }
