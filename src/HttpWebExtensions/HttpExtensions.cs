@@ -63,7 +63,7 @@ namespace HttpWebExtensions
 
 		public static void WriteJsonBody(this HttpWebRequest request, object body)
 		{
-			string str = OdU.VdM.zdH(body);
+			string str = Helpers.JsonExtensions.ToJson(body);
 			byte[] bytes = new ASCIIEncoding().GetBytes(str);
 			// HttpWebRequest rejects header changes after the request stream is obtained, so the
 			// content type and length are set first. The length is the byte count, which under

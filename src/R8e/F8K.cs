@@ -1,5 +1,5 @@
 using d4oB;
-using OdU;
+using Helpers;
 using System;
 using System.IO;
 using System.IO.MemoryMappedFiles;
@@ -72,7 +72,7 @@ namespace R8e
         /// </summary>
         public static void d8l(this HttpWebRequest request, object payload)
         {
-            string json = payload.zdH();
+            string json = payload.ToJson();
             byte[] bytes = new System.Text.ASCIIEncoding().GetBytes(json);
             request.ContentType = "application/json";
             request.ContentLength = bytes.Length;

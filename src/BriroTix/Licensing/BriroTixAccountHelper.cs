@@ -1040,7 +1040,7 @@ namespace BriroTix.Licensing
 			}
 			else if (!HttpExtensions.IsSuccessStatus(registrationResponse.StatusCode))
 			{
-				string errorText = registrationResponse.Error == null ? null : OdU.VdM.zdH(registrationResponse.Error);
+				string errorText = registrationResponse.Error == null ? null : Helpers.JsonExtensions.ToJson(registrationResponse.Error);
 				Log.ErrorCodeData("3Q6VX", string.Format("{0}, {1}", registrationResponse.StatusCode, errorText));
 				validated = true;
 			}

@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using System.Text;
 using BriroTix.WebData;
-using OdU;
+using Helpers;
 using HttpWebExtensions;
 
 namespace BriroTix.Web.Requests {
@@ -43,7 +43,7 @@ namespace BriroTix.Web.Requests {
                         $"Failed for:  {HttpExtensions.DescribeRequest(request)}, Status code: {response.StatusCode}");
                     if (!string.IsNullOrEmpty(responseString)) {
                         try {
-                            errorData = VdM.rdL<BaseResponse.ErrorData>(responseString);
+                            errorData = JsonExtensions.FromJson<BaseResponse.ErrorData>(responseString);
                         }
                         catch (Exception ex) {
                             Logger.ErrorCodeData("Y4QU4", $"Ex: {ex}. Text: {responseString}");
@@ -54,7 +54,7 @@ namespace BriroTix.Web.Requests {
 
                 if (!string.IsNullOrEmpty(responseString)) {
                     try {
-                        data = VdM.rdL<TResponse>(responseString);
+                        data = JsonExtensions.FromJson<TResponse>(responseString);
                     }
                     catch (Exception ex) {
                         Logger.ErrorCodeData("FX4D4", $"Ex: {ex}. Text: {responseString}");
