@@ -4454,29 +4454,29 @@ namespace WindowManagement
 
             var args = new BriroTix.ToolBar.ToolbarEventArgs
             {
-                NcBh = Handle(),
-                OcBx = IsSetTop(),
-                mcB2 = IsDarkModeActive(),
-                JcBn = AutoDisableDarkMode(),
-                zcBG = FilterImages(),
-                OcBO = FixColors(),
-                XcBi = IsGlassMode(),
-                vcB8 = BackgroundLevel(),
-                RcB9 = BlurLevel(),
-                ecBS = ImagesLevel(),
-                BcBL = TextsLevel(),
-                ccBQ = GlassModeFilterImages,
-                dcBH = IsOpacityEnabled(),
-                vcBw = OpacityLevel(),
-                XcBY = IsClickThroughEnabled(),
-                AcBK = DisableOpacityWhenMouseAbove()
+                WindowHandle = Handle(),
+                SetTopEnable = IsSetTop(),
+                DarkModeEnable = IsDarkModeActive(),
+                DarkModeAutoDisable = AutoDisableDarkMode(),
+                DarkModeFilterImagesV2 = FilterImages(),
+                DarkModeFixColors = FixColors(),
+                GlassModeEnable = IsGlassMode(),
+                GlassModeBackgroundLevel = BackgroundLevel(),
+                GlassModeBlurLevel = BlurLevel(),
+                GlassModeImagesLevel = ImagesLevel(),
+                GlassModeTextsLevel = TextsLevel(),
+                GlassModeFilterImages = GlassModeFilterImages,
+                OpacityEnable = IsOpacityEnabled(),
+                OpacityLevel = OpacityLevel(),
+                OpacityEnableClickThrough = IsClickThroughEnabled(),
+                OpacityDisableWhenMouseAbove = DisableOpacityWhenMouseAbove()
             };
             // The shrink flags in the toolbar message come from this window's own session, not the
             // parent's.
             if (ShrinkSession() != null)
             {
-                args.NcB7 = ShrinkSession().IsAspectRatioLocked();
-                args.GcBq = ShrinkSession().IsLivePreview();
+                args.ShrinkModeKeepResizeRatio = ShrinkSession().IsAspectRatioLocked();
+                args.ShrinkModeEnableLivePreview = ShrinkSession().IsLivePreview();
             }
 
             WindowManagement.WindowManager.GetToolbarHelper().SendCommand(args, false);
@@ -4485,7 +4485,7 @@ namespace WindowManagement
         /// <summary>
         /// Does nothing without a saved entry. It removes the entry, clears the saved flag and
         /// reloads features so global values apply again; effects that are already running stay on.
-        /// Then it shows a toast or sends a ToolbarEventArgs with mcBc set through the toolbar
+        /// Then it shows a toast or sends a ToolbarEventArgs with DeleteConfig set through the toolbar
         /// helper.
         /// </summary>
         public void DeleteWindowConfig()
@@ -4502,7 +4502,7 @@ namespace WindowManagement
                 return;
             }
 
-            WindowManagement.WindowManager.GetToolbarHelper().SendCommand(new BriroTix.ToolBar.ToolbarEventArgs { NcBh = Handle(), mcBc = true }, false);
+            WindowManagement.WindowManager.GetToolbarHelper().SendCommand(new BriroTix.ToolBar.ToolbarEventArgs { WindowHandle = Handle(), DeleteConfig = true }, false);
         }
 
         /// <summary>

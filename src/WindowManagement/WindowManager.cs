@@ -563,14 +563,14 @@ namespace WindowManagement
             SetToolbarHelper(null);
         }
         /// <summary>
-        /// Handles one toolbar message from the pipe. When tcRz is set, the only effect is opening
+        /// Handles one toolbar message from the pipe. When OpenToolbarSettings is set, the only effect is opening
         /// the toolbar settings page on the UI thread. Otherwise the target window is looked up by
-        /// NcBh: mcBc deletes that app's configuration, and any other message overwrites every
+        /// WindowHandle: DeleteConfig deletes that app's configuration, and any other message overwrites every
         /// listed setting. Each message therefore carries the full state, not a delta.
         /// </summary>
         private static void OnAdminHelperMessage(BriroTix.ToolBar.ToolbarEventArgs msg)
         {
-            if (msg.tcRz)
+            if (msg.OpenToolbarSettings)
             {
                 ActionQueue.QueueManager.EnsureRunInUiThread(() => AppCore.ShellApplication.GetAppInstance().ShowSettings(Views.WindowView.ToolBarView), "OH3UK", false, DispatcherPriority.ApplicationIdle);
                 return;
@@ -578,13 +578,13 @@ namespace WindowManagement
 
             // If the handle is not in the tracked list, an error is logged and nothing is written
             // or deleted.
-            var item = Windows.Find(msg.NcBh);
+            var item = Windows.Find(msg.WindowHandle);
             if (item == null)
             {
                 Logger.ErrorAndNotify("PipeEvent_OnToolbarCommand: No window returned", false);
                 return;
             }
-            if (msg.mcBc)
+            if (msg.DeleteConfig)
             {
                 BriroTix.Settings.Instance.RemoveWindowSettings(item.AppKey());
 
@@ -600,28 +600,28 @@ namespace WindowManagement
                     window = new BriroTix.Settings.WindowSettingsType(item.AppKey());
                     BriroTix.Settings.Instance.AddWindowSettings(window);
                 }
-                window.FeaturesSettings.SetTop.Enable = msg.OcBx;
-                window.FeaturesSettings.DarkMode.Enable = msg.mcB2;
-                window.FeaturesSettings.DarkMode.AutoDisable = msg.JcBn;
-                window.FeaturesSettings.DarkMode.FilterImagesV2 = msg.zcBG;
-                window.FeaturesSettings.DarkMode.FixColors = msg.OcBO;
+                window.FeaturesSettings.SetTop.Enable = msg.SetTopEnable;
+                window.FeaturesSettings.DarkMode.Enable = msg.DarkModeEnable;
+                window.FeaturesSettings.DarkMode.AutoDisable = msg.DarkModeAutoDisable;
+                window.FeaturesSettings.DarkMode.FilterImagesV2 = msg.DarkModeFilterImagesV2;
+                window.FeaturesSettings.DarkMode.FixColors = msg.DarkModeFixColors;
 
-                window.FeaturesSettings.GlassMode.Enable = msg.XcBi;
-                window.FeaturesSettings.GlassMode.BackgroundLevel = msg.vcB8;
-                window.FeaturesSettings.GlassMode.BlurLevel = msg.RcB9;
-                window.FeaturesSettings.GlassMode.BrightnessLevel = msg.rcBT;
-                window.FeaturesSettings.GlassMode.DarkBackground = msg.kcBN;
-                window.FeaturesSettings.GlassMode.ImagesLevel = msg.ecBS;
-                window.FeaturesSettings.GlassMode.TextsLevel = msg.BcBL;
-                window.FeaturesSettings.GlassMode.FilterImages = msg.ccBQ;
+                window.FeaturesSettings.GlassMode.Enable = msg.GlassModeEnable;
+                window.FeaturesSettings.GlassMode.BackgroundLevel = msg.GlassModeBackgroundLevel;
+                window.FeaturesSettings.GlassMode.BlurLevel = msg.GlassModeBlurLevel;
+                window.FeaturesSettings.GlassMode.BrightnessLevel = msg.GlassModeBrightnessLevel;
+                window.FeaturesSettings.GlassMode.DarkBackground = msg.GlassModeDarkBackground;
+                window.FeaturesSettings.GlassMode.ImagesLevel = msg.GlassModeImagesLevel;
+                window.FeaturesSettings.GlassMode.TextsLevel = msg.GlassModeTextsLevel;
+                window.FeaturesSettings.GlassMode.FilterImages = msg.GlassModeFilterImages;
 
-                window.FeaturesSettings.ShrinkMode.KeepResizeRatio = msg.NcB7;
-                window.FeaturesSettings.ShrinkMode.EnableLivePreview = msg.GcBq;
+                window.FeaturesSettings.ShrinkMode.KeepResizeRatio = msg.ShrinkModeKeepResizeRatio;
+                window.FeaturesSettings.ShrinkMode.EnableLivePreview = msg.ShrinkModeEnableLivePreview;
 
-                window.FeaturesSettings.Opacity.Enable = msg.dcBH;
-                window.FeaturesSettings.Opacity.OpacityLevel = msg.vcBw;
-                window.FeaturesSettings.Opacity.EnableClickThrough = msg.XcBY;
-                window.FeaturesSettings.Opacity.DisableWhenMouseAbove = msg.AcBK;
+                window.FeaturesSettings.Opacity.Enable = msg.OpacityEnable;
+                window.FeaturesSettings.Opacity.OpacityLevel = msg.OpacityLevel;
+                window.FeaturesSettings.Opacity.EnableClickThrough = msg.OpacityEnableClickThrough;
+                window.FeaturesSettings.Opacity.DisableWhenMouseAbove = msg.OpacityDisableWhenMouseAbove;
 
                 AppCore.ShellApplication.GetNotifier().ShowInformation(string.Format(Tx.T("Configuration saved for window X"), item.QuotedTitleAndKey()));
             }

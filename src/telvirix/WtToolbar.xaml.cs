@@ -733,7 +733,7 @@ namespace telvirix
             }
             else
             {
-                WindowManager.GetToolbarHelper().SendCommand(new BriroTix.ToolBar.ToolbarEventArgs { tcRz = true }, false);
+                WindowManager.GetToolbarHelper().SendCommand(new BriroTix.ToolBar.ToolbarEventArgs { OpenToolbarSettings = true }, false);
             }
         }
 

@@ -11,32 +11,32 @@ namespace BriroTix.ToolBar
     [StructLayout(LayoutKind.Sequential)]
     public struct ToolbarEventArgs
     {
-        public bool tcRz;    // open the toolbar settings page
-        public nint NcBh;    // window handle
-        public bool mcBc;    // delete the window's configuration
+        public bool OpenToolbarSettings;    // open the toolbar settings page
+        public nint WindowHandle;    // window handle
+        public bool DeleteConfig;    // delete the window's configuration
 
-        public bool OcBx;    // SetTop.Enable
+        public bool SetTopEnable;    // SetTop.Enable
 
-        public bool mcB2;    // DarkMode.Enable
-        public bool JcBn;    // DarkMode.AutoDisable
-        public bool zcBG;    // DarkMode.FilterImagesV2
-        public bool OcBO;    // DarkMode.FixColors
+        public bool DarkModeEnable;    // DarkMode.Enable
+        public bool DarkModeAutoDisable;    // DarkMode.AutoDisable
+        public bool DarkModeFilterImagesV2;    // DarkMode.FilterImagesV2
+        public bool DarkModeFixColors;    // DarkMode.FixColors
 
-        public bool XcBi;    // GlassMode.Enable
-        public double vcB8;  // GlassMode.BackgroundLevel
-        public int RcB9;     // GlassMode.BlurLevel
-        public double rcBT;  // GlassMode.BrightnessLevel
-        public bool kcBN;    // GlassMode.DarkBackground
-        public double ecBS;  // GlassMode.ImagesLevel
-        public double BcBL;  // GlassMode.TextsLevel
-        public bool ccBQ;    // GlassMode.FilterImages
+        public bool GlassModeEnable;    // GlassMode.Enable
+        public double GlassModeBackgroundLevel;  // GlassMode.BackgroundLevel
+        public int GlassModeBlurLevel;     // GlassMode.BlurLevel
+        public double GlassModeBrightnessLevel;  // GlassMode.BrightnessLevel
+        public bool GlassModeDarkBackground;    // GlassMode.DarkBackground
+        public double GlassModeImagesLevel;  // GlassMode.ImagesLevel
+        public double GlassModeTextsLevel;  // GlassMode.TextsLevel
+        public bool GlassModeFilterImages;    // GlassMode.FilterImages
 
-        public bool NcB7;    // ShrinkMode.KeepResizeRatio
-        public bool GcBq;    // ShrinkMode.EnableLivePreview
+        public bool ShrinkModeKeepResizeRatio;    // ShrinkMode.KeepResizeRatio
+        public bool ShrinkModeEnableLivePreview;    // ShrinkMode.EnableLivePreview
 
-        public bool dcBH;    // Opacity.Enable
-        public byte vcBw;    // Opacity.OpacityLevel
-        public bool XcBY;    // Opacity.EnableClickThrough
-        public bool AcBK;    // Opacity.DisableWhenMouseAbove
+        public bool OpacityEnable;    // Opacity.Enable
+        public byte OpacityLevel;    // Opacity.OpacityLevel
+        public bool OpacityEnableClickThrough;    // Opacity.EnableClickThrough
+        public bool OpacityDisableWhenMouseAbove;    // Opacity.DisableWhenMouseAbove
     }
 }
