@@ -104,7 +104,7 @@ namespace Capture
                 () =>
                 {
                     _autoMoveElements.Add(element);
-                    element.FcUS();
+                    element.MoveToPosition();
                 }
             );
             // With no elements the loop is stopped or about to stop, so nothing else reads the
@@ -141,11 +141,11 @@ namespace Capture
         public override void AddElement(ScreenPositioning.WpfScreenElement element)
         {
             // Duplicates are detected by the target reference returned by Y4OK().
-            if (GetAutoMoveElement(element.NcUb()) != null) return;
+            if (GetAutoMoveElement(element.GetTarget()) != null) return;
             Action addAction = () =>
             {
                 _autoMoveElements.Add(element);
-                element.FcUS();
+                element.MoveToPosition();
             };
 
             if (_autoMoveElements.Count == 0)
@@ -328,7 +328,7 @@ namespace Capture
         /// <returns></returns>
         private ScreenPositioning.WpfScreenElement GetAutoMoveElement(Monitors.IMonitorPreference target)
         {
-            return _autoMoveElements.FirstOrDefault(wpfScreenElement => ReferenceEquals(wpfScreenElement.NcUb(), target));
+            return _autoMoveElements.FirstOrDefault(wpfScreenElement => ReferenceEquals(wpfScreenElement.GetTarget(), target));
         }
 
         /// <summary>
@@ -350,12 +350,12 @@ namespace Capture
             var element = _autoMoveElements.FirstOrDefault(candidate => !ReferenceEquals(candidate, current)
                                                                         && s4Y2(targetX, targetY, candidate.Anchor, candidate.GetLeft(), candidate.Anchor + candidate.GetTop(), candidate.GetLeft() + candidate.GetRight()));
             if (element != null) return element;
-            // Skips the HWND element whose handle is the current element's own xcUj(), so an
+            // Skips the HWND element whose handle is the current element's own GetHandle(), so an
             // element never blocks itself.
             return _hwndElements.FirstOrDefault(window =>
             {
                 ScreenPositioning.IAnchorPosition candidate = window;
-                return window.GetHandle() != current.xcUj()
+                return window.GetHandle() != current.GetHandle()
                        && s4Y2(targetX, targetY, candidate.Anchor, candidate.GetLeft(), candidate.Anchor + candidate.GetTop(), candidate.GetLeft() + candidate.GetRight());
             });
         }
@@ -508,37 +508,37 @@ namespace Capture
                         passCount++;
                         foreach (var wpfScreenElement in this._autoMoveElements)
                         {
-                            if (wpfScreenElement.DcUD() && this.TryFindFreePosition(wpfScreenElement, out var newLeft, out var newTop))
+                            if (wpfScreenElement.IsEnabled() && this.TryFindFreePosition(wpfScreenElement, out var newLeft, out var newTop))
                             {
                                 if (newLeft != wpfScreenElement.Anchor || newTop != wpfScreenElement.GetLeft())
                                 {
                                     moved = true;
-                                    if (wpfScreenElement.DcUD())
+                                    if (wpfScreenElement.IsEnabled())
                                     {
                                         // Keeps the element inside the target monitor. The left
                                         // edge is kept one pixel inside, while the right edge may
                                         // sit at Right - GetTop().
-                                        if (newLeft <= wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Left)
-                                            newLeft = wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Left + 1;
-                                        else if (newLeft + wpfScreenElement.GetTop() + 1 > wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Right)
-                                            newLeft = wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Right - wpfScreenElement.GetTop();
-                                        if (newTop < wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Top)
-                                            newTop = wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Top;
-                                        else if (newTop + wpfScreenElement.GetRight() > wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Bottom)
-                                            newTop = wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Bottom - wpfScreenElement.GetRight();
+                                        if (newLeft <= wpfScreenElement.GetTarget().TargetMonitorInfoEx.WorkArea.Left)
+                                            newLeft = wpfScreenElement.GetTarget().TargetMonitorInfoEx.WorkArea.Left + 1;
+                                        else if (newLeft + wpfScreenElement.GetTop() + 1 > wpfScreenElement.GetTarget().TargetMonitorInfoEx.WorkArea.Right)
+                                            newLeft = wpfScreenElement.GetTarget().TargetMonitorInfoEx.WorkArea.Right - wpfScreenElement.GetTop();
+                                        if (newTop < wpfScreenElement.GetTarget().TargetMonitorInfoEx.WorkArea.Top)
+                                            newTop = wpfScreenElement.GetTarget().TargetMonitorInfoEx.WorkArea.Top;
+                                        else if (newTop + wpfScreenElement.GetRight() > wpfScreenElement.GetTarget().TargetMonitorInfoEx.WorkArea.Bottom)
+                                            newTop = wpfScreenElement.GetTarget().TargetMonitorInfoEx.WorkArea.Bottom - wpfScreenElement.GetRight();
                                         wpfScreenElement.Anchor = newLeft;
                                         wpfScreenElement.SetLeft(newTop);
                                         // The S4Zd/m4Zv pair is updated only while b4Zr() is
                                         // false.
-                                        if (!wpfScreenElement.bcUK())
+                                        if (!wpfScreenElement.KeepsHome())
                                         {
-                                            wpfScreenElement.JcU7(newLeft);
-                                            wpfScreenElement.VcUw(newTop);
+                                            wpfScreenElement.SetHomeX(newLeft);
+                                            wpfScreenElement.SetHomeY(newTop);
                                         }
 
                                         // Bounds are refreshed so later elements in this pass see
                                         // the new position.
-                                        wpfScreenElement.FcUS();
+                                        wpfScreenElement.MoveToPosition();
                                         wpfScreenElement.Apply();
                                     }
                                 }
@@ -571,13 +571,13 @@ namespace Capture
             // Refreshed first so the search starts from the element's live position.
             element.Apply();
             // An element whose monitor has no mapper is left where it is.
-            if (!this._monitorMappers.TryGetValue(element.NcUb().TargetMonitorHandle, out var targetMonitor))
+            if (!this._monitorMappers.TryGetValue(element.GetTarget().TargetMonitorHandle, out var targetMonitor))
                 return false;
-            element.NcUb().EnsureInitMoveMode();
+            element.GetTarget().EnsureInitMoveMode();
             var moves = new List<CandidateMove>();
-            for (var i = 0; i < element.NcUb().DirectionPriorities.Count; ++i)
+            for (var i = 0; i < element.GetTarget().DirectionPriorities.Count; ++i)
             {
-                var direction = element.NcUb().DirectionPriorities[i];
+                var direction = element.GetTarget().DirectionPriorities[i];
                 switch (direction)
                 {
                     case Directions.Direction.Right:
@@ -587,7 +587,7 @@ namespace Capture
                         var found = false;
                         // Scans columns rightwards until GetTop() consecutive free columns are
                         // found. The loop's x++ runs once more after the run is found.
-                        for (; !found && x < element.NcUb().TargetMonitorInfoEx.WorkArea.Right; x++)
+                        for (; !found && x < element.GetTarget().TargetMonitorInfoEx.WorkArea.Right; x++)
                         {
                             var isFree = true;
                             var other = GetElementAt(element, x, newTop);
@@ -606,7 +606,7 @@ namespace Capture
                                 {
                                     // Monitor mapper coordinates are relative to the monitor's
                                     // top-left corner.
-                                    var result = targetMonitor.GetFreeRun(x - element.NcUb().TargetMonitorInfoEx.WorkArea.Left, y - element.NcUb().TargetMonitorInfoEx.WorkArea.Top);
+                                    var result = targetMonitor.GetFreeRun(x - element.GetTarget().TargetMonitorInfoEx.WorkArea.Left, y - element.GetTarget().TargetMonitorInfoEx.WorkArea.Top);
                                     // A row counts as free only if the mapper has a result and
                                     // Length() - Offset() is at least the element width.
                                     if (result != null && result.Length() - result.Offset() >= element.GetTop()) continue;
@@ -636,7 +636,7 @@ namespace Capture
                             {
                                 // When the preferred side is Right, a right move is taken at once
                                 // even in MinMoveMode.
-                                if (element.NcUb().MinMoveMode && element.NcUb().PreferredLocation != Locations.PreferredSide.Right)
+                                if (element.GetTarget().MinMoveMode && element.GetTarget().PreferredLocation != Locations.PreferredSide.Right)
                                 {
                                     // The candidate targets one column left of the run start.
                                     // Offset is its distance from newLeft.
@@ -656,7 +656,7 @@ namespace Capture
                             {
                                 // The current spot is free, so without MinMoveMode no move is
                                 // made.
-                                if (!element.NcUb().MinMoveMode) return false;
+                                if (!element.GetTarget().MinMoveMode) return false;
                             }
                         }
 
@@ -667,7 +667,7 @@ namespace Capture
                         var x = newLeft + element.GetTop();
                         var freeCount = 0;
                         var found = false;
-                        for (; !found && x > element.NcUb().TargetMonitorInfoEx.WorkArea.Left; x--)
+                        for (; !found && x > element.GetTarget().TargetMonitorInfoEx.WorkArea.Left; x--)
                         {
                             var isFree = true;
                             var other = GetElementAt(element, x, newTop);
@@ -684,7 +684,7 @@ namespace Capture
                             {
                                 for (var y = element.GetLeft(); y <= element.GetLeft() + element.GetRight(); y++)
                                 {
-                                    var result = targetMonitor.GetFreeRun(x + element.GetTop() - element.NcUb().TargetMonitorInfoEx.WorkArea.Left, y - element.NcUb().TargetMonitorInfoEx.WorkArea.Top);
+                                    var result = targetMonitor.GetFreeRun(x + element.GetTop() - element.GetTarget().TargetMonitorInfoEx.WorkArea.Left, y - element.GetTarget().TargetMonitorInfoEx.WorkArea.Top);
                                     if (result != null && result.Length() - result.Offset() >= element.GetTop()) continue;
                                     isFree = false;
                                     break;
@@ -712,7 +712,7 @@ namespace Capture
                             {
                                 if (x != newLeft)
                                 {
-                                    if (element.NcUb().MinMoveMode && element.NcUb().PreferredLocation != Locations.PreferredSide.Left)
+                                    if (element.GetTarget().MinMoveMode && element.GetTarget().PreferredLocation != Locations.PreferredSide.Left)
                                     {
                                         var move = new CandidateMove { Offset = newLeft - v };
                                         move.SetDirection(direction);
@@ -727,7 +727,7 @@ namespace Capture
                                 }
                                 else
                                 {
-                                    if (!element.NcUb().MinMoveMode) return false;
+                                    if (!element.GetTarget().MinMoveMode) return false;
                                 }
                             }
                         }
@@ -741,7 +741,7 @@ namespace Capture
                         int? minFreeWidth = null;
                         // Scans rows downward from newTop, probing only column newLeft, until
                         // GetRight() consecutive free rows are found.
-                        while (freeCount < element.GetRight() && y < element.NcUb().TargetMonitorInfoEx.WorkArea.Bottom)
+                        while (freeCount < element.GetRight() && y < element.GetTarget().TargetMonitorInfoEx.WorkArea.Bottom)
                         {
                             var other = GetElementAt(element, newLeft, y);
                             if (other != null)
@@ -757,7 +757,7 @@ namespace Capture
                             }
                             else
                             {
-                                var result = targetMonitor.GetFreeRun(newLeft - element.NcUb().TargetMonitorInfoEx.WorkArea.Left, y - element.NcUb().TargetMonitorInfoEx.WorkArea.Top);
+                                var result = targetMonitor.GetFreeRun(newLeft - element.GetTarget().TargetMonitorInfoEx.WorkArea.Left, y - element.GetTarget().TargetMonitorInfoEx.WorkArea.Top);
                                 if (result != null && (minFreeWidth == null || result.Length() < minFreeWidth))
                                     minFreeWidth = result.Length();
 
@@ -786,7 +786,7 @@ namespace Capture
                                 var top = y - element.GetRight() - 1;
                                 if (top != newTop)
                                 {
-                                    if (element.NcUb().MinMoveMode)
+                                    if (element.GetTarget().MinMoveMode)
                                     {
                                         var move = new CandidateMove { Offset = top - newTop };
                                         move.SetDirection(direction);
@@ -802,7 +802,7 @@ namespace Capture
                             }
                             else
                             {
-                                if (!element.NcUb().MinMoveMode) return false;
+                                if (!element.GetTarget().MinMoveMode) return false;
                             }
                         }
 
@@ -814,7 +814,7 @@ namespace Capture
                         var freeCount = 0;
                         var y = newTop + element.GetRight();
                         int? minFreeWidth = null;
-                        while (freeCount < element.GetRight() && y > element.NcUb().TargetMonitorInfoEx.WorkArea.Top)
+                        while (freeCount < element.GetRight() && y > element.GetTarget().TargetMonitorInfoEx.WorkArea.Top)
                         {
                             var other = GetElementAt(element, newLeft, y);
                             if (other != null)
@@ -833,7 +833,7 @@ namespace Capture
                             }
                             else
                             {
-                                var result = targetMonitor.GetFreeRun(newLeft - element.NcUb().TargetMonitorInfoEx.WorkArea.Left, y - element.NcUb().TargetMonitorInfoEx.WorkArea.Top);
+                                var result = targetMonitor.GetFreeRun(newLeft - element.GetTarget().TargetMonitorInfoEx.WorkArea.Left, y - element.GetTarget().TargetMonitorInfoEx.WorkArea.Top);
                                 if (result != null && (minFreeWidth == null || result.Length() < minFreeWidth))
                                     minFreeWidth = result.Length();
 
@@ -858,7 +858,7 @@ namespace Capture
                         {
                             if (y + element.GetRight() != newTop)
                             {
-                                if (element.NcUb().MinMoveMode)
+                                if (element.GetTarget().MinMoveMode)
                                 {
                                     var move = new CandidateMove { Offset = newTop - y };
                                     move.SetDirection(direction);
@@ -873,7 +873,7 @@ namespace Capture
                             }
                             else
                             {
-                                if (!element.NcUb().MinMoveMode) return false;
+                                if (!element.GetTarget().MinMoveMode) return false;
                             }
                         }
 

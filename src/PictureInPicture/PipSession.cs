@@ -1095,8 +1095,8 @@ namespace PictureInPicture
             }
             NativeMethods.NativeRect rect = default(NativeMethods.NativeRect);
             NativeMethods.GetWindowRect(GetShrinkBox().GetWindowHandle(), ref rect);
-            AutoMover.JcU7(rect.Left);
-            AutoMover.VcUw(rect.Top);
+            AutoMover.SetHomeX(rect.Left);
+            AutoMover.SetHomeY(rect.Top);
             AutoMover.Apply();
         }
 

@@ -4,7 +4,7 @@
  * windows, all tracked overlays, and fixed windows registered by handle. Overlays join or leave
  * through queued actions that the mover thread runs at the start of each pass. The exception is
  * the first add into an empty list, which runs at once and starts the thread. For each overlay
- * whose DcUD() is true, TryFindFreePosition tries eight placements in an order set by its
+ * whose IsEnabled() is true, TryFindFreePosition tries eight placements in an order set by its
  * preferred side, and MoverLoop clamps the result to the monitor and stores it. The loop ends by
  * itself once no overlays remain.
  */
@@ -101,7 +101,7 @@ namespace ScreenPositioning
       {
         this.elements.Remove(this.FindElement(target));
         this.elements.Add(wpfScreenElement);
-        wpfScreenElement.FcUS();
+        wpfScreenElement.MoveToPosition();
       });
       // An empty list means no pass is iterating, so the add runs here and a new thread starts;
       // otherwise the returned wrapper joins the list only when the next pass runs the queued
@@ -122,15 +122,15 @@ namespace ScreenPositioning
 
     public override void AddElement(WpfScreenElement element)
     {
-      // Same flow as the overload above, for a wrapper the caller built, matched by its NcUb()
+      // Same flow as the overload above, for a wrapper the caller built, matched by its GetTarget()
       // target.
-      if (this.FindElement(element.NcUb()) != null)
+      if (this.FindElement(element.GetTarget()) != null)
         return;
       Action action = (Action) (() =>
       {
-        this.elements.Remove(this.FindElement(element.NcUb()));
+        this.elements.Remove(this.FindElement(element.GetTarget()));
         this.elements.Add(element);
-        element.FcUS();
+        element.MoveToPosition();
       });
       lock (this.pendingActions)
       {
@@ -232,7 +232,7 @@ namespace ScreenPositioning
 
     private WpfScreenElement FindElement(Monitors.IMonitorPreference target)
     {
-      return this.elements.FirstOrDefault<WpfScreenElement>((Func<WpfScreenElement, bool>) (wpfScreenElement => wpfScreenElement.NcUb() == target));
+      return this.elements.FirstOrDefault<WpfScreenElement>((Func<WpfScreenElement, bool>) (wpfScreenElement => wpfScreenElement.GetTarget() == target));
     }
 
     private void MoverLoop()
@@ -280,29 +280,29 @@ namespace ScreenPositioning
             List<WpfScreenElement> elementsSnapshot = new List<WpfScreenElement>((IEnumerable<WpfScreenElement>) this.elements);
             foreach (WpfScreenElement element in this.elements)
             {
-              if (element.DcUD() && ElementPositioner.TryFindFreePosition(element, (IEnumerable<WpfScreenElement>) elementsSnapshot, (IReadOnlyCollection<IAnchorPosition>) positions, out int newLeft, out int newTop))
+              if (element.IsEnabled() && ElementPositioner.TryFindFreePosition(element, (IEnumerable<WpfScreenElement>) elementsSnapshot, (IReadOnlyCollection<IAnchorPosition>) positions, out int newLeft, out int newTop))
               {
                 // Keeps the whole overlay inside the monitor's WorkArea rectangle, with GetTop() as
                 // width and GetRight() as height. Example: Right 1920, width 200 and newLeft 1800
                 // give 2000 > 1920, so newLeft becomes 1720.
-                if (newLeft < element.NcUb().TargetMonitorInfoEx.WorkArea.Left)
-                  newLeft = element.NcUb().TargetMonitorInfoEx.WorkArea.Left;
-                else if (newLeft + element.GetTop() > element.NcUb().TargetMonitorInfoEx.WorkArea.Right)
-                  newLeft = element.NcUb().TargetMonitorInfoEx.WorkArea.Right - element.GetTop();
-                if (newTop < element.NcUb().TargetMonitorInfoEx.WorkArea.Top)
-                  newTop = element.NcUb().TargetMonitorInfoEx.WorkArea.Top;
-                else if (newTop + element.GetRight() > element.NcUb().TargetMonitorInfoEx.WorkArea.Bottom)
-                  newTop = element.NcUb().TargetMonitorInfoEx.WorkArea.Bottom - element.GetRight();
+                if (newLeft < element.GetTarget().TargetMonitorInfoEx.WorkArea.Left)
+                  newLeft = element.GetTarget().TargetMonitorInfoEx.WorkArea.Left;
+                else if (newLeft + element.GetTop() > element.GetTarget().TargetMonitorInfoEx.WorkArea.Right)
+                  newLeft = element.GetTarget().TargetMonitorInfoEx.WorkArea.Right - element.GetTop();
+                if (newTop < element.GetTarget().TargetMonitorInfoEx.WorkArea.Top)
+                  newTop = element.GetTarget().TargetMonitorInfoEx.WorkArea.Top;
+                else if (newTop + element.GetRight() > element.GetTarget().TargetMonitorInfoEx.WorkArea.Bottom)
+                  newTop = element.GetTarget().TargetMonitorInfoEx.WorkArea.Bottom - element.GetRight();
                 // Anchor and SetLeft hold x and y, the slots TryFindFreePosition reads as the
                 // starting place on the next pass.
                 element.Anchor = newLeft;
                 element.SetLeft(newTop);
-                if (!element.bcUK())
+                if (!element.KeepsHome())
                 {
-                  element.JcU7(newLeft);
-                  element.VcUw(newTop);
+                  element.SetHomeX(newLeft);
+                  element.SetHomeY(newTop);
                 }
-                element.FcUS();
+                element.MoveToPosition();
                 element.Apply();
               }
             }
@@ -423,7 +423,7 @@ namespace ScreenPositioning
       int belowStep;
       // Maps the eight attempt numbers to placement rules. Left tries left-side placements first,
       // Right tries right-side ones, and Default tries single-axis moves before diagonal ones.
-      switch (wpfScreenElement.NcUb().PreferredLocation)
+      switch (wpfScreenElement.GetTarget().PreferredLocation)
       {
         case Locations.PreferredSide.Left:
           leftStep = 1;
@@ -482,20 +482,20 @@ namespace ScreenPositioning
             bool collided = false;
             foreach (IAnchorPosition allScreenElement in (IEnumerable<IAnchorPosition>) allScreenElements)
             {
-              // The overlay never blocks itself. A static window whose acUh() equals the overlay's
-              // xcUj() is ignored, and so is any overlay of lower Priority, so equal priorities
+              // The overlay never blocks itself. A static window whose GetHandle() equals the overlay's
+              // GetHandle() is ignored, and so is any overlay of lower Priority, so equal priorities
               // block each other.
               if ((object) allScreenElement != (object) wpfScreenElement)
               {
                 if (allScreenElement is ScreenPositioning.WindowBounds staticElement)
                 {
-                  if (wpfScreenElement.xcUj() == staticElement.GetHandle())
+                  if (wpfScreenElement.GetHandle() == staticElement.GetHandle())
                     continue;
                 }
                 else
                 {
                   WpfScreenElement otherWpfElement = allScreenElement as WpfScreenElement;
-                  if (otherWpfElement != null && wpfScreenElement.NcUb().Priority > otherWpfElement.NcUb().Priority)
+                  if (otherWpfElement != null && wpfScreenElement.GetTarget().Priority > otherWpfElement.GetTarget().Priority)
                     continue;
                 }
                 // The overlap test includes edges, so touching counts; each move below therefore
@@ -511,14 +511,14 @@ namespace ScreenPositioning
                   if (attempt == leftStep)
                   {
                     left = allScreenElement.Anchor - wpfScreenElement.GetTop() - 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
+                    if (wpfScreenElement.GetTarget().PreferredLocation == Locations.PreferredSide.Default)
                       candidateDistance = newLeft - left;
                   }
                   else if (attempt == leftAboveStep)
                   {
                     left = allScreenElement.Anchor - wpfScreenElement.GetTop() - 1;
                     top = allScreenElement.GetLeft() - wpfScreenElement.GetRight() - 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
+                    if (wpfScreenElement.GetTarget().PreferredLocation == Locations.PreferredSide.Default)
                     {
                       int dx = newLeft - left;
                       dy = newTop - top;
@@ -530,7 +530,7 @@ namespace ScreenPositioning
                     // Repeats the left-above placement under its own attempt number.
                     left = allScreenElement.Anchor - wpfScreenElement.GetTop() - 1;
                     top = allScreenElement.GetLeft() - wpfScreenElement.GetRight() - 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
+                    if (wpfScreenElement.GetTarget().PreferredLocation == Locations.PreferredSide.Default)
                     {
                       int dx = newLeft - left;
                       dy = newTop - top;
@@ -540,16 +540,16 @@ namespace ScreenPositioning
                   else if (attempt == rightStep)
                   {
                     left = allScreenElement.Anchor + allScreenElement.GetTop() + 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
+                    if (wpfScreenElement.GetTarget().PreferredLocation == Locations.PreferredSide.Default)
                       candidateDistance = left - newLeft;
                   }
                   else if (attempt == rightAboveStep)
                   {
                     left = allScreenElement.Anchor + allScreenElement.GetTop() + 1;
-                    if (left + wpfScreenElement.GetTop() >= wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Right)
+                    if (left + wpfScreenElement.GetTop() >= wpfScreenElement.GetTarget().TargetMonitorInfoEx.WorkArea.Right)
                       outOfBounds = true;
                     top = allScreenElement.GetLeft() - wpfScreenElement.GetRight() - 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
+                    if (wpfScreenElement.GetTarget().PreferredLocation == Locations.PreferredSide.Default)
                     {
                       int dx = left - newLeft;
                       dy = newTop - top;
@@ -560,7 +560,7 @@ namespace ScreenPositioning
                   {
                     left = allScreenElement.Anchor + allScreenElement.GetTop() + 1;
                     top = allScreenElement.GetLeft() + allScreenElement.GetRight() + 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
+                    if (wpfScreenElement.GetTarget().PreferredLocation == Locations.PreferredSide.Default)
                     {
                       int dx = left - newLeft;
                       dy = top - newTop;
@@ -570,29 +570,29 @@ namespace ScreenPositioning
                   else if (attempt == aboveStep)
                   {
                     top = allScreenElement.GetLeft() - wpfScreenElement.GetRight() - 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
+                    if (wpfScreenElement.GetTarget().PreferredLocation == Locations.PreferredSide.Default)
                       candidateDistance = newTop - top;
                   }
                   else if (attempt == belowStep)
                   {
                     top = allScreenElement.GetLeft() + allScreenElement.GetRight() + 1;
-                    if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
+                    if (wpfScreenElement.GetTarget().PreferredLocation == Locations.PreferredSide.Default)
                       candidateDistance = top - newTop;
                   }
                   // The left, top and right edges may not be touched, but the bottom edge may.
-                  if (left + wpfScreenElement.GetTop() >= wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Right)
+                  if (left + wpfScreenElement.GetTop() >= wpfScreenElement.GetTarget().TargetMonitorInfoEx.WorkArea.Right)
                     outOfBounds = true;
-                  if (left <= wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Left)
+                  if (left <= wpfScreenElement.GetTarget().TargetMonitorInfoEx.WorkArea.Left)
                     outOfBounds = true;
-                  if (top + wpfScreenElement.GetRight() > wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Bottom)
+                  if (top + wpfScreenElement.GetRight() > wpfScreenElement.GetTarget().TargetMonitorInfoEx.WorkArea.Bottom)
                     outOfBounds = true;
-                  if (top <= wpfScreenElement.NcUb().TargetMonitorInfoEx.WorkArea.Top)
+                  if (top <= wpfScreenElement.GetTarget().TargetMonitorInfoEx.WorkArea.Top)
                     outOfBounds = true;
                   collided = true;
                   // Because && binds tighter than ||, distance is set by the first in-bounds
                   // Default candidate or by any candidate not larger than it; for other sides
                   // candidateDistance stays 0.
-                  if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default && !outOfBounds && firstCandidate || candidateDistance <= distance)
+                  if (wpfScreenElement.GetTarget().PreferredLocation == Locations.PreferredSide.Default && !outOfBounds && firstCandidate || candidateDistance <= distance)
                   {
                     distance = candidateDistance;
                     firstCandidate = false;
@@ -607,11 +607,11 @@ namespace ScreenPositioning
             foundPosition = true;
             if (bestDistance == -1 || distance < bestDistance)
             {
-              if (wpfScreenElement.NcUb().PreferredLocation == Locations.PreferredSide.Default)
+              if (wpfScreenElement.GetTarget().PreferredLocation == Locations.PreferredSide.Default)
                 bestDistance = distance;
               bestLeft = left;
               bestTop = top;
-              if (bestDistance == 0 || wpfScreenElement.NcUb().PreferredLocation != Locations.PreferredSide.Default)
+              if (bestDistance == 0 || wpfScreenElement.GetTarget().PreferredLocation != Locations.PreferredSide.Default)
               {
                 newLeft = bestLeft;
                 newTop = bestTop;

@@ -50,25 +50,25 @@ namespace ScreenPositioning
         public int GetRight() => height;
 
         /// <summary>The settings of the overlay being moved.</summary>
-        public Monitors.IMonitorPreference NcUb() => target;
+        public Monitors.IMonitorPreference GetTarget() => target;
 
         /// <summary>The overlay's window handle.</summary>
-        public IntPtr xcUj() => handle;
+        public IntPtr GetHandle() => handle;
 
         /// <summary>False while the overlay is dragged: the engine leaves it alone.</summary>
-        public bool DcUD() => enabled;
+        public bool IsEnabled() => enabled;
 
         public void SetEnabled(bool value) => enabled = value;
 
         /// <summary>True when the place the overlay was put at stays its home.</summary>
-        public bool bcUK() => keepHome;
+        public bool KeepsHome() => keepHome;
 
-        public void JcU7(int value) => homeX = value;
+        public void SetHomeX(int value) => homeX = value;
 
-        public void VcUw(int value) => homeY = value;
+        public void SetHomeY(int value) => homeY = value;
 
         /// <summary>Moves the overlay to the place held in Anchor and GetLeft.</summary>
-        public void FcUS()
+        public void MoveToPosition()
         {
             if (screen != null)
                 screen.VirtualEnsurePositionThreadSafe(x, y);
