@@ -152,13 +152,13 @@ namespace BriroTix
             public HashSet<string> Processes { get; set; } = new HashSet<string>();
 
             /// <summary>Removes the AppKey.</summary>
-            public void U8c(string appKey)
+            public void RemoveProcess(string appKey)
             {
                 if (Processes.Remove(appKey))
                     Save();
             }
             /// <summary>Adds the AppKey.</summary>
-            public void R8h(string appKey)
+            public void AddProcess(string appKey)
             {
                 if (Processes.Add(appKey))
                     Save();

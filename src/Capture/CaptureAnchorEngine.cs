@@ -174,7 +174,7 @@ namespace Capture
             _autoMoveThread.Start();
         }
 
-        public void I41L()
+        public void StopCaptures()
         {
             if (_captureMappers?.Count <= 0) return;
             foreach (var m in _captureMappers)
@@ -348,7 +348,7 @@ namespace Capture
         private ScreenPositioning.IAnchorPosition GetElementAt(ScreenPositioning.WpfScreenElement current, int targetX, int targetY)
         {
             var element = _autoMoveElements.FirstOrDefault(candidate => !ReferenceEquals(candidate, current)
-                                                                        && s4Y2(targetX, targetY, candidate.Anchor, candidate.GetLeft(), candidate.Anchor + candidate.GetTop(), candidate.GetLeft() + candidate.GetRight()));
+                                                                        && IsPointInRect(targetX, targetY, candidate.Anchor, candidate.GetLeft(), candidate.Anchor + candidate.GetTop(), candidate.GetLeft() + candidate.GetRight()));
             if (element != null) return element;
             // Skips the HWND element whose handle is the current element's own GetHandle(), so an
             // element never blocks itself.
@@ -356,7 +356,7 @@ namespace Capture
             {
                 ScreenPositioning.IAnchorPosition candidate = window;
                 return window.GetHandle() != current.GetHandle()
-                       && s4Y2(targetX, targetY, candidate.Anchor, candidate.GetLeft(), candidate.Anchor + candidate.GetTop(), candidate.GetLeft() + candidate.GetRight());
+                       && IsPointInRect(targetX, targetY, candidate.Anchor, candidate.GetLeft(), candidate.Anchor + candidate.GetTop(), candidate.GetLeft() + candidate.GetRight());
             });
         }
         #endregion
@@ -936,7 +936,7 @@ namespace Capture
         /// <summary>
         /// Both bounds are inclusive.
         /// </summary>
-        internal static bool u4YY(int value, int min, int max)
+        internal static bool IsInRange(int value, int min, int max)
         {
             return value >= min && value <= max;
         }
@@ -944,10 +944,10 @@ namespace Capture
         /// <summary>
         /// The edges are inclusive on all four sides.
         /// </summary>
-        internal static bool s4Y2(int x, int y, int left, int top, int right, int bottom)
+        internal static bool IsPointInRect(int x, int y, int left, int top, int right, int bottom)
         {
-            bool inX  = u4YY(x, left, right);
-            bool inY  = u4YY(y, top, bottom);
+            bool inX  = IsInRange(x, left, right);
+            bool inY  = IsInRange(y, top, bottom);
             return (inX & inY);
         }
         #endregion

@@ -82,13 +82,6 @@ namespace SystemHandles
 			return WindowManager.GetMappedParent(ComputeResolvedHandle());
 		}
 
-		// The names the window item, the shrink box and the crop box call these by.
-		public IntPtr vs9() => GetResolvedAncestor();
-
-		public IntPtr gsi() => GetComputedAncestor();
-
-		public NativeMethods.NativePoint js7() => GetPoint();
-
 		public IntPtr GetWindowUnderCursor() => GetComputedAncestor();
 
 		public IntPtr GetHoveredWindow() => GetComputedAncestor();

@@ -1924,7 +1924,7 @@ namespace WindowManagement
         /// <summary>
         /// The crop window is told about foreground changes unless it is shutting down. With
         /// opacity on and DisableOpacityWhenMouseAbove set, the window is forced opaque while the
-        /// cursor tracker's vs9() equals this handle and returns to its level otherwise.
+        /// cursor tracker's GetResolvedAncestor() equals this handle and returns to its level otherwise.
         /// </summary>
         public void OnFocusChanged()
         {
@@ -1932,7 +1932,7 @@ namespace WindowManagement
                 CropWindow().OnForegroundChanged();
 
             if (IsOpacityEnabled() && DisableOpacityWhenMouseAbove())
-                SetOpacityForced((IntPtr)WindowManagement.WindowManager.CursorTracker.vs9() == Handle());
+                SetOpacityForced(WindowManagement.WindowManager.CursorTracker.GetResolvedAncestor() == Handle());
         }
 
         public void ApplySettingsChange()
@@ -2104,7 +2104,7 @@ namespace WindowManagement
 
                     // A window that is neither shrunk nor minimized is centered on the GetDesktopWindow()
                     // window when zyz(this) is true, either if Oy4(AppKey) is true or if the
-                    // cached process list holds the AppKey; the second path also calls U8c with
+                    // cached process list holds the AppKey; the second path also calls RemoveProcess with
                     // the AppKey.
                     if (!IsShrunk() && !IsMinimized())
                     {
@@ -2117,7 +2117,7 @@ namespace WindowManagement
                         {
                             if (PictureInPicture.PipSession.IsNearlyTransparent(this))
                                 WindowNative.CenterWindowOnWindow(Handle(), NativeMethods.GetDesktopWindow());
-                            BriroTix.Cache.Values.ShrinkFeature.U8c(AppKey());
+                            BriroTix.Cache.Values.ShrinkFeature.RemoveProcess(AppKey());
                         }
                     }
                 }, "IAMIX", false, DispatcherPriority.ApplicationIdle);
@@ -2437,14 +2437,14 @@ namespace WindowManagement
                 if (!isClosing)
                     return;
 
-                // playbackActive is read before Unshrink ends the session; U8c is called only when
+                // playbackActive is read before Unshrink ends the session; RemoveProcess is called only when
                 // playback was not active and Oy4(AppKey) is false.
                 if (IsShrunk())
                 {
                     var playbackActive = ShrinkSession().IsOriginalHidden();
                     ShrinkSession()?.Unshrink(false, false, true);
                     if (!playbackActive && !PictureInPicture.PipSession.HasShrinkBoxForApp(AppKey()))
-                        BriroTix.Cache.Values.ShrinkFeature.U8c(AppKey());
+                        BriroTix.Cache.Values.ShrinkFeature.RemoveProcess(AppKey());
                 }
 
                 if (IsDarkModeActive())
@@ -2918,13 +2918,13 @@ namespace WindowManagement
         }
 
         /// <summary>
-        /// False unless the cursor tracker's gsi() handle is this window.
+        /// False unless the cursor tracker's GetComputedAncestor() handle is this window.
         /// </summary>
         public bool IsCursorOverTitle()
         {
-            if ((IntPtr)WindowManagement.WindowManager.CursorTracker.gsi() != Handle())
+            if (WindowManagement.WindowManager.CursorTracker.GetComputedAncestor() != Handle())
                 return false;
-            return IsPointInTitleBar(WindowManagement.WindowManager.CursorTracker.js7());
+            return IsPointInTitleBar(WindowManagement.WindowManager.CursorTracker.GetPoint());
         }
 
         /// <summary>
@@ -3025,7 +3025,7 @@ namespace WindowManagement
         /// Sets the transition flag at once, which makes ApplyWindowState stand aside, and captures
         /// the layout on the calling thread. On the UI thread it ensures a session, suspends
         /// effects unless KeepsOriginalVisible() is true, and starts Shrink. Success marks the window shrunk, calls
-        /// R8h, refreshes the window list unless this is an IPC client, calls onShrunk and clears
+        /// AddProcess, refreshes the window list unless this is an IPC client, calls onShrunk and clears
         /// the flag at idle priority. Failure restores effects, notifies, calls onError and clears
         /// the flag.
         /// </summary>
@@ -3058,7 +3058,7 @@ namespace WindowManagement
                 ShrinkSession().Shrink(() =>
                 {
                     SetIsShrunk(true);
-                    BriroTix.Cache.Values.ShrinkFeature.R8h(AppKey());
+                    BriroTix.Cache.Values.ShrinkFeature.AddProcess(AppKey());
                     if (!ShellApplication.HasIpcClient())
                         ActionQueue.QueueManager.RunActionInThreadQueue2(() => WindowManagement.WindowManager.RefreshWindowItems(false), "KOZ4A", false);
                     onShrunk?.Invoke();
@@ -3078,7 +3078,7 @@ namespace WindowManagement
         /// Without elevation the command is sent and, once sent, the session's Unshrink ends it and the
         /// window is marked unshrunk. With elevation, on the UI thread: transition flag on, Unshrink
         /// with keepSession, window list refresh unless IPC client, unshrunk, effects restored when
-        /// restoreOverlay, attempts reset, flag off, and U8c unless Oy4(AppKey).
+        /// restoreOverlay, attempts reset, flag off, and RemoveProcess unless Oy4(AppKey).
         /// </summary>
         public void UnshrinkWindow(Action onComplete = null, bool keepSession = true, bool restoreOverlay = true)
         {
@@ -3104,7 +3104,7 @@ namespace WindowManagement
                 recoverAttempts = 0;
                 SetIsShrinkTransitioning(false);
                 if (!PictureInPicture.PipSession.HasShrinkBoxForApp(AppKey()))
-                    BriroTix.Cache.Values.ShrinkFeature.U8c(AppKey());
+                    BriroTix.Cache.Values.ShrinkFeature.RemoveProcess(AppKey());
                 onComplete?.Invoke();
             }, "2ZWPU", false, DispatcherPriority.ApplicationIdle);
         }
