@@ -863,10 +863,9 @@ namespace WindowManagement
             foreach (var window in Windows.GetList().ToList())
             {
                 bool removeBecause;
-                // Items for which IsWindowMinimized is true may be kept in place or parked. All
-                // others are disposed, removed and forgotten, including any parked entry for the
-                // same handle.
-                if (Platform.WindowNative.IsWindowMinimized(window.Handle()))
+                // Items whose window still exists may be kept in place or parked. All others are
+                // disposed, removed and forgotten, including any parked entry for the same handle.
+                if (Interop2.NativeMethods.IsWindow(window.Handle()))
                 {
                     removeBecause = false;
                     // In game mode only shrunk items stay in the list. Outside game mode, shrunk
@@ -1606,7 +1605,7 @@ namespace WindowManagement
 
             // For a shrunk item whose session IsOriginalHidden() is true and has an GetShrinkBox() window, the item for
             // that window is returned instead. The result is null if that window is not tracked.
-            if (ai.IsShrunk() && ai.ShrinkSession().IsOriginalHidden() && ai.ShrinkSession().GetShrinkBox() != null)
+            if (ai.IsShrunk() && (ai.ShrinkSession()?.IsOriginalHidden() ?? false) && ai.ShrinkSession().GetShrinkBox() != null)
             {
                 ai = FindWindowItem(ai.ShrinkSession().GetShrinkBox().GetWindowHandle());
             }
