@@ -86,6 +86,8 @@ namespace BriroTix.Ipc {
             _requestSize = Marshal.SizeOf<TCommand>();
             _requestBytes = new byte[_requestSize];
             _requestPtr = Marshal.AllocHGlobal(_requestSize);
+            // Zeroed, so the first send's delete of the old contents frees no garbage pointers.
+            Marshal.Copy(_requestBytes, 0, _requestPtr, _requestSize);
 
             _responseSize = Marshal.SizeOf<IpcMessage>();
             _responseBytes = new byte[_responseSize];
@@ -94,6 +96,8 @@ namespace BriroTix.Ipc {
         }
 
         public void Close() {
+            // A pending batch would otherwise be sent later into the closed pipe and freed buffers.
+            _batchTimer.Stop();
             _pipeServer.Close();
 
             Marshal.FreeHGlobal(_requestPtr);
