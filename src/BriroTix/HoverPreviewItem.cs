@@ -265,8 +265,8 @@ namespace BriroTix
 
         private void RecalculateScreenSizes()
         {
-            CropPreview.Width = Wpf.Helpers.WpfHelpers.ToDipX(Width);
-            CropPreview.Height = Wpf.Helpers.WpfHelpers.ToDipX(Height);
+            CropPreview.Width = Width;
+            CropPreview.Height = Height;
 
             // The crop is measured against the target window's current rectangle rather than the
             // size stored in the settings.
@@ -287,10 +287,10 @@ namespace BriroTix
                 DwmCropRectHeight = RefPreviewItemSettings.OriginalWindowYSize;
 
             // Update screen location
-            CropPreview.UpdateCropRect((double)RefPreviewItemSettings.CropLeft / DwmCropRectWidth * Width,
-                (double)RefPreviewItemSettings.CropTop / DwmCropRectHeight * Height,
-                (double)RefPreviewItemSettings.CropRight / DwmCropRectWidth * Width,
-                (double)RefPreviewItemSettings.CropBottom / DwmCropRectHeight * Height);
+            CropPreview.UpdateCropRect((double)RefPreviewItemSettings.CropLeft / DwmCropRectWidth * Wpf.Helpers.WpfHelpers.DipsToPixelsX(Width),
+                (double)RefPreviewItemSettings.CropTop / DwmCropRectHeight * Wpf.Helpers.WpfHelpers.DipsToPixelsY(Height),
+                (double)RefPreviewItemSettings.CropRight / DwmCropRectWidth * Wpf.Helpers.WpfHelpers.DipsToPixelsX(Width),
+                (double)RefPreviewItemSettings.CropBottom / DwmCropRectHeight * Wpf.Helpers.WpfHelpers.DipsToPixelsY(Height));
             CropPreview.UpdateLocation();
         }
 
@@ -375,8 +375,8 @@ namespace BriroTix
             // Position and size the preview window
             Left = Wpf.Helpers.WpfHelpers.ToDipX(x);
             Top = Wpf.Helpers.WpfHelpers.ToDipY(y);
-            this.Width = Width;
-            this.Height = Height;
+            this.Width = Wpf.Helpers.WpfHelpers.ToDipX(Width);
+            this.Height = Wpf.Helpers.WpfHelpers.ToDipY(Height);
 
             // Prepare thumbnail properties
             DwmThumbnailProps.rcDestination = new Interop2.NativeMethods.NativeRect(0, 0, Width, Height);
@@ -542,8 +542,8 @@ namespace BriroTix
                 // avoiding a DWM update on every tick.
                 if (Math.Abs(UiWidth - this.Width) > 0.01 || Math.Abs(UiHeight - this.Height) > 0.01)
                 {
-                    this.Width = width;
-                    this.Height = height;
+                    this.Width = UiWidth;
+                    this.Height = UiHeight;
 
                     // Update destination size
                     DwmThumbnailProps.rcDestination.Right = width;
