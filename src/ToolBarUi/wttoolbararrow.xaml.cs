@@ -355,7 +355,8 @@ namespace ToolBarUi
 
         public void CommitArrowPosition()
         {
-            if (GetTargetWindow() == null)
+            // A button-up without a drag started by OnMouseDown saves nothing.
+            if (GetTargetWindow() == null || !GetIsDragging())
             {
                 return;
             }

@@ -255,7 +255,7 @@ namespace BriroTix.UI.WTToolBar {
     /// example above, an arrow left at 280 gives (180 + 20) / 800 = 0.25.
     /// </summary>
     public void OnMouseUp() {
-      if (GetTargetWindow() == null) return;
+      if (GetTargetWindow() == null || !GetIsDragging()) return;
       try {
         if (BriroTix.Settings.mqb().ToolBar.Arrow.Placement == PlacementOptionType.Default) {
           GetTargetWindow().qwA().ToolBar.ArrowCenterRatio = ((d4ee.O4lA.JB4().C457 - GetTargetWindow().GwN() - dragOffset.C457) + GetArrowWidth() / 2) / GetTargetWindow().ow7();
