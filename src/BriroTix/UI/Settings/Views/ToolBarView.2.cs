@@ -144,7 +144,8 @@ namespace BriroTix.UI.Settings.Views
 			HotKeyGlassEditControl.HotKey = BriroTix.Settings.mqb().HotKeys.ActiveWinSetGlass;
 			HotKeySetDarkEditControl.HotKey = BriroTix.Settings.mqb().HotKeys.ActiveWinSetDark;
 			// Registering all seven before any edit lets the first change detect a conflict with a
-			// key already shown.
+			// key already shown. A page shown again starts from empty groups.
+			hotKeyControlsByKey.Clear();
 			RegisterHotKeyControl(HotKeySetTopEditControl);
 			RegisterHotKeyControl(HotKeySetAnchorEditControl);
 			RegisterHotKeyControl(HotKeyOpacityEditControl);
@@ -543,7 +544,7 @@ namespace BriroTix.UI.Settings.Views
 				if (YA.v4G().h49K())
 				{
 					BriroTix.Settings.mqb().ToolBar.Arrow.Thickness = (int)ArrowThicknessSlider.Value;
-					R8B.KCl().d3a((int)ArrowThicknessSlider.Value);
+					R8B.KCl()?.d3a((int)ArrowThicknessSlider.Value);
 				}
 				else
 				{

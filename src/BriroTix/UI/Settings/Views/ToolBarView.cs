@@ -166,7 +166,8 @@ namespace BriroTix.UI.Settings.Views {
 			this.HotKeyGlassEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetGlass;
 			this.HotKeySetDarkEditControl.HotKey = BriroTix.Settings.Instance.HotKeys.ActiveWinSetDark;
 			// Grouping the stored keys before any edit lets clashes among them be detected;
-			// editors without a key are skipped.
+			// editors without a key are skipped. A page shown again starts from empty groups.
+			this.hotKeyControlsByKey.Clear();
 			this.RegisterHotKeyControl(this.HotKeySetTopEditControl);
 			this.RegisterHotKeyControl(this.HotKeySetAnchorEditControl);
 			this.RegisterHotKeyControl(this.HotKeyOpacityEditControl);
@@ -583,7 +584,7 @@ namespace BriroTix.UI.Settings.Views {
 			ShellApplication.GetActivationManager().RefreshActivation();
 			if (ShellApplication.GetActivationManager().IsTopmost()) {
 				BriroTix.Settings.Instance.ToolBar.Arrow.Thickness = (int) this.ArrowThicknessSlider.Value;
-				ToolBarHoverController.ToolBar().ApplyArrowSize((int) this.ArrowThicknessSlider.Value, true);
+				ToolBarHoverController.ToolBar()?.ApplyArrowSize((int) this.ArrowThicknessSlider.Value, true);
 			}
 			else {
 				this.UpdateArrowActivationErrorLabel();
