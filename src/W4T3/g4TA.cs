@@ -134,13 +134,14 @@ namespace W4T3
         {
             void AddElement()
             {
+                elements.Remove(FindElement(element.Y4OK()));
                 elements.Add(element);
                 element.w4Zf();
             }
 
 
             // Elements are matched by owner, so a second element for an already tracked owner is
-            // ignored.
+            // ignored, or replaces the first while both adds are queued.
             if (FindElement(element.Y4OK()) != null)
             {
                 return;

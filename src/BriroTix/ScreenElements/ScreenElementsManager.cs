@@ -92,13 +92,15 @@ namespace BriroTix.ScreenElements
             Action @do;
 
             // Elements are matched by settings reference, so one settings object never gets a
-            // second element; the existing one is returned unchanged.
+            // second element; the existing one is returned unchanged. A queued add is not found
+            // yet, so a later queued add for the same settings replaces it.
             element = FindScreenElement(settings);
             if (element != null) return element;
             element = new yon3(settings, context, hwnd, width, height, false);
 
             @do = () =>
             {
+                screenElements.Remove(FindScreenElement(settings));
                 screenElements.Add(element);
                 element.aon5();
             };
@@ -128,11 +130,12 @@ namespace BriroTix.ScreenElements
             Action @do;
 
             // Same reference check on the element's settings, so a second element built from the
-            // same settings is ignored.
+            // same settings is ignored, or replaces the first while both adds are queued.
             if (FindScreenElement(element.Conr()) != null) return;
 
             @do = () =>
             {
+                screenElements.Remove(FindScreenElement(element.Conr()));
                 screenElements.Add(element);
                 element.aon5();
             };
@@ -756,9 +759,9 @@ namespace BriroTix.ScreenElements
                         for (var outerLoopIndex = iteratorIndex - 1; outerLoopIndex >= 0; outerLoopIndex--)
                         {
                             if (YZ1.Windows[outerLoopIndex].jig() || left < YZ1.Windows[outerLoopIndex].tiC() ||
-                                width >  YZ1.Windows[outerLoopIndex].XiG() ||
+                                left + width >  YZ1.Windows[outerLoopIndex].tiC() + YZ1.Windows[outerLoopIndex].XiG() ||
                                 top <  YZ1.Windows[outerLoopIndex].niD() ||
-                                height >  YZ1.Windows[outerLoopIndex].Gir()) continue;
+                                top + height >  YZ1.Windows[outerLoopIndex].niD() + YZ1.Windows[outerLoopIndex].Gir()) continue;
                             skipElement = true;
                             break;
                         }
