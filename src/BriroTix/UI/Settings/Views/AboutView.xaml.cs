@@ -54,7 +54,6 @@ public partial class AboutView : Page
         // Lets the shell open the URI with its default handler.
         proc.StartInfo.UseShellExecute = true;
         proc.Start();
-        proc.WaitForExit();
         e.Handled = true;
     }
 
