@@ -1167,9 +1167,9 @@ namespace Platform
     }
     public static bool DisableNonClientRendering(nint hWnd)
     {
-      int value = 2;
+      int value = 1; // DWMNCRP_DISABLED
       // Success means DwmSetWindowAttribute returned 0.
-      return Interop2.NativeMethods.DwmSetWindowAttribute(hWnd, 19u, ref value, Marshal.SizeOf<int>(value)) == 0;
+      return Interop2.NativeMethods.DwmSetWindowAttribute(hWnd, 2u, ref value, Marshal.SizeOf<int>(value)) == 0; // DWMWA_NCRENDERING_POLICY
     }
     public static void TrimWorkingSet(string eventName)
     {
