@@ -274,6 +274,6 @@ namespace TrayMenu
         /// <summary>
         /// Opens the translation page through the shell, so the default browser handles it.
         /// </summary>
-        private void OnTranslateHelpClick(object sender, RoutedEventArgs e) => System.Diagnostics.Process.Start("https://community.example/discussions/323");
+        private void OnTranslateHelpClick(object sender, RoutedEventArgs e) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://community.example/discussions/323") { UseShellExecute = true });
     } // TrayContextMenu
 } // TrayMenu

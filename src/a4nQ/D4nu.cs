@@ -476,7 +476,7 @@ namespace a4nQ
 
         public void U49B()
         {
-            Process.Start("https://downloads.example/app/releases");
+            Process.Start(new ProcessStartInfo("https://downloads.example/app/releases") { UseShellExecute = true });
         }
 
         public void d49r()

@@ -216,7 +216,7 @@ public partial class GeneralView : System.Windows.Controls.Page
 
     private void ContributeTxt_Click(object sender, RoutedEventArgs e)
     {
-        Process.Start("https://community.example/discussions/323");
+        Process.Start(new ProcessStartInfo("https://community.example/discussions/323") { UseShellExecute = true });
     }
 
 
